@@ -1,0 +1,14 @@
+using System;
+using Utility.NativeContainers;
+
+namespace Components.SharedContainerSingletons 
+{
+	/// <summary>
+	/// Shared holder for the building cache together with its capacity.
+	/// </summary>
+	[Serializable]
+	public class BuildingCacheSingleton : SharedNativeHandler<BuildingCacheContainer>
+	{
+		public int capacity;
+	}
+}

@@ -1,0 +1,23 @@
+using Unity.Entities;
+using Unity.Mathematics;
+
+namespace Components.Skills
+{
+    /// <summary>
+    /// Explosive arrows keep an active timer and a cooldown timer; they are active only while the
+    /// active time is above zero.
+    /// </summary>
+    [System.Serializable]
+    public struct ExplosiveArrowsSkillData : IComponentData, ISkillActive, ISkillCooldown
+    {
+        public float activeTimeLeft;
+        public float cooldownTimeLeft;
+
+        public bool IsInActiveState() => activeTimeLeft > 0;
+        public float GetActiveCooldown() => activeTimeLeft;
+        public void SetActiveCooldown(float activeCooldown) => activeTimeLeft = activeCooldown;
+
+        public float GetCooldown() => cooldownTimeLeft;
+        public void SetCooldown(float cooldown) => cooldownTimeLeft = cooldown;
+    }
+}

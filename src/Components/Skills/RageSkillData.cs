@@ -1,0 +1,21 @@
+using Unity.Entities;
+
+namespace Components.Skills
+{
+    /// <summary>
+    /// Rage keeps an active timer and a cooldown timer; it is active only while the active time is
+    /// above zero.
+    /// </summary>
+    public struct RageSkillData : IComponentData, ISkillActive, ISkillCooldown
+    {
+        public float activeTimeLeft;
+        public float cooldownTimeLeft;
+
+        public bool IsInActiveState() => activeTimeLeft > 0;
+        public float GetActiveCooldown() => activeTimeLeft;
+        public void SetActiveCooldown(float activeCooldown) => activeTimeLeft = activeCooldown;
+
+        public float GetCooldown() => cooldownTimeLeft;
+        public void SetCooldown(float cooldown) => cooldownTimeLeft = cooldown;
+    }
+}

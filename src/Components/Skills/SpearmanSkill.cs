@@ -1,0 +1,11 @@
+using System;
+
+namespace Components.Skills {
+	/// <summary>
+	/// A single damage multiplier for the spearman skill.
+	/// </summary>
+	[Serializable]
+	public struct SpearmanSkill {
+		public float damageMultiplier;
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using Attributes;
+
+namespace ScriptableObjectDefinitions {
+	/// <summary>
+	/// One object in a formation group.
+	/// </summary>
+	[Serializable]
+	public struct ArmyFormationGroupItem {
+		[UniqueIdentifierReference]
+		public int objectId;
+	}
+}

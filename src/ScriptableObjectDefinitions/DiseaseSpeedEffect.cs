@@ -1,0 +1,11 @@
+using System;
+
+namespace ScriptableObjectDefinitions {
+    /// <summary>
+    /// A value for disease speed.
+    /// </summary>
+    [Serializable]
+    public struct DiseaseSpeedEffect {
+        public float value;
+    }
+}

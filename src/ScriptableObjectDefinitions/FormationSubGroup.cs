@@ -1,0 +1,11 @@
+using System;
+
+namespace ScriptableObjectDefinitions {
+	/// <summary>
+	/// A list of formation members.
+	/// </summary>
+	[Serializable]
+	public struct FormationSubGroup {
+		public ArmyFormationGroupItem[] items;
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+using Attributes;
+using Utility;
+
+namespace ScriptableObjectDefinitions {
+	/// <summary>
+	/// The skill type granted to one object.
+	/// </summary>
+	[Serializable]
+	public struct UnitSkillResearch {
+		[UniqueIdentifierReference]
+		public int objectId;
+		public EnumsStorage.UnitSkillType value;
+	}
+}

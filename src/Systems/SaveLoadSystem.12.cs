@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using Unity.Mathematics;
+using Components;
+using Utility;
+using UnityEngine.Localization.Settings;
+using Unity.Rendering;
+using Components.RawComponents;
+using Unity.Burst;
+using Components.RawComponents.FightComponents;
+using Components.Navigation;
+using Components.Interfaces;
+using Components.References;
+using Unity.Services.Analytics;
+using Unity.Profiling;
+using UnityObject = UnityEngine.Object;
+
+namespace Systems
+{
+    [UpdateInGroup(typeof(InitializationSystemGroup), OrderLast = true)]
+    [UpdateAfter(typeof(EndInitializationEntityCommandBufferSystem))]
+    public partial class SaveLoadSystem : SystemBase
+    {
+        [BurstCompile]
+        partial struct Save_army_training_Job : IJobEntity
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public NativeList<ArmyTrainingSaveData> armyTrainingSaveData;
+
+            void Execute(Entity e, in FactionMember factionMember, in ArmyTraining training)
+            {
+                // A faction with no mapping entry yields -1, so the record is skipped rather than
+                // saved with a dangling reference.
+                var faction = mapping.ContainsKey(factionMember.faction) ? mapping[factionMember.faction].referenceId : -1;
+                if (faction < 0)
+                    return;
+
+                // A unit with no mapped squad is skipped as well, so every saved record resolves
+                // both its faction and its squad on load.
+                var squad = mapping.ContainsKey(training.squad) ? mapping[training.squad].referenceId : -1;
+                if (squad < 0)
+                    return;
+
+                // The skip flags are set only when the relevant timer is exactly zero, and each
+                // one applies to its own phase: skipTrainingTime while training,
+                // skipPrepareForTrainingTime before training starts.
+                armyTrainingSaveData.Add(new ArmyTrainingSaveData
+                {
+                    squad = squad,
+                    faction = faction,
+                    skipTrainingTime = training.isOnTraining == true && training.skipTrainingTime == 0,
+                    skipPrepareForTrainingTime = training.isOnTraining == false && training.prepareForTrainingTime == 0,
+                });
+            }
+        }
+
+        [BurstCompile]
+        private partial struct Save_navigation_Job : IJobEntity
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public NativeList<NavigationAgentSaveData> navigationAgentSaveData;
+            
+            void Execute(Entity e, in AgentStatus navigationStatus, in AgentTarget navigationTarget)
+            {
+                // The indexer is used without a ContainsKey check, so every entity this job visits
+                // must already have an entry in the mapping.
+                navigationAgentSaveData.Add(new NavigationAgentSaveData
+                {
+                    referenceId = this.mapping[e].referenceId,
+                    status = navigationStatus.CurrentStatus,
+                    targetPos = navigationTarget.TargetPosition,
+                });
+            }
+        }
+        
+        [BurstCompile]
+        partial struct Save_pickable_resources_Job : IJobEntity
+        {
+            public NativeList<PickableResourcesSaveData> pickableResourcesSaveData;
+
+            void Execute(Entity e, in ObjectId objectId, in Translation translation, in Rotation rotation)
+            {
+                // Only the xz part of the position is kept, so the height is not saved and has to
+                // be rebuilt on load.
+                pickableResourcesSaveData.Add(new PickableResourcesSaveData
+                {
+                    PrefabId = objectId.value,
+                    Translation = translation.Value.xz,
+                    Rotation = rotation.Value.value,
+                    CustomOverrideValue = HasComponent<PickableResourceCustomValue>(e)
+                        ? (int3)GetComponent<PickableResourceCustomValue>(e)
+                        : int3.zero
+                });
+            }
+        }
+
+        [BurstCompile]
+        partial struct Save_pickable_drop_requests_Job : IJobEntity
+        {
+            public NativeList<PickableDropRequestSaveData> pickableDropRequestSaveData;
+
+            void Execute(in ManaDropRequest request)
+            {
+                pickableDropRequestSaveData.Add(new PickableDropRequestSaveData(request.objectId, request.dropBound));
+            }
+        }
+
+        partial struct Save_units_queue_commands_Job : IJobEntity
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public List<UnitQueueCommandSave> unitQueueCommands;
+
+            void Execute(Entity e, DynamicBuffer<UnitQueueCommand> commands)
+            {
+                // The owning unit must be in the mapping, because the indexer here has no
+                // fallback.
+                var saveData = new UnitQueueCommandSave()
+                {
+                    referenceId = this.mapping[e].referenceId,
+
+                    commands = new UnitQueueCommandItem[commands.Length]
+                };
+                for (var i = 0; i < commands.Length; i++)
+                {
+                    var commandElem = commands[i];
+                    saveData.commands[i] = new UnitQueueCommandItem()
+                    {
+                        groupId = commandElem.groupId,
+                        point = commandElem.point,
+                        direction = commandElem.direction,
+                        sourceSkill = commandElem.sourceSkill,
+                        referenceId = this.mapping.ContainsKey(commandElem.entity) ? this.mapping[commandElem.entity].referenceId : -1,
+                        commandType = commandElem.commandType,
+                    };
+                }
+
+                unitQueueCommands.Add(saveData);
+            }
+        }
+
+        [BurstCompile]
+        unsafe partial struct Save_enemy_spawners_not_on_building_Job : IJobEntity
+        {
+            public NativeList<EnemySpawnerSaveData> enemySpawners;
+
+            void Execute(
+                Entity e,
+                in Translation translation, 
+                in Rotation rotation,
+                in ObjectId objectId)
+            {
+                // An entity here has either EnemySpawner or EnemyTriggerSpawner. If it has
+                // neither, GetComponent on EnemyTriggerSpawner fails.
+                var spawnedCount = HasComponent<EnemySpawner>(e) ?  GetComponent<EnemySpawner>(e).spawnedCount : GetComponent<EnemyTriggerSpawner>(e).spawnedCount;
+                // For trigger spawners the cooldown time is stored in the nextSpawnTime field, so
+                // the field's meaning depends on which component was present.
+                var nextSpawnTime = HasComponent<EnemySpawner>(e) ? GetComponent<EnemySpawner>(e).nextSpawnTime : GetComponent<EnemyTriggerSpawner>(e).spawnCooldownTime;
+
+                enemySpawners.Add(new EnemySpawnerSaveData
+                {
+                    position = translation.Value.xz,
+                    rotation = rotation.Value.value,
+                    objectId = objectId.value,
+                    spawnedCount = spawnedCount,
+                    nextSpawnTime = nextSpawnTime,
+                });
+            }
+        }
+
+        [BurstCompile]
+        unsafe partial struct Save_enemy_interest_points_not_on_building_Job : IJobEntity
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public NativeList<EnemyCitizenInterestPointSaveData> enemyCitizenInterestPoints;
+
+            void Execute(
+                Entity e,
+                in Translation translation, 
+                in Rotation rotation,
+                in ObjectId objectId,
+                in EnemyCitizenInterestPoint interestPoint)
+            {
+            }
+        }
+    }
+}

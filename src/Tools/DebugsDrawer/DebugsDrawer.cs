@@ -1,0 +1,10 @@
+using Attributes;
+using UnityEngine;
+
+namespace Tools.DebugsDrawer
+{
+    [ExcludeFromDocs]
+    public class DebugsDrawer : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using Systems;
+using Systems.SingletonsSystems;
+using Unity.Entities;
+
+namespace UI
+{
+    /// <summary>
+    /// None is the default and means no special header.
+    /// </summary>
+    public enum SpecialHeaderValue
+    {
+        None,
+        EndlessSaveWithoutInfinityWaves,
+        OnlyMapSave,
+        SandboxCheats
+    }
+}
