@@ -1,0 +1,108 @@
+// Not Unity API: what Unity's player does and no script calls, for the start (player/) to drive.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace UnityStubs
+{
+    public static class PlayerHost
+    {
+        // Runs the static [RuntimeInitializeOnLoadMethod] methods of the assemblies that ask for this load type.
+        public static void RunRuntimeInitializeMethods(RuntimeInitializeLoadType loadType, params Assembly[] assemblies)
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (Assembly assembly in assemblies)
+            {
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = Array.FindAll(e.Types, t => t != null);
+                }
+                foreach (Type type in types)
+                {
+                    if (type.IsGenericTypeDefinition)
+                        continue;
+                    foreach (MethodInfo method in type.GetMethods(flags))
+                    {
+                        var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                        if (attribute == null || attribute.loadType != loadType || method.GetParameters().Length != 0
+                            || method.IsGenericMethodDefinition)
+                            continue;
+                        try
+                        {
+                            method.Invoke(null, null);
+                        }
+                        catch (TargetInvocationException e)
+                        {
+                            Debug.LogException(e.InnerException ?? e);
+                        }
+                    }
+                }
+            }
+        }
+
+        // Application.persistentDataPath (PlayerPrefs are kept in a file there); the folder is created.
+        public static void SetPersistentDataPath(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            Application.s_persistentDataPath = folder;
+        }
+
+        public static void SetDataPath(string folder) => Application.s_dataPath = folder;
+
+        public static void SetVersion(string version) => Application.version = version;
+
+        // The JSON file the Addressables stand-in reads its assets from.
+        public static void SetAssetCatalog(string path) => AssetCatalog.SetPath(path);
+
+        // What scene buildIndex holds: createObjects makes its GameObjects when it loads; their Awake and OnEnable
+        // run once it returns.
+        public static void RegisterScene(int buildIndex, string name, Action createObjects) =>
+            SceneRegistry.Register(buildIndex, name, createObjects);
+
+        // Loads a scene at once, alone, as the player opens scene 0 before the first frame.
+        public static void LoadScene(int buildIndex) => SceneRegistry.LoadNow(buildIndex, LoadSceneMode.Single);
+
+        // One frame: Time advances by deltaTime (unscaled), waiting scene and asset loads finish, then
+        // initialization, Start, Update, coroutines, simulation, LateUpdate, presentation, and the Destroy calls.
+        // The three actions are where the start runs the ECS world's groups.
+        public static void RunFrame(float deltaTime, Action initialization = null, Action simulation = null,
+            Action presentation = null)
+        {
+            Time.BeginFrame(deltaTime);
+            FrameQueue.RunDue();
+            RunPhase(initialization);
+            Lifecycle.RunStart();
+            Lifecycle.RunUpdate();
+            Coroutines.RunFrame();
+            RunPhase(simulation);
+            Lifecycle.RunLateUpdate();
+            RunPhase(presentation);
+            Lifecycle.RunDestroys();
+        }
+
+        private static void RunPhase(Action phase)
+        {
+            if (phase == null)
+                return;
+            try
+            {
+                phase();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // True once Application.Quit was called and no wantsToQuit handler refused.
+        public static bool QuitRequested => Application.s_quitRequested;
+    }
+}
