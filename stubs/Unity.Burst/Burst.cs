@@ -22,9 +22,20 @@ namespace Unity.Burst
         Low = 3
     }
 
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
+    // AllowMultiple: the game puts [BurstCompile] on more than one part of some partial job structs.
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class BurstCompileAttribute : Attribute
     {
+        public BurstCompileAttribute()
+        {
+        }
+
+        public BurstCompileAttribute(FloatPrecision floatPrecision, FloatMode floatMode)
+        {
+            FloatPrecision = floatPrecision;
+            FloatMode = floatMode;
+        }
+
         public bool CompileSynchronously { get; set; }
 
         public FloatMode FloatMode { get; set; }

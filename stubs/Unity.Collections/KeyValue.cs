@@ -14,11 +14,6 @@ namespace Unity.Collections
         internal TKey key;
         internal int NextEntryIndex;
         internal int EntryIndex;
-
-        public int GetEntryIndex()
-        {
-            return EntryIndex;
-        }
     }
 
     public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable
@@ -69,18 +64,5 @@ namespace Unity.Collections.LowLevel.Unsafe
         public TKey Key => m_Index != -1 ? HashMapCore<TKey, TValue>.ReadKey(m_Data, m_Index) : default;
 
         public ref TValue Value => ref HashMapCore<TKey, TValue>.ValueAt(m_Data, m_Index);
-
-        public bool GetKeyValue(out TKey key, out TValue value)
-        {
-            if (m_Index != -1)
-            {
-                key = Key;
-                value = Value;
-                return true;
-            }
-            key = default;
-            value = default;
-            return false;
-        }
     }
 }

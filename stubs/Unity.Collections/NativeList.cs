@@ -122,12 +122,6 @@ namespace Unity.Collections
             }
         }
 
-        public ref T ElementAt(int index)
-        {
-            CheckIndex(index);
-            return ref Unsafe.AsRef<T>((byte*)m_ListData->Ptr + (long)index * Unsafe.SizeOf<T>());
-        }
-
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void CheckIndex(int index)
         {
@@ -182,21 +176,11 @@ namespace Unity.Collections
         public void RemoveAt(int index)
         {
             CheckIndex(index);
-            RemoveRange(index, 1);
-        }
-
-        public void RemoveRange(int index, int count)
-        {
-            int length = m_ListData->Length;
-            if (index < 0 || count < 0 || index + count > length)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index), $"Range [{index}, {index + count}) is out of range in NativeList of '{length}' Length.");
-            }
             int size = Unsafe.SizeOf<T>();
             byte* dst = (byte*)m_ListData->Ptr + (long)index * size;
-            long bytes = (long)(length - index - count) * size;
-            Buffer.MemoryCopy(dst + (long)count * size, dst, bytes, bytes);
-            m_ListData->Length = length - count;
+            long bytes = (long)(m_ListData->Length - index - 1) * size;
+            Buffer.MemoryCopy(dst + size, dst, bytes, bytes);
+            m_ListData->Length--;
         }
 
         public void Clear()
@@ -207,11 +191,6 @@ namespace Unity.Collections
         public void Resize(int length, NativeArrayOptions options)
         {
             m_ListData->Resize<T>(length, options);
-        }
-
-        public void ResizeUninitialized(int length)
-        {
-            m_ListData->Resize<T>(length, NativeArrayOptions.UninitializedMemory);
         }
 
         public void Dispose()
@@ -246,6 +225,11 @@ namespace Unity.Collections
         public NativeArray<T> ToArray(Allocator allocator)
         {
             return new NativeArray<T>(AsArray(), allocator);
+        }
+
+        public T[] ToArray()
+        {
+            return AsArray().ToArray();
         }
 
         public void CopyFrom(NativeArray<T> array)

@@ -58,12 +58,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             }
         }
 
-        public ref T ElementAt(int index)
-        {
-            CheckIndex(index);
-            return ref Ptr[index];
-        }
-
         private void CheckIndex(int index)
         {
             if ((uint)index >= (uint)m_length)
