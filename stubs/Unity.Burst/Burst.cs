@@ -8,18 +8,12 @@ namespace Unity.Burst
 {
     public enum FloatMode
     {
-        Default = 0,
-        Strict = 1,
-        Deterministic = 2,
-        Fast = 3
+        Default = 0
     }
 
     public enum FloatPrecision
     {
-        Standard = 0,
-        High = 1,
-        Medium = 2,
-        Low = 3
+        Standard = 0
     }
 
     // AllowMultiple: the game puts [BurstCompile] on more than one part of some partial job structs.

@@ -56,11 +56,6 @@ namespace Unity.Collections
             array.AsSpan().Sort(comp);
         }
 
-        public static void Sort<T>(this NativeList<T> list) where T : struct, IComparable<T>
-        {
-            list.AsArray().AsSpan().Sort(new DefaultComparer<T>());
-        }
-
         public static void Sort<T, U>(this NativeList<T> list, U comp) where T : struct where U : IComparer<T>
         {
             list.AsArray().AsSpan().Sort(comp);
@@ -70,18 +65,13 @@ namespace Unity.Collections
         {
             return new SortJob<T, U> { Data = array, Comp = comp };
         }
-
-        public static SortJob<T, U> SortJob<T, U>(this NativeList<T> list, U comp) where T : struct where U : IComparer<T>
-        {
-            return new SortJob<T, U> { Data = list.AsDeferredJobArray(), Comp = comp };
-        }
     }
 
     /// <summary>A sort handed out as a job; Schedule sorts at once.</summary>
     public struct SortJob<T, U> where T : struct where U : IComparer<T>
     {
-        public NativeArray<T> Data;
-        public U Comp;
+        internal NativeArray<T> Data;
+        internal U Comp;
 
         public JobHandle Schedule(JobHandle inputDeps = default)
         {
@@ -130,7 +120,7 @@ namespace Unity.Collections.NotBurstCompatible
         {
             list.Clear();
             list.Resize(array.Length, NativeArrayOptions.UninitializedMemory);
-            NativeArray<T>.Copy(array, list.AsArray());
+            list.AsArray().CopyFrom(array);
         }
     }
 }

@@ -1,13 +1,11 @@
 // Stand-in for Unity.Collections.FixedList64Bytes<T> and FixedBytes16: fixed-size storage held inside the struct.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
     [StructLayout(LayoutKind.Sequential, Size = 64)]
-    public unsafe struct FixedList64Bytes<T> : IEnumerable<T> where T : unmanaged
+    public unsafe struct FixedList64Bytes<T> where T : unmanaged
     {
         private ushort length;
         private fixed byte buffer[62];
@@ -26,8 +24,6 @@ namespace Unity.Collections
                 length = (ushort)value;
             }
         }
-
-        public bool IsEmpty => length == 0;
 
         public T this[int index]
         {
@@ -65,24 +61,6 @@ namespace Unity.Collections
             }
             length++;
             this[length - 1] = item;
-        }
-
-        public void Clear()
-        {
-            length = 0;
-        }
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            for (int i = 0; i < length; i++)
-            {
-                yield return this[i];
-            }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

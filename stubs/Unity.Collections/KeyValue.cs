@@ -16,14 +16,14 @@ namespace Unity.Collections
         internal int EntryIndex;
     }
 
-    public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable
+    public struct NativeKeyValueArrays<TKey, TValue> : IDisposable
         where TKey : struct
         where TValue : struct
     {
         public NativeArray<TKey> Keys;
         public NativeArray<TValue> Values;
 
-        public NativeKeyValueArrays(int length, Allocator allocator, NativeArrayOptions options)
+        internal NativeKeyValueArrays(int length, Allocator allocator, NativeArrayOptions options)
         {
             Keys = new NativeArray<TKey>(length, allocator, options);
             Values = new NativeArray<TValue>(length, allocator, options);
@@ -35,12 +35,6 @@ namespace Unity.Collections
         {
             Keys.Dispose();
             Values.Dispose();
-        }
-
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
         }
     }
 }

@@ -153,7 +153,7 @@ namespace Unity.Collections
             AddRange(array.Buffer, array.Length);
         }
 
-        public void AddRange(void* ptr, int count)
+        private void AddRange(void* ptr, int count)
         {
             int size = Unsafe.SizeOf<T>();
             int start = m_ListData->Length;
@@ -222,11 +222,6 @@ namespace Unity.Collections
             return array;
         }
 
-        public NativeArray<T> ToArray(Allocator allocator)
-        {
-            return new NativeArray<T>(AsArray(), allocator);
-        }
-
         public T[] ToArray()
         {
             return AsArray().ToArray();
@@ -274,8 +269,6 @@ namespace Unity.Collections
             {
                 ListData = listData;
             }
-
-            public void* Ptr => ListData->Ptr;
 
             public void AddNoResize(T value)
             {

@@ -8,7 +8,7 @@ using Unity.Jobs;
 namespace Unity.Collections
 {
     [NativeContainer]
-    public unsafe struct NativeParallelHashMap<TKey, TValue> : INativeDisposable, IEnumerable<KeyValue<TKey, TValue>>
+    public unsafe struct NativeParallelHashMap<TKey, TValue> : INativeDisposable
         where TKey : struct, IEquatable<TKey>
         where TValue : struct
     {
@@ -114,23 +114,11 @@ namespace Unity.Collections
             return new Enumerator { m_Data = m_Data, m_Cursor = HashMapCursor.Start };
         }
 
-        IEnumerator<KeyValue<TKey, TValue>> IEnumerable<KeyValue<TKey, TValue>>.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
         [NativeContainer]
         [NativeContainerIsAtomicWriteOnly]
         public struct ParallelWriter
         {
             internal HashMapData* m_Data;
-
-            public int Capacity => m_Data->Capacity;
 
             public bool TryAdd(TKey key, TValue item)
             {

@@ -99,8 +99,6 @@ namespace Unity.Collections
         {
             internal HashMapData* m_Data;
 
-            public int Capacity => m_Data->Capacity;
-
             public bool Add(T item)
             {
                 return HashMapCore<T, bool>.TryAdd(m_Data, item, false);

@@ -3,12 +3,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Unity.Collections.LowLevel.Unsafe;
-using Unity.Jobs;
 
 namespace Unity.Collections
 {
     [NativeContainer]
-    public unsafe struct NativeParallelMultiHashMap<TKey, TValue> : INativeDisposable, IEnumerable<KeyValue<TKey, TValue>>
+    public unsafe struct NativeParallelMultiHashMap<TKey, TValue> : IDisposable
         where TKey : struct, IEquatable<TKey>
         where TValue : struct
     {
@@ -89,11 +88,6 @@ namespace Unity.Collections
             return HashMapCore<TKey, TValue>.GetKeyArray(m_Data, allocator);
         }
 
-        public NativeArray<TValue> GetValueArray(Allocator allocator)
-        {
-            return HashMapCore<TKey, TValue>.GetValueArray(m_Data, allocator);
-        }
-
         public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(Allocator allocator)
         {
             return HashMapCore<TKey, TValue>.GetKeyValueArrays(m_Data, allocator);
@@ -114,12 +108,6 @@ namespace Unity.Collections
             m_Data = null;
         }
 
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
-        }
-
         public ParallelWriter AsParallelWriter()
         {
             return new ParallelWriter { m_Data = m_Data };
@@ -130,23 +118,11 @@ namespace Unity.Collections
             return new KeyValueEnumerator { m_Data = m_Data, m_Cursor = HashMapCursor.Start };
         }
 
-        IEnumerator<KeyValue<TKey, TValue>> IEnumerable<KeyValue<TKey, TValue>>.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
         [NativeContainer]
         [NativeContainerIsAtomicWriteOnly]
         public struct ParallelWriter
         {
             internal HashMapData* m_Data;
-
-            public int Capacity => m_Data->Capacity;
 
             public void Add(TKey key, TValue item)
             {

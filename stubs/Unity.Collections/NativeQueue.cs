@@ -2,7 +2,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Unity.Collections.LowLevel.Unsafe;
-using Unity.Jobs;
 
 namespace Unity.Collections
 {
@@ -43,7 +42,7 @@ namespace Unity.Collections
     }
 
     [NativeContainer]
-    public unsafe struct NativeQueue<T> : INativeDisposable where T : struct
+    public unsafe struct NativeQueue<T> : IDisposable where T : struct
     {
         internal NativeQueueData* m_Data;
 
@@ -62,11 +61,6 @@ namespace Unity.Collections
 
         public int Count => m_Data->Count;
 
-        public bool IsEmpty()
-        {
-            return m_Data->Count == 0;
-        }
-
         public void Enqueue(T value)
         {
             m_Data->Enqueue(value);
@@ -74,50 +68,20 @@ namespace Unity.Collections
 
         public T Dequeue()
         {
-            if (!TryDequeue(out T item))
+            if (m_Data->Count == 0)
             {
                 throw new InvalidOperationException("Trying to dequeue from an empty queue");
             }
-            return item;
-        }
-
-        public bool TryDequeue(out T item)
-        {
-            if (m_Data->Count == 0)
-            {
-                item = default;
-                return false;
-            }
-            item = Unsafe.Read<T>((byte*)m_Data->Ptr + (long)m_Data->Head * Unsafe.SizeOf<T>());
+            T item = Unsafe.Read<T>((byte*)m_Data->Ptr + (long)m_Data->Head * Unsafe.SizeOf<T>());
             m_Data->Head = (m_Data->Head + 1) % m_Data->Capacity;
             m_Data->Count--;
-            return true;
-        }
-
-        public T Peek()
-        {
-            if (m_Data->Count == 0)
-            {
-                throw new InvalidOperationException("Trying to peek into an empty queue");
-            }
-            return Unsafe.Read<T>((byte*)m_Data->Ptr + (long)m_Data->Head * Unsafe.SizeOf<T>());
+            return item;
         }
 
         public void Clear()
         {
             m_Data->Head = 0;
             m_Data->Count = 0;
-        }
-
-        public NativeArray<T> ToArray(Allocator allocator)
-        {
-            var array = new NativeArray<T>(m_Data->Count, allocator, NativeArrayOptions.UninitializedMemory);
-            int size = Unsafe.SizeOf<T>();
-            for (int i = 0; i < m_Data->Count; i++)
-            {
-                array[i] = Unsafe.Read<T>((byte*)m_Data->Ptr + (long)((m_Data->Head + i) % m_Data->Capacity) * size);
-            }
-            return array;
         }
 
         public void Dispose()
@@ -130,12 +94,6 @@ namespace Unity.Collections
             UnsafeUtility.Free(m_Data->Ptr, allocator);
             UnsafeUtility.Free(m_Data, allocator);
             m_Data = null;
-        }
-
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
         }
 
         public ParallelWriter AsParallelWriter()

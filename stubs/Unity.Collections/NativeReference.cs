@@ -26,11 +26,6 @@ namespace Unity.Collections
             }
         }
 
-        public NativeReference(T value, Allocator allocator) : this(allocator, NativeArrayOptions.UninitializedMemory)
-        {
-            Value = value;
-        }
-
         public bool IsCreated => m_Data != null;
 
         public T Value

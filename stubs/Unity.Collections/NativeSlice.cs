@@ -1,21 +1,15 @@
 // Stand-in for Unity.Collections.NativeSlice<T>: a window onto a NativeArray's memory.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Collections.LowLevel.Unsafe;
 
 namespace Unity.Collections
 {
     [NativeContainer]
-    public unsafe struct NativeSlice<T> : IEnumerable<T> where T : struct
+    public unsafe struct NativeSlice<T> where T : struct
     {
         internal byte* m_Buffer;
         internal int m_Length;
-
-        public NativeSlice(NativeArray<T> array) : this(array, 0, array.Length)
-        {
-        }
 
         public NativeSlice(NativeArray<T> array, int start, int length)
         {
@@ -50,24 +44,6 @@ namespace Unity.Collections
                 throw new IndexOutOfRangeException($"Index {index} is out of range of '{m_Length}' Length.");
             }
         }
-
-        public static implicit operator NativeSlice<T>(NativeArray<T> array)
-        {
-            return new NativeSlice<T>(array);
-        }
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            for (int i = 0; i < m_Length; i++)
-            {
-                yield return this[i];
-            }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public static class NativeSliceExtensions
@@ -83,10 +59,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 {
     public static unsafe class NativeSliceUnsafeUtility
     {
-        public static void* GetUnsafePtr<T>(this NativeSlice<T> nativeSlice) where T : struct
-        {
-            return nativeSlice.m_Buffer;
-        }
 
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeSlice<T> nativeSlice) where T : struct
         {

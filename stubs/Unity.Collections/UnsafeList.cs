@@ -1,13 +1,11 @@
 // Stand-in for Unity.Collections.LowLevel.Unsafe.UnsafeList<T>: a growable list whose pointer, length and capacity live in the struct itself.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using Unity.Collections;
-using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeList<T> : INativeDisposable, IEnumerable<T> where T : unmanaged
+    public unsafe struct UnsafeList<T> : IDisposable where T : unmanaged
     {
         [NativeDisableUnsafePtrRestriction]
         public T* Ptr;
@@ -32,17 +30,7 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public bool IsEmpty => !IsCreated || m_length == 0;
 
-        public int Length
-        {
-            get => m_length;
-            set => Resize(value, NativeArrayOptions.ClearMemory);
-        }
-
-        public int Capacity
-        {
-            get => m_capacity;
-            set => SetCapacity(value);
-        }
+        public int Length => m_length;
 
         public T this[int index]
         {
@@ -86,19 +74,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             m_capacity = capacity;
         }
 
-        public void Resize(int length, NativeArrayOptions options = NativeArrayOptions.UninitializedMemory)
-        {
-            if (length > m_capacity)
-            {
-                SetCapacity(Math.Max(length, m_capacity * 2));
-            }
-            if (options == NativeArrayOptions.ClearMemory && length > m_length)
-            {
-                UnsafeUtility.MemClear(Ptr + m_length, (long)(length - m_length) * sizeof(T));
-            }
-            m_length = length;
-        }
-
         public void Add(in T value)
         {
             if (m_length == m_capacity)
@@ -125,13 +100,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             m_length--;
         }
 
-        public void RemoveAtSwapBack(int index)
-        {
-            CheckIndex(index);
-            Ptr[index] = Ptr[m_length - 1];
-            m_length--;
-        }
-
         public void Clear()
         {
             m_length = 0;
@@ -145,23 +113,12 @@ namespace Unity.Collections.LowLevel.Unsafe
             m_capacity = 0;
         }
 
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
-        }
-
         public IEnumerator<T> GetEnumerator()
         {
             for (int i = 0; i < m_length; i++)
             {
                 yield return this[i];
             }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

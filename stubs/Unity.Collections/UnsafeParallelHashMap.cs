@@ -1,13 +1,10 @@
 // Stand-in for Unity.Collections.LowLevel.Unsafe.UnsafeParallelHashMap<TKey,TValue>: a key-value map in unmanaged memory; copies share the map.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using Unity.Collections;
-using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeParallelHashMap<TKey, TValue> : INativeDisposable, IEnumerable<KeyValue<TKey, TValue>>
+    public unsafe struct UnsafeParallelHashMap<TKey, TValue> : IDisposable
         where TKey : struct, IEquatable<TKey>
         where TValue : struct
     {
@@ -19,8 +16,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         }
 
         public bool IsCreated => m_Data != null;
-
-        public bool IsEmpty => m_Data == null || m_Data->Count == 0;
 
         public int Count()
         {
@@ -62,11 +57,6 @@ namespace Unity.Collections.LowLevel.Unsafe
             return HashMapCore<TKey, TValue>.Remove(m_Data, key) != 0;
         }
 
-        public bool TryGetValue(TKey key, out TValue item)
-        {
-            return HashMapCore<TKey, TValue>.TryGetValue(m_Data, key, out item);
-        }
-
         public bool ContainsKey(TKey key)
         {
             return HashMapCore<TKey, TValue>.Find(m_Data, key) != -1;
@@ -75,11 +65,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public NativeArray<TKey> GetKeyArray(Allocator allocator)
         {
             return HashMapCore<TKey, TValue>.GetKeyArray(m_Data, allocator);
-        }
-
-        public NativeArray<TValue> GetValueArray(Allocator allocator)
-        {
-            return HashMapCore<TKey, TValue>.GetValueArray(m_Data, allocator);
         }
 
         public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(Allocator allocator)
@@ -97,65 +82,18 @@ namespace Unity.Collections.LowLevel.Unsafe
             m_Data = null;
         }
 
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
-        }
-
         public ParallelWriter AsParallelWriter()
         {
             return new ParallelWriter { m_Data = m_Data };
-        }
-
-        public Enumerator GetEnumerator()
-        {
-            return new Enumerator { m_Data = m_Data, m_Cursor = HashMapCursor.Start };
-        }
-
-        IEnumerator<KeyValue<TKey, TValue>> IEnumerable<KeyValue<TKey, TValue>>.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
 
         public struct ParallelWriter
         {
             internal HashMapData* m_Data;
 
-            public int Capacity => m_Data->Capacity;
-
             public bool TryAdd(TKey key, TValue item)
             {
                 return HashMapCore<TKey, TValue>.TryAdd(m_Data, key, item);
-            }
-        }
-
-        public struct Enumerator : IEnumerator<KeyValue<TKey, TValue>>
-        {
-            internal HashMapData* m_Data;
-            internal HashMapCursor m_Cursor;
-
-            public bool MoveNext()
-            {
-                return HashMapCore<TKey, TValue>.MoveNext(m_Data, ref m_Cursor);
-            }
-
-            public void Reset()
-            {
-                m_Cursor = HashMapCursor.Start;
-            }
-
-            public KeyValue<TKey, TValue> Current => new KeyValue<TKey, TValue>(m_Data, m_Cursor.Entry);
-
-            object IEnumerator.Current => Current;
-
-            public void Dispose()
-            {
             }
         }
     }

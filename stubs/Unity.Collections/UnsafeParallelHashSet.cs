@@ -3,11 +3,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Unity.Collections;
-using Unity.Jobs;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public unsafe struct UnsafeParallelHashSet<T> : INativeDisposable, IEnumerable<T> where T : struct, IEquatable<T>
+    public unsafe struct UnsafeParallelHashSet<T> : IDisposable where T : struct, IEquatable<T>
     {
         internal HashMapData* m_Data;
 
@@ -18,19 +17,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public bool IsCreated => m_Data != null;
 
-        public bool IsEmpty => m_Data == null || m_Data->Count == 0;
-
-        public int Count()
-        {
-            return m_Data->Count;
-        }
-
-        public int Capacity
-        {
-            get => m_Data->Capacity;
-            set => HashMapCore<T, bool>.SetCapacity(m_Data, value);
-        }
-
         public void Clear()
         {
             HashMapCore<T, bool>.Clear(m_Data);
@@ -39,11 +25,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public bool Add(T item)
         {
             return HashMapCore<T, bool>.TryAdd(m_Data, item, false);
-        }
-
-        public bool Remove(T item)
-        {
-            return HashMapCore<T, bool>.Remove(m_Data, item) != 0;
         }
 
         public bool Contains(T item)
@@ -66,42 +47,9 @@ namespace Unity.Collections.LowLevel.Unsafe
             m_Data = null;
         }
 
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
-        }
-
-        public ParallelWriter AsParallelWriter()
-        {
-            return new ParallelWriter { m_Data = m_Data };
-        }
-
         public Enumerator GetEnumerator()
         {
             return new Enumerator { m_Data = m_Data, m_Cursor = HashMapCursor.Start };
-        }
-
-        IEnumerator<T> IEnumerable<T>.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        public struct ParallelWriter
-        {
-            internal HashMapData* m_Data;
-
-            public int Capacity => m_Data->Capacity;
-
-            public bool Add(T item)
-            {
-                return HashMapCore<T, bool>.TryAdd(m_Data, item, false);
-            }
         }
 
         public struct Enumerator : IEnumerator<T>

@@ -5,31 +5,26 @@ using Unity.Jobs.LowLevel.Unsafe;
 
 namespace Unity.Jobs
 {
-    [JobProducerType(typeof(IJobExtensions))]
     public interface IJob
     {
         void Execute();
     }
 
-    [JobProducerType(typeof(IJobForExtensions))]
     public interface IJobFor
     {
         void Execute(int index);
     }
 
-    [JobProducerType(typeof(IJobParallelForExtensions))]
     public interface IJobParallelFor
     {
         void Execute(int index);
     }
 
-    [JobProducerType(typeof(IJobParallelForBatchExtensions))]
     public interface IJobParallelForBatch
     {
         void Execute(int startIndex, int count);
     }
 
-    [JobProducerType(typeof(IJobParallelForDeferExtensions))]
     public interface IJobParallelForDefer
     {
         void Execute(int index);
@@ -80,17 +75,12 @@ namespace Unity.Jobs
         public static JobHandle Schedule<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependsOn = default)
             where T : struct, IJobParallelFor
         {
-            Run(jobData, arrayLength);
-            return default;
-        }
-
-        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor
-        {
             JobThreadIndex<T>.Set(ref jobData);
             for (int i = 0; i < arrayLength; i++)
             {
                 jobData.Execute(i);
             }
+            return default;
         }
     }
 

@@ -11,10 +11,7 @@ namespace Unity.Jobs.LowLevel.Unsafe
     {
         public JobProducerTypeAttribute(Type producerType)
         {
-            ProducerType = producerType;
         }
-
-        public Type ProducerType { get; }
     }
 
     public enum ScheduleMode
@@ -27,9 +24,8 @@ namespace Unity.Jobs.LowLevel.Unsafe
     /// <summary>The index ranges handed to a custom job producer; GetWorkStealingRange gives them out batch by batch.</summary>
     public struct JobRanges
     {
-        public int BatchSize;
-        public int NumJobs;
-        public int TotalIterationCount;
+        internal int BatchSize;
+        internal int TotalIterationCount;
         internal int NextIndex;
     }
 
@@ -49,17 +45,13 @@ namespace Unity.Jobs.LowLevel.Unsafe
 
         public struct JobScheduleParameters
         {
-            public JobHandle Dependency;
-            public int ScheduleMode;
-            public IntPtr ReflectionData;
-            public IntPtr JobDataPtr;
+            internal IntPtr ReflectionData;
+            internal IntPtr JobDataPtr;
 
             public JobScheduleParameters(void* i_jobData, IntPtr i_reflectionData, JobHandle i_dependency, ScheduleMode i_scheduleMode)
             {
-                Dependency = i_dependency;
                 JobDataPtr = (IntPtr)i_jobData;
                 ReflectionData = i_reflectionData;
-                ScheduleMode = (int)i_scheduleMode;
             }
         }
 
@@ -94,7 +86,7 @@ namespace Unity.Jobs.LowLevel.Unsafe
 
         public static JobHandle Schedule(ref JobScheduleParameters parameters)
         {
-            var ranges = new JobRanges { BatchSize = 1, NumJobs = 1, TotalIterationCount = 1 };
+            var ranges = new JobRanges { BatchSize = 1, TotalIterationCount = 1 };
             Lookup(parameters.ReflectionData)((void*)parameters.JobDataPtr, ref ranges, 0);
             return default;
         }
@@ -104,7 +96,6 @@ namespace Unity.Jobs.LowLevel.Unsafe
             var ranges = new JobRanges
             {
                 BatchSize = Math.Max(innerloopBatchCount, 1),
-                NumJobs = 1,
                 TotalIterationCount = arrayLength
             };
             Lookup(parameters.ReflectionData)((void*)parameters.JobDataPtr, ref ranges, 0);
