@@ -8,7 +8,7 @@ namespace Unity.Collections
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
     public sealed class WriteOnlyAttribute : Attribute
     {
     }
