@@ -186,4 +186,9 @@ namespace Unity.Entities
             Capacity = capacity;
         }
     }
+
+    /// <summary>A 128-bit hash; src only names it in using aliases.</summary>
+    public struct Hash128
+    {
+    }
 }

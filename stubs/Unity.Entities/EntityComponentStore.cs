@@ -99,10 +99,6 @@ namespace Unity.Entities
             return result;
         }
 
-        public void OnChunkAdded(Archetype archetype)
-        {
-        }
-
         // ---- shared component values ------------------------------------------------------------
 
         public SharedComponentValues GetSharedValues(int typeIndex)
@@ -225,6 +221,7 @@ namespace Unity.Entities
         }
 
         // Removes the entity in the slot by moving the chunk's last entity into it; owned data is not freed.
+        // An emptied chunk stays with its archetype for reuse, so chunk pointers held during an iteration stay valid.
         private void RemoveFromChunk(Chunk chunk, int index)
         {
             var archetype = chunk.Archetype;
@@ -244,15 +241,6 @@ namespace Unity.Entities
             archetype.EntityCount--;
             chunk.SetAllChangeVersions(GlobalSystemVersion);
             chunk.OrderVersion = GlobalSystemVersion;
-            if (chunk.Count == 0)
-            {
-                var chunks = archetype.Chunks;
-                var lastChunk = chunks[chunks.Count - 1];
-                chunks[chunk.ListIndex] = lastChunk;
-                lastChunk.ListIndex = chunk.ListIndex;
-                chunks.RemoveAt(chunks.Count - 1);
-                chunk.Release();
-            }
         }
 
         // ---- structural changes -------------------------------------------------------------------

@@ -137,17 +137,24 @@ namespace Unity.Entities
 
         public Chunk GetChunkWithSpace(int[] sharedValues)
         {
+            Chunk empty = null;
             for (var i = Chunks.Count - 1; i >= 0; i--)
             {
                 var chunk = Chunks[i];
                 if (chunk.Count < ChunkCapacity && (SharedCount == 0 || chunk.SharedValues.AsSpan().SequenceEqual(sharedValues)))
                     return chunk;
+                if (chunk.Count == 0)
+                    empty = chunk;
+            }
+
+            if (empty != null)
+            {
+                sharedValues.AsSpan().CopyTo(empty.SharedValues);
+                return empty;
             }
 
             var created = new Chunk(this, sharedValues);
-            created.ListIndex = Chunks.Count;
             Chunks.Add(created);
-            Store.OnChunkAdded(this);
             return created;
         }
     }
@@ -155,12 +162,11 @@ namespace Unity.Entities
     internal sealed unsafe class Chunk
     {
         private static Chunk[] s_Chunks = new Chunk[256];
-        private static readonly Stack<int> s_FreeIds = new Stack<int>();
+        private static readonly object s_Lock = new object();
         private static int s_NextId = 1;
 
         public int Id;
         public Archetype Archetype;
-        public int ListIndex;
         public byte* Buffer;
         public int Count;
         public object[][] Managed;
@@ -183,23 +189,12 @@ namespace Unity.Entities
                 Managed[i] = new object[archetype.ChunkCapacity];
             SharedValues = archetype.SharedCount == 0 ? Array.Empty<int>() : (int[])sharedValues.Clone();
             ChangeVersions = new uint[archetype.Types.Length];
-            lock (s_FreeIds)
+            lock (s_Lock)
             {
-                Id = s_FreeIds.Count > 0 ? s_FreeIds.Pop() : s_NextId++;
+                Id = s_NextId++;
                 if (Id >= s_Chunks.Length)
                     Array.Resize(ref s_Chunks, s_Chunks.Length * 2);
                 s_Chunks[Id] = this;
-            }
-        }
-
-        public void Release()
-        {
-            NativeMemory.Free(Buffer);
-            Buffer = null;
-            lock (s_FreeIds)
-            {
-                s_Chunks[Id] = null;
-                s_FreeIds.Push(Id);
             }
         }
 

@@ -78,6 +78,7 @@ namespace Unity.Entities
         internal World m_World;
         internal readonly List<EntityQuery> m_EntityQueries = new List<EntityQuery>();
         internal List<EntityQuery> m_RequiredEntityQueries;
+        private readonly Dictionary<int, EntityQuery> m_SingletonQueries = new Dictionary<int, EntityQuery>();
         internal bool m_AlwaysUpdateSystem;
         internal bool m_PreviouslyEnabled;
         internal bool m_Created;
@@ -139,6 +140,7 @@ namespace Unity.Entities
             foreach (var query in m_EntityQueries)
                 query.Dispose();
             m_EntityQueries.Clear();
+            m_SingletonQueries.Clear();
             m_World = null;
         }
 
@@ -198,7 +200,7 @@ namespace Unity.Entities
             m_RequiredEntityQueries.Add(query);
         }
 
-        public void RequireSingletonForUpdate<T>() => RequireForUpdate(GetEntityQuery(ComponentType.ReadOnly<T>()));
+        public void RequireSingletonForUpdate<T>() => RequireForUpdate(GetSingletonQuery<T>());
 
         // ---- type handles -------------------------------------------------------------------------------
 
@@ -215,7 +217,17 @@ namespace Unity.Entities
 
         // ---- singletons (struct and class components alike) ----------------------------------------------
 
-        private EntityQuery GetSingletonQuery<T>() => GetEntityQuery(ComponentType.ReadOnly<T>());
+        private EntityQuery GetSingletonQuery<T>()
+        {
+            var typeIndex = TypeManager.GetTypeIndex<T>();
+            if (!m_SingletonQueries.TryGetValue(typeIndex, out var query))
+            {
+                query = GetEntityQuery(ComponentType.ReadOnly<T>());
+                m_SingletonQueries.Add(typeIndex, query);
+            }
+
+            return query;
+        }
 
         public T GetSingleton<T>() => GetSingletonQuery<T>().GetSingleton<T>();
 
