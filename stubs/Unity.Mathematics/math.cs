@@ -290,8 +290,6 @@ namespace Unity.Mathematics
         public static int2 int2(int x, int y) => new int2(x, y);
         public static int2 int2(int v) => new int2(v);
         public static int2 int2(float2 v) => new int2(v);
-        public static float2 float2(float x, float y) => new float2(x, y);
-        public static float3 float3(float x, float y, float z) => new float3(x, y, z);
         public static uint asuint(float x) => (uint)BitConverter.SingleToInt32Bits(x);
         public static float asfloat(uint x) => BitConverter.Int32BitsToSingle((int)x);
         static uint mix(uint h)

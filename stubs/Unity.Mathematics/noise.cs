@@ -19,7 +19,7 @@ namespace Unity.Mathematics
             float u = Fade(f.x), v = Fade(f.y);
             float nx0 = n00 + u * (n10 - n00);
             float nx1 = n01 + u * (n11 - n01);
-            return 2.3f * (nx0 + v * (nx1 - nx0));
+            return 1.41421356f * (nx0 + v * (nx1 - nx0));
         }
 
         static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);

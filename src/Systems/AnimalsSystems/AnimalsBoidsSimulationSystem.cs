@@ -555,7 +555,7 @@ namespace Systems.AnimalsSystems
             {
                 //Find closest walkable
                 var closestDistSq = float.MaxValue;
-                var closestWalkableCell = int2.zero;
+                var closestWalkableCell = Unity.Mathematics.int2.zero;
                 var hasClosestWalkableCell = false;
                 var waveIter = new WaveSearchIterator<GlobalMapCellFlags>(globalMap.FullCellMap, cellSize, globalMap.MapFullCellSize, startPos.xz);
                 
