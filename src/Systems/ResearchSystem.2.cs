@@ -34,7 +34,6 @@ using IAffectEffect = Systems.EffectsSystems.Interfaces.IAffectEffect;
 
 namespace Systems
 {
-    [UpdateAfter(typeof(HealthTrackSystem))]
     public partial class ResearchSystem : SystemBaseSimulation
     {
         [ExcludeFromDocs]

@@ -16,10 +16,8 @@ using Unity.Mathematics;
 
 namespace Systems
 {
-    [UpdateAfter(typeof(HealthTrackSystem))]
     public partial class ResearchSystem : SystemBaseSimulation
     {
-        [BurstCompile]
         private partial struct ProcessObjectEffectsJob : IJobParallelFor
         {
             private void ApplyUnitEffects(int objectId, int index, Entity prefab, Entity affect, UnitModify modify)

@@ -20,43 +20,8 @@ using UnityObject = UnityEngine.Object;
 
 namespace Systems
 {
-    [UpdateInGroup(typeof(InitializationSystemGroup), OrderLast = true)]
-    [UpdateAfter(typeof(EndInitializationEntityCommandBufferSystem))]
     public partial class SaveLoadSystem : SystemBase
     {
-        [BurstCompile]
-        partial struct Save_army_training_Job : IJobEntity
-        {
-            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
-            public NativeList<ArmyTrainingSaveData> armyTrainingSaveData;
-
-            void Execute(Entity e, in FactionMember factionMember, in ArmyTraining training)
-            {
-                // A faction with no mapping entry yields -1, so the record is skipped rather than
-                // saved with a dangling reference.
-                var faction = mapping.ContainsKey(factionMember.faction) ? mapping[factionMember.faction].referenceId : -1;
-                if (faction < 0)
-                    return;
-
-                // A unit with no mapped squad is skipped as well, so every saved record resolves
-                // both its faction and its squad on load.
-                var squad = mapping.ContainsKey(training.squad) ? mapping[training.squad].referenceId : -1;
-                if (squad < 0)
-                    return;
-
-                // The skip flags are set only when the relevant timer is exactly zero, and each
-                // one applies to its own phase: skipTrainingTime while training,
-                // skipPrepareForTrainingTime before training starts.
-                armyTrainingSaveData.Add(new ArmyTrainingSaveData
-                {
-                    squad = squad,
-                    faction = faction,
-                    skipTrainingTime = training.isOnTraining == true && training.skipTrainingTime == 0,
-                    skipPrepareForTrainingTime = training.isOnTraining == false && training.prepareForTrainingTime == 0,
-                });
-            }
-        }
-
         [BurstCompile]
         private partial struct Save_navigation_Job : IJobEntity
         {
@@ -167,22 +132,6 @@ namespace Systems
                     spawnedCount = spawnedCount,
                     nextSpawnTime = nextSpawnTime,
                 });
-            }
-        }
-
-        [BurstCompile]
-        unsafe partial struct Save_enemy_interest_points_not_on_building_Job : IJobEntity
-        {
-            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
-            public NativeList<EnemyCitizenInterestPointSaveData> enemyCitizenInterestPoints;
-
-            void Execute(
-                Entity e,
-                in Translation translation, 
-                in Rotation rotation,
-                in ObjectId objectId,
-                in EnemyCitizenInterestPoint interestPoint)
-            {
             }
         }
     }

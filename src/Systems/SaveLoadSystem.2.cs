@@ -39,26 +39,8 @@ using Object = System.Object;
 
 namespace Systems
 {
-    [UpdateInGroup(typeof(InitializationSystemGroup), OrderLast = true)]
-    [UpdateAfter(typeof(EndInitializationEntityCommandBufferSystem))]
     public partial class SaveLoadSystem : SystemBase
     {
-        private Thread _processThread;
-
-        private Boolean _saveStarted;
-        private Action<Exception> _saveCallback;
-
-        private Boolean _loadStarted;
-        private Boolean _loadFinished;
-        private Boolean _loadSuccessfull;
-        private Action<SaveContainer, Exception> _loadCallback;
-
-        private StringBuilder _saveLoadStringBuilder;
-        private SaveContainer _loadedData;
-
-        private float _currentCounter;
-        private List<int> _autoSavesIndices;
-
         private void SaveMarket(ref SaveContainer saveContainer)
         {
             if (!HasSingleton<Airship>())

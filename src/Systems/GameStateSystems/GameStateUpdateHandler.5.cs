@@ -46,8 +46,6 @@ using Unity.Mathematics;
 
 namespace Systems.GameStateSystems
 {
-    [UpdateInGroup(typeof(GameplayInitializationSystemsGroup))]
-    [UpdateAfter(typeof(ConstructionSystem))]
     public partial class GameStateUpdateHandler : SystemBaseSimulation
     {
         /// <summary>

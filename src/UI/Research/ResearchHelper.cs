@@ -15,7 +15,8 @@ namespace UI.Research
         Default,
         Available,
         Active,
-        Complete
+        Complete,
+        NotAvailable
     }
 
     /// <summary>

@@ -16,24 +16,6 @@ using UnityEngine.UI;
 namespace UI.Research
 {
     /// <summary>
-    /// Состояние исследования.
-    /// </summary>
-    public enum ResearchState
-    {
-        /// <summary>
-        /// Default until StartInit finds a setting whose parent exists; GetState keeps returning
-        /// this while _initialized is false.
-        /// </summary>
-        NotImplemented,
-        MissingOwner,
-        ParentNotResearched,
-        Active,
-        Completed,
-        InProcess,
-        NoEnoughResources
-    }
-
-    /// <summary>
     /// One node of the research tree. The view is rebuilt only when the research state changes or
     /// the Researches flag is raised, and the hint switches between short and full forms to match
     /// the state.

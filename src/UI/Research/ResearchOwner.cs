@@ -11,19 +11,6 @@ using Systems.GameStateSystems;
 namespace UI.Research
 {
     /// <summary>
-    /// Mirrors the owner states in GameState.ResearchesState.OwnerStateMap. NotAvailable is also
-    /// the local default, so the first update only redraws if the map holds some other state.
-    /// </summary>
-    public enum ResearchOwnerStateType
-    {
-        NotAvailable,
-        Locked,
-        Available,
-        Complete,
-        Active
-    }
-    
-    /// <summary>
     /// Класс отображения доступных для строительства зданий в панели исследований.
     /// </summary>
     [Serializable]
