@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using DefaultNamespace;
-using ScriptableObjects.MouseMoving;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.EventSystems;

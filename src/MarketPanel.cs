@@ -7,7 +7,6 @@ using Systems.InputSystems.PlayerActionGroups;
 using UI;
 using UI.HelpersStorage;
 using UI.InterfacesStorage;
-using UI.LocalizationHelpers;
 using UI.New;
 using Unity.Mathematics;
 using UnityEngine;

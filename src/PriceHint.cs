@@ -5,7 +5,6 @@ using Systems.GameStateSystems;
 using UI.HelpersStorage;
 using UI.InterfacesStorage;
 using UI.New;
-using UI.UserControl;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

@@ -1,7 +1,5 @@
 using System.Linq;
 using DG.Tweening;
-using Localization.LocalizationSettings;
-using ScriptableObjects;
 using ScriptableObjectDefinitions;
 using Systems.GameStateSystems;
 using TMPro;

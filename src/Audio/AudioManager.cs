@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using _Workbench.Scripts.Cutscenes;
 using FMOD.Studio;
 using FMODUnity;
 using Options;

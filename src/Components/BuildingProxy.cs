@@ -7,7 +7,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using static Utility.AssertionUtilities;
 using static Utility.EnumsStorage;
 using static Utility.UtilityMethods;
 

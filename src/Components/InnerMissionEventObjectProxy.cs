@@ -1,7 +1,6 @@
 using System;
 using Unity.Entities;
 using Components;
-using Events;
 using UnityEngine;
 using Attributes;
 using Utility;

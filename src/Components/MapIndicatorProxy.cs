@@ -2,7 +2,6 @@ using System;
 using Unity.Entities;
 using Unity.Mathematics;
 using Components;
-using Events;
 using UnityEngine;
 using Utility;
 using Attributes;

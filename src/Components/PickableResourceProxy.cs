@@ -2,7 +2,6 @@ using System;
 using Unity.Entities;
 using Components;
 using Components.Structs;
-using Events;
 using Systems;
 using UnityEngine;
 using Utility;

@@ -3,7 +3,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Components;
 using Components.Structs;
-using Events;
 using Systems;
 using UnityEngine;
 using Utility;

@@ -3,7 +3,6 @@ using Attributes;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
-using Utility.BuildingSystem;
 
 namespace Components
 {

@@ -5,14 +5,11 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using Utility.ObjectPool;
 using Object = UnityEngine.Object;
-using Random = Systems.Random;
 
 
 namespace Components
 {
-    using UnitIterateList = List<MultipleUnitSkill>;
 
     /// <summary>
     /// Bakes the editor-placed slot lists and range settings into one immutable blob asset that the

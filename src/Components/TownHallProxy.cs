@@ -4,7 +4,6 @@ using Unity.Mathematics;
 using Unity.Rendering;
 using UnityEngine;
 using Utility;
-using Utility.ObjectPool;
 using Object = UnityEngine.Object;
 
 namespace Components

@@ -2,7 +2,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using Utility.ObjectPool;
 
 namespace Components
 {

@@ -5,7 +5,6 @@ using Unity.Mathematics;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.InterfacesStorage;
-using Random = Systems.Random;
 
 namespace Components
 {

@@ -1,5 +1,4 @@
 using System;
-using Components.ComponentsInterfaces;
 using Components.RawComponents;
 using Systems.FightSystems;
 using Unity.Entities;

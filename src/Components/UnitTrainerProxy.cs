@@ -1,7 +1,6 @@
 using System;
 using Utility;
 using Unity.Entities;
-using Utility.ObjectPool;
 
 namespace Components
 {

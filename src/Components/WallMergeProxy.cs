@@ -1,7 +1,6 @@
 using System;
 using Unity.Entities;
 using Utility;
-using Utility.ObjectPool;
 using Object = UnityEngine.Object;
 
 namespace Components

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Core;
 using FMODUnity;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Structs;

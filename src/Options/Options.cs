@@ -10,7 +10,6 @@ using Unity.Entities;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Rendering.Universal;
-using Binding = ScriptableObjectDefinitions.Binding;
 
 using Utility;
 using Newtonsoft.Json;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using Components;
-using Components.Singleton;
 using Components.Structs;
 
 using UnityEngine;
 using UnityEngine.Serialization;
 
-using Systems.Resources;
 
 using Utility;
 using Utility.BlittableAnimationCurve;
@@ -20,7 +18,6 @@ using Unity.Mathematics;
 using Keyframe = UnityEngine.Keyframe;
 
 using ScriptableObjectDefinitions.Structs;
-using Systems.Other;
 using static FMODUnity.RuntimeManager;
 using static Utility.EnumsStorage;
 

@@ -1,11 +1,8 @@
 using UnityEngine;
-using Feel.ShakeElements;
 using UI;
 using Unity.Mathematics;
 using System.Collections.Generic;
 using Attributes;
-using LocalizationStaticClasses;
-using UI.InGameBinaryChoice;
 using UI.ChangeMissionBranchPanel;
 using Unity.Properties;
 using UnityEngine.AddressableAssets;

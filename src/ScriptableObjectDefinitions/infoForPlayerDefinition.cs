@@ -1,5 +1,4 @@
 using Attributes;
-using UI.WorldGenInfoPanel;
 using UnityEngine;
 using Utility;
 

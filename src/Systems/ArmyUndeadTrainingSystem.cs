@@ -2,7 +2,6 @@
 
 using Attributes;
 using Components;
-using Components.BuildingBuilds;
 using Components.Commands;
 using Components.Commands.UnitCommands;
 using Components.RawComponents;

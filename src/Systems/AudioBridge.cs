@@ -7,11 +7,7 @@ using Components;
 using Components.LayoutComponents;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using DefaultNamespace.Components.Commands;
-using Managers;
 using Systems.GameStateSystems;
-using Systems.LayoutSystems;
-using Systems.UnitSystems;
 using Unity.Entities;
 using Unity.Entities.Hybrid;
 using Unity.Jobs;
@@ -22,9 +18,7 @@ using Unity.Collections;
 using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
-using Attack = Components.RawComponents.Attack;
 using Debug = UnityEngine.Debug;
-using TickEvent = Utility.EnumsStorage.TickEvent;
 using Unit = Utility.Jobs.Unit;
 
 namespace Systems

@@ -4,7 +4,6 @@ using Components.Events;
 using Components.RawComponents;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
-using Systems.Navigation;
 using Systems.WorkersDeliverySystems;
 using Unity.Burst;
 using Unity.Collections;
@@ -15,7 +14,6 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.EnumsStorage;
-using Utility.Interfaces;
 
 namespace Systems
 {

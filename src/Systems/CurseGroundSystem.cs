@@ -16,7 +16,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using Utility.Base;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;

@@ -1,6 +1,5 @@
 using Attributes;
 using Components;
-using Components.IsInsides;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Door407.Integrations.Runtime;
@@ -19,7 +18,6 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.EntityCommands;
-using Utility.GlobalEvents;
 using Utility.Jobs;
 using Utility.NativeContainers;
 using GameFaction = ScriptableObjectDefinitions.MissionConfiguration.GameFaction;

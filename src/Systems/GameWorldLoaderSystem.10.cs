@@ -1,14 +1,11 @@
 using System;
 using System.Linq;
 using Components;
-using Components.CommandsComponents;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Jobs;
 using Systems;
 using Systems.ComponentSystemGroups;
 using Systems.MissionEventsSystems;
-using Systems.TutorialSystems;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
@@ -20,11 +17,6 @@ using Utility;
 using Utility.EntityCommands;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;
-using Utility.SaveLogicComponents;
-using Utility.SaveLogicComponents.Structs;
-using Utility.SaveLogicSystems;
-using Utility.Templates;
-using RandomUtils = Utility.RandomUtils;
 
 
 namespace Systems

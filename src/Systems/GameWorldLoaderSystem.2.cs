@@ -3,7 +3,6 @@ using System.Linq;
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Databases;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Structs;
 using Systems.GameStateSystems;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Components;
-using Components.FormationComponents;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions;

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
-using Components.Rules;
 using Components.SingletonComponents;
 using Components.SystemStateComponents;
 using Systems.IndicatorsSystems;
@@ -17,7 +16,6 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
-using static Systems.StatisticsSystems.LivingResourceStatisticsSystems;
 using static Utility.EnumsStorage;
 using static UI.HelpersStorage;
 

@@ -8,7 +8,6 @@ using Door407.Integrations.Runtime;
 using FMODUnity;
 using ScriptableObjectDefinitions;
 using Systems.GameStateSystems;
-using Systems.NativeStructureSystems;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.NotBurstCompatible;

@@ -15,8 +15,6 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Transforms;
 using Utility;
-using Utility.CollectionsExtensions;
-using Utility.Structs;
 
 namespace Systems
 {

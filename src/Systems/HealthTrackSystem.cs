@@ -18,10 +18,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility;
-using Utility.MonoBridge.AudioControl;
-using Utility.MonoToEntityBridges;
 using Utility.NativeContainers;
-using Utility.Prefabs;
 
 using Random = Unity.Mathematics.Random;
 namespace Systems

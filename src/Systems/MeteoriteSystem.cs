@@ -9,7 +9,6 @@ using UnityEngine;
 using Utility;
 using Utility.BlittableAnimationCurve;
 using Audio;
-using Components.SharedComponents;
 using DG.Tweening;
 using Unity.Burst;
 using Unity.Mathematics.Extensions;

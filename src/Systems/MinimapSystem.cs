@@ -16,7 +16,6 @@ using Unity.Mathematics;
 using Unity.MathematicsExtension.Matrix;
 using UnityEngine;
 using Utility;
-using Utility.EditingShared;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;

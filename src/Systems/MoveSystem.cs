@@ -1,6 +1,5 @@
 using Attributes;
 using Components;
-using Interfaces.Containers;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -5,7 +5,6 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using DefaultNamespace.Tools;
 using ScriptableObjectDefinitions.Structs;
 using System;
 using Unity.Burst;

@@ -4,16 +4,8 @@ using System;
 using System.Collections.Generic;
 using Attributes;
 using Components;
-using Components.Enums;
-using Components.MmAnimationProperties;
-using Components.MmAnimationPropertyModifiers;
-using Components.MmAttack;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using Systems.AnimationSystems;
-using Systems.DOTSEvents;
-using Systems.EffectsSystems.Interfaces;
-using Systems.EffectsSystems.Utility;
 using Systems.GameStateSystems;
 using Systems.WorkersDistribution;
 using Unity.Burst;
@@ -22,13 +14,10 @@ using Unity.Entities;
 using Unity.Jobs;
 using Utility;
 using Utility.EnumsStorage;
-using static Utility.GridUtility;
-using Authoring.ClassComponents;
 using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
 using ScriptableObjectDefinitions;
 using Utility.InterfacesStorage;
-using IAffectEffect = Systems.EffectsSystems.Interfaces.IAffectEffect;
 
 #endregion
 

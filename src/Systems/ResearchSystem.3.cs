@@ -5,16 +5,12 @@ using Components;
 using Components.Commands;
 using Components.Commands.ResearchCommands;
 using Components.SharedContainerSingletons;
-using Components.PoolComponents;
 using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
 using Components.SingletonComponents;
 using Components.Structs;
-using ConstantsData;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.Enums;
 using ScriptableObjectDefinitions.Structs;
-using ScriptableObjectDefinitions.Validators;
 using Systems.GameStateSystems;
 using Unity.Burst;
 using Unity.Collections;
@@ -25,7 +21,6 @@ using UnityEngine;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using Utility.PollutionFunctions;
 
 namespace Systems
 {

@@ -3,7 +3,6 @@
 using System;
 using AOT;
 using Components;
-using Components.AdditionalPathComponents;
 using Components.RawComponents.ResearchComponents;
 using DefaultNamespace;
 using ScriptableObjectDefinitions;
@@ -12,14 +11,10 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 using Utility;
-using Utility.Debug;
-using Systems.InventorySystems;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Components.RawComponents;
-using Resources.Storage;
 using Systems.GameStateSystems;
-using Utility.Storage;
 
 #endregion
 

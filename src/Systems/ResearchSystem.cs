@@ -7,7 +7,6 @@ using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Structs;
 using Systems.GameStateSystems;
-using Systems.UI.Updated;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -5,17 +5,10 @@ using Unity.Mathematics;
 using Unity.Burst;
 using Components;
 using Components.RawComponents;
-using Components.Player;
-using Constants;
-using Systems.General;
 using UnityEngine;
 using UI;
-using Localization;
 using Random = System.Random;
-using Domains.Digging;
 using Unity.Burst.Intrinsics;
-using UI.MonumentsUI;
-using UI.TrainingUI;
 using Unity.Collections.LowLevel.Unsafe;
 
 namespace Systems

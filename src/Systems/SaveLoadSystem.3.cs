@@ -1,11 +1,6 @@
 using Components;
 using Components.RawComponents;
-using Components.ServerSystemCommands.Buildings;
-using Components.ServerSystemCommands.Spawners;
 using Components.Tags;
-using Components.Tags.FogTags;
-using DNO.Main.Server;
-using Managers;
 using Unity;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

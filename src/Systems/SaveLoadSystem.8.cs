@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Components;
 using Components.RawComponents;
 using Door407.Integrations.Scripts.SinglePlayer;
-using Generated.HandlingEnums;
 using Systems;
 using Unity.Burst;
 using Unity.Collections;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Systems.SubSystems.SaveLoad;
 using Components.SingletonComponents;
 using System;
 using System.Collections.Generic;
@@ -11,25 +10,17 @@ using Unity.Mathematics;
 using System.Threading;
 using System.Text;
 using Utility;
-using EventTrigger = Systems.SubSystems.TriggersSystem.EventTrigger;
 using Components.Holders.Queue;
 using Unity.Rendering;
 using Components.TimedComponents;
-using static Systems.SubSystems.TriggersSystem.EventTrigger;
 using Components.Commands;
 using ScriptableObjectDefinitions.Structs;
 using ScriptableObjectDefinitions;
-using static Utility.SaveContainerConverter;
 using Components;
 using Unity.Collections.LowLevel.Unsafe;
-using Rennolor.Integrations.Runtime;
 using Components.EventComponents;
-using Systems.SubSystems;
-using Pathfinding;
 using static Utility.EnumsStorage;
 using Components.RawComponents.UIComponents;
-using static Systems.SubSystems.TriggersSystem.EventTrigger.ConditionData;
-using static Systems.SubSystems.TriggersSystem.EventTrigger.ConditionData.ConditionDataIntList;
 
 namespace Systems
 {

@@ -10,7 +10,6 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Utility;
 using Utility.NativeContainers;
-using Utility.NativeContainers.MultiUniformContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
 using static Utility.UtilityMethods;

@@ -1,6 +1,5 @@
 using System;
 using Audio;
-using Components.StateComponents;
 using UI.New;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,9 +1,6 @@
 using System;
 using Components.SingletonComponents;
-using Components.SingletonComponents.DataStorage;
 using DataProcessors;
-using RennolorBaseUnity;
-using UI.Gameplay.Notifications.WavePreview;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -20,7 +17,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using Utility;
-using WaveTypes;
 using Systems.GameStateSystems;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;

@@ -1,5 +1,4 @@
 using Systems;
-using Systems.SingletonsSystems;
 using Unity.Entities;
 
 namespace UI

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using DNO.Game;
 using UnityEngine;
 using Unity.Mathematics;
 using ScriptableObjectDefinitions;

@@ -2,7 +2,6 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.Structs;
-using DefaultNamespace.Systems;
 using Utility.InterfacesStorage;
 using Systems;
 using Systems.GameStateSystems;

@@ -2,8 +2,6 @@ using System;
 using Components;
 using Components.RawComponents;
 using Components.Skills;
-using Data.SkillsData;
-using Settings.SkillsSetting;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;

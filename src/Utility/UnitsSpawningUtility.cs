@@ -1,14 +1,12 @@
 using System;
 using System.Diagnostics;
 using Components;
-using Components.Markers.UnitStateMachine.UnitTowerState;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
 using Components.Structs;
 using Components.SystemStateComponents;
 using Components.Tags;
-using Components.Tags.BuildingTags;
 using ScriptableObjectDefinitions;
 using Systems.IndicatorsSystems;
 using Systems.WorkersDistribution;

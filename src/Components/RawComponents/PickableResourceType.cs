@@ -1,4 +1,3 @@
-using Core;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;

@@ -1,7 +1,4 @@
 using Components.Commands;
-using Core;
-using CustomAssets;
-using CustomExtensions;
 using Unity.Entities;
 using Unity.Mathematics;
 using Utility.EnumsStorage;

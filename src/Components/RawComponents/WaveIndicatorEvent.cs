@@ -1,4 +1,3 @@
-using Core;
 using ScriptableObjectDefinitions;
 using Unity.Entities;
 using Unity.Mathematics;

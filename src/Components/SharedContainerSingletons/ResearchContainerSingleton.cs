@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Onboarding;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using ScriptableObjectDefinitions.Structs;

@@ -1,5 +1,4 @@
 using System;
-using Core;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.ConfigDefinition;
 using Unity.Entities;
 
 namespace Components.SingletonComponents

@@ -1,6 +1,5 @@
 using System;
 using Attributes;
-using ScriptableObjectDefinitions.ConfigUtils.KeyValueTypes;
 using Unity.Entities;
 using UnityEngine;
 using Utility;

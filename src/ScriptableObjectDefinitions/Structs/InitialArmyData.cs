@@ -1,6 +1,5 @@
 using System;
 using Attributes;
-using ScriptableObjectDefinitions.Enums;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -1,10 +1,8 @@
 using System;
 using Attributes;
-using ScriptableObjectDefinitions.Enums;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Serialization;
-using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions.Structs
 {

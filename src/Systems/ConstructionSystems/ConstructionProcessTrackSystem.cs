@@ -4,7 +4,6 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using Constants;
 using Systems.ComponentSystemGroups;
 using Systems.WorkersDeliverySystems;
 using Systems.WorkersDistribution;

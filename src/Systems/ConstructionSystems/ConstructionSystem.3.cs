@@ -1,7 +1,5 @@
 using Systems.GameStateSystems;
 using Utility;
-using Utility.Burstificated;
-using Utility.Burstificated.Events;
 using Utility.EnumsStorage;
 using Utility.Jobs;
 using Utility.NativeContainers;
@@ -21,7 +19,6 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Systems.ComponentSystemGroups;
-using Systems.Management;
 using Unity.Burst.CompilerServices;
 using Unity.Entities.LowLevel.Unsafe;
 using Unity.Jobs;

@@ -1,4 +1,3 @@
-using Core;
 using Cysharp.Threading.Tasks;
 using Unity.Collections;
 using Unity.Entities;
@@ -9,32 +8,20 @@ using Unity.Transforms;
 using UnityEngine;
 using Assert = UnityEngine.Assertions.Assert;
 using Components;
-using Components.Buildings.Farms;
-using Components.Buildings.UnitSpawners;
 using Components.Commands.ConstructionCommands;
-using Components.GameUI.Windows.Panels.ConstructionPanel;
 using Components.RawComponents;
-using Components.RawComponents.BootstrapTaggers._1___Lazy;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
 using DOTSMadeEasy.FieldOfView;
-using Systems.Buildings.SaveLoadBuildings;
 using Systems.ComponentSystemGroups;
 using Utility;
-using Utility.ConstructionRequirements;
 using Utility.EnumsStorage;
-using Utility.LangStorages;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
-using Utility.Uniform.Extensions;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Structs;
-using Cells = Components.Cells;
-using Components.Characters;
-using Utility.NativeContainers.NeighboursContainer;
-using Utility.Path;
 
 namespace Systems.ConstructionSystems
 {

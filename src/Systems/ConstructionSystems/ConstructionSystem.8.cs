@@ -8,9 +8,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Components;
-using Inputs;
 using Components.RawComponents;
-using Components.SharedComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
@@ -21,7 +19,6 @@ using Systems.IndicatorsSystems;
 using Utility.Jobs;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
-using Utility.Replacements;
 using Utility.Uniform;
 
 namespace Systems.ConstructionSystems

@@ -20,7 +20,6 @@ using Utility.Uniform;
 using EntityQuery = Unity.Entities.EntityQuery;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Components.ObjectDatas;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
 

@@ -1,15 +1,9 @@
-using Animations;
 
 using Audio;
 
 using Components;
-using Components.AddressableComponents;
 using Components.Skills;
-using Components.SoundComponents;
-using Components.SpecialComponents;
-using Components.UIComponents;
 
-using DataContainers.TutorialComponents;
 
 using Tools.DebugsDrawer;
 
@@ -19,7 +13,6 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using OverridesConfig = ScriptableObjectDefinitions.ConfigOverrides;
-using UI.Controllers;
 
 using Utility;
 

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Components;
 using Components.SingletonComponents;
-using DOTS.Utility;
 using Systems.GameStateSystems;
 using UI.New;
 using Unity.Burst;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Components;
-using Components.Caravans;
 using Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
@@ -8,10 +7,7 @@ using Components.RawComponents.FightComponents;
 using Components.RawComponents.ResearchComponents;
 using Components.Skills;
 using Components.Structs;
-using Settings;
-using FluentExceptions;
 using ScriptableObjectDefinitions.Structs;
-using ScriptableObjectDefinitions.Waves;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Unity.Burst;
@@ -23,9 +19,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
-using Utility.CaravansSystems;
 using Utility.NativeContainers;
-using Utility.NativeContainers.UnsafeList;
 
 #pragma warning disable 618
 

@@ -7,13 +7,11 @@ using Components.RawComponents.ResearchComponents;
 using Components.SharedContainerSingletons;
 using Components.Skills;
 using Components.SingletonComponents;
-using Components.SingletonComponents.Managers;
 using Components.Structs;
 using JetBrains.Annotations;
 using ScriptableObjectDefinitions;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
-using Thread;
 using Unity.Assertions;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
@@ -25,7 +23,6 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
-using Grid = Utility.ObstacleAvoidance.Grid;
 
 namespace Systems.FightSystems
 {

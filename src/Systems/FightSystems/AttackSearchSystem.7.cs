@@ -12,7 +12,6 @@ using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.Structs;
-using Components.Projectiles;
 using Components.Navigation;
 using Utility;
 using static Utility.EnumsStorage;

@@ -19,9 +19,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.EnumsStorage;
-using Utility.JobEntityStructs;
 using Utility.NativeContainers;
-using Utility.Vehicles;
 using static Unity.Mathematics.math;
 
 namespace Systems.FightSystems

@@ -15,14 +15,9 @@ using Components.Commands;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
-using Systems.ComponentSystemGroups.ReactGroup;
 using Systems.GameStateSystems;
-using Systems.GameStateSystems.Base;
 using Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
-using PlayerData;
-using UI.Console;
-using Utility.TowerManagementUtilities.TowerPositionsUtility;
 using static Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
 

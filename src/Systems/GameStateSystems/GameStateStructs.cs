@@ -1,21 +1,13 @@
 using System;
 using Components;
-using Components.Offers;
 using Components.RawComponents;
-using Components.Resources;
 using Components.Skills;
-using Components.Statistics;
 using Components.Structs;
-using Components.Tags.Global;
-using EntitySystemUtility;
-using Projectiles;
-using Systems.Village.Upgrading.Utility;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using Utility.EditorDependent.EntitySystemUtility;
 using UnityEngine.Pool;
 
 namespace Systems.GameStateSystems {

@@ -16,10 +16,8 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility;
-using Utility.Abilities;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using PickableType = ScriptableObjectDefinitions.MissionPickableDefinition.ObjectType;
 using Random = Unity.Mathematics.Random;
 
 namespace Systems.GameStateSystems {

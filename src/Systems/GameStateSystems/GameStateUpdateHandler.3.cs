@@ -1,20 +1,8 @@
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.UIComponents;
-using Data;
-using Features.Banners.UI_Banners.Scripts;
-using Features.Banners.UI_Banners.Scripts.Entities.States;
-using Game.Social.UI;
-using Pathfinding;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;
-using Systems.DayNightSystems.Components;
-using Systems.EnemySystems;
-using Systems.HouseMatesSystems;
-using Systems.StatisticSystems.Common;
-using Systems.TimeControlSystem;
-using Systems.UtilitySystems;
-using Tutorial;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Rendering;
@@ -22,8 +10,6 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Events;
 using Utility;
-using Utility.DependencyInjection;
-using Utility.Unity;
 using Random = UnityEngine.Random;
 
 namespace Systems.GameStateSystems

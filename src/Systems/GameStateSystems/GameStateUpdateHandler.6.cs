@@ -1,5 +1,3 @@
-using ECSExtensions.GameStates;
-using ECSExtensions.ObjectsData;
 using Components.Structs;
 using System.Linq;
 using Systems.ComponentSystemGroups;
@@ -10,8 +8,6 @@ using ScriptableObjectDefinitions;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
-using Utility.UIElements;
-using command = ECSExtensions.Commands;
 using Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems

@@ -1,7 +1,6 @@
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
-using Components.RawComponents.ResourceComponents;
 using Components.SharedContainerSingletons;
 using Components.Structs;
 using Systems.ComponentSystemGroups;

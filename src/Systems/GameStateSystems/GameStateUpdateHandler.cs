@@ -1,17 +1,9 @@
 using System.Collections.Generic;
-using Audio.Scriptable;
 using Components;
-using Components.BuildEffectComponents;
 using Components.BuildingComponents;
-using Components.CharacterStatsComponents;
-using Components.Enums;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Components.SquadComponents;
-using ScriptableDeclarations;
 using ScriptableObjectDefinitions;
-using Sniper;
-using StaticData;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;
 using Systems.InputSystems;
@@ -24,7 +16,6 @@ using Unity.Mathematics;
 using UnityEngine;
 using UI;
 using UI.HelpersStorage;
-using UI.MinimapHelpers;
 using Utility;
 
 namespace Systems.GameStateSystems

@@ -1,13 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
 using Components;
-using Components.ComponentsExtensions;
-using Components.GateProcesses;
 using Components.RawComponents;
-using Components.Singletons;
 using Components.Structs;
 using DefaultNamespace;
-using HighLogicDebugSystems;
 using JetBrains.Annotations;
 using Unity.Burst;
 using Unity.Collections;
@@ -16,7 +12,6 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Scenes;
 using UnityEngine;
-using UserInterface;
 using Utility;
 using Random = Unity.Mathematics.Random;
 

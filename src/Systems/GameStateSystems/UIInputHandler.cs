@@ -5,7 +5,6 @@ using Components;
 using Components.Commands;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Components.UI;
 using Systems.GameStateSystems.InputHandle;
 using Systems.InputSystems;
 using Systems.InputSystems.PlayerActionGroups;

@@ -4,7 +4,6 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using Systems.CameraSystems;
 using Systems.ComponentSystemGroups;
 using Unity.Entities;
 using Unity.Entities.UniversalDelegates;

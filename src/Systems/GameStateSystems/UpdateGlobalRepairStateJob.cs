@@ -3,7 +3,6 @@ using Components;
 using Components.RawComponents.ResearchComponents;
 using Components.SingletonComponents;
 using Components.Structs;
-using Functions.ECSFunctions;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,5 +1,4 @@
 using Components.RawComponents;
-using UI.Squads;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -16,7 +16,6 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
-using Utility.Entities;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;

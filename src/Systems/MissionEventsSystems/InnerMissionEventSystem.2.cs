@@ -28,7 +28,6 @@ using Utility;
 using static Utility.Extensions;
 using Array = System.Array;
 using Object = UnityEngine.Object;
-using Random = Utility.Random;
 
 #endregion
 

@@ -1,17 +1,9 @@
 using Audio;
 using Cinemachine;
-using Configs;
-using Core.Equipment;
-using DataBlittable.Blob;
-using Rennolor.Extensions;
-using Systems.UnitSystems;
-using Rennolor.Tweens;
 using Unity.Burst;
 using Unity.Mathematics;
 using UnityEngine.SceneManagement;
-using Utility.Core;
 using Utility.Extensions;
-using Utility.ModelBaking;
 using Utility.NativeContainers;
 using Utility.Uniform;
 using Components;
@@ -19,7 +11,6 @@ using Components.Buildings;
 using Components.Commands;
 using Components.Coroutines;
 using Components.Mission;
-using Components.Rendering;
 using Components.SharedContainerSingletons;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;
@@ -28,33 +19,19 @@ using Unity.Rendering;
 using UnityEngine;
 using System;
 using System.Text.RegularExpressions;
-using Force.Crc32;
 using UI;
-using UI.Dynamic;
-using Components.Setup;
-using Components.SetupSingletons;
-using Boardgames;
-using Boardgames.Actions;
 using Components.RawComponents;
-using Components.RawComponents.Abilities;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
-using Localization.Components;
-using Manual;
-using Social.CrossoverEvents;
 using Systems.GameStateSystems;
-using Systems.Rendering;
 using UI.New;
 using Unity.Transforms;
 using Utility;
-using Utility.Achievements;
-using Utility.UI;
 using SC = Components.SingletonComponents;
 
 namespace Systems.MissionEventsSystems
 {
     using Components.RawComponents.FightComponents;
-    using Systems.Projectiles;
     using UnityEngine.SceneManagement;
 
     public partial class InnerMissionEventSystem : SystemBaseSimulation

@@ -1,8 +1,6 @@
 using Components;
 using Components.RawComponents;
 using Components.Structs;
-using Constants;
-using Data.SceneLoading;
 using System;
 using System.Linq;
 using UI.New;

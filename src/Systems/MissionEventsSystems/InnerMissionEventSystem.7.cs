@@ -3,20 +3,11 @@ namespace Systems.MissionEventsSystems
     using Components;
     using Components.RawComponents;
     using ScriptableObjectDefinitions;
-    using Utility.Functions;
-    using Debug = Logging.Debug;
-    using Systems.MonoGameSystems.Layer2;
-    using Systems.MeshSystems;
-    using Systems.Common;
-    using Systems.Voice;
-    using static Localization.DT;
     using Components.RawComponents.FightComponents;
     using Unity.Jobs;
     using Unity.Entities;
     using Unity.Collections;
-    using Systems.ObjectDetectionSystems;
     using Utility;
-    using MissionEvents;
 
     public partial class InnerMissionEventSystem : SystemBaseSimulation
     {

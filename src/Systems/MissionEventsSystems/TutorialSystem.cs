@@ -8,14 +8,11 @@ using Components.RawComponents.FightComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using DG.Tweening;
-using Systems.EconomySystems;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
 using Systems.InputSystems;
-using Systems.MissionEventsSystems.Utility;
 using UI;
 using UI.HelpersStorage;
-using UI.MessageWindow;
 using UI.New;
 using Unity.Collections;
 using Unity.Entities;
@@ -25,13 +22,10 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Video;
 using Utility;
-using Utility.ButtonsData;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
-using Utility.HelpersStorage;
 using Utility.NativeContainers;
 using Object = UnityEngine.Object;
-using Type = Components.Type;
 
 namespace Systems.MissionEventsSystems
 {

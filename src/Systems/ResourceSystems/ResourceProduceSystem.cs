@@ -2,16 +2,12 @@ using Attributes;
 using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
-using Components.SharedStructReferences;
 using Components.SingletonComponents;
 using Components.Structs;
-using DNO.Main.Scripts.Utility;
-using Rennolor.ECS;
 using ScriptableObjectDefinitions;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
-using Systems.ParticlesSystems;
 using Systems.WorkersDeliverySystems;
 using UI.HelpersStorage;
 using Unity.Burst;
@@ -24,7 +20,6 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using Debug = UnityEngine.Debug;
-using Random = Rennolor.ECS.Random;
 
 namespace Systems.ResourceSystems
 {

@@ -4,7 +4,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
-using Utility.DataManagementStorage;
 using Utility.EnumsStorage;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;

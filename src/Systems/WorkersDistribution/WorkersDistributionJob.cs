@@ -14,7 +14,6 @@ using Unity.Transforms;
 using UnityEngine;
 using UI.HelpersStorage;
 using Utility;
-using Utility.CommonProcessVisuals;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using Attributes;
 using Components;
-using ScriptableObjectDefinitions.GameDescription;
-using Systems.Camera;
 using System.Runtime.CompilerServices;
 using Components.Commands;
 using Components.RawComponents;
-using Components.RawComponents.CustomData;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions.MissionConfiguration;
@@ -22,7 +19,6 @@ using UnityEngine;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using WorkersSimulationNamespace;
 
 namespace Systems.WorkersDistribution
 {

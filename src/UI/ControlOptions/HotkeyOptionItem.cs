@@ -1,7 +1,6 @@
 using System;
 using Audio;
 using DG.Tweening;
-using Rennolor.Localization;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions.Input;
 using Systems.InputSystems;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Components.SingletonComponents;
-using Rennolor.Localization;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Input;
 using Systems.GameStateSystems;

@@ -1,4 +1,3 @@
-using Localization.ComponentsMono;
 using ScriptableObjectDefinitions.Input;
 using TMPro;
 using UnityEngine;

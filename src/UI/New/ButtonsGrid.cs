@@ -9,7 +9,6 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using Utility.EnumsStorage;
-using Utility.StorageModelsLinks;
 
 namespace UI.New
 {

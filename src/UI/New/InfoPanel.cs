@@ -19,7 +19,6 @@ using UnityEngine.Video;
 using UI.HelpersStorage;
 using UI.InterfacesStorage;
 using UI.Research;
-using UIUpdaterSystems;
 using Utility;
 using Utility.EnumsStorage;
 using static Utility.UtilityMethods;

@@ -2,7 +2,6 @@ using System.Linq;
 using ScriptableObjectDefinitions;
 using Systems.GameStateSystems;
 using UI.HelpersStorage;
-using UI.TemplateRenderHelpers;
 using UnityEngine;
 using UnityEngine.UI;
 

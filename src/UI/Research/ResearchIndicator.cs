@@ -5,7 +5,6 @@ using Systems.GameStateSystems;
 using UI.HelpersStorage;
 using Unity.Mathematics;
 using UI.New;
-using UI.TemplateRenderHelpers;
 using UnityEngine;
 using UnityEngine.UI;
 

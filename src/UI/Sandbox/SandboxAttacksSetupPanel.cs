@@ -25,7 +25,6 @@ using Components;
 using Components.RawComponents;
 using System;
 using UI.HelpersStorage;
-using Components.SingletonRequests;
 
 namespace UI.Sandbox
 {

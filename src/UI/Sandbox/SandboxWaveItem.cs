@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Audio;
-using LocalizationStrings;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using Systems;

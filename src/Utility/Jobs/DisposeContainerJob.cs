@@ -2,7 +2,6 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
-using Utility.Attributes;
 using Utility.NativeContainers;
 
 namespace Utility.Jobs

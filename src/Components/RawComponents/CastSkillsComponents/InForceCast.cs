@@ -1,5 +1,4 @@
 using System;
-using Systems.CastSkillsSystems;
 using Unity.Entities;
 using Unity.Mathematics;
 using Utility.EnumsStorage;

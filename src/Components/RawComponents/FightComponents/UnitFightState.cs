@@ -1,7 +1,6 @@
 using Systems;
 using System;
 using Utility;
-using Utility.Transforms;
 using UnityEngine;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,4 +1,3 @@
-using Components.MM_Player;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;

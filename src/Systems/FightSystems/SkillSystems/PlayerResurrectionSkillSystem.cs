@@ -4,7 +4,6 @@ using Components;
 using Components.Commands;
 using Components.Commands.SpellCommands;
 using Components.Commands.UnitCommands;
-using Components.MmRestructured;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;

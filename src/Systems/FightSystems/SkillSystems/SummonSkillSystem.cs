@@ -4,7 +4,6 @@ using Components;
 using Components.Commands;
 using Components.Commands.UnitCommands;
 using Components.Navigation;
-using Components.ObjectElements;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
@@ -22,7 +21,6 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.EnumsStorage;
-using Utility.Spawner;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -7,7 +7,6 @@ using Components.Commands.SelectionCommands;
 using Components.Commands.SpellCommands;
 using Components.Commands.UnitCommands;
 using Components.RawComponents.UIComponents;
-using Components.RawComponents.Utilities;
 using Components.Commands.ConstructionCommands;
 using Components.Commands.CameraCommands;
 using Components.Commands.ResearchCommands;

@@ -14,7 +14,6 @@ namespace Unity.Properties.Generated
     using Unity.Mathematics;
     using UnityEngine;
     using AYellowpaper.SerializedCollections;
-    using Quests;
     
     /// <summary>
     /// Property bag for ResourceSourcesSaveData. Each nested property reads and writes one field

@@ -5,7 +5,6 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Utility.Attributes;
 
 namespace Utility.NativeContainers.MemoryManagement
 {

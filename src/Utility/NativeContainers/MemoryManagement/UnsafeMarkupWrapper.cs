@@ -1,7 +1,6 @@
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Utility.Attributes;
 
 namespace Utility.NativeContainers.MemoryManagement
 {

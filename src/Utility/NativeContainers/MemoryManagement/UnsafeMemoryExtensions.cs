@@ -1,7 +1,6 @@
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
-using Utility.Attributes;
 using Debug = UnityEngine.Debug;
 
 namespace Utility.NativeContainers.MemoryManagement
