@@ -1,5 +1,5 @@
 using Audio;
-using MenuOptions;
+using static MenuOptions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -9,7 +9,7 @@ using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using TMPro;
 using UI;
-using UI.ChangeMissionBranchPanel;
+using static UI.ChangeMissionBranchPanel;
 using UI.HelpersStorage;
 using UI.InterfacesStorage;
 using UI.MainMenuScripts;

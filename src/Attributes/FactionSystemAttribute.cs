@@ -1,6 +1,6 @@
 using System;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 
 namespace Attributes
 {

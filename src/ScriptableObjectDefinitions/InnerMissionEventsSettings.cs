@@ -3,7 +3,7 @@ using UI;
 using Unity.Mathematics;
 using System.Collections.Generic;
 using Attributes;
-using UI.ChangeMissionBranchPanel;
+using static UI.ChangeMissionBranchPanel;
 using Unity.Properties;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Serialization;

@@ -9,7 +9,7 @@ using Components.RawComponents.FightComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Unity.Burst;
 using Unity.Collections;

@@ -3,7 +3,7 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
 using UI.HelpersStorage;

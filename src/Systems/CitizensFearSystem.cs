@@ -13,7 +13,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Systems.ComponentSystemGroups;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Utility;
 using Utility.NativeContainers;
 using static Components.Navigation;

@@ -5,7 +5,7 @@ using Unity.Collections;
 using Unity.Mathematics;
 using Unity.Rendering;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems.ComponentSystemGroups;

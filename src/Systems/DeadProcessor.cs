@@ -18,7 +18,7 @@ using Systems.IndicatorsSystems;
 using Utility.EntityCommands;
 using ScriptableObjectDefinitions;
 using Utility.NativeContainers;
-using Utility.TowerPlacesUtility;
+using static Utility.TowerPlacesUtility;
 using Random = Unity.Mathematics.Random;
 
 namespace Systems

@@ -5,7 +5,7 @@ using Components.RawComponents;
 using Components.RawComponents.UIComponents;
 using Components.SingletonComponents;
 using Components.SystemStateComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Systems.IndicatorsSystems;
 using UI.HelpersStorage;

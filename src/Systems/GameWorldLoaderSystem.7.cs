@@ -17,7 +17,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using static Utility.EnumsStorage;
-using static UI.HelpersStorage;
+using UI.HelpersStorage;
 
 namespace Systems
 {

@@ -8,7 +8,7 @@ using Components.SingletonComponents;
 using Components.Structs;
 using Components.SystemStateComponents;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using ScriptableObjectDefinitions.Structs;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;

@@ -21,7 +21,7 @@ using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
 using Random = Unity.Mathematics.Random;
-using static Systems.ComponentSystemGroups;
+using Systems.ComponentSystemGroups;
 using static Components.RawComponents.PickableResourceType;
 
 namespace Systems

@@ -11,7 +11,7 @@ using Unity.Rendering;
 using Components.RawComponents;
 using Unity.Burst;
 using Components.RawComponents.FightComponents;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.Interfaces;
 using Components.References;
 using Unity.Services.Analytics;

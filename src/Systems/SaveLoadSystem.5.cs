@@ -6,7 +6,7 @@ using AudioManagment;
 using Unity.Burst;
 using Components.Commands;
 using Components.Helpers;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.Production;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;

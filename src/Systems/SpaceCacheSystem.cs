@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Attributes;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.Skills;

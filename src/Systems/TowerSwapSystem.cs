@@ -8,7 +8,7 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
-using Utility.TowerPlacesUtility;
+using static Utility.TowerPlacesUtility;
 
 namespace Systems
 {

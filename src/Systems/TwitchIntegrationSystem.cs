@@ -30,7 +30,7 @@ using Utility;
 using Utility.BlittableAnimationCurve;
 using Utility.EntityCommands;
 using Utility.NativeContainers;
-using Utility.UnitSpawnUtility;
+using static Utility.UnitSpawnUtility;
 using AnimationCurve = Utility.BlittableAnimationCurve.AnimationCurve;
 using Quaternion = Unity.Mathematics.quaternion;
 using Random = Unity.Mathematics.Random;

@@ -2,7 +2,7 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Unity.Burst;
 using Unity.Collections;

@@ -1,6 +1,6 @@
 namespace Systems
 {
-    using ScriptableObjectDefinitions.MissionConfiguration;
+    using static ScriptableObjectDefinitions.MissionConfiguration;
     using Unity.Burst;
     using Unity.Collections;
     using Unity.Collections.LowLevel.Unsafe;

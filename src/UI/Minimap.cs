@@ -17,7 +17,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Utility;
-using static Systems.InputSystems.PlayerActionGroups;
+using Systems.InputSystems.PlayerActionGroups;
 using Debug = UnityEngine.Debug;
 
 namespace UI

@@ -2,7 +2,7 @@ using System;
 using Unity.Entities;
 using Unity.Mathematics;
 using Utility.EnumsStorage;
-using Utility.Extensions;
+using static Utility.Extensions;
 using Utility.InterfacesStorage;
 
 namespace Components.RawComponents

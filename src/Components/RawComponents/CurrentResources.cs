@@ -1,6 +1,6 @@
 using System;
 using Unity.Entities;
-using Utility.Extensions;
+using static Utility.Extensions;
 using Utility.InterfacesStorage;
 
 namespace Components.RawComponents

@@ -4,7 +4,7 @@ using System.Linq;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
 using UI;
-using UI.Profiles;
+using static UI.Profiles;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -2,7 +2,7 @@ using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

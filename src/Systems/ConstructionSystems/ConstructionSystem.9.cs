@@ -4,7 +4,7 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using ScriptableObjectDefinitions.Structs;
 using Systems.ComponentSystemGroups;
 using Unity.Burst;

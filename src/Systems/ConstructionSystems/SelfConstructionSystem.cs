@@ -3,7 +3,7 @@ using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

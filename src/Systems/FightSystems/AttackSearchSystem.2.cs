@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;

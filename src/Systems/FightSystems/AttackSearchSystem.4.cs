@@ -1,6 +1,6 @@
 using System;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.Skills;
 using Unity.Entities;

@@ -12,7 +12,7 @@ using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.Structs;
-using Components.Navigation;
+using static Components.Navigation;
 using Utility;
 using static Utility.EnumsStorage;
 

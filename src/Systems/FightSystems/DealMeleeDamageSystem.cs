@@ -1,5 +1,5 @@
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.RawComponents.ResearchComponents;

@@ -16,7 +16,7 @@ using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
 using Systems.GameStateSystems;
-using Utility.TowerPlacesUtility;
+using static Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
 using static Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;

@@ -17,7 +17,7 @@ using Systems.ConstructionSystems;
 using Utility;
 using Unity.Entities;
 using Unity.Jobs;
-using Utility.Extensions;
+using static Utility.Extensions;
 using Utility.EnumsStorage;
 using Systems.InputSystems.PlayerActionGroups;
 using Utility.NativeContainers;

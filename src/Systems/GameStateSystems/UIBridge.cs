@@ -32,7 +32,7 @@ using Utility;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Unity.Rendering;
 using UI;
 using UI.HelpersStorage;

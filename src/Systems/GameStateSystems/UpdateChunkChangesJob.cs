@@ -5,7 +5,7 @@ using Components.Skills;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents.CastSkillsComponents;
 
 namespace Systems.GameStateSystems

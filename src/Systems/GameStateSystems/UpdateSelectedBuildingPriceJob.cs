@@ -3,7 +3,7 @@ using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
 using Components.Structs;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using ScriptableObjectDefinitions.Structs;
 using Unity.Burst;
 using Unity.Collections;

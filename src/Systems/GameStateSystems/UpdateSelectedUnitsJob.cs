@@ -7,7 +7,7 @@ using Components;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.Structs;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents.ResearchComponents;
 using Components.Skills;
 

@@ -1,7 +1,7 @@
 using Components;
 using Components.RawComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -5,7 +5,7 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions.ConfigOverrides;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using UI.HelpersStorage;
 using Unity.Burst;

@@ -25,7 +25,7 @@ using UnityEngine;
 using Utility;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;
-using Utility.RayCastExtensions;
+using static Utility.RayCastExtensions;
 using Component = UnityEngine.Component;
 
 #endregion

@@ -18,7 +18,7 @@ using ScriptableObjectDefinitions;
 using UI;
 using UI.MainMenuScripts;
 using UI.New;
-using UI.Profiles;
+using UIProfiles = UI.Profiles;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -3,7 +3,7 @@ using Cinemachine;
 using Unity.Burst;
 using Unity.Mathematics;
 using UnityEngine.SceneManagement;
-using Utility.Extensions;
+using static Utility.Extensions;
 using Utility.NativeContainers;
 using Utility.Uniform;
 using Components;

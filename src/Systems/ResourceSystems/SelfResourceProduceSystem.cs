@@ -5,7 +5,7 @@ using Components.Commands;
 using Components.Commands.BuildingCommands;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Components.Structs;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;

@@ -6,7 +6,7 @@ using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using UI;
 using Unity.Burst;

@@ -5,7 +5,7 @@ using Components.Commands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;

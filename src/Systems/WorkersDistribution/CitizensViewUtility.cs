@@ -2,7 +2,7 @@ using System;
 using Utility;
 using ScriptableObjectDefinitions;
 using Components.SingletonComponents;
-using static ScriptableObjectDefinitions.Structs;
+using ScriptableObjectDefinitions.Structs;
 using Unity.Entities;
 using Unity.Jobs;
 using Systems.GameStateSystems;

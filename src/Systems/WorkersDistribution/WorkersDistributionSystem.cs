@@ -6,7 +6,7 @@ using Components.Commands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Systems.WorkersDeliverySystems;
 using Unity.Burst;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.Skills;
 using Components.SingletonComponents;
 using Components.Structs;

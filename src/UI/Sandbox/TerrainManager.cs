@@ -9,7 +9,7 @@ using UI.HelpersStorage;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using Utility;
 using ScriptableObjectDefinitions;
-using static Components.SingletonComponents;
+using Components.SingletonComponents;
 
 namespace UI.Sandbox
 {

@@ -8,7 +8,7 @@ using UI.HelpersStorage;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using Utility;
 using ScriptableObjectDefinitions;
-using static Components.SingletonComponents;
+using Components.SingletonComponents;
 using UnitFaction = Utility.EnumsStorage.UnitFaction;
 
 namespace UI.Sandbox

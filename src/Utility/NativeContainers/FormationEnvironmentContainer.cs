@@ -4,7 +4,7 @@ using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Structs;
 using Systems.GameStateSystems;
-using UI.Profiles;
+using static UI.Profiles;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,6 +1,6 @@
 using Attributes;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;

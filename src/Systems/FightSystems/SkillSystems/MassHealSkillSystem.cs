@@ -6,7 +6,7 @@ using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
 using Components.Skills;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Unity.Burst;

@@ -13,7 +13,7 @@ using Components.SingletonComponents;
 using Components.Skills;
 using Components.Structs;
 using DefaultNamespace;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;

@@ -3,7 +3,7 @@ using Audio;
 using Components;
 using Components.Commands;
 using Components.Commands.UnitCommands;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
