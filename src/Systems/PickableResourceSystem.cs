@@ -5,7 +5,6 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using DefaultNamespace.Tools;
 using ScriptableObjectDefinitions.Structs;
 using System;
 using Unity.Burst;
@@ -22,7 +21,7 @@ using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
 using Random = Unity.Mathematics.Random;
-using static Systems.ComponentSystemGroups;
+using Systems.ComponentSystemGroups;
 using static Components.RawComponents.PickableResourceType;
 
 namespace Systems
