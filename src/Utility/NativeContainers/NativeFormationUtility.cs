@@ -401,7 +401,7 @@ namespace Utility.NativeContainers
                 }
 
                 context.formationData.uniformSize = uniformSize;
-                context.formationData.worldSize = diameter * context.formationData.uniformSize;
+                context.formationData.worldSize = diameter * (float2)context.formationData.uniformSize;
                 context.formationData.unitRadius = context.radiusData.GetRadius(context.formationDensity);
 
                 // The width at density 0.5 is used so that density changes do not change how many

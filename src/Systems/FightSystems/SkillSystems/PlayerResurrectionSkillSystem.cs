@@ -1028,7 +1028,7 @@ namespace Systems.FightSystems.SkillSystems
 
 				// The rectangle is grown by 0.25 on each side, so the point lies just outside the
 				// building footprint.
-				var closestPointOnRect = UtilityMethods.ClosestPointOnRect(bounds.xy - 0.25f, bounds.zw + 0.25f,
+				var closestPointOnRect = UtilityMethods.ClosestPointOnRect((float2)bounds.xy - 0.25f, (float2)bounds.zw + 0.25f,
 					targetPoint);
 
 				// A clear straight line means no region search is needed.
