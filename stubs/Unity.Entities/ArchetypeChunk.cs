@@ -20,10 +20,6 @@ namespace Unity.Entities
             m_GlobalSystemVersion = globalSystemVersion;
         }
 
-        public uint GlobalSystemVersion => m_GlobalSystemVersion;
-
-        public bool IsReadOnly => m_IsReadOnly;
-
         public void Update(ComponentSystemBase system)
         {
             m_GlobalSystemVersion = system.GlobalSystemVersion;
@@ -42,8 +38,6 @@ namespace Unity.Entities
             m_IsReadOnly = isReadOnly;
             m_GlobalSystemVersion = globalSystemVersion;
         }
-
-        public uint GlobalSystemVersion => m_GlobalSystemVersion;
 
         public void Update(ComponentSystemBase system)
         {
@@ -81,21 +75,6 @@ namespace Unity.Entities
         internal Chunk Chunk => Chunk.Get(m_ChunkId);
 
         public int Count => Chunk.Count;
-
-        public int ChunkEntityCount => Chunk.Count;
-
-        public int Capacity => Chunk.Archetype.ChunkCapacity;
-
-        public bool Invalid() => m_ChunkId == 0 || Chunk == null;
-
-        public EntityArchetype Archetype
-        {
-            get
-            {
-                var archetype = Chunk.Archetype;
-                return new EntityArchetype { ArchetypeId = archetype.Id, StoreId = archetype.Store.Id };
-            }
-        }
 
         public NativeArray<Entity> GetNativeArray(EntityTypeHandle entityTypeHandle)
         {

@@ -90,14 +90,6 @@ namespace Unity.Entities
 
         public Type GetManagedType() => TypeManager.GetType(TypeIndex);
 
-        public bool IsZeroSized => TypeManager.GetInfo(TypeIndex).IsZeroSized;
-
-        public bool IsBuffer => TypeManager.GetInfo(TypeIndex).Category == TypeManager.TypeCategory.BufferData;
-
-        public bool IsSharedComponent => TypeManager.GetInfo(TypeIndex).Category == TypeManager.TypeCategory.SharedComponentData;
-
-        public bool IsManagedComponent => TypeManager.GetInfo(TypeIndex).IsManaged;
-
         public static bool operator ==(ComponentType lhs, ComponentType rhs) =>
             lhs.TypeIndex == rhs.TypeIndex && lhs.AccessModeType == rhs.AccessModeType;
 
@@ -126,19 +118,6 @@ namespace Unity.Entities
         internal Archetype Archetype => ArchetypeId == 0 ? null : EntityComponentStore.Get(StoreId).Archetypes[ArchetypeId - 1];
 
         public bool Valid => ArchetypeId != 0;
-
-        public int ChunkCount => Archetype?.Chunks.Count ?? 0;
-
-        public int ChunkCapacity => Archetype?.ChunkCapacity ?? 0;
-
-        public ComponentType[] GetComponentTypes()
-        {
-            var archetype = Archetype;
-            var result = new ComponentType[archetype.Types.Length];
-            for (var i = 0; i < result.Length; i++)
-                result[i] = new ComponentType { TypeIndex = archetype.Types[i] };
-            return result;
-        }
 
         public static bool operator ==(EntityArchetype lhs, EntityArchetype rhs) =>
             lhs.ArchetypeId == rhs.ArchetypeId && lhs.StoreId == rhs.StoreId;

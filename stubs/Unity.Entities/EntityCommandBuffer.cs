@@ -7,12 +7,6 @@ using Unity.Collections;
 
 namespace Unity.Entities
 {
-    public enum PlaybackPolicy
-    {
-        SinglePlayback,
-        MultiPlayback
-    }
-
     internal sealed unsafe class EntityCommandBufferData
     {
         private static readonly List<EntityCommandBufferData> s_Buffers = new List<EntityCommandBufferData> { null };
@@ -137,11 +131,7 @@ namespace Unity.Entities
     {
         internal int m_Id;
 
-        public EntityCommandBuffer(Allocator label) : this(label, PlaybackPolicy.SinglePlayback)
-        {
-        }
-
-        public EntityCommandBuffer(Allocator label, PlaybackPolicy playbackPolicy)
+        public EntityCommandBuffer(Allocator label)
         {
             m_Id = EntityCommandBufferData.Create();
         }
@@ -271,6 +261,12 @@ namespace Unity.Entities
         public void AddComponent<T>(Entity e) => AddComponent(Data, null, e, ComponentType.ReadWrite<T>());
 
         public void AddComponent(Entity e, ComponentType componentType) => AddComponent(Data, null, e, componentType);
+
+        public void AddComponent<T>(NativeArray<Entity> entities)
+        {
+            foreach (var entity in entities.ToArray())
+                AddComponent(Data, null, entity, ComponentType.ReadWrite<T>());
+        }
 
         public void SetComponent<T>(Entity e, T component) where T : struct, IComponentData => SetComponent(Data, null, e, component);
 

@@ -162,8 +162,6 @@ namespace Unity.Entities
             return new Entity { Index = index, Version = _entityVersions[index] };
         }
 
-        public int EntityCapacity => _nextIndex;
-
         // ---- chunk slots -------------------------------------------------------------------------
 
         private int AddToChunk(Chunk chunk, Entity entity)
@@ -526,16 +524,6 @@ namespace Unity.Entities
             var sharedValues = (int[])chunk.SharedValues.Clone();
             sharedValues[archetype.SharedSlots[position]] = InsertSharedValue(typeIndex, value);
             SetArchetype(entity, archetype, sharedValues);
-        }
-
-        public Entity[] GetAllEntities()
-        {
-            var result = new List<Entity>();
-            foreach (var archetype in Archetypes)
-            foreach (var chunk in archetype.Chunks)
-                for (var i = 0; i < chunk.Count; i++)
-                    result.Add(chunk.Entities[i]);
-            return result.ToArray();
         }
     }
 }

@@ -51,8 +51,6 @@ namespace Unity.Entities
 
         public World World => m_World;
 
-        public uint GlobalSystemVersion => Store.GlobalSystemVersion;
-
         // ---- create, destroy, instantiate --------------------------------------------------------
 
         public EntityArchetype CreateArchetype(params ComponentType[] types) => ToPublic(Store.GetOrCreateArchetype(types));

@@ -96,7 +96,7 @@ namespace Unity.Entities
 
         public uint LastSystemVersion { get; private set; }
 
-        public uint GlobalSystemVersion => Store.GlobalSystemVersion;
+        internal uint GlobalSystemVersion => Store.GlobalSystemVersion;
 
         protected internal virtual void OnCreateForCompiler()
         {
@@ -145,7 +145,7 @@ namespace Unity.Entities
         }
 
         /// <summary>Runs unless a required query is empty or, with no requirement, every query of the system is empty.</summary>
-        public bool ShouldRunSystem()
+        internal bool ShouldRunSystem()
         {
             if (m_AlwaysUpdateSystem)
                 return true;

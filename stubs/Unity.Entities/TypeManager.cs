@@ -9,14 +9,12 @@ namespace Unity.Entities
 {
     public static class TypeManager
     {
-        public enum TypeCategory
+        internal enum TypeCategory
         {
             ComponentData,
             BufferData,
-            ISharedComponentData,
-            EntityData,
-            UnityEngineObject,
-            SharedComponentData = ISharedComponentData
+            SharedComponentData,
+            UnityEngineObject
         }
 
         internal sealed class TypeInfo

@@ -54,9 +54,6 @@ namespace Unity.Entities
 
         public bool IsCreated { get; private set; } = true;
 
-        public ref readonly TimeData Time => ref m_Time;
-
-        public void SetTime(TimeData newTimeData) => m_Time = newTimeData;
 
         public IReadOnlyList<ComponentSystemBase> Systems => m_Systems;
 
@@ -150,7 +147,7 @@ namespace Unity.Entities
         protected override void OnUpdate()
         {
             var deltaTime = UnityEngine.Time.deltaTime;
-            World.SetTime(new TimeData(World.Time.ElapsedTime + deltaTime, deltaTime));
+            World.m_Time = new TimeData(World.m_Time.ElapsedTime + deltaTime, deltaTime);
         }
     }
 
@@ -168,7 +165,7 @@ namespace Unity.Entities
             return world;
         }
 
-        public static IReadOnlyList<Type> GetAllSystems(WorldSystemFilterFlags filterFlags)
+        internal static IReadOnlyList<Type> GetAllSystems(WorldSystemFilterFlags filterFlags)
         {
             try
             {
@@ -211,7 +208,7 @@ namespace Unity.Entities
         }
 
         /// <summary>Creates the systems (all constructed first, then each OnCreate), puts them in their groups and sorts the groups.</summary>
-        public static void AddSystemsToRootLevelSystemGroups(World world, IEnumerable<Type> systemTypes)
+        internal static void AddSystemsToRootLevelSystemGroups(World world, IEnumerable<Type> systemTypes)
         {
             var roots = new[] { typeof(InitializationSystemGroup), typeof(SimulationSystemGroup), typeof(PresentationSystemGroup) };
             foreach (var root in roots)
