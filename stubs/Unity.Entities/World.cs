@@ -7,7 +7,7 @@ using Unity.Core;
 
 namespace Unity.Core
 {
-    /// <summary>The world clock. The engine clock members (timeScale, unscaledDeltaTime, ...) forward to UnityEngine.Time.</summary>
+    /// <summary>The world clock. timeScale and unscaledDeltaTime, which systems reach through their Time property, forward to UnityEngine.Time.</summary>
     public readonly struct TimeData
     {
         public readonly double ElapsedTime;
@@ -26,8 +26,6 @@ namespace Unity.Core
         }
 
         public float unscaledDeltaTime => UnityEngine.Time.unscaledDeltaTime;
-
-        public float realtimeSinceStartup => UnityEngine.Time.realtimeSinceStartup;
     }
 }
 
