@@ -2,7 +2,6 @@
 
 using Attributes;
 using Components;
-using Components.BuildingBuilds;
 using Components.Commands;
 using Components.Commands.UnitCommands;
 using Components.RawComponents;
@@ -10,7 +9,7 @@ using Components.RawComponents.FightComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Unity.Burst;
 using Unity.Collections;

@@ -6,10 +6,8 @@ using Components.SingletonComponents;
 using Components.Tags;
 using DefaultNamespace;
 using Door407.Integrations.Runtime;
-using Logger;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
-using Storefront.Abstract;
 using Systems.GameStateSystems;
 using System;
 using System.Collections.Generic;
@@ -32,33 +30,13 @@ using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Utility;
 using Utility.EnumsStorage;
-using World.MapScripts;
-using World.Models;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
 
 namespace Systems
 {
-    [UpdateInGroup(typeof(InitializationSystemGroup), OrderLast = true)]
-    [UpdateAfter(typeof(EndInitializationEntityCommandBufferSystem))]
     public partial class SaveLoadSystem : SystemBase
     {
-        private Thread _processThread;
-
-        private Boolean _saveStarted;
-        private Action<Exception> _saveCallback;
-
-        private Boolean _loadStarted;
-        private Boolean _loadFinished;
-        private Boolean _loadSuccessfull;
-        private Action<SaveContainer, Exception> _loadCallback;
-
-        private StringBuilder _saveLoadStringBuilder;
-        private SaveContainer _loadedData;
-
-        private float _currentCounter;
-        private List<int> _autoSavesIndices;
-
         private void SaveMarket(ref SaveContainer saveContainer)
         {
             if (!HasSingleton<Airship>())
