@@ -117,7 +117,7 @@ namespace Unity.Jobs.LowLevel.Unsafe
     }
 
     /// <summary>Fills the [NativeSetThreadIndex] int fields of a job struct with the calling thread's index (0).</summary>
-    public static class JobThreadIndex<T> where T : struct
+    internal static class JobThreadIndex<T> where T : struct
     {
         private static readonly FieldInfo[] Fields = Find();
 
