@@ -1,8 +1,7 @@
 // Stand-in for Unity.Collections.LowLevel.Unsafe.UnsafeUtility: raw unmanaged memory and by-reference helpers.
 using System;
-using System.Runtime.CompilerServices;
-using SysUnsafe = System.Runtime.CompilerServices.Unsafe;
 using System.Runtime.InteropServices;
+using SysUnsafe = System.Runtime.CompilerServices.Unsafe;
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
