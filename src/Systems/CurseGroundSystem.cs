@@ -233,7 +233,7 @@ namespace Systems
                 var rotation = Constants.Rotations[(int)orientation];
                 float4x4 ltw = float4x4.TRS(pos, rotation, new float3(1,1,1));
                 // Half extents in world units; a 3 by 2 building with cell size 4 gives (6, 4).
-                float2 halfWorldBoundSize = new int2(buildingComponent.value.Value.width, buildingComponent.value.Value.length) / 2f * globalMap.CellSize;
+                float2 halfWorldBoundSize = new float2(buildingComponent.value.Value.width, buildingComponent.value.Value.length) / 2f * globalMap.CellSize;
                  
                 // Cells under the new building are made unwalkable before its components are set.
                 SetGlobalFlags(ltw, halfWorldBoundSize, cacheContainer, globalMap);

@@ -592,9 +592,9 @@ namespace Systems
                 // The corners of the environment footprint in local space, inset by 0.1 of a cell
                 // on each side, are transformed to world space. Min and max are taken afterwards
                 // because rotation can swap them.
-                var max = new float3(new float2(-environmentPrefab.value.Value.cellSize / 2f + 0.1f).ToF3()) *
+                var max = new float3(new float2(-(float2)environmentPrefab.value.Value.cellSize / 2f + 0.1f).ToF3()) *
                           _globalMapEnemy.CellSize;
-                var min = new float3(new float2(environmentPrefab.value.Value.cellSize / 2f - 0.1f).ToF3()) *
+                var min = new float3(new float2((float2)environmentPrefab.value.Value.cellSize / 2f - 0.1f).ToF3()) *
                           _globalMapEnemy.CellSize;
 
                 var maxA = math.mul(localToWorld.Value, new float4(max, 1)).xyz;

@@ -24,6 +24,7 @@ namespace Unity.Mathematics
         public static float2 ceil(float2 x) => new float2(ceil(x.x), ceil(x.y));
         public static float3 ceil(float3 x) => new float3(ceil(x.x), ceil(x.y), ceil(x.z));
         public static float4 ceil(float4 x) => new float4(ceil(x.x), ceil(x.y), ceil(x.z), ceil(x.w));
+        public static double ceil(double x) => Math.Ceiling(x);
         public static float round(float x) => MathF.Round(x);
         public static float2 round(float2 x) => new float2(round(x.x), round(x.y));
         public static float3 round(float3 x) => new float3(round(x.x), round(x.y), round(x.z));
@@ -287,6 +288,7 @@ namespace Unity.Mathematics
             return x + 1;
         }
 
+        public static int tzcnt(uint x) => System.Numerics.BitOperations.TrailingZeroCount(x);
         public static int2 int2(int x, int y) => new int2(x, y);
         public static int2 int2(int v) => new int2(v);
         public static int2 int2(float2 v) => new int2(v);
