@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 
 namespace UnityStubs
@@ -61,6 +62,14 @@ namespace UnityStubs
 
         // The JSON file the Addressables stand-in reads its assets from.
         public static void SetAssetCatalog(string path) => AssetCatalog.SetPath(path);
+
+        // The quality levels of the project's settings, with the render pipeline asset of each, and the level in use.
+        public static void SetQualityLevels(string[] names, RenderPipelineAsset[] pipelineAssets, int currentLevel)
+        {
+            QualitySettings.s_names = names;
+            QualitySettings.s_pipelines = pipelineAssets;
+            QualitySettings.SetQualityLevel(currentLevel);
+        }
 
         // What scene buildIndex holds: createObjects makes its GameObjects when it loads; their Awake and OnEnable
         // run once it returns.
