@@ -13,7 +13,6 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Unity.MathematicsExtension.Matrix;
 using UnityEngine;
 using Utility;
 using Utility.EnumsStorage;

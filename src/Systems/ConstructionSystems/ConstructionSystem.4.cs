@@ -1,4 +1,3 @@
-using Cysharp.Threading.Tasks;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Entities.LowLevel.Unsafe;
@@ -13,7 +12,6 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using DOTSMadeEasy.FieldOfView;
 using Systems.ComponentSystemGroups;
 using Utility;
 using Utility.EnumsStorage;

@@ -6,7 +6,6 @@ using Components.RawComponents.ResearchComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using DTT.Utils.Extensions;
 using ScriptableObjectDefinitions;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;

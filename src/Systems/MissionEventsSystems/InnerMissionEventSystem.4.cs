@@ -5,7 +5,6 @@ using UnityEngine;
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
-using Redcode.Extensions;
 using Unity.Jobs;
 using Unity.Transforms;
 using Random = Unity.Mathematics.Random;

@@ -13,7 +13,6 @@ namespace Unity.Properties.Generated
     using Unity.Entities.Properties;
     using Unity.Mathematics;
     using UnityEngine;
-    using AYellowpaper.SerializedCollections;
     
     /// <summary>
     /// Property bag for ResourceSourcesSaveData. Each nested property reads and writes one field
