@@ -21,6 +21,7 @@ using Unity.Collections.LowLevel.Unsafe;
 using Components.EventComponents;
 using static Utility.EnumsStorage;
 using Components.RawComponents.UIComponents;
+using Door407.Integrations.Runtime;
 
 namespace Systems
 {

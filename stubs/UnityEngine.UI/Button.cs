@@ -1,0 +1,43 @@
+// Stand-in for uGUI's Button (UnityEngine.UI): a left click on an active, interactable button invokes onClick.
+using System;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Button : Selectable, IPointerClickHandler
+    {
+        [Serializable]
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+
+        public ButtonClickedEvent onClick
+        {
+            get => m_OnClick;
+            set => m_OnClick = value;
+        }
+
+        private void Press()
+        {
+            if (!IsActive() || !IsInteractable())
+            {
+                return;
+            }
+
+            m_OnClick.Invoke();
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left)
+            {
+                return;
+            }
+
+            Press();
+        }
+    }
+}
