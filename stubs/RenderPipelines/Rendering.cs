@@ -1,6 +1,8 @@
-// Stand-in for the engine's rendering types in UnityEngine.Rendering: mesh layout descriptions, shadow modes, global keywords and GPU readback; nothing reaches a GPU.
+// Stand-in for the engine's rendering types in UnityEngine.Rendering: mesh layout descriptions, shadow modes, global keywords and GPU readback; nothing runs on a GPU.
 using System;
+using System.Collections.Generic;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 
 namespace UnityEngine.Rendering
 {
@@ -83,27 +85,60 @@ namespace UnityEngine.Rendering
         }
     }
 
-    /// <summary>A request to copy a GPU buffer back to memory; there is no GPU, so it ends at once with an error.</summary>
+    /// <summary>
+    /// A request to copy a GPU buffer back to memory. No shader runs on a GPU in the stand-in, so a buffer
+    /// reads back as zeros, and every request (an unused one too) is done.
+    /// </summary>
     public struct AsyncGPUReadbackRequest
     {
-        public bool done { get; internal set; }
+        private readonly int _byteCount;
 
-        public bool hasError { get; internal set; }
+        internal AsyncGPUReadbackRequest(int byteCount)
+        {
+            _byteCount = byteCount;
+        }
 
+        public bool done => true;
+
+        public bool hasError => false;
+
+        /// <summary>The buffer's bytes as T; valid until the request's callback returns.</summary>
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
-            return default;
+            return AsyncGPUReadback.HandOut<T>(_byteCount);
         }
     }
 
     public static class AsyncGPUReadback
     {
-        /// <summary>Ends the request at once, with an error, and passes it to <paramref name="callback"/>.</summary>
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null)
+        private static readonly List<IDisposable> _handedOut = new List<IDisposable>();
+
+        /// <summary>Reads the buffer at once and passes the finished request to <paramref name="callback"/>.</summary>
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback)
         {
-            var request = new AsyncGPUReadbackRequest { done = true, hasError = true };
-            callback?.Invoke(request);
+            var request = new AsyncGPUReadbackRequest(src.count * src.stride);
+            try
+            {
+                callback?.Invoke(request);
+            }
+            finally
+            {
+                foreach (var data in _handedOut)
+                {
+                    data.Dispose();
+                }
+
+                _handedOut.Clear();
+            }
+
             return request;
+        }
+
+        internal static NativeArray<T> HandOut<T>(int byteCount) where T : struct
+        {
+            var data = new NativeArray<T>(byteCount / UnsafeUtility.SizeOf<T>(), Allocator.Persistent);
+            _handedOut.Add(data);
+            return data;
         }
 
         /// <summary>Every request ends when it is made, so none is left to wait for.</summary>
