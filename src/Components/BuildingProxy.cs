@@ -8,7 +8,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using static Utility.AssertionUtilities;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using static Utility.UtilityMethods;
 
 namespace Components

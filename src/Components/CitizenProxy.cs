@@ -3,7 +3,7 @@ using Attributes;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Components
 {

@@ -4,7 +4,7 @@ using Components.RawComponents;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Components
 {

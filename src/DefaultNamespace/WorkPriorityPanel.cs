@@ -37,17 +37,17 @@ namespace DefaultNamespace
             {CitizenType.Forester, "citizen_type_forester" },
             {CitizenType.Builder, "citizen_type_builder" },
             {CitizenType.Gravedigger, "citizen_type_gravedigger" },
-            {CitizenType.WoodCutter, "citizen_type_woodcutter" },
-            {CitizenType.SteelMaker, "citizen_type_steelmaker" },
+            {CitizenType.Woodcutter, "citizen_type_woodcutter" },
+            {CitizenType.Steelmaker, "citizen_type_steelmaker" },
             {CitizenType.SoulBlacksmith, "citizen_type_soulblacksmith" },
             {CitizenType.Farmer, "citizen_type_farmer" },
             {CitizenType.Fisher, "citizen_type_fisher" },
-            {CitizenType.Innkeeper, "citizen_type_innkeeper" },
+            {CitizenType.InnKeeper, "citizen_type_innkeeper" },
             {CitizenType.WorkShopWorker, "citizen_type_workshopworker" },
             {CitizenType.StoneCutter, "citizen_type_stonecutter" },
             {CitizenType.Doctor, "citizen_type_doctor" },
             {CitizenType.Researcher, "citizen_type_researcher" },
-            {CitizenType.Berrypicker, "citizen_type_berrypicker" },
+            {CitizenType.BerryPicker, "citizen_type_berrypicker" },
         };
         
         [SerializeField] private TMP_Text _unemployedCount;

@@ -22,7 +22,7 @@ using Keyframe = UnityEngine.Keyframe;
 using ScriptableObjectDefinitions.Structs;
 using Systems.Other;
 using static FMODUnity.RuntimeManager;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

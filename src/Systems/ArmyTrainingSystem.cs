@@ -31,7 +31,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using Utility.NativeContainers;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems
 {

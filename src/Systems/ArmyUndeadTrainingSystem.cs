@@ -21,7 +21,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using UpdateInGroupAttribute = Unity.Entities.UpdateInGroupAttribute;
 using Rotation = Unity.Transforms.Rotation;
 using Random = Unity.Mathematics.Random;

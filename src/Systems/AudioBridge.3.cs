@@ -8,7 +8,7 @@ using Core.Sound;
 using Components.RawComponents;
 using Newtonsoft.Json.Linq;
 using Components.Extensions;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -391,7 +391,7 @@ namespace Systems
             /// </summary>
             private void ProcessIndicators(Entity target, int chunkIndex, bool isEnemy, bool ignoreCorpseIndicator, bool isDelayedDestroy, CommandBufferParallelCommands commandBufferParallelCommands) {
                 if (!isEnemy && !ignoreCorpseIndicator && !isDelayedDestroy) {
-                    IndicatorsUtility.AddUiIndicator(commandBufferParallelCommands, UIIndicatorType.Corpse, target);
+                    IndicatorsUtility.AddUiIndicator(commandBufferParallelCommands, UIIndicatorType.Corpses, target);
                 }
                 if (indicatorRefDataRO.HasComponent(target)) {
                     changeBuffer.RemoveComponent<IndicatorReference>(chunkIndex, target);

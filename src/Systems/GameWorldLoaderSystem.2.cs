@@ -133,7 +133,7 @@ namespace Systems
 
             // Writes the current settings onto the singleton entity before the singleton
             // initialisation and the spawning that follow.
-            EntityManager.SetComponentData(GetSingletonEntity<SingletonTag>(), _currentSettings);
+            EntityManager.SetComponentData(GetSingletonEntity<CurrentSettingsSingleton>(), _currentSettings);
 
             // Runs the transform group by hand, so LocalToWorld reflects the Translation and
             // Rotation just set. The singleton setup after this depends on those calculated

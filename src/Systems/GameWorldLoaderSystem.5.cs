@@ -13,7 +13,7 @@ using Utility.EntityCommands;
 using Utility.NativeContainers;
 using Utility.Uniform;
 using UI.HelpersStorage;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems
 {
@@ -118,7 +118,7 @@ namespace Systems
                 if (buildingSaveData.isPaused)
                 {
                     IndicatorsUtility.AddIndicator(cmdCommands, IndicatorType.Paused, buildingEntity);
-                    IndicatorsUtility.AddUiIndicator(cmdCommands, UIIndicatorType.Pause, buildingEntity);
+                    IndicatorsUtility.AddUiIndicator(cmdCommands, UIIndicatorType.Paused, buildingEntity);
                 }
                 
                 if(buildingSaveData.woodRestriction) 
@@ -174,7 +174,7 @@ namespace Systems
                     if (buildingSaveData.selfProducePaused)
                     {
                         IndicatorsUtility.AddIndicator(cmdCommands, IndicatorType.Paused, buildingEntity);
-                        IndicatorsUtility.AddUiIndicator(cmdCommands, UIIndicatorType.Pause, buildingEntity);
+                        IndicatorsUtility.AddUiIndicator(cmdCommands, UIIndicatorType.Paused, buildingEntity);
                     }
                     buffer.SetComponent(buildingEntity, new SelfProducer
                     {

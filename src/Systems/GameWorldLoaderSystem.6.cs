@@ -266,7 +266,7 @@ namespace Systems
                 // indicator through the shared command helper.
                 if (unitData.hungryTime >= 0)
                 {
-                    IndicatorsUtility.AddUiIndicator(addUiIndicator, UIIndicatorType.Hunger, unit);
+                    IndicatorsUtility.AddUiIndicator(addUiIndicator, UIIndicatorType.Hungry, unit);
                     EntityManager.AddComponentData(unit, new Hungry()
                     {
                         hungryEndTime = unitData.hungryTime
@@ -668,7 +668,7 @@ namespace Systems
 
                 if (HasComponent<CursedGroundSpreader>(unit))
                 {
-                    IndicatorsUtility.AddUiIndicator(addUiIndicator, UIIndicatorType.CursedGround, unit);
+                    IndicatorsUtility.AddUiIndicator(addUiIndicator, UIIndicatorType.UndeadSpreader, unit);
                 }
 
                 // Viewer markers are rebuilt only when the live-stream integration is ready.

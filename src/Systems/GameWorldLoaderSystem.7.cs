@@ -18,7 +18,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using static Systems.StatisticsSystems.LivingResourceStatisticsSystems;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using static UI.HelpersStorage;
 
 namespace Systems
@@ -447,7 +447,7 @@ namespace Systems
 				{
 					if (data.inTraining == false && data.isGhostCitizen == false)
 					{
-						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.HungryCitizen, citizenEntity);
+						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Hungry, citizenEntity);
 					}
 						
 					EntityManager.AddComponentData(citizenEntity, new Hungry {hungryEndTime = data.hungryTime});
@@ -467,7 +467,7 @@ namespace Systems
 					if (data.inTraining == false && data.isGhostCitizen == false)
 					{
 						IndicatorsUtility.AddIndicator(commands, IndicatorType.Homeless, citizenEntity);
-						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.HomelessCitizen, citizenEntity);
+						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Homeless, citizenEntity);
 					}
 
 					EntityManager.AddComponentData(citizenEntity, new Homeless {timeLeft = data.homelessTime});
@@ -662,7 +662,7 @@ namespace Systems
 					}
 				}
 				
-				IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.DeadBody, corpse);
+				IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Corpses, corpse);
 				
 				EntityManager.AddComponent<Components.RawComponents.DeadProcessed>(corpse);
 				EntityManager.AddComponentData(corpse, new Dead(data.deadTime, false));

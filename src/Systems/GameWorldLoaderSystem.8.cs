@@ -329,9 +329,9 @@ namespace Systems
                         // The spawn that was due at or before the saved time always counts once,
                         // whatever the repeat mode.
                         waveData.waveDynamicData.spawnsCount += 1;
-                        if (waveData.repeatMode != RepeatType.Stop && !waveData.FiniteRepeatDone())
+                        if (waveData.repeatMode != RepeatType.None && !waveData.FiniteRepeatDone())
                             waveData.waveDynamicData.nextSpawnTime += waveData.repeatInterval;
-                        if (waveData.repeatMode != RepeatType.Stop)
+                        if (waveData.repeatMode != RepeatType.None)
                         {
                             // A finite wave cannot catch up more repeats than its repeatCount;
                             // other repeating modes are bounded only by int.MaxValue.
@@ -340,7 +340,7 @@ namespace Systems
                                 waveData.repeatMode == RepeatType.Finite ? waveData.repeatCount : int.MaxValue);
                             waveData.waveDynamicData.spawnsCount += dif;
                             waveData.waveDynamicData.nextSpawnTime += waveData.repeatInterval * dif;
-                            if (waveData.increaseHealthMode != RepeatType.Stop)
+                            if (waveData.increaseHealthMode != RepeatType.None)
                             {
                                 // Health steps start counting at increaseHealthWaveStart and grow
                                 // by one every increaseHealthInterval spawns, with a base of 1.
@@ -353,7 +353,7 @@ namespace Systems
                                 waveData.waveDynamicData.healthIncrease = healthIncreaseDif;
                             }
 
-                            if (waveData.increaseCountMode != RepeatType.Stop)
+                            if (waveData.increaseCountMode != RepeatType.None)
                             {
                                 // For a finite count increase, the spawn difference is capped at
                                 // increaseCountWaveEnd so the count stops growing after that wave.

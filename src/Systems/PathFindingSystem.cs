@@ -14,7 +14,7 @@ using Unity.Jobs;
 using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using static Utility.AdditionalConstants;
 using Unity.Mathematics;
 using Unity.Transforms;

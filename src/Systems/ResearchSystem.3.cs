@@ -307,7 +307,7 @@ namespace Systems
                 {
                     // The Count() guard keeps the indexer from being called on an empty
                     // collection.
-                    producerPerformance = GameState.WorkersCountByTypes.Count() > 0 ? GameState.WorkersCountByTypes[LocalUnitType.Doctor] : 0;
+                    producerPerformance = GameState.WorkersCountByTypes.Count() > 0 ? GameState.WorkersCountByTypes[(byte)CitizenType.Doctor] : 0;
                 }
                 
                 return new UpdateResearchSpeedJob

@@ -26,7 +26,7 @@ using Rennolor.Integrations.Runtime;
 using Components.EventComponents;
 using Systems.SubSystems;
 using Pathfinding;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components.RawComponents.UIComponents;
 using static Systems.SubSystems.TriggersSystem.EventTrigger.ConditionData;
 using static Systems.SubSystems.TriggersSystem.EventTrigger.ConditionData.ConditionDataIntList;
@@ -1223,7 +1223,7 @@ namespace Systems
         {
             var containerConstructionQueueBufferSaves = new NativeList<int>(Allocator.TempJob);
 
-            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<BuildingQueueSingletone>());
+            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<ConstructionQueueBuffer>());
 
             for (int i = 0; i < constructionQueueBuffer.Length; i++)
             {

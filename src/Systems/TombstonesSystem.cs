@@ -166,7 +166,7 @@ namespace Systems
                     if (storage.stored == baseStorage.value.Value.corpseCapacity)
                     {
                         changeBufferParallelCommands.AddComponent(e,new IsFullStorage());
-                        Systems.IndicatorsSystems.IndicatorsUtility.AddUiIndicator(changeBufferParallelCommands, UI.HelpersStorage.UIIndicatorType.Capacity, e);
+                        Systems.IndicatorsSystems.IndicatorsUtility.AddUiIndicator(changeBufferParallelCommands, UI.HelpersStorage.UIIndicatorType.CemeteryFull, e);
                     }
                 }
             }

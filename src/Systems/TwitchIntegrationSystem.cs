@@ -1242,7 +1242,7 @@ namespace Systems
                                 timeLeft = _elapsedTime + random.NextFloat(_homelessRange.x, _homelessRange.y),
                             });
                             IndicatorsUtility.AddIndicator(indicatorCommands, EnumsStorage.IndicatorType.Homeless, ghostEntity);
-                            IndicatorsUtility.AddUiIndicator(indicatorCommands, UIIndicatorType.NoPlace, ghostEntity, 0);
+                            IndicatorsUtility.AddUiIndicator(indicatorCommands, UIIndicatorType.Homeless, ghostEntity, 0);
                         }
 
                         if (_hungryDataRO.HasComponent(ghostEntity))
@@ -1334,7 +1334,7 @@ namespace Systems
                         timeLeft = _elapsedTime + random.NextFloat(_homelessRange.x, _homelessRange.y),
                     });
                     IndicatorsUtility.AddIndicator(indicatorCommands, EnumsStorage.IndicatorType.Homeless, newCitizen);
-                    IndicatorsUtility.AddUiIndicator(indicatorCommands, UIIndicatorType.NoPlace, newCitizen, 0);
+                    IndicatorsUtility.AddUiIndicator(indicatorCommands, UIIndicatorType.Homeless, newCitizen, 0);
                 }
 
                 // UI indicators move from the old entity to the new one. The hungry timer is

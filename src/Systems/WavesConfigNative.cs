@@ -6,7 +6,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Utility;
 using Utility.NativeContainers;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems
 {
@@ -65,7 +65,7 @@ namespace Systems
                 {
                     // Repeating waves are ignored. The strict comparison means that on equal spawn
                     // times the first wave listed wins.
-                    if (wavesConfig.waves[waveIndex].repeatMode != WaveRepeatMode.None ||
+                    if (wavesConfig.waves[waveIndex].repeatMode != RepeatType.None ||
                         wavesConfig.waves[waveIndex].spawnTime <= currentMaxWaveTime)
                     {
                         continue;

@@ -468,7 +468,7 @@ namespace Systems
                     }
                     // Show and Hide indicators are sent only for config-type waves. Other wave
                     // types just report whether they were destroyed.
-                    if (wave.waveType != MapEnemiesWaveType.Config) continue;
+                    if (wave.waveType != WaveType.Major) continue;
                     
                     // While the wave is still spawning, the indicator is shown at the component's
                     // spawn center if any sub-wave has a next spawn time that is not yet past.

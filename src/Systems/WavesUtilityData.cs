@@ -6,7 +6,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -1,7 +1,7 @@
 using Attributes;
 using Unity.Mathematics;
 using UnityEngine;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {

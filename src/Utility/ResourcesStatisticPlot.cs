@@ -9,7 +9,7 @@ using Unity.Mathematics;
 using Unity.Mathematics.Extensions;
 using UnityEngine;
 using UnityEngine.UI;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {

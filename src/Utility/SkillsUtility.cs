@@ -7,7 +7,7 @@ using Settings.SkillsSetting;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using  static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Unity.Collections;
 using Unity.Entities;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components;
 using Systems;
 

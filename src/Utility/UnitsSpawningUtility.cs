@@ -20,7 +20,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility.EntityCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {
@@ -112,7 +112,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _currentSettings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead)
@@ -266,7 +266,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _missionFaction is MissionConfiguration.GameFaction.Undead)

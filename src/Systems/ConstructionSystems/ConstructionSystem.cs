@@ -302,7 +302,7 @@ namespace Systems.ConstructionSystems
             // The Classic preset never keeps the delayed discard. Under the Alternative preset the
             // mode ends after a build once Shift is released. For sections it ends only when no
             // section is in progress (SectionIndex <= 0).
-            if (PlayerInputManager.Instance.PresetType == InputPresetType.Classic)
+            if (PlayerInputManager.Instance.PresetType == InputPresetType.Default)
             {
                 _hasDelayDiscardBuild = false;
             }

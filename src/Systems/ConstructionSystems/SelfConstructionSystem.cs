@@ -12,7 +12,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Health = Components.Health;
 using HealthBase = Components.HealthBase;
 using PriceBase = Components.PriceBase;

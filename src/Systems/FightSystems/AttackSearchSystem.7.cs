@@ -15,7 +15,7 @@ using Components.Structs;
 using Components.Projectiles;
 using Components.Navigation;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

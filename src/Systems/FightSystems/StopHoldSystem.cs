@@ -23,7 +23,7 @@ using Components.Commands.UnitCommands;
 using PlayerData;
 using UI.Console;
 using Utility.TowerManagementUtilities.TowerPositionsUtility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
 
 namespace Systems.FightSystems

@@ -180,12 +180,12 @@ namespace Systems.GameStateSystems
 
             GameState.CommonState.globalAutoRepairOn = GetSingleton<GlobalRepairSingleton>().globalAutoRepairEnabled;
 
-            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Human)
+            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default)
             {
                 GameState.CommonState.populationValue = _citizenQuery.CalculateEntityCountWithoutFiltering();
             }
 
-            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Human)
+            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default)
             {
                 GameState.CommonState.unemployedValue = _unemployedCitizensQuery.CalculateEntityCountWithoutFiltering();
             }
@@ -226,7 +226,7 @@ namespace Systems.GameStateSystems
             GameState.WorkersCountByTypes.Clear();
             foreach (var citizenType in (CitizenType[]) Enum.GetValues(typeof(CitizenType)))
             {
-                if (citizenType == CitizenType.Undefined)
+                if (citizenType == CitizenType.Unemployed)
                 {
                     continue;
                 }
@@ -339,7 +339,7 @@ namespace Systems.GameStateSystems
                 // copy, and the copy-back further down must come after the last job.
                 _commonStateReference.Value = GameState.CommonState;
 
-                if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Human)
+                if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default)
                 {
                     UpdatePopulationJob.Run(this, _housesQuery, _commonStateReference);
                 }

@@ -64,7 +64,7 @@ namespace Systems.GameStateSystems
             GameState.SelectedBuildingsState = new SelectedBuildingsState
             {
                 spawnerState = new SpawnerState(),
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,
@@ -316,7 +316,7 @@ namespace Systems.GameStateSystems
         {
             GameState.SelectedUnitsState = new SelectedUnitsState
             {
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,

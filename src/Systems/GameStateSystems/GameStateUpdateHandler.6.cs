@@ -203,20 +203,20 @@ namespace Systems.GameStateSystems
             {
                 // The argument is 0 when any selected building is paused and 1 when none are. This
                 // decides whether the button resumes or pauses.
-                playerActionState.AddAvailable(PlayerActionType.PauseBuilding, selectedBuilding.inBuildPauseCount != 0 ? 0 : 1);
+                playerActionState.AddAvailable(PlayerActionType.TogglePauseBuild, selectedBuilding.inBuildPauseCount != 0 ? 0 : 1);
             }
 
             if (selectedBuilding.selectedSelfProducersWithPauseCount == buildingsCount)
             {
                 // Same 0/1 rule as pause: 0 when any selected producer is paused.
-                playerActionState.AddAvailable(PlayerActionType.ResourcesProductionPause, selectedBuilding.selectedPausedSelfProducersCount != 0 ? 0 : 1);
+                playerActionState.AddAvailable(PlayerActionType.TogglePauseSelfProducer, selectedBuilding.selectedPausedSelfProducersCount != 0 ? 0 : 1);
             }
 
             if (selectedBuilding.selectedBurialGroundsCount == buildingsCount)
             {
                 // The argument is 0 only when every selected burial ground already auto-converts,
                 // otherwise it is 1.
-                playerActionState.AddAvailable(PlayerActionType.BuildingAutoconvert, selectedBuilding.selectedBurialWithAutoConvert == selectedBuilding.selectedBurialGroundsCount ? 0 : 1);
+                playerActionState.AddAvailable(PlayerActionType.ToggleBurialAutoConvert, selectedBuilding.selectedBurialWithAutoConvert == selectedBuilding.selectedBurialGroundsCount ? 0 : 1);
             }
 
             if (selectedBuilding.unitTrainersCount == buildingsCount)
@@ -269,7 +269,7 @@ namespace Systems.GameStateSystems
             // Training choices come from the shop entries of the current trainer type. Each entry
             // can carry several restrictions at once, but NoTrainer and TrainerOverload are
             // exclusive.
-            if (selectedBuilding.currentTrainerType != TrainerType.None && !selectedBuilding.HasNotWorking)
+            if (selectedBuilding.currentTrainerType != UnitTrainerType.None && !selectedBuilding.HasNotWorking)
             {
                 foreach (var trainPair in GameState.GetShopStatesByType(selectedBuilding.currentTrainerType))
                 {
@@ -426,7 +426,7 @@ namespace Systems.GameStateSystems
                         playerActionState.AddAvailable(PlayerActionType.UnitAbility, (int)UnitAbilityType.LichSkeletonResurrection);
 
                         if(GameState.SelectionCommonState.SingleSelection || GameState.SelectionCommonState.MultipleSame)
-                            playerActionState.AddAvailable(PlayerActionType.SetLichAutoConvertState, GameState.SelectedUnitsState.selectedPlayerLichAutoConvert ? 0 : 1);
+                            playerActionState.AddAvailable(PlayerActionType.TogglePlayerResurrectAutoConvert, GameState.SelectedUnitsState.selectedPlayerLichAutoConvert ? 0 : 1);
                     }
                     if (UtilityMethods.IsAllBitSet(GameState.SelectedSkillStateMerged.skillsMask, UnitSkillType.Berserk))
                     {
@@ -520,22 +520,22 @@ namespace Systems.GameStateSystems
 
                 if (sandboxOverride != null && sandboxOverride.Value.cheats.freeSpells && !GameState.CommonState.deathRayInCast)
                 {
-                    playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.SoulSpark);
+                    playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Summon);
                     playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Heal);
                     playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.DeathRay);
                     playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Meteorite);
-                    playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Undead);
+                    playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.UndeadResurrection);
                     return;
                 }
             }
 
             if (GameState.CommonState.obeliskLevel >= GameState.CurrentSummonSpellData.summonObeliskLevel && !GameState.CommonState.deathRayInCast)
             {
-                playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.SoulSpark);
+                playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Summon);
 
                 if (GameState.ResourceState.soulsValue < GameState.CurrentSummonSpellData.summonCost)
                 {
-                    playerActionState.AddRestriction(PlayerActionType.ChangeSpellType, (int)SpellType.SoulSpark, ActionRestrictionType.ResourceRestricted);
+                    playerActionState.AddRestriction(PlayerActionType.ChangeSpellType, (int)SpellType.Summon, ActionRestrictionType.ResourceRestricted);
                 }
             }
 
@@ -551,11 +551,11 @@ namespace Systems.GameStateSystems
 
             if (GameState.CommonState.obeliskLevel >= GameState.Settings.globalSettings.data.undeadResurrectionSpellData.obeliskLevel  && !GameState.CommonState.deathRayInCast)
             {
-                playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.Undead);
+                playerActionState.AddAvailable(PlayerActionType.ChangeSpellType, (int)SpellType.UndeadResurrection);
 
                 if (GameState.ResourceState.soulsValue < GameState.Settings.globalSettings.data.undeadResurrectionSpellData.cost)
                 {
-                    playerActionState.AddRestriction(PlayerActionType.ChangeSpellType, (int)SpellType.Undead, ActionRestrictionType.ResourceRestricted);
+                    playerActionState.AddRestriction(PlayerActionType.ChangeSpellType, (int)SpellType.UndeadResurrection, ActionRestrictionType.ResourceRestricted);
                 }
             }
 

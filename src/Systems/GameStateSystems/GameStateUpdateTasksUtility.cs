@@ -48,16 +48,16 @@ namespace Systems.GameStateSystems
             _storageMap.Add((int)GameStateUpdateTaskType.Overlay, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateUpdateOverlay>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
 
             _storageMap.Add((int)GameStateUpdateTaskType.LinkFlag, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateUpdateLinkFlag>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.RayUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateRayUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.GrassUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateGrassUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.Ray, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateRayUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.Grass, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateGrassUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
             _storageMap.Add((int)GameStateUpdateTaskType.Indicators, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateIndicatorsUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.ResearchProgressUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateResearchProgressUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.HotkeySettingsUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateHotkeySettingsUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.PlayerInputStateUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStatePlayerInputStateUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.ResearchesProgress, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateResearchProgressUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.HotkeySettings, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateHotkeySettingsUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.PlayerInputState, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStatePlayerInputStateUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
             _storageMap.Add((int)GameStateUpdateTaskType.DailyStatisticUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateDailyStatisticUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.ArmyLimitUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateArmyLimitUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.ArmyLimiterUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateArmyLimitUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
             _storageMap.Add((int)GameStateUpdateTaskType.TowerPlacementUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateTowerPlacementUpdate>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
-            _storageMap.Add((int)GameStateUpdateTaskType.FormationOrderUpdate, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateFormationOrder>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
+            _storageMap.Add((int)GameStateUpdateTaskType.FormationOrder, entityManager.CreateArchetype(ComponentType.ReadWrite<GameStateFormationOrder>(), ComponentType.ReadWrite<GameStateUpdateTask>()));
         }
 
         /// <summary>

@@ -314,7 +314,7 @@ namespace Systems.GameStateSystems
 
         public static GridButtonData GetBuildingAddWorkerButton()
         {
-            var action = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit, (int)WorkerDistributionLimitType.Increment);
+            var action = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit, (int)BuildingWorkerActionType.AddWorker);
 
             return new GridButtonData
             {
@@ -336,7 +336,7 @@ namespace Systems.GameStateSystems
 
         public static GridButtonData GetBuildingRemoveWorkerButton()
         {
-            var action = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit, (int)WorkerDistributionLimitType.Decrement);
+            var action = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit, (int)BuildingWorkerActionType.RemoveWorker);
 
             return new GridButtonData
             {
@@ -367,7 +367,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.pauseWork,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit,
-                    (int)WorkerDistributionLimitType.RemoveZero),
+                    (int)BuildingWorkerActionType.CleanWorkers),
                 Index = _uiSettings.pauseWorkIndex
             };
         }
@@ -383,7 +383,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.returnToWork,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.WorkerDistributionLimit,
-                    (int)WorkerDistributionLimitType.IncrementToMax),
+                    (int)BuildingWorkerActionType.FillWorkers),
                 Index = _uiSettings.pauseWorkIndex
             };
         }
@@ -399,7 +399,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.rangePlusIcon,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.WorkersRadiusChange,
-                    (int)WorkersRadiusChangeType.Increment),
+                    (int)BuildingWorkerRadiusActionType.Increase),
                 Index = _uiSettings.rangePlusIndex,
                 State = GameState.SelectedBuildingsState.state.Has(SelectedBuildingGameState.HasNotMaxWorkRadius)
                     ? GridButtonState.Active
@@ -419,7 +419,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.rangeMinusIcon,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.WorkersRadiusChange,
-                    (int)WorkersRadiusChangeType.Decrement),
+                    (int)BuildingWorkerRadiusActionType.Decrease),
                 Index = _uiSettings.rangeMinusIndex,
                 State = GameState.SelectedBuildingsState.state.Has(SelectedBuildingGameState.HasNotMinWorkRadius)
                     ? GridButtonState.Active
@@ -456,7 +456,7 @@ namespace Systems.GameStateSystems
                 Icon = _uiSettings.woodStorage,
                 PressedIcon = _uiSettings.noneWoodStorage,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.SetResourceRestriction,
-                    (int)ResourceStorageListType.Store_Allow_Wood),
+                    (int)ResourceType.Wood),
                 Index = _uiSettings.onlyWoodIndex,
                 State = GameState.SelectionCommonState.SelectionCount ==
                         GameState.SelectedBuildingsState.woodStorageRestrictedCount
@@ -477,7 +477,7 @@ namespace Systems.GameStateSystems
                 Icon = _uiSettings.stoneStorage,
                 PressedIcon = _uiSettings.noneStoneStorage,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.SetResourceRestriction,
-                    (int)ResourceStorageListType.Store_Allow_Stone),
+                    (int)ResourceType.Stone),
                 Index = _uiSettings.onlyStoneIndex,
                 State = GameState.SelectionCommonState.SelectionCount ==
                         GameState.SelectedBuildingsState.stoneStorageRestrictedCount
@@ -498,7 +498,7 @@ namespace Systems.GameStateSystems
                 Icon = _uiSettings.ironStorage,
                 PressedIcon = _uiSettings.noneIronStorage,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.SetResourceRestriction,
-                    (int)ResourceStorageListType.Store_Allow_Iron),
+                    (int)ResourceType.Iron),
                 Index = _uiSettings.onlyIronIndex,
                 State = GameState.SelectionCommonState.SelectionCount ==
                         GameState.SelectedBuildingsState.ironStorageRestrictedCount
@@ -1285,7 +1285,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.holdPositionIcon,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.UnitStateAction,
-                    (int)SelectedUnitCommands.UnitCommands_HOLD),
+                    (int)UnitStateCommandType.Hold),
                 Index = _uiSettings.holdPositionIndex,
                 State = GridButtonState.Active,
                 ShowSkillFrame = !GameState.SelectedUnitsState.state.Has(SelectedUnitGameState.HasNoInHold)
@@ -1449,7 +1449,7 @@ namespace Systems.GameStateSystems
 
                 Icon = GameState.SelectionCommonState.AllNearestFilter ? _uiSettings.attackNearestIcon :
                        GameState.SelectionCommonState.AllStrongestFilter ? _uiSettings.attackStrongestIcon : _uiSettings.undefinedAttackPriorityIcon,
-                OnClickAction = hasUnits ? GameState.SelectionCommonState.AllNearestFilter ? new PlayerActionCallback(PlayerActionType.UnitStateAction, 1) : new PlayerActionCallback(PlayerActionType.UnitStateAction,(int)SelectedUnitCommands.UnitCommands_FILTER_NEAREST) : _emptyClick,
+                OnClickAction = hasUnits ? GameState.SelectionCommonState.AllNearestFilter ? new PlayerActionCallback(PlayerActionType.UnitStateAction, 1) : new PlayerActionCallback(PlayerActionType.UnitStateAction,(int)UnitStateCommandType.Defend) : _emptyClick,
                 Index = _uiSettings.defendStateIndex,
                 State = hasUnits ? GridButtonState.Active : GridButtonState.Inactive
             };
@@ -1466,7 +1466,7 @@ namespace Systems.GameStateSystems
 
                 Icon = _uiSettings.stopIcon,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.UnitStateAction,
-                    (int)SelectedUnitCommands.UnitCommands_STOP),
+                    (int)UnitStateCommandType.Stop),
                 Index = _uiSettings.stopIndex,
                 State = GameState.SelectionCommonState.unitsSelectedCount == 0 &&
                         !GameState.SelectedBuildingsState.state.Has(SelectedBuildingGameState.HasUnitOnTower)

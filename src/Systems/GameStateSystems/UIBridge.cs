@@ -782,7 +782,7 @@ namespace Systems.GameStateSystems
             Entities.WithName("process_under_attack_events").WithoutBurst().WithStructuralChanges().ForEach((Entity e, in UnderAttackEventMessage eventMessage) =>
             {
                 UIViewManager.AddAlertIndicator(eventMessage.WorldPos);
-                IndicatorsUtility.AddUiIndicator(new EntityManagerCommands(EntityManager), UIIndicatorType.UnderAttackMessage,
+                IndicatorsUtility.AddUiIndicator(new EntityManagerCommands(EntityManager), UIIndicatorType.UnderAttack,
                     eventMessage.WorldPos, GameState.Settings.globalSettings.data.underAttackUiIndicatorLifetime);
                 NotificationAudioEventType soundName;
 

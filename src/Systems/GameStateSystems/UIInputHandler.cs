@@ -106,7 +106,7 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.BreadCrumbAction,
                 (int)PlayerActionType.ResultScreenAction,
                 (int)PlayerActionType.EmoticonPreviewAction,
-                (int)PlayerActionType.UpgradeAction
+                (int)PlayerActionType.UpgradeBuilding
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
@@ -1617,7 +1617,7 @@ namespace Systems.GameStateSystems
                 {
                     if (_hasUnitQueueCommand.Value) 
                     {
-                        _systemCommands.Add((int)SystemCommandType.UnitActionValueSwitch, 0);
+                        _systemCommands.Add((int)SystemCommandType.UnitSwitchAction, 0);
                     }
                     _hasUnitQueueCommand.Value = false;
                 }
@@ -1629,7 +1629,7 @@ namespace Systems.GameStateSystems
                     _towerOutIndex >= 0 &&
                     !HasAction(PlayerActionType.CurrentCancel))
                 {
-                    _systemCommands.Add((int)SystemCommandType.StopCommonTowerUI, -1);
+                    _systemCommands.Add((int)SystemCommandType.TowerActionSwitch, -1);
                 }
                 
                 // When the ground under the cursor changes without a move action, a move command
@@ -1663,7 +1663,7 @@ namespace Systems.GameStateSystems
                     if (_magicCancelActions.Contains((int)actionId.ActionType)
                         && _hasSpell)
                     {
-                        _systemCommands.Add((int)SystemCommandType.DisableActiveSpell, -1);
+                        _systemCommands.Add((int)SystemCommandType.CancelSpell, -1);
                     }
 
                     // Camera actions are fully handled by ConvertCameraActions and must not also
@@ -1690,7 +1690,7 @@ namespace Systems.GameStateSystems
                             continue;
                         case PlayerActionType.ConstructionAxisRotate:
                             var value = _playerInputState.wheelDelta > 0 ? DirectionActionType.Positive : DirectionActionType.Negative;
-                            _systemCommands.Add((int)SystemCommandType.ActionAxisChange, (int)value);
+                            _systemCommands.Add((int)SystemCommandType.ConstructionRotate, (int)value);
                             continue;
                         case PlayerActionType.ScreenSelect:
                             // Only a click with parameter <= 0 over an object that has an ObjectId
@@ -1731,38 +1731,38 @@ namespace Systems.GameStateSystems
                                 _ray.state.Has(RayGameState.IsRayTower) &&
                                 !_ray.state.Has(RayGameState.IsRayEnemy))
                             {
-                                _systemCommands.Add((int)SystemCommandType.UnitsFastOutWithTowerChange, parameter);
+                                _systemCommands.Add((int)SystemCommandType.TowerToTower, parameter);
                             }
                             else
                             {
-                                _systemCommands.Add((int)SystemCommandType.UnitFastOutFormation, parameter);
+                                _systemCommands.Add((int)SystemCommandType.UnitTowerOut, parameter);
                             }
                             continue;
                         case PlayerActionType.UnitPointTowerOutDraw:
-                            _systemCommands.Add((int)SystemCommandType.UnitsTowerOutDrawCommand,
+                            _systemCommands.Add((int)SystemCommandType.UnitPointTowerOutDraw,
                                 _towerOutIndex > 40
                                     ? parameter
                                     : _towerOutIndex);
                             continue;
                         case PlayerActionType.UnitPointTowerOut:
-                            _systemCommands.Add((int)SystemCommandType.TowerOutPointCommand,
+                            _systemCommands.Add((int)SystemCommandType.UnitPointTowerOut,
                                 _towerOutIndex > 40
                                     ? parameter
                                     : _towerOutIndex);
-                            _systemCommands.Add((int)SystemCommandType.StopCommonTowerUI, -1);
+                            _systemCommands.Add((int)SystemCommandType.TowerActionSwitch, -1);
                             continue;
                         case PlayerActionType.UnitPointTowerFastOut:
                             if (_ray.state.Has(RayGameState.HasRay) &&
                                 _ray.state.Has(RayGameState.IsRayTower) &&
                                 !_ray.state.Has(RayGameState.IsRayEnemy))
                             {
-                                _systemCommands.Add((int)SystemCommandType.UnitsFastOutWithTowerChange, towerOutValue);
+                                _systemCommands.Add((int)SystemCommandType.TowerToTower, towerOutValue);
                             }
                             else
                             {
-                                _systemCommands.Add((int)SystemCommandType.TowerOutPointFastCommand, towerOutValue);
+                                _systemCommands.Add((int)SystemCommandType.UnitPointTowerFastOut, towerOutValue);
                             }
-                            _systemCommands.Add((int)SystemCommandType.StopCommonTowerUI, -1);
+                            _systemCommands.Add((int)SystemCommandType.TowerActionSwitch, -1);
                             continue;
                         case PlayerActionType.UnitFormationChange:
                             ConvertUnitFormationAction(false, parameter);
@@ -1793,17 +1793,17 @@ namespace Systems.GameStateSystems
                             _systemCommands.Add((int)SystemCommandType.ForceRebuildSelectionState, -1);
                             continue;
                         case PlayerActionType.CopyBuildingForConstruction:
-                            _systemCommands.Add((int)SystemCommandType.CopyBuildingToBuildHammer, _selectionCommonState.id);
+                            _systemCommands.Add((int)SystemCommandType.CopyBuildingForConstruction, _selectionCommonState.id);
                             continue;
                         case PlayerActionType.ApplyUnitTrainerFlagLeft:
                         case PlayerActionType.ApplyUnitTrainerFlagRight:
                             _systemCommands.Add((int) SystemCommandType.ApplyUnitTrainerFlag, 0);
-                            _systemCommands.Add((int) SystemCommandType.CancelSelectionHold, 0);
+                            _systemCommands.Add((int) SystemCommandType.CancelFlag, 0);
                             continue;
                         case PlayerActionType.ApplyWorkTargetLinkFlagLeft:
                         case PlayerActionType.ApplyWorkTargetLinkFlagRight:
                             _systemCommands.Add((int) SystemCommandType.ApplyWorkTargetLinkFlag, 0);
-                            _systemCommands.Add((int) SystemCommandType.CancelSelectionHold, 0);
+                            _systemCommands.Add((int) SystemCommandType.CancelFlag, 0);
                             continue;
                         case PlayerActionType.CurrentCancel:
                             ConvertCurrentCancel();
@@ -1813,45 +1813,45 @@ namespace Systems.GameStateSystems
                             // construction preview, any spell, the selection and the unit action
                             // mode. These commands are queued ahead of the brush change.
                             if (_commonState.hasLinkFlag || _commonState.hasUnitTrainerFlag)      
-                                _systemCommands.Add((int)SystemCommandType.CancelSelectionHold, 0);
+                                _systemCommands.Add((int)SystemCommandType.CancelFlag, 0);
                             if (_commonState.inConstruction)      
-                                _systemCommands.Add((int)SystemCommandType.CancelBuildingPreview, 0);
+                                _systemCommands.Add((int)SystemCommandType.ConstructionCancel, 0);
                             if (_commonState.HasActiveSpell)      
-                                _systemCommands.Add((int)SystemCommandType.DisableActiveSpell, 0);
+                                _systemCommands.Add((int)SystemCommandType.CancelSpell, 0);
                             _systemCommands.Add((int)SystemCommandType.DeselectAll, 0);
-                            _systemCommands.Add((int)SystemCommandType.UnitActionValueSwitch, 0);
-                            _systemCommands.Add((int)SystemCommandType.SetNewSandboxBrushState, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitSwitchAction, 0);
+                            _systemCommands.Add((int)SystemCommandType.SandboxSpawnBrushSwitchState, parameter);
                             continue;
                         case PlayerActionType.ChangeSpellType:
                             if (_commonState.hasLinkFlag || _commonState.hasUnitTrainerFlag)      
-                                _systemCommands.Add((int)SystemCommandType.CancelSelectionHold, 0);
+                                _systemCommands.Add((int)SystemCommandType.CancelFlag, 0);
                             if (_commonState.inConstruction)      
-                                _systemCommands.Add((int)SystemCommandType.CancelBuildingPreview, 0);
+                                _systemCommands.Add((int)SystemCommandType.ConstructionCancel, 0);
                             if (_isEnableSandboxSpawn)
-                                _systemCommands.Add((int)SystemCommandType.SetNewSandboxBrushState, -1);
-                            _systemCommands.Add((int)SystemCommandType.UnitActionValueSwitch, 0);
-                            _systemCommands.Add((int)SystemCommandType.SetNewTargetSpellType, parameter);
+                                _systemCommands.Add((int)SystemCommandType.SandboxSpawnBrushSwitchState, -1);
+                            _systemCommands.Add((int)SystemCommandType.UnitSwitchAction, 0);
+                            _systemCommands.Add((int)SystemCommandType.ChangeCastSpellType, parameter);
                             continue;
                         case PlayerActionType.ConstructionSelectBuilding:
                             if (_isEnableSandboxSpawn)
-                                _systemCommands.Add((int)SystemCommandType.SetNewSandboxBrushState, -1);
-                            _systemCommands.Add((int)SystemCommandType.TrySelectCategoryIndexByActionValue, parameter);
+                                _systemCommands.Add((int)SystemCommandType.SandboxSpawnBrushSwitchState, -1);
+                            _systemCommands.Add((int)SystemCommandType.ConstructionSelectBuilding, parameter);
                             continue;
                         case PlayerActionType.DismissUnit:
-                            _systemCommands.Add((int)SystemCommandType.ShowSelection, 0);
+                            _systemCommands.Add((int)SystemCommandType.StartDisband, 0);
                             // Dismissal needs the button held longer than disbandHoldTime. A start
                             // time of 0 means it is not held. Example: start 5.0 and hold time 1.5
                             // fire on the first frame after 6.5.
                             if (_uiState.dismissButtonHoldStartTime > 0 && _fixedTime - _uiState.dismissButtonHoldStartTime > _disbandHoldTime)
                             {
-                                _systemCommands.Add((int)SystemCommandType.DismissUnit, 0);
+                                _systemCommands.Add((int)SystemCommandType.UnitDisband, 0);
                             }
                             continue;
                         case PlayerActionType.DestroyBuilding:
                             // A single selected building is destroyed at once. Several need the
                             // same hold as dismissal.
                             if (_selectedBuildingsCount > 1)
-                                _systemCommands.Add((int)SystemCommandType.ShowSelection, 0);
+                                _systemCommands.Add((int)SystemCommandType.StartDisband, 0);
                             if ((_uiState.dismissButtonHoldStartTime > 0 && _fixedTime - _uiState.dismissButtonHoldStartTime > _disbandHoldTime)
                                 || _selectedBuildingsCount == 1)
                             {
@@ -1871,7 +1871,7 @@ namespace Systems.GameStateSystems
                                         _systemCommands.Add((int)SystemCommandType.PlayerGuardStateSwitch, 1);
                                         break;
                                     default:
-                                        _systemCommands.Add((int)SystemCommandType.ChangeUnitState, parameter);
+                                        _systemCommands.Add((int)SystemCommandType.UnitStateAction, parameter);
                                         break;
                                 }
                                 continue;
@@ -1891,7 +1891,7 @@ namespace Systems.GameStateSystems
             private void ConvertCameraActions()
             {
                 // At most one camera rebuild is queued per frame.
-                if (_systemCommands.ContainsKey((int) SystemCommandType.RebuildCameraState))
+                if (_systemCommands.ContainsKey((int) SystemCommandType.CameraUpdate))
                 {
                     return;
                 }
@@ -1978,7 +1978,7 @@ namespace Systems.GameStateSystems
                     return;
                 }
 
-                _systemCommands.Add((int)SystemCommandType.RebuildCameraState, 0);
+                _systemCommands.Add((int)SystemCommandType.CameraUpdate, 0);
             }
 
             private void ConvertMenuActions(SystemCommandType systemCommandType)
@@ -2009,11 +2009,11 @@ namespace Systems.GameStateSystems
 
                 if (_playerInputState.isCtrlPress)
                 {
-                    _systemCommands.Add((int) SystemCommandType.UnitFormationChangeAdditional, parameter);
+                    _systemCommands.Add((int) SystemCommandType.UnitFormationDensity, parameter);
                 }
                 else
                 {
-                    _systemCommands.Add((int) SystemCommandType.UnitFormation, parameter);
+                    _systemCommands.Add((int) SystemCommandType.UnitFormationFactor, parameter);
                 }
             }
 
@@ -2061,11 +2061,11 @@ namespace Systems.GameStateSystems
 
                 if (!canSwitch)
                 {
-                    _systemCommands.Add((int)SystemCommandType.UnitFastFormation, parameter);
+                    _systemCommands.Add((int)SystemCommandType.UnitMove, parameter);
                 }
                 else
                 {
-                    _systemCommands.Add((int)SystemCommandType.UnitFastSwitch, parameter);
+                    _systemCommands.Add((int)SystemCommandType.UnitToTower, parameter);
                     _hasUnitQueueCommand.Value = false;
                 }
             }
@@ -2114,29 +2114,29 @@ namespace Systems.GameStateSystems
                     case UnitActionType.Move:
                         if (actionType == PlayerActionType.UnitAction)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitFastFormation, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitMove, parameter);
                         }
                         else if (actionType == PlayerActionType.UnitFormationAction)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitsFormationMove, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationMove, parameter);
                         }
                         else if (actionType == PlayerActionType.UnitFormationActionDraw)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitFormationMove, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationMoveDraw, parameter);
                         }
                         break;
                     case UnitActionType.Patrol:
                         if (actionType == PlayerActionType.UnitAction)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitPatrolSwitch, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitPatrol, parameter);
                         }
                         else if (actionType == PlayerActionType.UnitFormationAction)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitsFormationPatrol, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationPatrol, parameter);
                         }
                         else if (actionType == PlayerActionType.UnitFormationActionDraw)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitFormationPatrol, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationPatrolDraw, parameter);
                         }
                         break;
                     case UnitActionType.Attack:
@@ -2150,32 +2150,32 @@ namespace Systems.GameStateSystems
                                  || (_selectedBuildingsCount > 0
                                  && _selectionCommonState.unitsSelectedCount == 0)))
                             {
-                                _systemCommands.Add((int)SystemCommandType.UnitFastAttackSwitch, parameter);
+                                _systemCommands.Add((int)SystemCommandType.UnitAttack, parameter);
                             }
                             else
                             {
-                                _systemCommands.Add((int)SystemCommandType.UnitFastAttackMove, parameter);
+                                _systemCommands.Add((int)SystemCommandType.UnitMoveAttack, parameter);
                             }
                         }
                         else if (actionType == PlayerActionType.UnitFormationAction)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitsFormationAttack, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationMoveAttack, parameter);
                         }
                         else if (actionType == PlayerActionType.UnitFormationActionDraw)
                         {
-                            _systemCommands.Add((int)SystemCommandType.UnitFormationAttack, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitFormationMoveAttackDraw, parameter);
                         }
                         break;
                     case UnitActionType.AttackPoint:
                         if(actionType == PlayerActionType.UnitAction)
-                            _systemCommands.Add((int)SystemCommandType.UnitFastAttackPoint, parameter);
+                            _systemCommands.Add((int)SystemCommandType.UnitAttackPoint, parameter);
                         break;
                 }
                 // A command without Shift (value 0) also leaves unit action mode. Draw actions
                 // keep the mode so the drag can continue.
                 if (parameter == 0 && actionType != PlayerActionType.UnitFormationActionDraw)
                 {
-                    _systemCommands.Add((int)SystemCommandType.UnitActionValueSwitch, 0);
+                    _systemCommands.Add((int)SystemCommandType.UnitSwitchAction, 0);
                 }
             }
             
@@ -2195,7 +2195,7 @@ namespace Systems.GameStateSystems
                     }
                 }
 
-                _systemCommands.Add((int) SystemCommandType.UnitFormationUpgradeZombies, parameter);
+                _systemCommands.Add((int) SystemCommandType.ZombiesToConvert, parameter);
             }
 
             private void ConvertUnitCastActions(PlayerActionType actionType)
@@ -2217,7 +2217,7 @@ namespace Systems.GameStateSystems
                 if (_unitCastAction == UnitCastActionType.Heal
                     && actionType == PlayerActionType.UnitCastAction)
                 {
-                    _systemCommands.Add((int) SystemCommandType.UnitCastSwitch, parameter);
+                    _systemCommands.Add((int) SystemCommandType.UnitCastHeal, parameter);
                 }
 
                 // A cast without Shift leaves cast mode.
@@ -2234,40 +2234,40 @@ namespace Systems.GameStateSystems
                 switch (abilityType)
                 {
                     case UnitAbilityType.HorseDose:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityHorseDose, -1);
+                        _systemCommands.Add((int)SystemCommandType.HorseDose, -1);
                         break;
                     case UnitAbilityType.ExplosiveArrows:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityExplosiveArrow, -1);
+                        _systemCommands.Add((int)SystemCommandType.ExplosiveArrowsSkill, -1);
                         break;
                     case UnitAbilityType.AutoHeal:
-                        _systemCommands.Add((int)SystemCommandType.ApplyUnitImpactBuffAdditional, (int) (UnitBuffType.AutoHealPlayer));
+                        _systemCommands.Add((int)SystemCommandType.UnitAutoCast, (int) (UnitBuffType.AutoHealPlayer));
                         break;
                     case UnitAbilityType.Berserk:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerBerserk, -1);
+                        _systemCommands.Add((int)SystemCommandType.UnitBerserk, -1);
                         break;
                     case UnitAbilityType.Rage:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerRage, -1);
+                        _systemCommands.Add((int)SystemCommandType.UnitRage, -1);
                         break;
                     case UnitAbilityType.MassHeal:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerMassHeal, -1);
+                        _systemCommands.Add((int)SystemCommandType.MassHeal, -1);
                         break;
                     case UnitAbilityType.BranderExplosion:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerBranderExplosion, -1);
+                        _systemCommands.Add((int)SystemCommandType.UnitBranderExplosion, -1);
                         break;
                     case UnitAbilityType.Speeds:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerSpeeds, -1);
+                        _systemCommands.Add((int)SystemCommandType.UnitSpeeds, -1);
                         break;
                     case UnitAbilityType.LastStand:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityTriggerLastStand, -1);
+                        _systemCommands.Add((int)SystemCommandType.UnitLastStand, -1);
                         break;
                     case UnitAbilityType.PlayerResurrection:
-                        _systemCommands.Add((int)SystemCommandType.UnitAbilityPlayerResurrection, -1);
+                        _systemCommands.Add((int)SystemCommandType.PlayerResurrection, -1);
                         break;
                     case UnitAbilityType.PlayerAutoResurrection:
-                        _systemCommands.Add((int)SystemCommandType.ApplyUnitImpactBuffAdditional, (int) (UnitBuffType.PlayerAutoResurrection));
+                        _systemCommands.Add((int)SystemCommandType.UnitAutoCast, (int) (UnitBuffType.PlayerAutoResurrection));
                         break;
                     case UnitAbilityType.PlayerSummon:
-                        _systemCommands.Add((int)SystemCommandType.AbilitySummonUnits, -1);
+                        _systemCommands.Add((int)SystemCommandType.PlayerSummon, -1);
                         break;
                 }
             }
@@ -2280,7 +2280,7 @@ namespace Systems.GameStateSystems
                 {
                     if (_uiState.cutsceneIsPlaying)
                     {
-                        _systemCommands.Add((int) SystemCommandType.SkipCutscene, 0);
+                        _systemCommands.Add((int) SystemCommandType.SkipCutScene, 0);
                     }
                     if (_uiState.mainMenuOpened)
                     {
@@ -2300,27 +2300,27 @@ namespace Systems.GameStateSystems
                     }
                     if (_uiState.marketWindowOpened)
                     {
-                        _systemCommands.Add((int)SystemCommandType.CancelMarket, 0);
+                        _systemCommands.Add((int)SystemCommandType.ToggleMarketPanel, 0);
                     }
                     if (_uiState.formationOrderPanelOpened)
                     {
-                        _systemCommands.Add((int)SystemCommandType.CancelFormationOrder, 0);
+                        _systemCommands.Add((int)SystemCommandType.ToggleFormationOrderPanel, 0);
                     }
                     if (_commonState.inConstruction)
                     {
-                        _systemCommands.Add((int)SystemCommandType.CancelBuildingSelection, 0);
+                        _systemCommands.Add((int)SystemCommandType.ConstructionCancel, 0);
                     }
                     if (_commonState.HasActiveSpell)
                     {
-                        _systemCommands.Add((int)SystemCommandType.DisableActiveSpell, 0);
+                        _systemCommands.Add((int)SystemCommandType.CancelSpell, 0);
                     }
                     if (_commonState.hasLinkFlag || _commonState.hasUnitTrainerFlag)
                     {
-                        _systemCommands.Add((int)SystemCommandType.CancelSelectionHold, 0);
+                        _systemCommands.Add((int)SystemCommandType.CancelFlag, 0);
                     }
                     if (_isEnableSandboxSpawn)
                     {
-                        _systemCommands.Add((int)SystemCommandType.SetNewSandboxBrushState, -1);
+                        _systemCommands.Add((int)SystemCommandType.SandboxSpawnBrushSwitchState, -1);
                     }
 
                     _systemCommands.Add((int)SystemCommandType.DeselectAll, 0);
@@ -2331,7 +2331,7 @@ namespace Systems.GameStateSystems
                 // per press. Reordering these checks changes which state a single press closes.
                 if (_uiState.cutsceneIsPlaying)
                 {
-                    _systemCommands.Add((int) SystemCommandType.SkipCutscene, 0);
+                    _systemCommands.Add((int) SystemCommandType.SkipCutScene, 0);
                     return;
                 }
                 if (_uiState.mainMenuOpened)
@@ -2362,7 +2362,7 @@ namespace Systems.GameStateSystems
                 }
                 if (_uiState.marketWindowOpened)
                 {
-                    _systemCommands.Add((int)SystemCommandType.CancelMarket, 0);
+                    _systemCommands.Add((int)SystemCommandType.ToggleMarketPanel, 0);
                     return;
                 }
                 if (_uiState.formationOrderPanelOpened)
@@ -2372,12 +2372,12 @@ namespace Systems.GameStateSystems
                 }
                 if (_commonState.inConstruction)
                 {
-                    _systemCommands.Add((int)SystemCommandType.CancelBuildingSelection, 0);
+                    _systemCommands.Add((int)SystemCommandType.ConstructionCancel, 0);
                     return;
                 } 
                 if (_isEnableSandboxSpawn)
                 {
-                    _systemCommands.Add((int)SystemCommandType.SetNewSandboxBrushState, -1);
+                    _systemCommands.Add((int)SystemCommandType.SandboxSpawnBrushSwitchState, -1);
                     return;
                 }
                 if (_isAlternativeInput && _uiState.currentBuildingCategoryIndex >= 0)
@@ -2387,23 +2387,23 @@ namespace Systems.GameStateSystems
                 }
                 if (_commonState.HasActiveSpell)
                 {
-                    _systemCommands.Add((int)SystemCommandType.DisableActiveSpell, 0);
+                    _systemCommands.Add((int)SystemCommandType.CancelSpell, 0);
                     return;
                 }
                 if (_commonState.hasLinkFlag || _commonState.hasUnitTrainerFlag)
                 {
-                    _systemCommands.Add((int)SystemCommandType.CancelSelectionHold, 0);
+                    _systemCommands.Add((int)SystemCommandType.CancelFlag, 0);
                     return;
                 }
 
                 if (_inWinLoseProcess && _winLosePanelOpened)
                 {
-                    _systemCommands.Add((int) SystemCommandType.WinLoseCurrentCancel, 0);
+                    _systemCommands.Add((int) SystemCommandType.SkipWinLose, 0);
                     return;
                 }
                 if (_unitAction != UnitActionType.None)
                 {
-                    _systemCommands.Add((int)SystemCommandType.UnitActionValueSwitch, 0);
+                    _systemCommands.Add((int)SystemCommandType.UnitSwitchAction, 0);
                     return;
                 }
                 if (_unitCastAction != UnitCastActionType.None)
@@ -2414,7 +2414,7 @@ namespace Systems.GameStateSystems
 
                 if (_towerOutIndex >= 0)
                 {
-                    _systemCommands.Add((int) SystemCommandType.StopCommonTowerUI, -1);
+                    _systemCommands.Add((int) SystemCommandType.TowerActionSwitch, -1);
                     return;
                 }
                 if (_hasSelection)

@@ -184,7 +184,7 @@ namespace Systems.MissionEventsSystems
             
             // The game is put into the pause speed through the input action queue, unless it is
             // paused already.
-            if (GameState.CommonState.timeSpeed != GameSpeed.Pause)
+            if (GameState.CommonState.timeSpeed != Utility.EnumsStorage.TimeSpeed.Pause)
             {
                 UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl, 3));
             }

@@ -152,7 +152,7 @@ namespace Systems.MissionEventsSystems
                 // nothing changes between the save and the branch choice.
                 GameState.CommonState.inputBlockedByInnerEventSystem = true;
                 UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl,
-                                                                                  (int)GameTimeControl.Pause));
+                                                                                  (int)TimeScaleTaskType.Pause));
 
                 Autosave(LocalizationStrings.GetUIString("autosave_prefix_mission_branch",
                                                          LocalizationStrings.GetMissionsString(GameState.Settings
@@ -243,7 +243,7 @@ namespace Systems.MissionEventsSystems
             {
                 GameState.CommonState.inputBlockedByInnerEventSystem = true;
                 UIInputHandler.PlayerActionContainer.Add(new(PlayerActionType.GameTimeControl,
-                                                             (int)GameTimeControl.Pause));
+                                                             (int)TimeScaleTaskType.Pause));
                 Autosave(LocalizationStrings.GetUIString("autosave_prefix_mission_branch",
                                                          LocalizationStrings.GetMissionsString(GameState.Settings
                                                                                                         .missionDifficultyConfiguration
@@ -376,7 +376,7 @@ namespace Systems.MissionEventsSystems
             var bossAlive = false;
             // Assumes one boss entity: HP values are overwritten per entity, while the alive,
             // damaged and in-battle flags are OR-ed across all of them.
-            Entities.WithAll<MissionEventObject>()
+            Entities.WithAll<InnerMissionEventObject>()
                     .ForEach((in HealthPool healthPool,
                               in LastHitSourceIndex lastHitSourceIndex,
                               in LocalToWorld localToWorld) =>
@@ -472,7 +472,7 @@ namespace Systems.MissionEventsSystems
                 // up first.
                 UIUpdater.CreateDelayedTaskForFrames(()
                                                          => UIInputHandler.PlayerActionContainer.Add(new(PlayerActionType.GameTimeControl,
-                                                                                  (int)GameTimeControl.Pause)));
+                                                                                  (int)TimeScaleTaskType.Pause)));
                 GameState.CommonState.inputBlockedByInnerEventSystem = true;
                 var cutScene = EventSettings.mission5ChangeMissionBranchCutsceneStart.startScene;
                 // Picks the cutscene by mission ID. Any other ID keeps the mission5 default set
@@ -830,12 +830,12 @@ namespace Systems.MissionEventsSystems
                 return;
             }
 
-            // The last alive MissionEventObject gives the position. This stays zero if none
+            // The last alive InnerMissionEventObject gives the position. This stays zero if none
             // exists.
             var TSomporyBossAlive = false;
             var TSomporyBossPosition = float3.zero;
 
-            Entities.WithAll<IsAlive, MissionEventObject>()
+            Entities.WithAll<IsAlive, InnerMissionEventObject>()
                     .ForEach((ref Translation translation) =>
                      {
                          TSomporyBossAlive = true;
@@ -895,7 +895,7 @@ namespace Systems.MissionEventsSystems
                         .Run();
             }
 
-            Entities.WithAll<IsAlive, MissionEventObject>()
+            Entities.WithAll<IsAlive, InnerMissionEventObject>()
                     .ForEach((ref Translation translation) =>
                      {
                          mission6aTemporyBossIsAlive = true;

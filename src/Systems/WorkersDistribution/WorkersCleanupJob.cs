@@ -512,7 +512,7 @@ namespace Systems.WorkersDistribution
             _commandBuffer.SetComponent(dropEntity, new Translation {Value = data.Position.ToF3()});
             _commandBuffer.SetComponent(dropEntity, new Rotation { Value = quaternion.Euler(0, math.radians(random.NextFloat(0, 360)), 0) });
             _commandBuffer.AddComponent(dropEntity, new Dead(_elapsedTime));
-            data.ChangeBufferCommands.AddUiIndicator(UI.HelpersStorage.UIIndicatorType.DropCorpse, dropEntity);
+            data.ChangeBufferCommands.AddUiIndicator(UI.HelpersStorage.UIIndicatorType.Corpses, dropEntity);
             _commandBuffer.AddComponent<DeadProcessed>(dropEntity);
         }
 

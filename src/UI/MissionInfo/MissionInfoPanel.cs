@@ -80,7 +80,7 @@ namespace UI.MissionInfo
             // On narrow screens a shrunk resource panel leaves room, so only the base extra offset
             // applies; an expanded one pushes this panel further down by topPanelToggleOffset.
             // Factions other than Old and Undead always take the expanded branch.
-            if ((currentMissionConfiguration.faction == GameFaction.Old && resourcePanel.IsShrinked) ||
+            if ((currentMissionConfiguration.faction == GameFaction.Default && resourcePanel.IsShrinked) ||
                 (currentMissionConfiguration.faction == GameFaction.Undead && undeadResourcePanel.IsShrinked))
             {
                 SetHeight(additionalOffset);
@@ -122,7 +122,7 @@ namespace UI.MissionInfo
             
             rectTransform.RebuildContent();
 
-            if (GameState.Settings.missionConfiguration.faction == GameFaction.Old)
+            if (GameState.Settings.missionConfiguration.faction == GameFaction.Default)
             {
                 // Only one resource panel is subscribed, matching the faction; calling this twice
                 // adds the listener twice.
@@ -251,7 +251,7 @@ namespace UI.MissionInfo
                 return;
             }
 
-            if ((GameState.Settings.missionConfiguration.faction == GameFaction.Old && resourcePanel.IsShrinked) ||
+            if ((GameState.Settings.missionConfiguration.faction == GameFaction.Default && resourcePanel.IsShrinked) ||
                 (GameState.Settings.missionConfiguration.faction == GameFaction.Undead && undeadResourcePanel.IsShrinked))
             {
                 rectTransform.DOAnchorPosY(additionalOffset, animationTopPanelToggleTime);

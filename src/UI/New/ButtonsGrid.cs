@@ -439,25 +439,25 @@ namespace UI.New
 
             // The argument asks for pause (1) when no selected building in construction is paused,
             // and for unpause (0) otherwise.
-            if (playerActionState.IsAvailable(PlayerActionType.PauseBuilding, selectedBuildingsState.inBuildPauseCount == 0 ? 1 : 0))
+            if (playerActionState.IsAvailable(PlayerActionType.TogglePauseBuild, selectedBuildingsState.inBuildPauseCount == 0 ? 1 : 0))
             {
                 PushButton(GridButtonCreator.GetPauseBuildButton());
             }
 
             // Same rule for self-producers: 1 when none of them is paused, 0 when at least one is.
-            if (playerActionState.IsAvailable(PlayerActionType.PauseSelfResourceProducer, selectedBuildingsState.selectedPausedSelfProducersCount == 0 ? 1 : 0))
+            if (playerActionState.IsAvailable(PlayerActionType.TogglePauseSelfProducer, selectedBuildingsState.selectedPausedSelfProducersCount == 0 ? 1 : 0))
             {
                 PushButton(GridButtonCreator.GetPauseSelfProducerButton());
             }
 
             // Passes 0 when every selected burial ground already auto-converts (all on), and 1
             // when at least one does not.
-            if (playerActionState.IsAvailable(PlayerActionType.SelectedBurialWithAutoResConvert, selectedBuildingsState.selectedBurialWithAutoConvert == selectedBuildingsState.selectedBurialGroundsCount ? 0 : 1))
+            if (playerActionState.IsAvailable(PlayerActionType.ToggleBurialAutoConvert, selectedBuildingsState.selectedBurialWithAutoConvert == selectedBuildingsState.selectedBurialGroundsCount ? 0 : 1))
             {
                 PushButton(GridButtonCreator.GetBurialGroundAutoConvertButton());
             }
 
-            if ((GameState.SelectionCommonState.MultipleSame||GameState.SelectionCommonState.SingleSelection)  && playerActionState.IsAvailable(PlayerActionType.PlayerResurrectAutoConvert, GameState.SelectedUnitsState.selectedPlayerLichAutoConvert ? 0 : 1))
+            if ((GameState.SelectionCommonState.MultipleSame||GameState.SelectionCommonState.SingleSelection)  && playerActionState.IsAvailable(PlayerActionType.TogglePlayerResurrectAutoConvert, GameState.SelectedUnitsState.selectedPlayerLichAutoConvert ? 0 : 1))
             {
                 PushButton(GridButtonCreator.GetPlayerResurrectAutoConvertButton());
             }

@@ -913,7 +913,7 @@ namespace UI.New
             _instance._indicatorsPanel.Hide();
 
             // Humans and undead use separate panel sets; a faction that is neither hides neither.
-            if (GameState.Settings.missionConfiguration.faction == FactionType.Human)
+            if (GameState.Settings.missionConfiguration.faction == ScriptableObjectDefinitions.MissionConfiguration.GameFaction.Default)
             {
                 _instance._statisticPanel.Hide();
                 _instance._resourcePanel.Hide();
@@ -1245,7 +1245,7 @@ namespace UI.New
         /// </summary>
         public static void ToggleStatisticPanel()
         {
-            if (GameState.Settings.missionConfiguration.faction == FactionType.Human)
+            if (GameState.Settings.missionConfiguration.faction == ScriptableObjectDefinitions.MissionConfiguration.GameFaction.Default)
             {
                 if (!GameState.UIState.statisticPanelOpened)
                 {

@@ -20,7 +20,7 @@ using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using Systems;
 using TMPro;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components;
 using Components.RawComponents;
 using System;

@@ -6,7 +6,7 @@ using TMPro;
 using UI.HelpersStorage;
 using Unity.Entities;
 using UnityEngine;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 
 namespace UI.Sandbox

@@ -78,7 +78,7 @@ namespace UI.Tutorial
             // up.
             ShowSandboxMessage();
             
-            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Humans)
+            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default)
             {
                 resourcePanel.ToggleEvent.AddListener(OnTopPanelToggle);
             }
@@ -228,7 +228,7 @@ namespace UI.Tutorial
             }
             
             // Only the resource panel of the current faction is checked.
-            if ((resourcePanel.IsShrinked && GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Humans) ||
+            if ((resourcePanel.IsShrinked && GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default) ||
                 (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead && undeadResourcePanel.IsShrinked))
             {
                 _rectTransform.DOAnchorPosY(additionalOffset, animationTopPanelToggleTime);
@@ -253,7 +253,7 @@ namespace UI.Tutorial
                 return additionalOffset;
             }
             
-            if ((GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Humans && resourcePanel.IsShrinked) || 
+            if ((GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Default && resourcePanel.IsShrinked) || 
                 (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead && undeadResourcePanel.IsShrinked))
             {
                 return additionalOffset;

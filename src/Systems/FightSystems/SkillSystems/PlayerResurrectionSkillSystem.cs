@@ -33,7 +33,7 @@ using Utility.EntityCommands;
 using Utility.NativeContainers;
 using static Components.Navigation;
 using static Systems.GameStateSystems.GameState;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -538,6 +538,14 @@ namespace Systems.GameStateSystems.InputHandle
         ToggleBurialAutoConvert,
         [CommandParameter(CommandParameterType.ActionParameter, typeof(TogglePlayerResurrectAutoConvertCommand))]
         [CommandActionLink(PlayerActionType.TogglePlayerResurrectAutoConvert)]
-        TogglePlayerResurrectAutoConvert
+        TogglePlayerResurrectAutoConvert,
+        /// <summary>
+        /// Raised by the input handler but carried by no command component, so the produce job
+        /// skips them.
+        /// </summary>
+        ForceRebuildSelectionState,
+        PlayerGuardStateSwitch,
+        RecordInputAnalytics,
+        SandboxCloseSubMenu
     }
 }

@@ -267,7 +267,14 @@ namespace Systems.InputSystems.PlayerActionGroups
         /// Last member. Add new actions after it and at the matching position in the action
         /// creation sequence.
         /// </summary>
-        TogglePlayerResurrectAutoConvert
+        TogglePlayerResurrectAutoConvert,
+        /// <summary>
+        /// UI-only actions: listed among the UI-related actions, with no command of their own.
+        /// </summary>
+        EncyclopediaClick,
+        BreadCrumbAction,
+        ResultScreenAction,
+        EmoticonPreviewAction
     }
 
     #endregion

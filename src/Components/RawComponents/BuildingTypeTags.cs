@@ -1,0 +1,14 @@
+using Unity.Entities;
+
+namespace Components.RawComponents
+{
+    // Building kind tags.
+
+    public struct TowerData : IComponentData
+    {
+    }
+
+    public struct Section : IComponentData
+    {
+    }
+}

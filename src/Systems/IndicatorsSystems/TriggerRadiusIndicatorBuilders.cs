@@ -1,0 +1,10 @@
+using Unity.Entities;
+
+namespace Systems.IndicatorsSystems
+{
+    // Request to rebuild the radius indicators.
+
+    public struct TriggerRadiusIndicatorBuilders : IComponentData
+    {
+    }
+}

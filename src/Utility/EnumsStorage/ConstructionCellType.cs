@@ -1,0 +1,42 @@
+using System;
+
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// Per-cell construction flags. ConstructionCellTypeConverter keeps only the low 8 bits, so the
+    /// construction jobs share eight bits, and the names the different jobs use for the same meaning
+    /// stand for the same bit.
+    /// </summary>
+    [Flags]
+    public enum ConstructionCellType : byte
+    {
+        Allowed = 1 << 0,
+        Allow = Allowed,
+        Buildable = Allowed,
+        IsEmpty = Allowed,
+        IsRubble = Allowed,
+        CanPlaceReserved = Allowed,
+        Walkable = Allowed,
+        Path = Allowed,
+        ConstructionAvailable = Allowed,
+        Blocked = 1 << 1,
+        Forbidden = Blocked,
+        Disallow = Blocked,
+        Disabled = Blocked,
+        IsObstacle = Blocked,
+        NonConstructibleArea = Blocked,
+        Building = 1 << 2,
+        IsBlockingBuilding = Building,
+        Wall = 1 << 3,
+        Section = Wall,
+        SectionMerge = Wall,
+        IsBarricade = Wall,
+        Target = 1 << 4,
+        Selected = Target,
+        Placement = Target,
+        SectionPreview = Target,
+        CanBeInstantiate = 1 << 5,
+        InFog = 1 << 6,
+        Construction = 1 << 7
+    }
+}

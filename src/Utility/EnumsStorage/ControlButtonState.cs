@@ -1,0 +1,10 @@
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// State of a control (modifier) button in drag input settings.
+    /// </summary>
+    public enum ControlButtonState
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// Input source groups.
+    /// </summary>
+    public enum InputGroupType
+    {
+        UI = 0
+    }
+}

@@ -1,0 +1,10 @@
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// Map size class used to sort missions.
+    /// </summary>
+    public enum MapSize
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// Mouse button in drag input settings.
+    /// </summary>
+    public enum MouseInputButtonType
+    {
+
+    }
+}

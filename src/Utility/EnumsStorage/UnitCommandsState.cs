@@ -1,0 +1,10 @@
+namespace Utility.EnumsStorage
+{
+    /// <summary>
+    /// Kind of a unit point command.
+    /// </summary>
+    public enum UnitCommandsState
+    {
+
+    }
+}
