@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using EnumsStorage = Utility.EnumsStorage;
 
 /// <summary>
 /// Скрипт управления кнопками последовательности

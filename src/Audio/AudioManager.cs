@@ -11,6 +11,7 @@ using UnityEngine;
 using Utility;
 using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Audio
 {

@@ -4,6 +4,7 @@ using Unity.Entities;
 using Unity.Rendering;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

@@ -3,6 +3,7 @@ using Attributes;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

@@ -1,66 +1,68 @@
+using Components.RawComponents;
 using Unity.Entities;
 
 namespace Components
 {
-    // Profession tags of citizens; the worker queries count citizens by these.
+    // Profession tags of citizens; the worker queries count citizens by these, and each profession
+    // is a type parameter of the worker queries and WorkersDistributionJob.
 
     public struct Unemployed : IComponentData
     {
     }
 
-    public struct Builder : IComponentData
+    public struct Builder : IComponentData, IWorkerType
     {
     }
 
-    public struct Woodcutter : IComponentData
+    public struct Woodcutter : IComponentData, IWorkerType
     {
     }
 
-    public struct BerryPicker : IComponentData
+    public struct BerryPicker : IComponentData, IWorkerType
     {
     }
 
-    public struct Forester : IComponentData
+    public struct Forester : IComponentData, IWorkerType
     {
     }
 
-    public struct Doctor : IComponentData
+    public struct Doctor : IComponentData, IWorkerType
     {
     }
 
-    public struct Farmer : IComponentData
+    public struct Farmer : IComponentData, IWorkerType
     {
     }
 
-    public struct Fisher : IComponentData
+    public struct Fisher : IComponentData, IWorkerType
     {
     }
 
-    public struct Gravedigger : IComponentData
+    public struct Gravedigger : IComponentData, IWorkerType
     {
     }
 
-    public struct SoulBlacksmith : IComponentData
+    public struct SoulBlacksmith : IComponentData, IWorkerType
     {
     }
 
-    public struct Steelmaker : IComponentData
+    public struct Steelmaker : IComponentData, IWorkerType
     {
     }
 
-    public struct StoneCutter : IComponentData
+    public struct StoneCutter : IComponentData, IWorkerType
     {
     }
 
-    public struct InnKeeper : IComponentData
+    public struct InnKeeper : IComponentData, IWorkerType
     {
     }
 
-    public struct Researcher : IComponentData
+    public struct Researcher : IComponentData, IWorkerType
     {
     }
 
-    public struct WorkShopWorker : IComponentData
+    public struct WorkShopWorker : IComponentData, IWorkerType
     {
     }
 }

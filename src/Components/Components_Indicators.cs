@@ -1,6 +1,7 @@
 using Unity.Entities;
 using Unity.Mathematics;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

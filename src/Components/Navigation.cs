@@ -9,6 +9,7 @@ using Systems;
 using UnityEngine;
 using Utility;
 using Debug = UnityEngine.Debug;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

@@ -6,6 +6,7 @@ using Attributes;
 using Components.RawComponents;
 using Utility;
 using Orientation = Components.RawComponents.Orientation;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

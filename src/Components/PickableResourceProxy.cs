@@ -7,6 +7,7 @@ using UnityEngine;
 using Utility;
 using Attributes;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

@@ -3,6 +3,7 @@ using Components.Structs;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

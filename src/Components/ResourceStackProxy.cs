@@ -3,6 +3,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

@@ -2,6 +2,7 @@ using Unity.Entities;
 using UnityEngine;
 using UnityEngine.Internal;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

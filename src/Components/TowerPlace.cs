@@ -4,6 +4,7 @@ using Unity.Mathematics;
 using Utility.InterfacesStorage;
 using Components.Structs;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

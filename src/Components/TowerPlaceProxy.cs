@@ -6,6 +6,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using Object = UnityEngine.Object;
+using EnumsStorage = Utility.EnumsStorage;
 
 
 namespace Components

@@ -1,6 +1,7 @@
 using System;
 using Utility;
 using Unity.Entities;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

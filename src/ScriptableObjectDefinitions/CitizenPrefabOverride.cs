@@ -1,6 +1,7 @@
 using System;
 using ScriptableObjectDefinitions.Structs;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions {
 	/// <summary>

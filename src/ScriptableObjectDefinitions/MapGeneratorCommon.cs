@@ -3,6 +3,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

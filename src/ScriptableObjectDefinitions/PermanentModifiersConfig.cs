@@ -2,6 +2,7 @@ using System;
 using Unity.Collections;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

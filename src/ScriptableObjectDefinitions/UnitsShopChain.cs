@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions {
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using Utility;
 using UnityEngine;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions {
 	/// <summary>

@@ -1,6 +1,7 @@
 using Attributes;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

@@ -15,6 +15,7 @@ using TMPro;
 using UI.GlobalBootStrap;
 using UI.Systems;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

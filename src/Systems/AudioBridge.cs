@@ -19,6 +19,7 @@ using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -26,6 +26,7 @@ using Unity.Rendering;
 using Unity.Transforms;
 using Utility.InterfacesStorage;
 using Utility.Uniform;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -20,6 +20,7 @@ using ScriptableObjectDefinitions;
 using Utility.NativeContainers;
 using static Utility.TowerPlacesUtility;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -21,6 +21,7 @@ using Utility.EntityCommands;
 using Utility.Jobs;
 using Utility.NativeContainers;
 using GameFaction = ScriptableObjectDefinitions.MissionConfiguration.GameFaction;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -17,6 +17,7 @@ using Utility;
 using Utility.EntityCommands;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 
 namespace Systems

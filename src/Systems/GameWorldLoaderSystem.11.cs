@@ -14,6 +14,7 @@ using Unity.Mathematics;
 using UnityEngine.Rendering.Universal;
 using Utility;
 using Random = UnityEngine.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -16,6 +16,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

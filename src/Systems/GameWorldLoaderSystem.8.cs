@@ -18,6 +18,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

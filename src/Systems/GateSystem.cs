@@ -15,6 +15,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Transforms;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

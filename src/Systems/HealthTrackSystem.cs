@@ -21,6 +21,7 @@ using Utility;
 using Utility.NativeContainers;
 
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 namespace Systems
 {
 	public partial class HealthTrackSystem : SystemBaseSimulation

@@ -12,6 +12,7 @@ using Audio;
 using DG.Tweening;
 using Unity.Burst;
 using Unity.Mathematics.Extensions;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -8,6 +8,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -23,6 +23,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Plane = UnityEngine.Plane;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

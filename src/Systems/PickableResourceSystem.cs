@@ -23,6 +23,7 @@ using Utility.Uniform;
 using Random = Unity.Mathematics.Random;
 using Systems.ComponentSystemGroups;
 using static Components.RawComponents.PickableResourceType;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -15,6 +15,7 @@ using UnityEngine;
 using Utility;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems {
     /// <summary>

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Components.RawComponents;
 using Systems.GameStateSystems;
+using EnumsStorage = Utility.EnumsStorage;
 
 #endregion
 

@@ -15,6 +15,7 @@ using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
 using Rotation = Unity.Transforms.Rotation;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

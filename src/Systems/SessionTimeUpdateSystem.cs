@@ -8,6 +8,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using static Systems.GameStateSystems.GameStateUpdateTasksUtility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -21,6 +21,7 @@ using Utility;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

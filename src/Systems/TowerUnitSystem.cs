@@ -22,6 +22,7 @@ using Utility;
 using Utility.Jobs;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -37,6 +37,7 @@ using Random = Unity.Mathematics.Random;
 using Rotation = Unity.Transforms.Rotation;
 using Translation = Unity.Transforms.Translation;
 using TwitchPollType = ScriptableObjectDefinitions.TwitchPollType;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -13,6 +13,7 @@ using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
 using Utility.Uniform;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -18,6 +18,7 @@ using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

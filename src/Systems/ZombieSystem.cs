@@ -17,6 +17,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
+using EnumsStorage = Utility.EnumsStorage;
 
 #endregion
 

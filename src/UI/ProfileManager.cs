@@ -21,6 +21,7 @@ using Systems.GameStateSystems;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using TMPro;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace UI
 {    

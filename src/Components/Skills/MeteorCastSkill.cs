@@ -3,6 +3,7 @@ using Attributes;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills {
 	/// <summary>

@@ -2,6 +2,7 @@ using System;
 using Attributes;
 using UnityEngine.Serialization;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills {
 	/// <summary>

@@ -1,6 +1,7 @@
 using System;
 using Unity.Entities;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills {
 	/// <summary>

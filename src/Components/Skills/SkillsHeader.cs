@@ -1,5 +1,6 @@
 using System;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills
 {

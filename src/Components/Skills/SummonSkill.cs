@@ -3,6 +3,7 @@ using Attributes;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills {
 	/// <summary>

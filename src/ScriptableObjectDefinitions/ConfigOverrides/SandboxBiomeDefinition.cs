@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions.ConfigOverrides {
 	/// <summary>

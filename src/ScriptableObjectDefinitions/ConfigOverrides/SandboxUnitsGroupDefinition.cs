@@ -1,6 +1,7 @@
 using System;
 using Attributes;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions.ConfigOverrides {
 	/// <summary>

@@ -2,6 +2,7 @@ using System;
 using Attributes;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions.Structs {
     /// <summary>

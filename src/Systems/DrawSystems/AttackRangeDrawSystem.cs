@@ -14,6 +14,7 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.DrawSystems
 {

@@ -16,6 +16,7 @@ using UnityEngine;
 using Utility;
 using RawComponents = Components.RawComponents;
 using Structs = Components.Structs;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.DrawSystems
 {

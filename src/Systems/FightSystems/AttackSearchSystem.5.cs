@@ -20,6 +20,7 @@ using Utility.NativeContainers;
 using CocoonSkillData = Components.Skills.CocoonSkillData;
 using Dead = Components.RawComponents.Dead;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 #endregion
 

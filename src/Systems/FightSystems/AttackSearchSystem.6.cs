@@ -16,6 +16,7 @@ using Unity.Transforms;
 using Utility;
 using Random = Unity.Mathematics.Random;
 using Audio;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

@@ -18,6 +18,7 @@ using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
 using static Components.Navigation;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

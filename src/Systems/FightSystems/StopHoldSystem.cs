@@ -20,6 +20,7 @@ using static Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
 using Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

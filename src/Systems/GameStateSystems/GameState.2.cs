@@ -6,6 +6,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 
 namespace Systems.GameStateSystems

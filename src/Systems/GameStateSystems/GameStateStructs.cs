@@ -9,6 +9,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using UnityEngine.Pool;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems {
     public struct SelectedOtherState : IEquatable<SelectedOtherState> {

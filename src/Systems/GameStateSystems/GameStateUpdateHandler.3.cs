@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Utility;
 using Random = UnityEngine.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {

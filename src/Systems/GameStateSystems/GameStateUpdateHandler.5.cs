@@ -24,6 +24,7 @@ using Utility.NativeContainers;
 using Unity.Collections;
 using Unity.Burst.Intrinsics;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {

@@ -12,6 +12,7 @@ using Components.RawComponents.ResearchComponents;
 using Components.Skills;
 
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Utility;
 using Object = UnityEngine.Object;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.InputSystems
 {

@@ -20,6 +20,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using Debug = UnityEngine.Debug;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.ResourceSystems
 {

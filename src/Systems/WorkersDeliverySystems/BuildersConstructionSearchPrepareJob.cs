@@ -11,6 +11,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 // ReSharper disable Unity.Entities.BurstCodeErrors
 

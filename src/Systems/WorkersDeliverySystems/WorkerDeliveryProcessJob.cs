@@ -8,6 +8,7 @@ using Unity.Jobs;
 using Utility;
 using Utility.EntityCommands;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.WorkersDeliverySystems
 {

@@ -12,6 +12,7 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Transforms;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.WorkersDistribution
 {

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.Localization;
 using Utility;
 using Unity.Entities;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace UI.ControlOptions
 {

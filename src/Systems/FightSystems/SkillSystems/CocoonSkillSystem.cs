@@ -14,6 +14,7 @@ using Unity.Transforms;
 using Utility;
 using Audio;
 using Components;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

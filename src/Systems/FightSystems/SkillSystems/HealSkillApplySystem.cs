@@ -15,6 +15,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Audio;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

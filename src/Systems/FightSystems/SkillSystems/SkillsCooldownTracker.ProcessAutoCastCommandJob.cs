@@ -9,6 +9,7 @@ using Components.Commands;
 using Components.Commands.UnitCommands;
 using System;
 using Systems.GameStateSystems;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -7,6 +7,7 @@ using Components.Skills;
 using Unity.Burst;
 using Components.RawComponents;
 using Systems.GameStateSystems;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -7,6 +7,7 @@ using Systems.GameStateSystems;
 using Unity.Collections;
 using Components;
 using Components.Skills;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -12,6 +12,7 @@ using Components.SingletonComponents;
 using Components.Commands.UnitCommands;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {
