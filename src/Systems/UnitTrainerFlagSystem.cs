@@ -85,7 +85,7 @@ namespace Systems
                             // The clicked ground point may be taken, so the flag goes to the first
                             // free spot near it. That spot is also stored in FlagPoint even when
                             // the trainer has no flag child.
-                            globalMap.GetFirstFreePosition(pos, out float2 spawnPosition, ignoredItemId: -1);
+                            globalMap.GetFirstFreePosition(pos, out float2 spawnPosition, areaId: -1);
                             
                             for (int i = 0; i < children.Length; i++)
                             {
