@@ -4,7 +4,7 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using ScriptableObjectDefinitions.Structs;
 using Systems.ComponentSystemGroups;
 using Unity.Burst;
@@ -20,7 +20,6 @@ using Utility.Uniform;
 using EntityQuery = Unity.Entities.EntityQuery;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Components.ObjectDatas;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
 
