@@ -22,6 +22,8 @@ namespace Utility
         
         [NativeDisableUnsafePtrRestriction] private unsafe MapKeeperData* _keeperData;
 
+        private unsafe bool FieldAllocated => _keeperData != null && _keeperData->ForceField != null;
+
         /// <summary>
         /// Throws once disposed or when never constructed.
         /// </summary>

@@ -25,6 +25,7 @@ namespace Utility.NativeContainers
 
         public unsafe int Capacity => m_BufferData->HeapCapacity;
         public unsafe int Length => m_BufferData->Length;
+        public unsafe bool IsCreated => m_BufferData != null;
 
         public unsafe NativeHeap(int capacity, Allocator allocator)
         {
