@@ -19,7 +19,7 @@ using ScriptableObjectDefinitions;
 using Components;
 using Unity.Collections.LowLevel.Unsafe;
 using Components.EventComponents;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components.RawComponents.UIComponents;
 
 namespace Systems
@@ -1214,7 +1214,7 @@ namespace Systems
         {
             var containerConstructionQueueBufferSaves = new NativeList<int>(Allocator.TempJob);
 
-            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<BuildingQueueSingletone>());
+            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<ConstructionQueueBuffer>());
 
             for (int i = 0; i < constructionQueueBuffer.Length; i++)
             {

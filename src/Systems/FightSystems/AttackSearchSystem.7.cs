@@ -14,7 +14,7 @@ using Components.RawComponents.CastSkillsComponents;
 using Components.Structs;
 using static Components.Navigation;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

@@ -18,7 +18,7 @@ using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using static Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
 
 namespace Systems.FightSystems
