@@ -27,7 +27,7 @@ namespace Utility.NativeContainers
         /// Side of a region chunk in real cells; a region flow field has at most
         /// RegionSize * RegionSize entries.
         /// </summary>
-        public const int RegionSize = 20;
+        private const int RegionSize = 20;
 
         private const int NextRegionIdSlot = 0;
         private const int NextAreaIdSlot = 1;
