@@ -2,12 +2,12 @@ using System;
 using Unity.Entities;
 using Components;
 using Components.Structs;
-using Events;
 using Systems;
 using UnityEngine;
 using Utility;
 using Attributes;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

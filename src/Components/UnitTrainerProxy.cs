@@ -1,7 +1,7 @@
 using System;
 using Utility;
 using Unity.Entities;
-using Utility.ObjectPool;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components
 {

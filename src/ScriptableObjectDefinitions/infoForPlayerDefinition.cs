@@ -1,7 +1,7 @@
 using Attributes;
-using UI.WorldGenInfoPanel;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

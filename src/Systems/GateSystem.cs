@@ -15,8 +15,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Transforms;
 using Utility;
-using Utility.CollectionsExtensions;
-using Utility.Structs;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -18,12 +18,10 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility;
-using Utility.MonoBridge.AudioControl;
-using Utility.MonoToEntityBridges;
 using Utility.NativeContainers;
-using Utility.Prefabs;
 
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 namespace Systems
 {
 	public partial class HealthTrackSystem : SystemBaseSimulation

@@ -9,10 +9,10 @@ using UnityEngine;
 using Utility;
 using Utility.BlittableAnimationCurve;
 using Audio;
-using Components.SharedComponents;
 using DG.Tweening;
 using Unity.Burst;
 using Unity.Mathematics.Extensions;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -1,6 +1,5 @@
 using Attributes;
 using Components;
-using Interfaces.Containers;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -9,6 +8,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -9,11 +9,9 @@ using Utility;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Components;
-using Components.AITasksComponents;
 using Components.Commands;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Entities;
 using ScriptableObjectDefinitions;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
@@ -599,7 +597,7 @@ namespace Systems
                     // One slow-motion command is queued per circle, so several circles issue the
                     // same Slow mode request.
                     _changeBuffer.AddComponent(commandEntity, new TimeControlCommand());
-                    _changeBuffer.AddComponent(commandEntity, new CommandParameterData {parameter = (float) TimeControlMode.Slow});
+                    _changeBuffer.AddComponent(commandEntity, new CommandParameterData {parameter = (float) TimeScaleTaskType.FirstSpeed});
                 }
             }
 

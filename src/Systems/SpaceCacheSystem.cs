@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Attributes;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.Skills;
@@ -21,6 +21,7 @@ using Utility;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

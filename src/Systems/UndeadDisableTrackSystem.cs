@@ -2,7 +2,7 @@ using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.GameStateSystems;
 using Unity.Burst;
 using Unity.Collections;
@@ -13,6 +13,7 @@ using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
 using Utility.Uniform;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems
 {

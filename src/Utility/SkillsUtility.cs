@@ -2,12 +2,10 @@ using System;
 using Components;
 using Components.RawComponents;
 using Components.Skills;
-using Data.SkillsData;
-using Settings.SkillsSetting;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using  static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {

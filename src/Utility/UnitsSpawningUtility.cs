@@ -1,14 +1,12 @@
 using System;
 using System.Diagnostics;
 using Components;
-using Components.Markers.UnitStateMachine.UnitTowerState;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
 using Components.Structs;
 using Components.SystemStateComponents;
 using Components.Tags;
-using Components.Tags.BuildingTags;
 using ScriptableObjectDefinitions;
 using Systems.IndicatorsSystems;
 using Systems.WorkersDistribution;
@@ -20,7 +18,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility.EntityCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {
@@ -112,7 +110,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _currentSettings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead)
@@ -266,7 +264,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _missionFaction is MissionConfiguration.GameFaction.Undead)

@@ -1,9 +1,9 @@
 using System;
 using Attributes;
-using ScriptableObjectDefinitions.ConfigUtils.KeyValueTypes;
 using Unity.Entities;
 using UnityEngine;
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Components.Skills
 {

@@ -7,9 +7,7 @@ using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
 using Components.Skills;
 using Components.Structs;
-using Enemies.Resurrection;
 using ScriptableObjectDefinitions.Structs;
-using Systems.FightSystems.FightRangeSearchImpl;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -18,6 +16,7 @@ using Unity.Transforms;
 using Utility;
 using Random = Unity.Mathematics.Random;
 using Audio;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

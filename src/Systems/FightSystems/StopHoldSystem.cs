@@ -15,16 +15,12 @@ using Components.Commands;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
-using Systems.ComponentSystemGroups.ReactGroup;
 using Systems.GameStateSystems;
-using Systems.GameStateSystems.Base;
-using Utility.TowerPlacesUtility;
+using static Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
-using PlayerData;
-using UI.Console;
-using Utility.TowerManagementUtilities.TowerPositionsUtility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

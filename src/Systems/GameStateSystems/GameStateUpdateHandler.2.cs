@@ -6,7 +6,6 @@ using Components.RawComponents.ResearchComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using DTT.Utils.Extensions;
 using ScriptableObjectDefinitions;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;
@@ -16,10 +15,8 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility;
-using Utility.Abilities;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using PickableType = ScriptableObjectDefinitions.MissionPickableDefinition.ObjectType;
 using Random = Unity.Mathematics.Random;
 
 namespace Systems.GameStateSystems {

@@ -1,20 +1,8 @@
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.UIComponents;
-using Data;
-using Features.Banners.UI_Banners.Scripts;
-using Features.Banners.UI_Banners.Scripts.Entities.States;
-using Game.Social.UI;
-using Pathfinding;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;
-using Systems.DayNightSystems.Components;
-using Systems.EnemySystems;
-using Systems.HouseMatesSystems;
-using Systems.StatisticSystems.Common;
-using Systems.TimeControlSystem;
-using Systems.UtilitySystems;
-using Tutorial;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Rendering;
@@ -22,9 +10,8 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Events;
 using Utility;
-using Utility.DependencyInjection;
-using Utility.Unity;
 using Random = UnityEngine.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {
@@ -805,7 +792,7 @@ namespace Systems.GameStateSystems
 				// House has no worker building query, so a House key is never present in
 				// _workerBuildingQueryByWorkerType. Callers must check for the key before reading
 				// it with House.
-				if ((byte)prof != (byte)EnumsStorage.CitizenType.House)
+				if ((byte)prof != (byte)EnumsStorage.CitizenType.Unemployed)
 				{
 					// This map is filled in the same pass as the worker map. Apart from House,
 					// both maps hold the same set of keys.

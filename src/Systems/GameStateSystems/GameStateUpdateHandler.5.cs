@@ -5,49 +5,29 @@ using Components;
 using Components.BuildingComponents;
 using Components.BuildingComponents.State.Authoring;
 using Components.BuildingComponents.State.Player_Side;
-using Components.CellExploration;
-using Components.ConstructionSystem;
-using Components.ConstructionSystem.Tags;
-using Components.ExplorationComponent;
-using Components.InputComponents;
-using Components.InputComponents.SelectionPanelManager;
-using Components.IslandsComponents;
-using Components.Player;
-using Components.Player.Triggers;
 using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
 using Components.RawComponents.ResearchComponents.Player;
-using Components.SelectionComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
-using Components.Structs.Singletons;
-using Components.Tags.Buildings.OilTraps;
-using Components.Unit.States;
-using Components.UnitComponents.Archer.Processes;
-using ExtensionMethods;
 using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.Units;
 using Systems.ComponentSystemGroups;
 using Systems.ConstructionSystems;
 using Utility;
 using Unity.Entities;
 using Unity.Jobs;
-using Utility.Extensions;
-using Utility.Curse;
+using static Utility.Extensions;
 using Utility.EnumsStorage;
-using Utility.SO;
 using Systems.InputSystems.PlayerActionGroups;
-using Utility.Dying;
 using Utility.NativeContainers;
 using Unity.Collections;
 using Unity.Burst.Intrinsics;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {
-    [UpdateInGroup(typeof(GameplayInitializationSystemsGroup))]
-    [UpdateAfter(typeof(ConstructionSystem))]
     public partial class GameStateUpdateHandler : SystemBaseSimulation
     {
         /// <summary>
@@ -64,7 +44,7 @@ namespace Systems.GameStateSystems
             GameState.SelectedBuildingsState = new SelectedBuildingsState
             {
                 spawnerState = new SpawnerState(),
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,
@@ -316,7 +296,7 @@ namespace Systems.GameStateSystems
         {
             GameState.SelectedUnitsState = new SelectedUnitsState
             {
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,

@@ -3,38 +3,23 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Audio;
-using Cheats;
 using Components;
-using Components.BuildingChangeTasks;
-using Components.BuildingCreation;
 using Components.Commands;
 using Components.Commands.ConstructionCommands;
 using Components.Commands.SelectionCommands;
 using Components.Commands.UnitCommands;
-using Components.DestroyTasks;
-using Components.FsmComponents;
-using Components.InstancedComponents.GridComponents;
-using Components.PlayerActions;
 using Components.RawComponents;
-using Components.Requests;
-using Components.RawComponents.BuildingConstruction;
 using Components.RawComponents.UIComponents;
-using Components.SectionConstructor;
-using Components.SelectionComponents;
 using Components.SingletonComponents;
 using Components.SharedContainerSingletons;
 using Components.Structs;
 using FMODUnity;
 using ScriptableObjectDefinitions;
-using Systems.BuildingChangeTasks;
-using Systems.BuildingCreation;
 using Systems.DrawSystems;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
-using Systems.InitSystems;
 using Systems.InputSystems;
 using Systems.InputSystems.PlayerActionGroups;
-using Systems.MainGameSystems;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -44,21 +29,15 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using Utility;
-using Utility.Commons;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
-using ScriptableObjectDefinitions.MissionConfiguration;
-using Systems.GameSettingsSystems;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Unity.Rendering;
 using UI;
 using UI.HelpersStorage;
-using UI.MainMenu;
 using UI.New;
 using UI.Research;
-using Utility.PoolStorage;
-using Utility.SpawnSystems;
-using Systems.MainGameSystems.GameEventSystems;
 
 namespace Systems.GameStateSystems
 {
@@ -782,7 +761,7 @@ namespace Systems.GameStateSystems
             Entities.WithName("process_under_attack_events").WithoutBurst().WithStructuralChanges().ForEach((Entity e, in UnderAttackEventMessage eventMessage) =>
             {
                 UIViewManager.AddAlertIndicator(eventMessage.WorldPos);
-                IndicatorsUtility.AddUiIndicator(new EntityManagerCommands(EntityManager), UIIndicatorType.UnderAttackMessage,
+                IndicatorsUtility.AddUiIndicator(new EntityManagerCommands(EntityManager), UIIndicatorType.UnderAttack,
                     eventMessage.WorldPos, GameState.Settings.globalSettings.data.underAttackUiIndicatorLifetime);
                 NotificationAudioEventType soundName;
 

@@ -7,11 +7,12 @@ using Components;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.Structs;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents.ResearchComponents;
 using Components.Skills;
 
 using Utility;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {

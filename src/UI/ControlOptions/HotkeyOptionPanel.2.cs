@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Components.SingletonComponents;
-using Rennolor.Localization;
 using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.Input;
 using Systems.GameStateSystems;
@@ -11,6 +10,7 @@ using UnityEngine;
 using UnityEngine.Localization;
 using Utility;
 using Unity.Entities;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace UI.ControlOptions
 {

@@ -20,12 +20,11 @@ using ScriptableObjectDefinitions;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using Systems;
 using TMPro;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components;
 using Components.RawComponents;
 using System;
 using UI.HelpersStorage;
-using Components.SingletonRequests;
 
 namespace UI.Sandbox
 {

@@ -1,4 +1,3 @@
-using Components.MM_Player;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
@@ -15,6 +14,7 @@ using Unity.Transforms;
 using Utility;
 using Audio;
 using Components;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

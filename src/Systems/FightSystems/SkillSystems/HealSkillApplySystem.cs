@@ -1,6 +1,6 @@
 using Attributes;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
@@ -15,6 +15,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
 using Audio;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

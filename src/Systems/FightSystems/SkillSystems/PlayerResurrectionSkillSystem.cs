@@ -4,7 +4,6 @@ using Components;
 using Components.Commands;
 using Components.Commands.SpellCommands;
 using Components.Commands.UnitCommands;
-using Components.MmRestructured;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
@@ -14,7 +13,7 @@ using Components.SingletonComponents;
 using Components.Skills;
 using Components.Structs;
 using DefaultNamespace;
-using ScriptableObjectDefinitions.MissionConfiguration;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
 using Systems.IndicatorsSystems;
@@ -33,7 +32,7 @@ using Utility.EntityCommands;
 using Utility.NativeContainers;
 using static Components.Navigation;
 using static Systems.GameStateSystems.GameState;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {
@@ -1029,7 +1028,7 @@ namespace Systems.FightSystems.SkillSystems
 
 				// The rectangle is grown by 0.25 on each side, so the point lies just outside the
 				// building footprint.
-				var closestPointOnRect = UtilityMethods.ClosestPointOnRect(bounds.xy - 0.25f, bounds.zw + 0.25f,
+				var closestPointOnRect = UtilityMethods.ClosestPointOnRect((float2)bounds.xy - 0.25f, (float2)bounds.zw + 0.25f,
 					targetPoint);
 
 				// A clear straight line means no region search is needed.

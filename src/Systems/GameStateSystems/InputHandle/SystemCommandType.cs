@@ -7,7 +7,6 @@ using Components.Commands.SelectionCommands;
 using Components.Commands.SpellCommands;
 using Components.Commands.UnitCommands;
 using Components.RawComponents.UIComponents;
-using Components.RawComponents.Utilities;
 using Components.Commands.ConstructionCommands;
 using Components.Commands.CameraCommands;
 using Components.Commands.ResearchCommands;
@@ -538,6 +537,14 @@ namespace Systems.GameStateSystems.InputHandle
         ToggleBurialAutoConvert,
         [CommandParameter(CommandParameterType.ActionParameter, typeof(TogglePlayerResurrectAutoConvertCommand))]
         [CommandActionLink(PlayerActionType.TogglePlayerResurrectAutoConvert)]
-        TogglePlayerResurrectAutoConvert
+        TogglePlayerResurrectAutoConvert,
+        /// <summary>
+        /// Raised by the input handler but carried by no command component, so the produce job
+        /// skips them.
+        /// </summary>
+        ForceRebuildSelectionState,
+        PlayerGuardStateSwitch,
+        RecordInputAnalytics,
+        SandboxCloseSubMenu
     }
 }
