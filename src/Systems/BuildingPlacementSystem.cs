@@ -1,6 +1,5 @@
 using Attributes;
 using Components;
-using Components.Events;
 using Components.RawComponents;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;

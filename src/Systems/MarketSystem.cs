@@ -6,7 +6,6 @@ using Components.RawComponents;
 using Components.RawComponents.UIComponents;
 using Components.SingletonComponents;
 using Components.Structs;
-using Components.Tags;
 using ScriptableObjectDefinitions;
 using Systems.GameStateSystems;
 using Unity.Burst;

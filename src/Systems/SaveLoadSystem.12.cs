@@ -12,8 +12,6 @@ using Components.RawComponents;
 using Unity.Burst;
 using Components.RawComponents.FightComponents;
 using static Components.Navigation;
-using Components.Interfaces;
-using Components.References;
 using Unity.Services.Analytics;
 using Unity.Profiling;
 using UnityObject = UnityEngine.Object;

@@ -3,7 +3,6 @@ using Components.RawComponents;
 using Components.RawComponents.UIComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using Components.Tags;
 using DefaultNamespace;
 using Door407.Integrations.Runtime;
 using ScriptableObjectDefinitions;

@@ -1,6 +1,5 @@
 using Components;
 using Components.RawComponents;
-using Components.Tags;
 using Unity;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;

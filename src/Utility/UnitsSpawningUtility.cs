@@ -6,7 +6,6 @@ using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
 using Components.Structs;
 using Components.SystemStateComponents;
-using Components.Tags;
 using ScriptableObjectDefinitions;
 using Systems.IndicatorsSystems;
 using Systems.WorkersDistribution;

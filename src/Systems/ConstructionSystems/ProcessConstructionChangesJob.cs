@@ -23,7 +23,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using EnumsStorage = Utility.EnumsStorage;
-using HighlightUtility = Utility.HighlightUtility;
+using HighlightUtility = Systems.HighlightUtility;
 using TowerPlacesUtility = Utility.TowerPlacesUtility;
 
 namespace Systems.ConstructionSystems

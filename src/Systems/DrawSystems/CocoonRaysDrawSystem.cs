@@ -14,7 +14,6 @@ using Components;
 using Components.Skills;
 using Components.SingletonComponents;
 using Components.Structs;
-using Components.Tags;
 
 using Systems.GameStateSystems;
 using Utility;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Components;
-using Components.BuildingComponents;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions;

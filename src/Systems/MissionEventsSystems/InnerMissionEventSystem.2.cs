@@ -8,8 +8,6 @@ using Components;
 using Components.Commands;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Components.Tags;
-using Components.UnitComponents;
 using Door407.Integrations.Runtime;
 using Options;
 using Systems.GameStateSystems;

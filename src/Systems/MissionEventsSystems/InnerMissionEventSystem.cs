@@ -5,7 +5,6 @@ namespace Systems.MissionEventsSystems
     using Audio;
     using Components;
     using Components.Commands;
-    using Components.Localization;
     using Components.RawComponents;
     using Components.RawComponents.FightComponents;
     using Components.SingletonComponents;

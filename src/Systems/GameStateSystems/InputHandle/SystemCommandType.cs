@@ -1,7 +1,6 @@
 using System;
 using Systems.InputSystems.PlayerActionGroups;
 using Components;
-using Components.Carriers.Command;
 using Components.Commands;
 using Components.Commands.SelectionCommands;
 using Components.Commands.SpellCommands;
