@@ -5,7 +5,7 @@ using Components.Skills;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using  static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {
