@@ -10,6 +10,7 @@ using UnityEngine;
 using Utility;
 using Debug = UnityEngine.Debug;
 using EnumsStorage = Utility.EnumsStorage;
+using InterfacesStorage = Utility.InterfacesStorage;
 
 namespace Components
 {

@@ -17,6 +17,7 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Utility;
+using InterfacesStorage = Utility.InterfacesStorage;
 
 namespace Systems
 {

@@ -7,6 +7,7 @@ using UnityEngine;
 
 using Hash128 = Unity.Entities.Hash128;
 using Systems;
+using Components.RawComponents;
 
 namespace Utility {
 

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using Components;
-using Components.RawComponents.FightComponents;
+using Components.RawComponents;
 using Components.Structs;
 using TMPro;
 using Unity.Collections;

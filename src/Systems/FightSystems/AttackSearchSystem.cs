@@ -3,7 +3,7 @@ using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
-using ProjectileObstacleBase = Components.RawComponents.FightComponents.ProjectileObstacleBase;
+using ProjectileObstacleBase = Components.RawComponents.ProjectileObstacleBase;
 using Systems.ComponentSystemGroups;
 using Unity.Burst;
 using Unity.Collections;

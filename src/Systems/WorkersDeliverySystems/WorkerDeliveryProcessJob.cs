@@ -9,6 +9,7 @@ using Utility;
 using Utility.EntityCommands;
 using Utility.NativeContainers;
 using EnumsStorage = Utility.EnumsStorage;
+using InterfacesStorage = Utility.InterfacesStorage;
 
 namespace Systems.WorkersDeliverySystems
 {

@@ -4,7 +4,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 
-namespace Components.RawComponents.FightComponents
+namespace Components.RawComponents
 {
     /// <summary>
     /// A box (possibly narrowing to its top) that stops projectiles. data holds the box in the
