@@ -9,6 +9,8 @@ using Systems;
 using UnityEngine;
 using Utility;
 using Debug = UnityEngine.Debug;
+using EnumsStorage = Utility.EnumsStorage;
+using InterfacesStorage = Utility.InterfacesStorage;
 
 namespace Components
 {

@@ -16,7 +16,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using UI.HelpersStorage;
 
 namespace Systems
@@ -445,7 +445,7 @@ namespace Systems
 				{
 					if (data.inTraining == false && data.isGhostCitizen == false)
 					{
-						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.HungryCitizen, citizenEntity);
+						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Hungry, citizenEntity);
 					}
 						
 					EntityManager.AddComponentData(citizenEntity, new Hungry {hungryEndTime = data.hungryTime});
@@ -465,7 +465,7 @@ namespace Systems
 					if (data.inTraining == false && data.isGhostCitizen == false)
 					{
 						IndicatorsUtility.AddIndicator(commands, IndicatorType.Homeless, citizenEntity);
-						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.HomelessCitizen, citizenEntity);
+						IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Homeless, citizenEntity);
 					}
 
 					EntityManager.AddComponentData(citizenEntity, new Homeless {timeLeft = data.homelessTime});
@@ -660,7 +660,7 @@ namespace Systems
 					}
 				}
 				
-				IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.DeadBody, corpse);
+				IndicatorsUtility.AddUiIndicator(commands, UIIndicatorType.Corpses, corpse);
 				
 				EntityManager.AddComponent<Components.RawComponents.DeadProcessed>(corpse);
 				EntityManager.AddComponentData(corpse, new Dead(data.deadTime, false));

@@ -6,7 +6,6 @@ using Components.RawComponents.FightComponents;
 using Components.SingletonComponents;
 using Components.Structs;
 using Components.SystemStateComponents;
-using Components.Tags;
 using ScriptableObjectDefinitions;
 using Systems.IndicatorsSystems;
 using Systems.WorkersDistribution;
@@ -18,7 +17,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility.EntityCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace Utility
 {
@@ -110,7 +109,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _currentSettings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead)
@@ -264,7 +263,7 @@ namespace Utility
 
                 if (isCursedGround)
                 {
-                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.PurityDecayStateIndicator, result);
+                    IndicatorsUtility.AddUiIndicator(new CommandBufferCommands(changeBuffer, Entity.Null), HelpersStorage.UIIndicatorType.UndeadSpreader, result);
                 }
 
                 if (peopleCapacity <= 0 | isPlayerSummon | _missionFaction is MissionConfiguration.GameFaction.Undead)

@@ -14,21 +14,16 @@ namespace Unity.Collections
         internal TKey key;
         internal int NextEntryIndex;
         internal int EntryIndex;
-
-        public int GetEntryIndex()
-        {
-            return EntryIndex;
-        }
     }
 
-    public struct NativeKeyValueArrays<TKey, TValue> : INativeDisposable
+    public struct NativeKeyValueArrays<TKey, TValue> : IDisposable
         where TKey : struct
         where TValue : struct
     {
         public NativeArray<TKey> Keys;
         public NativeArray<TValue> Values;
 
-        public NativeKeyValueArrays(int length, Allocator allocator, NativeArrayOptions options)
+        internal NativeKeyValueArrays(int length, Allocator allocator, NativeArrayOptions options)
         {
             Keys = new NativeArray<TKey>(length, allocator, options);
             Values = new NativeArray<TValue>(length, allocator, options);
@@ -40,12 +35,6 @@ namespace Unity.Collections
         {
             Keys.Dispose();
             Values.Dispose();
-        }
-
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            Dispose();
-            return inputDeps;
         }
     }
 }
@@ -69,18 +58,5 @@ namespace Unity.Collections.LowLevel.Unsafe
         public TKey Key => m_Index != -1 ? HashMapCore<TKey, TValue>.ReadKey(m_Data, m_Index) : default;
 
         public ref TValue Value => ref HashMapCore<TKey, TValue>.ValueAt(m_Data, m_Index);
-
-        public bool GetKeyValue(out TKey key, out TValue value)
-        {
-            if (m_Index != -1)
-            {
-                key = Key;
-                value = Value;
-                return true;
-            }
-            key = default;
-            value = default;
-            return false;
-        }
     }
 }

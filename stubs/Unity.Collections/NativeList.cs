@@ -122,12 +122,6 @@ namespace Unity.Collections
             }
         }
 
-        public ref T ElementAt(int index)
-        {
-            CheckIndex(index);
-            return ref Unsafe.AsRef<T>((byte*)m_ListData->Ptr + (long)index * Unsafe.SizeOf<T>());
-        }
-
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void CheckIndex(int index)
         {
@@ -159,7 +153,7 @@ namespace Unity.Collections
             AddRange(array.Buffer, array.Length);
         }
 
-        public void AddRange(void* ptr, int count)
+        private void AddRange(void* ptr, int count)
         {
             int size = Unsafe.SizeOf<T>();
             int start = m_ListData->Length;
@@ -182,21 +176,11 @@ namespace Unity.Collections
         public void RemoveAt(int index)
         {
             CheckIndex(index);
-            RemoveRange(index, 1);
-        }
-
-        public void RemoveRange(int index, int count)
-        {
-            int length = m_ListData->Length;
-            if (index < 0 || count < 0 || index + count > length)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index), $"Range [{index}, {index + count}) is out of range in NativeList of '{length}' Length.");
-            }
             int size = Unsafe.SizeOf<T>();
             byte* dst = (byte*)m_ListData->Ptr + (long)index * size;
-            long bytes = (long)(length - index - count) * size;
-            Buffer.MemoryCopy(dst + (long)count * size, dst, bytes, bytes);
-            m_ListData->Length = length - count;
+            long bytes = (long)(m_ListData->Length - index - 1) * size;
+            Buffer.MemoryCopy(dst + size, dst, bytes, bytes);
+            m_ListData->Length--;
         }
 
         public void Clear()
@@ -207,11 +191,6 @@ namespace Unity.Collections
         public void Resize(int length, NativeArrayOptions options)
         {
             m_ListData->Resize<T>(length, options);
-        }
-
-        public void ResizeUninitialized(int length)
-        {
-            m_ListData->Resize<T>(length, NativeArrayOptions.UninitializedMemory);
         }
 
         public void Dispose()
@@ -243,9 +222,9 @@ namespace Unity.Collections
             return array;
         }
 
-        public NativeArray<T> ToArray(Allocator allocator)
+        public T[] ToArray()
         {
-            return new NativeArray<T>(AsArray(), allocator);
+            return AsArray().ToArray();
         }
 
         public void CopyFrom(NativeArray<T> array)
@@ -290,8 +269,6 @@ namespace Unity.Collections
             {
                 ListData = listData;
             }
-
-            public void* Ptr => ListData->Ptr;
 
             public void AddNoResize(T value)
             {

@@ -2,12 +2,8 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Components;
-using Components.BuildingComponents;
-using Components.BuildingComponents.State.Authoring;
-using Components.BuildingComponents.State.Player_Side;
 using Components.RawComponents;
 using Components.RawComponents.ResearchComponents;
-using Components.RawComponents.ResearchComponents.Player;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Components.Structs;
@@ -24,6 +20,7 @@ using Utility.NativeContainers;
 using Unity.Collections;
 using Unity.Burst.Intrinsics;
 using Unity.Mathematics;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.GameStateSystems
 {
@@ -43,7 +40,7 @@ namespace Systems.GameStateSystems
             GameState.SelectedBuildingsState = new SelectedBuildingsState
             {
                 spawnerState = new SpawnerState(),
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,
@@ -295,7 +292,7 @@ namespace Systems.GameStateSystems
         {
             GameState.SelectedUnitsState = new SelectedUnitsState
             {
-                selectedSkillState = new UnitSkillsState
+                selectedSkillState = new SelectedSkillState
                 {
                     skillsMask = EnumsStorage.UnitSkillType.None,
                     allSummonAroundTarget = true,

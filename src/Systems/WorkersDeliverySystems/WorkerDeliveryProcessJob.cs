@@ -8,6 +8,8 @@ using Unity.Jobs;
 using Utility;
 using Utility.EntityCommands;
 using Utility.NativeContainers;
+using EnumsStorage = Utility.EnumsStorage;
+using InterfacesStorage = Utility.InterfacesStorage;
 
 namespace Systems.WorkersDeliverySystems
 {
