@@ -19,7 +19,7 @@ using Keyframe = UnityEngine.Keyframe;
 
 using ScriptableObjectDefinitions.Structs;
 using static FMODUnity.RuntimeManager;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 
 namespace ScriptableObjectDefinitions
 {

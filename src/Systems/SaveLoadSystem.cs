@@ -10,17 +10,15 @@ using Unity.Mathematics;
 using System.Threading;
 using System.Text;
 using Utility;
-using Components.Holders.Queue;
 using Unity.Rendering;
-using Components.TimedComponents;
 using Components.Commands;
 using ScriptableObjectDefinitions.Structs;
 using ScriptableObjectDefinitions;
 using Components;
 using Unity.Collections.LowLevel.Unsafe;
-using Components.EventComponents;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Components.RawComponents.UIComponents;
+using Door407.Integrations.Runtime;
 
 namespace Systems
 {
@@ -1214,7 +1212,7 @@ namespace Systems
         {
             var containerConstructionQueueBufferSaves = new NativeList<int>(Allocator.TempJob);
 
-            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<BuildingQueueSingletone>());
+            var constructionQueueBuffer = GetBuffer<ConstructionQueueBuffer>(GetSingletonEntity<ConstructionQueueBuffer>());
 
             for (int i = 0; i < constructionQueueBuffer.Length; i++)
             {

@@ -18,8 +18,9 @@ using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using static Utility.TowerPlacesUtility;
 using Components.Commands.UnitCommands;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using Random = Unity.Mathematics.Random;
+using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems.FightSystems
 {

@@ -1,7 +1,6 @@
 using System;
 using Systems.InputSystems.PlayerActionGroups;
 using Components;
-using Components.Carriers.Command;
 using Components.Commands;
 using Components.Commands.SelectionCommands;
 using Components.Commands.SpellCommands;
@@ -537,6 +536,14 @@ namespace Systems.GameStateSystems.InputHandle
         ToggleBurialAutoConvert,
         [CommandParameter(CommandParameterType.ActionParameter, typeof(TogglePlayerResurrectAutoConvertCommand))]
         [CommandActionLink(PlayerActionType.TogglePlayerResurrectAutoConvert)]
-        TogglePlayerResurrectAutoConvert
+        TogglePlayerResurrectAutoConvert,
+        /// <summary>
+        /// Raised by the input handler but carried by no command component, so the produce job
+        /// skips them.
+        /// </summary>
+        ForceRebuildSelectionState,
+        PlayerGuardStateSwitch,
+        RecordInputAnalytics,
+        SandboxCloseSubMenu
     }
 }
