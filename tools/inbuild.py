@@ -5,7 +5,6 @@ Builds src/ with every file (but those that stay out for good), drops the files 
 error, and repeats until what is left compiles; then rewrites the NotYetIn list of src/Game.csproj.
   python3 tools/inbuild.py           rewrite the list
   python3 tools/inbuild.py --check   only print what would come in or go out
-Set BUILD_SLOT=name to keep this build's obj/ apart from another one in the same tree.
 """
 import os, re, subprocess, sys, tempfile
 
