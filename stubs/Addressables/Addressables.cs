@@ -34,10 +34,6 @@ namespace UnityEngine.AddressableAssets
             m_AssetGUID = guid ?? "";
         }
 
-        public string AssetGUID => m_AssetGUID;
-
-        public object RuntimeKey => m_AssetGUID;
-
         public AsyncOperationHandle OperationHandle { get; internal set; }
 
         public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);

@@ -20,25 +20,9 @@ namespace UnityEngine.SceneManagement
             _handle = handle;
         }
 
-        public int handle => _handle;
-
         public int buildIndex => SceneRegistry.Info(_handle)?.BuildIndex ?? -1;
 
         public string name => SceneRegistry.Info(_handle)?.Name;
-
-        public bool isLoaded => SceneRegistry.Info(_handle)?.Loaded ?? false;
-
-        public bool IsValid() => SceneRegistry.Info(_handle) != null;
-
-        public GameObject[] GetRootGameObjects() => ObjectRegistry.RootsOfScene(_handle).ToArray();
-
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
-
-        public override bool Equals(object other) => other is Scene s && s._handle == _handle;
-
-        public override int GetHashCode() => _handle;
     }
 
     public static class SceneManager
@@ -50,8 +34,6 @@ namespace UnityEngine.SceneManagement
         internal static void RaiseSceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
 
         internal static void RaiseSceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
-
-        public static Scene GetActiveScene() => new Scene(SceneRegistry.ActiveHandle);
 
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
 

@@ -9,12 +9,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress => isDone ? 1f : 0f;
-
-        public int priority { get; set; }
-
-        public bool allowSceneActivation { get; set; } = true;
-
         // A handler added after completion is called at once.
         public event Action<AsyncOperation> completed
         {

@@ -13,19 +13,9 @@ namespace UnityEngine
 
         public Transform transform => _gameObject?._transform;
 
-        public string tag
-        {
-            get => _gameObject.tag;
-            set => _gameObject.tag = value;
-        }
-
-        public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
-
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
 
@@ -61,8 +51,6 @@ namespace UnityEngine
 
         public Component GetComponentInParent(Type type, bool includeInactive) =>
             _gameObject.GetComponentInParent(type, includeInactive);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

@@ -1,7 +1,6 @@
 // Stands in for UnityEngine.GameObject: a named node holding components, its Transform first, active or not.
 using System;
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 using UnityStubs;
 
 namespace UnityEngine
@@ -61,8 +60,6 @@ namespace UnityEngine
                 return parent == null || parent._gameObject.activeInHierarchy;
             }
         }
-
-        public Scene scene => SceneRegistry.GetScene(_sceneHandle);
 
         public void SetActive(bool value)
         {
@@ -136,12 +133,6 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(c) && !c._destroyed)
                     return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()
@@ -266,20 +257,6 @@ namespace UnityEngine
                     return found;
             }
             return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = _transform; t != null; t = t._parent)
-            {
-                if (!includeInactive && !t._gameObject.activeInHierarchy)
-                    continue;
-                foreach (Component c in t._gameObject._components)
-                    if (c is T found && !c._destroyed)
-                        result.Add(found);
-            }
-            return result.ToArray();
         }
 
         public static GameObject Find(string name) => ObjectRegistry.FindGameObject(name);

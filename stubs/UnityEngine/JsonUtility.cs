@@ -54,7 +54,9 @@ namespace UnityStubs
         public static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
         {
             ContractResolver = new UnityContractResolver(),
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+            // Engine objects are written as ids, so a reference back to the object being written is no loop;
+            // Unity's serializer has no references between plain objects to loop through.
+            ReferenceLoopHandling = ReferenceLoopHandling.Serialize,
             NullValueHandling = NullValueHandling.Ignore,
             MissingMemberHandling = MissingMemberHandling.Ignore,
             ObjectCreationHandling = ObjectCreationHandling.Reuse,
@@ -118,9 +120,9 @@ namespace UnityStubs
                         ? ObjectCreationHandling.Replace
                         : ObjectCreationHandling.Reuse
                 };
-                if (typeof(Object).IsAssignableFrom(fieldType))
+                if (typeof(UnityEngine.Object).IsAssignableFrom(fieldType))
                     property.Converter = ObjectReferenceConverter.Instance;
-                else if (IsCollection(fieldType) && typeof(Object).IsAssignableFrom(ElementType(fieldType)))
+                else if (IsCollection(fieldType) && typeof(UnityEngine.Object).IsAssignableFrom(ElementType(fieldType)))
                     property.ItemConverter = ObjectReferenceConverter.Instance;
                 return property;
             }

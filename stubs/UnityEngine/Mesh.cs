@@ -195,8 +195,6 @@ namespace UnityEngine
     {
         private Material _material;
 
-        public bool enabled { get; set; } = true;
-
         public Material sharedMaterial { get; set; }
 
         // Unity gives the renderer its own copy of the shared material the first time this is read.
@@ -217,10 +215,6 @@ namespace UnityEngine
                 sharedMaterial = value;
             }
         }
-
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
     }
 
     public class MeshRenderer : Renderer

@@ -68,7 +68,5 @@ namespace UnityEngine
             foreach (Coroutine c in _coroutines.ToArray())
                 Coroutines.Stop(c);
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

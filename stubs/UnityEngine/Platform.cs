@@ -144,8 +144,6 @@ namespace UnityEngine
     {
         public static CursorLockMode lockState { get; set; }
 
-        public static bool visible { get; set; } = true;
-
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
         {
         }

@@ -144,10 +144,6 @@ namespace UnityEngine
 
         public void SetBuffer(string name, ComputeBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
 
-        public void EnableKeyword(string keyword) => _properties.Keywords.Add(keyword);
-
-        public void DisableKeyword(string keyword) => _properties.Keywords.Remove(keyword);
-
         public bool IsKeywordEnabled(string keyword) => _properties.Keywords.Contains(keyword);
 
         public bool SetPass(int pass) => true;
@@ -259,8 +255,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-
         public void LoadRawTextureData(byte[] data)
         {
         }
@@ -309,8 +303,6 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Rect rect { get; internal set; }
-
-        public Texture2D texture { get; internal set; }
     }
 
     public enum ComputeBufferType
@@ -506,10 +498,6 @@ namespace UnityEngine
         {
         }
 
-        public static void Vertex3(float x, float y, float z)
-        {
-        }
-
         public static void Color(Color c)
         {
         }
@@ -526,7 +514,7 @@ namespace UnityEngine
         {
         }
 
-        public static void LoadPixelMatrix()
+        public static void LoadPixelMatrix(float left, float right, float bottom, float top)
         {
         }
     }

@@ -9,10 +9,6 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
 
-        public float nearClipPlane { get; set; } = 0.3f;
-
-        public float farClipPlane { get; set; } = 1000f;
-
         public int pixelWidth => Screen.width;
 
         public int pixelHeight => Screen.height;
@@ -23,7 +19,7 @@ namespace UnityEngine
             get
             {
                 foreach (Object found in Object.FindObjectsOfType(typeof(Camera)))
-                    if (found is Camera camera && camera.enabled && camera.CompareTag("MainCamera"))
+                    if (found is Camera camera && camera.enabled && camera.gameObject.CompareTag("MainCamera"))
                         return camera;
                 return null;
             }
@@ -35,7 +31,7 @@ namespace UnityEngine
             {
                 float aspect = pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
                 float cot = 1f / (float)Math.Tan(fieldOfView * Math.PI / 360.0);
-                float n = nearClipPlane, f = farClipPlane;
+                const float n = 0.3f, f = 1000f;
                 var m = new Matrix4x4();
                 m.m00 = cot / aspect;
                 m.m11 = cot;
@@ -65,8 +61,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
 
         public float shadowStrength { get; set; } = 1f;
-
-        public Color color { get; set; }
     }
 
     public struct AnimatorStateInfo

@@ -77,6 +77,8 @@ namespace UnityEngine
 
         public Vector3 up => TransformMath.Rotate(rotation, new Vector3(0f, 1f, 0f));
 
+        public Vector3 TransformDirection(Vector3 direction) => TransformMath.Rotate(rotation, direction);
+
         public Vector3 TransformPoint(Vector3 position)
         {
             Vector3 scaled = new Vector3(position.x * _localScale.x, position.y * _localScale.y, position.z * _localScale.z);

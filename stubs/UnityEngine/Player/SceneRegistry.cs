@@ -55,8 +55,6 @@ namespace UnityStubs
         // Objects of a scene being built count as loaded, so the scene's Awake calls find one another.
         public static bool IsLoaded(int handle) => handle != AssetHandle && Info(handle) != null;
 
-        public static Scene GetScene(int handle) => new Scene(handle);
-
         public static void Register(int buildIndex, string name, Action create) => s_buildScenes[buildIndex] = (name, create);
 
         public static AsyncOperation QueueLoad(int buildIndex, LoadSceneMode mode)
