@@ -10,7 +10,15 @@ namespace UnityEngine
         internal static string s_dataPath = AppContext.BaseDirectory;
         internal static bool s_quitRequested;
 
-        public static string persistentDataPath => s_persistentDataPath;
+        // The folder exists, as Unity makes sure it does.
+        public static string persistentDataPath
+        {
+            get
+            {
+                Directory.CreateDirectory(s_persistentDataPath);
+                return s_persistentDataPath;
+            }
+        }
 
         public static string dataPath => s_dataPath;
 
