@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Collections;
 using Unity.Jobs;
+using Unity.Jobs.LowLevel.Unsafe;
 
 namespace Unity.Entities
 {
@@ -79,6 +80,7 @@ namespace Unity.Entities
         public static void RunWithoutJobsInternal<T>(ref T jobData, ref ArchetypeChunkIterator chunkIterator)
             where T : struct, IJobEntityBatch
         {
+            JobThreadIndex<T>.Set(ref jobData);
             var chunks = chunkIterator.GatherChunks();
             for (var i = 0; i < chunks.Count; i++)
                 jobData.Execute(new ArchetypeChunk(chunks[i]), i);
@@ -114,6 +116,7 @@ namespace Unity.Entities
         public static void RunWithoutJobsInternal<T>(ref T jobData, ref ArchetypeChunkIterator chunkIterator)
             where T : struct, IJobEntityBatchWithIndex
         {
+            JobThreadIndex<T>.Set(ref jobData);
             var chunks = chunkIterator.GatherChunks();
             var firstEntity = 0;
             for (var i = 0; i < chunks.Count; i++)
@@ -144,6 +147,7 @@ namespace Unity.Entities
 
         public static void Run<T>(this T jobData, EntityQuery query) where T : struct, IJobChunk
         {
+            JobThreadIndex<T>.Set(ref jobData);
             var chunks = new ArchetypeChunkIterator(query).GatherChunks();
             var firstEntity = 0;
             for (var i = 0; i < chunks.Count; i++)
@@ -217,7 +221,10 @@ namespace Unity.Entities
             where T : struct, IJobEntityBatchWithIndex =>
             JobEntityBatchIndexExtensions.RunWithoutJobs(ref jobData, query);
 
-        public static void UnsafeRunIJob<T>(ref T jobData, JobRunWithoutJobSystemDelegate functionPointer) where T : struct, IJob =>
+        public static void UnsafeRunIJob<T>(ref T jobData, JobRunWithoutJobSystemDelegate functionPointer) where T : struct, IJob
+        {
+            JobThreadIndex<T>.Set(ref jobData);
             jobData.Execute();
+        }
     }
 }
