@@ -14,7 +14,7 @@ namespace Unity.Entities
         public readonly int Id;
         public uint GlobalSystemVersion = 1;
         public readonly List<Archetype> Archetypes = new List<Archetype>();
-        public readonly List<EntityQueryImpl> Queries = new List<EntityQueryImpl>();
+        private readonly Dictionary<string, EntityQueryData> _queryData = new Dictionary<string, EntityQueryData>();
         public readonly Dictionary<int, string> Names = new Dictionary<int, string>();
         private readonly Dictionary<int[], Archetype> _archetypeLookup = new Dictionary<int[], Archetype>(IntArrayComparer.Instance);
         private readonly Dictionary<int, SharedComponentValues> _shared = new Dictionary<int, SharedComponentValues>();
@@ -61,8 +61,8 @@ namespace Unity.Entities
             archetype = new Archetype(this, Archetypes.Count + 1, sorted);
             Archetypes.Add(archetype);
             _archetypeLookup.Add(sorted, archetype);
-            foreach (var query in Queries)
-                query.OnArchetypeAdded(archetype);
+            foreach (var data in _queryData.Values)
+                data.OnArchetypeAdded(archetype);
             return archetype;
         }
 
@@ -97,6 +97,18 @@ namespace Unity.Entities
             result = GetOrCreateArchetype(types.ToArray());
             _removeEdges.Add(key, result);
             return result;
+        }
+
+        public EntityQueryData GetQueryData(EntityQueryDesc[] descs)
+        {
+            var key = EntityQueryData.Key(descs);
+            if (!_queryData.TryGetValue(key, out var data))
+            {
+                data = new EntityQueryData(this, descs);
+                _queryData.Add(key, data);
+            }
+
+            return data;
         }
 
         // ---- shared component values ------------------------------------------------------------

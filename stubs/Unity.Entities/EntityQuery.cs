@@ -231,44 +231,36 @@ namespace Unity.Entities
         public static bool operator !=(EntityQuery lhs, EntityQuery rhs) => lhs.Impl != rhs.Impl;
     }
 
-    internal sealed class EntityQueryImpl
+    /// <summary>The archetypes that match a query description; shared by every query with that description.</summary>
+    internal sealed class EntityQueryData
     {
-        public readonly EntityComponentStore Store;
         public readonly EntityQueryDesc[] Descs;
         public readonly List<Archetype> Matching = new List<Archetype>();
         private readonly HashSet<Archetype> _matchingSet = new HashSet<Archetype>();
-        public readonly List<int> ChangedFilter = new List<int>(2);
-        public readonly List<(int TypeIndex, int ValueIndex)> SharedFilter = new List<(int, int)>(2);
-        public bool OrderFilter;
-        public uint RequiredChangeVersion;
-        public bool Disposed;
 
-        public EntityQueryImpl(EntityComponentStore store, EntityQueryDesc[] descs)
+        public EntityQueryData(EntityComponentStore store, EntityQueryDesc[] descs)
         {
-            Store = store;
             Descs = descs;
             foreach (var archetype in store.Archetypes)
                 OnArchetypeAdded(archetype);
-            store.Queries.Add(this);
         }
 
-        public static EntityQueryDesc FromTypes(ComponentType[] types)
+        public static string Key(EntityQueryDesc[] descs)
         {
-            var all = new List<ComponentType>();
-            var none = new List<ComponentType>();
-            foreach (var type in types)
-                (type.AccessModeType == ComponentType.AccessMode.Exclude ? none : all).Add(type);
-            return new EntityQueryDesc { All = all.ToArray(), None = none.ToArray() };
-        }
+            var key = new System.Text.StringBuilder();
+            foreach (var desc in descs)
+            {
+                foreach (var types in new[] { desc.All, desc.Any, desc.None })
+                {
+                    var indices = Array.ConvertAll(types ?? Array.Empty<ComponentType>(), t => t.TypeIndex);
+                    Array.Sort(indices);
+                    key.Append(string.Join(",", indices)).Append('|');
+                }
 
-        public bool SameDescs(EntityQueryDesc[] descs)
-        {
-            if (descs.Length != Descs.Length)
-                return false;
-            for (var i = 0; i < descs.Length; i++)
-                if (!Descs[i].Equals(descs[i]))
-                    return false;
-            return true;
+                key.Append((int)desc.Options).Append(';');
+            }
+
+            return key.ToString();
         }
 
         public void OnArchetypeAdded(Archetype archetype)
@@ -318,6 +310,49 @@ namespace Unity.Entities
 
             return (!archetype.Disabled || includesDisabled) && (!archetype.Prefab || includesPrefab);
         }
+    }
+
+    /// <summary>One query: its shared matching data and its own filters.</summary>
+    internal sealed class EntityQueryImpl
+    {
+        public readonly EntityComponentStore Store;
+        public readonly EntityQueryData Data;
+        public readonly List<int> ChangedFilter = new List<int>(2);
+        public readonly List<(int TypeIndex, int ValueIndex)> SharedFilter = new List<(int, int)>(2);
+        public bool OrderFilter;
+        public uint RequiredChangeVersion;
+        public bool Disposed;
+
+        public EntityQueryImpl(EntityComponentStore store, EntityQueryDesc[] descs)
+        {
+            Store = store;
+            Data = store.GetQueryData(descs);
+        }
+
+        public EntityQueryDesc[] Descs => Data.Descs;
+
+        private List<Archetype> Matching => Data.Matching;
+
+        public static EntityQueryDesc FromTypes(ComponentType[] types)
+        {
+            var all = new List<ComponentType>();
+            var none = new List<ComponentType>();
+            foreach (var type in types)
+                (type.AccessModeType == ComponentType.AccessMode.Exclude ? none : all).Add(type);
+            return new EntityQueryDesc { All = all.ToArray(), None = none.ToArray() };
+        }
+
+        public bool SameDescs(EntityQueryDesc[] descs)
+        {
+            if (descs.Length != Descs.Length)
+                return false;
+            for (var i = 0; i < descs.Length; i++)
+                if (!Descs[i].Equals(descs[i]))
+                    return false;
+            return true;
+        }
+
+        public bool MatchesArchetype(Archetype archetype) => Data.MatchesArchetype(archetype);
 
         public bool HasFilter => ChangedFilter.Count > 0 || SharedFilter.Count > 0 || OrderFilter;
 
@@ -400,10 +435,7 @@ namespace Unity.Entities
 
         public void Dispose()
         {
-            if (Disposed)
-                return;
             Disposed = true;
-            Store.Queries.Remove(this);
         }
     }
 
