@@ -325,7 +325,7 @@ namespace Unity.Entities
     }
 
     /// <summary>The older main-thread system base; it updates like SystemBase.</summary>
-    public abstract class ComponentSystem : ComponentSystemBase
+    public abstract partial class ComponentSystem : ComponentSystemBase
     {
         protected abstract void OnUpdate();
 
