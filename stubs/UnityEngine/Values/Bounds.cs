@@ -18,7 +18,19 @@ namespace UnityEngine
         public Vector3 center { get => _center; set => _center = value; }
         public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
         public Vector3 extents { get => _extents; set => _extents = value; }
-        public Vector3 min => _center - _extents;
+
+        // Setting min keeps max in place.
+        public Vector3 min
+        {
+            get => _center - _extents;
+            set
+            {
+                Vector3 oldMax = max;
+                _center = (value + oldMax) * 0.5f;
+                _extents = (oldMax - value) * 0.5f;
+            }
+        }
+
         public Vector3 max => _center + _extents;
 
         // Grows the size by amount along each axis.
