@@ -13,6 +13,12 @@ namespace Unity.Mathematics
         public quaternion(float x, float y, float z, float w) { value = new float4(x, y, z, w); }
         public quaternion(float4 value) { this.value = value; }
 
+        // The rotation of a matrix's upper 3x3 part; its columns are normalized first, so a scale is ignored.
+        public quaternion(float4x4 m)
+        {
+            this = FromColumns(math.normalize(m.c0.xyz), math.normalize(m.c1.xyz), math.normalize(m.c2.xyz));
+        }
+
         // Rotation part of a matrix given by its three (orthonormal) columns.
         internal static quaternion FromColumns(float3 c0, float3 c1, float3 c2)
         {
