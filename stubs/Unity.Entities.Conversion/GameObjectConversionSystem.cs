@@ -1,4 +1,4 @@
-// Stand-in for the Unity.Entities GameObject conversion API: the authoring interfaces, GameObjectConversionSystem, its groups and EntityQueryBuilder.
+// Stand-in for the Unity.Entities GameObject conversion API: the authoring interfaces, GameObjectConversionSystem, its groups and ComponentSystem.Entities (EntityQueryBuilder).
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -46,8 +46,6 @@ namespace Unity.Entities
 
         public EntityManager DstEntityManager => Conversion.DstEntityManager;
 
-        public EntityQueryBuilder Entities => new EntityQueryBuilder(this, Array.Empty<ComponentType>());
-
         /// <summary>The entity the GameObject converts to; Entity.Null for null or for a GameObject outside this conversion.</summary>
         public Entity GetPrimaryEntity(GameObject gameObject) => Conversion.GetPrimaryEntity(gameObject);
 
@@ -57,7 +55,12 @@ namespace Unity.Entities
         public void DeclareLinkedEntityGroup(GameObject gameObject) => Conversion.DeclareLinkedEntityGroup(gameObject);
     }
 
-    /// <summary>The older ForEach over the component objects of the conversion world's entities.</summary>
+    public abstract partial class ComponentSystem
+    {
+        public EntityQueryBuilder Entities => new EntityQueryBuilder(this, Array.Empty<ComponentType>());
+    }
+
+    /// <summary>The older ForEach over the component objects of the system's world (the conversion world's GameObject components).</summary>
     public readonly struct EntityQueryBuilder
     {
         private readonly ComponentSystemBase _system;

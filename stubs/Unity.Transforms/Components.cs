@@ -39,7 +39,7 @@ namespace Unity.Transforms
         public float3 Position => Value.c3.xyz;
 
         /// <summary>The rotation of the matrix with its scale taken out.</summary>
-        public quaternion Rotation => quaternion.LookRotationSafe(Forward, Up);
+        public quaternion Rotation => new quaternion(Value);
     }
 
     /// <summary>The matrix from the entity's space to its parent's; TransformSystemGroup computes it for entities with a Parent.</summary>
