@@ -1,17 +1,61 @@
-// The start: does the host's part of Unity's player and no more. It creates the default world,
-// opens scene 0 and runs frames until Application.Quit or the frame count given on the command line.
+// The start: does the host's part of Unity's player and no more. It runs the [RuntimeInitializeOnLoadMethod]
+// hooks, creates the default world, opens scene 0 and runs frames until Application.Quit or the frame count
+// given on the command line.
 using System;
+using System.IO;
+using System.Reflection;
+using Unity.Entities;
+using UnityEngine;
+using UnityStubs;
 
 static class Program
 {
+    const float FrameTime = 1f / 60f;
+
     static int Main(string[] args)
     {
         int frames = args.Length > 0 ? int.Parse(args[0]) : int.MaxValue;
-        Console.WriteLine("systems created: 0");
+        var assemblies = new[] { typeof(UnityEngine.Object).Assembly, Assembly.Load("Assembly-CSharp") };
+        PlayerHost.SetDataPath(AppContext.BaseDirectory);
+        PlayerHost.SetPersistentDataPath(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
+
+        foreach (var loadType in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                     RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+            PlayerHost.RunRuntimeInitializeMethods(loadType, assemblies);
+
+        var world = DefaultWorldInitialization.Initialize("Default World");
+        var initialization = world.GetExistingSystem<InitializationSystemGroup>();
+        var simulation = world.GetExistingSystem<SimulationSystemGroup>();
+        var presentation = world.GetExistingSystem<PresentationSystemGroup>();
+        Console.WriteLine($"systems created: {world.Systems.Count}");
+        foreach (var group in new ComponentSystemGroup[] { initialization, simulation, presentation })
+            PrintGroup(group, "  ");
+
+        Scenes.Register();
+        PlayerHost.LoadScene(0);
+        PlayerHost.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, assemblies);
+
         int frame = 0;
-        while (frame < frames)
+        while (frame < frames && !PlayerHost.QuitRequested)
+        {
+            PlayerHost.RunFrame(FrameTime, initialization.Update, simulation.Update, presentation.Update);
             frame++;
+        }
+
         Console.WriteLine($"frames run: {frame}");
+        world.Dispose();
         return 0;
+    }
+
+    static void PrintGroup(ComponentSystemGroup group, string indent)
+    {
+        Console.WriteLine(indent + group.GetType().FullName);
+        foreach (var system in group.Systems)
+        {
+            if (system is ComponentSystemGroup inner)
+                PrintGroup(inner, indent + "  ");
+            else
+                Console.WriteLine(indent + "  " + system.GetType().FullName);
+        }
     }
 }
