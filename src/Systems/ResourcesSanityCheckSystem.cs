@@ -9,6 +9,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
+using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Random = Unity.Mathematics.Random;
 

@@ -99,6 +99,15 @@ namespace Utility.NativeContainers
         }
 
         /// <summary>
+        /// Raises HasUpdates, so that every system reading the map refreshes what it derived from
+        /// it, as after a change.
+        /// </summary>
+        public void InitialTriggerUpdates(Unity.Entities.SystemBase system)
+        {
+            _state[HasUpdatesSlot] = 1;
+        }
+
+        /// <summary>
         /// Clears HasUpdates once every system has seen the last change.
         /// </summary>
         public void ResetUpdates(Unity.Entities.SystemBase system)
@@ -381,7 +390,9 @@ namespace Utility.NativeContainers
             var along = vertical ? new int2(0, 1) : new int2(1, 0);
             var across = vertical ? new int2(1, 0) : new int2(0, 1);
             var length = math.min(RegionSize, _playableMapRealSize - (vertical ? chunkMin.y : chunkMin.x));
-            var direction = vertical ? LinkDirection.Horizontal : LinkDirection.Right;
+            // Path finding reads the Right bit as a link running along x and MoveSystem reads
+            // Horizontal as one running along y, so a link along y is Horizontal without Right.
+            var direction = vertical ? LinkDirection.Horizontal & ~LinkDirection.Right : LinkDirection.Right;
 
             var runStart = 0;
             var runPair = new int2(-1, -1);

@@ -75,7 +75,7 @@ namespace Utility.NativeContainers
         /// World units per side of a full map cell.
         /// </summary>
         public int CellSize => _cellSize;
-        public float CellSizeHalf => _cellSize / 2f;
+        public int CellSizeHalf => _cellSize / 2;
 
         /// <summary>
         /// Cells per side of the full map.
