@@ -557,7 +557,7 @@ namespace Systems.AnimalsSystems
                 var closestDistSq = float.MaxValue;
                 var closestWalkableCell = Unity.Mathematics.int2.zero;
                 var hasClosestWalkableCell = false;
-                var waveIter = new WaveSearchIterator<GlobalMapCellFlags>(globalMap.FullCellMap, cellSize, globalMap.MapFullCellSize, startPos.xz);
+                var waveIter = new WaveSearchIterator<GlobalMapCellFlags>(globalMap.FullCellMap, cellSize, globalMap.MapFullCellSize, startPos.xz, globalMap.MapFullCellSize);
                 
                 while (waveIter.MoveNext())
                 {
