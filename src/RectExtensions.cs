@@ -36,7 +36,7 @@ public static class RectExtensions
     /// Corner indices follow GetWorldCorners order: 0 bottom-left, 1 top-left, 2 top-right, 3
     /// bottom-right. Any other index treats the point as bottom-left.
     /// </summary>
-    public static Rect GetRectByCornerAndSize(int cornerIndex, Vector2 cornerPosition, Vector2 size)
+    public static Rect GetRectByCornerAndSize(this int cornerIndex, Vector2 cornerPosition, Vector2 size)
     {
         Vector2 cornerWorldPos = cornerPosition;
         switch (cornerIndex)

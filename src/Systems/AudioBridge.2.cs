@@ -48,7 +48,7 @@ namespace Systems
                 })
                 .Run();
 
-            var settings = World.GetSingleton<CurrentSettingsSingleton>();
+            var settings = World.EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
 
             Entities
                 .WithoutBurst()

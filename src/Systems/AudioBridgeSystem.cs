@@ -167,7 +167,7 @@ namespace Systems
 
             // Entities made only to carry a one-shot task are destroyed through this buffer's
             // later playback, not right away, so structural changes stay out of the running query.
-            var destroyBuffer = World.GetOrCreateSystem<RemoveVpCommandBufferSystem>().CreateCommandBuffer();
+            var destroyBuffer = World.GetOrCreateSystem<ComponentSystemGroups.DestroyCommandBufferSystem>().CreateCommandBuffer();
 
             try
             {

@@ -27,6 +27,7 @@ using Unity.Transforms;
 using Utility.InterfacesStorage;
 using Utility.Uniform;
 using EnumsStorage = Utility.EnumsStorage;
+using NativeContainers = Utility.NativeContainers;
 
 namespace Systems
 {

@@ -235,7 +235,7 @@ namespace Systems
 
                     if (EntityManager.HasComponent<TowerPlace>(instance))
                     {
-                        commandBuffer.InitializePlaceReference(instance, EntityManager.HasComponent<SectionBuilding>(instance));
+                        TowerPlacesUtility.InitializePlaceReference(commandBuffer, instance, EntityManager.HasComponent<SectionBuilding>(instance));
                         // Towers are queued only when both a unit count and a unit object id are
                         // positive. Other towers just get their place reference.
                         if (o.countOnTower > 0 && o.objectIdOnTower > 0)

@@ -9,6 +9,10 @@ using Unity.Transforms;
 using Utility;
 using Utility.NativeContainers;
 using EnumsStorage = Utility.EnumsStorage;
+using RawComponents = Components.RawComponents;
+using Skills = Components.Skills;
+using Structs = Components.Structs;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

@@ -6,6 +6,8 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
+using RawComponents = Components.RawComponents;
+using SystemStateComponents = Components.SystemStateComponents;
 
 namespace Systems
 {

@@ -12,7 +12,7 @@ using static Utility.TowerPlacesUtility;
 
 namespace Systems
 {
-    [UpdateAfter(typeof(UISetTowerPlaceSystem))]
+    [UpdateAfter(typeof(UIInputHandler))]
     public class TowerSwapSystem : SystemBaseSimulation
     {
         private EntityQuery tower_switch_place_command_Query;

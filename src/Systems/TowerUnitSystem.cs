@@ -23,6 +23,7 @@ using Utility.Jobs;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
 using EnumsStorage = Utility.EnumsStorage;
+using UniformContainers = Utility.NativeContainers.UniformContainers;
 
 namespace Systems
 {

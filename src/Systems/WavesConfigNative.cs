@@ -7,6 +7,8 @@ using Unity.Mathematics;
 using Utility;
 using Utility.NativeContainers;
 using Utility.EnumsStorage;
+using RawComponents = Components.RawComponents;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

@@ -11,6 +11,7 @@ using UI.HelpersStorage;
 using System.Linq;
 using System.Collections.Generic;
 using UI.New;
+using PlayerActionGroups = Systems.InputSystems.PlayerActionGroups;
 
 namespace UI
 {

@@ -142,7 +142,7 @@ namespace UI
         }
 
         // Missions strings functions
-        public static string GetMissionsString(string key)
+        public static string GetMissionsString(this string key)
         {
             try { return currentTables["Missions"][key].Value; }
             catch (Exception)

@@ -204,8 +204,10 @@ namespace UI
         /// close. The header is stored as JSON, like the one GetHeaderFromSave reads, whatever
         /// formatter the caller passes.
         /// </summary>
+#pragma warning disable SYSLIB0011 // the callers hand over their formatter; it is not used here
         public static void SaveProfileToHeader(out FileStream profileFileHandle, StringBuilder savePath,
             BinaryFormatter formatter, ProfileSaveHeader header)
+#pragma warning restore SYSLIB0011
         {
             profileFileHandle = File.Open(savePath + SaveHeaderExtension, FileMode.Create, FileAccess.ReadWrite,
                 FileShare.ReadWrite);

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UI.InterfacesStorage;
+using DefaultNamespace;
 
 namespace UI
 {

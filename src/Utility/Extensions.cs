@@ -113,6 +113,13 @@ namespace Utility
             => new float3(self.x, y, self.y);
 
         /// <summary>
+        /// Drops the height: (3, 1, 5) becomes (3, 5) on the ground plane.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static float2 ToF2(this float3 self)
+            => self.xz;
+
+        /// <summary>
         /// w = 1 marks a point, so a 4x4 multiply applies translation.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -416,7 +423,7 @@ namespace Utility
         /// Builds up to maxCharacter decimal digits by repeated shifting; with cutByFirstZero,
         /// stops at the first zero digit. Example: 3.25 with 2 gives "3.25".
         /// </summary>
-        public static string CutFloatToString(this float x, int maxCharacter, bool cutByFirstZero)
+        public static string CutFloatToString(this float x, int maxCharacter, bool cutByFirstZero = false)
         {
             var first = (int)math.floor(x);
             var decimalValues = 0;

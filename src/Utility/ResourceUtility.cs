@@ -251,7 +251,7 @@ namespace Utility
 		/// <summary>
 		/// Reads, changes and writes back a resource component, because the lookup returns a copy.
 		/// </summary>
-		public static void ChangeCurrentResourceValue<TResourceType>(ComponentDataFromEntity<TResourceType> uiResourceData, Entity uiResourceEntity, int amount) 
+		public static void ChangeCurrentResourceValue<TResourceType>(this ComponentDataFromEntity<TResourceType> uiResourceData, Entity uiResourceEntity, int amount) 
 			where TResourceType : struct, IComponentData, IUserUIResource
 		{
 			var userUIResourceType = uiResourceData[uiResourceEntity];

@@ -18,6 +18,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
+using Structs = ScriptableObjectDefinitions.Structs;
 
 namespace Utility
 {

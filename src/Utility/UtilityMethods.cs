@@ -107,6 +107,37 @@ namespace Utility
         public static int2 Bottom(this int2 position) => new int2(position.x, position.y - 1);
 
         /// <summary>
+        /// The neighbouring cell on the given side.
+        /// </summary>
+        public static int2 MoveTo(this int2 position, OrientationType orientation)
+        {
+            switch (orientation)
+            {
+                case OrientationType.Top: return position.Top();
+                case OrientationType.Right: return position.Right();
+                case OrientationType.Bottom: return position.Bottom();
+                default: return position.Left();
+            }
+        }
+
+        /// <summary>
+        /// Number of cells an inclusive cell rectangle (min xy, max zw) covers.
+        /// </summary>
+        public static int GetUniformLength(this int4 bound)
+        {
+            return (bound.z - bound.x + 1) * (bound.w - bound.y + 1);
+        }
+
+        /// <summary>
+        /// The first cell, in row-major order from the lower corner, that both inclusive cell
+        /// rectangles cover: the lower corner of their overlap.
+        /// </summary>
+        public static int2 GetFirstIntersect(this int4 bound, int4 other)
+        {
+            return math.max(bound.xy, other.xy);
+        }
+
+        /// <summary>
         /// The side facing the other way: Top and Bottom swap, Left and Right swap.
         /// </summary>
         public static OrientationType InverseOrientation(OrientationType orientation)
@@ -189,6 +220,11 @@ namespace Utility
             return value >= min & value <= max;
         }
 
+        public static bool IsAnyDifferent(this float2 value, float2 other)
+        {
+            return math.any(value != other);
+        }
+
         public static bool IsAllBetween(this float2 value, float2 min, float2 max)
         {
             return math.all(IsBetween(value, min, max));
@@ -244,13 +280,15 @@ namespace Utility
         /// <summary>
         /// A uniform random point in the ring between minRadius and maxRadius.
         /// </summary>
-        public static float2 GetRandomInCircle(this in Random random, float maxRadius, float minRadius)
+        public static unsafe float2 GetRandomInCircle(this in Random random, float maxRadius, float minRadius)
         {
-            ref var state = ref System.Runtime.CompilerServices.Unsafe.AsRef(in random);
-            var angle = state.NextFloat(0f, 2f * math.PI);
-            var minSq = minRadius * minRadius;
-            var distance = math.sqrt(minSq + state.NextFloat() * (maxRadius * maxRadius - minSq));
-            return new float2(math.cos(angle), math.sin(angle)) * distance;
+            fixed (Random* state = &random)
+            {
+                var angle = state->NextFloat(0f, 2f * math.PI);
+                var minSq = minRadius * minRadius;
+                var distance = math.sqrt(minSq + state->NextFloat() * (maxRadius * maxRadius - minSq));
+                return new float2(math.cos(angle), math.sin(angle)) * distance;
+            }
         }
 
         /// <summary>
@@ -761,6 +799,41 @@ namespace Utility
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The same search over the open and closed sets of a search set.
+        /// </summary>
+        public static void FindRegionsPath(ref int bestLength, AStarSearchSetUtility searchSet,
+            NativeParallelHashMap<int, Region> regions, NativeParallelHashMap<int, RegionLink> links, int fromRegionId,
+            int toRegionId, out bool found)
+        {
+            FindRegionsPath(ref bestLength, regions, links, searchSet.ClosedSet, searchSet.OpenSet, fromRegionId,
+                toRegionId, out found);
+        }
+
+        #endregion
+
+        #region Containers
+
+        public delegate void RefAction<T>(ref T value);
+
+        /// <summary>
+        /// Runs action on the value in place and hands the changed value back, for struct fields
+        /// that cannot be passed by ref.
+        /// </summary>
+        public static T Do<T>(this T value, RefAction<T> action) where T : struct
+        {
+            action(ref value);
+            return value;
+        }
+
+        public static TValue GetValueOrDefault<TKey, TValue>(this NativeParallelHashMap<TKey, TValue> map, TKey key,
+            TValue defaultValue)
+            where TKey : struct, IEquatable<TKey>
+            where TValue : struct
+        {
+            return map.TryGetValue(key, out var value) ? value : defaultValue;
         }
 
         #endregion

@@ -55,6 +55,14 @@ namespace Components.RawComponents
             return WorkersCount;
         }
 
+        /// <summary>
+        /// One more builder on the way.
+        /// </summary>
+        public void IncreaseReserve()
+        {
+            IncreaseReserve(1);
+        }
+
         public void IncreaseReserve(int value)
         {
             WorkersCount += value;

@@ -1,5 +1,6 @@
 using System;
 using Utility.NativeContainers;
+using Utility;
 
 namespace Components.SharedContainerSingletons 
 {

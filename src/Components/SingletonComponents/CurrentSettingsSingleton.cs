@@ -1,6 +1,7 @@
 using System;
 using ScriptableObjectDefinitions;
 using Unity.Entities;
+using ConfigOverrides = ScriptableObjectDefinitions.ConfigOverrides;
 
 namespace Components.SingletonComponents
 {

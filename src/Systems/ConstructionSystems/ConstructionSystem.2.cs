@@ -540,6 +540,7 @@ namespace Systems.ConstructionSystems
                 sectionItemsObjectIds = sectionItemsObjectIds,
                 cache = cache,
                 boundLayout = boundLayout,
+                nextLevelBaseData = GetComponentDataFromEntity<NextLevelBase>(true),
                 sectionItems = sectionItems,
                 updateIndexes = updateIndexes
             };

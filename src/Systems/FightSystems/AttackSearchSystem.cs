@@ -12,6 +12,7 @@ using Unity.Jobs;
 using UnityEngine;
 using Unity.Transforms;
 using Utility;
+using NativeContainers = Utility.NativeContainers;
 
 namespace Systems.FightSystems
 {

@@ -7,6 +7,10 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Utility;
 using EnumsStorage = Utility.EnumsStorage;
+using RawComponents = Components.RawComponents;
+using Skills = Components.Skills;
+using Structs = Components.Structs;
+using HelpersStorage = UI.HelpersStorage;
 
 
 namespace Systems.GameStateSystems

@@ -12,6 +12,7 @@ using Unity.Collections;
 using Utility;
 using Utility.EnumsStorage;
 using static UI.HelpersStorage.HintData;
+using Components;
 
 namespace Systems.GameStateSystems
 {

@@ -21,6 +21,7 @@ using Utility;
 using Utility.EntityCommands;
 using Debug = UnityEngine.Debug;
 using EnumsStorage = Utility.EnumsStorage;
+using NativeContainers = Utility.NativeContainers;
 
 namespace Systems.ResourceSystems
 {

@@ -9,12 +9,12 @@ namespace UI.HelpersStorage
     /// </summary>
     public static class ContentRebuilder
     {
-        public static void RebuildContent(Transform transform)
+        public static void RebuildContent(this Transform transform)
         {
             RebuildContent(transform as RectTransform);
         }
         
-        public static void RebuildContent(RectTransform rectTransform)
+        public static void RebuildContent(this RectTransform rectTransform)
         {
             // Inactive branches are skipped along with all their children.
             if (rectTransform == null || !rectTransform.gameObject.activeInHierarchy)

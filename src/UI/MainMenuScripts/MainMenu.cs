@@ -20,6 +20,7 @@ using Unity.Entities;
 using Utility;
 using Text = TMPro.TMP_Text;
 using Object = UnityEngine.Object;
+using ConfigOverrides = ScriptableObjectDefinitions.ConfigOverrides;
 
 namespace UI.MainMenuScripts {
 	/// <summary>
@@ -94,8 +95,8 @@ namespace UI.MainMenuScripts {
 			entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
 			Application.wantsToQuit += OnApplicationQuitHandler;
 			defaultSettings = entityManager.GetComponentData<DefaultSettingsSingleton>(entityManager
-				.ManualCreateEntityQuery(typeof(DefaultSettingsSingleton)).GetSingletonEntity());
-			_autosaveInterruptor = entityManager.ManualCreateEntityQuery(typeof(AutoSaveInterruptCommand));
+				.GetOrCacheQuery(typeof(DefaultSettingsSingleton)).GetSingletonEntity());
+			_autosaveInterruptor = entityManager.GetOrCacheQuery(typeof(AutoSaveInterruptCommand));
 
 			// The `true` argument also finds buttons on inactive objects, so panels hidden at
 			// start still get their colours. A button whose selectedColor is still clear takes the
@@ -123,7 +124,7 @@ namespace UI.MainMenuScripts {
 				_profileManager.Init();
 				UpdateProfileState();
 				campaignMap.Init(this);
-				entityManager.GetComponentObject<AudioManager>(entityManager.ManualCreateEntityQuery(typeof(AudioManager))
+				entityManager.GetComponentObject<AudioManager>(entityManager.GetOrCacheQuery(typeof(AudioManager))
 					.GetSingletonEntity()).SetMusicState(MusicState.Menu);
 
 				// создаём обновлятор текста
@@ -166,7 +167,7 @@ namespace UI.MainMenuScripts {
 				particles.SetActive(false);
 				CurrentSettingsSingleton currentSettings =
 					entityManager.GetComponentData<CurrentSettingsSingleton>(entityManager
-						.ManualCreateEntityQuery(typeof(CurrentSettingsSingleton)).GetSingletonEntity());
+						.GetOrCacheQuery(typeof(CurrentSettingsSingleton)).GetSingletonEntity());
 				// A tutorial match has nowhere to return to, so the quit-to-missions button is
 				// hidden for it.
 				quitToMissionButton.gameObject.SetActive(currentSettings.missionConfiguration.type !=
@@ -584,7 +585,7 @@ namespace UI.MainMenuScripts {
 		/// </summary>
 		public void StartNewGame(CurrentSettingsSingleton currentSettings) {
 			entityManager.CreateEntity(typeof(CurrentSettingsSingleton));
-			entityManager.ManualCreateEntityQuery(typeof(CurrentSettingsSingleton)).SetSingleton(currentSettings);
+			entityManager.GetOrCacheQuery(typeof(CurrentSettingsSingleton)).SetSingleton(currentSettings);
 			Entity loadScene = entityManager.CreateEntity(typeof(LoadSceneData));
 			entityManager.SetComponentData(loadScene, new LoadSceneData()
 				{ sceneIndex = 2, sceneLoadMode = LoadSceneMode.Single });
@@ -608,7 +609,7 @@ namespace UI.MainMenuScripts {
 		/// before the scene load is queued, and guards against a second call queuing another load.
 		/// </summary>
 		public void QuitToMenu() {
-			EntityQuery gameRunningEntityQuery = entityManager.ManualCreateEntityQuery(typeof(GameRunningSingleton));
+			EntityQuery gameRunningEntityQuery = entityManager.GetOrCacheQuery(typeof(GameRunningSingleton));
 			if (gameRunningEntityQuery.IsEmpty) return;
 			entityManager.DestroyEntity(gameRunningEntityQuery.GetSingletonEntity());
 			Entity loadScene = entityManager.CreateEntity(typeof(LoadSceneData));
@@ -682,7 +683,7 @@ namespace UI.MainMenuScripts {
 		/// next mission is passed through RestartData to the scene being loaded.
 		/// </summary>
 		public void StartNewMissionFromGame(int missionId, int difficultyIndex, int seedOverride = 0) {
-			entityManager.DestroyEntity(entityManager.ManualCreateEntityQuery(typeof(GameRunningSingleton))
+			entityManager.DestroyEntity(entityManager.GetOrCacheQuery(typeof(GameRunningSingleton))
 				.GetSingletonEntity());
 			entityManager.SetComponentData(entityManager.CreateEntity(typeof(RestartData)), new RestartData()
 			{
@@ -699,7 +700,7 @@ namespace UI.MainMenuScripts {
 		/// restart reproduces the same custom setup.
 		/// </summary>
 		private void StartNewMissionFromGame(CurrentSettingsSingleton currentSettings) {
-			entityManager.DestroyEntity(entityManager.ManualCreateEntityQuery(typeof(GameRunningSingleton))
+			entityManager.DestroyEntity(entityManager.GetOrCacheQuery(typeof(GameRunningSingleton))
 				.GetSingletonEntity());
 			entityManager.SetComponentData(entityManager.CreateEntity(typeof(RestartData)), new RestartData()
 			{
@@ -714,7 +715,7 @@ namespace UI.MainMenuScripts {
 
 		public void RestartMission() {
 			CurrentSettingsSingleton currentSettings =
-				entityManager.GetComponentData<CurrentSettingsSingleton>(entityManager.ManualCreateEntityQuery(
+				entityManager.GetComponentData<CurrentSettingsSingleton>(entityManager.GetOrCacheQuery(
 					typeof(CurrentSettingsSingleton)).GetSingletonEntity());
 			
 			StartNewMissionFromGame(currentSettings);

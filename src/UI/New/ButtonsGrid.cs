@@ -9,6 +9,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using Utility.EnumsStorage;
+using Components;
 
 namespace UI.New
 {

@@ -593,7 +593,7 @@ namespace UI.New
         /// Same check against a tracked resource set. Only the six material resources are checked;
         /// allowance, spreader, people, bones and spirit are not.
         /// </summary>
-        public static bool ShowPriceWarnings(PriceBaseData price, Utility.ResourcesChangeTracker resources)
+        public static bool ShowPriceWarnings(PriceBaseData price, global::Utility.ResourcesChangeTracker resources)
         {
             var list = new List<(ResourceType type, int value)>();
             if (resources.Wood < price.woodPrice) list.Add((ResourceType.Wood, price.woodPrice - resources.Wood));

@@ -424,7 +424,7 @@ namespace UI.Sandbox
             if (skillsContainer.HasInEnabledSkills(objectId, UnitSkillType.Summon))
             {
                 skillsContainer.GetSkillData(objectId, out SummonSkill skill);
-                if (skill.mode == SummonMode.AroundTarget)
+                if (skill.mode == SummonSkill.SummonMode.AroundTarget)
                 {
                     SetSkill(GameState.Settings.globalSettings.data.uiSettings.summonAroundTarget);
                 }
