@@ -11,6 +11,8 @@ using UnityEngine.Timeline;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Object = UnityEngine.Object;
+using TextBubbleTimeline = UI.Cutscenes.TextBubbleTimeline;
+using TextPanelTimeline = UI.Cutscenes.TextPanelTimeline;
 
 /// <summary>
 /// Скрипт управления показом катсцен

@@ -6,6 +6,7 @@ namespace Components
     public enum TrapType : byte
     {
         Mine,
-        Spike
+        Spike,
+        Oil
     }
 }

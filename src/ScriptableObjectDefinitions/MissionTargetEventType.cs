@@ -4,6 +4,7 @@ namespace ScriptableObjectDefinitions {
     /// </summary>
     public enum MissionTargetEventType : byte {
         Win = 0,
-        Lose = 1
+        Lose = 1,
+        WinSilently = 2
     }
 }

@@ -11,6 +11,7 @@ namespace ScriptableObjectDefinitions {
         North = 0b0_0000_0010, //2,
         East = 0b0_0000_0100,  //4,
         West = 0b0_0000_1000,  //8,
-        South = 0b0_0001_0000  //16,
+        South = 0b0_0001_0000, //16,
+        All = North | East | West | South
     }
 }

@@ -6,6 +6,7 @@ namespace ScriptableObjectDefinitions {
         Finite = 0,
         Infinite = 1,
         TriggerOnly = 2,
-        Sandbox = 3
+        Sandbox = 3,
+        Expedition = 4
     }
 }

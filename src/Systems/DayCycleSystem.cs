@@ -113,7 +113,7 @@ namespace Systems
         {
 	        // Any visual mode other than Normal fixes the state: DayOnly means always day, and
 	        // anything else means always night.
-	        if (settings.missionDifficultyConfiguration.dayNightCycleConfig.visualMode != DayCycleVisualMode.Normal)
+	        if (settings.missionDifficultyConfiguration.dayNightCycleConfig.visualMode != DayCycleVisualMode.DayAndNight)
 	        {
 		        isDay = settings.missionDifficultyConfiguration.dayNightCycleConfig.visualMode ==
 		                DayCycleVisualMode.DayOnly;
@@ -140,7 +140,7 @@ namespace Systems
             // The initial run and the fixed visual modes skip the blend and jump straight to the
             // end state.
             if (initialRun || settings.missionDifficultyConfiguration.dayNightCycleConfig.visualMode !=
-	            DayCycleVisualMode.Normal)
+	            DayCycleVisualMode.DayAndNight)
             {
                 lerp = 1;
             }

@@ -14,6 +14,7 @@ namespace Systems
     using Unity.Jobs;
     using Unity.Mathematics;
     using UnityEngine;
+using HelpersStorage = UI.HelpersStorage;
 
     /// <summary>
     /// Runs after DisastersSystem so the current and ending disaster singletons are already set for

@@ -13,6 +13,8 @@ using Systems.GameStateSystems;
 using Utility.NativeContainers;
 using ScriptableObjectDefinitions;
 using Unity.Mathematics;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

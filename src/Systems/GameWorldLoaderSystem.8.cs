@@ -19,6 +19,7 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility;
 using EnumsStorage = Utility.EnumsStorage;
+using EntityCommands = Utility.EntityCommands;
 
 namespace Systems
 {
@@ -403,7 +404,7 @@ namespace Systems
                         if (_loadData.LoadedData.wavesConfigSaveData.waves[j].waveId != whsd.waveId) continue;
 
                         if (_loadData.LoadedData.wavesConfigSaveData.waves[j].waveType ==
-                            WavesConfig.WavesType.Default)
+                            WaveType.Major)
                         {
                             EntityManager.AddComponent<ActiveWaveSwitchMusic>(waveEntity);
                             break;

@@ -31,6 +31,7 @@ using UnityEngine.SceneManagement;
 using Utility;
 using Utility.NativeContainers;
 using static ScriptableObjectDefinitions.Structs.GameConstants;
+using Utility.EnumsStorage;
 
 namespace Systems
 {

@@ -21,6 +21,7 @@ using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using float2 = Unity.Mathematics.float2;
 using float3 = Unity.Mathematics.float3;
+using CastSkillsComponents = Components.RawComponents.CastSkillsComponents;
 
 namespace Systems
 {

@@ -19,6 +19,7 @@ using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Debug = UnityEngine.Debug;
+using UI;
 
 namespace Systems
 {

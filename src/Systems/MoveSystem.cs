@@ -13,6 +13,8 @@ using RawComponents = Components.RawComponents;
 using Skills = Components.Skills;
 using Structs = Components.Structs;
 using SingletonComponents = Components.SingletonComponents;
+using NativeContainerTrackers = Components.NativeContainerTrackers;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 namespace Systems
 {

@@ -806,19 +806,19 @@ namespace Systems
                     int count = 0;
                     switch (anchor.type)
                     {
-                        case Food:
+                        case PickableResourceType.Food:
                             count = GetCurrentChange(anchor.value, ref change.Food);
                             break;
-                        case Wood:
+                        case PickableResourceType.Wood:
                             count = GetCurrentChange(anchor.value, ref change.Wood);
                             break;
-                        case Stone:
+                        case PickableResourceType.Stone:
                             count = GetCurrentChange(anchor.value, ref change.Stone);
                             // Each case hands out what is left of that resource's actual change,
                             // so a total that came out smaller than the sum of anchors is spread
                             // over them in list order.
                             break;
-                        case Iron:
+                        case PickableResourceType.Iron:
                             count = GetCurrentChange(anchor.value, ref change.Iron);
                             break;
                         case Money:

@@ -15,6 +15,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using Utility;
 using Utility.InterfacesStorage;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

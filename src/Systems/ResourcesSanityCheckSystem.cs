@@ -12,6 +12,7 @@ using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Random = Unity.Mathematics.Random;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

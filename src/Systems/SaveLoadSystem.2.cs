@@ -31,6 +31,7 @@ using Utility;
 using Utility.EnumsStorage;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
+using NativeContainers = Utility.NativeContainers;
 
 namespace Systems
 {
@@ -259,12 +260,12 @@ namespace Systems
             if (GameState.Settings.missionConfiguration.type == MissionConfiguration.MissionType.Endless
                 && GameState.HasNoInfinityWaves)
             {
-                headerSpecialIndex = (Int32)SpecialHeaderValue.NoInfinityWaves;
+                headerSpecialIndex = (Int32)SpecialHeaderValue.EndlessSaveWithoutInfinityWaves;
             }
             else if (GameState.Settings.missionConfiguration.type == MissionConfiguration.MissionType.Sandbox
                      && GameState.Settings.sandboxOverride is { cheats: { HasAnyCheat: true } })
             {
-                headerSpecialIndex = (Int32)SpecialHeaderValue.AnyCheat;
+                headerSpecialIndex = (Int32)SpecialHeaderValue.SandboxCheats;
             }
             else
             {

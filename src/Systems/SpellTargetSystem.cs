@@ -19,6 +19,7 @@ using UnityEngine.Internal;
 using Utility;
 using Utility.BlittableAnimationCurve;
 using EnumsStorage = Utility.EnumsStorage;
+using PlayerActionGroups = Systems.InputSystems.PlayerActionGroups;
 
 namespace Systems
 {

@@ -16,6 +16,8 @@ using Debug = UnityEngine.Debug;
 using Utility.EnumsStorage;
 using Utility.InterfacesStorage;
 using Utility.NativeContainers;
+using RawComponents = Components.RawComponents;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 
 namespace Systems

@@ -158,9 +158,9 @@ namespace Systems
             // Update checks both again every frame, so a toggle turned off mid-game stops that
             // kind.
             bool includeRaids = _settings.missionDifficultyConfiguration.optionalTwitchConfig.raids !=
-                                TwitchEventSpawnType.Disabled && currentMainSettings.twitchWaves;
+                                TwitchEventSpawnType.None && currentMainSettings.twitchWaves;
             bool includeSubscribers = _settings.missionDifficultyConfiguration.optionalTwitchConfig.subscribers !=
-                                      TwitchEventSpawnType.Disabled && currentMainSettings.twitchUnits;
+                                      TwitchEventSpawnType.None && currentMainSettings.twitchUnits;
             bool includePolls = _settings.missionDifficultyConfiguration.optionalTwitchConfig.polls !=
                                 TwitchPollType.None && currentMainSettings.twitchVotes;
 
@@ -289,12 +289,12 @@ namespace Systems
             ProcessPollStart(elapsedTime, currentMainSettings);
             // Only one raid and one subscriber event are taken per frame. Bursts are spread over
             // the following frames.
-            if (currentMainSettings.twitchWaves && _settings.missionDifficultyConfiguration.optionalTwitchConfig.raids != TwitchEventSpawnType.Disabled)
+            if (currentMainSettings.twitchWaves && _settings.missionDifficultyConfiguration.optionalTwitchConfig.raids != TwitchEventSpawnType.None)
             {
                 ProcessRaids(unitsUtility, wavesTargetUtility, elapsedTime);
             }
             if (currentMainSettings.twitchUnits && _settings.missionDifficultyConfiguration.optionalTwitchConfig.subscribers !=
-                TwitchEventSpawnType.Disabled)
+                TwitchEventSpawnType.None)
             {
                 ProcessSubscribers(unitsUtility, wavesTargetUtility, elapsedTime);
             }

@@ -541,7 +541,7 @@ namespace Systems
                 wave.waveDynamicData.activeWaveReference = worldVisualHolderIndicator;
                 // For repeating waves the next time advances by exactly one interval from the
                 // scheduled time, not from now, so late frames do not drift the schedule.
-                if (wave.repeatMode != WaveRepeatMode.None && !wave.FiniteRepeatDone())
+                if (wave.repeatMode != RepeatType.None && !wave.FiniteRepeatDone())
                 {
                     wave.waveDynamicData.nextSpawnTime += wave.repeatInterval;
                 }
@@ -886,7 +886,7 @@ namespace Systems
 
                 WaveSide spawnSide = waveComponent.spawnSide;
 
-                if (waveComponent.spawnSide == WaveSide.None)
+                if (waveComponent.spawnSide == WaveSide.Random)
                 {
                     // Picks one bit from shifts 1..4 inclusive (the upper bound of NextInt is
                     // exclusive, hence +1); shift 0 is never produced, so None is never chosen.

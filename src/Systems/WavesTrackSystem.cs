@@ -19,6 +19,7 @@ using UnityEngine;
 using Utility;
 using Utility.NativeContainers;
 using UnitFightStates = Utility.EnumsStorage.UnitFightStates;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 namespace Systems
 {

@@ -18,6 +18,7 @@ using UnityEngine;
 using Utility;
 using Utility.EntityCommands;
 using EnumsStorage = Utility.EnumsStorage;
+using HelpersStorage = UI.HelpersStorage;
 
 #endregion
 

@@ -10,7 +10,7 @@ namespace Utility
     /// </summary>
     public static class BlobConstructor
     {
-        public static BlobAssetReference<T> ConstructSharedImmutableData<T>(T value) where T : struct
+        public static BlobAssetReference<T> ConstructSharedImmutableData<T>(this T value) where T : struct
         {
             var builder = new BlobBuilder(Allocator.Temp);
             ref var root = ref builder.ConstructRoot<T>();

@@ -63,6 +63,12 @@ namespace Utility
 
         public Entity Value => _entities[_batch.ItemIndex];
 
+        /// <summary>
+        /// Entity.Null, for the batch structs whose ChunkEntity field is itself named Entity and
+        /// so hides the type there.
+        /// </summary>
+        public Entity Null => Entity.Null;
+
         public static implicit operator Entity(ChunkEntity entity) => entity.Value;
     }
 

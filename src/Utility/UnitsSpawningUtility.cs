@@ -19,6 +19,7 @@ using UnityEngine;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
 using Structs = ScriptableObjectDefinitions.Structs;
+using HelpersStorage = UI.HelpersStorage;
 
 namespace Utility
 {

@@ -55,7 +55,7 @@ namespace Utility
         /// <summary>
         /// True when every bit of flag is set in value; an empty flag always matches.
         /// </summary>
-        public static bool IsAllBitSet<T>(this T value, T flag) where T : struct, Enum
+        public static bool IsAllBitSet<T>(T value, T flag) where T : struct, Enum
         {
             var flagBits = ToBits(flag);
             return (ToBits(value) & flagBits) == flagBits;
@@ -77,6 +77,14 @@ namespace Utility
         public static void UnsetBit<T>(this ref T value, T flag) where T : struct, Enum
         {
             value = FromBits<T>(ToBits(value) & ~ToBits(flag));
+        }
+
+        /// <summary>
+        /// The enum's number, for action parameters that carry it as an int.
+        /// </summary>
+        public static int AsInt<T>(this T value) where T : struct, Enum
+        {
+            return (int)ToBits(value);
         }
 
         public static bool HasFlag(byte value, byte flag)
@@ -101,10 +109,10 @@ namespace Utility
 
         #region Grid
 
-        public static int2 Left(this int2 position) => new int2(position.x - 1, position.y);
-        public static int2 Right(this int2 position) => new int2(position.x + 1, position.y);
-        public static int2 Top(this int2 position) => new int2(position.x, position.y + 1);
-        public static int2 Bottom(this int2 position) => new int2(position.x, position.y - 1);
+        public static int2 Left(int2 position) => new int2(position.x - 1, position.y);
+        public static int2 Right(int2 position) => new int2(position.x + 1, position.y);
+        public static int2 Top(int2 position) => new int2(position.x, position.y + 1);
+        public static int2 Bottom(int2 position) => new int2(position.x, position.y - 1);
 
         /// <summary>
         /// The neighbouring cell on the given side.
@@ -258,7 +266,57 @@ namespace Utility
             return new float2(Directed(value.x, direction.x), Directed(value.y, direction.y));
         }
 
-        public static float2 ClampMagnitude(float2 vector, float maxLength)
+        /// <summary>
+        /// Moves current toward target like a critically damped spring that settles in about
+        /// smoothTime; velocity carries the spring's speed from call to call. It never
+        /// overshoots the target.
+        /// </summary>
+        public static float2 SmoothDamp(float2 current, float2 target, ref float2 velocity, float smoothTime,
+            float deltaTime)
+        {
+            smoothTime = math.max(0.0001f, smoothTime);
+            var omega = 2f / smoothTime;
+            var x = omega * deltaTime;
+            var decay = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            var change = current - target;
+            var temp = (velocity + omega * change) * deltaTime;
+            velocity = (velocity - omega * temp) * decay;
+            var result = target + (change + temp) * decay;
+            if (math.dot(target - current, result - target) > 0f)
+            {
+                result = target;
+                velocity = deltaTime > 0f ? (result - target) / deltaTime : float2.zero;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Where the line through segment (xy to zw) meets the line through other (xy to zw).
+        /// linesIntersect is false for parallel lines (intersection is then NaN);
+        /// segmentsIntersect tells whether the crossing lies on both segments.
+        /// </summary>
+        public static void FindLinesIntersection(float4 segment, float4 other, out bool linesIntersect,
+            out bool segmentsIntersect, out float2 intersection)
+        {
+            var direction = segment.zw - segment.xy;
+            var otherDirection = other.zw - other.xy;
+            var denominator = direction.x * otherDirection.y - direction.y * otherDirection.x;
+            if (math.abs(denominator) < math.EPSILON)
+            {
+                linesIntersect = false;
+                segmentsIntersect = false;
+                intersection = new float2(float.NaN);
+                return;
+            }
+            linesIntersect = true;
+            var offset = other.xy - segment.xy;
+            var t = (offset.x * otherDirection.y - offset.y * otherDirection.x) / denominator;
+            var u = (offset.x * direction.y - offset.y * direction.x) / denominator;
+            intersection = segment.xy + direction * t;
+            segmentsIntersect = t >= 0f && t <= 1f && u >= 0f && u <= 1f;
+        }
+
+        public static float2 ClampMagnitude(this float2 vector, float maxLength)
         {
             var lengthSq = math.lengthsq(vector);
             if (lengthSq <= maxLength * maxLength)
@@ -272,7 +330,7 @@ namespace Utility
         /// A uniform random point in a disc of the given radius around the origin. The caller's
         /// generator state advances.
         /// </summary>
-        public static float2 GetRandomInCircle(this in Random random, float radius)
+        public static float2 GetRandomInCircle(in Random random, float radius)
         {
             return GetRandomInCircle(random, radius, 0f);
         }
@@ -280,7 +338,7 @@ namespace Utility
         /// <summary>
         /// A uniform random point in the ring between minRadius and maxRadius.
         /// </summary>
-        public static unsafe float2 GetRandomInCircle(this in Random random, float maxRadius, float minRadius)
+        public static unsafe float2 GetRandomInCircle(in Random random, float maxRadius, float minRadius)
         {
             fixed (Random* state = &random)
             {
@@ -323,7 +381,7 @@ namespace Utility
             return new float4(min, max);
         }
 
-        public static float4 WorldToWorldBound(this float2 position, float radius)
+        public static float4 WorldToWorldBound(float2 position, float radius)
         {
             return new float4(position - radius, position + radius);
         }
@@ -331,12 +389,12 @@ namespace Utility
         /// <summary>
         /// Ground bound of a rectangle of the given half sizes placed by the matrix.
         /// </summary>
-        public static float4 WorldToWorldBound(this float4x4 localToWorld, float halfWidth, float halfLength)
+        public static float4 WorldToWorldBound(float4x4 localToWorld, float halfWidth, float halfLength)
         {
             return MinMax(FastMulXZ(localToWorld, new float4(-halfWidth, -halfLength, halfWidth, halfLength)));
         }
 
-        public static float4 WorldToWorldBound(this float4x4 localToWorld, float halfSize)
+        public static float4 WorldToWorldBound(float4x4 localToWorld, float halfSize)
         {
             return WorldToWorldBound(localToWorld, halfSize, halfSize);
         }
@@ -843,12 +901,12 @@ namespace Utility
         /// <summary>
         /// Short number for the UI: 950 stays "950", 1250 gives "1.2K", 3400000 gives "3.4M".
         /// </summary>
-        public static string GetAbbreviatedNumber(this int value)
+        public static string GetAbbreviatedNumber(int value)
         {
             return GetAbbreviatedNumber((float)value);
         }
 
-        public static string GetAbbreviatedNumber(this float value)
+        public static string GetAbbreviatedNumber(float value)
         {
             var absolute = math.abs(value);
             if (absolute < 1000f)
@@ -909,5 +967,43 @@ namespace Utility
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// Extension forms of the UtilityMethods helpers that callers use both ways: as
+    /// value.Member(...) and, through using static, as a plain Member(value, ...). A using static
+    /// import leaves extension methods out of plain calls, so the plain forms stay in
+    /// UtilityMethods and forward from here.
+    /// </summary>
+    public static class UtilityExtensions
+    {
+        public static bool IsAllBitSet<T>(this T value, T flag) where T : struct, Enum =>
+            UtilityMethods.IsAllBitSet(value, flag);
+
+        public static int2 Left(this int2 position) => UtilityMethods.Left(position);
+        public static int2 Right(this int2 position) => UtilityMethods.Right(position);
+        public static int2 Top(this int2 position) => UtilityMethods.Top(position);
+        public static int2 Bottom(this int2 position) => UtilityMethods.Bottom(position);
+
+        public static float2 GetRandomInCircle(this in Random random, float radius) =>
+            UtilityMethods.GetRandomInCircle(random, radius);
+
+        public static float2 GetRandomInCircle(this in Random random, float maxRadius, float minRadius) =>
+            UtilityMethods.GetRandomInCircle(random, maxRadius, minRadius);
+
+        public static float4 WorldToWorldBound(this float2 position, float radius) =>
+            UtilityMethods.WorldToWorldBound(position, radius);
+
+        public static float4 WorldToWorldBound(this float4x4 localToWorld, float halfWidth, float halfLength) =>
+            UtilityMethods.WorldToWorldBound(localToWorld, halfWidth, halfLength);
+
+        public static float4 WorldToWorldBound(this float4x4 localToWorld, float halfSize) =>
+            UtilityMethods.WorldToWorldBound(localToWorld, halfSize);
+
+        public static int GetArmorWeaponMatrixIndex(this ArmorType armorType, WeaponType weaponType) =>
+            UtilityMethods.GetArmorWeaponMatrixIndex(armorType, weaponType);
+
+        public static string GetAbbreviatedNumber(this int value) => UtilityMethods.GetAbbreviatedNumber(value);
+        public static string GetAbbreviatedNumber(this float value) => UtilityMethods.GetAbbreviatedNumber(value);
     }
 }

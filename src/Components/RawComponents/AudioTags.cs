@@ -16,6 +16,10 @@ namespace Components.RawComponents
     {
     }
 
+    public struct MovingAudioSource : IComponentData
+    {
+    }
+
     public struct DeathRayTrace : IComponentData
     {
     }

@@ -48,10 +48,6 @@ namespace Components.RawComponents
     {
     }
 
-    public struct DisableRendering : IComponentData
-    {
-    }
-
     public struct GateStateImmediate : IComponentData
     {
     }

@@ -84,6 +84,10 @@ namespace Components.RawComponents
     {
     }
 
+    public struct DelayedSectionMerge : IComponentData
+    {
+    }
+
     public struct ShipBuiltAchievementTrigger : IComponentData
     {
     }

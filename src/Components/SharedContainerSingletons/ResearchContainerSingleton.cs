@@ -293,7 +293,7 @@ namespace Components.SharedContainerSingletons
             }
             
             // Pickable drop
-            foreach (MissionPickable missionPickable in missionPickableDefinitions.SelectMany(a => a.pickable))
+            foreach (ScriptableObjectDefinitions.MissionPickable missionPickable in missionPickableDefinitions.SelectMany(a => a.pickable))
             {
                 // Mission pickups are keyed by their own object id and can share a key with enemy
                 // buildings.

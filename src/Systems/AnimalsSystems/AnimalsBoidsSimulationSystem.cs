@@ -627,7 +627,7 @@ namespace Systems.AnimalsSystems
                     {
                         // The boid stops at the hit point, nudged 0.001 back toward its own cell
                         // so the next frame does not start on the wall.
-                        translation.Value.xz = result - 0.001f * AdditionalConstants.Offsets[i];
+                        translation.Value.xz = result - 0.001f * (float2)AdditionalConstants.Offsets[i];
                         return true;
                     }
                 }
@@ -688,17 +688,17 @@ namespace Systems.AnimalsSystems
                         // When the path crosses both edges of a corner cell, the hit nearer to the
                         // start is used because that is where the boid meets the wall first.
                         translation.Value.xz = (distancesq(startPos.xz, result) < distancesq(startPos.xz, result2) ? result : result2) - 
-                                      0.001f * AdditionalConstants.OffsetsCorners[i];
+                                      0.001f * (float2)AdditionalConstants.OffsetsCorners[i];
                         return true;
                     }
                     if (intersect)
                     {
-                        translation.Value.xz = result - 0.001f * AdditionalConstants.OffsetsCorners[i];
+                        translation.Value.xz = result - 0.001f * (float2)AdditionalConstants.OffsetsCorners[i];
                         return true;
                     }
                     if (intersect2)
                     {
-                        translation.Value.xz = result2 - 0.001f * AdditionalConstants.OffsetsCorners[i];
+                        translation.Value.xz = result2 - 0.001f * (float2)AdditionalConstants.OffsetsCorners[i];
                         return true;
                     }
                 }

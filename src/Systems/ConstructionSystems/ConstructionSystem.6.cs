@@ -14,6 +14,7 @@ using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 namespace Systems.ConstructionSystems {
 	/// <summary>

@@ -23,6 +23,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using Utility.EnumsStorage;
+using PlayerActionGroups = Systems.InputSystems.PlayerActionGroups;
 
 namespace Systems.ConstructionSystems
 {

@@ -25,6 +25,7 @@ using Utility.EntityCommands;
 using EnumsStorage = Utility.EnumsStorage;
 using HighlightUtility = Systems.HighlightUtility;
 using TowerPlacesUtility = Utility.TowerPlacesUtility;
+using Components.RawComponents.UIComponents;
 
 namespace Systems.ConstructionSystems
 {

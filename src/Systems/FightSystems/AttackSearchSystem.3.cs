@@ -292,7 +292,7 @@ namespace Systems.FightSystems
                     if (!state.AttackInProgress && !state.InCast) ProcessRegularFightTarget(ref random, ref state);
                     else if (state.AttackInProgress && state.InAttackInMove) StopUnit(ref state, false);
                 }
-                else if (state.SearchFiler != UnitSearchFilterState.FilterType.None)
+                else if (state.SearchFiler != EnumsStorage.UnitSearchFilter.None)
                 {
                     // Searching happens only on a search tick. With a random 0.8 to 1.2 second
                     // interval, units spread their searches out instead of all scanning on the

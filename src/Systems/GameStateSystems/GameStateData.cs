@@ -19,6 +19,8 @@ namespace Systems.GameStateSystems
         MaxHousemates = 1 << 1,
         ProduceSpeed = 1 << 2,
         FoodConsume = 1 << 3,
+        Heal = 1 << 4,
+        RestrictionCivil = 1 << 5,
     }
 
     

@@ -178,7 +178,7 @@ namespace Systems.GameStateSystems
                             ColorUtility.ToHtmlStringRGB(_uiSettings.textColor1),
                             ColorUtility.ToHtmlStringRGB(_uiSettings.textColor2)),
                     price = price,
-                    type = nonePriceOnGround ? HintType.Simple : HintType.Full
+                    type = nonePriceOnGround ? HintType.Mouse : HintType.Full
                 },
 
                 Icon = _uiSettings.destroyIcon,
@@ -280,7 +280,7 @@ namespace Systems.GameStateSystems
                         ? ""
                         : $"<color=#{ColorUtility.ToHtmlStringRGB(_uiSettings.textColor2)}>{LocalizationStrings.GetHintsString("hint_functions_repair_counter")}</color>:<b><color=#{ColorUtility.ToHtmlStringRGB(_uiSettings.textColor1)}> {GameState.SelectedBuildingsState.canBeRepairedCount.ToString()}</color>",
                     price = price,
-                    type = GameState.SelectionCommonState.allFullHP ? HintType.Simple : HintType.Full
+                    type = GameState.SelectionCommonState.allFullHP ? HintType.Mouse : HintType.Full
                 },
 
                 Icon = _uiSettings.repairIcon,

@@ -5,6 +5,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Utility;
 using Utility.NativeContainers;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 namespace Systems.GameStateSystems
 {

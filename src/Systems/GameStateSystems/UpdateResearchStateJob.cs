@@ -7,6 +7,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Utility;
 using Utility.NativeContainers;
+using SharedContainerSingletons = Components.SharedContainerSingletons;
 
 namespace Systems.GameStateSystems
 {

@@ -7,6 +7,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 using Utility;
+using ScriptableObjectDefinitions;
 
 namespace Systems.GameStateSystems
 {

@@ -240,7 +240,7 @@ namespace Systems.InputSystems
 
 
 
-            if (_lockDragAction.Value.sourceType != RawSourceType.Null)
+            if (_lockDragAction.Value.sourceType != RawSourceType.Non)
             {
                 // The rectangle's first corner, where the drag started, is projected back onto the
                 // ground. That gives the anchor and the direction of a drag formation.
@@ -738,7 +738,7 @@ namespace Systems.InputSystems
 
                 // Lock ownership is decided by the enumeration order of the hash map. Whichever
                 // binding is reached first while no lock is held wins that frame.
-                if (_lockDragAction.Value.sourceType == RawSourceType.Null)
+                if (_lockDragAction.Value.sourceType == RawSourceType.Non)
                 {
                     _lockDragAction.Value = binding;
                     return;

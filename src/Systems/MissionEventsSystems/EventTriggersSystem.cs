@@ -26,6 +26,7 @@ using UnityEngine.ResourceManagement;
 using UnityEngine.Scripting;
 using Utility;
 using Object = UnityEngine.Object;
+using MainMenuScripts = UI.MainMenuScripts;
 
 namespace Systems.MissionEventsSystems
 {

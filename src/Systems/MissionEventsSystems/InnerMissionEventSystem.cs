@@ -761,7 +761,7 @@ namespace Systems.MissionEventsSystems
 
                         var vfx = commandBuffer.Instantiate(entityInQueryIndex, entity);
                         commandBuffer.SetComponent(entityInQueryIndex, vfx,
-                                                   new ParticleAnimationTime
+                                                   new ShaderStartTime
                                                    {
                                                        Value = elapsedTime
                                                    });

@@ -20,6 +20,7 @@ using Utility.NativeContainers;
 using Extensions = Utility.Extensions;
 using Random = UnityEngine.Random;
 using Debug = UnityEngine.Debug;
+using Components.RawComponents;
 
 namespace Systems.WorldLoading
 {

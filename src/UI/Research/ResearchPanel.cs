@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility;
 using Systems.GameStateSystems;
+using UI.New;
 
 namespace UI.Research
 {

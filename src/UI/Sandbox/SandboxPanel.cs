@@ -23,6 +23,7 @@ using UnityEngine.UI;
 using Utility;
 using Utility.EnumsStorage;
 using Object = UnityEngine.Object;
+using GameStateSystems = Systems.GameStateSystems;
 
 namespace UI.Sandbox
 {

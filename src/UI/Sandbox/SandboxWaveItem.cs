@@ -78,23 +78,23 @@ namespace UI.Sandbox
             switch (data.side)
             {
                 case WaveSide.Random:
-                    side = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_random");
+                    side = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_random");
                     break;
                 case WaveSide.North:
-                    side = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_north");
+                    side = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_north");
                     break;
                 case WaveSide.East:
-                    side = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_east");
+                    side = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_east");
                     break;
                 case WaveSide.West:
-                    side = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_west");
+                    side = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_west");
                     break;
                 case WaveSide.South:
-                    side = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_south");
+                    side = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side_option_south");
                     break;
             }
 
-            _side.text = LocalizationStrings.LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side") + side;
+            _side.text = LocalizationStrings.GetUIString("menu_sandbox_wavewindow_attack_side") + side;
             foreach (var item in data.units)
             {
                 var unitWaveItem = Instantiate(_unitUIItemPrefab, _unitItemsGrid);

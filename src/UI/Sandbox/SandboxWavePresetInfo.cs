@@ -59,7 +59,7 @@ namespace UI.Sandbox
             }
 
             this._canvas.enabled = true;
-            this._name.text = LocalizationStrings.LocalizationStrings.GetUIString(presetDefinition.presetName);
+            this._name.text = LocalizationStrings.GetUIString(presetDefinition.presetName);
             int totalEnemies = this.GetTotalNumberOfEnemies();
             int totalSpecialEnemies = this.GetTotalNumberOfSpecialEnemies();
             // A total equal to the limit already counts as reached and is shown red, the same as

@@ -9,10 +9,10 @@ namespace Utility.BlittableAnimationCurve
     /// </summary>
     public struct AnimationCurveBlob
     {
-        public BlobArray<float> Times;
-        public BlobArray<float> Values;
-        public BlobArray<float> InTangents;
-        public BlobArray<float> OutTangents;
+        public BlobArray<float> KeyframesTime;
+        public BlobArray<float> KeyframesValue;
+        public BlobArray<float> KeyframesInTangent;
+        public BlobArray<float> KeyframesOutTangent;
     }
 
     /// <summary>
@@ -25,10 +25,10 @@ namespace Utility.BlittableAnimationCurve
             var keys = curve != null ? curve.keys : new UnityEngine.Keyframe[0];
             var builder = new BlobBuilder(Allocator.Temp);
             ref var root = ref builder.ConstructRoot<AnimationCurveBlob>();
-            var times = builder.Allocate(ref root.Times, keys.Length);
-            var values = builder.Allocate(ref root.Values, keys.Length);
-            var inTangents = builder.Allocate(ref root.InTangents, keys.Length);
-            var outTangents = builder.Allocate(ref root.OutTangents, keys.Length);
+            var times = builder.Allocate(ref root.KeyframesTime, keys.Length);
+            var values = builder.Allocate(ref root.KeyframesValue, keys.Length);
+            var inTangents = builder.Allocate(ref root.KeyframesInTangent, keys.Length);
+            var outTangents = builder.Allocate(ref root.KeyframesOutTangent, keys.Length);
             for (var i = 0; i < keys.Length; i++)
             {
                 times[i] = keys[i].time;
@@ -56,26 +56,26 @@ namespace Utility.BlittableAnimationCurve
                 return 0f;
             }
             ref var blob = ref curve.CurveBlob.Value;
-            var count = blob.Times.Length;
+            var count = blob.KeyframesTime.Length;
             if (count == 0)
             {
                 return 0f;
             }
-            if (count == 1 || time <= blob.Times[0])
+            if (count == 1 || time <= blob.KeyframesTime[0])
             {
-                return blob.Values[0];
+                return blob.KeyframesValue[0];
             }
-            if (time >= blob.Times[count - 1])
+            if (time >= blob.KeyframesTime[count - 1])
             {
-                return blob.Values[count - 1];
+                return blob.KeyframesValue[count - 1];
             }
             // The cached segment is tried first, since curves are mostly evaluated at times that
             // move forward a little each frame.
             var lhs = curve.Cache.LhsIndex;
-            if (lhs < 0 || lhs >= count - 1 || time < blob.Times[lhs] || time > blob.Times[lhs + 1])
+            if (lhs < 0 || lhs >= count - 1 || time < blob.KeyframesTime[lhs] || time > blob.KeyframesTime[lhs + 1])
             {
                 lhs = 0;
-                while (lhs < count - 2 && time > blob.Times[lhs + 1])
+                while (lhs < count - 2 && time > blob.KeyframesTime[lhs + 1])
                 {
                     lhs++;
                 }
@@ -83,22 +83,22 @@ namespace Utility.BlittableAnimationCurve
                 curve.Cache.RhsIndex = lhs + 1;
             }
             var rhs = lhs + 1;
-            var duration = blob.Times[rhs] - blob.Times[lhs];
+            var duration = blob.KeyframesTime[rhs] - blob.KeyframesTime[lhs];
             if (duration <= 0f)
             {
-                return blob.Values[rhs];
+                return blob.KeyframesValue[rhs];
             }
-            var t = (time - blob.Times[lhs]) / duration;
+            var t = (time - blob.KeyframesTime[lhs]) / duration;
             var t2 = t * t;
             var t3 = t2 * t;
-            var startTangent = blob.OutTangents[lhs] * duration;
-            var endTangent = blob.InTangents[rhs] * duration;
+            var startTangent = blob.KeyframesOutTangent[lhs] * duration;
+            var endTangent = blob.KeyframesInTangent[rhs] * duration;
             if (float.IsInfinity(startTangent) || float.IsInfinity(endTangent))
             {
-                return blob.Values[lhs];
+                return blob.KeyframesValue[lhs];
             }
-            return (2f * t3 - 3f * t2 + 1f) * blob.Values[lhs] + (t3 - 2f * t2 + t) * startTangent +
-                   (-2f * t3 + 3f * t2) * blob.Values[rhs] + (t3 - t2) * endTangent;
+            return (2f * t3 - 3f * t2 + 1f) * blob.KeyframesValue[lhs] + (t3 - 2f * t2 + t) * startTangent +
+                   (-2f * t3 + 3f * t2) * blob.KeyframesValue[rhs] + (t3 - t2) * endTangent;
         }
     }
 }

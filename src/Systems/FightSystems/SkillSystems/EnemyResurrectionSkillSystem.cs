@@ -17,6 +17,7 @@ using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
 using EnumsStorage = Utility.EnumsStorage;
+using HelpersStorage = UI.HelpersStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {

@@ -33,6 +33,7 @@ using Utility.NativeContainers;
 using static Components.Navigation;
 using static Systems.GameStateSystems.GameState;
 using Utility.EnumsStorage;
+using HelpersStorage = UI.HelpersStorage;
 
 namespace Systems.FightSystems.SkillSystems
 {
