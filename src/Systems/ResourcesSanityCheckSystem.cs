@@ -9,8 +9,10 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
+using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Random = Unity.Mathematics.Random;
+using SingletonComponents = Components.SingletonComponents;
 
 namespace Systems
 {

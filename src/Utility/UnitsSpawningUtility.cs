@@ -18,6 +18,8 @@ using Unity.Transforms;
 using UnityEngine;
 using Utility.EntityCommands;
 using Utility.EnumsStorage;
+using Structs = ScriptableObjectDefinitions.Structs;
+using HelpersStorage = UI.HelpersStorage;
 
 namespace Utility
 {

@@ -12,6 +12,7 @@ using Unity.Collections;
 using Utility;
 using Utility.EnumsStorage;
 using static UI.HelpersStorage.HintData;
+using Components;
 
 namespace Systems.GameStateSystems
 {
@@ -177,7 +178,7 @@ namespace Systems.GameStateSystems
                             ColorUtility.ToHtmlStringRGB(_uiSettings.textColor1),
                             ColorUtility.ToHtmlStringRGB(_uiSettings.textColor2)),
                     price = price,
-                    type = nonePriceOnGround ? HintType.Simple : HintType.Full
+                    type = nonePriceOnGround ? HintType.Mouse : HintType.Full
                 },
 
                 Icon = _uiSettings.destroyIcon,
@@ -279,7 +280,7 @@ namespace Systems.GameStateSystems
                         ? ""
                         : $"<color=#{ColorUtility.ToHtmlStringRGB(_uiSettings.textColor2)}>{LocalizationStrings.GetHintsString("hint_functions_repair_counter")}</color>:<b><color=#{ColorUtility.ToHtmlStringRGB(_uiSettings.textColor1)}> {GameState.SelectedBuildingsState.canBeRepairedCount.ToString()}</color>",
                     price = price,
-                    type = GameState.SelectionCommonState.allFullHP ? HintType.Simple : HintType.Full
+                    type = GameState.SelectionCommonState.allFullHP ? HintType.Mouse : HintType.Full
                 },
 
                 Icon = _uiSettings.repairIcon,
