@@ -72,7 +72,7 @@ using UnityEngine.UI;
             Instantiate(_mainMenu.defaultSettings.сommonConfiguration.campaignMissionsTree.menuMapPrefab,
                 _mapContainer);            
             _missionFlags = FindObjectsOfType<MapToMissionWay>(true).ToList();
-            _profileSavedGames.Init(_mainMenu.defaultSettings.сommonConfiguration);
+            _profileSavedGames.Init(_mainMenu.defaultSettings.сommonConfiguration, _mainMenu);
         }
 
         public void SetAllFlagActive()
@@ -80,7 +80,7 @@ using UnityEngine.UI;
         }
 
 
-        public void Open(bool withoutWarning = false)
+        public void Open(bool dontTutorial = false)
         {
             // Flag state is rebuilt from the profile each time the map opens, so reopening after a
             // mission or a profile load shows current progress.

@@ -151,12 +151,12 @@ public class CutScene : MonoBehaviour, UI.InterfacesStorage.IUIUpdateHandler
         CutsceneBubble[] bubbles = FindObjectsOfType<CutsceneBubble>(true).Reverse().ToArray();
         foreach (PlayableBinding binding in _playableDirector.playableAsset.outputs)
         {
-            if (binding.sourceObject is TextBubbleTimeline.TextBubbleTrack)
+            if (binding.sourceObject is UI.Cutscenes.TextBubbleTimeline.TextBubbleTrack)
             {
                 _playableDirector.SetGenericBinding(binding.sourceObject, bubbles[indexer].gameObject);
                 indexer++;
             }
-            if (binding.sourceObject is TextPanelTimeline.TextPanelTrack)
+            if (binding.sourceObject is UI.Cutscenes.TextPanelTimeline.TextPanelTrack)
             {
                 _playableDirector.SetGenericBinding(binding.sourceObject, _textPanel);
             }

@@ -24,7 +24,7 @@ using UnityEngine.UI;
         private MenuColorSet _colorSet;
 
 
-        public void Init(MenuColorSet menuColorSet, int currentValue)
+        public void Init(MenuColorSet menuColorSet, int currentValue = 0)
         {
             _colorSet = menuColorSet;
             buttonLeft.gameObject.SetActive(arrowsEnabled);

@@ -785,7 +785,7 @@ public class MenuOptions : MonoBehaviour, ICancelHandler, ILocalizationUpdateHan
         
         switch (CurrentSettings.data.videoSettings.qualityData.antialiasingMode)
         {
-            case AntialiasingMode.Disabled or AntialiasingMode.SMAA:
+            case AntialiasingMode.Disabled:
             {
                 if (_msaaCountDropdown.activeSelf)
                     _msaaCountDropdown.SetActive(false);

@@ -243,7 +243,7 @@ namespace Options
 
         public List<int> availableRates = new();
 
-        public static List<(int, int)> Resolutions { get; private set; }
+        public static List<(int width, int height)> Resolutions { get; private set; }
         public static List<int> Rates(int width, int height)
         {
             // A rate counts as available if it lies within 1 Hz of a rate the screen reports for

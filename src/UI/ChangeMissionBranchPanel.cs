@@ -171,7 +171,7 @@ namespace UI
             UIUpdater.CreateDelayedTask(() =>
             {
                 UIViewManager.HideWorldSceneHider();
-                UIViewManager.ShowUIWithFade();
+                UIViewManager.ShowUIWithFade(0);
                 // No disabling for all cutscene, cause its already "ending" and we need input block for 1 second.
                 GameState.UIState.cutsceneIsPlaying = false;
             }, 1f);

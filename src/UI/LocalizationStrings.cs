@@ -107,7 +107,7 @@ namespace UI
         #region Localization Functions
 
         // UI strings functions
-        public static string GetUIString(string key)
+        public static string GetUIString(this string key)
         {
             // The indexer throws for both a missing table and a missing key, and the catch turns
             // either into the placeholder. Calling before the tables load also lands here.

@@ -10,7 +10,6 @@ using Audio;
 using UI.HelpersStorage;
 using UI.MainMenuScripts;
 using Unity.Entities;
-using Unity.Entities.LowLevel.Unsafe;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.EventSystems;

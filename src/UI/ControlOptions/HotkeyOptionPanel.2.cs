@@ -157,7 +157,7 @@ namespace UI.ControlOptions
         /// Later registration with the same id replaces the earlier info. Links follow this hotkey
         /// whenever it is rebound.
         /// </summary>
-        public void RegisterHotkey(PlayerHotkey hotkey, LocalizedString localizedString, List<PlayerHotkey> links, bool isGrid)
+        public void RegisterHotkey(PlayerHotkey hotkey, LocalizedString localizedString, List<PlayerHotkey> links, bool isGrid = false)
         {
             Guid keyId = hotkey.HotkeyId;
             List<Guid> linkIds = new List<Guid>();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Audio;
-using Door407.Util;
 using ScriptableObjectDefinitions.Structs;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;

@@ -1095,19 +1095,19 @@ namespace UI.New
                 {
                     hint = new HintData() { Tittle = LocalizationStrings.GetHintsString("hint_parameter_wood_storage") },
                     icon = GameState.Settings.globalSettings.data.uiSettings.woodStorage,
-                    text = GetAbbreviatedNumber(data.totalWoodStorage)
+                    text = UtilityMethods.GetAbbreviatedNumber(data.totalWoodStorage)
                 });
                 _parameters.Add(new ObjectInfoUIParameterData()
                 {
                     hint = new HintData() { Tittle = LocalizationStrings.GetHintsString("hint_parameter_stone_storage") },
                     icon = GameState.Settings.globalSettings.data.uiSettings.stoneStorage,
-                    text = GetAbbreviatedNumber(data.totalStoneStorage)
+                    text = UtilityMethods.GetAbbreviatedNumber(data.totalStoneStorage)
                 });
                 _parameters.Add(new ObjectInfoUIParameterData()
                 {
                     hint = new HintData() { Tittle = LocalizationStrings.GetHintsString("hint_parameter_iron_storage") },
                     icon = GameState.Settings.globalSettings.data.uiSettings.ironStorage,
-                    text = GetAbbreviatedNumber(data.totalIronStorage)
+                    text = UtilityMethods.GetAbbreviatedNumber(data.totalIronStorage)
                 });
 
                 if (data.marketCount == 0)
@@ -1115,9 +1115,9 @@ namespace UI.New
                     {
                         hint = new HintData() { Tittle = LocalizationStrings.GetHintsString("hint_parameter_wsi_storage") },
                         icon = GameState.Settings.globalSettings.data.uiSettings.wsiStorage,
-                        text = GetAbbreviatedNumber(data.totalWoodStorage + data.totalStoneStorage +
+                        text = UtilityMethods.GetAbbreviatedNumber(data.totalWoodStorage + data.totalStoneStorage +
                                                     data.totalIronStorage) + "/" +
-                               GetAbbreviatedNumber(data.totalWSIStoragesMax)
+                               UtilityMethods.GetAbbreviatedNumber(data.totalWSIStoragesMax)
                     });
             }
 

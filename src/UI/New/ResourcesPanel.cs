@@ -9,8 +9,6 @@ using Utility;
 using Audio;
 using UnityEngine.Events;
 using UnityEngine.Localization;
-using UnityEngine.Localization.Events;
-using UnityEngine.Localization.SmartFormat.PersistentVariables;
 
 namespace UI.New
 {

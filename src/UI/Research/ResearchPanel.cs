@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using TMPro;
 using UI.InterfacesStorage;
+using UI.New;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UI;

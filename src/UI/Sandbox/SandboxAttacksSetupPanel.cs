@@ -453,7 +453,7 @@ namespace UI.Sandbox
 
             foreach (var attackData in filteredAttacks)
             {
-                resultArray[index] = new WaveNative(attackData.wave);
+                resultArray[index] = new WaveNative(attackData.wave, false);
                 index++;
             }
 

@@ -119,7 +119,7 @@ namespace UI.Sandbox
         private int _presetIndex;
 
         private MissionConfiguration CurrentConfig => sandboxGlobalConfig.presets[_presetIndex];
-        private SandboxGlobalConfig sandboxGlobalConfig => GameStateSystems.GameState.DefaultSettings.сommonConfiguration.globalSandboxConfig; 
+        private SandboxGlobalConfig sandboxGlobalConfig => Systems.GameStateSystems.GameState.DefaultSettings.сommonConfiguration.globalSandboxConfig; 
 
         private Sequence _sequence;
         private bool _redraw;

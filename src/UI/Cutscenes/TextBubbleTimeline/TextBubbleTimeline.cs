@@ -87,7 +87,7 @@ namespace UI.Cutscenes.TextBubbleTimeline {
         /// Gives position, size and rotation at a time into the tween, scaled by the clip's blend
         /// weight.
         /// </summary>
-        public (Vector2 position, Vector2 size, Quaternion rotation) GetTweenResult(float currentTime,
+        public (Vector2 anchoredPosition, Vector2 sizeDelta, Quaternion rotation) GetTweenResult(float currentTime,
             Quaternion rotation, float weight) {
             // A zero duration jumps straight to the end state instead of dividing by zero.
             float tweenTime = tweenDuration == 0 ? 1 : currentTime / tweenDuration;
