@@ -10,6 +10,7 @@ using UI;
 using Random = System.Random;
 using Unity.Burst.Intrinsics;
 using Unity.Collections.LowLevel.Unsafe;
+using Unity.Transforms;
 
 namespace Systems
 {

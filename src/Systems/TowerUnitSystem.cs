@@ -45,7 +45,7 @@ namespace Systems
 
         private Navigation _navigationUtility;
 
-        [ExcludeFromDocsAttribute]
+        [ExcludeFromDocs]
         protected override void OnCreateSimulation()
         {
             RequireSingletonForUpdate<GameRunningSingleton>();
@@ -87,7 +87,7 @@ namespace Systems
             _navigationUtility = Navigation.Initialize(this);
         }
 
-        [ExcludeFromDocsAttribute]
+        [ExcludeFromDocs]
         protected override void OnStartRunning()
         {
             base.OnStartRunning();
@@ -101,7 +101,7 @@ namespace Systems
             _updateTowerStack = new NativeUniqIndexStack(cacheContainer.Cache.Capacity, Allocator.Persistent);
         }
 
-        [ExcludeFromDocsAttribute]
+        [ExcludeFromDocs]
         protected override void OnStopRunning()
         {
             base.OnStopRunning();
@@ -122,7 +122,7 @@ namespace Systems
             }
         }
 
-        [ExcludeFromDocsAttribute]
+        [ExcludeFromDocs]
         protected override void OnUpdateSimulation()
         {
             // Skipped while the game is paused, so units cannot be garrisoned when time is

@@ -1,4 +1,5 @@
 using Unity.Entities;
+using Unity.Jobs;
 using Systems.GameStateSystems;
 using Unity.Mathematics;
 using Unity.Transforms;

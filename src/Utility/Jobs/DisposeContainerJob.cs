@@ -3,6 +3,7 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Utility.NativeContainers;
+using Attributes;
 
 namespace Utility.Jobs
 {

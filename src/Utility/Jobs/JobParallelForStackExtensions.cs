@@ -4,6 +4,7 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Jobs.LowLevel.Unsafe;
 using Utility.NativeContainers;
+using Attributes;
 
 namespace Utility.Jobs
 {

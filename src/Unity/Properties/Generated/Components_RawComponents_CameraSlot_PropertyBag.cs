@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for CameraSlot, exposing its five fields by name for reading and writing.
     /// </summary>

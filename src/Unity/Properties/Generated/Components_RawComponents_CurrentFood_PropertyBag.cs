@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for CurrentFood: a value of its own plus a nested CurrentResources under
     /// valueContainer.

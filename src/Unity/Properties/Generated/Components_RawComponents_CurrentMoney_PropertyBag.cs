@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for CurrentMoney, laid out the same way as the other resource components.
     /// </summary>

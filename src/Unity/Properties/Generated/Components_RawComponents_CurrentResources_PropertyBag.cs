@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for CurrentResources, the struct nested as valueContainer in each resource
     /// component.

@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for CurrentSessionTimeSingleton: night intensity, three float clocks, two speed
     /// settings and a dirty flag.

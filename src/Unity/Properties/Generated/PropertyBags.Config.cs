@@ -10,7 +10,6 @@ namespace Unity.Properties.Generated
     using ScriptableObjectDefinitions;
     using ScriptableObjectDefinitions.Structs;
     using Utility;
-    using Unity.Entities.Properties;
     using Unity.Mathematics;
     using UnityEngine;
     

@@ -1,5 +1,4 @@
 using Unity.Properties;
-using Unity.Properties.Internal;
 
 namespace Unity.Properties.Generated
 {

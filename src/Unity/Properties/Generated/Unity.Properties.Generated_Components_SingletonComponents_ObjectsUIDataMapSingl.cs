@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Unity.Properties;
-using Unity.Properties.Internal;
 
 namespace Unity.Properties.Generated
 {

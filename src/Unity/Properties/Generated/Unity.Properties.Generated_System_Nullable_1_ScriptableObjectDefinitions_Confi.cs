@@ -1,6 +1,5 @@
 using System;
 using Unity.Properties;
-using Unity.Properties.Internal;
 
 namespace Unity.Properties.Generated
 {

@@ -1,7 +1,6 @@
 namespace Unity.Properties.Generated
 {
     using Unity.Properties;
-    using Unity.Properties.Reflection;
     /// <summary>
     /// Property bag for FarmSaveData, so tools can get and set each field by its name string
     /// without reflection.
