@@ -7,7 +7,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Utility;
-using static Utility.EnumsStorage;
+using Utility.EnumsStorage;
 using static Utility.UtilityMethods;
 
 namespace Components

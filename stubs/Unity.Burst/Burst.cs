@@ -8,23 +8,28 @@ namespace Unity.Burst
 {
     public enum FloatMode
     {
-        Default = 0,
-        Strict = 1,
-        Deterministic = 2,
-        Fast = 3
+        Default = 0
     }
 
     public enum FloatPrecision
     {
-        Standard = 0,
-        High = 1,
-        Medium = 2,
-        Low = 3
+        Standard = 0
     }
 
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
+    // AllowMultiple: the game puts [BurstCompile] on more than one part of some partial job structs.
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class BurstCompileAttribute : Attribute
     {
+        public BurstCompileAttribute()
+        {
+        }
+
+        public BurstCompileAttribute(FloatPrecision floatPrecision, FloatMode floatMode)
+        {
+            FloatPrecision = floatPrecision;
+            FloatMode = floatMode;
+        }
+
         public bool CompileSynchronously { get; set; }
 
         public FloatMode FloatMode { get; set; }
