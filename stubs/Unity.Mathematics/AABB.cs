@@ -8,9 +8,5 @@ namespace Unity.Mathematics
     {
         public float3 Center;
         public float3 Extents;
-
-        public float3 Size => Extents * 2f;
-        public float3 Min => Center - Extents;
-        public float3 Max => Center + Extents;
     }
 }

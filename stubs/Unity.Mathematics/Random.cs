@@ -50,8 +50,6 @@ namespace Unity.Mathematics
         // An int in [min, max): min inclusive, max exclusive.
         public int NextInt(int min, int max) => min + (int)((NextState() * (ulong)(uint)(max - min)) >> 32);
 
-        public int NextInt(int max) => (int)((NextState() * (ulong)(uint)max) >> 32);
-
         // A float in [0, 1): 23 random mantissa bits under the exponent of 1.0, minus one.
         public float NextFloat() => BitConverter.Int32BitsToSingle((int)(0x3F800000u | (NextState() >> 9))) - 1f;
 
@@ -60,8 +58,6 @@ namespace Unity.Mathematics
         public float NextFloat(float min, float max) => min + NextFloat() * (max - min);
 
         public float2 NextFloat2() => new float2(NextFloat(), NextFloat());
-
-        public float2 NextFloat2(float2 max) => NextFloat2() * max;
 
         public float2 NextFloat2(float2 min, float2 max) => min + NextFloat2() * (max - min);
 

@@ -16,9 +16,6 @@ namespace Unity.Mathematics
         public static implicit operator float2(float v) => new float2(v);
         public static implicit operator float2(int v) => new float2((float)v);
         public static implicit operator float2(int2 v) => new float2(v.x, v.y);
-        public static implicit operator float2(uint2 v) => new float2(v.x, v.y);
-        public static explicit operator float2(double v) => new float2((float)v);
-        public static explicit operator float2(bool2 v) => new float2(v.x ? 1f : 0f, v.y ? 1f : 0f);
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
         public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);
         public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
@@ -26,38 +23,21 @@ namespace Unity.Mathematics
         public static float2 operator +(float a, float2 b) => new float2(a + b.x, a + b.y);
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator -(float2 a, float b) => new float2(a.x - b, a.y - b);
-        public static float2 operator -(float a, float2 b) => new float2(a - b.x, a - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
         public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
         public static float2 operator *(float a, float2 b) => new float2(a * b.x, a * b.y);
-        public static float2 operator /(float2 a, float2 b) => new float2(a.x / b.x, a.y / b.y);
         public static float2 operator /(float2 a, float b) => new float2(a.x / b, a.y / b);
-        public static float2 operator /(float a, float2 b) => new float2(a / b.x, a / b.y);
-        public static float2 operator %(float2 a, float2 b) => new float2(a.x % b.x, a.y % b.y);
-        public static float2 operator %(float2 a, float b) => new float2(a.x % b, a.y % b);
-        public static float2 operator %(float a, float2 b) => new float2(a % b.x, a % b.y);
         public static bool2 operator <(float2 a, float2 b) => new bool2(a.x < b.x, a.y < b.y);
         public static bool2 operator <(float2 a, float b) => new bool2(a.x < b, a.y < b);
-        public static bool2 operator <(float a, float2 b) => new bool2(a < b.x, a < b.y);
         public static bool2 operator <=(float2 a, float2 b) => new bool2(a.x <= b.x, a.y <= b.y);
         public static bool2 operator <=(float2 a, float b) => new bool2(a.x <= b, a.y <= b);
-        public static bool2 operator <=(float a, float2 b) => new bool2(a <= b.x, a <= b.y);
         public static bool2 operator >(float2 a, float2 b) => new bool2(a.x > b.x, a.y > b.y);
         public static bool2 operator >(float2 a, float b) => new bool2(a.x > b, a.y > b);
-        public static bool2 operator >(float a, float2 b) => new bool2(a > b.x, a > b.y);
         public static bool2 operator >=(float2 a, float2 b) => new bool2(a.x >= b.x, a.y >= b.y);
         public static bool2 operator >=(float2 a, float b) => new bool2(a.x >= b, a.y >= b);
-        public static bool2 operator >=(float a, float2 b) => new bool2(a >= b.x, a >= b.y);
         public static bool2 operator ==(float2 a, float2 b) => new bool2(a.x == b.x, a.y == b.y);
-        public static bool2 operator ==(float2 a, float b) => new bool2(a.x == b, a.y == b);
-        public static bool2 operator ==(float a, float2 b) => new bool2(a == b.x, a == b.y);
         public static bool2 operator !=(float2 a, float2 b) => new bool2(a.x != b.x, a.y != b.y);
-        public static bool2 operator !=(float2 a, float b) => new bool2(a.x != b, a.y != b);
-        public static bool2 operator !=(float a, float2 b) => new bool2(a != b.x, a != b.y);
         public static float2 operator -(float2 v) => new float2(-v.x, -v.y);
-        public static float2 operator +(float2 v) => v;
-        public static float2 operator ++(float2 v) => new float2(v.x + 1, v.y + 1);
-        public static float2 operator --(float2 v) => new float2(v.x - 1, v.y - 1);
         public float2 xy { get => new float2(x, y); set { x = value.x; y = value.y; } }
         public float2 yx { get => new float2(y, x); set { y = value.x; x = value.y; } }
         public float4 xyxy => new float4(x, y, x, y);

@@ -11,67 +11,30 @@ namespace Unity.Mathematics
         public float z;
 
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public float3(float x, float2 yz) { this.x = x; this.y = yz.x; this.z = yz.y; }
         public float3(float2 xy, float z) { this.x = xy.x; this.y = xy.y; this.z = z; }
         public float3(float3 xyz) { this.x = xyz.x; this.y = xyz.y; this.z = xyz.z; }
         public float3(float v) { this.x = v; this.y = v; this.z = v; }
         public static readonly float3 zero;
         public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(int v) => new float3((float)v);
-        public static implicit operator float3(int3 v) => new float3(v.x, v.y, v.z);
-        public static explicit operator float3(double v) => new float3((float)v);
-        public static explicit operator float3(bool3 v) => new float3(v.x ? 1f : 0f, v.y ? 1f : 0f, v.z ? 1f : 0f);
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static float3 operator +(float3 a, float b) => new float3(a.x + b, a.y + b, a.z + b);
         public static float3 operator +(float a, float3 b) => new float3(a + b.x, a + b.y, a + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a, float b) => new float3(a.x - b, a.y - b, a.z - b);
         public static float3 operator -(float a, float3 b) => new float3(a - b.x, a - b.y, a - b.z);
         public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
         public static float3 operator *(float a, float3 b) => new float3(a * b.x, a * b.y, a * b.z);
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
         public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
-        public static float3 operator /(float a, float3 b) => new float3(a / b.x, a / b.y, a / b.z);
-        public static float3 operator %(float3 a, float3 b) => new float3(a.x % b.x, a.y % b.y, a.z % b.z);
-        public static float3 operator %(float3 a, float b) => new float3(a.x % b, a.y % b, a.z % b);
-        public static float3 operator %(float a, float3 b) => new float3(a % b.x, a % b.y, a % b.z);
-        public static bool3 operator <(float3 a, float3 b) => new bool3(a.x < b.x, a.y < b.y, a.z < b.z);
-        public static bool3 operator <(float3 a, float b) => new bool3(a.x < b, a.y < b, a.z < b);
-        public static bool3 operator <(float a, float3 b) => new bool3(a < b.x, a < b.y, a < b.z);
-        public static bool3 operator <=(float3 a, float3 b) => new bool3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
-        public static bool3 operator <=(float3 a, float b) => new bool3(a.x <= b, a.y <= b, a.z <= b);
-        public static bool3 operator <=(float a, float3 b) => new bool3(a <= b.x, a <= b.y, a <= b.z);
-        public static bool3 operator >(float3 a, float3 b) => new bool3(a.x > b.x, a.y > b.y, a.z > b.z);
         public static bool3 operator >(float3 a, float b) => new bool3(a.x > b, a.y > b, a.z > b);
-        public static bool3 operator >(float a, float3 b) => new bool3(a > b.x, a > b.y, a > b.z);
-        public static bool3 operator >=(float3 a, float3 b) => new bool3(a.x >= b.x, a.y >= b.y, a.z >= b.z);
-        public static bool3 operator >=(float3 a, float b) => new bool3(a.x >= b, a.y >= b, a.z >= b);
-        public static bool3 operator >=(float a, float3 b) => new bool3(a >= b.x, a >= b.y, a >= b.z);
-        public static bool3 operator ==(float3 a, float3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
-        public static bool3 operator ==(float3 a, float b) => new bool3(a.x == b, a.y == b, a.z == b);
-        public static bool3 operator ==(float a, float3 b) => new bool3(a == b.x, a == b.y, a == b.z);
+        public static bool3 operator <(float3 a, float b) => new bool3(a.x < b, a.y < b, a.z < b);
         public static bool3 operator !=(float3 a, float3 b) => new bool3(a.x != b.x, a.y != b.y, a.z != b.z);
-        public static bool3 operator !=(float3 a, float b) => new bool3(a.x != b, a.y != b, a.z != b);
-        public static bool3 operator !=(float a, float3 b) => new bool3(a != b.x, a != b.y, a != b.z);
+        public static bool3 operator ==(float3 a, float3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
         public static float3 operator -(float3 v) => new float3(-v.x, -v.y, -v.z);
-        public static float3 operator +(float3 v) => v;
-        public static float3 operator ++(float3 v) => new float3(v.x + 1, v.y + 1, v.z + 1);
-        public static float3 operator --(float3 v) => new float3(v.x - 1, v.y - 1, v.z - 1);
         public float2 xz { get => new float2(x, z); set { x = value.x; z = value.y; } }
         public float2 xy { get => new float2(x, y); set { x = value.x; y = value.y; } }
         public float3 xyz { get => new float3(x, y, z); set { x = value.x; y = value.y; z = value.z; } }
-        public float2 zy { get => new float2(z, y); set { z = value.x; y = value.y; } }
-        public float2 zx { get => new float2(z, x); set { z = value.x; x = value.y; } }
-        public float2 yx { get => new float2(y, x); set { y = value.x; x = value.y; } }
-        public float4 xyxy => new float4(x, y, x, y);
-        public float this[int index]
-        {
-            get { switch (index) { case 0: return x; case 1: return y; case 2: return z; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: x = value; return; case 1: y = value; return; case 2: z = value; return; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
 
         public bool Equals(float3 rhs) => x == rhs.x && y == rhs.y && z == rhs.z;
         public override bool Equals(object o) => o is float3 v && Equals(v);

@@ -13,24 +13,6 @@ namespace Unity.Mathematics
 
         public float3x4(float3 c0, float3 c1, float3 c2, float3 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
         public float3x4(float v) { c0 = v; c1 = v; c2 = v; c3 = v; }
-        public static readonly float3x4 zero;
-        public static implicit operator float3x4(float v) => new float3x4(v);
-        public static float3x4 operator +(float3x4 a, float3x4 b) => new float3x4(a.c0 + b.c0, a.c1 + b.c1, a.c2 + b.c2, a.c3 + b.c3);
-        public static float3x4 operator +(float3x4 a, float b) => new float3x4(a.c0 + b, a.c1 + b, a.c2 + b, a.c3 + b);
-        public static float3x4 operator +(float a, float3x4 b) => new float3x4(a + b.c0, a + b.c1, a + b.c2, a + b.c3);
-        public static float3x4 operator -(float3x4 a, float3x4 b) => new float3x4(a.c0 - b.c0, a.c1 - b.c1, a.c2 - b.c2, a.c3 - b.c3);
-        public static float3x4 operator -(float3x4 a, float b) => new float3x4(a.c0 - b, a.c1 - b, a.c2 - b, a.c3 - b);
-        public static float3x4 operator -(float a, float3x4 b) => new float3x4(a - b.c0, a - b.c1, a - b.c2, a - b.c3);
-        public static float3x4 operator *(float3x4 a, float3x4 b) => new float3x4(a.c0 * b.c0, a.c1 * b.c1, a.c2 * b.c2, a.c3 * b.c3);
-        public static float3x4 operator *(float3x4 a, float b) => new float3x4(a.c0 * b, a.c1 * b, a.c2 * b, a.c3 * b);
-        public static float3x4 operator *(float a, float3x4 b) => new float3x4(a * b.c0, a * b.c1, a * b.c2, a * b.c3);
-        public static float3x4 operator /(float3x4 a, float3x4 b) => new float3x4(a.c0 / b.c0, a.c1 / b.c1, a.c2 / b.c2, a.c3 / b.c3);
-        public static float3x4 operator /(float3x4 a, float b) => new float3x4(a.c0 / b, a.c1 / b, a.c2 / b, a.c3 / b);
-        public static float3x4 operator /(float a, float3x4 b) => new float3x4(a / b.c0, a / b.c1, a / b.c2, a / b.c3);
-        public static float3x4 operator %(float3x4 a, float3x4 b) => new float3x4(a.c0 % b.c0, a.c1 % b.c1, a.c2 % b.c2, a.c3 % b.c3);
-        public static float3x4 operator %(float3x4 a, float b) => new float3x4(a.c0 % b, a.c1 % b, a.c2 % b, a.c3 % b);
-        public static float3x4 operator %(float a, float3x4 b) => new float3x4(a % b.c0, a % b.c1, a % b.c2, a % b.c3);
-        public static float3x4 operator -(float3x4 v) => new float3x4(-v.c0, -v.c1, -v.c2, -v.c3);
         public float3 this[int index]
         {
             get { switch (index) { case 0: return c0; case 1: return c1; case 2: return c2; case 3: return c3; default: throw new ArgumentOutOfRangeException(nameof(index)); } }

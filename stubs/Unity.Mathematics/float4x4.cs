@@ -12,18 +12,8 @@ namespace Unity.Mathematics
         public float4 c3;
 
         public static readonly float4x4 identity = new float4x4(new float4(1f, 0f, 0f, 0f), new float4(0f, 1f, 0f, 0f), new float4(0f, 0f, 1f, 0f), new float4(0f, 0f, 0f, 1f));
-        public static readonly float4x4 zero;
 
         public float4x4(float4 c0, float4 c1, float4 c2, float4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
-
-        public float4x4(quaternion rotation, float3 translation)
-        {
-            RotationColumns(rotation, out var x, out var y, out var z);
-            c0 = new float4(x, 0f);
-            c1 = new float4(y, 0f);
-            c2 = new float4(z, 0f);
-            c3 = new float4(translation, 1f);
-        }
 
         // The columns of the rotation matrix of a unit quaternion.
         internal static void RotationColumns(quaternion q, out float3 x, out float3 y, out float3 z)
@@ -45,16 +35,8 @@ namespace Unity.Mathematics
 
         public static float4x4 Translate(float3 vector) => new float4x4(new float4(1f, 0f, 0f, 0f), new float4(0f, 1f, 0f, 0f), new float4(0f, 0f, 1f, 0f), new float4(vector, 1f));
 
-        public static float4x4 Scale(float3 scale) => new float4x4(new float4(scale.x, 0f, 0f, 0f), new float4(0f, scale.y, 0f, 0f), new float4(0f, 0f, scale.z, 0f), new float4(0f, 0f, 0f, 1f));
-
         public static implicit operator UnityEngine.Matrix4x4(float4x4 m) => new UnityEngine.Matrix4x4(m.c0, m.c1, m.c2, m.c3);
         public static implicit operator float4x4(UnityEngine.Matrix4x4 m) => new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
-
-        public float4 this[int index]
-        {
-            get { switch (index) { case 0: return c0; case 1: return c1; case 2: return c2; case 3: return c3; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-            set { switch (index) { case 0: c0 = value; return; case 1: c1 = value; return; case 2: c2 = value; return; case 3: c3 = value; return; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
 
         public bool Equals(float4x4 rhs) => c0.Equals(rhs.c0) && c1.Equals(rhs.c1) && c2.Equals(rhs.c2) && c3.Equals(rhs.c3);
         public override bool Equals(object o) => o is float4x4 m && Equals(m);

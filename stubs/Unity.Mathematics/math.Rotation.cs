@@ -37,10 +37,6 @@ namespace Unity.Mathematics
 
         public static float dot(quaternion a, quaternion b) => dot(a.value, b.value);
 
-        public static quaternion normalize(quaternion q) => new quaternion(normalize(q.value));
-
-        public static quaternion conjugate(quaternion q) => new quaternion(-q.value.x, -q.value.y, -q.value.z, q.value.w);
-
         public static quaternion inverse(quaternion q)
         {
             float4 v = q.value;
@@ -87,12 +83,6 @@ namespace Unity.Mathematics
                 new float4(r.M13, r.M23, r.M33, r.M43),
                 new float4(r.M14, r.M24, r.M34, r.M44));
         }
-
-        public static float4x4 transpose(float4x4 m) => new float4x4(
-            new float4(m.c0.x, m.c1.x, m.c2.x, m.c3.x),
-            new float4(m.c0.y, m.c1.y, m.c2.y, m.c3.y),
-            new float4(m.c0.z, m.c1.z, m.c2.z, m.c3.z),
-            new float4(m.c0.w, m.c1.w, m.c2.w, m.c3.w));
 
         public static float3 transform(float4x4 m, float3 p) => (m.c0 * p.x + m.c1 * p.y + m.c2 * p.z + m.c3).xyz;
 

@@ -16,8 +16,6 @@ namespace UnityEngine
         }
 
         public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
 
         // Setting min keeps max in place.
         public Vector3 min

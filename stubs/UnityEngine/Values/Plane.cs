@@ -15,9 +15,6 @@ namespace UnityEngine
             _distance = -Vector3.Dot(_normal, inPoint);
         }
 
-        public Vector3 normal { get => _normal; set => _normal = value; }
-        public float distance { get => _distance; set => _distance = value; }
-
         // enter is the distance along the ray to the plane: 0 and false when the ray is parallel to it,
         // negative and false when the plane is behind the ray's origin.
         public bool Raycast(Ray ray, out float enter)

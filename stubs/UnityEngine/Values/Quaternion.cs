@@ -74,9 +74,6 @@ namespace UnityEngine
             w /= m;
         }
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) => Unity.Mathematics.math.mul(a, b);
-        public static Vector3 operator *(Quaternion q, Vector3 v) => Unity.Mathematics.math.rotate(q, v);
-
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);

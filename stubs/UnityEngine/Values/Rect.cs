@@ -21,12 +21,6 @@ namespace UnityEngine
         public float width { get => _width; set => _width = value; }
         public float height { get => _height; set => _height = value; }
 
-        public Vector2 position
-        {
-            get => new Vector2(_x, _y);
-            set { _x = value.x; _y = value.y; }
-        }
-
         public Vector2 size
         {
             get => new Vector2(_width, _height);
