@@ -11,6 +11,7 @@ using UI.HelpersStorage;
 using System.Linq;
 using System.Collections.Generic;
 using UI.New;
+using PlayerActionGroups = Systems.InputSystems.PlayerActionGroups;
 
 namespace UI
 {
@@ -170,7 +171,7 @@ namespace UI
             UIUpdater.CreateDelayedTask(() =>
             {
                 UIViewManager.HideWorldSceneHider();
-                UIViewManager.ShowUIWithFade();
+                UIViewManager.ShowUIWithFade(0);
                 // No disabling for all cutscene, cause its already "ending" and we need input block for 1 second.
                 GameState.UIState.cutsceneIsPlaying = false;
             }, 1f);

@@ -138,11 +138,13 @@ namespace UI
         }
 
         /// <summary>
-        /// Asks ProfileSystem to write the current profile.
+        /// Asks ProfileSystem to write the current profile, merging duplicate mission entries
+        /// when removeDuplicates is set.
         /// </summary>
-        public static void SaveProfileToJson()
+        public static void SaveProfileToJson(bool removeDuplicates = false)
         {
             SaveRequest = true;
+            RemoveDuplicatesOnSave |= removeDuplicates;
         }
 
         /// <summary>
@@ -204,8 +206,10 @@ namespace UI
         /// close. The header is stored as JSON, like the one GetHeaderFromSave reads, whatever
         /// formatter the caller passes.
         /// </summary>
+#pragma warning disable SYSLIB0011 // the callers hand over their formatter; it is not used here
         public static void SaveProfileToHeader(out FileStream profileFileHandle, StringBuilder savePath,
             BinaryFormatter formatter, ProfileSaveHeader header)
+#pragma warning restore SYSLIB0011
         {
             profileFileHandle = File.Open(savePath + SaveHeaderExtension, FileMode.Create, FileAccess.ReadWrite,
                 FileShare.ReadWrite);

@@ -2,11 +2,13 @@ using System;
 using System.Linq;
 using TMPro;
 using UI.InterfacesStorage;
+using UI.New;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
 using Systems.GameStateSystems;
+using UI.New;
 
 namespace UI.Research
 {
