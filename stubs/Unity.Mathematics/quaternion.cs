@@ -43,6 +43,7 @@ namespace Unity.Mathematics
         }
 
         public static implicit operator quaternion(float4 v) => new quaternion(v);
+        public static implicit operator quaternion(UnityEngine.Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
         public static implicit operator UnityEngine.Quaternion(quaternion q) => new UnityEngine.Quaternion(q.value.x, q.value.y, q.value.z, q.value.w);
 
         public static quaternion AxisAngle(float3 axis, float angle)

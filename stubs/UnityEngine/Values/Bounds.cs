@@ -16,6 +16,7 @@ namespace UnityEngine
         }
 
         public Vector3 center { get => _center; set => _center = value; }
+        public Vector3 extents { get => _extents; set => _extents = value; }
 
         // Setting min keeps max in place.
         public Vector3 min
