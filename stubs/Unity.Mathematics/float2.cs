@@ -40,7 +40,6 @@ namespace Unity.Mathematics
         public static float2 operator -(float2 v) => new float2(-v.x, -v.y);
         public float2 xy { get => new float2(x, y); set { x = value.x; y = value.y; } }
         public float2 yx { get => new float2(y, x); set { y = value.x; x = value.y; } }
-        public float4 xyxy => new float4(x, y, x, y);
         public float this[int index]
         {
             get { switch (index) { case 0: return x; case 1: return y; default: throw new ArgumentOutOfRangeException(nameof(index)); } }

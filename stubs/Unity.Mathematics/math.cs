@@ -55,8 +55,6 @@ namespace Unity.Mathematics
         public static float4 clamp(float4 x, float4 a, float4 b) => new float4(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y), clamp(x.z, a.z, b.z), clamp(x.w, a.w, b.w));
         public static int clamp(int x, int a, int b) => max(a, min(b, x));
         public static int2 clamp(int2 x, int2 a, int2 b) => new int2(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y));
-        public static int3 clamp(int3 x, int3 a, int3 b) => new int3(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y), clamp(x.z, a.z, b.z));
-        public static int4 clamp(int4 x, int4 a, int4 b) => new int4(clamp(x.x, a.x, b.x), clamp(x.y, a.y, b.y), clamp(x.z, a.z, b.z), clamp(x.w, a.w, b.w));
         public static float mad(float a, float b, float c) => a * b + c;
         public static float2 mad(float2 a, float2 b, float2 c) => new float2(mad(a.x, b.x, c.x), mad(a.y, b.y, c.y));
         public static int mad(int a, int b, int c) => a * b + c;
@@ -104,8 +102,6 @@ namespace Unity.Mathematics
         }
 
         public static float dot(float4 x, float4 y) => x.x * y.x + x.y * y.y + x.z * y.z + x.w * y.w;
-        public static float lengthsq(float4 x) => dot(x, x);
-        public static float distancesq(float4 x, float4 y) => lengthsq(y - x);
         public static float4 normalize(float4 x) => x * (1f / MathF.Sqrt(dot(x, x)));
 
         public static float3 cross(float3 x, float3 y) => new float3(x.y * y.z - x.z * y.y, x.z * y.x - x.x * y.z, x.x * y.y - x.y * y.x);
