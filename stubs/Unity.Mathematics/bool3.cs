@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.bool3: 3-component bool vector, component-wise operators and swizzles.
+// Stand-in for Unity.Mathematics.bool3: a 3-component bool vector, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

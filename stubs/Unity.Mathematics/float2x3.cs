@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.float2x3: 2-row, 3-column float matrix stored as columns, component-wise operators.
+// Stand-in for Unity.Mathematics.float2x3: 2-row, 3-column float matrix stored as columns, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

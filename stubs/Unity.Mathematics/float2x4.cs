@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.float2x4: 2-row, 4-column float matrix stored as columns, component-wise operators.
+// Stand-in for Unity.Mathematics.float2x4: 2-row, 4-column float matrix stored as columns, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.float3x4: 3-row, 4-column float matrix stored as columns, component-wise operators.
+// Stand-in for Unity.Mathematics.float3x4: 3-row, 4-column float matrix stored as columns, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.float4: 4-component float vector, component-wise operators and swizzles.
+// Stand-in for Unity.Mathematics.float4: a 4-component float vector, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.int2: 2-component int vector, component-wise operators and swizzles.
+// Stand-in for Unity.Mathematics.int2: a 2-component int vector, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics.uint2: 2-component uint vector, component-wise operators and swizzles.
+// Stand-in for Unity.Mathematics.uint2: a 2-component uint vector, component-wise (only the members the game uses).
 using System;
 
 namespace Unity.Mathematics
