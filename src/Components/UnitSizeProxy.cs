@@ -2,6 +2,7 @@ using Components.RawComponents;
 using Components.Structs;
 using Unity.Entities;
 using UnityEngine;
+using Utility;
 
 namespace Components
 {

@@ -138,11 +138,13 @@ namespace UI
         }
 
         /// <summary>
-        /// Asks ProfileSystem to write the current profile.
+        /// Asks ProfileSystem to write the current profile; removeDuplicates also has it merge
+        /// the mission ids that were appended more than once.
         /// </summary>
-        public static void SaveProfileToJson()
+        public static void SaveProfileToJson(bool removeDuplicates = false)
         {
             SaveRequest = true;
+            RemoveDuplicatesOnSave |= removeDuplicates;
         }
 
         /// <summary>

@@ -46,6 +46,8 @@ namespace Utility
             Entity = entity;
         }
 
+        public static implicit operator EntityMappable(Entity entity) => new EntityMappable(entity);
+
         #region INTERAFCES
     
         /// <summary>

@@ -218,6 +218,11 @@ namespace Utility
             return ClosestPointOnRect(rect.xy, rect.zw, point);
         }
 
+        public static float2 ClosestPointOnRect(this float4 rect, float2 point)
+        {
+            return ClosestPointOnRect(rect.xy, rect.zw, point);
+        }
+
         public static bool IsInCircle(this float2 point, float2 center, float radius)
         {
             return math.distancesq(point, center) <= radius * radius;
@@ -254,6 +259,14 @@ namespace Utility
         public static float Directed(this float value, float direction)
         {
             return direction < 0f ? -value : value;
+        }
+
+        /// <summary>
+        /// value per axis, with the sign of that axis of direction: a grid step toward it.
+        /// </summary>
+        public static int2 Directed(int value, float2 direction)
+        {
+            return new int2(direction.x < 0f ? -value : value, direction.y < 0f ? -value : value);
         }
 
         public static float2 Directed(float value, float2 direction)
@@ -397,6 +410,11 @@ namespace Utility
         public static float4 WorldToWorldBound(float4x4 localToWorld, float halfSize)
         {
             return WorldToWorldBound(localToWorld, halfSize, halfSize);
+        }
+
+        public static float4 WorldToWorldBound(float4x4 localToWorld, float2 halfSize)
+        {
+            return WorldToWorldBound(localToWorld, halfSize.x, halfSize.y);
         }
 
         public static bool BoundBoundCollision(float4 first, float4 second)
@@ -744,6 +762,24 @@ namespace Utility
             group.Dispose();
         }
 
+        public static void PrecomputeProjectileObstacles(EntityManager entityManager, Entity entity, float3 position,
+            quaternion rotation, ref EntityCommandBuffer commandBuffer)
+        {
+            PrecomputeProjectileObstacles(entityManager, entity, position, rotation, ref commandBuffer, false);
+        }
+
+        /// <summary>
+        /// The same, applied to the entity manager at once.
+        /// </summary>
+        public static void PrecomputeProjectileObstacles(EntityManager entityManager, Entity entity, float3 position,
+            quaternion rotation)
+        {
+            var commandBuffer = new EntityCommandBuffer(Allocator.Temp);
+            PrecomputeProjectileObstacles(entityManager, entity, position, rotation, ref commandBuffer, false);
+            commandBuffer.Playback(entityManager);
+            commandBuffer.Dispose();
+        }
+
         private static void PrecomputeProjectileObstacle(EntityManager entityManager, Entity root, Entity child,
             float4x4 rootMatrix, ref EntityCommandBuffer commandBuffer, bool disabled)
         {
@@ -998,6 +1034,9 @@ namespace Utility
             UtilityMethods.WorldToWorldBound(localToWorld, halfWidth, halfLength);
 
         public static float4 WorldToWorldBound(this float4x4 localToWorld, float halfSize) =>
+            UtilityMethods.WorldToWorldBound(localToWorld, halfSize);
+
+        public static float4 WorldToWorldBound(this float4x4 localToWorld, float2 halfSize) =>
             UtilityMethods.WorldToWorldBound(localToWorld, halfSize);
 
         public static int GetArmorWeaponMatrixIndex(this ArmorType armorType, WeaponType weaponType) =>

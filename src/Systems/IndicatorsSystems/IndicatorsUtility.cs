@@ -48,7 +48,7 @@ namespace Systems.IndicatorsSystems
         /// The additional data value is passed through as given; the no builders callers always
         /// pass 0.
         /// </summary>
-        public static void AddUiIndicator<T>(T commands, UIIndicatorType uiIndicatorType, Entity target, int additionalData) where T : IEntityCommands
+        public static void AddUiIndicator<T>(T commands, UIIndicatorType uiIndicatorType, Entity target, int additionalData = 0) where T : IEntityCommands
         {
             var eIndicator = commands.CreateEntity();
 
@@ -56,7 +56,7 @@ namespace Systems.IndicatorsSystems
             commands.AddComponent(eIndicator, request);
         }
 
-        public static void RemoveUiIndicator<T>(T commands, UIIndicatorType uiIndicatorType, Entity target, int additionalData) where T : IEntityCommands
+        public static void RemoveUiIndicator<T>(T commands, UIIndicatorType uiIndicatorType, Entity target, int additionalData = 0) where T : IEntityCommands
         {
             var eIndicator = commands.CreateEntity();
             var request = new UiIndicatorRequest(uiIndicatorType, target, additionalData, false);

@@ -129,7 +129,7 @@ namespace Systems.MissionEventsSystems
             // The branch fires while the spawn controller still holds a wave with the same ID as
             // the first configured wave.
             Entities.WithAll<WaveSpawnSingleton, WaveSpawnController, Waves>()
-                    .ForEach((in WaveNative wave1) => { changeMissionBranch |= wave1.waveID == wave.waveID; })
+                    .ForEach((in WaveNative wave1) => { changeMissionBranch |= wave1.waveId == wave.waveId; })
                     .Run();
             if (changeMissionBranch)
             {
@@ -222,7 +222,7 @@ namespace Systems.MissionEventsSystems
             }
 
             Entities.WithAll<WaveSpawnSingleton, WaveSpawnController, Waves>()
-                    .ForEach((in WaveNative wave1) => { changeMissionBranch |= wave1.waveID == wave.waveID; })
+                    .ForEach((in WaveNative wave1) => { changeMissionBranch |= wave1.waveId == wave.waveId; })
                     .Run();
             if (changeMissionBranch && !_triggered)
             {

@@ -20,7 +20,7 @@ namespace UI.HelpersStorage
 
         public bool Active => _canvas != null && _canvas.enabled;
 
-        public void ShowTwoButtons(string title, string message, UnityAction confirmAction, UnityAction cancelAction)
+        public void ShowTwoButtons(string title, string message, UnityAction confirmAction, UnityAction cancelAction = null)
         {
             Show(title, message);
             SetButton(_confirmButton, confirmAction, UIAudioEvent.Click);

@@ -1,10 +1,11 @@
 namespace Utility.EnumsStorage
 {
     /// <summary>
-    /// Global values of a UI indicator that a system changes.
+    /// Values a system passes as a UI indicator request's additional data (an int) to say which
+    /// change made it; 0 is the default "no data".
     /// </summary>
-    public enum IndicatorChangedValues
+    public static class IndicatorChangedValues
     {
-        CorpseResurrect = 0
+        public const int CorpseResurrect = 1;
     }
 }

@@ -252,5 +252,14 @@ namespace Utility.NativeContainers
             // The result of the atomic push is ignored; if it fails, that index is not reused.
             _indexStack.TryAtomicPush(index);
         }
+
+        /// <summary>
+        /// Forgets every handed-out and freed index, so indexes start again from 0.
+        /// </summary>
+        public void Clear()
+        {
+            _indexStack.Clear();
+            _unsafeData.Data = 0;
+        }
     }
 }

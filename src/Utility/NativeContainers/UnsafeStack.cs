@@ -92,6 +92,14 @@ namespace Utility.NativeContainers
         /// <summary>
         ///     Removes and returns the item from the top of the stack
         /// </summary>
+        /// <summary>
+        /// Empties the stack; the memory stays allocated.
+        /// </summary>
+        public void Clear()
+        {
+            _unsafeData.Data = 0;
+        }
+
         public T Pop()
         {
             // No empty check is made here. Popping an empty stack reads index -1 and leaves the

@@ -48,6 +48,11 @@ namespace Utility.NativeContainers.MemoryManagement
             return ((T*) Ptr)[index];
         }
         
+        public ref T ReadRef<T>(int index) where T : unmanaged
+        {
+            return ref ((T*) Ptr)[index];
+        }
+
         internal void Write<T>(int index, T item) where T : unmanaged
         {
             ((T*) Ptr)[index] = item;

@@ -16,6 +16,8 @@ namespace Utility.NativeContainers.MemoryManagement
         private UnsafeBlock* _memoryBlock;
         
         internal int Length => (*_memoryBlock).Length;
+
+        internal bool IsCreated => _memoryBlock != null && (*_memoryBlock).IsCreate;
         
         private UnsafeBlockWrapper(UnsafeBlock* memoryBlock)
         {

@@ -25,6 +25,11 @@ namespace Utility.NativeContainers.MemoryManagement
         internal unsafe T* DataPtr => _data;
 
         /// <summary>
+        /// The value in memory, readable and writable in place.
+        /// </summary>
+        internal unsafe ref T Data => ref *_data;
+
+        /// <summary>
         /// Counts as created while a scheduled free's dependency has not completed, or while the
         /// pointer is non-null.
         /// </summary>

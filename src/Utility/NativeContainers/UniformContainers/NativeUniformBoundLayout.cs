@@ -95,6 +95,15 @@ namespace Utility.NativeContainers.UniformContainers
             _itemBound.MemSet(0xff);
         }
         
+        /// <summary>
+        /// Room for capacity items. Kept bounds stay; the new items start unset (all -1).
+        /// </summary>
+        public void Resize(int capacity)
+        {
+            _itemBound.Resize(capacity, 0xff, _allocator);
+            _unsafeData.Data = capacity;
+        }
+
         public void Add(int itemIndex, int4 uniformBound)
         {
             // Later adds overwrite the cells of earlier items where bounds overlap. Cells outside

@@ -48,6 +48,15 @@ namespace Utility.NativeContainers.UniformContainers
         {
             _countBlock.Resize(length, allocator, withCopy);
         }
+
+        /// <summary>
+        /// Every cell and the total back to 0.
+        /// </summary>
+        public void Clear()
+        {
+            _countBlock.Clear();
+            _totalCountData.Data = 0;
+        }
         
 
         /// <summary>
