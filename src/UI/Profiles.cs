@@ -13,11 +13,11 @@ namespace UI
     /// Player profiles on disk. Each profile is a folder under ProfilesPath named after the
     /// profile; it holds profileData.json (written by ProfileSystem when SaveRequest is set) and
     /// the profile's saves, each with a ".dat" header next to it. The selected profile's name is
-    /// kept in PlayerPrefs so the game reopens it.
+    /// kept in a file in the profiles folder so the game reopens it.
     /// </summary>
     public static class Profiles
     {
-        private const string LastProfileKey = "DNOLastProfile";
+        private const string LastProfileFileName = "lastProfile.txt";
         private const string ProfileDataFileName = "profileData.json";
 
         private static ProfileData _currentProfileData;
@@ -39,6 +39,8 @@ namespace UI
 
         public static string CurrentProfilePath => ProfilesPath + ProfileName + "/";
 
+        private static string LastProfilePath => ProfilesPath + LastProfileFileName;
+
         public static bool HasProfile => !string.IsNullOrEmpty(ProfileName);
 
         /// <summary>
@@ -57,7 +59,7 @@ namespace UI
         public static bool Init(CommonConfigurationDefinition commonConfiguration)
         {
             Directory.CreateDirectory(ProfilesPath);
-            var lastProfile = PlayerPrefs.GetString(LastProfileKey, string.Empty);
+            var lastProfile = File.Exists(LastProfilePath) ? File.ReadAllText(LastProfilePath).Trim() : string.Empty;
             if (string.IsNullOrEmpty(lastProfile) || !Directory.Exists(ProfilesPath + lastProfile))
             {
                 ProfileName = null;
@@ -81,8 +83,7 @@ namespace UI
             Directory.CreateDirectory(ProfilesPath + profileName);
             ProfileName = profileName;
             CurrentProfileData = new ProfileData();
-            PlayerPrefs.SetString(LastProfileKey, profileName);
-            PlayerPrefs.Save();
+            File.WriteAllText(LastProfilePath, profileName);
             SaveProfileToJson();
         }
 
@@ -100,8 +101,7 @@ namespace UI
                 : new ProfileData();
             if (!isInit)
             {
-                PlayerPrefs.SetString(LastProfileKey, profileName);
-                PlayerPrefs.Save();
+                File.WriteAllText(LastProfilePath, profileName);
             }
         }
 
@@ -120,8 +120,7 @@ namespace UI
             }
             ProfileName = null;
             CurrentProfileData = new ProfileData();
-            PlayerPrefs.DeleteKey(LastProfileKey);
-            PlayerPrefs.Save();
+            File.Delete(LastProfilePath);
         }
 
         /// <summary>
