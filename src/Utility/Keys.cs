@@ -46,8 +46,6 @@ namespace Utility
             Entity = entity;
         }
 
-        public static implicit operator EntityMappable(Entity entity) => new EntityMappable(entity);
-
         #region INTERAFCES
     
         /// <summary>
@@ -77,7 +75,7 @@ namespace Utility
 
         #endregion
 
-        public static explicit operator EntityMappable(Entity e) => new EntityMappable(e);
+        public static implicit operator EntityMappable(Entity e) => new EntityMappable(e);
     }
 
     /// <summary>
