@@ -144,6 +144,7 @@ namespace Audio
         None,
         Menu,
         Idle,
-        Battle
+        Battle,
+        Manual
     }
 }

@@ -30,6 +30,7 @@ namespace Options
             Disabled,
             FXAA,
             MSAA,
+            SMAA,
         }
         
         [Serializable]

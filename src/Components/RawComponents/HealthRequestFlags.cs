@@ -10,6 +10,9 @@ namespace Components.RawComponents
     {
         None = 0,
         IsMeleeDamage = 0b10,
-        IgnoreDamageEvents = 0b100
+        IgnoreDamageEvents = 0b100,
+        Alter = 0b1000,
+        RsnNoWarning = 0b10000,
+        Own = 0b100000
     }
 }

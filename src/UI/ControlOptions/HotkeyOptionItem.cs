@@ -333,11 +333,11 @@ namespace UI.ControlOptions
         {
             // Some rows exist only in one preset; they hide themselves in the other.
             if (_hotkeyItemData.drawFlag.HasFlag(PlayerHotkeyOptionDrawFlag.HideDefault) && 
-                PlayerInputManager.Instance.PresetType == Utility.EnumsStorage.InputPresetType.Default)
+                PlayerInputManager.Instance.PresetType == global::Utility.EnumsStorage.InputPresetType.Default)
                 return false;
 
             if (_hotkeyItemData.drawFlag.HasFlag(PlayerHotkeyOptionDrawFlag.HideAlternative) &&
-                PlayerInputManager.Instance.PresetType == Utility.EnumsStorage.InputPresetType.Alternative)
+                PlayerInputManager.Instance.PresetType == global::Utility.EnumsStorage.InputPresetType.Alternative)
                 return false;
 
             return true;

@@ -86,7 +86,7 @@ namespace UI.MainMenuScripts {
 
 			// Sound settings are applied here except in a match opened normally whose difficulty
 			// config has a start cut scene.
-			if (!inGame || Options.Options.Instance.currentMissionOpenState != MissionOpenState.Default ||
+			if (!inGame || Options.Options.Instance.currentMissionOpenState != MissionOpenState.Menu ||
 			    !GameState.Settings.missionDifficultyConfiguration.cutScenesConfig.startScene.Exist) {
 				Options.Options.Instance.SoundAdjustToCurrentSettings();
 			}

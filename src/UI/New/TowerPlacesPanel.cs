@@ -44,8 +44,8 @@ namespace UI.New
             var towerPlacesData = GameState.SelectedTowerPlacesData.ToArray();
             switch (GameState.SelectedBuildingsState.unitTowerSize)
             {
-                case Utility.EnumsStorage.UnitTowerSize.Non:
-                case Utility.EnumsStorage.UnitTowerSize.Small:
+                case global::Utility.EnumsStorage.UnitTowerSize.Non:
+                case global::Utility.EnumsStorage.UnitTowerSize.Small:
                     for (int i = 0; i < _placeElements.Length; i++)
                     {
                         _cellAvailableStatuses[i] = true;
@@ -63,7 +63,7 @@ namespace UI.New
                     }
 
                     break;
-                case Utility.EnumsStorage.UnitTowerSize.Middle:
+                case global::Utility.EnumsStorage.UnitTowerSize.Middle:
                 {
                     var index = 0;
                     for (int i = 0; i < _placeElements.Length; i++)
@@ -101,7 +101,7 @@ namespace UI.New
 
                     break;
                 }
-                case Utility.EnumsStorage.UnitTowerSize.Big:
+                case global::Utility.EnumsStorage.UnitTowerSize.Big:
                     for (int i = 0; i < _placeElements.Length; i++)
                     {
                         // The big size uses the single cell 12 and always data slot 0. The cell is

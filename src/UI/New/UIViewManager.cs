@@ -125,7 +125,7 @@ namespace UI.New
             // New, restarted and triggered missions open the mission panel and may play the start
             // cutscene; any other open state, such as a loaded save, goes straight to play at a
             // set game speed.
-            if (Options.Options.Instance.currentMissionOpenState == MissionOpenState.New || Options.Options.Instance.currentMissionOpenState == MissionOpenState.Restart ||
+            if (Options.Options.Instance.currentMissionOpenState == MissionOpenState.Menu || Options.Options.Instance.currentMissionOpenState == MissionOpenState.Restart ||
                 Options.Options.Instance.currentMissionOpenState == MissionOpenState.Trigger)
             {
                 UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.MissionPanel, -1));
@@ -183,8 +183,8 @@ namespace UI.New
             
             // Calling IsDirty here reads and discards the pending flags, so the first OnUiUpdate
             // does not refresh again right after the explicit refresh below.
-            Utility.RenderFeatureUtilities.IsDirty<GrayScaleOverlayFeature>();
-            Utility.RenderFeatureUtilities.IsDirty<RenderFeature.Silhouette.SilhouetteRenderFeature>();
+            global::Utility.RenderFeatureUtilities.IsDirty<GrayScaleOverlayFeature>();
+            global::Utility.RenderFeatureUtilities.IsDirty<RenderFeature.Silhouette.SilhouetteRenderFeature>();
             
             RefreshGrayscaleOverlayRenderFeature();
             RefreshSilhouetteRenderer();
@@ -208,7 +208,7 @@ namespace UI.New
         /// </summary>
         private void RefreshSilhouetteRenderer()
         {
-            if (Utility.RenderFeatureUtilities.TryGetRenderFeature<RenderFeature.Silhouette.SilhouetteRenderFeature>(out var feature))
+            if (global::Utility.RenderFeatureUtilities.TryGetRenderFeature<RenderFeature.Silhouette.SilhouetteRenderFeature>(out var feature))
             {
                 feature.SetSilhouettesState(GameState.DefaultSettings.сommonConfiguration.currentMainSettings.data.alwaysShowSilhouettes);
             }
@@ -220,7 +220,7 @@ namespace UI.New
         /// </summary>
         private void RefreshGrayscaleOverlayRenderFeature()
         {
-            if (Utility.RenderFeatureUtilities.TryGetRenderFeature(out _grayscaleFeature))
+            if (global::Utility.RenderFeatureUtilities.TryGetRenderFeature(out _grayscaleFeature))
             {
                 _grayscaleFeature.SetGrayscale(0);
             }
@@ -1473,12 +1473,12 @@ namespace UI.New
         /// </summary>
         public void OnUiUpdate()
         {
-            if (Utility.RenderFeatureUtilities.IsDirty<GrayScaleOverlayFeature>())
+            if (global::Utility.RenderFeatureUtilities.IsDirty<GrayScaleOverlayFeature>())
             {
                 RefreshGrayscaleOverlayRenderFeature();
             }
 
-            if (Utility.RenderFeatureUtilities.IsDirty<RenderFeature.Silhouette.SilhouetteRenderFeature>())
+            if (global::Utility.RenderFeatureUtilities.IsDirty<RenderFeature.Silhouette.SilhouetteRenderFeature>())
             {
                 RefreshSilhouetteRenderer();
             }
