@@ -47,27 +47,6 @@ namespace Components
             
             return false;
         }
-
-        public int GetPositionsSize(float4x4 localToWorld, EnumsStorage.UnitTowerSize unitTowerSize)
-        {
-            return UnitTowerUtility.GetPositionsSize(ref this, localToWorld, unitTowerSize);
-        }
-
-        /// <summary>
-        /// World position of place index for units of the given size.
-        /// </summary>
-        public float3 GetPosition(float4x4 localToWorld, EnumsStorage.UnitTowerSize unitTowerSize, int index)
-        {
-            return UnitTowerUtility.GetPosition(ref this, localToWorld, unitTowerSize, index);
-        }
-
-        /// <summary>
-        /// World rotation of place index: the tower's rotation turned by the place's own yaw.
-        /// </summary>
-        public quaternion GetRotation(quaternion towerRotation, EnumsStorage.UnitTowerSize unitTowerSize, int index)
-        {
-            return UnitTowerUtility.GetRotation(ref this, towerRotation, unitTowerSize, index);
-        }
     }
     
     public struct TowerPlace : IComponentData, IResearchAffectProvider<TowerUnitModify>

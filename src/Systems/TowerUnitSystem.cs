@@ -532,7 +532,7 @@ namespace Systems
                     towerPlaces[startIndex] = placeElement;
                     
                     var parent = _towerPlacesUtility.GetPlaceReference(building).Value;
-                    var rotation = towerPlace.GetRotation(towerRotation, metadata.UnitTowerSize, startIndex);
+                    var rotation = UnitTowerUtility.GetRotation(ref towerPlace, towerRotation, metadata.UnitTowerSize, startIndex);
                     SetUnit(startIndex, towerPlace.towerType == EnumsStorage.PlacesPatternType.Ship, 
                         parent, unit, placeElement.Place, rotation);
                     hasUnits = _unitToTowerMap.TryGetNextValue(out unit, ref iterator);
@@ -594,7 +594,7 @@ namespace Systems
 
                     var localToWorld = _localToWorld[building];
                     var towerPlace = _towerPlace[building];
-                    var position = towerPlace.Blob.Value.GetPosition(localToWorld.Value, EnumsStorage.UnitTowerSize.Small, 0);
+                    var position = UnitTowerUtility.GetPosition(ref towerPlace.Blob.Value, localToWorld.Value, EnumsStorage.UnitTowerSize.Small, 0);
                     var towerMetadata = _towerPlacesUtility.GetPlacesMetadata(building);
                     towerMetadata.UnitTowerSize = EnumsStorage.UnitTowerSize.Small;
                     towerMetadata.UnitOnTowerCount = 1;
@@ -610,10 +610,10 @@ namespace Systems
             {
                 var localToWorld = _localToWorld[buildingEntity];
                 var places = _towerPlacesUtility.GetWritablePlacesBuffer(buildingEntity);
-                var placeSize = towerPlace.GetPositionsSize(localToWorld.Value, metadata.UnitTowerSize);
+                var placeSize = UnitTowerUtility.GetPositionsSize(ref towerPlace, localToWorld.Value, metadata.UnitTowerSize);
                 for (var i = 0; i < placeSize; i++)
                 {
-                    places.Add(new PlaceElement(towerPlace.GetPosition(localToWorld.Value, metadata.UnitTowerSize, i)));
+                    places.Add(new PlaceElement(UnitTowerUtility.GetPosition(ref towerPlace, localToWorld.Value, metadata.UnitTowerSize, i)));
                 }
             }
 

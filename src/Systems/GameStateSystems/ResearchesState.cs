@@ -45,16 +45,6 @@ namespace Systems.GameStateSystems
             }
         }
 
-        /// <summary>
-        /// Whether this frame's update flags can change a research's state or progress: research
-        /// changes, research progress, or resources (affordability).
-        /// </summary>
-        public static bool HasUpdateFlags()
-        {
-            return GameStateUpdateTasksUtility.HasAnyFlags(GameState.UpdateFlag,
-                GameStateUpdateFlag.Resources | GameStateUpdateFlag.Researches | GameStateUpdateFlag.ResearchesProgress);
-        }
-
         public void Dispose()
         {
             if (ResearchStateMap.IsCreated) ResearchStateMap.Dispose();

@@ -117,7 +117,8 @@ namespace UI.Research
 
         public void GameStateUpdateConsume()
         {
-            if (!ResearchesState.HasUpdateFlags())
+            if (!GameStateUpdateTasksUtility.HasAnyFlags(GameState.UpdateFlag,
+                    GameStateUpdateFlag.Resources | GameStateUpdateFlag.Researches | GameStateUpdateFlag.ResearchesProgress))
             {
                 return;
             }
