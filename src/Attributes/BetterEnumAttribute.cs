@@ -30,6 +30,15 @@ namespace Attributes
         }
         
         /// <summary>
+        /// Single-value form with the name filters listed one by one, e.g.
+        /// [BetterEnum(typeof(T), "resource", "enemy")].
+        /// </summary>
+        public BetterEnumAttribute(Type t, params string[] optionalContainsFilter)
+            : this(t, optionalContainsFilter, false, false)
+        {
+        }
+
+        /// <summary>
         /// The leading bool separates this overload from the first, so a call naming only a type
         /// and a filter array resolves to the single-value form.
         /// </summary>
