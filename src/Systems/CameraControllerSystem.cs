@@ -418,7 +418,7 @@ namespace Systems
             SetCameraPosition(
                 Settings.missionDifficultyConfiguration.playerInitialDataConfig.goToSpecialUnitOnLoad
                     ? GetCameraPositionSpecialUnit()
-                    : CommonState.townhallPosition, mainCameraRoot, translation, true);
+                    : GameState.CommonState.townhallPosition, mainCameraRoot, translation, true);
         }
 
         private void MoveProcess()

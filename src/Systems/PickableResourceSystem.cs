@@ -871,22 +871,22 @@ namespace Systems
                 if (priceBaseData.foodPrice > 0)
                 {
                     anchor.value = priceBaseData.foodPrice;
-                    anchor.type = Food;
+                    anchor.type = PickableResourceType.Food;
                 }
                 else if (priceBaseData.woodPrice > 0)
                 {
                     anchor.value = priceBaseData.woodPrice;
-                    anchor.type = Wood;
+                    anchor.type = PickableResourceType.Wood;
                 }
                 else if (priceBaseData.stonePrice > 0)
                 {
                     anchor.value = priceBaseData.stonePrice;
-                    anchor.type = Stone;
+                    anchor.type = PickableResourceType.Stone;
                 }
                 else if (priceBaseData.ironPrice > 0)
                 {
                     anchor.value = priceBaseData.ironPrice;
-                    anchor.type = Iron;
+                    anchor.type = PickableResourceType.Iron;
                 }
                 else if (priceBaseData.moneyPrice > 0)
                 {

@@ -329,7 +329,7 @@ namespace Utility
             segmentsIntersect = t >= 0f && t <= 1f && u >= 0f && u <= 1f;
         }
 
-        public static float2 ClampMagnitude(this float2 vector, float maxLength)
+        public static float2 ClampMagnitude(float2 vector, float maxLength)
         {
             var lengthSq = math.lengthsq(vector);
             if (lengthSq <= maxLength * maxLength)

@@ -336,7 +336,7 @@ namespace Systems.FightSystems.SkillSystems
 		{
 			if (_playerResurrectionCommandQuery.IsEmptyIgnoreFilter ||
 			    _selectedResurrectorQuery.IsEmptyIgnoreFilter ||
-			    CommonState.populationMaxValue - CommonState.populationValue <= 0)
+			    GameState.CommonState.populationMaxValue - GameState.CommonState.populationValue <= 0)
 			{
 				return;
 			}
@@ -691,8 +691,8 @@ namespace Systems.FightSystems.SkillSystems
 						_skillsUtility = skillsUtility,
 						_elapsedTime = (float)system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime,
 						_deltaTime = system.Time.DeltaTime,
-						_populationValue = CommonState.populationValue,
-						_populationMaxValue = CommonState.populationMaxValue
+						_populationValue = GameState.CommonState.populationValue,
+						_populationMaxValue = GameState.CommonState.populationMaxValue
 					}.Schedule(query, dependency);
 				return dependency;
 			}
@@ -1250,8 +1250,8 @@ namespace Systems.FightSystems.SkillSystems
 						_changeBuffer = changeBuffer,
 						_destroyBuffer = destroyBuffer,
 						_elapsedTime = elapsedTime,
-						_populationValue = CommonState.populationValue,
-						_populationMaxValue = CommonState.populationMaxValue,
+						_populationValue = GameState.CommonState.populationValue,
+						_populationMaxValue = GameState.CommonState.populationMaxValue,
 						_commandEntity = commandEntity,
 						_targetPosition = position,
 						_spellData = Settings.globalSettings.data.undeadResurrectionSpellData,
