@@ -75,7 +75,7 @@ namespace Utility
 
         #endregion
 
-        public static explicit operator EntityMappable(Entity e) => new EntityMappable(e);
+        public static implicit operator EntityMappable(Entity e) => new EntityMappable(e);
     }
 
     /// <summary>
