@@ -8,7 +8,6 @@ using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using Unity.Entities;
-using Unity.Entities.Hybrid;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;

@@ -10,7 +10,6 @@ using Systems.WorldLoading;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
-using Unity.Entities.Serialization;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;

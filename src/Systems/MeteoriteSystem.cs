@@ -11,7 +11,6 @@ using Utility.BlittableAnimationCurve;
 using Audio;
 using DG.Tweening;
 using Unity.Burst;
-using Unity.Mathematics.Extensions;
 using EnumsStorage = Utility.EnumsStorage;
 
 namespace Systems

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Attributes;
 using Audio;
-using Unity.Assertions;
 using Unity.Burst;
 using Unity.Collections;
 using UnityEngine;

@@ -13,7 +13,6 @@ using Unity.Burst;
 using Components.RawComponents.FightComponents;
 using static Components.Navigation;
 using Unity.Services.Analytics;
-using Unity.Profiling;
 using UnityObject = UnityEngine.Object;
 
 namespace Systems

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Runtime.CompilerServices;
 using Components;
 using Components.RawComponents;
-using Door407.Integrations.Scripts.SinglePlayer;
 using Systems;
 using Unity.Burst;
 using Unity.Collections;

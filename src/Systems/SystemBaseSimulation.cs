@@ -1,6 +1,5 @@
 using Attributes;
 using Systems.ComponentSystemGroups;
-using Unity.Assertions;
 using Unity.Entities;
 using Utility.InterfacesStorage;
 

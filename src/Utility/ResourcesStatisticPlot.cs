@@ -6,7 +6,6 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Unity.Mathematics.Extensions;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.EnumsStorage;

@@ -1,7 +1,6 @@
 using Components.Skills;
 using Systems;
 using Systems.Conversion;
-using Unity.Assertions;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

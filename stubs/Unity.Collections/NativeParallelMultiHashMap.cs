@@ -53,6 +53,21 @@ namespace Unity.Collections
             HashMapCore<TKey, TValue>.RemoveEntry(m_Data, it.EntryIndex);
         }
 
+        /// <summary>Removes every entry that holds both the key and the value.</summary>
+        public void Remove<TValueEQ>(TKey key, TValueEQ value)
+            where TValueEQ : struct, IEquatable<TValueEQ>
+        {
+            // The iterator already points past an entry when it is handed out, so removing that
+            // entry does not break the walk.
+            for (bool found = TryGetFirstValue(key, out TValue item, out var it); found; found = TryGetNextValue(out item, ref it))
+            {
+                if (value.Equals((TValueEQ)(object)item))
+                {
+                    Remove(it);
+                }
+            }
+        }
+
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeParallelMultiHashMapIterator<TKey> it)
         {
             return HashMapCore<TKey, TValue>.TryGetFirstValue(m_Data, key, out item, out it);

@@ -22,6 +22,6 @@ namespace ScriptableObjectDefinitions.Structs
         /// <summary>
         /// The inspector limits this mask to the named "resource" and "enemy" flags.
         /// </summary>
-        [BetterEnum(typeof(Utility.EnumsStorage.GlobalMapCellFlags), "resource", "enemy")] public Utility.EnumsStorage.GlobalMapCellFlags setMask;
+        [BetterEnum(typeof(Utility.EnumsStorage.GlobalMapCellFlags), new[] { "resource", "enemy" })] public Utility.EnumsStorage.GlobalMapCellFlags setMask;
     }
 }

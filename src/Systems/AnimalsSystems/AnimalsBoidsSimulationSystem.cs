@@ -11,7 +11,6 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
-using UnityEngine.Assertions;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;

@@ -1,5 +1,4 @@
 using Unity.Entities;
-using Unity.Entities.LowLevel.Unsafe;
 using Unity.Jobs.LowLevel.Unsafe;
 using Unity.Transforms;
 

@@ -20,7 +20,6 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Systems.ComponentSystemGroups;
 using Unity.Burst.CompilerServices;
-using Unity.Entities.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Jobs.LowLevel.Unsafe;
 using Unity.Mathematics;

@@ -1,11 +1,9 @@
 using Unity.Collections;
 using Unity.Entities;
-using Unity.Entities.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using Assert = UnityEngine.Assertions.Assert;
 using Components;
 using Components.Commands.ConstructionCommands;
 using Components.RawComponents;

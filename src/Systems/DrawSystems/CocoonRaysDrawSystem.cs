@@ -4,7 +4,6 @@ using Unity.Jobs;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Unity.Profiling;
 using static Unity.Mathematics.math;
 
 using UnityEngine;

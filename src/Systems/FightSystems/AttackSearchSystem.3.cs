@@ -12,7 +12,6 @@ using JetBrains.Annotations;
 using ScriptableObjectDefinitions;
 using Systems.ComponentSystemGroups;
 using Systems.GameStateSystems;
-using Unity.Assertions;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

@@ -11,7 +11,6 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
-using UnityEngine.Profiling;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;

@@ -10,7 +10,6 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Unity.Scenes;
 using UnityEngine;
 using Utility;
 using Random = Unity.Mathematics.Random;

@@ -16,7 +16,6 @@ using UI;
 using UI.MissionInfo;
 using UnityEngine.EventSystems;
 using Unity.Entities;
-using Unity.Assertions;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

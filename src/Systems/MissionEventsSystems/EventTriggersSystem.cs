@@ -21,7 +21,6 @@ using Unity.Properties;
 using Unity.Services.Analytics;
 using Unity.Transforms;
 using UnityEngine;
-using UnityEngine.Jobs;
 using UnityEngine.ResourceManagement;
 using UnityEngine.Scripting;
 using Utility;

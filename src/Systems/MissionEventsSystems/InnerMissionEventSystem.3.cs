@@ -1,5 +1,4 @@
 using Audio;
-using Cinemachine;
 using Unity.Burst;
 using Unity.Mathematics;
 using UnityEngine.SceneManagement;

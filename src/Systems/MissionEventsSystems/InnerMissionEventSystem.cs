@@ -17,7 +17,6 @@ namespace Systems.MissionEventsSystems
     using Unity.Collections;
     using Unity.Entities;
     using Unity.Jobs;
-    using Unity.Localization;
     using Unity.Mathematics;
     using Unity.Transforms;
     using UnityEngine;

@@ -2,7 +2,6 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs.LowLevel.Unsafe;
 using Unity.Mathematics;
-using Unity.Mathematics.Extensions;
 
 namespace Utility.NativeContainers.MemoryManagement
 {

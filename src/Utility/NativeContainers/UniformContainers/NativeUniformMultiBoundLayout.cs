@@ -5,7 +5,6 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Mathematics;
-using UnityEngine.Assertions;
 using Utility.Jobs;
 using Utility.NativeContainers.MemoryManagement;
 using Utility.Uniform;
