@@ -137,8 +137,8 @@ namespace UI
         }
 
         /// <summary>
-        /// Asks ProfileSystem to write the current profile; removeDuplicates also has it merge
-        /// the mission ids that were appended more than once.
+        /// Asks ProfileSystem to write the current profile, merging duplicate mission entries
+        /// when removeDuplicates is set.
         /// </summary>
         public static void SaveProfileToJson(bool removeDuplicates = false)
         {
