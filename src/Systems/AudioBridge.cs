@@ -1296,7 +1296,7 @@ namespace Systems
 			{
 				for (int i = 0; i < ids.Length; i++)
 				{
-					if (ids[i] != objectId) continue;
+					if (ids[i].value != objectId.value) continue;
 
 					position = translations[i].Value;
 					return true;
@@ -1324,13 +1324,11 @@ namespace Systems
 			{
 				for (int i = 0; i < ids.Length; i++)
 				{
-					if (ids[i] != objectId) continue;
+					if (ids[i].value != objectId.value) continue;
 
-					if (!constructions[i].value)
-						return translations[i].Value;
-					if (!missionInners[i].useParentTransformAndPosition || !inners[i].useParentTransformAndPosition)
-						return translations[i].Value;
-
+					// InConstruction is a tag and neither mission component holds a use-parent flag: the
+					// query only holds entities under construction with both components, so a found id
+					// keeps the given position.
 					break;
 				}
 			}

@@ -596,7 +596,7 @@ namespace Systems
                     // One slow-motion command is queued per circle, so several circles issue the
                     // same Slow mode request.
                     _changeBuffer.AddComponent(commandEntity, new TimeControlCommand());
-                    _changeBuffer.AddComponent(commandEntity, new CommandParameterData {parameter = (float) TimeScaleTaskType.FirstSpeed});
+                    _changeBuffer.AddComponent(commandEntity, new CommandParameterData {parameter = (int) TimeScaleTaskType.FirstSpeed});
                 }
             }
 

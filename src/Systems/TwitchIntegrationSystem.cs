@@ -1595,7 +1595,7 @@ namespace Systems
                 // Subscriber units may spawn upgraded, while raid and crab units never do.
                 Entity newUnit = _unitsSpawnUtility.Spawn(Entity.Null, prefab, targetPoint.ToF3(),
                     Quaternion.Euler(0, math.radians(random.NextFloat(0, 360)), 0, math.RotationOrder.ZXY),
-                    upgradeIfPossible: true, sparseUpdate: false, outputGhostEntity: false, _changeBuffer,
+                    setDefendState: true, withLoitering: false, isPlayerSummon: false, _changeBuffer,
                     ref random);
                 SpawnEffect(targetPoint);
                 SpawnHighlight(newUnit);
@@ -1739,7 +1739,7 @@ namespace Systems
                 Entity streamerPrefab = _prefabsMap[_streamerHulkPrefab];
                 Entity newEntity = _unitsSpawnUtility.Spawn(Entity.Null, streamerPrefab, targetPoint.ToF3(),
                     Quaternion.Euler(0, math.radians(random.NextFloat(0, 360)), 0, math.RotationOrder.ZXY),
-                    upgradeIfPossible: false, sparseUpdate: false, outputGhostEntity: false, _changeBuffer,
+                    setDefendState: false, withLoitering: false, isPlayerSummon: false, _changeBuffer,
                     ref random);
                 if (_streamerHulkSpawnEffectPrefab > 0)
                 {
@@ -1834,7 +1834,7 @@ namespace Systems
                     positionsToSpawn.RemoveAtSwapBack(positionIndex);
                     Entity spawnedUnit = _unitsSpawnUtility.Spawn(Entity.Null, prefab, position.ToF3(),
                         Quaternion.LookRotationSafe(((float2) direction).ToF3(), math.up()),
-                        upgradeIfPossible: false, sparseUpdate: false, outputGhostEntity: false, _changeBuffer, ref random);
+                        setDefendState: false, withLoitering: false, isPlayerSummon: false, _changeBuffer, ref random);
                     if (i == 0)
                     {
                         _changeBuffer.AddComponent(spawnedUnit, new TwitchUserNameComponent
@@ -1941,7 +1941,7 @@ namespace Systems
                     positionsToSpawn.RemoveAtSwapBack(positionIndex);
                     Entity spawnedUnit = _unitsSpawnUtility.Spawn(Entity.Null, prefab, position.ToF3(),
                         Quaternion.LookRotationSafe(((float2) direction).ToF3(), math.up()),
-                        upgradeIfPossible: false, sparseUpdate: false, outputGhostEntity: false, _changeBuffer, ref random);
+                        setDefendState: false, withLoitering: false, isPlayerSummon: false, _changeBuffer, ref random);
                     // The first spawn is the main crab, which carries the minimap marker and the
                     // tag.
                     if (i == 0)

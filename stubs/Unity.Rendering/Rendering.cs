@@ -45,6 +45,11 @@ namespace Unity.Rendering
         public AABB Value;
     }
 
+    /// <summary>Tag that keeps an entity from being drawn.</summary>
+    public struct DisableRendering : IComponentData
+    {
+    }
+
     public enum RenderMeshCullingOption
     {
         FrustumCulling

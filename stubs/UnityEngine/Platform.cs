@@ -247,6 +247,12 @@ namespace UnityEngine
 
         public int value { get; set; }
 
+        public static implicit operator int(LayerMask mask) => mask.value;
+
+        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
+
+        public static implicit operator LayerMask(uint value) => new LayerMask { value = (int)value };
+
         public static int NameToLayer(string layerName)
         {
             lock (s_layers)

@@ -999,6 +999,19 @@ namespace Systems.GameStateSystems
 			});
 
 			#endregion
+
+			__query_16 = GetEntityQuery(new EntityQueryDesc
+			{
+				All = new ComponentType[] { ComponentType.ReadOnly<Components.SingletonComponents.CitizensLifecycleSingleton>() }
+			});
+			__query_31 = GetEntityQuery(new EntityQueryDesc
+			{
+				All = new ComponentType[] { ComponentType.ReadOnly<Components.UiIndicatorsBufferSingleton>() }
+			});
+			__query_32 = GetEntityQuery(new EntityQueryDesc
+			{
+				All = new ComponentType[] { ComponentType.ReadOnly<Components.RawComponents.CurrentBuildingForConstruction>() }
+			});
 		}
 
 		#endregion

@@ -718,5 +718,128 @@ namespace Systems.GameStateSystems
                 GameState.SelectionCommonState.progress = GetComponent<Progress>(GameState.SelectedEntities[0]).Value;
             }
         }
+
+        #region Counters
+
+        // The counting lambdas, with the filters of their generated queries; each runs on the main
+        // thread and adds into a local that is handed back through the ref argument.
+
+        private void CountAliveArmyUnits(ref int value)
+        {
+            var armyUnitsCount = value;
+            Entities
+                .WithAll<UnitBase>()
+                .WithNone<Dead, Enemy, UndeadCitizen>()
+                .ForEach((Entity e, in PriceBase priceBase, in ObjectId objectId) =>
+                {
+                    // Entities whose ObjectId is 330 are left out of the population.
+                    if (objectId.value == 330)
+                    {
+                        return;
+                    }
+
+                    armyUnitsCount += priceBase.Value(false).peoplePrice;
+                }).Run();
+            value = armyUnitsCount;
+        }
+
+        private void CountUnitsInTraining(ref int value)
+        {
+            var inTrainingCount = value;
+            Entities.ForEach((Entity e, DynamicBuffer<UnitTrainingProcess> unitTrainingProcess) =>
+            {
+                for (int i = 0; i < unitTrainingProcess.Length; i++)
+                {
+                    inTrainingCount += 1 + unitTrainingProcess[i].GhostsLength;
+                }
+            }).Run();
+            value = inTrainingCount;
+        }
+
+        private void SumSpiritProduction(ref float value)
+        {
+            var spiritProduceValue = value;
+            Entities
+                .WithNone<Dead, UndeadDisabled, InConstruction>()
+                .WithNone<DelayedDestroy, BuildingDestroyRequest, CurrentBuildingForConstruction>()
+                .ForEach((Entity e, in ProducerBase producer) =>
+                {
+                    if (producer.value.Value.type == ResourceType.Spirit)
+                    {
+                        spiritProduceValue += producer.value.Value.minimumProduceCount / producer.value.Value.produceSpeed;
+                    }
+                }).Run();
+            value = spiritProduceValue;
+        }
+
+        private void SumArmyMaxLimit(ref int value)
+        {
+            var armyLimit = value;
+            Entities
+                .WithNone<Dead, UndeadDisabled, DelayedDestroy>()
+                .WithNone<BuildingDestroyRequest, CurrentBuildingForConstruction, InConstruction>()
+                .ForEach((Entity e, in UndeadArmyLimiter limiter) =>
+                {
+                    armyLimit += limiter.capacity;
+                }).Run();
+            value = armyLimit;
+        }
+
+        private void SumSpreaderMaxLimit(ref int value)
+        {
+            var spreaderLimit = value;
+            Entities
+                .WithNone<Dead, UndeadDisabled, InConstruction>()
+                .WithNone<DelayedDestroy, BuildingDestroyRequest, CurrentBuildingForConstruction>()
+                .ForEach((Entity e, in CursedSpreaderLimiter curseSpreaderLimit) =>
+                {
+                    spreaderLimit += curseSpreaderLimit.Limit;
+                }).Run();
+            value = spreaderLimit;
+        }
+
+        private void SumSelectedArmyMaxLimit(ref int value)
+        {
+            var armyLimit = value;
+            Entities
+                .WithAll<Selected>()
+                .WithNone<Dead, UndeadDisabled, DelayedDestroy>()
+                .WithNone<BuildingDestroyRequest, CurrentBuildingForConstruction, InConstruction>()
+                .ForEach((Entity e, in UndeadArmyLimiter limiter) =>
+                {
+                    armyLimit += limiter.capacity;
+                }).Run();
+            value = armyLimit;
+        }
+
+        private void SumSelectedSpreaderMaxLimit(ref int value)
+        {
+            var spreaderLimit = value;
+            Entities
+                .WithAll<Selected>()
+                .WithNone<Dead, DelayedDestroy, BuildingDestroyRequest>()
+                .WithNone<CurrentBuildingForConstruction, InConstruction>()
+                .ForEach((Entity e, in CursedSpreaderLimiter curseSpreaderLimit) =>
+                {
+                    spreaderLimit += curseSpreaderLimit.Limit;
+                }).Run();
+            value = spreaderLimit;
+        }
+
+        private void CountZombiePopulation(ref int value)
+        {
+            var populationCount = value;
+            Entities
+                .WithAny<UndeadCitizen>()
+                .WithNone<DelayedDestroy, Dead, Enemy>()
+                .WithNone<InTraining, GhostCitizen>()
+                .ForEach((Entity e) =>
+                {
+                    populationCount++;
+                }).Run();
+            value = populationCount;
+        }
+
+        #endregion
     }
 }

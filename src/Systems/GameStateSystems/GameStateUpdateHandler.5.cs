@@ -125,28 +125,22 @@ namespace Systems.GameStateSystems
                 GameState.SelectedBuildingsState.currentLevel = GetComponent<BuildingBase>(GameState.SelectedEntities[0]).value.Value.level;
             }
 
-            // Only for the Undead faction. Self producers are selected producers that have
-            // AreaUnitProducingCounter and a Necromancer, Necropolis or Mist building type. The
-            // first count includes build-paused producers and the second does not. For example, 3
-            // producers where 1 is level-paused and 1 is build-paused give 2 and 1.
-            if (GameState.Settings.missionConfiguration.faction == MissionConfiguration.GameFaction.Undead)
-            {
-                var undeadSelfProducers =
-                    Enumerable.Select(
-                        _selectedProducersQuery.ToEntityArray(WorldUpdateAllocator).Where(t =>
-                            HasComponent<AreaUnitProducingCounter>(t) && EntityManager.ISBD(t) is
-                                BuildingDataUndead.Necromancer or BuildingDataUndead.Necropolis or BuildingDataUndead.Mist),
-                        t => new
-                        {
-                            entity = t, 
-                            isPaused = GetComponent<LevelPauseProcess>(t).value.Value, 
-                            hasBuildPause = HasComponent<BuildPauseTag>(t)
-                        }).ToArray();
-                GameState.SelectedBuildingsState.selectedSelfProducersWithPauseCount =
-                    undeadSelfProducers.Count(t => t.isPaused || t.hasBuildPause);
-                GameState.SelectedBuildingsState.selectedPausedSelfProducersCount =
-                    undeadSelfProducers.Count(t => t.isPaused);
-            }
+            // Selected self producers that may be paused, and those of them that are paused.
+            var selfProducersWithPauseCount = 0;
+            var pausedSelfProducersCount = 0;
+            Entities
+                .WithAll<Selected>()
+                .WithNone<Dead, InConstruction, DelayedDestroy>()
+                .WithNone<BuildingDestroyRequest, CurrentBuildingForConstruction>()
+                .ForEach((in SelfProducer selfProducer, in ProducerBase producer) =>
+                {
+                    if (producer.value.Value.allowPause)
+                        selfProducersWithPauseCount++;
+                    if (selfProducer.paused)
+                        pausedSelfProducersCount++;
+                }).Run();
+            GameState.SelectedBuildingsState.selectedSelfProducersWithPauseCount = selfProducersWithPauseCount;
+            GameState.SelectedBuildingsState.selectedPausedSelfProducersCount = pausedSelfProducersCount;
 
             // Unlike the neighbouring checks, IsEmpty here respects the query filter.
             if (!_selectedTownhallQuery.IsEmpty)

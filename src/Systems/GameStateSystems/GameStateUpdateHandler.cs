@@ -151,6 +151,9 @@ namespace Systems.GameStateSystems
         private EntityQuery _selectedCaravansQuery;
         private EntityQuery _zombiesConverterQuery;
         private EntityQuery _zombieToConvertQuery;
+        private EntityQuery __query_16;
+        private EntityQuery __query_31;
+        private EntityQuery __query_32;
 
         #endregion
 

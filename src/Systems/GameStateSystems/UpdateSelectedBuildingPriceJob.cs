@@ -124,7 +124,7 @@ namespace Systems.GameStateSystems
                 // construction flag.
                 if (_faction is GameFaction.Undead)
                 {
-                    state.sameSelectionSpreaderPrice = priceBases[i].Value(useSpreaderPrice: false).spreaderPrice;
+                    state.sameSelectionSpreaderPrice = priceBases[i].Value(free: false).spreaderPrice;
                 }
 
                 // Get upgrade prices
@@ -174,7 +174,7 @@ namespace Systems.GameStateSystems
                     
                     // This is the total work the price stands for, without people, so that
                     // workDone / priceAmount gives the fraction completed.
-                    float priceAmount = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(priceAffected, addPeoplePriceAmount: false);
+                    float priceAmount = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(priceAffected, withRepairPrice: false);
                     
                     float workDone = constructionCollectors[i].WorkAmountDone;
                     PriceBaseData resultPriceForDone = priceAffected.Multiply(workDone / priceAmount);

@@ -109,8 +109,8 @@ namespace Systems.IndicatorsSystems
                 // stack up.
                 if (!uiIndicatorRequest.IsReferencedIndicator)
                 {
-                    existingUiIndicator.positions.Add(ref uiIndicatorRequest.positionOverride);
-                    existingUiIndicator.cooldowns.Add(ref uiIndicatorRequest.cooldown);
+                    existingUiIndicator.positions.Add(in uiIndicatorRequest.positionOverride);
+                    existingUiIndicator.cooldowns.Add(in uiIndicatorRequest.cooldown);
                     existingUiIndicator.visible = true;
                     uiIndicators[existingIndicatorIndex] = existingUiIndicator;
                     return true;
@@ -120,7 +120,7 @@ namespace Systems.IndicatorsSystems
                 // not trigger a state update.
                 if (uiIndicatorRequest.IsReferencedIndicator && !existingUiIndicator.HasReference(uiIndicatorRequest.target))
                 {
-                    existingUiIndicator.references.Add(ref uiIndicatorRequest.target);
+                    existingUiIndicator.references.Add(in uiIndicatorRequest.target);
                     existingUiIndicator.visible = true;
                     uiIndicators[existingIndicatorIndex] = existingUiIndicator;
                     return true;
