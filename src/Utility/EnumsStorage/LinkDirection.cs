@@ -3,13 +3,12 @@ using System;
 namespace Utility.EnumsStorage
 {
     /// <summary>
-    /// Direction a region link runs along: a Horizontal (Right) link runs along x, any other along y.
+    /// Direction a region link runs along: a Right link runs along x, a Horizontal one (no Right bit) along y.
     /// </summary>
     [Flags]
     public enum LinkDirection : byte
     {
-        Vertical = 0,
-        Horizontal = 1 << 0,
-        Right = Horizontal
+        Horizontal = 0,
+        Right = 1 << 0
     }
 }

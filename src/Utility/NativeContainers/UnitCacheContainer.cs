@@ -80,7 +80,7 @@ namespace Utility.NativeContainers
             Cache = new NativeIndexedList<Entity>(capacity, Allocator.Persistent);
             UniformLayout = new NativeUniformLayout(capacity, UnitSpace, Allocator.Persistent);
             MultiBoundLayout = new NativeUniformMultiBoundLayout(capacity, UnitSpace, Allocator.Persistent);
-            RayHeightMap = new NativeUniformTypeCounterLayout(Constants.GAMEPLAY_UNIFORM_LAYOUTS_COUNT, uniformSpaces.AsArray());
+            RayHeightMap = new NativeUniformTypeCounterLayout(Constants.GAMEPLAY_UNIFORM_LAYOUTS_COUNT, uniformSpaces.AsArray(), Allocator.Persistent);
             // Sized to the unit space cell count, so every cell index fits on the stack at once.
             CollisionUpdateIndexes = new NativeStack<int>(UnitSpace.Length, Allocator.Persistent);
             

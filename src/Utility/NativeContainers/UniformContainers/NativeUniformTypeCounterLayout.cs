@@ -44,7 +44,7 @@ namespace Utility.NativeContainers.UniformContainers
         /// Plain read with no synchronisation; call it only after the jobs using the ParallelWriter
         /// have completed.
         /// </summary>
-        public int Get(int typeIndex, int layerIndex, int uniformIndex)
+        public int Get(int typeIndex, int layerIndex, in int uniformIndex)
         {
             return _uniformCounterGroups.Read(typeIndex).Get(layerIndex, uniformIndex);
         }
