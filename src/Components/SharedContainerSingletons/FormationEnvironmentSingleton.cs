@@ -40,7 +40,7 @@ namespace Components.SharedContainerSingletons
                 Container = new FormationEnvironmentContainer(1, defaultFormationFactor, defaultFormationSpace)
             };
             
-            SharedNativeContainersUtility.CreateSharedContainer(system.EntityManager, singleton);
+            SharedNativeContainersUtility.CreateSharedContainer<FormationEnvironmentContainer, FormationEnvironmentSingleton>(system.EntityManager, singleton);
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Components.SharedContainerSingletons
                 }
             };
             
-            SharedNativeContainersUtility.CreateSharedContainer(system.EntityManager, singleton);
+            SharedNativeContainersUtility.CreateSharedContainer<ManaCounterContainer, ManaCounterSingleton>(system.EntityManager, singleton);
             return singleton;
         }
 

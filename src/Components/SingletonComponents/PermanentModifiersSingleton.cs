@@ -20,7 +20,7 @@ namespace Components.SingletonComponents
             {
                 Container = PermanentModifiers.Initialize(currentSettings.missionDifficultyConfiguration.optionalPermanentModifiersConfig)
             };
-            SharedNativeContainersUtility.CreateSharedContainer(system.EntityManager, singleton);
+            SharedNativeContainersUtility.CreateSharedContainer<PermanentModifiers, PermanentModifiersSingleton>(system.EntityManager, singleton);
         }
     }
 }
