@@ -11,6 +11,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
+using Systems.GameStateSystems;
 using Utility;
 
 namespace Systems {
@@ -73,6 +74,23 @@ namespace Systems {
             if (_predifinedRotations.IsCreated) {
                 _predifinedRotations.Dispose();
             }
+        }
+
+        [ExcludeFromDocs]
+        protected override void OnUpdateSimulation() {
+            var settings = this.GetSingleton<CurrentSettingsSingleton>();
+            var prefabsMap = this.GetSingleton<PrefabsMapSingleton>().prefabsMap;
+            var elapsedTime = GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
+            var prefabs = GameState.IsUndead ? settings.globalSettings.data.constructionUndeadProcessPrefabs : settings.globalSettings.data.constructionProcessPrefabs;
+            var cellSize = settings.missionDifficultyConfiguration.mapGenerator.data.common.cellSize;
+            var changeBufferParallel = ChangeCommandBuffer.AsParallelWriter();
+            var destroyBufferParallel = DestroyCommandBuffer.AsParallelWriter();
+
+            ConstructionHelpersTrackSystem_LambdaJob_0_Execute(elapsedTime, changeBufferParallel, destroyBufferParallel, prefabsMap[prefabs.constructionDust]);
+            ConstructionHelpersTrackSystem_LambdaJob_1_Execute(cellSize, cellSize / 2f, _predifinedRotations, changeBufferParallel, destroyBufferParallel,
+                prefabsMap[prefabs.cornerPillars], prefabsMap[prefabs.linePillars], prefabsMap[prefabs.cellPillars],
+                prefabsMap[prefabs.cornerScaffold], prefabsMap[prefabs.lineScaffold], prefabsMap[prefabs.cellScaffold]);
+            ConstructionHelpersTrackSystem_LambdaJob_2_Execute(elapsedTime, changeBufferParallel, GetComponentDataFromEntity<Translation>(true));
         }
 
         [BurstCompile]
