@@ -42,6 +42,7 @@ namespace Systems
         partial struct Save_pickable_resources_Job : IJobEntity
         {
             public NativeList<PickableResourcesSaveData> pickableResourcesSaveData;
+            [ReadOnly] public ComponentDataFromEntity<PickableResourceCustomValue> customValues;
 
             void Execute(Entity e, in ObjectId objectId, in Translation translation, in Rotation rotation)
             {
@@ -52,8 +53,8 @@ namespace Systems
                     PrefabId = objectId.value,
                     Translation = translation.Value.xz,
                     Rotation = rotation.Value.value,
-                    CustomOverrideValue = HasComponent<PickableResourceCustomValue>(e)
-                        ? (int3)GetComponent<PickableResourceCustomValue>(e)
+                    CustomOverrideValue = customValues.HasComponent(e)
+                        ? (int3)customValues[e]
                         : int3.zero
                 });
             }
@@ -107,6 +108,8 @@ namespace Systems
         unsafe partial struct Save_enemy_spawners_not_on_building_Job : IJobEntity
         {
             public NativeList<EnemySpawnerSaveData> enemySpawners;
+            [ReadOnly] public ComponentDataFromEntity<EnemySpawner> spawners;
+            [ReadOnly] public ComponentDataFromEntity<EnemyTriggerSpawner> triggerSpawners;
 
             void Execute(
                 Entity e,
@@ -116,10 +119,10 @@ namespace Systems
             {
                 // An entity here has either EnemySpawner or EnemyTriggerSpawner. If it has
                 // neither, GetComponent on EnemyTriggerSpawner fails.
-                var spawnedCount = HasComponent<EnemySpawner>(e) ?  GetComponent<EnemySpawner>(e).spawnedCount : GetComponent<EnemyTriggerSpawner>(e).spawnedCount;
+                var spawnedCount = spawners.HasComponent(e) ?  spawners[e].spawnedCount : triggerSpawners[e].spawnedCount;
                 // For trigger spawners the cooldown time is stored in the nextSpawnTime field, so
                 // the field's meaning depends on which component was present.
-                var nextSpawnTime = HasComponent<EnemySpawner>(e) ? GetComponent<EnemySpawner>(e).nextSpawnTime : GetComponent<EnemyTriggerSpawner>(e).spawnCooldownTime;
+                var nextSpawnTime = spawners.HasComponent(e) ? spawners[e].nextSpawnTime : triggerSpawners[e].spawnCooldownTime;
 
                 enemySpawners.Add(new EnemySpawnerSaveData
                 {

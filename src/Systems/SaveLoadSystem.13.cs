@@ -17,6 +17,15 @@ namespace Systems
     {
         private partial struct Save_enemy_interest_points_not_on_building_Job : IJobEntityBatch
         {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public NativeList<EnemyCitizenInterestPointSaveData> enemyCitizenInterestPoints;
+
+            [ReadOnly] public EntityTypeHandle __eTypeHandle;
+            [ReadOnly] public ComponentTypeHandle<Translation> __translationTypeHandle;
+            [ReadOnly] public ComponentTypeHandle<Rotation> __rotationTypeHandle;
+            [ReadOnly] public ComponentTypeHandle<ObjectId> __objectIdTypeHandle;
+            [ReadOnly] public ComponentTypeHandle<EnemyCitizenInterestPoint> __interestPointTypeHandle;
+
             /// <summary>
             /// Runs once per matching entity; the job's query excludes interest points that sit on
             /// a building, so only free-standing ones reach this body.
@@ -119,6 +128,12 @@ namespace Systems
 
                 public static void Initialize()
                 {
+                }
+
+                /// <summary>Runs the job on the calling thread through its managed entry.</summary>
+                public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+                {
+                    bae(ref archetypeChunkIterator, jobPtr);
                 }
 
                 /// <summary>
@@ -226,6 +241,12 @@ namespace Systems
 
                 public static void Initialize()
                 {
+                }
+
+                /// <summary>Runs the job on the calling thread through its managed entry.</summary>
+                public static void Invoke(IntPtr jobPtr)
+                {
+                    baf(jobPtr);
                 }
 
                 static RunWithoutJobSystemDirectCall()

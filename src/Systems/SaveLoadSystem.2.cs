@@ -83,7 +83,12 @@ namespace Systems
         {
             NativeList<EnemySpawnerSaveData> enemySpawnersSaveData = new NativeList<EnemySpawnerSaveData>(Allocator.Temp);
 
-            Save_enemy_spawners_not_on_building_Execute(ref enemySpawnersSaveData);
+            new Save_enemy_spawners_not_on_building_Job
+            {
+                enemySpawners = enemySpawnersSaveData,
+                spawners = GetComponentDataFromEntity<EnemySpawner>(true),
+                triggerSpawners = GetComponentDataFromEntity<EnemyTriggerSpawner>(true),
+            }.Run(Save_enemy_spawners_not_on_building_Query);
 
             saveContainer.enemySpawnersSaveData = enemySpawnersSaveData.ToArray();
         }
@@ -92,7 +97,16 @@ namespace Systems
         {
             NativeList<EnemyCitizenInterestPointSaveData> enemyInterestPoints = new NativeList<EnemyCitizenInterestPointSaveData>(Allocator.Temp);
 
-            Save_enemy_interest_points_not_on_building_Execute(ref mapping, ref enemyInterestPoints);
+            new Save_enemy_interest_points_not_on_building_Job
+            {
+                mapping = mapping,
+                enemyCitizenInterestPoints = enemyInterestPoints,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __rotationTypeHandle = GetComponentTypeHandle<Rotation>(true),
+                __objectIdTypeHandle = GetComponentTypeHandle<ObjectId>(true),
+                __interestPointTypeHandle = GetComponentTypeHandle<EnemyCitizenInterestPoint>(true),
+            }.Run(Save_enemy_interest_points_not_on_building_Query);
 
             saveContainer.enemyCitizenInterestPointsSaveData = enemyInterestPoints.ToArray();
         }

@@ -125,37 +125,15 @@ namespace Systems {
         /// </summary>
         private void Save_caravans_Execute(ref NativeParallelHashMap<Entity, EntityMappingRef> mapping, ref NativeList<CaravansSaveData> caravansSaveDataSaveData)
         {
-            __Unity_Transforms_Translation_RO_ComponentTypeHandle.Update(this);
-            __Unity_Transforms_Rotation_RO_ComponentTypeHandle.Update(this);
-            __Components_RawComponents_ObjectId_RO_ComponentTypeHandle.Update(this);
-            __Components_Caravan_RO_ComponentTypeHandle.Update(this);
-            __Components_Health_RO_ComponentTypeHandle.Update(this);
 
             var job = new Save_caravans_Job()
             {
                 mapping = mapping,
                 caravansSaveDataSaveData = caravansSaveDataSaveData,
-                __eTypeHandle = GetEntityTypeHandle(),
-                __translationTypeHandle = __Unity_Transforms_Translation_RO_ComponentTypeHandle,
-                __rotationTypeHandle = __Unity_Transforms_Rotation_RO_ComponentTypeHandle,
-                __objectIdTypeHandle = __Components_RawComponents_ObjectId_RO_ComponentTypeHandle,
-                __caravanTypeHandle = __Components_Caravan_RO_ComponentTypeHandle,
-                __healthTypeHandle = __Components_Health_RO_ComponentTypeHandle,
             };
             
             CompleteDependency();
-            var parameters = JobsUtility.JobCompilerEnabled
-                ? Save_caravans_Job.FunctionPtrFieldBurst
-                : Save_caravans_Job.FunctionPtrFieldNoBurst
-            ;
-
-            unsafe
-            {
-                InternalCompilerInterface.UnsafeRunJobEntityBatch<Save_caravans_Job>(
-                    ref job, Save_caravans_Query,
-                    parameters
-                );
-            }
+            job.Run(Save_caravans_Query);
 
             mapping = job.mapping;
             caravansSaveDataSaveData = job.caravansSaveDataSaveData;
@@ -167,35 +145,15 @@ namespace Systems {
         /// </summary>
         private void Save_boid_animals_Execute(ref NativeList<BoidAnimalsSaveData> boidAnimalsSaveData)
         {
-            __Unity_Transforms_Translation_RO_ComponentTypeHandle.Update(this);
-            __Unity_Transforms_Rotation_RO_ComponentTypeHandle.Update(this);
-            __Components_RawComponents_ObjectId_RO_ComponentTypeHandle.Update(this);
-            __Components_Boid_RO_ComponentTypeHandle.Update(this);
  
             var job = new Save_boid_animals_Job()
             {
                 boidAnimalsSaveData = boidAnimalsSaveData,
-                __eTypeHandle = GetEntityTypeHandle(),
-                __translationTypeHandle = __Unity_Transforms_Translation_RO_ComponentTypeHandle,
-                __rotationTypeHandle = __Unity_Transforms_Rotation_RO_ComponentTypeHandle,
-                __objectIdTypeHandle = __Components_RawComponents_ObjectId_RO_ComponentTypeHandle,
-                __boidTypeHandle = __Components_Boid_RO_ComponentTypeHandle,
-                __Components_RawComponents_DelayedDestroy_FromEntity = GetComponentDataFromEntity<Components.RawComponents.DelayedDestroy>(true),
+                _delayedDestroy = GetComponentDataFromEntity<Components.RawComponents.DelayedDestroy>(true),
             };
             
             CompleteDependency();
-            var parameters = JobsUtility.JobCompilerEnabled
-                ? Save_boid_animals_Job.FunctionPtrFieldBurst
-                : Save_boid_animals_Job.FunctionPtrFieldNoBurst
-            ;
-
-            unsafe
-            {
-                InternalCompilerInterface.UnsafeRunJobEntityBatch<Save_boid_animals_Job>(
-                    ref job, Save_boid_animals_Query,
-                    parameters
-                );
-            }
+            job.Run(Save_boid_animals_Query);
 
             boidAnimalsSaveData = job.boidAnimalsSaveData;
         }
@@ -206,33 +164,15 @@ namespace Systems {
         /// </summary>
         private void Save_trees_Execute(ref NativeParallelHashMap<Entity, EntityMappingRef> mapping, ref NativeList<TreeSaveData> treeSaveData)
         {
-            __Unity_Transforms_Translation_RO_ComponentTypeHandle.Update(this);
-            __Unity_Transforms_Rotation_RO_ComponentTypeHandle.Update(this);
-            __Components_RawComponents_ObjectId_RO_ComponentTypeHandle.Update(this);
            
             var job = new Save_trees_Job()
             {
                 mapping = mapping,
                 treeSaveData = treeSaveData,
-                __eTypeHandle = GetEntityTypeHandle(),
-                __translationTypeHandle = __Unity_Transforms_Translation_RO_ComponentTypeHandle,
-                __rotationTypeHandle = __Unity_Transforms_Rotation_RO_ComponentTypeHandle,
-                __objectIdTypeHandle = __Components_RawComponents_ObjectId_RO_ComponentTypeHandle,
             };
             
             CompleteDependency();
-            var parameters = JobsUtility.JobCompilerEnabled
-                ? Save_trees_Job.FunctionPtrFieldBurst
-                : Save_trees_Job.FunctionPtrFieldNoBurst
-            ;
-
-            unsafe
-            {
-                InternalCompilerInterface.UnsafeRunJobEntityBatch<Save_trees_Job>(
-                    ref job, Save_trees_Query,
-                    parameters
-                );
-            }
+            job.Run(Save_trees_Query);
 
             mapping = job.mapping;
             treeSaveData = job.treeSaveData;
@@ -244,36 +184,16 @@ namespace Systems {
         /// </summary>
         private void Save_berry_bushes_Execute(ref NativeParallelHashMap<Entity, EntityMappingRef> mapping, ref NativeList<BerryBushSaveData> berryBushSaveData)
         {
-            __Unity_Transforms_Translation_RO_ComponentTypeHandle.Update(this);
-            __Unity_Transforms_Rotation_RO_ComponentTypeHandle.Update(this);
-            __Components_RawComponents_ObjectId_RO_ComponentTypeHandle.Update(this);
-            __Components_BerryBush_RO_ComponentTypeHandle.Update(this);
             
             var job = new Save_berry_bushes_Job()
             {
                 mapping = mapping,
                 berryBushSaveData = berryBushSaveData,
-                __eTypeHandle = GetEntityTypeHandle(),
-                __translationTypeHandle = __Unity_Transforms_Translation_RO_ComponentTypeHandle,
-                __rotationTypeHandle = __Unity_Transforms_Rotation_RO_ComponentTypeHandle,
-                __objectIdTypeHandle = __Components_RawComponents_ObjectId_RO_ComponentTypeHandle,
-                __berryBushDataTypeHandle = __Components_BerryBush_RO_ComponentTypeHandle,
-                __Components_EmptyingTime_FromEntity = GetComponentDataFromEntity<Components.EmptyingTime>(true),
+                _emptyingTimes = GetComponentDataFromEntity<Components.EmptyingTime>(true),
             };
             
             CompleteDependency();
-            var parameters = JobsUtility.JobCompilerEnabled
-                ? Save_berry_bushes_Job.FunctionPtrFieldBurst
-                : Save_berry_bushes_Job.FunctionPtrFieldNoBurst
-            ;
-
-            unsafe
-            {
-                InternalCompilerInterface.UnsafeRunJobEntityBatch<Save_berry_bushes_Job>(
-                    ref job, Save_berry_bushes_Query,
-                    parameters
-                );
-            }
+            job.Run(Save_berry_bushes_Query);
 
             mapping = job.mapping;
             berryBushSaveData = job.berryBushSaveData;

@@ -89,6 +89,9 @@ namespace Systems
         [BurstCompile]
         private partial struct Save_caravans_Job : IJobEntity
         {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+            public NativeList<CaravansSaveData> caravansSaveDataSaveData;
+
             private void Execute(in Translation translation, in Rotation rotation,
                 in ObjectId objectId, in Caravan caravan, in Health health, in Entity e)
             {

@@ -22,6 +22,10 @@ namespace Systems
         [BurstCompile]
         struct Save_buildings_Job : IJobEntityBatch
         {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
+
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
 
             public NativeList<BuildingSaveData> buildingSaveData;
@@ -357,6 +361,10 @@ namespace Systems
         [BurstCompile]
         partial struct Save_wall_merge_Job : IJobEntityBatch
         {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
+
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
 
             public NativeList<WallMergeSaveData> wallMergeSaveData;

@@ -143,6 +143,12 @@ namespace Systems
                 {
                     
                 }
+
+                /// <summary>Runs the job on the calling thread through its managed entry.</summary>
+                public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+                {
+                    azt(ref archetypeChunkIterator, jobPtr);
+                }
                 
                 /// <summary>
                 /// Compilation is requested the first time this class is touched, so Initialize can
@@ -255,6 +261,12 @@ namespace Systems
                 public static void Initialize()
                 {
                     
+                }
+
+                /// <summary>Runs the job on the calling thread through its managed entry.</summary>
+                public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+                {
+                    azu(ref archetypeChunkIterator, jobPtr);
                 }
                 
                 static WaveDataFunctionPointer()

@@ -217,34 +217,9 @@ namespace Systems
         {
             var refId_local = refId;
 
-            Entities
-                .ForEach((ref DynamicBuffer<LinkedEntityGroup> entityGroup) =>
-                {
-                    for (int i = 0; i < entityGroup.Length; i++)
-                    {
-                        // TryAdd keeps the first id if an entity is listed in more than one group,
-                        // but refId_local is still advanced, so ids can have gaps. Each new entry
-                        // allocates a TempJob list that is not disposed here.
-                        mapping.TryAdd(entityGroup[i].Value, new EntityMappingRef()
-                        {
-                            referenceId = refId_local,
-                            linkedReferences = new NativeList<int>(Allocator.TempJob)
-                        });
-
-                        // Index 0 is the group root; only the other members are appended to the
-                        // root's list. The root entry was inserted on the i = 0 pass, so the
-                        // lookup cannot miss.
-                        if (entityGroup[i].Value != entityGroup[0].Value)
-                        {
-                            NativeList<int> nativeList = mapping[entityGroup[0].Value].linkedReferences;
-                            nativeList.Add(ref refId_local);
-                        }
-
-                        refId_local++;
-                    }
-                })
-                .WithoutBurst()
-                .Run();
+            var job = new SaveLoadSystem_LambdaJob_0_Job { mapping = mapping, refId = refId_local, __eTypeHandle = GetEntityTypeHandle() };
+            JobEntityBatchExtensions.RunWithoutJobs(ref job, SaveLoadSystem_LambdaJob_0_Query);
+            refId_local = job.refId;
 
             // Hands the next free id back to the caller; with refId = 1 and groups of 3 and 2
             // entities, ids 1..5 are used and refId returns as 6.
@@ -301,27 +276,15 @@ namespace Systems
         {
             var decorationsSaveData = new NativeList<DecorationsSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_decorations")
-                .WithAll<Translation, Orientation>()
-                .WithNone<EnemySpawner>()
-                .ForEach((Entity entity, in Translation translation, in Orientation orientation) =>
-                {
-                    // The stored direction is the entity's local forward axis (0, 0, 1) rotated by
-                    // its orientation; an identity rotation stores (0, 0, 1). The same conversion
-                    // is used by every pass below.
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    decorationsSaveData.Add(new DecorationsSaveData()
-                    {
-                        referenceId = mapping[entity].referenceId,
-
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z))
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_decorations_Job
+            {
+                mapping = mapping,
+                decorationsSaveData = decorationsSaveData,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __orientationTypeHandle = GetComponentTypeHandle<Orientation>(true),
+                __objectIdTypeHandle = GetComponentTypeHandle<ObjectId>(true),
+            }.Run(Save_decorations_Query);
 
             saveContainer.decorationsSaveData = decorationsSaveData.ToArray();
             decorationsSaveData.Dispose();
@@ -331,22 +294,7 @@ namespace Systems
         {
             var simpleAnimalsSaveData = new NativeList<SimpleAnimalsSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_simple_animals")
-                .WithAll<Translation, Orientation, ObjectId>()
-                .ForEach((in Translation translation, in Orientation orientation, in ObjectId objectId) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    simpleAnimalsSaveData.Add(new SimpleAnimalsSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z))
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_simple_animals_Execute(ref simpleAnimalsSaveData);
 
             saveContainer.simpleAnimalsSaveData = simpleAnimalsSaveData.ToArray();
             simpleAnimalsSaveData.Dispose();
@@ -356,28 +304,7 @@ namespace Systems
         {
             var enemyCitizensSaveData = new NativeList<EnemyCitizensSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_enemy_citizens")
-                .WithAll<Translation, Orientation, EnemyCitizen, AnimalTarget>()
-                .WithNone<Dying, Dead, NavigationAgent>()
-                .ForEach((Entity entity, in Translation translation, in Orientation orientation, in EnemyCitizen enemyCitizen, in Health health, in AnimalTarget target) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    enemyCitizensSaveData.Add(new EnemyCitizensSaveData()
-                    {
-                        attackDamage = enemyCitizen.attackDamage,
-                        attackInterval = enemyCitizen.attackInterval,
-                        attackRange = enemyCitizen.attackRange,
-                        healthSaveData = new HealthSaveData().Init(health),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        referenceId = mapping[entity].referenceId,
-                        targetReferenceId = target.targetRef == Entity.Null ? 0 : mapping[target.targetRef].referenceId
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_enemy_citizens_Execute(ref mapping, ref enemyCitizensSaveData);
 
             saveContainer.enemyCitizensSaveData = enemyCitizensSaveData.ToArray();
             enemyCitizensSaveData.Dispose();
@@ -387,26 +314,7 @@ namespace Systems
         {
             var caravansSaveData = new NativeList<CaravansSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_caravans")
-                .WithAll<Translation, Orientation, Caravan, AnimalTarget>()
-                .WithNone<Dying, Dead, NavigationAgent>()
-                .ForEach((Entity entity, in Translation translation, in Orientation orientation, in Caravan caravan, in Health health, in AnimalTarget target) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    caravansSaveData.Add(new CaravansSaveData()
-                    {
-                        healthSaveData = new HealthSaveData().Init(health),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        caravanSaveSaveData = new CaravanSaveSaveData().Init(caravan),
-                        referenceId = mapping[entity].referenceId,
-                        targetReferenceId = target.targetRef == Entity.Null ? 0 : mapping[target.targetRef].referenceId
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_caravans_Execute(ref mapping, ref caravansSaveData);
 
             saveContainer.caravansSaveDataSaveData = caravansSaveData.ToArray();
             caravansSaveData.Dispose();
@@ -417,25 +325,7 @@ namespace Systems
             var boidAnimalsSaveData = new NativeList<BoidAnimalsSaveData>(Allocator.Temp);
 
             // Boids tagged as wild animals are left out of this pass.
-            Entities
-                .WithName("Save_boid_animals")
-                .WithAll<Translation, Orientation, ObjectId, Health, Boid>()
-                .WithNone<WildAnimal>()
-                .ForEach((in Translation translation, in Orientation orientation, in ObjectId objectId, in Health health, in Boid boid) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    boidAnimalsSaveData.Add(new BoidAnimalsSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        healthSaveData = new HealthSaveData().Init(health),
-                        boidSaveData = new BoidSaveData().Init(boid),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_boid_animals_Execute(ref boidAnimalsSaveData);
 
             saveContainer.boidAnimalsSaveData = boidAnimalsSaveData.ToArray();
             boidAnimalsSaveData.Dispose();
@@ -445,27 +335,7 @@ namespace Systems
         {
             var treesSaveData = new NativeList<TreeSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_trees")
-                .WithAll<ResourceSource, Translation, Orientation, ObjectId>()
-                .WithNone<Dying, Dead>()
-                .ForEach((Entity entity, in ResourceSource resourceSource, in Translation translation, in Orientation orientation, in ObjectId objectId) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    treesSaveData.Add(new TreeSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        availableResources = resourceSource.availableResources,
-                        reachIterations = resourceSource.reachIterations,
-                        resourceRemovalRate = resourceSource.resourceRemovalRate,
-                        resourceSourceReference = mapping[entity].referenceId
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_trees_Execute(ref mapping, ref treesSaveData);
 
             saveContainer.treeSaveData = treesSaveData.ToArray();
             treesSaveData.Dispose();
@@ -475,35 +345,7 @@ namespace Systems
         {
             var berryBushSaveData = new NativeList<BerryBushSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_berry_bushes")
-                .WithAll<ResourceSource, Translation, Orientation, ObjectId, BerryBush>()
-                .WithNone<Dying, Dead>()
-                .ForEach((Entity entity, in ResourceSource resourceSource, in BerryBush berryBush, in Translation translation, in Orientation orientation, in ObjectId objectId) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    berryBushSaveData.Add(new BerryBushSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        availableResources = resourceSource.availableResources,
-                        reachIterations = resourceSource.reachIterations,
-                        resourceRemovalRate = resourceSource.resourceRemovalRate,
-                        resourceSourceReference = mapping[entity].referenceId,
-                        berryBushSaveData = new BerryBushSaveData()
-                        {
-                            collectIterationDuration = berryBush.collectIterationDuration,
-                            collectRate = berryBush.collectRate,
-                            currentIteration = berryBush.currentIteration,
-                            isCollecting = berryBush.isCollecting,
-                            sourceResourceType = berryBush.sourceResourceType
-                        }
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_berry_bushes_Execute(ref mapping, ref berryBushSaveData);
 
             saveContainer.berryBushSaveData = berryBushSaveData.ToArray();
             berryBushSaveData.Dispose();
@@ -518,46 +360,7 @@ namespace Systems
             var workerPlacesLookup = GetBufferFromEntity<WorkerPlace>(false);
             var towerMetadata = TowerPlacesUtility.MetadataRO.Initialize(this);
 
-            Entities
-                .WithName("Save_buildings")
-                .WithAll<ResourceSource, Health, Translation, Orientation, ObjectId, BuildingBase, LocalToWorld>()
-                .WithNone<Dying, Dead>()
-                .ForEach((Entity entity, DynamicBuffer<NavMeshBodyCutElement> navMeshBodyCutElement, in ResourceSource resourceSource, in Health health, in Translation translation, in Orientation orientation, in ObjectId objectId, in BuildingBase building, in LocalToWorld localToWorld) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    buildingSaveData.Add(new BuildingSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        healthSaveData = new HealthSaveData().Init(health),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        resourceSaveData = new ResourceSourceSaveData()
-                        {
-                            availableResources = resourceSource.availableResources,
-                            reachIterations = resourceSource.reachIterations,
-                            resourceRemovalRate = resourceSource.resourceRemovalRate,
-
-                        },
-                        resourceSourceReference = mapping[entity].referenceId,
-                        buildingSaveData = new BuildingSaveData()
-                        {
-                            buildingHolderObjectIdSaveData = new ObjectIdSaveData().Init(building.holderObjectId),
-                            settlementResourceBonus = building.settlementResourceBonus,
-                            settlementResourceBonusX2 = building.settlementResourceBonusX2,
-                            isPlaced = building.isPlaced,
-                        },
-                        maxWorkers = building.maxWorkers,
-                        workCoordinates = building.workerCoordinates,
-                        workDirections = building.workerDirections,
-                        pickableResource = building.pickableResources,
-                        taskEntitiesId = building.taskEntityIds,
-                        oldConstructed = building.oldConstructed,
-                        oldProcessing = building.oldProcessing
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_buildings_Execute(ref mapping, ref buildingSaveData, ref workerPlacesLookup, ref towerMetadata);
 
             saveContainer.buildings = buildingSaveData.ToArray();
             buildingSaveData.Dispose();
@@ -567,32 +370,7 @@ namespace Systems
         {
             var wallMergeGroupSaveData = new NativeList<WallMergeSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_wall_merge")
-                .WithAll<Components.WallMergeGroup>()
-                .WithNone<Dying, Dead>()
-                .ForEach((Entity entity, DynamicBuffer<EntityDynamicBufferElement> wallMergeGroupPrefabs, in Components.WallMergeGroup wallMergeGroup, in Health health, in Translation translation, in Orientation orientation, in ObjectId objectId, in BuildingBase building) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    wallMergeGroupSaveData.Add(new WallMergeSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        healthSaveData = new HealthSaveData().Init(health),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        buildingSaveData = new BuildingSaveData().Init(building),
-                        wallMergeReference = mapping[entity].referenceId,
-                        wallMergeSaveData = new WallMergeSaveSaveData()
-                        {
-                            initialVariantIndex = wallMergeGroup.initialVariantIndex,
-                            wallDestroyTimer = wallMergeGroup.wallDestroyTimer,
-                            wallDestroyTimerStarted = wallMergeGroup.wallDestroyTimerStarted
-                        }
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_wall_merge_Execute(ref mapping, ref wallMergeGroupSaveData);
 
             saveContainer.wallMergeSaveData = wallMergeGroupSaveData.ToArray();
             wallMergeGroupSaveData.Dispose();
@@ -602,25 +380,7 @@ namespace Systems
         {
             var fieldSaveData = new NativeList<FarmSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_farm_fields")
-                .WithAll<FarmField>()
-                .ForEach((Entity entity, in FarmField farmField, in Translation translation, in Orientation orientation) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    fieldSaveData.Add(new FarmSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(farmField.objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        farmReference = mapping[entity].referenceId,
-                        isFlag = farmField.isFlag,
-                        isIrrigated = farmField.isIrrigated
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_farm_fields_Execute(ref mapping, ref fieldSaveData);
 
             saveContainer.farms = fieldSaveData.ToArray();
             fieldSaveData.Dispose();
@@ -630,26 +390,7 @@ namespace Systems
         {
             var waveHolderSaveData = new NativeList<WaveHolderSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_wave_data")
-                .WithAll<WaveHolder>()
-                .ForEach((Entity entity, DynamicBuffer<EnemyWaveConfiguration> enemyWaveConfigurationsBuffer, in WaveHolder waveHolder) =>
-                {
-                    var configurations = new EnemyWaveConfiguration[enemyWaveConfigurationsBuffer.Length];
-
-                    for (int i = 0; i < enemyWaveConfigurationsBuffer.Length; i++)
-                    {
-                        configurations[i] = enemyWaveConfigurationsBuffer[i];
-                    }
-
-                    waveHolderSaveData.Add(new WaveHolderSaveData()
-                    {
-                        referenceId = mapping[entity].referenceId,
-                        waveConfigurations = configurations
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            Save_wave_data_Execute(ref mapping, ref waveHolderSaveData);
 
             saveContainer.waveHolderSaveData = waveHolderSaveData.ToArray();
             waveHolderSaveData.Dispose();
@@ -662,81 +403,80 @@ namespace Systems
 
             var twitchAPIIntegrationReady = TwitchAPI.IntegrationReady;
 
-            Entities
-                .WithName("Save_units")
-                .WithAll<FormationRef, Translation, Orientation, ObjectId, Citizen, CurrentActionBlackboard, AnimalTarget, BlackboardActionData, CitizensRoleData, EnergyData, FavoriteRoamData, FoodData, FoodEatingHolder, FoodHolder, FreeRoamHolder, ManaData, NavigationAgent, ProductionRoleData, ResourceProductionHolder, Sentient, WarriorRoleData, WorkPlaceRefHolder>()
-                .WithNone<Dead>()
-                .ForEach((Entity entity, in FormationRef formationRef, in Translation translation, in Orientation orientation, in ObjectId objectId, in AnimalTarget target, in EnergyData energyData, in FavoriteRoamData favoriteRoamData, in FoodData foodData, in ManaData manaData, in WarriorRoleData warriorRoleData, in NavigationAgent navigationAgent) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    // This list is never filled, so every unit is saved with an empty entity
-                    // reference array.
-                    var entityStorage = new NativeList<int>(Allocator.TempJob);
-                    var warriorBuildingReference = 0;
-                    int twitchAvatarReference = 0;
-
-                    // Each ghost reference held by the warrior is recorded with the warrior entity
-                    // itself, not an id, in the shared ghost list.
-                    if (ghostCitizenReferences.HasComponent(entity))
-                    {
-                        var ghostCitizenReferenceBuffer = ghostCitizenReferences[entity];
-                        var refs = ghostCitizenReferenceBuffer.Reinterpret<int>().ToNativeArray(Allocator.Temp);
-
-                        for (int j = 0; j < ghostCitizenReferenceBuffer.Length; j++)
-                        {
-                            ghostCitizenReferenceSaveData.Add(new GhostCitizenReferenceSaveData()
-                            {
-                                reference = refs[j],
-                                warrior = entity
-                            });
-                        }
-
-                        refs.Dispose();
-                    }
-
-                    if (twitchAPIIntegrationReady)
-                    {
-                        var avatar = TwitchAPI.Instance.GetAvatarForWarrior(entity);
-                        if (avatar != Entity.Null)
-                        {
-                            // An avatar returned by the integration must be in the mapping, or the
-                            // lookup throws.
-                            twitchAvatarReference = mapping[avatar].referenceId;
-                        }
-                    }
-
-                    // TryGetValue is used because the warrior building may be null or unmapped;
-                    // the reference then stays 0.
-                    if (mapping.TryGetValue(warriorRoleData.fromWarriorBuilding, out EntityMappingRef entityMappingRef))
-                    {
-                        warriorBuildingReference = entityMappingRef.referenceId;
-                    }
-
-                    unitSaveData.Add(new UnitSaveData()
-                    {
-                        formationReferenceId = mapping[formationRef.value].referenceId,
-                        twitchAvatarReference = twitchAvatarReference,
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        targetReferenceId = target.targetRef == Entity.Null ? 0 : mapping[target.targetRef].referenceId,
-                        energyDataSaveData = new EnergyDataSaveData().Init(energyData),
-                        favoriteRoamDataSaveData = new FavoriteRoamDataSaveData().Init(favoriteRoamData),
-                        foodDataSaveData = new FoodDataSaveData().Init(foodData),
-                        manaDataSaveData = new ManaDataSaveData().Init(manaData),
-                        warriorRoleDataSaveData = new UnitWarriorRoleDataSaveData().Init(warriorRoleData),
-                        fromWarriorBuildingReference = warriorBuildingReference,
-
-                        targetDestination = new SerializableVector3().Init(new Vector3(navigationAgent.targetDestination.x, navigationAgent.targetDestination.y, navigationAgent.targetDestination.z)),
-
-                        entitiesSaveDataReference = entityStorage.ToArray()
-                    });
-
-                    entityStorage.Dispose();
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_units_Job
+            {
+                __eTypeHandle = GetEntityTypeHandle(),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __rotationTypeHandle = GetComponentTypeHandle<Rotation>(true),
+                mapping = mapping,
+                ghostCitizenReferenceSaveData = ghostCitizenReferenceSaveData,
+                ghostsReferenceBuffer = ghostCitizenReferences,
+                unitSaveData = unitSaveData,
+                integrationReady = twitchAPIIntegrationReady,
+                __Components_MmAnimationPropertyType_FromEntity = GetComponentDataFromEntity<Components.MmAnimationPropertyType>(true),
+                __Components_MmAnimationPropertyLoop_FromEntity = GetComponentDataFromEntity<Components.MmAnimationPropertyLoop>(true),
+                __Components_RawComponents_Exploded_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Exploded>(true),
+                __Components_RawComponents_ExplodedInFly_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ExplodedInFly>(true),
+                __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ObjectId>(true),
+                __Components_Enemy_FromEntity = GetComponentDataFromEntity<Components.Enemy>(true),
+                __Components_RawComponents_WaveUnitDisabled_FromEntity = GetComponentDataFromEntity<Components.RawComponents.WaveUnitDisabled>(true),
+                __Components_EnemyLoiteringData_FromEntity = GetComponentDataFromEntity<Components.EnemyLoiteringData>(true),
+                __Components_Health_FromEntity = GetComponentDataFromEntity<Components.Health>(true),
+                __Components_HealthBase_FromEntity = GetComponentDataFromEntity<Components.HealthBase>(true),
+                __Components_PinataComponent_FromEntity = GetComponentDataFromEntity<Components.PinataComponent>(true),
+                __Components_RawComponents_EnemyPatrolData_FromEntity = GetComponentDataFromEntity<Components.RawComponents.EnemyPatrolData>(true),
+                __Components_WaveHolderReference_FromEntity = GetComponentDataFromEntity<Components.WaveHolderReference>(true),
+                __Components_WithFinalWave_FromEntity = GetComponentDataFromEntity<Components.WithFinalWave>(true),
+                __Components_RawComponents_Summoned_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Summoned>(true),
+                __Components_InnerMissionEventObject_FromEntity = GetComponentDataFromEntity<Components.InnerMissionEventObject>(true),
+                __Components_InnerMissionEventObjectAdditional_FromEntity = GetComponentDataFromEntity<Components.InnerMissionEventObjectAdditional>(true),
+                __Components_SystemStateComponents_ParentBuildingState_FromEntity = GetComponentDataFromEntity<Components.SystemStateComponents.ParentBuildingState>(true),
+                __Components_RawComponents_UnitOnTower_FromEntity = GetComponentDataFromEntity<Components.RawComponents.UnitOnTower>(true),
+                __Components_PlaceTowerReference_FromEntity = GetComponentDataFromEntity<Components.PlaceTowerReference>(true),
+                __Components_RawComponents_HideUnitInFog_FromEntity = GetComponentDataFromEntity<Components.RawComponents.HideUnitInFog>(true),
+                __Components_RawComponents_Hungry_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Hungry>(true),
+                __Components_Cold_FromEntity = GetComponentDataFromEntity<Components.Cold>(true),
+                __Components_RawComponents_Homeless_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Homeless>(true),
+                __Components_RawComponents_SquadMarker_FromEntity = GetComponentDataFromEntity<Components.RawComponents.SquadMarker>(true),
+                __Components_UnitSearchFilterState_FromEntity = GetComponentDataFromEntity<Components.UnitSearchFilterState>(true),
+                __Components_RawComponents_InForceMove_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InForceMove>(true),
+                __Components_RawComponents_InFight_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InFight>(true),
+                __Components_RawComponents_InCast_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InCast>(true),
+                __Components_RawComponents_InHold_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InHold>(true),
+                __Components_Skills_SkillsData_FromEntity = GetComponentDataFromEntity<Components.Skills.SkillsData>(true),
+                __Components_RawComponents_FightComponents_InPatrol_FromEntity = GetComponentDataFromEntity<Components.RawComponents.FightComponents.InPatrol>(true),
+                __Components_RawComponents_CastSkillsComponents_InForceCast_FromEntity = GetComponentDataFromEntity<Components.RawComponents.CastSkillsComponents.InForceCast>(true),
+                __Components_RawComponents_CastSkillsComponents_CastTarget_FromEntity = GetComponentDataFromEntity<Components.RawComponents.CastSkillsComponents.CastTarget>(true),
+                __Components_RawComponents_InForceAttack_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InForceAttack>(true),
+                __Components_RawComponents_FightTarget_FromEntity = GetComponentDataFromEntity<Components.RawComponents.FightTarget>(true),
+                __Components_RawComponents_InAttackInMove_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InAttackInMove>(true),
+                __Components_RawComponents_InAttackPoint_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InAttackPoint>(true),
+                __Components_RawComponents_InDefend_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InDefend>(true),
+                __Components_AttackCooldown_FromEntity = GetComponentDataFromEntity<Components.AttackCooldown>(true),
+                __Components_Skills_HealSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.HealSkillData>(true),
+                __Components_Skills_MassHealSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.MassHealSkillData>(true),
+                __Components_Skills_BerserkSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.BerserkSkillData>(true),
+                __Components_Skills_SpeedsSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.SpeedsSkillData>(true),
+                __Components_Skills_HorseDoseSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.HorseDoseSkillData>(true),
+                __Components_Skills_BranderExplodeSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.BranderExplodeSkillData>(true),
+                __Components_Skills_LastStandSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.LastStandSkillData>(true),
+                __Components_Skills_RageSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.RageSkillData>(true),
+                __Components_Skills_EnemyResurrectionSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.EnemyResurrectionSkillData>(true),
+                __Components_Skills_PlayerResurrectionSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.PlayerResurrectionSkillData>(true),
+                __Components_Skills_PlayerResurrector_FromEntity = GetComponentDataFromEntity<Components.Skills.PlayerResurrector>(true),
+                __Components_Skills_SummonSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.SummonSkillData>(true),
+                __Components_Skills_MeteorCastSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.MeteorCastSkillData>(true),
+                __Components_Skills_CocoonSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.CocoonSkillData>(true),
+                __Components_Skills_ExplosiveArrowsSkillData_FromEntity = GetComponentDataFromEntity<Components.Skills.ExplosiveArrowsSkillData>(true),
+                __Components_RawComponents_Zombie_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Zombie>(true),
+                __Components_RawComponents_Detected_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Detected>(true),
+                __Components_UndeadLoitering_FromEntity = GetComponentDataFromEntity<Components.UndeadLoitering>(true),
+                __Components_UndeadCitizen_FromEntity = GetComponentDataFromEntity<Components.UndeadCitizen>(true),
+                __Components_ToInside_FromEntity = GetComponentDataFromEntity<Components.ToInside>(true),
+                __Components_MagicRegeneration_FromEntity = GetComponentDataFromEntity<Components.MagicRegeneration>(true),
+                __Components_RawComponents_TwitchUserNameComponent_FromEntity = GetComponentDataFromEntity<Components.RawComponents.TwitchUserNameComponent>(true),
+                __Components_RawComponents_TwitchMainCrabTag_FromEntity = GetComponentDataFromEntity<Components.RawComponents.TwitchMainCrabTag>(true),
+            }.Run(Save_units_Query);
 
             saveContainer.units = unitSaveData.ToArray();
             unitSaveData.Dispose();
@@ -746,33 +486,36 @@ namespace Systems
         {
             var citizensSaveData = new NativeList<CitizenSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_citizens")
-                .WithAll<Components.Sex, Translation, Orientation, ObjectId, Citizen, CurrentActionBlackboard, AnimalTarget, BlackboardActionData, CitizensRoleData, EnergyData, FavoriteRoamData, FoodData, FoodEatingHolder, FoodHolder, FreeRoamHolder, ManaData, NavigationAgent, ProductionRoleData, ResourceProductionHolder, Sentient>()
-                .WithNone<Dead>()
-                .ForEach((Entity entity, in Components.Sex sex, in Translation translation, in Orientation orientation, in ObjectId objectId, in AnimalTarget target, in EnergyData energyData, in FavoriteRoamData favoriteRoamData, in FoodData foodData, in Sentient sentient, in ManaData manaData, in NavigationAgent navigationAgent) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    var entityStorage = new NativeList<int>(Allocator.TempJob);
-
-                    citizensSaveData.Add(new CitizenSaveData()
-                    {
-                        citizenSex = sex.value,
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        targetReferenceId = target.targetRef == Entity.Null ? 0 : mapping[target.targetRef].referenceId,
-                        energyDataSaveData = new EnergyDataSaveData().Init(energyData),
-                        favoriteRoamDataSaveData = new FavoriteRoamDataSaveData().Init(favoriteRoamData),
-                        foodDataSaveData = new FoodDataSaveData().Init(foodData),
-                        manaDataSaveData = new ManaDataSaveData().Init(manaData),
-                        hungerTimeCounter = sentient.hungerTimeCounter,
-                        targetDestination = new SerializableVector3().Init(new Vector3(navigationAgent.targetDestination.x, navigationAgent.targetDestination.y, navigationAgent.targetDestination.z))
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_citizens_Job
+            {
+                mapping = mapping,
+                citizenSaveData = citizensSaveData,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __citizenTypeHandle = GetComponentTypeHandle<Citizen>(true),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __rotationTypeHandle = GetComponentTypeHandle<Rotation>(true),
+                __Components_Health_FromEntity = GetComponentDataFromEntity<Health>(true),
+                __Components_MmAnimationPropertyType_FromEntity = GetComponentDataFromEntity<MmAnimationPropertyType>(true),
+                __Components_MmAnimationPropertyLoop_FromEntity = GetComponentDataFromEntity<MmAnimationPropertyLoop>(true),
+                __Components_RawComponents_Exploded_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Exploded>(true),
+                __Components_RawComponents_ExplodedInFly_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ExplodedInFly>(true),
+                __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ObjectId>(true),
+                __Components_RawComponents_InTraining_FromEntity = GetComponentDataFromEntity<Components.RawComponents.InTraining>(true),
+                __Components_RawComponents_GhostCitizen_FromEntity = GetComponentDataFromEntity<Components.RawComponents.GhostCitizen>(true),
+                __Components_RawComponents_Disease_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Disease>(true),
+                __Components_SystemStateComponents_ParentBuildingState_FromEntity = GetComponentDataFromEntity<Components.SystemStateComponents.ParentBuildingState>(true),
+                __Components_IsInside_FromEntity = GetComponentDataFromEntity<IsInside>(true),
+                __Components_ToInside_FromEntity = GetComponentDataFromEntity<ToInside>(true),
+                __Components_Worker_FromEntity = GetComponentDataFromEntity<Worker>(true),
+                __Components_WorkerProcess_FromEntity = GetComponentDataFromEntity<WorkerProcess>(true),
+                __Components_WorkerCatchResource_FromEntity = GetComponentDataFromEntity<WorkerCatchResource>(true),
+                __Components_WorkerTarget_FromEntity = GetComponentDataFromEntity<WorkerTarget>(true),
+                __Components_WorkerDistributionDelay_FromEntity = GetComponentDataFromEntity<WorkerDistributionDelay>(true),
+                __Components_CitizenLoiteringData_FromEntity = GetComponentDataFromEntity<CitizenLoiteringData>(true),
+                __Components_RawComponents_Hungry_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Hungry>(true),
+                __Components_Cold_FromEntity = GetComponentDataFromEntity<Components.Cold>(true),
+                __Components_RawComponents_Homeless_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Homeless>(true),
+            }.Run(Save_citizens_Query);
 
             saveContainer.citizens = citizensSaveData.ToArray();
             citizensSaveData.Dispose();
@@ -782,24 +525,16 @@ namespace Systems
         {
             var corpseSaveData = new NativeList<CorpseSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_corpses")
-                .WithAll<Components.RawComponents.Dead, Translation, Orientation>()
-                .ForEach((Entity entity, in Components.RawComponents.Dead isDead, in Translation translation, in Orientation orientation) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    corpseSaveData.Add(new CorpseSaveData()
-                    {
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        asNeverSpawned = isDead.asNeverSpawned,
-                        maxTimeBeforeDeletion = isDead.maxTimeBeforeDeletion,
-                        currentTimeBeforeDeletion = isDead.currentTimeBeforeDeletion
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_corpses_Job
+            {
+                mapping = mapping,
+                corpsesSaveData = corpseSaveData,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __rotationTypeHandle = GetComponentTypeHandle<Rotation>(true),
+                __deadDataTypeHandle = GetComponentTypeHandle<Dead>(true),
+                __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<ObjectId>(true),
+            }.Run(Save_corpses_Query);
 
             saveContainer.corpsesSaveData = corpseSaveData.ToArray();
             corpseSaveData.Dispose();
@@ -809,28 +544,17 @@ namespace Systems
         {
             var resourceSourcesSaveData = new NativeList<ResourceSourcesSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_resource_sources")
-                .WithAny<ResourceSourceBase>()
-                .WithAll<Translation, Orientation, ResourceSource>()
-                .WithNone<ResourceSourceSerializableExcluded>()
-                .ForEach((Entity entity, in ResourceSource resourceSource, in Translation translation, in Orientation orientation) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    resourceSourcesSaveData.Add(new ResourceSourcesSaveData()
-                    {
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        availableResources = resourceSource.availableResources,
-                        reachIterations = resourceSource.reachIterations,
-                        resourceRemovalRate = resourceSource.resourceRemovalRate,
-                        resourceSourceReference = mapping[entity].referenceId,
-                        storePermission = resourceSource.storePermission
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_resource_sources_Job
+            {
+                mapping = mapping,
+                resourcesSourcesSaveData = resourceSourcesSaveData,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __resourceSourceTypeHandle = GetComponentTypeHandle<ResourceSource>(true),
+                __resourceSourceBaseTypeHandle = GetComponentTypeHandle<ResourceSourceBase>(true),
+                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
+                __rotationTypeHandle = GetComponentTypeHandle<Rotation>(true),
+                __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<ObjectId>(true),
+            }.Run(Save_resource_sources_Query);
 
             saveContainer.resourcesSourcesSaveData = resourceSourcesSaveData.ToArray();
             resourceSourcesSaveData.Dispose();
@@ -840,137 +564,14 @@ namespace Systems
         {
             var armyTrainingSaveData = new NativeList<ArmyTrainingSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_army_training")
-                .WithAll<ArmyTrainingData, OwnedWarriorsData>()
-                .ForEach((Entity entity, in ArmyTrainingData armyTrainingData, in OwnedWarriorsData ownedWarriorsData) =>
-                {
-                    var armyTrainingSaveSaveData = new ArmyTrainingSaveSaveData()
-                    {
-                        hitPointsOfTrainingProducingUnit = armyTrainingData.hitPointsOfTrainingProducingUnit,
-                        producingUnitReference = armyTrainingData.producingUnit == Entity.Null ? -1 : mapping[armyTrainingData.producingUnit].referenceId,
-                        producingUnitRespawnCooldown = armyTrainingData.producingUnitRespawnCooldown,
-                        producingUnitCanBeRespawned = armyTrainingData.producingUnitCanBeRespawned,
-                    };
-
-                    var ownedWarriorsSaveSaveData = new OwnedWarriorsSaveSaveData()
-                    {
-                        isOwner = ownedWarriorsData.isOwner,
-                    };
-
-                    var ownedWarriorReferences = new NativeList<int>(Allocator.TempJob);
-                    for (int k = 0; k < ownedWarriorsData.ownedWarriorsBuffer.Length; k++)
-                    {
-                        // Null and unmapped owned warriors are dropped, so the saved list can be
-                        // shorter than the buffer.
-                        if (ownedWarriorsData.ownedWarriorsBuffer[k].warriorRef == Entity.Null)
-                        {
-                            continue;
-                        }
-
-                        if (!mapping.ContainsKey(ownedWarriorsData.ownedWarriorsBuffer[k].warriorRef))
-                        {
-                            continue;
-                        }
-
-                        ownedWarriorReferences.Add(mapping[ownedWarriorsData.ownedWarriorsBuffer[k].warriorRef].referenceId);
-                    }
-
-                    // These lists are created per trainer, so within one trainer the shared-entry
-                    // search below only ever sees an empty list and always takes the first branch.
-                    var dynamicBufferReferences = new NativeList<DynamicBufferReference>(Allocator.TempJob);
-                    var dynamicBufferItemReferences = new NativeList<int>(Allocator.TempJob);
-                    int referenceId = 0;
-                    int referenceIndex = 0;
-
-                    var ghostCitizenReferences = GetBufferFromEntity<GhostCitizenReference>(true);
-                    if (ghostCitizenReferences.HasComponent(entity))
-                    {
-                        var ghostCitizenReferenceBuffer = ghostCitizenReferences[entity];
-                        var refs = ghostCitizenReferenceBuffer.Reinterpret<int>().ToNativeArray(Allocator.Temp);
-
-                        // The first buffer gets a new entry with id 0 starting at item index 0;
-                        // later identical buffers reuse that entry's id.
-                        if (dynamicBufferReferences.Length == 0)
-                        {
-                            DynamicBufferReference dynamicBufferReference = new DynamicBufferReference
-                            {
-                                count = ghostCitizenReferenceBuffer.Length,
-                                referenceId = referenceId,
-                                referenceIndex = referenceIndex
-                            };
-                            dynamicBufferReferences.Add(dynamicBufferReference);
-
-                            referenceId++;
-                            referenceIndex += ghostCitizenReferenceBuffer.Length;
-                        }
-                        else
-                        {
-                            // Looks for an earlier entry with the same count whose stored items
-                            // equal this buffer; with the last match winning.
-                            var sameShotId = -1;
-                            for (int j = 0; j < dynamicBufferReferences.Length; j++)
-                            {
-                                if (dynamicBufferReferences[j].count == ghostCitizenReferenceBuffer.Length)
-                                {
-                                    bool isTheSame = true;
-                                    for (int i = 0; i < dynamicBufferReferences[j].count; i++)
-                                    {
-                                        // Guards against reading past the stored items; an entry
-                                        // whose items were never copied into
-                                        // dynamicBufferItemReferences never matches.
-                                        if (dynamicBufferReferences[j].referenceIndex + i >= dynamicBufferItemReferences.Length ||
-                                            refs[i] != dynamicBufferItemReferences[dynamicBufferReferences[j].referenceIndex + i])
-                                        {
-                                            isTheSame = false;
-                                            break;
-                                        }
-                                    }
-
-                                    if (isTheSame)
-                                    {
-                                        sameShotId = j;
-                                    }
-                                }
-                            }
-
-                            if (sameShotId > -1)
-                            {
-                                DynamicBufferReference dynamicBufferReference = new DynamicBufferReference
-                                {
-                                    count = ghostCitizenReferenceBuffer.Length,
-                                    referenceId = dynamicBufferReferences[sameShotId].referenceId
-                                };
-                                dynamicBufferReferences.Add(dynamicBufferReference);
-                            }
-                            else
-                            {
-                                DynamicBufferReference dynamicBufferReference = new DynamicBufferReference
-                                {
-                                    count = ghostCitizenReferenceBuffer.Length,
-                                    referenceId = referenceId,
-                                    referenceIndex = referenceIndex
-                                };
-                                dynamicBufferReferences.Add(dynamicBufferReference);
-
-                                referenceId++;
-                                referenceIndex += ghostCitizenReferenceBuffer.Length;
-                            }
-                        }
-                    }
-
-                    armyTrainingSaveData.Add(new ArmyTrainingSaveData()
-                    {
-                        armyTrainingSaveSaveData = armyTrainingSaveSaveData,
-                        ownedWarriorsSaveData = ownedWarriorsSaveSaveData,
-                        referenceId = mapping[entity].referenceId,
-                        ownedWarriorReferences = ownedWarriorReferences.ToArray(),
-                        dynamicBufferReferences = dynamicBufferReferences.ToArray(),
-                        dynamicBufferItemReferences = dynamicBufferItemReferences.ToArray()
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_army_training_Job
+            {
+                mapping = mapping,
+                ghostCitizenReferenceSaveData = ghostCitizenReferenceSaveData,
+                armyTrainingSaveData = armyTrainingSaveData,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __trainingProcessBufferTypeHandle = GetBufferTypeHandle<UnitTrainingProcess>(true),
+            }.Run(Save_army_training_Query);
 
             saveContainer.armyTrainingSaveData = armyTrainingSaveData.ToArray();
             armyTrainingSaveData.Dispose();
@@ -980,34 +581,7 @@ namespace Systems
         {
             var navigationAgentSaveData = new NativeList<NavigationAgentSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_navigation")
-                .WithAll<Translation, Orientation, ObjectId, NavigationAgent>()
-                .WithNone<Dying, Dead>()
-                .ForEach((Entity entity, in Translation translation, in Orientation orientation, in ObjectId objectId, in NavigationAgent navigationAgent) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    navigationAgentSaveData.Add(new NavigationAgentSaveData()
-                    {
-                        objectIdSaveData = new ObjectIdSaveData().Init(objectId),
-                        position = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        direction = new SerializableVector3().Init(new Vector3(direction.x, direction.y, direction.z)),
-                        referenceId = mapping[entity].referenceId,
-                        navigationRageSaveData = new NavigationAgentSaveSaveData()
-                        {
-                            canReachDestination = navigationAgent.canReachDestination,
-                            isActiveNavigation = navigationAgent.isActiveNavigation,
-                            isNavigationFinished = navigationAgent.isNavigationFinished,
-                            navigationRangeX = navigationAgent.navigationRangeX,
-                            navigationRangeZ = navigationAgent.navigationRangeZ,
-                            speedMultiplier = navigationAgent.speedMultiplier,
-                            targetDestination = new SerializableVector3().Init(new Vector3(navigationAgent.targetDestination.x, navigationAgent.targetDestination.y, navigationAgent.targetDestination.z))
-                        }
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_navigation_Job { mapping = mapping, navigationAgentSaveData = navigationAgentSaveData }.Run(Save_navigation_Query);
 
             saveContainer.navigations = navigationAgentSaveData.ToArray();
             navigationAgentSaveData.Dispose();
@@ -1019,41 +593,14 @@ namespace Systems
         {
             var pickableResourcesSaveData = new NativeList<PickableResourcesSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_pickable_resources")
-                .WithAll<PickableResource>()
-                .WithNone<Dead>()
-                .ForEach((Entity entity, in PickableResource pickableResource) =>
-                {
-                    pickableResourcesSaveData.Add(new PickableResourcesSaveData()
-                    {
-                        fulfillTrigger = pickableResource.fulfillTrigger,
-                        collectorPickableTypeSaveData = new CollectorPickableTypeSaveData().Init(pickableResource.collectorType),
-                        pickableTypeSaveData = new PickableTypeSaveData().Init(pickableResource.pickableType),
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_pickable_resources_Job { pickableResourcesSaveData = pickableResourcesSaveData, customValues = GetComponentDataFromEntity<PickableResourceCustomValue>(true) }.Run(Save_pickable_resources_Query);
 
             saveContainer.pickableResourcesSaveData = pickableResourcesSaveData.ToArray();
             pickableResourcesSaveData.Dispose();
 
             var pickableDropRequestSaveData = new NativeList<PickableDropRequestSaveData>(Allocator.Temp);
 
-            Entities
-                .WithName("Save_pickable_drop_requests")
-                .WithAll<PickableDropRequest>()
-                .WithNone<Dead>()
-                .ForEach((Entity entity, in PickableDropRequest pickableDropRequest) =>
-                {
-                    pickableDropRequestSaveData.Add(new PickableDropRequestSaveData()
-                    {
-                        spawnerPickableType = new SpawnerPickableTypeSaveData().Init(pickableDropRequest.spawnerType),
-                        pickableType = new PickableTypeSaveData().Init(pickableDropRequest.type),
-                    });
-                })
-                .WithoutBurst()
-                .Run();
+            new Save_pickable_drop_requests_Job { pickableDropRequestSaveData = pickableDropRequestSaveData }.Run(Save_pickable_drop_requests_Query);
 
             saveContainer.pickableDropRequestSaveData = pickableDropRequestSaveData.ToArray();
             pickableDropRequestSaveData.Dispose();
@@ -1063,79 +610,7 @@ namespace Systems
         {
             var unitQueueCommandsStorage = new List<UnitQueueCommandSave>();
 
-            Entities
-                .WithName("Save_units_queue_commands")
-                .WithoutBurst()
-                .ForEach((Entity entity, in Translation translation, in Orientation orientation, in ObjectId objectId, in Citizen citizen, in FormationRef formationRef) =>
-                {
-                    var direction = math.mul(orientation.value, new float3(0f, 0f, 1f));
-
-                    var unitQueueCommandsDictionary = new Dictionary<string, OrderCommand.SaveData>();
-
-                    // The unit's and its formation's instruction buffers are read side by side;
-                    // both entities are assumed to have an entry in
-                    // WaySystem.unitToInstructionSet, otherwise the indexer throws and the whole
-                    // save pass fails.
-                    var formationBuffer = WaySystem.unitToInstructionSet[formationRef.value];
-                    var unitBuffer = WaySystem.unitToInstructionSet[entity];
-                    // Loop count is the formation buffer length divided by 12, while elements are
-                    // addressed with a stride of 6 below; with a length of 36 this gives 3
-                    // iterations reading elements 0, 6 and 12.
-                    for (int i = 0; i < formationBuffer.Length / 12; i++)
-                    {
-                        var formationEvilBuffer = formationBuffer.Reinterpret<InstructionElement.SaveData>().AsNativeArray();
-                        var unitEvilBuffer = unitBuffer.Reinterpret<InstructionElement.SaveData>().AsNativeArray();
-
-                        int offset = formationEvilBuffer[i * 6].offset;
-
-                        // Offsets with a magnitude of 12 or more are pulled one step of 12 toward
-                        // zero before use, so an offset of 14 becomes 2 and -13 becomes -1;
-                        // smaller offsets pass unchanged.
-                        if (math.abs(offset) >= 12)
-                        {
-                            if (offset > 0)
-                            {
-                                offset -= 12;
-                            }
-                            else
-                            {
-                                offset += 12;
-                            }
-                        }
-
-                        // The adjusted offset shifts the slot into the unit's own buffer; with i =
-                        // 1 and offset = 2 the unit element read is (1 + 2) * 6 = 18.
-                        int index = (i + offset) * 6;
-
-                        // Shifted slots that fall before the start or past the end of the unit
-                        // buffer are skipped instead of read, so a short unit buffer yields fewer
-                        // saved commands.
-                        if (index < 0 || index >= unitEvilBuffer.Length)
-                        {
-                            continue;
-                        }
-
-                        // Dictionary.Add throws on a repeated queueId, so two slots resolving to
-                        // the same queue id would abort the save.
-                        unitQueueCommandsDictionary.Add(unitEvilBuffer[index].queueId, new OrderCommand.SaveData().Init(unitEvilBuffer, index, mapping));
-                    }
-
-                    unitQueueCommandsStorage.Add(new UnitQueueCommandSave()
-                    {
-                        unitReference = mapping[entity].referenceId,
-
-                        unitData = new SerializableVector3().Init(new Vector3(translation.Value.x, translation.Value.y, translation.Value.z)),
-                        formationReferenceId = mapping[formationRef.value].referenceId,
-
-                        leader = WaySystem.ownedWarriorsDatasLookup.HasComponent(entity) ? new LeaderSaveData().Init(WaySystem.ownedWarriorsDatasLookup[entity], WaySystem.followingLeadersLookup, mapping) : null,
-                        unitQueueCommands = unitQueueCommandsDictionary,
-                        isLeaderTriggered = WaySystem.isLeaderTriggered,
-                        followerSaveData = new FollowerSaveData().Init(centerLeg: null),
-                        isLeader = WaySystem.ownedWarriorsDatasLookup.HasComponent(entity),
-                        commandsAreUpdating = WaySystem.leaderToCommandProcessStates.TryGetValue(entity, out bool state) ? state : false,
-                    });
-                })
-                .Run();
+            new Save_units_queue_commands_Job { mapping = mapping, unitQueueCommands = unitQueueCommandsStorage }.Run(Save_units_queue_commands_Query);
 
             saveContainer.unitQueueCommands = unitQueueCommandsStorage.ToArray();
         }
@@ -1145,64 +620,8 @@ namespace Systems
             var nativeDiseases = new NativeList<DiseaseSaveData>(Allocator.Temp);
             var diseasesConfigs = currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative;
 
-            Entities
-                .WithoutBurst()
-                .WithAll<Disease>()
-                .ForEach((Entity entity, DynamicBuffer<DiseaseTimer> diseaseTimerBuffer, DynamicBuffer<DiseaseWorkerToInfect> diseaseWorkerToInfectBuffer) =>
-                {
-                    // Diseases without a favourable attribute are not saved.
-                    if (!HasComponent<FavourableAttribute>(entity))
-                    {
-                        return;
-                    }
-
-                    var favorableAttribute = GetComponent<FavourableAttribute>(entity).value;
-
-                    // One save entry is written for each configured disease whose type matches the
-                    // attribute, so duplicate config types produce duplicate entries.
-                    for (int i = 0; i < diseasesConfigs.Length; i++)
-                    {
-                        if (diseasesConfigs[i].diseaseType != favorableAttribute)
-                        {
-                            continue;
-                        }
-
-                        var diseaseTimer = new NativeList<DiseaseTimerSaveData>(Allocator.TempJob);
-
-                        for (int j = 0; j < diseaseTimerBuffer.Length; j++)
-                        {
-                            diseaseTimer.Add(new DiseaseTimerSaveData()
-                            {
-                                timer = diseaseTimerBuffer[j].value,
-                            });
-                        }
-
-                        var diseaseWorkerToInfect = new NativeList<DiseaseWorkerToInfectSaveData>(Allocator.TempJob);
-
-                        for (int j = 0; j < diseaseWorkerToInfectBuffer.Length; j++)
-                        {
-                            // Workers to infect are stored by their ObjectId value; entities
-                            // without one are dropped.
-                            if (HasComponent<ObjectId>(diseaseWorkerToInfectBuffer[j].value))
-                            {
-                                var objId = GetComponent<ObjectId>(diseaseWorkerToInfectBuffer[j].value).value;
-
-                                diseaseWorkerToInfect.Add(new DiseaseWorkerToInfectSaveData()
-                                {
-                                    value = objId,
-                                });
-                            }
-                        }
-
-                        nativeDiseases.Add(new DiseaseSaveData()
-                        {
-                            diseaseTimerSaveData = diseaseTimer.ToArray(),
-                            diseaseWorkerToInfectSaveData = diseaseWorkerToInfect.ToArray(),
-                            diseaseType = diseasesConfigs[i].diseaseType,
-                        });
-                    }
-                })
-                .Run();
+            var job = new SaveLoadSystem_LambdaJob_23_Job { diseasesList = nativeDiseases, diseases = diseasesConfigs };
+            job.Run();
 
             saveContainer.diseases = nativeDiseases.ToArray();
             nativeDiseases.Dispose();
