@@ -1392,9 +1392,9 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.handle_UI_indicators_right_commands_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.UIIndicatorsSystem_LambdaJob_2_Job>();
+            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.focus_info_property_worker_Job>();
         } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.UIIndicatorsSystem_LambdaJob_2_Job));
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.focus_info_property_worker_Job));
         }
         try {
             Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.UI_Indicator_Request_Pre_Process_Job>();
@@ -2169,9 +2169,9 @@ partial class __JobReflectionRegistrationOutput__3861714591
         }
         try {
             // This is the index-form job among the plain-form construction jobs.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ConstructionSystems.ConstructionProcessTrackSystem.ConstructionProcess_HandleUnitToTowerRemap_Job>();
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ConstructionSystems.ConstructionProcessTrackSystem.UnitToTowerRemapJob>();
         } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ConstructionSystems.ConstructionProcessTrackSystem.ConstructionProcess_HandleUnitToTowerRemap_Job));
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ConstructionSystems.ConstructionProcessTrackSystem.UnitToTowerRemapJob));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.ConstructionSystems.SelfConstructionSystem.SelfConstructionJob>();
