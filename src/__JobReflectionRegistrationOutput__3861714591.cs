@@ -140,160 +140,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ArmyUndeadTrainingSystem.ClearTrainProcessJob));
         }
         try {
-            // The AudioBridge lambda jobs run from 0 to 29. Jobs 0 to 28 use the plain entity
-            // batch form.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_4_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_5_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_5_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_6_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_6_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_7_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_7_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_8_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_8_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_9_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_9_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_10_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_10_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_11_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_11_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_12_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_12_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_13_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_13_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_14_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_14_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_15_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_15_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_16_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_16_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_17_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_17_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_18_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_18_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_19_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_19_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_20_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_20_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_21_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_21_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_22_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_22_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_23_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_23_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_24_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_24_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_25_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_25_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_26_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_26_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_27_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_27_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_28_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_28_Job));
-        }
-        try {
-            // This is the only AudioBridge lambda job in the index form. Its call has to stay on
-            // JobEntityBatchIndexExtensions even though all its neighbours use the plain form.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.AudioBridge.AudioBridge_LambdaJob_29_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AudioBridge.AudioBridge_LambdaJob_29_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AutoRepairTrackSystem.AutoRepair_Per_Building_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AutoRepairTrackSystem.AutoRepair_Per_Building_Job));
@@ -302,38 +148,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AutoRepairTrackSystem.AutoRepair_Global_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AutoRepairTrackSystem.AutoRepair_Global_Job));
-        }
-        try {
-            // AddAffectedBufferJob is a deferred job. Every other BuildingModifiersSystem job
-            // listed here uses the index form.
-            Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.AddAffectedBufferJob>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.AddAffectedBufferJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Affectors_Clear_Job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Affectors_Clear_Job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Modifiers_Houses_Clear_Job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Modifiers_Houses_Clear_Job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_MaxHousematesModifiers_Houses_Clear_Job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_MaxHousematesModifiers_Houses_Clear_Job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Modifiers_Clear_Job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Modifiers_Clear_Job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Calculate_modifiers_job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Calculate_modifiers_job_Job));
         }
         try {
             // ReorderWorkersJob is a deferred job, while the two BuildingPlacementSystem lambda
@@ -1578,9 +1392,9 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.handle_UI_indicators_right_commands_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.UIIndicatorsSystem_LambdaJob_2_Job>();
+            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.focus_info_property_worker_Job>();
         } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.UIIndicatorsSystem_LambdaJob_2_Job));
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.focus_info_property_worker_Job));
         }
         try {
             Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.UI_Indicator_Request_Pre_Process_Job>();
@@ -2355,9 +2169,9 @@ partial class __JobReflectionRegistrationOutput__3861714591
         }
         try {
             // This is the index-form job among the plain-form construction jobs.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ConstructionSystems.ConstructionProcessTrackSystem.ConstructionProcess_HandleUnitToTowerRemap_Job>();
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ConstructionSystems.ConstructionProcessTrackSystem.UnitToTowerRemapJob>();
         } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ConstructionSystems.ConstructionProcessTrackSystem.ConstructionProcess_HandleUnitToTowerRemap_Job));
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ConstructionSystems.ConstructionProcessTrackSystem.UnitToTowerRemapJob));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.ConstructionSystems.SelfConstructionSystem.SelfConstructionJob>();
