@@ -78,7 +78,7 @@ namespace Utility {
         /// The job length comes from ChunksToProcess once CheckChangedChunks has run, so the
         /// deferred array must be used here.
         /// </summary>
-        public static JobHandle PopulateSpatialMapDeferredPointParallel(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter) {
+        public static JobHandle PopulateSpatialMapDeferredPointParallel(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter = false) {
             dependency = PopulateChangedChunks(map, dependency, lastSystemVersion, data, ignoreChangeFilter);
             dependency = new PopulateSpatialMapDeferredPointJob {
                 chunksDeferred = data.ChunksToProcess.AsDeferredJobArray(),
@@ -92,7 +92,7 @@ namespace Utility {
         /// Fills the map with each obstacle's ground AABB on a single thread, after the change
         /// check.
         /// </summary>
-        public static JobHandle PopulateSpatialMapBounds(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter) {
+        public static JobHandle PopulateSpatialMapBounds(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter = false) {
             dependency = PopulateChangedChunks(map, dependency, lastSystemVersion, data, ignoreChangeFilter);
             dependency = new PopulateSpatialMapBoundJob {
                 chunks = data.ChunksToProcess,
@@ -106,7 +106,7 @@ namespace Utility {
         /// <summary>
         /// Same as PopulateSpatialMapBounds, but uses each building's current map world bounds.
         /// </summary>
-        public static JobHandle PopulateSpatialMapBuildings(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter) {
+        public static JobHandle PopulateSpatialMapBuildings(this SpatialSearchMap map, SystemBaseSimulation system, JobHandle dependency, uint lastSystemVersion, SpatialMapUtilityData data, bool ignoreChangeFilter = false) {
             dependency = PopulateChangedChunks(map, dependency, lastSystemVersion, data, ignoreChangeFilter);
             dependency = new PopulateSpatialMapBuildingBoundJob() {
                 chunks = data.ChunksToProcess,

@@ -123,7 +123,7 @@ namespace Utility
         /// from the CurrentSettingsSingleton, so that singleton must exist when this is first
         /// called.
         /// </summary>
-        public unsafe void LazyInitialize(SystemBase system, int resolution, bool parallelUsageIntended, bool withLowLevel)
+        public unsafe void LazyInitialize(SystemBase system, int resolution, bool parallelUsageIntended = true, bool withLowLevel = false)
         {
             if (_isCreated)
             {

@@ -201,6 +201,12 @@ namespace Utility
             return math.distancesq(closest, center) <= radius * radius;
         }
 
+        public static bool CircleIntersectRect(this float4 rect, float2 center, float radius)
+        {
+            var closest = math.clamp(center, rect.xy, rect.zw);
+            return math.distancesq(closest, center) <= radius * radius;
+        }
+
         #endregion
 
         #region Geometry

@@ -28,7 +28,7 @@ namespace Components.RawComponents
         }
 
         public static HealthChangeRequest ApplyWithoutSource(float damage, Entity target, 
-            HealthRequestFlags additionalData)
+            HealthRequestFlags additionalData = default)
         {
             return new HealthChangeRequest
             {

@@ -379,7 +379,7 @@ namespace Systems.FightSystems
             
                 // A busy navigation agent is left alone. True is still returned, so the caller
                 // treats the unit as returning.
-                if (state.NavigationAgentStatus.CurrentStatus != AgentStatus.Free)
+                if (state.NavigationAgentStatus.CurrentStatus != Utility.EnumsStorage.PathRequestStatus.Stand)
                 {
                     return true;
                 }

@@ -454,7 +454,7 @@ namespace Systems.FightSystems
             /// branch order sets the priority: defend, then patrol, then attack-move, then stop and
             /// loiter. Force cast is cleared only when asked.
             /// </summary>
-            private void ResetUnitTargets(ref CurrentInfo state, ref Random random, bool withForceCastRest)
+            private void ResetUnitTargets(ref CurrentInfo state, ref Random random, bool withForceCastRest = false)
             {
                 if (state.NeedTargetUpdate)
                 {
@@ -532,7 +532,7 @@ namespace Systems.FightSystems
                 {
                     // An idle agent is not stopped again unless forced, which avoids needless
                     // writes.
-                    if (_agentStatusDataRW[unitEntity].CurrentStatus != Navigation.AgentStatusType.None || forceRequestPath)
+                    if (_agentStatusDataRW[unitEntity].CurrentStatus != Utility.EnumsStorage.PathRequestStatus.Stand || forceRequestPath)
                     {
                         _navigationUtility.ForceStop(out AgentTarget agentTarget, out AgentStatus agentStatus);
 

@@ -324,19 +324,19 @@ namespace Systems.FightSystems
                     // data is present.
                     if (_hasRageSkillData && rageSkillData.IsInActiveState())
                     {
-                        jobData._skillsUtility.GetSkillData<RageSkill>(e, out var rageSkill);
+                        jobData._skillsUtility.GetSkillData(e, out RageSkill rageSkill);
                         _unitData.attackRate *= rageSkill.attackSpeedMultiplier;
                     }
 
                     if (_hasBerserkSkillData && berserkSkillData.IsInActiveState())
                     {
-                        jobData._skillsUtility.GetSkillData<BerserkSkill>(e, out var berserkSkill);
+                        jobData._skillsUtility.GetSkillData(e, out BerserkSkill berserkSkill);
                         _unitData.attackRate *= berserkSkill.attackSpeedMultiplier;
                     }
 
                     if (_hasLastStandSkillData)
                     {
-                        jobData._skillsUtility.GetSkillData<LastStandSkill>(e, out var lastStandSkill);
+                        jobData._skillsUtility.GetSkillData(e, out LastStandSkill lastStandSkill);
                         _unitData.attackRate *= lastStandSkill.attackSpeedMultiplier;
                     }
 

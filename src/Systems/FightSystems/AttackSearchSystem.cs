@@ -237,7 +237,7 @@ namespace Systems.FightSystems
 			_projectileObstaclesMapUtility = SpatialMapUtilityData.Initialize(_queryProjectileObstacles);
 			_corpsesMapUtility = SpatialMapUtilityData.Initialize(_corpsesQuery);
 			_enemyCorpsesMapUtility = SpatialMapUtilityData.Initialize(_enemyCorpsesQuery);
-			_navigationUtility = Components.Navigation.Initialize(ref CheckedStateRef);
+			_navigationUtility = Components.Navigation.Initialize(this);
 		}
 
 		private void PrepareEnemyQueries()
@@ -413,9 +413,9 @@ namespace Systems.FightSystems
 			// The building handle stays default when no rebuild was scheduled; combining with a
 			// default handle adds no wait.
 			Dependency = JobHandle.CombineDependencies(fillMaps, jobHandle);
-			Dependency = Dependency.GetReadDependency<GlobalMapEnemySingleton>(this);
-			Dependency = Dependency.GetReadDependency<GlobalMapFriendlySingleton>(this);
-			Dependency = Dependency.GetReadDependency<SkillsContainerSingleton>(this);
+			Dependency = this.GetReadDependency<GlobalMapEnemySingleton>(Dependency);
+			Dependency = this.GetReadDependency<GlobalMapFriendlySingleton>(Dependency);
+			Dependency = this.GetReadDependency<SkillsContainerSingleton>(Dependency);
 
 			var skillsContainer = this.GetContainer<SkillsContainer, SkillsContainerSingleton>();
 			var skillsUtility = SkillsUtility.InitializeRead(this, skillsContainer);
@@ -447,9 +447,9 @@ namespace Systems.FightSystems
 			
 			// Registers this job as a reader of the shared singleton containers so later writers
 			// wait for it to finish.
-			Dependency.AddReadDependency<GlobalMapFriendlySingleton>(this);
-			Dependency.AddReadDependency<GlobalMapEnemySingleton>(this);
-			Dependency.AddReadDependency<SkillsContainerSingleton>(this);
+			this.AddReadDependency<GlobalMapFriendlySingleton>(Dependency);
+			this.AddReadDependency<GlobalMapEnemySingleton>(Dependency);
+			this.AddReadDependency<SkillsContainerSingleton>(Dependency);
 
 			// Runs after the attack search on the same Dependency chain, so it sees the fight
 			// states that search has written.

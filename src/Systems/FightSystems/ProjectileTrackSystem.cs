@@ -1684,7 +1684,7 @@ namespace Systems.FightSystems
 				// Damage is sent as a negative health change applied by a later system, so health
 				// is not changed during this job.
 				_changeBuffer.SetComponent(iterator.BatchIndex, changeRequestEntity,
-					HealthChangeRequest.ApplyFromSource(-damage, entity, shooterPosition: shooterPosition));
+					HealthChangeRequest.ApplyFromSource(-damage, entity, default, shooterPosition));
 			}
 
 			private void SpawnHitVisual(ref BatchIterator iterator, bool onGround, bool fromProjectileData,
