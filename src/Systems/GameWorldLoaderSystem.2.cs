@@ -396,7 +396,7 @@ namespace Systems
                     {
                         // Units are created through the command buffer, so unitTower is a deferred
                         // entity. It is valid only inside this buffer until playback.
-                        unitTower = unitSpawnUtility.Spawn(objectPrefab, position, quaternion.identity, true, true, EntityManager.HasComponent<Summoned>(objectPrefab), commandBuffer:commandBuffer, em: EntityManager);
+                        unitTower = unitSpawnUtility.Spawn(objectPrefab, position, quaternion.identity, true, true, EntityManager.HasComponent<Summoned>(objectPrefab), commandBuffer, EntityManager);
                         commandBuffer.AddComponent(unitTower, UnitOnTower.Create(towerReference, index));
                         // A view switch is requested only when the unit defines a positive
                         // towerViewObjectId.

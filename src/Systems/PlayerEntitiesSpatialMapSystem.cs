@@ -128,8 +128,8 @@ namespace Systems
             Dependency = SharedNativeContainersUtility.GetWriteDependency<PlayerBuildingsSpatialMapSingleton>(this, Dependency);
 
             // LastSystemVersion is passed so population can use change filtering.
-            Dependency = _enemyUnitsSearchMap.PopulateSpatialMapDeferredPointParallel(this, Dependency, LastSystemVersion, _playerUnitsMapUtility, useHeightThreshold: true);
-            Dependency = _enemyBuildingsSearchMap.PopulateSpatialMapBuildings(this, Dependency, LastSystemVersion, _playerBuildingsMapUtility, useHeightThreshold: true);
+            Dependency = _enemyUnitsSearchMap.PopulateSpatialMapDeferredPointParallel(this, Dependency, LastSystemVersion, _playerUnitsMapUtility);
+            Dependency = _enemyBuildingsSearchMap.PopulateSpatialMapBuildings(this, Dependency, LastSystemVersion, _playerBuildingsMapUtility);
 
             // The final handle is registered on both maps so later users of either wait for both
             // population jobs.

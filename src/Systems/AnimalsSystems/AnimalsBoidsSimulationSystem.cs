@@ -296,7 +296,7 @@ namespace Systems.AnimalsSystems
                     var cohesionCount = 0;
                     var separationCount = 0;
                     
-                    mapBoids.BeginIterateParallel(translation.Value.xz, boidBase.Value.Value.flockRadius, chunkIndex:chunkIndex);
+                    mapBoids.BeginIterateParallel(translation.Value.xz, boidBase.Value.Value.flockRadius, 0f, chunkIndex);
                     while (mapBoids.IterateParallel(out var skipEntry, out var _, chunkIndex))
                     {
                         var iterEntity = mapBoids.GetCurrentEntitySingle();
@@ -802,7 +802,7 @@ namespace Systems.AnimalsSystems
                 // have been counted and some fear was already found. Nearer buckets decide, and
                 // distant ones are only visited when nothing was found yet.
                 var stepCountdown = 2;
-                mapFearAffectors.BeginIterateParallel(localToWorld.Position.xz, fearRange, nativeThreadIndex:nativeThreadIndex);
+                mapFearAffectors.BeginIterateParallel(localToWorld.Position.xz, fearRange, 0f, nativeThreadIndex);
                 while (mapFearAffectors.IterateParallel(out var skipEntry, out var isNewBucket, nativeThreadIndex))
                 {
                     var iterEntity = mapFearAffectors.GetCurrentEntityParallel(nativeThreadIndex);

@@ -605,7 +605,7 @@ namespace Systems.FightSystems
             {
                 // The obstacle map is rebuilt only when the friendly or the enemy global map
                 // reported changes, and it keeps its contents otherwise.
-                Dependency = projectileObstaclesMap.PopulateSpatialMapBounds(this, Dependency, LastSystemVersion, _projectileObstaclesMapUtility, checkRotation: true);
+                Dependency = projectileObstaclesMap.PopulateSpatialMapBounds(this, Dependency, LastSystemVersion, _projectileObstaclesMapUtility);
             }
 
             if (!_explodedInFlyStuckQuery.IsEmptyIgnoreFilter)

@@ -152,7 +152,7 @@ namespace Systems.MissionEventsSystems
 
                 // Recording the trigger is deferred by a frame, so it lands after the cutscene
                 // task has been created.
-                UIUpdater.CreateDelayedTaskForFrames(() => TriggerToBuffer(0));
+                UIUpdater.CreateDelayedTaskForFrames(() => TriggerToBuffer(0), 1);
                 // Set right away so the following frames do not queue a second cutscene while the
                 // recording is still pending.
                 _triggered = true;
@@ -238,7 +238,7 @@ namespace Systems.MissionEventsSystems
                                                  .innerMissionEventsSettings
                                                 .mission3aChangeMissionBranchCutsceneStart.startScene,
                                         EventSettings.mission3aChangeMissionBranchData, null);
-                UIUpdater.CreateDelayedTaskForFrames(() => TriggerToBuffer(0));
+                UIUpdater.CreateDelayedTaskForFrames(() => TriggerToBuffer(0), 1);
                 _triggered = true;
             }
         }
@@ -456,7 +456,7 @@ namespace Systems.MissionEventsSystems
                 // up first.
                 UIUpdater.CreateDelayedTaskForFrames(()
                                                          => UIInputHandler.PlayerActionContainer.Add(new(PlayerActionType.GameTimeControl,
-                                                                                  (int)TimeScaleTaskType.Pause)));
+                                                                                  (int)TimeScaleTaskType.Pause)), 1);
                 GameState.CommonState.inputBlockedByInnerEventSystem = true;
                 var cutScene = EventSettings.mission5ChangeMissionBranchCutsceneStart.startScene;
                 // Picks the cutscene by mission ID. Any other ID keeps the mission5 default set

@@ -855,9 +855,9 @@ namespace Systems.FightSystems.SkillSystems
 						prefabToSpawn,
 						targetPosition.ToF3(),
 						quaternion.identity,
-						keepPosition: false,
-						sendToWorldCenter: false,
-						inDeploy: false,
+						false,
+						false,
+						false,
 						_changeBuffer,
 						ref currentInfo.Random);
 
@@ -885,7 +885,7 @@ namespace Systems.FightSystems.SkillSystems
 				{
 					_unitSpawnUtility.Spawn(currentInfo.Entity, prefabToSpawn,
 						targetPosition.ToF3(), quaternion.identity,
-						keepPosition: true, sendToWorldCenter: true, inDeploy: false, _changeBuffer,
+						true, true, false, _changeBuffer,
 						ref currentInfo.Random);
 				}
 			}
@@ -965,7 +965,7 @@ namespace Systems.FightSystems.SkillSystems
 
 				unitFightState.RemoveState(UnitFightStates.InCast | UnitFightStates.WithCastTarget);
 
-				_unitFightStateAccessor.EndStateSwitch(currentInfo.Entity, ref unitFightState, breakAnimation: false);
+				_unitFightStateAccessor.EndStateSwitch(currentInfo.Entity, ref unitFightState, false);
 
 				SetAnimationStates(ref currentInfo, AnimationType.Idle1);
 			}
@@ -1325,7 +1325,7 @@ namespace Systems.FightSystems.SkillSystems
 				// The spell has no caster, so Entity.Null is passed as the source.
 				_unitSpawnUtility.Spawn(Entity.Null, prefabToSpawn,
 					targetPosition.ToF3(), quaternion.identity,
-					keepPosition: true, sendToWorldCenter: true, inDeploy: false, _changeBuffer,
+					true, true, false, _changeBuffer,
 					ref _random);
 			}
 
