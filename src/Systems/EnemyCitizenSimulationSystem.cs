@@ -213,7 +213,7 @@ namespace Systems
             
             Dependency = SharedNativeContainersUtility.GetReadDependency<PlayerUnitsSpatialMapSingleton>(this, Dependency);
             Utility.SpatialSearchMap playersSpatialMap = SharedNativeContainersUtility.GetContainer<Utility.SpatialSearchMap, PlayerUnitsSpatialMapSingleton>(this);
-            float elapsedTime = SystemAPI.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
+            float elapsedTime = GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
             var changeBufferParallel = ChangeCommandBuffer.AsParallelWriter();
 
             var config = this.GetSingleton<CurrentSettingsSingleton>().missionDifficultyConfiguration.optionalEnemyCitizensSimulationConfig;

@@ -40,7 +40,7 @@ namespace Systems
                 var entity = mapping[nd.referenceId];
                 Navigation.AgentTarget targetData;
                 Navigation.AgentStatus statusData;
-                if (nd.status == Navigation.AgentStatus.Stopped)
+                if (nd.status == Utility.EnumsStorage.PathRequestStatus.Stand)
                 {
                     nav.ForceStop(out targetData, out statusData);
                 }

@@ -1211,7 +1211,7 @@ namespace Systems
                     {
                         // Only enemies get the per-entity move and heavy flags. The move flag is
                         // set only while the navigation agent reports Ok.
-                        if (_navigationAgentStatus.Value.CurrentStatus == AgentStatus.Status.Ok)
+                        if (_navigationAgentStatus.Value.CurrentStatus == EnumsStorage.PathRequestStatus.Success)
                             sign |= EnumsStorage.CollisionSignType.MoveSign;
 
                         if (UnitSizeBase.Value.value.Value.heavyLayer > 0)
