@@ -229,6 +229,12 @@ namespace Systems
                 {
                 }
 
+                /// <summary>Runs the job on the calling thread through its managed entry.</summary>
+                public static void Invoke(nint jobPtr)
+                {
+                    bda(jobPtr);
+                }
+
                 /// <summary>
                 /// The static constructor runs the registration once, the first time BurstInvoker
                 /// is touched, which is what the empty Initialize call triggers.
@@ -259,6 +265,52 @@ namespace Systems
         /// Upper bound on obstacles handled in each step of loading.
         /// </summary>
         private static readonly int ProcessObstaclesPerStep = 100;
+        private EntityQuery __query_0;
+
+        private EntityQuery __query_1;
+
+        private EntityQuery __query_2;
+
+        private EntityQuery __query_3;
+
+        private EntityQuery __query_4;
+
+        private EntityQuery __query_5;
+
+        private EntityQuery __query_6;
+
+        private EntityQuery __query_7;
+
+        private EntityQuery __query_8;
+
+        private EntityQuery __query_9;
+
+        private EntityQuery __query_10;
+
+        private EntityQuery __query_11;
+
+        private EntityQuery __query_12;
+
+        private EntityQuery __query_13;
+
+        private EntityQuery __query_14;
+
+        private EntityQuery __query_15;
+
+        private EntityQuery __query_16;
+
+        private EntityQuery __query_17;
+
+        private EntityQuery __query_18;
+
+        private EntityQuery __query_19;
+
+        private EntityQuery __query_20;
+
+        private EntityQuery __query_21;
+
+        private EntityQuery __query_22;
+
 
         protected override void OnCreateForCompiler()
         {
@@ -599,26 +651,6 @@ namespace Systems
                 GameWorldLoaderSystem_LambdaJob_0_Job.RunWithoutJobSystem;
             GameWorldLoaderSystem_LambdaJob_0_Job.FunctionPtrFieldBurst =
                 InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_0_Job.FunctionPtrFieldNoBurst);
-            GameWorldLoaderSystem_LambdaJob_1_Job.FunctionPtrFieldNoBurst =
-                GameWorldLoaderSystem_LambdaJob_1_Job.RunWithoutJobSystem;
-            GameWorldLoaderSystem_LambdaJob_1_Job.FunctionPtrFieldBurst =
-                InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_1_Job.FunctionPtrFieldNoBurst);
-            GameWorldLoaderSystem_LambdaJob_2_Job.FunctionPtrFieldNoBurst =
-                GameWorldLoaderSystem_LambdaJob_2_Job.RunWithoutJobSystem;
-            GameWorldLoaderSystem_LambdaJob_2_Job.FunctionPtrFieldBurst =
-                InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_2_Job.FunctionPtrFieldNoBurst);
-            GameWorldLoaderSystem_LambdaJob_3_Job.FunctionPtrFieldNoBurst =
-                GameWorldLoaderSystem_LambdaJob_3_Job.RunWithoutJobSystem;
-            GameWorldLoaderSystem_LambdaJob_3_Job.FunctionPtrFieldBurst =
-                InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_3_Job.FunctionPtrFieldNoBurst);
-            GameWorldLoaderSystem_LambdaJob_4_Job.FunctionPtrFieldNoBurst =
-                GameWorldLoaderSystem_LambdaJob_4_Job.RunWithoutJobSystem;
-            GameWorldLoaderSystem_LambdaJob_4_Job.FunctionPtrFieldBurst =
-                InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_4_Job.FunctionPtrFieldNoBurst);
-            GameWorldLoaderSystem_LambdaJob_5_Job.FunctionPtrFieldNoBurst =
-                GameWorldLoaderSystem_LambdaJob_5_Job.RunWithoutJobSystem;
-            GameWorldLoaderSystem_LambdaJob_5_Job.FunctionPtrFieldBurst =
-                InternalCompilerInterface.BurstCompile(GameWorldLoaderSystem_LambdaJob_5_Job.FunctionPtrFieldNoBurst);
         }
 
         /// <summary>
@@ -628,31 +660,6 @@ namespace Systems
         public static void bcu()
         {
             GameWorldLoaderSystem_LambdaJob_0_Job.BurstInvoker.Initialize();
-        }
-
-        public static void bcv()
-        {
-            GameWorldLoaderSystem_LambdaJob_1_Job.lp.Initialize();
-        }
-
-        public static void bcw()
-        {
-            GameWorldLoaderSystem_LambdaJob_2_Job.lr.Initialize();
-        }
-
-        public static void bcx()
-        {
-            GameWorldLoaderSystem_LambdaJob_3_Job.lt.Initialize();
-        }
-
-        public static void bcy()
-        {
-            GameWorldLoaderSystem_LambdaJob_4_Job.lv.Initialize();
-        }
-
-        public static void bcz()
-        {
-            GameWorldLoaderSystem_LambdaJob_5_Job.lx.Initialize();
         }
     }
 }

@@ -277,7 +277,7 @@ namespace Systems
                     {
                         Value = float4x4.TRS(position, rotationsConst[(byte)o.placement.orientation], new float3(1.0f))
                     };
-                    ProcessUniquePrefabChilds(ref random, prefab, localToWorld, o.placement.orientation, towersToFill, rotationsConst, processedObjects,
+                    ProcessUniquePrefabChilds(ref random, prefab, localToWorld, o.placement.orientation, _currentSettings.missionDifficultyConfiguration.mapGenerator.data.common.cellSize, rotationsConst, processedObjects,
                         false, EntityManager, uniquePrefab, _prefabsMap, default, default, default, default, default, 0, 0, 0, 0, 0);
                     processedObjectsOuterOut.AddRange(processedObjects);
                     // The temp list is cleared so each unique prefab contributes its children only
@@ -434,7 +434,7 @@ namespace Systems
             if (soulStoneSpawns.countOnMapRange.y != 0)
             {
                 uniqueObjectsConfigurationCut.spawnCircles = uniqueObjectsConfigurationCut.spawnCircles
-                    .Prepend(soulStoneSpawns)
+                    .Prepend((UniqueObjects)soulStoneSpawns)
                     .ToArray();
             }
 
@@ -482,8 +482,11 @@ namespace Systems
             NativeArray<GenerationFreeRanges> FreeRanges = new NativeArray<GenerationFreeRanges>(_currentSettings.missionDifficultyConfiguration.mapGenerator.data.common.freeRanges, Allocator.TempJob);
             NativeArray<FreeRangeCell> FreeRangeCells = new NativeArray<FreeRangeCell>(_currentSettings.missionDifficultyConfiguration.mapGenerator.data.freeRangeCells.ToArray(), Allocator.TempJob);
             
-            GameWorldLoaderSystem_LambdaJob_0_Execute(ref cellSize, ref playableMapSize, ref cellCenter, ref cellCenterOffset, ref globalMap,
-                ref Group_Circle_CellMap, ref Group_Circle_RangeEndX1Y1X2Y2, ref FreeRanges, ref FreeRangeCells);
+            new GameWorldLoaderSystem_LambdaJob_0_Job
+            {
+                cellSize = cellSize, playableMapSize = playableMapSize, halfPlayableSize = cellCenter, cellSizeHalf = cellCenterOffset, map = globalMap,
+                freeCellsForCircleMap = Group_Circle_CellMap, rangesData = Group_Circle_RangeEndX1Y1X2Y2, freeRanges = FreeRanges, freeRangeCells = FreeRangeCells
+            }.Run();
 
             NativeParallelHashMap<int, bool> murkyfoots = new NativeParallelHashMap<int, bool>(uniqueObjectsGroupsNumber, Allocator.Persistent);
             NativeArray<quaternion> rotations = new NativeArray<quaternion>(Utility.Constants.Rotations, Allocator.Persistent);
@@ -492,10 +495,13 @@ namespace Systems
 
             NativeList<UniquePrefabSpawnData> processedObjectsOuter = new NativeList<UniquePrefabSpawnData>(Allocator.Persistent);
             
-            GameWorldLoaderSystem_LambdaJob_1_Execute(ref optionalBlockedCells, ref cellSize, ref playableMapSize, ref playableMapHalfSize,
-                ref mapSize, ref mapHalfSize, ref biomeBufferZone, ref random, ref cellCenter, ref cellCenterOffset, ref factoryHandleMap,
-                ref globalMap, ref entityManager, ref Group_Circle_CellMap, ref Group_Circle_Prefabs, ref Group_Circle_RangeEndX1Y1X2Y2,
-                ref murkyfoots, ref rotations, ref optionalBlockedCellsToAdd, ref processedObjects, ref processedObjectsOuter);
+            new GameWorldLoaderSystem_LambdaJob_1_Job
+            {
+                optionalBlockedCells = optionalBlockedCells, cellSize = cellSize, playableMapSize = playableMapSize, playableMapHalfSize = playableMapHalfSize,
+                mapSize = mapSize, mapHalfSize = mapHalfSize, biomeBufferZone = biomeBufferZone, random = random, cellCenter = cellCenter, cellCenterOffset = cellCenterOffset, factoryHandleMap = factoryHandleMap,
+                globalMap = globalMap, entityManager = entityManager, Group_Circle_CellMap = Group_Circle_CellMap, Group_Circle_Prefabs = Group_Circle_Prefabs, Group_Circle_RangeEndX1Y1X2Y2 = Group_Circle_RangeEndX1Y1X2Y2,
+                murkyfoots = murkyfoots, rotations = rotations, optionalBlockedCellsToAdd = optionalBlockedCellsToAdd, processedObjects = processedObjects, processedObjectsOuter = processedObjectsOuter
+            }.Run();
 
             for (int i = 0; i < uniqueObjectsGroupsNumber; i++)
             {

@@ -340,7 +340,7 @@ namespace Systems
                                 waveData.repeatMode == RepeatType.Finite ? waveData.repeatCount : int.MaxValue);
                             waveData.waveDynamicData.spawnsCount += dif;
                             waveData.waveDynamicData.nextSpawnTime += waveData.repeatInterval * dif;
-                            if (waveData.increaseHealthMode != RepeatType.None)
+                            if (waveData.increaseHealthMode != HealthIncreaseMode.None)
                             {
                                 // Health steps start counting at increaseHealthWaveStart and grow
                                 // by one every increaseHealthInterval spawns, with a base of 1.

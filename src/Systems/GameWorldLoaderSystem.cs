@@ -568,9 +568,9 @@ namespace Systems
                 , _currentSettings
                 , _globalMap
                 , _prefabsMap
-                , editor: false
-                , sync: false
-                , successHandler: prefabsSpawnResult =>
+                , false
+                , false
+                , prefabsSpawnResult =>
                 {
                     _prefabsSpawnHandler.Enqueue(prefabsSpawnResult);
                 });

@@ -40,6 +40,11 @@ namespace Unity.Rendering
     }
 
     /// <summary>The bounds of the entity's mesh in its own space.</summary>
+    /// <summary>Tag that keeps an entity from being drawn.</summary>
+    public struct DisableRendering : IComponentData
+    {
+    }
+
     public struct RenderBounds : IComponentData
     {
         public AABB Value;

@@ -58,7 +58,7 @@ namespace Systems.MissionEventsSystems
             // objects stay visible keeps adding to the resource.
             Entities.WithAll<StorageTriggerObject, MapObjectViewData>().ForEach((in Translation translation) =>
             {
-                var cellId = _mapMain.IndexGetLive(translation.Value.xz);
+                var cellId = SharedNativeContainersUtility.GetContainer<GlobalMap, GlobalMapEnemySingleton>(this).GetFullMapCellByPos(translation.Value);
                 // The box spans two cells on each side of the object's cell, so a 5x5 block; one
                 // uncovered cell is enough to count the object.
                 if (IsAreaVisible(new int4(new int2(cellId.x - 2, cellId.y - 2), new int2(cellId.x + 2, cellId.y + 2))))

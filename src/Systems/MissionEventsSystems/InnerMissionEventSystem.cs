@@ -961,7 +961,7 @@ namespace Systems.MissionEventsSystems
 
             var missionTargetCompleted = false;
             // The event completes once an EventTrigger<bool> exists on the market singleton.
-            Entities.WithAll<EventTrigger<bool>, MarketSingleton>()
+            Entities.WithAll<Systems.InputSystems.Interactions.InteractionTriggers.EventTrigger<bool>, MarketSingleton>()
                     .ForEach((Entity entity) => { missionTargetCompleted = true; })
                     .Run();
             if (missionTargetCompleted)
