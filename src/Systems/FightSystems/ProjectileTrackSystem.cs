@@ -781,7 +781,7 @@ namespace Systems.FightSystems
 				{
 					if (_skillsUtilityRO.HasEnabledSkill(sourceEntity, UnitSkillType.ExplosiveArrows))
 					{
-						_skillsUtilityRO.GetSkillData<ExplosiveArrowsSkill>(sourceEntity, out var skillData);
+						_skillsUtilityRO.GetSkillData(sourceEntity, out ExplosiveArrowsSkill skillData);
 						iterator.ProjectileData.explosive = true;
 						iterator.ProjectileData.affectRadius = skillData.affectRadius;
 						// The squared radius is stored next to the radius because the attenuation
