@@ -209,9 +209,8 @@ namespace Systems
         }
 
         /// <summary>
-        /// Assigns every entity in any LinkedEntityGroup a sequential reference id starting at the
-        /// incoming refId, so references between entities survive the save as plain integers.
-        /// Members other than the group root are also listed in the root's linkedReferences.
+        /// Assigns every entity a sequential reference id starting at the incoming refId, so
+        /// references between entities survive the save as plain integers.
         /// </summary>
         private void BuildMapping(NativeParallelHashMap<Entity, EntityMappingRef> mapping, ref int refId)
         {
@@ -221,8 +220,8 @@ namespace Systems
             JobEntityBatchExtensions.RunWithoutJobs(ref job, SaveLoadSystem_LambdaJob_0_Query);
             refId_local = job.refId;
 
-            // Hands the next free id back to the caller; with refId = 1 and groups of 3 and 2
-            // entities, ids 1..5 are used and refId returns as 6.
+            // Hands the next free id back to the caller; with refId = 1 and 5 entities, ids 1..5
+            // are used and refId returns as 6.
             refId = refId_local;
         }
 
@@ -324,7 +323,6 @@ namespace Systems
         {
             var boidAnimalsSaveData = new NativeList<BoidAnimalsSaveData>(Allocator.Temp);
 
-            // Boids tagged as wild animals are left out of this pass.
             Save_boid_animals_Execute(ref boidAnimalsSaveData);
 
             saveContainer.boidAnimalsSaveData = boidAnimalsSaveData.ToArray();
@@ -356,7 +354,7 @@ namespace Systems
         {
             var buildingSaveData = new NativeList<BuildingSaveData>(Allocator.Temp);
 
-            // Looked up here but not used when building the save entry.
+            // Handed to the buildings job, which reads each building's worker places.
             var workerPlacesLookup = GetBufferFromEntity<WorkerPlace>(false);
             var towerMetadata = TowerPlacesUtility.MetadataRO.Initialize(this);
 
