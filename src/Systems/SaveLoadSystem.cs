@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Jobs;
 using Components.RawComponents;
 using Unity.Transforms;
 using Unity.Mathematics;

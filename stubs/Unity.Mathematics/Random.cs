@@ -47,6 +47,9 @@ namespace Unity.Mathematics
 
         public bool NextBool() => (NextState() & 0x10000u) != 0u;
 
+        // An int in [0, max).
+        public int NextInt(int max) => NextInt(0, max);
+
         // An int in [min, max): min inclusive, max exclusive.
         public int NextInt(int min, int max) => min + (int)((NextState() * (ulong)(uint)(max - min)) >> 32);
 

@@ -33,6 +33,10 @@ namespace Systems.MissionEventsSystems
           private EntityQuery _activeWaveQuery;
           private EntityQuery _battlesQuery;
           private EntityQuery _nextStepTriggerQuery;
+          private EntityQuery __query_32;
+          private EntityQuery __query_33;
+          private EntityQuery __query_34;
+          private EntityQuery __query_35;
           private int _missionId;
           private EventTriggersSystem _eventTriggersSystem;
           private Audio.AudioManager _audioManager;
@@ -53,6 +57,15 @@ namespace Systems.MissionEventsSystems
           private bool _flag2;
           public const int ALTERNATIVE_BUILDING_SHOP_FIRST_BRANCH_MISSION_ID = -265554580;
 #endregion
+
+        protected override void OnCreateForCompiler()
+        {
+            base.OnCreateForCompiler();
+            __query_32 = GetEntityQuery(ComponentType.ReadOnly<CustomResourceSingleton>());
+            __query_33 = GetEntityQuery(ComponentType.ReadOnly<WinLoseSingleton>());
+            __query_34 = GetEntityQuery(ComponentType.ReadOnly<MainCameraRoot>());
+            __query_35 = GetEntityQuery(ComponentType.ReadWrite<CustomResourceSingleton>());
+        }
 
 
           public InnerMissionEventsSettings EventSettings => GameState.DefaultSettings.сommonConfiguration.globalSettings.data
