@@ -257,5 +257,293 @@ namespace Systems
 
             public delegate void RunWithoutJobSystemDelegate(IntPtr jobPtr);
         }
+
+        private EntityQuery SaveLoadSystem_LambdaJob_0_Query;
+
+        private EntityQuery Save_decorations_Query;
+
+        private EntityQuery Save_simple_animals_Query;
+
+        private EntityQuery Save_enemy_citizens_Query;
+
+        private EntityQuery Save_caravans_Query;
+
+        private EntityQuery Save_boid_animals_Query;
+
+        private EntityQuery Save_trees_Query;
+
+        private EntityQuery Save_berry_bushes_Query;
+
+        private EntityQuery Save_buildings_Query;
+
+        private EntityQuery Save_wall_merge_Query;
+
+        private EntityQuery Save_farm_fields_Query;
+
+        private EntityQuery Save_wave_data_Query;
+
+        private EntityQuery Save_units_Query;
+
+        private EntityQuery Save_citizens_Query;
+
+        private EntityQuery Save_corpses_Query;
+
+        private EntityQuery Save_resource_sources_Query;
+
+        private EntityQuery Save_army_training_Query;
+
+        private EntityQuery Save_navigation_Query;
+
+        private EntityQuery Save_pickable_resources_Query;
+
+        private EntityQuery Save_pickable_drop_requests_Query;
+
+        private EntityQuery Save_units_queue_commands_Query;
+
+        private EntityQuery Save_enemy_spawners_not_on_building_Query;
+
+        private EntityQuery Save_enemy_interest_points_not_on_building_Query;
+
+        private ComponentTypeHandle<Translation> __Unity_Transforms_Translation_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<Rotation> __Unity_Transforms_Rotation_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<ObjectId> __Components_RawComponents_ObjectId_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<AnimalTarget> __Components_AnimalTarget_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<BuildingBase> __Components_BuildingBase_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<EnemyCitizen> __Components_EnemyCitizen_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<FarmField> __Components_FarmField_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<Orientation> __Components_RawComponents_Orientation_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<WaveHolder> __Components_WaveHolder_RO_ComponentTypeHandle;
+
+        protected override void OnCreateForCompiler()
+        {
+            base.OnCreateForCompiler();
+            SaveLoadSystem_LambdaJob_0_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] {  } });
+            Save_decorations_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Decoration>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Orientation>(), ComponentType.ReadOnly<ObjectId>() } });
+            Save_simple_animals_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<AnimalTarget>() } });
+            Save_enemy_citizens_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<EnemyCitizen>() } });
+            Save_caravans_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<Caravan>(), ComponentType.ReadOnly<Health>() } });
+            Save_boid_animals_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<Boid>() } });
+            Save_trees_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Tree>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>() } });
+            Save_berry_bushes_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<BerryBush>() } });
+            Save_buildings_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<BuildingBase>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<Orientation>() } });
+            Save_wall_merge_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<WallMergeGroup>() } });
+            Save_farm_fields_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<FarmField>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_wave_data_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<WaveHolder>() } });
+            Save_units_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Unit>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_citizens_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Citizen>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_corpses_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<Dead>() } });
+            Save_resource_sources_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<ResourceSource>(), ComponentType.ReadOnly<ResourceSourceBase>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_army_training_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<UnitTrainingProcess>() } });
+            Save_navigation_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Navigation.AgentStatus>(), ComponentType.ReadOnly<Navigation.AgentTarget>() } });
+            Save_pickable_resources_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<PickableResource>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_pickable_drop_requests_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<ManaDropRequest>() } });
+            Save_units_queue_commands_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Components.RawComponents.FightComponents.UnitQueueCommand>() } });
+            Save_enemy_spawners_not_on_building_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>() }, Any = new ComponentType[] { ComponentType.ReadOnly<EnemySpawner>(), ComponentType.ReadOnly<EnemyTriggerSpawner>() }, None = new ComponentType[] { ComponentType.ReadOnly<BuildingBase>() } });
+            Save_enemy_interest_points_not_on_building_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<EnemyCitizenInterestPoint>() }, None = new ComponentType[] { ComponentType.ReadOnly<BuildingBase>() } });
+            __Unity_Transforms_Translation_RO_ComponentTypeHandle = GetComponentTypeHandle<Translation>(true);
+            __Unity_Transforms_Rotation_RO_ComponentTypeHandle = GetComponentTypeHandle<Rotation>(true);
+            __Components_RawComponents_ObjectId_RO_ComponentTypeHandle = GetComponentTypeHandle<ObjectId>(true);
+            __Components_AnimalTarget_RO_ComponentTypeHandle = GetComponentTypeHandle<AnimalTarget>(true);
+            __Components_BuildingBase_RO_ComponentTypeHandle = GetComponentTypeHandle<BuildingBase>(true);
+            __Components_EnemyCitizen_RO_ComponentTypeHandle = GetComponentTypeHandle<EnemyCitizen>(true);
+            __Components_FarmField_RO_ComponentTypeHandle = GetComponentTypeHandle<FarmField>(true);
+            __Components_RawComponents_Orientation_RO_ComponentTypeHandle = GetComponentTypeHandle<Orientation>(true);
+            __Components_WaveHolder_RO_ComponentTypeHandle = GetComponentTypeHandle<WaveHolder>(true);
+        }
+
+        /// <summary>
+        /// BuildMapping: gives every entity a reference id, counting up from refId, so the save
+        /// passes can write references between entities as plain integers.
+        /// </summary>
+        [BurstCompile]
+        private struct SaveLoadSystem_LambdaJob_0_Job : IJobEntityBatch
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+
+            public int refId;
+
+            [ReadOnly]
+            public EntityTypeHandle __eTypeHandle;
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            private void OriginalLambdaBody(Entity e)
+            {
+                mapping.Add(e, new EntityMappingRef(refId));
+                refId++;
+            }
+
+            public void Execute(ArchetypeChunk chunk, int batchIndex)
+            {
+                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
+                int count = chunk.Count;
+                for (int i = 0; i != count; i++)
+                {
+                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i));
+                }
+            }
+        }
+
+        [BurstCompile]
+        private struct Save_decorations_Job : IJobEntityBatch
+        {
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+
+            public NativeList<DecorationsSaveData> decorationsSaveData;
+
+            [ReadOnly]
+            public EntityTypeHandle __eTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Translation> __translationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Orientation> __orientationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<ObjectId> __objectIdTypeHandle;
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            private void OriginalLambdaBody(Entity e, [NoAlias] in Translation translation, [NoAlias] in Orientation orientation, [NoAlias] in ObjectId objectId)
+            {
+                // A decoration nothing refers to keeps reference id 0, which the loader skips.
+                decorationsSaveData.Add(new DecorationsSaveData
+                {
+                    objectId = objectId.value,
+                    referenceId = mapping.ContainsKey(e) ? mapping[e].referenceId : 0,
+                    position = translation.Value.xz,
+                    orientation = (byte)orientation.value
+                });
+            }
+
+            public void Execute(ArchetypeChunk chunk, int batchIndex)
+            {
+                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
+                IntPtr translations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Translation>(chunk, __translationTypeHandle);
+                IntPtr orientations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Orientation>(chunk, __orientationTypeHandle);
+                IntPtr objectIds = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<ObjectId>(chunk, __objectIdTypeHandle);
+                int count = chunk.Count;
+                for (int i = 0; i != count; i++)
+                {
+                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Translation>(translations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Orientation>(orientations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<ObjectId>(objectIds, i));
+                }
+            }
+        }
+
+        [BurstCompile]
+        private struct Save_simple_animals_Job : IJobEntityBatch
+        {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
+
+            public NativeList<SimpleAnimalsSaveData> simpleAnimalsSaveData;
+
+            [ReadOnly]
+            public EntityTypeHandle __eTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Translation> __translationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Rotation> __rotationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<ObjectId> __objectIdTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<AnimalTarget> __animalTargetTypeHandle;
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            private void OriginalLambdaBody(Entity e, [NoAlias] in Translation translation, [NoAlias] in Rotation rotation, [NoAlias] in ObjectId objectId, [NoAlias] in AnimalTarget animalTarget)
+            {
+                simpleAnimalsSaveData.Add(new SimpleAnimalsSaveData
+                {
+                    position = translation.Value,
+                    rotation = rotation.Value.value,
+                    objectId = objectId.value,
+                    animalTarget = animalTarget
+                });
+            }
+
+            public void Execute(ArchetypeChunk chunk, int batchIndex)
+            {
+                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
+                IntPtr translations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Translation>(chunk, __translationTypeHandle);
+                IntPtr rotations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Rotation>(chunk, __rotationTypeHandle);
+                IntPtr objectIds = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<ObjectId>(chunk, __objectIdTypeHandle);
+                IntPtr animalTargets = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<AnimalTarget>(chunk, __animalTargetTypeHandle);
+                int count = chunk.Count;
+                for (int i = 0; i != count; i++)
+                {
+                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Translation>(translations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Rotation>(rotations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<ObjectId>(objectIds, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<AnimalTarget>(animalTargets, i));
+                }
+            }
+        }
+
+        [BurstCompile]
+        private struct Save_enemy_citizens_Job : IJobEntityBatch
+        {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
+
+            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
+
+            public NativeList<EnemyCitizensSaveData> enemyCitizensSaveData;
+
+            [ReadOnly]
+            public EntityTypeHandle __eTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Translation> __translationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<Rotation> __rotationTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<ObjectId> __objectIdTypeHandle;
+            [ReadOnly]
+            public ComponentTypeHandle<EnemyCitizen> __enemyCitizenTypeHandle;
+            [ReadOnly]
+            public ComponentDataFromEntity<IsInside> __Components_IsInside_FromEntity;
+            [ReadOnly]
+            public ComponentDataFromEntity<Health> __Components_Health_FromEntity;
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            private void OriginalLambdaBody(Entity e, [NoAlias] in Translation translation, [NoAlias] in Rotation rotation, [NoAlias] in ObjectId objectId, [NoAlias] in EnemyCitizen enemyCitizen)
+            {
+                // A citizen hiding inside its fear target keeps that target; -1 marks no target,
+                // as the loader reads it.
+                var fearTarget = __Components_IsInside_FromEntity.HasComponent(e) && mapping.ContainsKey(enemyCitizen.fearTarget)
+                    ? mapping[enemyCitizen.fearTarget].referenceId
+                    : -1;
+
+                enemyCitizensSaveData.Add(new EnemyCitizensSaveData
+                {
+                    referenceId = mapping[e].referenceId,
+                    position = translation.Value,
+                    rotation = rotation.Value.value,
+                    objectId = objectId.value,
+                    spawnGroup = enemyCitizen.spawnGroup,
+                    fearTarget = fearTarget,
+                    currentHealth = __Components_Health_FromEntity.HasComponent(e) ? __Components_Health_FromEntity[e].currentHealth : 0f
+                });
+            }
+
+            public void Execute(ArchetypeChunk chunk, int batchIndex)
+            {
+                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
+                IntPtr translations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Translation>(chunk, __translationTypeHandle);
+                IntPtr rotations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Rotation>(chunk, __rotationTypeHandle);
+                IntPtr objectIds = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<ObjectId>(chunk, __objectIdTypeHandle);
+                IntPtr enemyCitizens = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<EnemyCitizen>(chunk, __enemyCitizenTypeHandle);
+                int count = chunk.Count;
+                for (int i = 0; i != count; i++)
+                {
+                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Translation>(translations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Rotation>(rotations, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<ObjectId>(objectIds, i),
+                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<EnemyCitizen>(enemyCitizens, i));
+                }
+            }
+        }
     }
 }
