@@ -255,7 +255,7 @@ namespace Systems
         {
             // The enemy map is created on the first start rather than in OnCreate. LazyInitialize
             // is expected to skip the work when the map already exists.
-            _enemiesSpatialMap.LazyInitialize(this, SEARCH_RESOLUTION, isStatic: true);
+            _enemiesSpatialMap.LazyInitialize(this, SEARCH_RESOLUTION, true, withLowLevel: true);
         }
 
         [ExcludeFromDocs]

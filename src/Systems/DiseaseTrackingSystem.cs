@@ -507,12 +507,12 @@ namespace Systems
                     // is applied immediately and the search stops.
                     if (hasNextElement && index >= 0)
                     {
-                        var diseaseValue = diseasesNative[index];
+                        var pickedDisease = diseasesNative[index];
 
                         var newDisease = new Disease
                         {
                             Index = index,
-                            DiseaseEndTime = elapsedTime + _random.NextFloat(diseaseValue.lifetime.x, diseaseValue.lifetime.y)
+                            DiseaseEndTime = elapsedTime + _random.NextFloat(pickedDisease.lifetime.x, pickedDisease.lifetime.y)
                         };
                         buffer.AddComponent(e, newDisease);
                         IndicatorsUtility.AddIndicator(buffer, EnumsStorage.IndicatorType.Disease, e);

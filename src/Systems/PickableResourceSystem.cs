@@ -58,9 +58,9 @@ namespace Systems
             // given DelayedDestroy are excluded, which keeps a collected pickable from being
             // collected again.
             _pickableResourceQuery = GetEntityQuery(groupQueryBuilder.
-                                                    All<Translation, PickableResource>(ComponentType.AccessMode.ReadOnly).
-                                                    Any<MissionPickable, PriceBase, PickableResourceCustomValue>(ComponentType.AccessMode.ReadOnly).
-                                                    None<DelayedDestroy>(ComponentType.AccessMode.ReadOnly).
+                                                    All<Translation, PickableResource>(true).
+                                                    Any<MissionPickable, PriceBase, PickableResourceCustomValue>(true).
+                                                    None<DelayedDestroy>(true).
                                                     GetDesc());
 
             RequireSingletonForUpdate<CurrentSettingsSingleton>();

@@ -91,14 +91,15 @@ namespace Systems
 
             Dependency = SharedNativeContainersUtility.GetReadDependency<ResearchContainerSingleton>(this, Dependency);
 
-            Job.WithoutBurst()
-                .WithCode(() =>
-                {
-                    // Research cost is refreshed only while the research producer is selected; the
-                    // lambda runs without Burst because it calls managed game-state code.
-                    if (hasResearchProducer && HasComponent<Selected>(researchProducerSingleton))
-                        gameStateArchetype.HandleGameStateUpdate(GameStateUpdateFlag.ResearchCost, ecb);
-                }).Schedule();
+            Dependency = new ResearchSystem_LambdaJob_2_Job
+            {
+                ecb = ecb,
+                gameStateArchetypesStorage = gameStateArchetype,
+                progress = researchProgressRef,
+                hasResearchProducer = hasResearchProducer,
+                researchProducerSingleton = researchProducerSingleton,
+                __Components_RawComponents_Selected_FromEntity = GetComponentDataFromEntity<Selected>(true)
+            }.Schedule(Dependency);
 
             SharedNativeContainersUtility.AddReadDependency<ResearchContainerSingleton>(this, Dependency);
 
@@ -183,115 +184,57 @@ namespace Systems
         {
             EntityManager.CompleteAllJobs();
 
-            // The key is object id plus a ResearchUnitType offset, so one prefab can be registered
-            // once per role. This map is only used to drop duplicates and is disposed at the end.
+            // Object id to the prefab's affect entity; it is disposed at the end.
             var affectMap = new NativeParallelHashMap<int, Entity>(
                 prefabMap.Capacity, Allocator.TempJob);
 
-            Job.WithCode(() =>
+            new ResearchSystem_LambdaJob_3_Job
             {
-                foreach (var pair in prefabMap)
-                {
-                    var objectId = pair.Key;
-                    var e = pair.Value;
-                    var attackTypes = new FixedList64Bytes<AttackBaseTypes>();
-
-                    // TryAdd fails on a duplicate key, so a repeated object id adds no attack
-                    // types a second time.
-                    if (HasComponent<HealthBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Health, e))
-                    {
-                        // The side (enemy or friendly) and the kind (unit or building) are both
-                        // recorded for any object with health.
-                        if (HasComponent<Enemy>(e))
-                            attackTypes.Add(AttackBaseTypes.Enemy);
-                        else
-                            attackTypes.Add(AttackBaseTypes.Friendly);
-
-                        if (HasComponent<Components.Navigation.AgentBase>(e))
-                            attackTypes.Add(AttackBaseTypes.Unit);
-                        else
-                            attackTypes.Add(AttackBaseTypes.Building);
-                    }
-
-                    if (HasComponent<Enemy>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Enemies, e))
-                        attackTypes.Add(AttackBaseTypes.Enemy);
-
-                    if (HasComponent<Caravan>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Caravan, e))
-                        attackTypes.Add(AttackBaseTypes.Caravan);
-
-                    if (HasComponent<EnemyCitizen>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.EnemyCitizen, e))
-                        attackTypes.Add(AttackBaseTypes.Citizen);
-
-                    if (HasComponent<UnitBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Unit, e))
-                        attackTypes.Add(AttackBaseTypes.Unit);
-
-                    if (HasComponent<ProducerBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Building, e))
-                        attackTypes.Add(AttackBaseTypes.Building);
-
-                    if (HasComponent<ResourceSourceBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Resource, e))
-                        attackTypes.Add(AttackBaseTypes.Source);
-
-                    if (HasComponent<AffectFogBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Fog, e))
-                        attackTypes.Add(AttackBaseTypes.FogGenerator);
-
-                    if (HasComponent<ResearchTowerData>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.ResearchTower, e))
-                        attackTypes.Add(AttackBaseTypes.ResearchTower);
-
-                    if (HasComponent<FoodConsumingAffector>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.FoodConsuming, e))
-                        attackTypes.Add(AttackBaseTypes.FoodConsuming);
-
-                    if (HasComponent<TowerPlace>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Tower, e))
-                        attackTypes.Add(AttackBaseTypes.Tower);
-
-                    if (HasComponent<ProjectileDataBase>(e) &&
-                        affectMap.TryAdd(objectId + (int)ResearchUnitType.Projectile, e))
-                        attackTypes.Add(AttackBaseTypes.Projectile);
-
-                    // A prefab that fits none of the roles above is marked non-optimal.
-                    if (attackTypes.Length == 0)
-                        ecb.AddComponent<ResearchEffectNonOptimal>(e);
-                }
-            }).Run();
-
+                prefabMap = prefabMap,
+                ecb = ecb,
+                affectMap = affectMap,
+                __Components_Enemy_FromEntity = GetComponentDataFromEntity<Enemy>(true),
+                __Components_EnemyCitizen_FromEntity = GetComponentDataFromEntity<EnemyCitizen>(true),
+                __Components_Caravan_FromEntity = GetComponentDataFromEntity<Caravan>(true),
+                __Components_HealthBase_FromEntity = GetComponentDataFromEntity<HealthBase>(true),
+                __Components_UnitBase_FromEntity = GetComponentDataFromEntity<UnitBase>(true),
+                __Components_ProducerBase_FromEntity = GetComponentDataFromEntity<ProducerBase>(true),
+                __Components_ResourceSourceBase_FromEntity = GetComponentDataFromEntity<ResourceSourceBase>(true),
+                __Components_AffectFogBase_FromEntity = GetComponentDataFromEntity<AffectFogBase>(true),
+                __Components_Navigation_AgentBase_FromEntity = GetComponentDataFromEntity<Components.Navigation.AgentBase>(true),
+                __Components_RawComponents_ResearchComponents_ResearchTowerData_FromEntity = GetComponentDataFromEntity<ResearchTowerData>(true),
+                __Components_FoodConsumingAffector_FromEntity = GetComponentDataFromEntity<FoodConsumingAffector>(true),
+                __Components_TowerPlace_FromEntity = GetComponentDataFromEntity<TowerPlace>(true),
+                __Components_ProjectileDataBase_FromEntity = GetComponentDataFromEntity<ProjectileDataBase>(true)
+            }.Run();
 
             var citizensViewUtility = _citizensViewUtility;
 
-            Entities.ForEach(
-                    (Entity e, in ObjectId objectId) =>
-                    {
-                        // Only entities with one of the worker professions go on; any other
-                        // citizen is skipped.
-                        if (!HasComponent<Worker>(e) && !HasComponent<BerryPicker>(e) &&
-                            !HasComponent<Gravedigger>(e) && !HasComponent<Woodcutter>(e) &&
-                            !HasComponent<Farmer>(e) && !HasComponent<Builder>(e) &&
-                            !HasComponent<Doctor>(e) && !HasComponent<Fisher>(e) &&
-                            !HasComponent<Forester>(e) && !HasComponent<Researcher>(e) &&
-                            !HasComponent<Steelmaker>(e) && !HasComponent<SoulBlacksmith>(e) &&
-                            !HasComponent<StoneCutter>(e) && !HasComponent<InnKeeper>(e) &&
-                            !HasComponent<WorkShopWorker>(e))
-                            return;
-
-                        // The villager prefab id is taken from variant 0. A missing prefab returns
-                        // Entity.Null and the entity is left alone.
-                        var prNative = prefabMap.GetValueOrDefault(
-                            citizensViewUtility.GetPrefabId(objectId.Value, Facet.Villager, 0),
-                            Entity.Null);
-
-                        if (prNative != Entity.Null)
-                            ecb.AddComponent<ResearchEffectNonOptimal>(e);
-                    }
-                ).Run();
+            new ResearchSystem_LambdaJob_1_Job
+            {
+                prefabMap = prefabMap,
+                citizensViewUtility = citizensViewUtility,
+                ecb = ecb,
+                affectMap = affectMap,
+                __eTypeHandle = GetEntityTypeHandle(),
+                __objectIdTypeHandle = GetComponentTypeHandle<ObjectId>(true),
+                __Components_Worker_FromEntity = GetComponentDataFromEntity<Worker>(true),
+                __Components_BerryPicker_FromEntity = GetComponentDataFromEntity<BerryPicker>(true),
+                __Components_Gravedigger_FromEntity = GetComponentDataFromEntity<Gravedigger>(true),
+                __Components_Woodcutter_FromEntity = GetComponentDataFromEntity<Woodcutter>(true),
+                __Components_Farmer_FromEntity = GetComponentDataFromEntity<Farmer>(true),
+                __Components_Builder_FromEntity = GetComponentDataFromEntity<Builder>(true),
+                __Components_Doctor_FromEntity = GetComponentDataFromEntity<Doctor>(true),
+                __Components_Fisher_FromEntity = GetComponentDataFromEntity<Fisher>(true),
+                __Components_Forester_FromEntity = GetComponentDataFromEntity<Forester>(true),
+                __Components_Researcher_FromEntity = GetComponentDataFromEntity<Researcher>(true),
+                __Components_Steelmaker_FromEntity = GetComponentDataFromEntity<Steelmaker>(true),
+                __Components_SoulBlacksmith_FromEntity = GetComponentDataFromEntity<SoulBlacksmith>(true),
+                __Components_StoneCutter_FromEntity = GetComponentDataFromEntity<StoneCutter>(true),
+                __Components_InnKeeper_FromEntity = GetComponentDataFromEntity<InnKeeper>(true),
+                __Components_WorkShopWorker_FromEntity = GetComponentDataFromEntity<WorkShopWorker>(true),
+                __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<ObjectId>(true)
+            }.Run(ResearchSystem_LambdaJob_1_Query);
 
             // The utility copy is disposed here, so _citizensViewUtility must not be used after
             // this method.
@@ -371,22 +314,12 @@ namespace Systems
         {
             var persistentMap = _objectResearchMap;
 
-            Job.WithName("research_update_object_research_map").WithCode(() =>
+            new research_update_object_research_map_Job
             {
-                #region Register effected entities all researches
-
-                foreach (var pair in objectResearchMap)
-                {
-                    if (!prefabMap.TryGetValue(pair.Key, out var prefab))
-                        continue;
-
-                    // The key is the prefab's entity index, not its object id, so lookups must use
-                    // Entity.Index.
-                    persistentMap.Add(prefab.Index, pair.Value);
-                }
-
-                #endregion
-            }).Run();
+                prefabMap = prefabMap,
+                objectResearchMap = objectResearchMap,
+                persistentMap = persistentMap
+            }.Run();
         }
     }
 }

@@ -102,6 +102,29 @@ namespace Systems
         
         private partial struct ResearchSystem_LambdaJob_1_Job : IJobEntityBatch
         {
+            [ReadOnly]public NativeParallelHashMap<int, Entity> prefabMap;
+            [ReadOnly]public WorkersDistribution.CitizensViewUtility citizensViewUtility;
+            public EntityCommandBuffer ecb;
+            [ReadOnly]public NativeParallelHashMap<int, Entity> affectMap;
+            [ReadOnly]public EntityTypeHandle __eTypeHandle;
+            [ReadOnly]public ComponentTypeHandle<Components.RawComponents.ObjectId> __objectIdTypeHandle;
+            [ReadOnly]public ComponentDataFromEntity<Worker> __Components_Worker_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<BerryPicker> __Components_BerryPicker_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Gravedigger> __Components_Gravedigger_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Woodcutter> __Components_Woodcutter_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Farmer> __Components_Farmer_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Builder> __Components_Builder_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Doctor> __Components_Doctor_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Fisher> __Components_Fisher_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Forester> __Components_Forester_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Researcher> __Components_Researcher_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Steelmaker> __Components_Steelmaker_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<SoulBlacksmith> __Components_SoulBlacksmith_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<StoneCutter> __Components_StoneCutter_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<InnKeeper> __Components_InnKeeper_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<WorkShopWorker> __Components_WorkShopWorker_FromEntity;
+            [ReadOnly]public ComponentDataFromEntity<Components.RawComponents.ObjectId> __Components_RawComponents_ObjectId_FromEntity;
+
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             void OriginalLambdaBody(Entity e, [NoAlias] in Components.RawComponents.ObjectId objectId)
             {

@@ -45,6 +45,7 @@ namespace Systems
             EntityManager.CreateEntity(typeof(SpellsSettingSingleton));
 
             // This matches entities that carry either research command, or both.
+            ResearchSystem_LambdaJob_1_Query = GetEntityQuery(ComponentType.ReadOnly<ObjectId>());
             _commandQuery = GetEntityQuery(new EntityQueryDesc { Any = new[] { ComponentType.ReadOnly<CloseResearchCommand>(), ComponentType.ReadOnly<RunResearchCommand>() } });
             _updateObjectQuery = GetEntityQuery(new EntityQueryDesc
             {
@@ -101,6 +102,7 @@ namespace Systems
         private EntityQuery _researchProducerQuery;
         private EntityQuery _updateObjectQuery;
         private EntityQuery _commandQuery;
+        private EntityQuery ResearchSystem_LambdaJob_1_Query;
         
         private UpdateAffectsData _updateAffectsData;
         
@@ -421,7 +423,7 @@ namespace Systems
 
             // Animation speed changes from research are reset on stop, so they do not carry over
             // into the next run.
-            Research_Reset_AnimationSpeedModifier_Execute();
+            Entities.WithName("Research_Reset_AnimationSpeedModifier").ForEach((ref MmAnimationPropertyAttackSpeedModifier modifier) => modifier.Value = 1f).Run();
         }
     }
 }

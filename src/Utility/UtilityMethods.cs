@@ -1013,6 +1013,12 @@ namespace Utility
     /// </summary>
     public static class UtilityExtensions
     {
+        /// <summary>
+        /// A reference to the element at index, so a job can read or write it in place.
+        /// </summary>
+        public static unsafe ref T ElementAt<T>(this NativeArray<T> array, int index) where T : struct =>
+            ref Unity.Collections.LowLevel.Unsafe.UnsafeUtility.ArrayElementAsRef<T>(Unity.Collections.LowLevel.Unsafe.NativeArrayUnsafeUtility.GetUnsafePtr(array), index);
+
         public static bool IsAllBitSet<T>(this T value, T flag) where T : struct, Enum =>
             UtilityMethods.IsAllBitSet(value, flag);
 

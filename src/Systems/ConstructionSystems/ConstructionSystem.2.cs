@@ -379,23 +379,14 @@ namespace Systems.ConstructionSystems
         }
 
         /// <summary>
-        /// Queues DestroyNow for every wall-merge building whose cached bound overlaps the given
-        /// local bound.
+        /// Queues a destroy request for every wall section building inside the given local bound.
         /// </summary>
         private void SetWallsToRemove(int4 localBound, EntityCommandBuffer commandBuffer)
         {
             var cache = this.GetSingleton<BuildingCacheSingleton>().Container.Cache;
             var boundLayout = this.GetSingleton<BuildingCacheSingleton>().Container.BoundLayout;
 
-            Entities
-                .ForEach((in WallMerge wallMerge) =>
-                {
-                    var bound = boundLayout[wallMerge.cacheIndex];
-                    if (!bound.Overlaps(localBound)) return;
-
-                    var entity = cache[wallMerge.cacheIndex];
-                    commandBuffer.AddComponent(entity, new DestroyNow());
-                }).WithoutBurst().Run();
+            ConstructionSystem_LambdaJob_3_Execute(ref localBound, ref commandBuffer, ref cache, ref boundLayout);
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using Utility.NativeContainers;
 using Utility.NativeContainers.UniformContainers;
 using Utility.Uniform;
 using Components;
+using Components.Commands.ConstructionCommands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
@@ -286,7 +287,7 @@ namespace Systems.ConstructionSystems
             var space = _space;
             var cellFlags = _cellFlags;
             var sectionItems = _sectionBuildData.SectionItems;
-            ConstructionSystem_LambdaJob_7_Execute(ref space, ref cellFlags, ref sectionItems);
+            new ConstructionSystem_LambdaJob_7_Job { space = space, cellFlags = cellFlags, sectionItems = sectionItems }.Run();
         }
         private void UpdateSectionBuildingView()
         {
@@ -339,7 +340,17 @@ namespace Systems.ConstructionSystems
             var fillableData = GetComponentDataFromEntity<Fillable>(true);
             var inUpgradeData = GetComponentDataFromEntity<InUpgrade>(true);
 
-            ConstructionSystem_LambdaJob_8_Execute(ref ecb, ref space, ref price, ref upgradePrice, ref overridePrice, ref sectionItemsObjectIds, ref blockedColor, ref cellFlags, ref currentResources, ref sectionUniformCache, ref sectionUniformBoundLayout, ref sectionItems, ref buildingUniformCache, ref buildingUniformBoundLayout, ref wallMergeGroupData, ref linkedEntityGroupData, ref inConstructionData, ref fillableData, ref inUpgradeData);
+            new ConstructionSystem_LambdaJob_8_Job
+            {
+                ecb = ecb, space = space, price = price, upgradePrice = upgradePrice, overridePrice = overridePrice,
+                sectionItemsObjectIds = sectionItemsObjectIds, blockedColor = blockedColor, cellFlags = cellFlags,
+                resources = currentResources, constructionCache = sectionUniformCache, constructionBoundLayout = sectionUniformBoundLayout,
+                sectionItems = sectionItems, cache = buildingUniformCache, boundLayout = buildingUniformBoundLayout,
+                wallMergeGroup = wallMergeGroupData, linkedEntityGroup = linkedEntityGroupData, inConstructionData = inConstructionData,
+                fillableData = fillableData, inUpgradeData = inUpgradeData,
+                __Components_NextLevelBase_FromEntity = GetComponentDataFromEntity<NextLevelBase>(true),
+                __Components_SectionBuilding_FromEntity = GetComponentDataFromEntity<SectionBuilding>(true)
+            }.Run();
         }
         /// <summary>
         /// Copies the fill amount of target onto every Fillable entity in merge's linked group. The
@@ -481,6 +492,37 @@ namespace Systems.ConstructionSystems
         private void DestroyConstructions(EntityCommandBuffer ecb)
         {
             ConstructionSystem_LambdaJob_2_Execute(ref ecb);
+        }
+
+        private EntityQuery ConstructionSystem_LambdaJob_0_Query;
+        private EntityQuery ConstructionSystem_LambdaJob_1_Query;
+        private EntityQuery ConstructionSystem_LambdaJob_2_Query;
+        private EntityQuery __query_3;
+        private EntityQuery __query_6;
+        private EntityQuery __query_7;
+        private ComponentTypeHandle<SectionBuilding> __Components_SectionBuilding_RO_ComponentTypeHandle;
+        private ComponentTypeHandle<SectionSkinning> __Components_RawComponents_SectionSkinning_RO_ComponentTypeHandle;
+
+        protected override void OnCreateForCompiler()
+        {
+            base.OnCreateForCompiler();
+            ConstructionSystem_LambdaJob_0_Query = GetEntityQuery(new EntityQueryDesc
+            {
+                All = new[] { ComponentType.ReadOnly<SectionBuilding>(), ComponentType.ReadOnly<SectionSkinning>() }
+            });
+            ConstructionSystem_LambdaJob_1_Query = GetEntityQuery(new EntityQueryDesc
+            {
+                All = new[] { ComponentType.ReadOnly<SectionBuilding>(), ComponentType.ReadOnly<SectionSkinning>() }
+            });
+            ConstructionSystem_LambdaJob_2_Query = GetEntityQuery(new EntityQueryDesc
+            {
+                Any = new[] { ComponentType.ReadOnly<CurrentBuildingForConstruction>(), ComponentType.ReadOnly<CurrentFarmFieldForConstruction>() }
+            });
+            __query_3 = GetEntityQuery(new EntityQueryDesc { All = new[] { ComponentType.ReadWrite<CurrentConstructionSingleton>() } });
+            __query_6 = GetEntityQuery(new EntityQueryDesc { All = new[] { ComponentType.ReadOnly<ConstructionMoveCommand>() } });
+            __query_7 = GetEntityQuery(new EntityQueryDesc { All = new[] { ComponentType.ReadOnly<ConstructionRotateCommand>() } });
+            __Components_SectionBuilding_RO_ComponentTypeHandle = GetComponentTypeHandle<SectionBuilding>(true);
+            __Components_RawComponents_SectionSkinning_RO_ComponentTypeHandle = GetComponentTypeHandle<SectionSkinning>(true);
         }
 
         private void ConstructionSystem_LambdaJob_0_Execute(ref EntityCommandBuffer ecb)

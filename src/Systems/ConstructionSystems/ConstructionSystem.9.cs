@@ -317,6 +317,8 @@ namespace Systems.ConstructionSystems
         [NoAlias]
         private struct ConstructionSystem_LambdaJob_0_Job : IJobEntityBatch
         {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
             public EntityCommandBuffer ecb;
             [ReadOnly] public EntityTypeHandle __eTypeHandle;
             [ReadOnly] public ComponentTypeHandle<SectionBuilding> __sectionBuildingTypeHandle;
@@ -359,6 +361,8 @@ namespace Systems.ConstructionSystems
         [BurstCompile]
         private struct ConstructionSystem_LambdaJob_1_Job : IJobEntityBatch
         {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
             public EntityCommandBuffer ecb;
             [ReadOnly] public EntityTypeHandle __eTypeHandle;
 
@@ -385,6 +389,8 @@ namespace Systems.ConstructionSystems
         [NoAlias]
         private struct ConstructionSystem_LambdaJob_2_Job : IJobEntityBatch
         {
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+            internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
             public EntityCommandBuffer ecb;
             [ReadOnly] public EntityTypeHandle __eTypeHandle;
 
@@ -411,6 +417,8 @@ namespace Systems.ConstructionSystems
         [BurstCompile]
         private partial struct ConstructionSystem_LambdaJob_3_Job : IJob
         {
+            internal static InternalCompilerInterface.JobRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
+            internal static InternalCompilerInterface.JobRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
 
             public int4 localBound;
             public EntityCommandBuffer commandBuffer;

@@ -553,14 +553,8 @@ namespace Systems.ConstructionSystems
             switch (_modeType)
             {
                 case ConstructionModeType.Section:
-                    Entities
-                        .WithAll<Section>()
-                        .ForEach((Entity sectionEntity) =>
-                        {
-                            // Sections in progress are marked for a delayed merge instead of being
-                            // merged at once.
-                            commandBuffer.AddComponent(sectionEntity, new DelayedSectionMerge());
-                        }).Run();
+                    // Preview skins on existing walls are removed and their views shown again.
+                    ConstructionSystem_LambdaJob_0_Execute(ref commandBuffer);
 
                     // The section progress is reset to index 0.
                     _sectionBuildData.SectionIndex = 0;

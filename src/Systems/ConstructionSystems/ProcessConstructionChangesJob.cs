@@ -702,7 +702,7 @@ namespace Systems.ConstructionSystems
 
             var resourceSourceReference = data.ResourceSourceReferenceData;
             var resourceSource = _resourceSourceDataRW[resourceSourceReference.sourceReference];
-            var currentAmount = resourceSource.currentAmount;
+            float currentAmount = resourceSource.currentAmount;
             // Example: 200 left with multiplier 1.5 becomes 300. Fractions are floored, so 201 ×
             // 1.5 = 301.5 becomes 301.
             currentAmount *= extraResourcesMultiplier;
@@ -900,7 +900,7 @@ namespace Systems.ConstructionSystems
             
             var resourceSourceReference = data.ResourceSourceReferenceData;
             var resourceSource = _resourceSourceDataRW[resourceSourceReference.sourceReference];
-            var currentAmount = resourceSource.currentAmount;
+            float currentAmount = resourceSource.currentAmount;
             // Example: 400 left, old multiplier 2, new multiplier 3. 400 / 2 = 200, then 200 × 3 =
             // 600.
             currentAmount /= previousLevelResourcesMultiplier; 

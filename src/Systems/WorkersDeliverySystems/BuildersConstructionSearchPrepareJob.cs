@@ -533,7 +533,7 @@ namespace Systems.WorkersDeliverySystems
             // share, the building is skipped.
             var priceBase = _priceBaseDataRO[buildingForConstructionEntity].Value(_freeConstructionAndTrain);
 
-            var allWorkAmount = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(priceBase, includeMax:  true);
+            var allWorkAmount = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(priceBase, withRepairPrice: true);
 
             var workAmountNormalize = math.clamp(_workersPerformancePerSecond / allWorkAmount, 0f, 1f);
 

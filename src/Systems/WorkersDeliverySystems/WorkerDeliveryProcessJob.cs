@@ -1250,11 +1250,11 @@ namespace Systems.WorkersDeliverySystems
                 repairStonePrice = math.min(repairStonePrice, _resourcesContainer.Value.Stone);
                 repairIronPrice = math.min(repairIronPrice, _resourcesContainer.Value.Iron);
                 repairMoneyPrice = math.min(repairMoneyPrice, _resourcesContainer.Value.Money);
-                float max = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(value);
+                float max = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(value, true);
                 float totalWorkAmount = _buildResourcesCoefficients.GetTotalWorkAmountForPrice(
                     repairWoodPrice, repairStonePrice, repairIronPrice, repairMoneyPrice,
                     0f, 0f, value.workAmountPrice, value.workAmountPriceRepair, 
-                    value.totalWorkAmountMultiplier, value.totalRepairWorkAmountMultiplier);
+                    value.totalWorkAmountMultiplier, value.totalRepairWorkAmountMultiplier, true);
                 workAmountToAddPercent = math.clamp(totalWorkAmount / max, 0f, 1f);
             }
 

@@ -106,7 +106,7 @@ namespace Systems.WorkersDeliverySystems
         /// Each SetWorker*Type pair switches the animation only when it differs from the current
         /// one, so the clip and its start time are not reset every frame.
         /// </summary>
-        public static void SetWorkerIdleType(Entity workerEntity, AnimationType currentWorkerAnimation, EntityCommandBuffer.ParallelWriter commandBuffer, int batchIndex, bool withResource, bool alternate, float elapsedTime)
+        public static void SetWorkerIdleType(Entity workerEntity, AnimationType currentWorkerAnimation, EntityCommandBuffer.ParallelWriter commandBuffer, int batchIndex, bool withResource = false, bool alternate = false, float elapsedTime = -1f)
         {
             if (!GetIdleType(currentWorkerAnimation, withResource, alternate, out AnimationType type))
                 return;
@@ -139,7 +139,7 @@ namespace Systems.WorkersDeliverySystems
         }
 
 
-        public static void SetWorkerActionType(Entity workerEntity, AnimationType currentWorkerAnimation, EntityCommandBuffer.ParallelWriter commandBuffer, int batchIndex, bool alternate, float elapsedTime)
+        public static void SetWorkerActionType(Entity workerEntity, AnimationType currentWorkerAnimation, EntityCommandBuffer.ParallelWriter commandBuffer, int batchIndex, bool alternate = false, float elapsedTime = -1f)
         {
             if (!GetActionType(currentWorkerAnimation, alternate, out AnimationType type))
                 return;

@@ -61,7 +61,7 @@ namespace Components.RawComponents.FightComponents
             [NativeDisableParallelForRestriction]
             private ComponentDataFromEntity<UnitFightState> _unitFightStateData;
 
-            public static Accessor InitializeAccessor(SystemBase system, bool readAccess) =>
+            public static Accessor InitializeAccessor(SystemBase system, bool readAccess = false) =>
                 new Accessor
                 {
                     _unitFightStateData = system.GetComponentDataFromEntity<UnitFightState>(readAccess)
