@@ -201,6 +201,12 @@ namespace Utility
             return math.distancesq(closest, center) <= radius * radius;
         }
 
+        public static bool CircleIntersectRect(this float4 rect, float2 center, float radius)
+        {
+            var closest = math.clamp(center, rect.xy, rect.zw);
+            return math.distancesq(closest, center) <= radius * radius;
+        }
+
         #endregion
 
         #region Geometry
@@ -1013,6 +1019,12 @@ namespace Utility
     /// </summary>
     public static class UtilityExtensions
     {
+        /// <summary>
+        /// A reference to the element at index, so a job can read or write it in place.
+        /// </summary>
+        public static unsafe ref T ElementAt<T>(this NativeArray<T> array, int index) where T : struct =>
+            ref Unity.Collections.LowLevel.Unsafe.UnsafeUtility.ArrayElementAsRef<T>(Unity.Collections.LowLevel.Unsafe.NativeArrayUnsafeUtility.GetUnsafePtr(array), index);
+
         public static bool IsAllBitSet<T>(this T value, T flag) where T : struct, Enum =>
             UtilityMethods.IsAllBitSet(value, flag);
 

@@ -781,7 +781,7 @@ namespace Systems.FightSystems
 				{
 					if (_skillsUtilityRO.HasEnabledSkill(sourceEntity, UnitSkillType.ExplosiveArrows))
 					{
-						_skillsUtilityRO.GetSkillData<ExplosiveArrowsSkill>(sourceEntity, out var skillData);
+						_skillsUtilityRO.GetSkillData(sourceEntity, out ExplosiveArrowsSkill skillData);
 						iterator.ProjectileData.explosive = true;
 						iterator.ProjectileData.affectRadius = skillData.affectRadius;
 						// The squared radius is stored next to the radius because the attenuation
@@ -1684,7 +1684,7 @@ namespace Systems.FightSystems
 				// Damage is sent as a negative health change applied by a later system, so health
 				// is not changed during this job.
 				_changeBuffer.SetComponent(iterator.BatchIndex, changeRequestEntity,
-					HealthChangeRequest.ApplyFromSource(-damage, entity, shooterPosition: shooterPosition));
+					HealthChangeRequest.ApplyFromSource(-damage, entity, default, shooterPosition));
 			}
 
 			private void SpawnHitVisual(ref BatchIterator iterator, bool onGround, bool fromProjectileData,
