@@ -50,11 +50,6 @@ namespace Unity.Rendering
         public AABB Value;
     }
 
-    /// <summary>Tag that keeps an entity from being drawn.</summary>
-    public struct DisableRendering : IComponentData
-    {
-    }
-
     public enum RenderMeshCullingOption
     {
         FrustumCulling
