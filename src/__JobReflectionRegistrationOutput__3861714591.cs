@@ -14,17 +14,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
         // the first would skip the second, and that second type would get no reflection data and
         // no failure report.
         try {
-            // Most entries go through JobEntityBatchExtensions, which serves IJobEntityBatch
-            // structs. The extension class in each block has to match the interface the job struct
-            // implements. If a job switches interface, the call here has to switch with it.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<TestTargetSystem.TestTargetSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            // The type passed to the report must be the same type as the generic argument in the
-            // try above. Otherwise a failure is reported against the wrong job. Nothing follows
-            // the report in this block, so execution moves on to the next try.
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(TestTargetSystem.TestTargetSystem_LambdaJob_0_Job));
-        }
-        try {
             // Job structs nested in utility classes are prepared in the same way as those nested
             // in systems. What decides the call is the job's interface, not the class that holds
             // it.
@@ -140,31 +129,11 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ArmyUndeadTrainingSystem.ClearTrainProcessJob));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AutoRepairTrackSystem.AutoRepair_Per_Building_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AutoRepairTrackSystem.AutoRepair_Per_Building_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.AutoRepairTrackSystem.AutoRepair_Global_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.AutoRepairTrackSystem.AutoRepair_Global_Job));
-        }
-        try {
             // ReorderWorkersJob is a deferred job, while the two BuildingPlacementSystem lambda
             // jobs after it use the plain entity batch form.
             Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.BuildingPlacementSystem.ReorderWorkersJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingPlacementSystem.ReorderWorkersJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.BuildingPlacementSystem.BuildingPlacementSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingPlacementSystem.BuildingPlacementSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.BuildingPlacementSystem.BuildingPlacementSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingPlacementSystem.BuildingPlacementSystem_LambdaJob_1_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.BuildingsCurseStateCheckSystem.SelectedCursedSpreadersJob>();
@@ -182,31 +151,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingsDestroyer.BuildingDestroyJob));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CameraControllerSystem.CameraControllerSystem_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CameraControllerSystem.camera_squad_center_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CameraControllerSystem.camera_squad_center_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CameraShakeSystem.CameraShakeSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CameraShakeSystem.CameraShakeSystem_LambdaJob_0_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CaravanSystem.CaravanSimulationJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CaravanSystem.CaravanSimulationJob));
@@ -216,16 +160,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CitizensFearSystem.UnemployedCitizensFearJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CitizensFearSystem.UnemployedCitizensFearJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.CitizensFearSystem.CitizensFearSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CitizensFearSystem.CitizensFearSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.CitizensFearSystem.CitizensFearSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.CitizensFearSystem.CitizensFearSystem_LambdaJob_1_Job));
         }
         try {
             // CompanionObjectsRefreshSystem starts with two index-form jobs, and its remaining
@@ -271,26 +205,11 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ConstructionHelpersTrackSystem.ConstructionHelpersTrackSystem_LambdaJob_2_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DayCycleSystem.DayCycleSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DayCycleSystem.DayCycleSystem_LambdaJob_0_Job));
-        }
-        try {
             // ProcessDeadMan uses the plain form, while the DeadProcessor lambda job after it uses
             // the index form.
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DeadProcessor.ProcessDeadMan>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DeadProcessor.ProcessDeadMan));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DeadProcessor.DeadProcessor_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DeadProcessor.DeadProcessor_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DelayedDestroySystem.DelayedDestroySystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DelayedDestroySystem.DelayedDestroySystem_LambdaJob_0_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DeadlyColdSystem.ProcessColdCitizens>();
@@ -431,11 +350,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GateSystem.Gates_HandleAllGateOpenCloseCommand_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.GroundCursorSystem.GroundCursorSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GroundCursorSystem.GroundCursorSystem_LambdaJob_0_Job));
-        }
-        try {
             // ProcessChangeToObject is a deferred job. The two HealthTrackSystem lambda jobs after
             // it use the index form.
             Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.HealthTrackSystem.ProcessChangeToObject>();
@@ -443,36 +357,11 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.HealthTrackSystem.ProcessChangeToObject));
         }
         try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.HealthTrackSystem.HealthTrackSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.HealthTrackSystem.HealthTrackSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.HealthTrackSystem.HealthTrackSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.HealthTrackSystem.HealthTrackSystem_LambdaJob_1_Job));
-        }
-        try {
             // UndeadLoiteringJob uses the plain form, while the three LoiteringSystem lambda jobs
             // use the index form.
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.LoiteringSystem.UndeadLoiteringJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.LoiteringSystem.UndeadLoiteringJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.LoiteringSystem.LoiteringSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.LoiteringSystem.LoiteringSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.LoiteringSystem.LoiteringSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.LoiteringSystem.LoiteringSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.LoiteringSystem.LoiteringSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.LoiteringSystem.LoiteringSystem_LambdaJob_2_Job));
         }
         try {
             // The free-space check uses the plain form, while the four airship jobs after it use
@@ -502,11 +391,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MarketSystem.Airship_fall_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MeteoriteSystem.MeteoriteSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MeteoriteSystem.MeteoriteSystem_LambdaJob_0_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MinimapSystem.MinimapSystem_LambdaJob_0_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MinimapSystem.MinimapSystem_LambdaJob_0_Job));
@@ -515,11 +399,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MoveSystem.MoveJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MoveSystem.MoveJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MoveSystem.MoveSystem_build_spike_traps_map_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MoveSystem.MoveSystem_build_spike_traps_map_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.ObjectSelectionSystem.CleanupSelectionJob>();
@@ -641,19 +520,9 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResearchSystem.UpdateObjectAffectsJob));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.ResearchSystem.Research_Reset_AnimationSpeedModifier_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResearchSystem.Research_Reset_AnimationSpeedModifier_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.ResearchSystem.ResearchSystem_LambdaJob_1_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResearchSystem.ResearchSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ResourcesSanityCheckSystem.ResourcesSanityCheckSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResourcesSanityCheckSystem.ResourcesSanityCheckSystem_LambdaJob_0_Job));
         }
         try {
             // PopulateResourcesMapDeferredJob is a deferred job. The storage processors and the
@@ -676,16 +545,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ResourceStacksSystem.BonesStorageProcessor>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResourceStacksSystem.BonesStorageProcessor));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.ResourceStacksSystem.ResourceStacksSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResourceStacksSystem.ResourceStacksSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SandboxCheatsSystem.SandboxCheatsSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SandboxCheatsSystem.SandboxCheatsSystem_LambdaJob_0_Job));
         }
         try {
             // Every SaveLoadSystem job uses the plain entity batch form. Each saved kind of object
@@ -859,39 +718,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpaceCacheSystem.ProcessBuildingCacheJob));
         }
         try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SpellEffectSystem.SpellEffectSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellEffectSystem.SpellEffectSystem_LambdaJob_0_Job));
-        }
-        try {
-            // SpellTargetSystem lambda jobs 0, 1, 2 and 4 use the index form, and job 3 uses the
-            // plain form.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_2_Job));
-        }
-        try {
-            // The one plain-form lambda job of SpellTargetSystem.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SpellTargetSystem.SpellTargetSystem_LambdaJob_4_Job));
-        }
-        try {
             // SquadsSystem has two plain jobs followed by two index-form jobs.
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SquadsSystem.SquadCleanupJob>();
         } catch (System.Exception ex) {
@@ -901,37 +727,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SquadsSystem.CreateSquadJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SquadsSystem.CreateSquadJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SquadsSystem.add_selected_to_squad_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SquadsSystem.add_selected_to_squad_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SquadsSystem.remove_selected_from_squad_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SquadsSystem.remove_selected_from_squad_Job));
-        }
-        try {
-            // All four SummonSpellSystem lambda jobs use the index form.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SummonSpellSystem.SummonSpellSystem_LambdaJob_3_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.TombstonesSystem.TomStonesJob>();
@@ -954,26 +749,11 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.TowerUnitSystem.BadTowerUnitsCleanupJob));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.TowerUnitSystem.TowerUnitSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.TowerUnitSystem.TowerUnitSystem_LambdaJob_0_Job));
-        }
-        try {
             // TreeCleanupSystem uses three different forms: one deferred job, one plain lambda job
             // and one index-form lambda job.
             Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.TreeCleanupSystem.CleanFromCleanerJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.TreeCleanupSystem.CleanFromCleanerJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.TreeCleanupSystem.TreeCleanupSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.TreeCleanupSystem.TreeCleanupSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.TreeCleanupSystem.TreeCleanupSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.TreeCleanupSystem.TreeCleanupSystem_LambdaJob_1_Job));
         }
         try {
             // This is an IJobChunk job, so it goes through JobChunkExtensions. Only two other
@@ -1004,23 +784,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.UnitCollisionSystem.CollisionJob));
         }
         try {
-            // UnitTrainerFlagSystem lambda jobs 0 and 2 use the plain form. flag_to_point_job_Job
-            // between them uses the index form.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.UnitTrainerFlagSystem.UnitTrainerFlagSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.UnitTrainerFlagSystem.UnitTrainerFlagSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.UnitTrainerFlagSystem.flag_to_point_job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.UnitTrainerFlagSystem.flag_to_point_job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.UnitTrainerFlagSystem.UnitTrainerFlagSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.UnitTrainerFlagSystem.UnitTrainerFlagSystem_LambdaJob_2_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.WavesSpawnSystem.RemapNewWaveHoldersToWave>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.WavesSpawnSystem.RemapNewWaveHoldersToWave));
@@ -1047,12 +810,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.WavesTrackSystem.ProcessWaveHolderStateJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.WavesTrackSystem.ProcessWaveHolderStateJob));
-        }
-        try {
-            // This is the index-form job of WavesTrackSystem.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.WavesTrackSystem.WavesTrackSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.WavesTrackSystem.WavesTrackSystem_LambdaJob_0_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.WorkersHighlightSystem.ClearHighlightOnBuildingJob>();
@@ -1193,53 +950,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_1_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_4_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_5_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_5_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_6_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_6_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_7_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_7_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_8_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_8_Job));
-        }
-        try {
-            // This job uses the index form inside a run of plain entity batch jobs from the same
-            // system.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_9_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_9_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_10_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_10_Job));
         }
         try {
             // The second and last index-form job of InnerMissionEventSystem.
@@ -1400,52 +1110,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.IndicatorsSystems.UIIndicatorsSystem.UI_Indicator_Request_Pre_Process_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.IndicatorsSystems.UIIndicatorsSystem.UI_Indicator_Request_Pre_Process_Job));
-        }
-        try {
-            // GameStateUpdateHandler lambda jobs 0 to 8 all use the plain entity batch form.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_4_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_5_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_5_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_6_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_6_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_7_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_7_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_8_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.GameStateUpdateHandler.GameStateUpdateHandler_LambdaJob_8_Job));
         }
         try {
             // Every job from here to UpdateZombieToBonesConvertRate sits directly in
@@ -1630,58 +1294,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UpdateZombieToBonesConvertRate));
         }
         try {
-            // The UIBridge lambda job numbers listed here are not consecutive. Each entry has to
-            // name an existing type exactly, since a name that matches no type does not compile.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_4_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_7_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_7_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_8_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_8_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_9_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_9_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_10_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_10_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.find_entities_for_color_fill_job_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.find_entities_for_color_fill_job_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_16_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_16_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_19_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.GameStateSystems.UIBridge.UIBridge_LambdaJob_19_Job));
-        }
-        try {
             // All fight jobs from here up to ProjectileTrackSystem use the plain entity batch
             // form.
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.AttackPointTrackSystem.AttackPointCommandHandleJob>();
@@ -1714,16 +1326,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.DealMeleeDamageSystem.DealMeleeDamageJob));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.DealMeleeDamageSystem.DealMeleeDamageSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.DealMeleeDamageSystem.DealMeleeDamageSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.DealMeleeDamageSystem.DealMeleeDamageSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.DealMeleeDamageSystem.DealMeleeDamageSystem_LambdaJob_1_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.DealRangeAttackSystem.DealRangeAttackJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.DealRangeAttackSystem.DealRangeAttackJob));
@@ -1732,16 +1334,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.ExplodedSystem.ExplodedTrackJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.ExplodedSystem.ExplodedTrackJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.FormationAnimationSystem.FormationAnimationSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.FormationAnimationSystem.FormationAnimationSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.FormationAnimationSystem.FormationAnimationSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.FormationAnimationSystem.FormationAnimationSystem_LambdaJob_1_Job));
         }
         try {
             // ProjectileTrackSystem uses three forms: two deferred jobs, three plain jobs and
@@ -1883,12 +1475,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.EnemyResurrectionSkillSystem.EnemyResurrectionSkillJob));
         }
         try {
-            // This is the index-form job among the plain-form skill jobs.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.HealSkillApplySystem.HealSkillApplySystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.HealSkillApplySystem.HealSkillApplySystem_LambdaJob_0_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.LastStandSkillSystem.FinalStandCheckJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.LastStandSkillSystem.FinalStandCheckJob));
@@ -1939,38 +1525,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.GeneralSkillsCooldownJob));
         }
         try {
-            // The six add_*_ability_command jobs of SkillsCooldownTracker use the index form. The
-            // three jobs just above them use the plain form.
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_berserk_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_berserk_ability_command_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_brander_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_brander_ability_command_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_last_stand_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_last_stand_ability_command_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_speeds_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_speeds_ability_command_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_horse_dose_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_horse_dose_ability_command_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_explosive_arrows_ability_command_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SkillsCooldownTracker.add_explosive_arrows_ability_command_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.FightSystems.SkillSystems.SummonSkillSystem.PlayerSummonCommandJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.FightSystems.SkillSystems.SummonSkillSystem.PlayerSummonCommandJob));
@@ -1991,108 +1545,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.TrackHideInFogBarsJob>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.TrackHideInFogBarsJob));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_1_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_2_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_2_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_3_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_3_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_4_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_4_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_5_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_5_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_6_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_6_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_7_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_7_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_8_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_8_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_9_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_9_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_10_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_10_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_11_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_11_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_12_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_12_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_13_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_13_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_14_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_14_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_15_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_15_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_16_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_16_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_17_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.BarDrawSystem.BarDrawSystem_LambdaJob_17_Job));
-        }
-        try {
-            // The CocoonRaysDrawSystem gather job uses the plain form, while the TrailsDrawSystem
-            // gather job uses the index form. The two calls differ for that reason.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DrawSystems.CocoonRaysDrawSystem.Gather_CocoonTargets_Data_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.CocoonRaysDrawSystem.Gather_CocoonTargets_Data_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.DrawSystems.LinkLineDrawSystem.LinkLineDrawSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.DrawSystems.LinkLineDrawSystem.LinkLineDrawSystem_LambdaJob_0_Job));
         }
         try {
             // This gather job is in the index form, unlike the cocoon gather job above.
