@@ -82,7 +82,7 @@ namespace Unity.Entities
                 return info;
             }
 
-            if (IsReferenceOrContainsReferences(type))
+            if (IsReferenceOrContainsReferences(type) && !typeof(ISharedComponentData).IsAssignableFrom(type))
                 throw new ArgumentException(
                     $"{type} cannot be a component: a struct component must not hold references to managed objects");
 
