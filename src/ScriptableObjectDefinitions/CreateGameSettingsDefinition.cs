@@ -47,6 +47,7 @@ namespace ScriptableObjectDefinitions
 
         public UISettings uiSettings;
         public InnerMissionEventsSettings innerMissionEventsSettings;
+        public float mission3aBossHpLowPercentage;
         public SoundSettings soundSettings;
         
         public LoadHintsSettings loadHintsSettings;

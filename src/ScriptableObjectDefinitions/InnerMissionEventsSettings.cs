@@ -42,6 +42,7 @@ namespace ScriptableObjectDefinitions
         
         [Header("Mission 4a (1171731732)")]
         public CharacterMessageContainer mission4aScottMessage;
+        public CharacterMessageContainer[] scottInBattleMessages;
         
         [Header("Mission 5 (all variation)")]
         public string mission5ChangeBranchSaveName;

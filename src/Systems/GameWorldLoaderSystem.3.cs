@@ -192,7 +192,7 @@ namespace Systems
                 if (!BoundFitToMap(startCell, endCell, playableMapSizeHalf, playableMapSize,
                         fullMapSizeHalf, fullMapSize, nonBuildBufferSize, processedListInner, unitedBlockedCells,
                         optionalBlockedCells, tempCellMap, map, withFitCheck,
-                        uniquePrefabData.cellsOffsetFromOtherObstacles, uniquePrefabData.allowPlacementOnlyInConstructableArea, isDecoration) && !isTreeOrWaypoint)
+                        uniquePrefabData.cellsOffsetFromOtherObstacles, isDecoration, uniquePrefabData.allowPlacementOnlyInConstructableArea) && !isTreeOrWaypoint)
                 {
                     return false;
                 }

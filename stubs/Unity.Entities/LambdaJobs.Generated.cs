@@ -37,6 +37,8 @@ namespace Unity.Entities.UniversalDelegates
 
     public delegate void VIII<T0, T1, T2, T3>(T0 t0, in T1 t1, in T2 t2, in T3 t3);
 
+    public delegate void VRII<T0, T1, T2, T3>(T0 t0, ref T1 t1, in T2 t2, in T3 t3);
+
     public delegate void VRRR<T0, T1, T2, T3>(T0 t0, ref T1 t1, ref T2 t2, ref T3 t3);
 
     public delegate void VVII<T0, T1, T2, T3>(T0 t0, T1 t1, in T2 t2, in T3 t3);
@@ -430,6 +432,13 @@ namespace Unity.Entities
         {
             var data = m_Data;
             data.SetLambda(codeToRun, "VIII", new[] { typeof(T0), typeof(T1), typeof(T2), typeof(T3) }, () => LambdaRunners.Run(data, codeToRun));
+            return this;
+        }
+
+        public ForEachLambdaJobDescription ForEach<T0, T1, T2, T3>(VRII<T0, T1, T2, T3> codeToRun)
+        {
+            var data = m_Data;
+            data.SetLambda(codeToRun, "VRII", new[] { typeof(T0), typeof(T1), typeof(T2), typeof(T3) }, () => LambdaRunners.Run(data, codeToRun));
             return this;
         }
 
@@ -833,6 +842,23 @@ namespace Unity.Entities
                     continue;
                 for (var i = 0; i < count; i++)
                     codeToRun(a0.Ref(i), in a1.Ref(i), in a2.Ref(i), in a3.Ref(i));
+                data.EndBatch(batch);
+            }
+        }
+
+        public static void Run<T0, T1, T2, T3>(LambdaJobData data, VRII<T0, T1, T2, T3> codeToRun)
+        {
+            var a0 = (ParamAccessor<T0>)data.Accessors[0];
+            var a1 = (ParamAccessor<T1>)data.Accessors[1];
+            var a2 = (ParamAccessor<T2>)data.Accessors[2];
+            var a3 = (ParamAccessor<T3>)data.Accessors[3];
+            for (var batch = 0; batch < data.BatchCount; batch++)
+            {
+                var count = data.BeginBatch(batch);
+                if (count == 0)
+                    continue;
+                for (var i = 0; i < count; i++)
+                    codeToRun(a0.Ref(i), ref a1.Ref(i), in a2.Ref(i), in a3.Ref(i));
                 data.EndBatch(batch);
             }
         }

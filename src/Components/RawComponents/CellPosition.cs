@@ -1,6 +1,7 @@
 using System;
 using Unity.Entities;
 using Unity.Mathematics;
+using Utility;
 
 namespace Components.RawComponents
 {
@@ -12,5 +13,14 @@ namespace Components.RawComponents
     public struct CellPosition : IComponentData
     {
         public int currentCellIndex;
+
+        /// <summary>
+        /// The position moved onto a cell of the unit placement grid.
+        /// </summary>
+        public CellPosition(CellPosition previous, int2 cellId, GridCellData cell)
+        {
+            this = previous;
+            currentCellIndex = cell.cellIndex;
+        }
     }
 }

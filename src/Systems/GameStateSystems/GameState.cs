@@ -75,6 +75,7 @@ namespace Systems.GameStateSystems
         public static BuildingsShopConfig CurrentBuildingsShop;
         public static Dictionary<int, ObjectUiData> ObjectsUIDataMap;
         public static NativeParallelHashMap<int, Entity> PrefabsMap;
+        public static NativeParallelHashMap<int2, GridCellData> Grid;
         public static PlayerActionState PlayerActionState;
         public static NativeParallelHashSet<int> FormationAvailableState;
         public static NativeParallelHashMap<int, FormationGroupObject> FormationDefaultState;

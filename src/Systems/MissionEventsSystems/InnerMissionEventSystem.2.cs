@@ -66,7 +66,7 @@ namespace Systems.MissionEventsSystems
                 UnitSpawnUtility.MainThread utilitySlaveUnitSpawn = UnitSpawnUtility.MainThread.Init(GameState.PrefabsMap, GameState.Settings);
                 Entity shanharOnGiantprefab = GameState.PrefabsMap[this.EventSettings.mission9ShanharOnGiantPrefab];
                 
-                utilitySlaveUnitSpawn.Spawn(shanharOnGiantprefab, this.EventSettings.mission9ShanharOnGiantPosition, quaternion.identity, physical: true, simplified: false, customBehaviour: false, ecb, this.EntityManager);
+                utilitySlaveUnitSpawn.Spawn(shanharOnGiantprefab, this.EventSettings.mission9ShanharOnGiantPosition, quaternion.identity, true, false, false, ecb, this.EntityManager);
                 
                 ecb.Playback(this.EntityManager);
                 ecb.Dispose();
@@ -243,7 +243,7 @@ namespace Systems.MissionEventsSystems
             {
                 var tp = GameState.CommonState.townhallPosition;
                 
-                Entities.ForEach((in Translation trans, in TownhallComponent towhall) => {
+                Entities.ForEach((in Translation trans, in TownHall towhall) => {
                     tp = trans.Value;
                 }).Run();
                 
@@ -488,7 +488,7 @@ namespace Systems.MissionEventsSystems
             {
                 var tp = GameState.CommonState.townhallPosition;
                 
-                Entities.ForEach((in Translation trans, in TownhallComponent towhall) => {
+                Entities.ForEach((in Translation trans, in TownHall towhall) => {
                     tp = trans.Value;
                 }).Run();
                 

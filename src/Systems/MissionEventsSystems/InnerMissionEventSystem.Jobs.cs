@@ -562,6 +562,20 @@ namespace Systems.MissionEventsSystems
             }
         }
 
+        /// <summary>
+        /// The branch check of Mission3 for mission 0: Input is set while the wave spawn controller
+        /// holds a wave with the id of item, the first configured wave.
+        /// </summary>
+        private void InnerMissionEventSystem_LambdaJob_0_Execute(ref bool Input, ref WaveNative item)
+        {
+            var changeMissionBranch = Input;
+            var wave = item;
+            Entities.WithAll<WaveSpawnSingleton, WaveSpawnController, Waves>()
+                    .ForEach((in WaveNative wave1) => { changeMissionBranch |= wave1.waveId == wave.waveId; })
+                    .Run();
+            Input = changeMissionBranch;
+        }
+
         private void Mission1Start()
         {
             if (!Profiles.CurrentProfileData.completedMissionIds.Contains(1))
@@ -609,6 +623,17 @@ namespace Systems.MissionEventsSystems
                 CameraToPositionAlternative(singleton2, 0f);
                 Enabled = false;
             }
+        }
+
+        /// <summary>
+        /// The camera target of a loss, as Mission4a finds it: the town hall's position while one
+        /// is left, else the stored one passed in.
+        /// </summary>
+        private void InnerMissionEventSystem_LambdaJob_1_Execute(ref float3 singleton2)
+        {
+            var position = singleton2;
+            Entities.WithAll<TownHall>().ForEach((in Translation translation) => { position = translation.Value; }).Run();
+            singleton2 = position;
         }
 
 
