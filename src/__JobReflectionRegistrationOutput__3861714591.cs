@@ -570,26 +570,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_enemy_citizens_Job));
         }
         try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_caravans_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_caravans_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_boid_animals_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_boid_animals_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_trees_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_trees_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_berry_bushes_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_berry_bushes_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_buildings_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_buildings_Job));
@@ -633,31 +613,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_army_training_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_army_training_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_navigation_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_navigation_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_pickable_resources_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_pickable_resources_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_pickable_drop_requests_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_pickable_drop_requests_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_units_queue_commands_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_units_queue_commands_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_enemy_spawners_not_on_building_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_enemy_spawners_not_on_building_Job));
         }
         try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_enemy_interest_points_not_on_building_Job>();
