@@ -82,12 +82,8 @@ namespace Unity.Entities
                 return info;
             }
 
-<<<<<<< HEAD
-            if (IsReferenceOrContainsReferences(type) && !typeof(ISharedComponentData).IsAssignableFrom(type))
-=======
             // Shared component values are kept as objects outside the chunks, so they may hold references.
             if (!typeof(ISharedComponentData).IsAssignableFrom(type) && IsReferenceOrContainsReferences(type))
->>>>>>> b15
                 throw new ArgumentException(
                     $"{type} cannot be a component: a struct component must not hold references to managed objects");
 
