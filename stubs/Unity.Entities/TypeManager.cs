@@ -82,7 +82,8 @@ namespace Unity.Entities
                 return info;
             }
 
-            if (IsReferenceOrContainsReferences(type))
+            // Shared component values are kept boxed beside the chunks, so they may hold managed references.
+            if (!typeof(ISharedComponentData).IsAssignableFrom(type) && IsReferenceOrContainsReferences(type))
                 throw new ArgumentException(
                     $"{type} cannot be a component: a struct component must not hold references to managed objects");
 
