@@ -895,18 +895,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ResourceSystems.UndeadCitizensConvertSystem.UndeadCitizenConvertJob));
         }
         try {
-            // The InnerMissionEventSystem lambda jobs run from 0 to 29. Jobs 9 and 11 use the
-            // index form and the rest use the plain entity batch form.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_1_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_1_Job));
-        }
-        try {
             // The second and last index-form job of InnerMissionEventSystem.
             Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.MissionEventsSystems.InnerMissionEventSystem.InnerMissionEventSystem_LambdaJob_11_Job>();
         } catch (System.Exception ex) {
