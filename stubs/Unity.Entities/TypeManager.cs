@@ -82,8 +82,7 @@ namespace Unity.Entities
                 return info;
             }
 
-            // Shared component values are kept boxed beside the chunks, so they may hold managed references.
-            if (!typeof(ISharedComponentData).IsAssignableFrom(type) && IsReferenceOrContainsReferences(type))
+            if (IsReferenceOrContainsReferences(type) && !typeof(ISharedComponentData).IsAssignableFrom(type))
                 throw new ArgumentException(
                     $"{type} cannot be a component: a struct component must not hold references to managed objects");
 
