@@ -6,6 +6,8 @@ using System.IO;
 using System.Reflection;
 using Unity.Entities;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityStubs;
 
 static class Program
@@ -18,6 +20,7 @@ static class Program
         var assemblies = new[] { typeof(UnityEngine.Object).Assembly, Assembly.Load("Assembly-CSharp") };
         PlayerHost.SetDataPath(AppContext.BaseDirectory);
         PlayerHost.SetPersistentDataPath(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
+        SetQualityLevels();
 
         foreach (var loadType in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
@@ -45,6 +48,28 @@ static class Program
         Console.WriteLine($"frames run: {frame}");
         world.Dispose();
         return 0;
+    }
+
+    // The project's quality levels: presets with their own shadow distance, then the slot for custom settings.
+    // Every level's pipeline renders with one renderer that carries the game's render features.
+    static void SetQualityLevels()
+    {
+        var renderer = ScriptableObject.CreateInstance<ScriptableRendererData>();
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<Utility.FogOfWarRenderFeature>());
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<GrayScaleOverlayFeature>());
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<RenderFeature.Silhouette.SilhouetteRenderFeature>());
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<RenderFeature.PrecipitationRenderFeature>());
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<ScreenSpaceAmbientOcclusion>());
+        var names = new[] { "Low", "Medium", "High", "Custom" };
+        var assets = new RenderPipelineAsset[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            asset.m_RendererDataList[0] = renderer;
+            asset.shadowDistance = 50f * (i + 1);
+            assets[i] = asset;
+        }
+        PlayerHost.SetQualityLevels(names, assets, names.Length - 2);
     }
 
     static void PrintGroup(ComponentSystemGroup group, string indent)
