@@ -1,6 +1,6 @@
 // The start: does the host's part of Unity's player and no more. It runs the [RuntimeInitializeOnLoadMethod]
 // hooks, creates the default world, opens scene 0 and runs frames until Application.Quit or the frame count
-// given on the command line.
+// given on the command line. The tests start the game through the same calls.
 using System;
 using System.IO;
 using System.Reflection;
@@ -10,38 +10,25 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityStubs;
 
-static class Program
+public static class Program
 {
-    const float FrameTime = 1f / 60f;
+    public const float FrameTime = 1f / 60f;
+    static readonly Assembly[] Assemblies = { typeof(UnityEngine.Object).Assembly, Assembly.Load("Assembly-CSharp") };
 
     static int Main(string[] args)
     {
         int frames = args.Length > 0 ? int.Parse(args[0]) : int.MaxValue;
-        var assemblies = new[] { typeof(UnityEngine.Object).Assembly, Assembly.Load("Assembly-CSharp") };
-        PlayerHost.SetDataPath(AppContext.BaseDirectory);
-        PlayerHost.SetPersistentDataPath(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
-        SetQualityLevels();
-
-        foreach (var loadType in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                     RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
-            PlayerHost.RunRuntimeInitializeMethods(loadType, assemblies);
-
-        var world = DefaultWorldInitialization.Initialize("Default World");
-        var initialization = world.GetExistingSystem<InitializationSystemGroup>();
-        var simulation = world.GetExistingSystem<SimulationSystemGroup>();
-        var presentation = world.GetExistingSystem<PresentationSystemGroup>();
+        var world = Boot(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
         Console.WriteLine($"systems created: {world.Systems.Count}");
-        foreach (var group in new ComponentSystemGroup[] { initialization, simulation, presentation })
+        foreach (var group in new ComponentSystemGroup[] { world.GetExistingSystem<InitializationSystemGroup>(),
+                     world.GetExistingSystem<SimulationSystemGroup>(), world.GetExistingSystem<PresentationSystemGroup>() })
             PrintGroup(group, "  ");
 
-        Scenes.Register();
-        PlayerHost.LoadScene(0);
-        PlayerHost.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, assemblies);
-
+        OpenFirstScene();
         int frame = 0;
         while (frame < frames && !PlayerHost.QuitRequested)
         {
-            PlayerHost.RunFrame(FrameTime, initialization.Update, simulation.Update, presentation.Update);
+            RunFrame(world);
             frame++;
         }
 
@@ -49,6 +36,31 @@ static class Program
         world.Dispose();
         return 0;
     }
+
+    // The project's settings and the start-up hooks, then the default world with every system of the build.
+    public static World Boot(string persistentDataPath)
+    {
+        PlayerHost.SetDataPath(AppContext.BaseDirectory);
+        PlayerHost.SetPersistentDataPath(persistentDataPath);
+        SetQualityLevels();
+        foreach (var loadType in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                     RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+            PlayerHost.RunRuntimeInitializeMethods(loadType, Assemblies);
+        return DefaultWorldInitialization.Initialize("Default World");
+    }
+
+    // Scene 0, as the player opens it before the first frame.
+    public static void OpenFirstScene()
+    {
+        Scenes.Register();
+        PlayerHost.LoadScene(0);
+        PlayerHost.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, Assemblies);
+    }
+
+    // One frame of the player loop, with the world's three root groups in their places.
+    public static void RunFrame(World world) =>
+        PlayerHost.RunFrame(FrameTime, world.GetExistingSystem<InitializationSystemGroup>().Update,
+            world.GetExistingSystem<SimulationSystemGroup>().Update, world.GetExistingSystem<PresentationSystemGroup>().Update);
 
     // The project's quality levels: presets with their own shadow distance, then the slot for custom settings.
     // Every level's pipeline renders with one renderer that carries the game's render features.
