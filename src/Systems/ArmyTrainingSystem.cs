@@ -634,7 +634,7 @@ namespace Systems
         /// Then adds components to spawned entity according to task and marks process for destroy
         /// </summary>
         [BurstCompile]
-        private struct ProcessTrainersJob : IJobEntityBatch
+        internal struct ProcessTrainersJob : IJobEntityBatch
         {
             //job data fields
             private BufferTypeHandle<UnitTrainingProcess> _unitTrainingProcessBufferHandleRW;
@@ -1409,7 +1409,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct Clear_train_processes_job_Job : IJobEntityBatchWithIndex
+        internal struct Clear_train_processes_job_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             [ReadOnly] public BuildingProcessVisualsUtility buildingProcessVisualsUtility;
@@ -1462,7 +1462,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct AryTrainer_Handle_Trainer_Destroy_Job : IJobEntityBatchWithIndex
+        internal struct AryTrainer_Handle_Trainer_Destroy_Job : IJobEntityBatchWithIndex
 {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer changeBuffer;
@@ -1595,7 +1595,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct ArmyTrainer_HandleUnitsDisband_job_Job : IJobEntityBatchWithIndex
+        internal struct ArmyTrainer_HandleUnitsDisband_job_Job : IJobEntityBatchWithIndex
 {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer changeBuffer;
@@ -1810,7 +1810,7 @@ namespace Systems
 
         [BurstCompile]
         [NoAlias]
-        private struct ArmyTrainer_HandleTrainCancelCommandJob_Job : IJobEntityBatch
+        internal struct ArmyTrainer_HandleTrainCancelCommandJob_Job : IJobEntityBatch
 {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer changeBuffer;

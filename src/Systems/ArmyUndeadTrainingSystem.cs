@@ -131,7 +131,7 @@ namespace Systems
         }
 
 
-        private class JobContext : SystemJobContext<ArmyUndeadTrainingSystem>
+        internal class JobContext : SystemJobContext<ArmyUndeadTrainingSystem>
         {
             public JobContext(ArmyUndeadTrainingSystem system)
                 : base(system, system.ChangeCommandBuffer, system.DestroyCommandBuffer)
@@ -186,7 +186,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct HandleTrainerDestroyAndCancelJob : IJobEntityBatch
+        internal struct HandleTrainerDestroyAndCancelJob : IJobEntityBatch
         {
             [ReadOnly] private int _commandIndex;
             [ReadOnly] private float _elapsedTime;
@@ -336,7 +336,7 @@ namespace Systems
 
 
         [BurstCompile]
-        private struct HandleUnitsDisbandJob : IJobEntityBatch
+        internal struct HandleUnitsDisbandJob : IJobEntityBatch
         {
             [ReadOnly] private GameStateArchetypesStorage _gameStateArchetypesStorage;
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
@@ -546,7 +546,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessTrainersJob : IJobEntityBatch
+        internal struct ProcessTrainersJob : IJobEntityBatch
         {
             [ReadOnly] private int _armyLimit;
             [ReadOnly] private int _armyUnitCount;
@@ -847,7 +847,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ClearTrainProcessJob : IJobEntityBatch
+        internal struct ClearTrainProcessJob : IJobEntityBatch
         {
             [ReadOnly] private GameStateArchetypesStorage _gameStateArchetypesStorage;
             [ReadOnly] private BuildingProcessVisualsUtility _buildingProcessVisualsUtility;

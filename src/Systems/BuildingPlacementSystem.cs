@@ -207,7 +207,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ReorderWorkersJob : IJobParallelForDefer
+        internal struct ReorderWorkersJob : IJobParallelForDefer
         {
             [ReadOnly] public NativeArray<Entity> ResortList;
             [ReadOnly] public NativeParallelMultiHashMap<Entity, Entity> NewInside;

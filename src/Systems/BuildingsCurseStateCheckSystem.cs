@@ -114,7 +114,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct SelectedCursedSpreadersJob : IJobEntityBatch
+        internal struct SelectedCursedSpreadersJob : IJobEntityBatch
         {
             [ReadOnly] private ComponentTypeHandle<CellPosition> _cellPositionHandleRO;
             [ReadOnly] private GameStateArchetypesStorage _gameStateArchetypesStorage;
@@ -152,7 +152,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct BuildingsCurseGroundCheckJob : IJobEntityBatch
+        internal struct BuildingsCurseGroundCheckJob : IJobEntityBatch
         {
             [ReadOnly] private BufferFromEntity<LinkedEntityGroup> _linkedEntityGroupBufferRO;
             [ReadOnly] private ComponentDataFromEntity<IndicatorViewType> _indicatorViewTypeDataRO;

@@ -124,7 +124,7 @@ namespace Systems
     }
 
     [BurstCompile]
-    private struct BuildingDestroyJob : IJobEntityBatch
+    internal struct BuildingDestroyJob : IJobEntityBatch
     {
       [ReadOnly] private BufferTypeHandle<LinkedEntityGroup> _linkedEntityGroupBufferHandleRO;
       [ReadOnly] private BufferTypeHandle<FarmFieldElement> _farmFieldElementBufferHandleRO;

@@ -230,7 +230,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        partial struct CaravanSimulationJob : IJobEntityBatch
+        internal partial struct CaravanSimulationJob : IJobEntityBatch
         {
             ComponentTypeHandle<Components.Caravan> _caravanHandleRW;
             ComponentTypeHandle<Components.Navigation.AgentStatus> _agentStatusHandleRW;

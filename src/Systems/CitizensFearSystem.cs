@@ -25,7 +25,7 @@ namespace Systems
     public partial class CitizensFearSystem : SystemBaseSimulation
     {
         [BurstCompile]
-        private struct UnemployedCitizensFearJob : IJobEntityBatch
+        internal struct UnemployedCitizensFearJob : IJobEntityBatch
         {
             [ReadOnly] private GlobalMap _globalMap;
             [ReadOnly] private SpatialSearchMap _enemiesSpatialMap;

@@ -318,7 +318,7 @@ namespace Systems
         /// </summary>
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
         [NoAlias]
-        private struct MainThread_RefreshParticles_Job : IJobEntityBatchWithIndex
+        internal struct MainThread_RefreshParticles_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             
@@ -379,7 +379,7 @@ namespace Systems
 
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
         [NoAlias]
-        private struct CompanionObjectsRefreshSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
+        internal struct CompanionObjectsRefreshSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             [ReadOnly] public NativeParallelHashMap<int, Entity> prefabsMap;
@@ -464,7 +464,7 @@ namespace Systems
         /// This job is not Burst compiled and runs without jobs, because it reads managed shared
         /// components through EntityManager.
         /// </summary>
-        private struct CompanionObjectsRefreshSystem_LambdaJob_2_Job : IJobEntityBatch
+        internal struct CompanionObjectsRefreshSystem_LambdaJob_2_Job : IJobEntityBatch
         {
             public CompanionObjectsRefreshSystem __this;
             public EntityCommandBuffer changeBuffer;
@@ -527,7 +527,7 @@ namespace Systems
         /// A LayerSwitchRequest lives on its own request entity and names its target. The request
         /// entity is destroyed whether or not the target has a mesh.
         /// </summary>
-        private struct MainThread_LayerSwitch_Job : IJobEntityBatch
+        internal struct MainThread_LayerSwitch_Job : IJobEntityBatch
         {
             public CompanionObjectsRefreshSystem __this;
             public EntityCommandBuffer changeBuffer;
@@ -565,7 +565,7 @@ namespace Systems
         /// <summary>
         /// Materials are managed objects, so this job runs on the main thread without Burst.
         /// </summary>
-        private struct MainThread_DestructShaderHandler_Job : IJobEntityBatch
+        internal struct MainThread_DestructShaderHandler_Job : IJobEntityBatch
         {
             public CompanionObjectsRefreshSystem __this;
             public EntityCommandBuffer changeBuffer;

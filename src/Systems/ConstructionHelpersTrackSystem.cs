@@ -95,7 +95,7 @@ namespace Systems {
 
         [BurstCompile]
         [NoAlias]
-        private struct ConstructionHelpersTrackSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex {
+        internal struct ConstructionHelpersTrackSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex {
             public float elapsedTime;
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             public EntityCommandBuffer.ParallelWriter destroyBufferParallel;
@@ -171,7 +171,7 @@ namespace Systems {
 
         [BurstCompile]
         [NoAlias]
-        private struct ConstructionHelpersTrackSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex {
+        internal struct ConstructionHelpersTrackSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex {
             /// <summary>
             /// Cell positions are placed at the cell centre, x + cellSizeHalf, so cellSizeHalf must
             /// be half of cellSize; with cellSize 4 a column at x 8 is centred at 10.
@@ -333,7 +333,7 @@ namespace Systems {
 
         [BurstCompile]
         [NoAlias]
-        private struct ConstructionHelpersTrackSystem_LambdaJob_2_Job : IJobEntityBatchWithIndex {
+        internal struct ConstructionHelpersTrackSystem_LambdaJob_2_Job : IJobEntityBatchWithIndex {
             public float elapsedTime;
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             /// <summary>

@@ -184,7 +184,7 @@ namespace Systems
         /// done outside the buffer if they must stay one-shot.
         /// </summary>
         [BurstCompile]
-        private struct ProcessDeadMan : IJobEntityBatch
+        internal struct ProcessDeadMan : IJobEntityBatch
         {
             
             [ReadOnly]

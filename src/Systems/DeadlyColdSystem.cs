@@ -281,7 +281,7 @@ using HelpersStorage = UI.HelpersStorage;
         /// is reached, and kills the citizen when that time comes.
         /// </summary>
         [BurstCompile]
-        private struct ProcessColdCitizens : IJobEntityBatch
+        internal struct ProcessColdCitizens : IJobEntityBatch
         {
             [ReadOnly] private ComponentTypeHandle<GhostCitizen> _ghostCitizenHandleRO;
             [ReadOnly] private ComponentTypeHandle<InTraining> _inTrainingHandleRO;

@@ -216,7 +216,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct HospitalGatherInfoJob : IJobEntityBatchWithIndex
+        internal partial struct HospitalGatherInfoJob : IJobEntityBatchWithIndex
         {
             [ReadOnly] private ComponentTypeHandle<HospitalBase> _hospitalBaseHandleRO;
             [ReadOnly] private ComponentTypeHandle<BuildingBase> _buildingBaseHandleRO;
@@ -295,7 +295,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private partial struct DiseaseCitizensToHealJob : IJobEntityBatchWithIndex
+        internal partial struct DiseaseCitizensToHealJob : IJobEntityBatchWithIndex
         {
             [ReadOnly] private BufferFromEntity<DiseaseImmunity> _diseaseImmunityBufferDataRO;
             [ReadOnly] private EntityTypeHandle _entityHandleRO;
@@ -416,7 +416,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private partial struct Disease_Fill_Hosts_Map_Job : IJobEntityBatch
+        internal partial struct Disease_Fill_Hosts_Map_Job : IJobEntityBatch
         {
             public SpatialSearchMap map;
             
@@ -443,7 +443,7 @@ namespace Systems
         }
         
         [BurstCompile(CompileSynchronously = false, FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard)]
-        private partial struct Disease_Check_Healthy_To_Disease_Job : IJobEntityBatchWithIndex
+        internal partial struct Disease_Check_Healthy_To_Disease_Job : IJobEntityBatchWithIndex
         {
             public ThreadRandom random;
             public float elapsedTime;
@@ -597,7 +597,7 @@ namespace Systems
         }
 
         [BurstCompile(CompileSynchronously = false, FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard)]
-        private partial struct Disease_Check_Host_To_Dead_Job : IJobEntityBatchWithIndex
+        internal partial struct Disease_Check_Host_To_Dead_Job : IJobEntityBatchWithIndex
         {
             public ThreadRandom random;
             public float elapsedTime;
@@ -676,7 +676,7 @@ namespace Systems
         }
         
         [BurstCompile(CompileSynchronously = false, FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard)]
-        private partial struct Disease_Corpse_To_Host_Job : IJobEntityBatchWithIndex
+        internal partial struct Disease_Corpse_To_Host_Job : IJobEntityBatchWithIndex
         {
             public float elapsedTime;
             public Entity corpseSmellPrefab;
@@ -726,7 +726,7 @@ namespace Systems
         }
         
         [BurstCompile(CompileSynchronously = false, FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard)]
-        private partial struct Disease_Check_Immunity_End_Job : IJobEntityBatchWithIndex
+        internal partial struct Disease_Check_Immunity_End_Job : IJobEntityBatchWithIndex
         {
             public float elapsedTime;
             public EntityCommandBuffer.ParallelWriter checkImmunityParallel;
@@ -1046,7 +1046,7 @@ namespace Systems
         /// <summary>
         /// This holds one staffed hospital's cure range on the ground plane.
         /// </summary>
-        private struct HospitalInfo
+        internal struct HospitalInfo
         {
             public float2 position;
             public int radius;

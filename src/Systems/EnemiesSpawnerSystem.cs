@@ -108,7 +108,7 @@ namespace Systems
         #region IJobEntityBatch
 
         [BurstCompile]
-        private struct EnemySpawnerJob : IJobEntityBatch
+        internal struct EnemySpawnerJob : IJobEntityBatch
         {
             private ComponentTypeHandle<EnemySpawner> _enemySpawnerHandleRW;
             [ReadOnly] private EntityTypeHandle _entityTypeHandleRO;
@@ -470,7 +470,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct EnemyTriggerSpawnerJob : IJobEntityBatch
+        internal struct EnemyTriggerSpawnerJob : IJobEntityBatch
         {
             private ComponentTypeHandle<EnemyTriggerSpawner> _enemySpawnerHandleRW;
             [ReadOnly] private ComponentDataFromEntity<EndDisasterSingleton> _endDisasterSingletonDataRO;

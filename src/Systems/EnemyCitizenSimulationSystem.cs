@@ -161,7 +161,7 @@ namespace Systems
         /// by it.
         /// </summary>
         [System.Serializable]
-        private struct PointsOfInterest : System.IDisposable
+        internal struct PointsOfInterest : System.IDisposable
         {
             public UnsafeList<PointOfInterest>  points;
             public UnsafeList<float>            weights;
@@ -258,7 +258,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct SpawnEnemyCitizensJob : IJobEntityBatch
+        internal partial struct SpawnEnemyCitizensJob : IJobEntityBatch
         {
             [ReadOnly]
             private ComponentTypeHandle<EnemyCitizenInterestPoint>     _enemyCitizenInterestPointHandleRO;
@@ -373,7 +373,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct PreparePointsOfInterestsJob : IJobEntityBatch
+        internal partial struct PreparePointsOfInterestsJob : IJobEntityBatch
         {
             private NativeParallelHashMap<int, int> _pointsOfInterestPerGroupCount;
             private NativeParallelHashMap<int, int> _sheltersPerGroupCount;
@@ -532,7 +532,7 @@ namespace Systems
         /// citizen's area.
         /// </summary>
         [System.Serializable]
-        private struct PointOfInterest
+        internal struct PointOfInterest
         {
             public Entity               target;
             public int4                 pointsAreas;
@@ -540,7 +540,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private partial struct BuildPointsOfInterestsJob : IJobEntityBatch
+        internal partial struct BuildPointsOfInterestsJob : IJobEntityBatch
         {
             private NativeParallelHashMap<int, PointsOfInterest>  _pointsOfInterestRW;
             private NativeParallelHashMap<int, PointsOfInterest>  _sheltersRW;

@@ -16,7 +16,7 @@ namespace Systems
     public partial class EnemyCitizenSimulationSystem
     {
         [BurstCompile]
-        private partial struct EnemyCitizensFearJob : IJobEntityBatch
+        internal partial struct EnemyCitizensFearJob : IJobEntityBatch
         {
             private ComponentTypeHandle<EnemyCitizen>               _enemyCitizenHandleRW;
             private ComponentTypeHandle<AgentStatus>                      _agentStatusHandleRW;

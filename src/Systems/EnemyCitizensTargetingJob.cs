@@ -57,7 +57,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private partial struct EnemyCitizensTargetingJob : IJobEntityBatch
+        internal partial struct EnemyCitizensTargetingJob : IJobEntityBatch
         {
             private ComponentTypeHandle<EnemyCitizen>               _enemyCitizenHandleRW;
             private ComponentTypeHandle<AgentStatus>                      _agentStatusHandleRW;

@@ -394,7 +394,7 @@ namespace Systems
       }
 
       [BurstCompile]
-      private struct CopyMaps : IJobParallelForBatch
+      internal struct CopyMaps : IJobParallelForBatch
       {
          [ReadOnly]private int              _sizeOfVal;
          [ReadOnly]private NativeArray<int> _fogMapDynamicPopulation;

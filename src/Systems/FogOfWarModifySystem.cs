@@ -80,7 +80,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct UpdateAffectFogJob : IJobEntityBatch
+        internal struct UpdateAffectFogJob : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
             [ReadOnly] private ComponentTypeHandle<UnitOnTower> _unitOnTowerTypeHandle;

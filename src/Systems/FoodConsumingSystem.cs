@@ -401,7 +401,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessCitizensToHungryJob : IJobEntityBatchWithIndex
+        internal struct ProcessCitizensToHungryJob : IJobEntityBatchWithIndex
         {
             private NativeParallelHashSet<Entity> _processedRootUnitsToHunger;
             private ThreadRandom _random;
@@ -514,7 +514,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessHungryCitizensJob : IJobEntityBatchWithIndex
+        internal struct ProcessHungryCitizensJob : IJobEntityBatchWithIndex
         {
             [WriteOnly]
             private EntityCommandBuffer.ParallelWriter _commandBufferParallel;

@@ -398,7 +398,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_HandleEnemyGates_Job : IJobEntityBatchWithIndex
+		internal struct Gates_HandleEnemyGates_Job : IJobEntityBatchWithIndex
 		{
 			public GameStateArchetypesStorage             gameStateArchetypesStorage;
 			public EntityCommandBuffer.ParallelWriter      buffer;
@@ -471,7 +471,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_OpenCloseProcess_Job : IJobEntityBatchWithIndex
+		internal struct Gates_OpenCloseProcess_Job : IJobEntityBatchWithIndex
 		{
 			public GameStateArchetypesStorage              gameStateArchetypesStorage;
 			public ComponentDataFromEntity<MmAnimationPropertyTime> animationsTimes;
@@ -552,7 +552,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_ImmediateProcess_Job : IJobEntityBatchWithIndex
+		internal struct Gates_ImmediateProcess_Job : IJobEntityBatchWithIndex
 		{
 			[NativeDisableParallelForRestriction] public ComponentDataFromEntity<MmAnimationPropertyTime> animationsTimes;
 			[NativeDisableParallelForRestriction] public ComponentDataFromEntity<MmAnimationPropertyType> animationsTypes;
@@ -611,7 +611,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_HandleGateToggleCommand_Job : IJobEntityBatchWithIndex
+		internal struct Gates_HandleGateToggleCommand_Job : IJobEntityBatchWithIndex
 		{
 			public GameStateArchetypesStorage            gameStateArchetypesStorage;
 			public EntityCommandBuffer.ParallelWriter    parallelChangeBuffer;
@@ -658,7 +658,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_CheckAllCommands_Job : IJobEntityBatchWithIndex
+		internal struct Gates_CheckAllCommands_Job : IJobEntityBatchWithIndex
 		{
 			public                          bool                                                toOpen;
 			public                          NativeReference<bool>                               reference;
@@ -694,7 +694,7 @@ namespace Systems
 		/// </summary>
 		[BurstCompile]
 		[NoAlias]
-		private struct Gates_HandleAllGateOpenCloseCommand_Job : IJobEntityBatchWithIndex
+		internal struct Gates_HandleAllGateOpenCloseCommand_Job : IJobEntityBatchWithIndex
 		{
 			public GameStateArchetypesStorage            gameStateArchetypesStorage;
 			public EntityCommandBuffer.ParallelWriter    parallelChangeBuffer;

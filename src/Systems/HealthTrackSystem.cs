@@ -30,7 +30,7 @@ namespace Systems
 		/// Maps world positions onto a coarse grid of square regions so under-attack alerts can be
 		/// rate-limited per area rather than per object.
 		/// </summary>
-		private struct UnderAttackMapUtility
+		internal struct UnderAttackMapUtility
 		{
 			/// <summary>
 			/// The total number of under-attack cells, used as the tracker's capacity.
@@ -679,7 +679,7 @@ namespace Systems
 		/// writes through the parallel-restriction-free lookups never collide.
 		/// </summary>
 		[BurstCompile]
-		private struct ProcessChangeToObject : IJobParallelForDefer
+		internal struct ProcessChangeToObject : IJobParallelForDefer
 		{
 			[ReadOnly] public Systems.GameStateSystems.GameStateArchetypesStorage gameStateArchetypesStorage;
 			[ReadOnly] public bool showDamagedAlways;
@@ -979,7 +979,7 @@ namespace Systems
 
 #region Структуры
 
-		private struct DamageMetadata
+		internal struct DamageMetadata
 		{
 			public int2 DamageSourcePosition;
 			public float Value;

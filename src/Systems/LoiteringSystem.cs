@@ -298,7 +298,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct UndeadLoiteringJob : IJobEntityBatch
+        internal struct UndeadLoiteringJob : IJobEntityBatch
         {
             [ReadOnly] private float                                _deltaTime;
             [ReadOnly] private GlobalMap                            _globalMap;

@@ -26,7 +26,7 @@ namespace Systems
         /// </summary>
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct Airship_deal_start_Job : IJobEntityBatchWithIndex
+        internal struct Airship_deal_start_Job : IJobEntityBatchWithIndex
         {
             public Systems.GameStateSystems.GameStateArchetypesStorage gameStateArchetypesStorage;
             public Unity.Entities.EntityCommandBuffer changeBuffer;
@@ -140,7 +140,7 @@ namespace Systems
         /// </summary>
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct Airship_flight_Job : IJobEntityBatchWithIndex
+        internal struct Airship_flight_Job : IJobEntityBatchWithIndex
         {
             public float hesitationRadianFactor;
             public float hesitationSpeed;
@@ -330,7 +330,7 @@ namespace Systems
         /// </summary>
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct Airship_market_destroy_Job : IJobEntityBatchWithIndex
+        internal struct Airship_market_destroy_Job : IJobEntityBatchWithIndex
         {
             public Unity.Entities.EntityCommandBuffer buffer;
             public float time;
@@ -457,7 +457,7 @@ namespace Systems
         /// </summary>
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct Airship_fall_Job : IJobEntityBatchWithIndex
+        internal struct Airship_fall_Job : IJobEntityBatchWithIndex
         {
             public Unity.Entities.EntityCommandBuffer buffer;
             public Unity.Entities.EntityCommandBuffer destroyBuffer;

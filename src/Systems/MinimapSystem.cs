@@ -430,7 +430,7 @@ namespace Systems
 
         [BurstCompile]
         [NoAlias]
-        private struct MinimapSystem_LambdaJob_0_Job : IJobEntityBatch
+        internal struct MinimapSystem_LambdaJob_0_Job : IJobEntityBatch
         {
             public EntityCommandBuffer destroyBuffer;
             [ReadOnly]

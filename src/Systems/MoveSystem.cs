@@ -167,7 +167,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct MoveJob : IJobEntityBatch
+        internal struct MoveJob : IJobEntityBatch
         {
             [NativeDisableParallelForRestriction]
             private ComponentDataFromEntity<Components.RawComponents.HideUnitInFog> _hideUnitInFogDataRW;

@@ -44,7 +44,7 @@ namespace Systems
         private const int SELECT_MINER = 7;
         private const int SELECT_FARM = 8;
 
-        private class SystemJobContext
+        internal class SystemJobContext
         {
             public ObjectSelectionSystem System { get; }
             public EntityCommandBuffer ChangeEcb { get; private set; }
@@ -225,7 +225,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct CleanupSelectionJob : IJobEntityBatch
+        internal struct CleanupSelectionJob : IJobEntityBatch
         {
             [ReadOnly] private SelectionUtility _selectionUtility;
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
@@ -273,7 +273,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct RemoveAllSelectionJob : IJobEntityBatch
+        internal struct RemoveAllSelectionJob : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
             [ReadOnly] private ComponentTypeHandle<Selectable>     _selectableTypeHandle;
@@ -428,7 +428,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct PreSelectionResolveJob : IJobEntityBatch
+        internal struct PreSelectionResolveJob : IJobEntityBatch
         {
             [ReadOnly] private bool _isDiscard;
             [ReadOnly] private bool _isPrepare;
@@ -606,7 +606,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct SquadSelectionJob : IJobEntityBatch
+        internal struct SquadSelectionJob : IJobEntityBatch
         {
             [ReadOnly] private Utility.EnumsStorage.SquadMarkerType _squadMarker;
             [ReadOnly] private Utility.FlagUtility<Utility.EnumsStorage.SquadMarkerType, SquadMarkerConverter> _squadUtility;
@@ -703,7 +703,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct TotalUnitSelectionJob : IJobEntityBatch
+        internal struct TotalUnitSelectionJob : IJobEntityBatch
         {
             [ReadOnly] private SelectionUtility _selectionUtility;
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
@@ -759,7 +759,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct SearchNextBuildingJob : IJobEntityBatch
+        internal struct SearchNextBuildingJob : IJobEntityBatch
         {
             [ReadOnly] private float _elapsedThreshold;
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
@@ -815,7 +815,7 @@ namespace Systems
         }
         
         [BurstCompile]
-        private struct DeselectOneTypeJob : IJobEntityBatch
+        internal struct DeselectOneTypeJob : IJobEntityBatch
         {
             [ReadOnly] private int                 _objectId;
             [ReadOnly] private SelectionUtility    _selectionUtility;
@@ -878,7 +878,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct DeselectTypeJob : IJobEntityBatch
+        internal struct DeselectTypeJob : IJobEntityBatch
         {
             [ReadOnly] private bool _keepType;
             [ReadOnly] private int                 _objectId;
@@ -1008,7 +1008,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct SelectionJob : IJobEntityBatch, IJobParallelForStack<Entity>
+        internal struct SelectionJob : IJobEntityBatch, IJobParallelForStack<Entity>
         {
             [ReadOnly] private int                 _frameSelectionType;
             [ReadOnly] private SelectionUtility    _selectionUtility;

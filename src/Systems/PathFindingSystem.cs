@@ -524,7 +524,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct FindTopLevelAStarJob : IJobParallelForDefer
+        internal struct FindTopLevelAStarJob : IJobParallelForDefer
         {
             [NativeDisableParallelForRestriction] public ComponentDataFromEntity<Navigation.AgentStatus> navigationAgentStatusDataRW;
             [NativeDisableParallelForRestriction] public ComponentDataFromEntity<Navigation.AgentTarget> navigationAgentTargetDataRW;
@@ -773,7 +773,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct GenerateCostField : IJobParallelForDefer
+        internal struct GenerateCostField : IJobParallelForDefer
         {
             [ReadOnly] public NativeParallelHashMap<int, Region> regionsMapRO;
             [ReadOnly] public NativeParallelHashMap<int, RegionLink> linksMapRO;
@@ -977,7 +977,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct GenerateFlowField : IJobParallelForDefer
+        internal struct GenerateFlowField : IJobParallelForDefer
         {
             [ReadOnly] public int playableMapRealSizeRO;
             [ReadOnly] public NativeParallelHashMap<int, Region> regionsMapRO;

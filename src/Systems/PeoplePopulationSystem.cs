@@ -508,7 +508,7 @@ namespace Systems
 		}
 
         [BurstCompile]
-        private struct HandleEvictedCitizensJob : IJobEntityBatch
+        internal struct HandleEvictedCitizensJob : IJobEntityBatch
         {
             private BufferFromEntity<Housemate> _housemateBufferDataRW;
             
@@ -579,7 +579,7 @@ namespace Systems
             }
         }
         [BurstCompile]
-        private struct PeopleAveragePopulationJob : IJobEntityBatch
+        internal struct PeopleAveragePopulationJob : IJobEntityBatch
         {
             [ReadOnly]
             private EntityTypeHandle _entityHandleRO;
@@ -844,7 +844,7 @@ namespace Systems
             }
         }
         [BurstCompile]
-        private struct PeopleFinalizePopulationJob : IJobEntityBatch
+        internal struct PeopleFinalizePopulationJob : IJobEntityBatch
         {
             [ReadOnly]
             private EntityTypeHandle _entityHandleRO;
@@ -985,7 +985,7 @@ namespace Systems
 
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct Population_Handle_House_Destroy_Job : IJobEntityBatchWithIndex
+        internal struct Population_Handle_House_Destroy_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             public ThreadRandom random;
@@ -1051,7 +1051,7 @@ namespace Systems
 
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private struct Population_Homeless_Citizens_Check_Job : IJobEntityBatchWithIndex
+        internal struct Population_Homeless_Citizens_Check_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             public NativeParallelHashMap<Entity, bool>.ParallelWriter aliveHomelessParallel;
@@ -1104,7 +1104,7 @@ namespace Systems
         
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private struct Population_Homeless_Populate_Job : IJobEntityBatchWithIndex
+        internal struct Population_Homeless_Populate_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             public NativeList<Entity> homelessList;
@@ -1195,7 +1195,7 @@ namespace Systems
         }
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private struct Population_Remove_Overflow_Job : IJobEntityBatchWithIndex
+        internal struct Population_Remove_Overflow_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
             [ReadOnly]
@@ -1288,7 +1288,7 @@ namespace Systems
  */
         [NoAlias]
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-        private struct PeoplePopulationSystem_LambdaJob_4_Job : IJobEntityBatch
+        internal struct PeoplePopulationSystem_LambdaJob_4_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;

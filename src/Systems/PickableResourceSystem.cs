@@ -39,7 +39,7 @@ namespace Systems
         private NativeReference<ResourceChangeResult> _resourcesChangeResult;
         private NativeReference<ResourcesChangeTracker> _resourcesContainer;
 
-        private class Context : SystemJobContext<PickableResourceSystem>
+        internal class Context : SystemJobContext<PickableResourceSystem>
         {
             public Context(PickableResourceSystem system) : base(system, system.ChangeCommandBuffer, system.DestroyCommandBuffer)
             {
@@ -102,7 +102,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct PickupResourceJob : IJobEntityBatch
+        internal struct PickupResourceJob : IJobEntityBatch
         {
             [ReadOnly] private float _elapsed;
             [ReadOnly] private UniformSpace _space;
@@ -572,7 +572,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct PickableSpawnJob : IJobEntityBatch
+        internal struct PickableSpawnJob : IJobEntityBatch
         {
             [ReadOnly] private GlobalMap _globalMap;
 

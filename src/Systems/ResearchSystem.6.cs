@@ -246,7 +246,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct UpdateObjectAffectsJob : IJobEntityBatch
+        internal struct UpdateObjectAffectsJob : IJobEntityBatch
         {
             [ReadOnly] private NativeReference<bool> _updateAffects;
             [ReadOnly] private NativeParallelHashSet<int> _updateTowerModifyMap;

@@ -100,7 +100,7 @@ namespace Systems
             public int ProjectileRadiusCount;
         }
         
-        private partial struct ResearchSystem_LambdaJob_1_Job : IJobEntityBatch
+        internal partial struct ResearchSystem_LambdaJob_1_Job : IJobEntityBatch
         {
             [ReadOnly]public NativeParallelHashMap<int, Entity> prefabMap;
             [ReadOnly]public WorkersDistribution.CitizensViewUtility citizensViewUtility;

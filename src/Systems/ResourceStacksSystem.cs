@@ -289,7 +289,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct PopulateResourcesMapDeferredJob : IJobParallelForDefer
+        internal struct PopulateResourcesMapDeferredJob : IJobParallelForDefer
         {
             [ReadOnly] public NativeArray<ArchetypeChunk> chunksDeferred;
             [ReadOnly] public ComponentTypeHandle<Parent> parentsTypeHandle;
@@ -309,7 +309,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct GranaryProcessor : IJobEntityBatchWithIndex
+        internal struct GranaryProcessor : IJobEntityBatchWithIndex
         {
             [ReadOnly] public uint lastSystemVersion;
             [ReadOnly] public ComponentTypeHandle<StorageBase> storageBaseHandle;
@@ -405,7 +405,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct StorageProcessor : IJobEntityBatchWithIndex
+        internal struct StorageProcessor : IJobEntityBatchWithIndex
         {
             [ReadOnly] public Entity woodPrefab;
             [ReadOnly] public Entity stonePrefab;
@@ -607,7 +607,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct BonesStorageProcessor : IJobEntityBatchWithIndex
+        internal struct BonesStorageProcessor : IJobEntityBatchWithIndex
         {
             [ReadOnly] public Entity bonesPrefab;
             [ReadOnly] public uint lastSystemVersion;

@@ -16,7 +16,7 @@ namespace Systems
 {
     public partial class SaveLoadSystem : SystemBase
     {
-        private partial struct Save_citizens_Job : IJobEntityBatch
+        internal partial struct Save_citizens_Job : IJobEntityBatch
         {
             /// <summary>
             /// Runs once for each chunk; the component arrays share the chunk's indexing, so index
@@ -220,7 +220,7 @@ namespace Systems
         /// Stores each dead body with its position, rotation, object id and time of death.
         /// </summary>
         [BurstCompile]
-        struct Save_corpses_Job : IJobEntityBatch
+        internal struct Save_corpses_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
             public NativeList<Utility.CorpseSaveData> corpsesSaveData;
@@ -267,7 +267,7 @@ namespace Systems
         /// how it is rotated.
         /// </summary>
         [BurstCompile]
-        struct Save_resource_sources_Job : IJobEntityBatch
+        internal struct Save_resource_sources_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
             public NativeList<Utility.ResourceSourcesSaveData> resourcesSourcesSaveData;
@@ -322,7 +322,7 @@ namespace Systems
         /// ghost citizen reference records.
         /// </summary>
         [BurstCompile]
-        private struct Save_army_training_Job : IJobEntityBatch
+        internal struct Save_army_training_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
             public NativeList<Utility.GhostCitizenReferenceSaveData> ghostCitizenReferenceSaveData;

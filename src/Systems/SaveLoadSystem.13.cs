@@ -15,7 +15,7 @@ namespace Systems
 {
     public partial class SaveLoadSystem : SystemBase
     {
-        private partial struct Save_enemy_interest_points_not_on_building_Job : IJobEntityBatch
+        internal partial struct Save_enemy_interest_points_not_on_building_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
             public NativeList<EnemyCitizenInterestPointSaveData> enemyCitizenInterestPoints;
@@ -356,7 +356,7 @@ namespace Systems
         /// passes can write references between entities as plain integers.
         /// </summary>
         [BurstCompile]
-        private struct SaveLoadSystem_LambdaJob_0_Job : IJobEntityBatch
+        internal struct SaveLoadSystem_LambdaJob_0_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
 
@@ -384,7 +384,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct Save_decorations_Job : IJobEntityBatch
+        internal struct Save_decorations_Job : IJobEntityBatch
         {
             public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
 
@@ -430,7 +430,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct Save_simple_animals_Job : IJobEntityBatch
+        internal struct Save_simple_animals_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
 
@@ -481,7 +481,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct Save_enemy_citizens_Job : IJobEntityBatch
+        internal struct Save_enemy_citizens_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
 

@@ -20,7 +20,7 @@ namespace Systems
     public partial class SaveLoadSystem : SystemBase
     {
         [BurstCompile]
-        struct Save_buildings_Job : IJobEntityBatch
+        internal struct Save_buildings_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
 

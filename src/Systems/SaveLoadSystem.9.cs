@@ -13,14 +13,14 @@ namespace Systems
 {
     public partial class SaveLoadSystem : SystemBase
     {
-        private partial struct Save_wall_merge_Job : IJobEntityBatch
+        internal partial struct Save_wall_merge_Job : IJobEntityBatch
         {
             public delegate void WallMergeRunDelegate(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr);
         }
 
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private partial struct Save_farm_fields_Job : IJobEntityBatch
+        internal partial struct Save_farm_fields_Job : IJobEntityBatch
         {
             /// <summary>
             /// The type handles are read-only, so the scheduler can run this job next to other
@@ -179,7 +179,7 @@ namespace Systems
 
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private partial struct Save_wave_data_Job : IJobEntityBatch
+        internal partial struct Save_wave_data_Job : IJobEntityBatch
         {
             [ReadOnly] 
             public EntityTypeHandle __eTypeHandle;  
@@ -294,7 +294,7 @@ namespace Systems
         
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private partial struct Save_units_Job : IJobEntityBatch
+        internal partial struct Save_units_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
             

@@ -26,7 +26,7 @@ public class SectionMergeCheckSystem : SystemBaseSimulation {
     private NativeParallelMultiHashMap<Entity, WallMergeGroup> _mergeMap;
 
     // GC optimization
-    private class JobContext {
+    internal class JobContext {
         public SectionMergeCheckSystem System;
         public EntityCommandBuffer.ParallelWriter ChangeEcb;
     }
@@ -112,7 +112,7 @@ public class SectionMergeCheckSystem : SystemBaseSimulation {
 
     // Job
     [BurstCompile]
-    private struct BuildMergeMapJob : IJobEntityBatch {
+    internal struct BuildMergeMapJob : IJobEntityBatch {
         // Const
         [ReadOnly] private WallMergeUtility _wallMergeUtility;
 
@@ -173,7 +173,7 @@ public class SectionMergeCheckSystem : SystemBaseSimulation {
     }
 
     [BurstCompile]
-    private struct ResolveMergeMapJob : IJobEntityBatch {
+    internal struct ResolveMergeMapJob : IJobEntityBatch {
         // Const
         [ReadOnly] private NativeParallelMultiHashMap<Entity, WallMergeGroup> _mergeMap;
 

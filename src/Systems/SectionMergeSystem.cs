@@ -187,7 +187,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct PrepareSectionMergeJob : IJobEntityBatch
+        internal struct PrepareSectionMergeJob : IJobEntityBatch
         {
             [ReadOnly] private UniformSpace _space;
 

@@ -212,7 +212,7 @@ namespace Systems
         }
         #region LambdaJobs
         [NoAlias, BurstCompile]
-        private struct SectionSkinningSystem_LambdaJob_0_Job : IJobEntityBatch
+        internal struct SectionSkinningSystem_LambdaJob_0_Job : IJobEntityBatch
         {
             public EntityCommandBuffer ecb;
             public EntityCommandBuffer destroyBuffer;
@@ -379,7 +379,7 @@ namespace Systems
         }
         #region LambdaJobs
         [NoAlias, BurstCompile]
-        private struct SectionSkinningSystem_LambdaJob_1_Job : IJobEntityBatch
+        internal struct SectionSkinningSystem_LambdaJob_1_Job : IJobEntityBatch
         {
             public EntityCommandBuffer ecb;
             public EntityCommandBuffer destroyBuffer;

@@ -89,7 +89,7 @@ namespace Systems
         /// Bundles the system with its change command buffer so all jobs in one update record into
         /// the same buffer.
         /// </summary>
-        private class SystemJobContext
+        internal class SystemJobContext
         {
             public SpaceCacheSystem System { get; }
             public EntityCommandBuffer ChangeEcb { get; }
@@ -393,7 +393,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessUnitJob : IJobEntityBatch
+        internal struct ProcessUnitJob : IJobEntityBatch
         {
             [ReadOnly] private float _deltaTime;
             [ReadOnly] private float _armySwitchSpeed;
@@ -1224,7 +1224,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessUnitUniformJob : IJobParallelForBatch
+        internal struct ProcessUnitUniformJob : IJobParallelForBatch
         {
             [ReadOnly] private bool _isPause;
             [NativeSetThreadIndex] private int _threadIndex;
@@ -1551,7 +1551,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct CacheNavObstaclesJob : IJobEntityBatch
+        internal struct CacheNavObstaclesJob : IJobEntityBatch
         {
             [ReadOnly] private UniformSpace _navCollisionSpace;
             [ReadOnly] private UniformSpace _unitSpace;
@@ -1897,7 +1897,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessRayCacheJob : IJobEntityBatch
+        internal struct ProcessRayCacheJob : IJobEntityBatch
         {
             [ReadOnly] private UniformSpace _raySpace;
             [ReadOnly] private NativeArray<UniformSpace> _raySpaces;
@@ -2186,7 +2186,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessBuildingCacheJob : IJobEntityBatch
+        internal struct ProcessBuildingCacheJob : IJobEntityBatch
         {
             [ReadOnly] private UniformSpace _space;
             [ReadOnly] private EntityTypeHandle _entityHandle;

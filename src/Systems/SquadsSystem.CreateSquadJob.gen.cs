@@ -12,7 +12,7 @@ namespace Systems
     public partial class SquadsSystem
     {
         [BurstCompile]
-        struct CreateSquadJob : IJobEntityBatch
+        internal struct CreateSquadJob : IJobEntityBatch
         {
             [ReadOnly]
             private Utility.EnumsStorage.SquadMarkerType _squadMarkerType;

@@ -9,7 +9,7 @@ namespace Systems
     public partial class SquadsSystem
     {
         [BurstCompile]
-        struct SquadCleanupJob : IJobEntityBatch
+        internal struct SquadCleanupJob : IJobEntityBatch
         {
             [ReadOnly]
             private EntityTypeHandle _entityTypeHandle;

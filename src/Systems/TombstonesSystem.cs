@@ -72,7 +72,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct TomStonesJob : IJobEntityBatch
+        internal struct TomStonesJob : IJobEntityBatch
         {
             private ComponentTypeHandle<TombstoneTracker> _tombstoneTrackerHandleRW;
             [ReadOnly] private ComponentTypeHandle<CorpseStorage> _corpseStorageHandleRO;

@@ -89,7 +89,7 @@ namespace Systems
         
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
         [NoAlias]
-        private struct tower_switch_place_command_Job : IJobEntityBatch
+        internal struct tower_switch_place_command_Job : IJobEntityBatch
         {
             public int firstIndex;
             public int secondIndex;

@@ -182,7 +182,7 @@ namespace Systems
             Dependency = BadTowerUnitsCleanupJob.Schedule(jobContext, towerPlacesUtility, Dependency);
         }
 
-        private class SystemJobContext
+        internal class SystemJobContext
         {
             public UnitFightState.Accessor UnitFightStateAccessor;
             public TowerUnitSystem System;
@@ -203,7 +203,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct UnitTowerCollisionJob : IJobEntityBatch
+        internal struct UnitTowerCollisionJob : IJobEntityBatch
         {
             [ReadOnly] private bool _anyOutCommand;
             [ReadOnly] private bool _anyToTowerCommand;
@@ -695,7 +695,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct BadTowerUnitsCleanupJob : IJobEntityBatch
+        internal struct BadTowerUnitsCleanupJob : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entityHandleRO;
             [ReadOnly] private ComponentTypeHandle<UnitOnTower> _unitOnTowerHandleRO;

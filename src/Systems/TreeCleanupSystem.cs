@@ -155,7 +155,7 @@ namespace Systems
         /// comes from the list filled by the previous job, so it is scheduled deferred.
         /// </summary>
         [BurstCompile]
-        private struct CleanFromCleanerJob : IJobParallelForDefer
+        internal struct CleanFromCleanerJob : IJobParallelForDefer
         {
             public int CellSize;
             public int FullMapCellSizeHalf;

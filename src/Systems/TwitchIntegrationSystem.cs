@@ -1071,7 +1071,7 @@ namespace Systems
         /// fraction, home, homeless, hungry and cold states carry over, and tower seats are freed.
         /// </summary>
         [BurstCompile]
-        private struct MassDisbandJob : IJobChunk
+        internal struct MassDisbandJob : IJobChunk
         {
             [ReadOnly] private ComponentDataFromEntity<HealthBase> _healthBaseDataRO;
             [ReadOnly] private ComponentDataFromEntity<Homeless> _homelessDataRO;

@@ -27,7 +27,7 @@ namespace Systems
         private NativeReference<int> _processCounter;
         private NativeReference<ResourcesChangeTracker> _resourcesChange;
         
-        private class JobContext : SystemJobContext<UndeadDisableTrackSystem>
+        internal class JobContext : SystemJobContext<UndeadDisableTrackSystem>
         {
             public JobContext(UndeadDisableTrackSystem system) : base(system, system.ChangeCommandBuffer, system.DestroyCommandBuffer)
             {
@@ -123,7 +123,7 @@ namespace Systems
         #region Jobs
 
         [BurstCompile]
-        private struct ProcessUndeadDisableJob : IJobEntityBatch
+        internal struct ProcessUndeadDisableJob : IJobEntityBatch
         {
             [ReadOnly] private Entity _currentBonesEntity;
             [ReadOnly] private GameStateArchetypesStorage _gameStateArchetypesStorage;
@@ -235,7 +235,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ProcessCurseSpreaderState : IJobEntityBatch
+        internal struct ProcessCurseSpreaderState : IJobEntityBatch
         {
             [ReadOnly] private ComponentTypeHandle<CursedGroundSpreader> _cursedGroundSpreaderHandleRO;
             [ReadOnly] private ComponentTypeHandle<BuildingBase> _buildingBaseHandleRO;

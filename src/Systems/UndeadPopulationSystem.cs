@@ -148,7 +148,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct HandleBurialGroundsAutoConvertJob : IJobEntityBatch
+        internal struct HandleBurialGroundsAutoConvertJob : IJobEntityBatch
         {
             [ReadOnly]
             private GameStateArchetypesStorage _gameStateArchetypesStorage;

@@ -345,7 +345,7 @@ namespace Systems {
 		}
 
 		[BurstCompile]
-		private struct CollisionJob : IJobChunk {
+		internal struct CollisionJob : IJobChunk {
 			[ReadOnly] private UniformSpace _space;
 			[ReadOnly] private UniformSpace _navSpace;
 			[ReadOnly] private float _deltaTime;

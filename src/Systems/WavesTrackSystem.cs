@@ -29,7 +29,7 @@ namespace Systems
         /// Key for grouping enemy positions by wave and wave component. The x part holds the wave
         /// id and the y part holds the component id.
         /// </summary>
-        private struct WaveReference : IEquatable<WaveReference>, IComparable<WaveReference>
+        internal struct WaveReference : IEquatable<WaveReference>, IComparable<WaveReference>
         {
             public int WaveId => _key.x;
             public int WaveComponentId => _key.y;
@@ -79,7 +79,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct FinalWaveTriggerHandleJob : IJobEntityBatch
+        internal partial struct FinalWaveTriggerHandleJob : IJobEntityBatch
         {
             /// <summary>
             /// Each unit's fight state is written only from the batch that owns it, so writes in
@@ -176,7 +176,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct WaveUnitsOutsideMapHandleJob : IJobEntityBatch
+        internal partial struct WaveUnitsOutsideMapHandleJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;
             private ComponentTypeHandle<MmAnimationPropertyTime> _mmAnimationPropertyTimeHandleRW;
@@ -323,7 +323,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct CalculateCentersOfMass : IJobParallelForDefer
+        internal partial struct CalculateCentersOfMass : IJobParallelForDefer
         {
             [ReadOnly]
             private NativeArray<WaveReference>                  _centersOfMassDeferred;
@@ -379,7 +379,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private partial struct ProcessWaveHolderStateJob : IJobEntityBatch
+        internal partial struct ProcessWaveHolderStateJob : IJobEntityBatch
         {
             [ReadOnly]
             private WavesConfigNative _wavesConfigNativeRO;

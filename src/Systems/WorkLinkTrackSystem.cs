@@ -60,7 +60,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct WorkLinkTrackSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex
+        internal struct WorkLinkTrackSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter bufferParallel;
 
@@ -218,7 +218,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct WorkLinkTrackSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
+        internal struct WorkLinkTrackSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter bufferParallel;
 
@@ -330,7 +330,7 @@ namespace Systems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct WorkLinkTrackSystem_LambdaJob_2_Job : IJobEntityBatchWithIndex
+        internal struct WorkLinkTrackSystem_LambdaJob_2_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter bufferParallel;
 

@@ -116,7 +116,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct ClearHighlightOnBuildingJob : IJobEntityBatch
+        internal struct ClearHighlightOnBuildingJob : IJobEntityBatch
         {
             [ReadOnly]
             private EntityTypeHandle _entityHandleRO;
@@ -145,7 +145,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct HighlightWorkersJob : IJobEntityBatch
+        internal struct HighlightWorkersJob : IJobEntityBatch
         {
             [ReadOnly]
             private BufferTypeHandle<WorkerPlace> _workerPlaceBufferHandleRO;
@@ -201,7 +201,7 @@ namespace Systems
         }
 
         [BurstCompile]
-        private struct TrackHighlightMarkersStateJob : IJobEntityBatch
+        internal struct TrackHighlightMarkersStateJob : IJobEntityBatch
         {
             [ReadOnly]
             private ComponentTypeHandle<HighlightMarker> _highlightMarkerHandleRO;

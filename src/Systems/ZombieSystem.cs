@@ -195,7 +195,7 @@ namespace Systems
 
         [NoAlias]
         [BurstCompile]
-        private struct ZombieSystem_HandleCemeteryDestroy_Job: IJobEntityBatchWithIndex
+        internal struct ZombieSystem_HandleCemeteryDestroy_Job: IJobEntityBatchWithIndex
         {
             public ThreadRandom random;
             public EntityCommandBuffer.ParallelWriter changeBuffer;
@@ -265,7 +265,7 @@ namespace Systems
 
         [NoAlias]
         [BurstCompile]
-        private struct ZombieSystem_LambdaJob_1_Job: IJobEntityBatchWithIndex
+        internal struct ZombieSystem_LambdaJob_1_Job: IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBuffer;
             public float resurrectionTime;
@@ -310,7 +310,7 @@ namespace Systems
 
         [NoAlias]
         [BurstCompile]
-        private struct ZombieSystem_LambdaJob_2_Job: IJobEntityBatchWithIndex
+        internal struct ZombieSystem_LambdaJob_2_Job: IJobEntityBatchWithIndex
         {
             public ThreadRandom random;
             public EntityCommandBuffer.ParallelWriter changeBuffer;

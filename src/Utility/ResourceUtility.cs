@@ -259,7 +259,7 @@ namespace Utility
 			uiResourceData[uiResourceEntity] = userUIResourceType;
 		}
 
-		private struct ResourceChanges
+		internal struct ResourceChanges
 		{
 			public int woodChange;
 			public int stoneChange;
@@ -291,7 +291,7 @@ namespace Utility
 			public bool HasPositiveChanges => foodChange > 0 || stoneChange > 0 || ironChange > 0 || woodChange > 0 || bonesChange > 0;
 		}
 
-		private struct AverageLimits
+		internal struct AverageLimits
 		{
 			public int averageWoodAdd;
 			public int averageStoneAdd;
@@ -305,7 +305,7 @@ namespace Utility
 			public int averageBones;
 		}
 
-		private struct StoragesData
+		internal struct StoragesData
 		{
 			public int woodStoragesCountAdd;
 			public int woodStoragesCountSpend;
@@ -409,7 +409,7 @@ namespace Utility
 		}
 
 		[BurstCompile]
-		private struct GatherStoragesData : IJobEntityBatch
+		internal struct GatherStoragesData : IJobEntityBatch
 		{
 			[ReadOnly] private ComponentTypeHandle<WoodRestriction> _woodRestrictionHandleRO;
 			[ReadOnly] private ComponentTypeHandle<StoneRestriction> _stoneRestrictionHandleRO;
@@ -709,7 +709,7 @@ namespace Utility
 		}
 
 		[BurstCompile]
-		private struct UpdateResourceStorages : IJobEntityBatch
+		internal struct UpdateResourceStorages : IJobEntityBatch
 		{
 			[ReadOnly] private EntityTypeHandle _entityHandleRO;
 			

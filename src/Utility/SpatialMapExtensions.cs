@@ -142,7 +142,7 @@ namespace Utility {
         //Use for simple conversion of LocalToWorld to be indexed by the SpatialSearchMap
         //optimized by iterating across chunks and reading big chunks of memory at a time. (instead of reading normal job arrays that read component by component)
         [BurstCompile]
-        private struct PopulateSpatialMapDeferredPointJob : IJobParallelForDefer {
+        internal struct PopulateSpatialMapDeferredPointJob : IJobParallelForDefer {
             [ReadOnly] public NativeArray<ArchetypeChunk> chunksDeferred;
             [ReadOnly] public ComponentTypeHandle<LocalToWorld> localToWorldTypeHandle;
             [ReadOnly] public EntityTypeHandle entitiesTypeHandle;

@@ -215,7 +215,7 @@ namespace Systems.AnimalsSystems
         }
 
         [BurstCompile]
-        private struct AnimalsBoidSimulationJob : IJobChunk
+        internal struct AnimalsBoidSimulationJob : IJobChunk
         {
             [ReadOnly]
             public ComponentDataFromEntity<Unity.Transforms.Translation> translationDataRO;
@@ -708,7 +708,7 @@ namespace Systems.AnimalsSystems
         
         [BurstCompile(FloatPrecision = FloatPrecision.Standard, FloatMode = FloatMode.Default, CompileSynchronously = false)]
         [NoAlias]
-        private struct Animals_Boid_Build_Fear_Affectors_Map_Job : IJobEntityBatch
+        internal struct Animals_Boid_Build_Fear_Affectors_Map_Job : IJobEntityBatch
         {
             public SpatialSearchMap mapFearAffectors;
             
@@ -756,7 +756,7 @@ namespace Systems.AnimalsSystems
 
         [BurstCompile(FloatPrecision = FloatPrecision.Standard, FloatMode = FloatMode.Default, CompileSynchronously = false)]
         [NoAlias]
-        private struct Animals_Boid_Build_Map_Collect_Fear_Affectors_Job : IJobEntityBatchWithIndex
+        internal struct Animals_Boid_Build_Map_Collect_Fear_Affectors_Job : IJobEntityBatchWithIndex
         {
             public float fearRange;
             public float fearRangeSq;

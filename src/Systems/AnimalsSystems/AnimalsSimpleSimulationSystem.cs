@@ -51,7 +51,7 @@ namespace Systems.AnimalsSystems
 
         [BurstCompile(CompileSynchronously = false)]
         [NoAlias]
-        private struct Fly_Animals_Simulation_Job : IJobEntityBatchWithIndex
+        internal struct Fly_Animals_Simulation_Job : IJobEntityBatchWithIndex
         {
             /// <summary>
             /// ThreadRandom is passed by value into a parallel job; the random values come from

@@ -42,7 +42,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_BuildingQueueUpCommand_job_Job : IJobEntityBatch
+        internal struct Construction_BuildingQueueUpCommand_job_Job : IJobEntityBatch
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer changeBuffer;
@@ -111,7 +111,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_HandleCancelUpgradeCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleCancelUpgradeCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer changeBuffer;
@@ -241,7 +241,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [BurstCompile]
         [NoAlias]
-        private struct Construction_HandleDestroyCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleDestroyCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter parallelChangeBuffer;
@@ -314,7 +314,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_HandleAutoRepairCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleAutoRepairCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public BufferFromEntity<ConstructionQueueBuffer> constructionQueueBufferRW;
@@ -443,7 +443,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_HandleRepairCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleRepairCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public BufferFromEntity<ConstructionQueueBuffer> constructionQueueBufferRW;
@@ -572,7 +572,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_HandleConstructionPauseCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleConstructionPauseCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
@@ -621,7 +621,7 @@ namespace Systems.ConstructionSystems
         /// </summary>
         [NoAlias]
         [BurstCompile]
-        private struct Construction_HandleGlobalAutoRepairCommand_job_Job : IJobEntityBatchWithIndex
+        internal struct Construction_HandleGlobalAutoRepairCommand_job_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;

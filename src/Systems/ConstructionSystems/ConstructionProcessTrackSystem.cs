@@ -201,7 +201,7 @@ namespace Systems.ConstructionSystems
         }
 
         [BurstCompile]
-        private partial struct UnitToTowerRemapJob : IJobEntityBatchWithIndex
+        internal partial struct UnitToTowerRemapJob : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter changeBufferParallel;
 

@@ -496,7 +496,7 @@ namespace Systems.ConstructionSystems
             }
 
             [BurstCompile]
-            private struct BuildDrawTrapJob : IJobEntityBatch
+            internal struct BuildDrawTrapJob : IJobEntityBatch
             {
                 [ReadOnly]
                 private Entity _constructionEntity;

@@ -315,7 +315,7 @@ namespace Systems.ConstructionSystems
 
         [BurstCompile]
         [NoAlias]
-        private struct ConstructionSystem_LambdaJob_0_Job : IJobEntityBatch
+        internal struct ConstructionSystem_LambdaJob_0_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
@@ -359,7 +359,7 @@ namespace Systems.ConstructionSystems
 
         [NoAlias]
         [BurstCompile]
-        private struct ConstructionSystem_LambdaJob_1_Job : IJobEntityBatch
+        internal struct ConstructionSystem_LambdaJob_1_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;
@@ -387,7 +387,7 @@ namespace Systems.ConstructionSystems
 
         [BurstCompile]
         [NoAlias]
-        private struct ConstructionSystem_LambdaJob_2_Job : IJobEntityBatch
+        internal struct ConstructionSystem_LambdaJob_2_Job : IJobEntityBatch
         {
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldNoBurst;
             internal static InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate FunctionPtrFieldBurst;

@@ -94,7 +94,7 @@ namespace Systems.ConstructionSystems
         }
 
         [BurstCompile]
-        private struct SelfConstructionJob : IJobEntityBatch
+        internal struct SelfConstructionJob : IJobEntityBatch
         {
             private BufferFromEntity<ConstructionQueueBuffer> _constructionQueueBufferBufferRW;
 

@@ -90,7 +90,7 @@ namespace Systems.DrawSystems
         /// can hide a bar when a unit enters fog.
         /// </summary>
         [BurstCompile]
-        private struct TrackHideInFogBarsJob : IJobEntityBatch
+        internal struct TrackHideInFogBarsJob : IJobEntityBatch
         {
             /// <summary>
             /// Writes go to the bar entity named by each unit's HealthBarReference, not to the

@@ -177,7 +177,7 @@ namespace Systems.DrawSystems
             }
         }
 
-        private struct TrailRendererUnmanagedData
+        internal struct TrailRendererUnmanagedData
         {
             public bool Empty;
             public float3x2 MinMax;
@@ -219,7 +219,7 @@ namespace Systems.DrawSystems
             }
         }
 
-        private struct TrailData
+        internal struct TrailData
         {
             /// <summary>
             /// This field order is part of the GPU layout that the raw copy depends on.
@@ -249,7 +249,7 @@ namespace Systems.DrawSystems
         
         [BurstCompile]
         [NoAlias]
-        private struct Gather_Projectiles_Data_Job : IJobEntityBatchWithIndex
+        internal struct Gather_Projectiles_Data_Job : IJobEntityBatchWithIndex
         {
             public NativeList<TrailRendererUnmanagedData> unmanagedTrailsData;
             [ReadOnly] public NativeParallelHashMap<int, Entity> prefabs;

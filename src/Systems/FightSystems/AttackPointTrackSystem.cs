@@ -36,7 +36,7 @@ namespace Systems.FightSystems
         /// Building the context refreshes the shared navigation utility first, so jobs get current
         /// navigation data.
         /// </summary>
-        private class Context : SystemJobContext<AttackPointTrackSystem>
+        internal class Context : SystemJobContext<AttackPointTrackSystem>
         {
             public Navigation NavigationUtility;
 
@@ -123,7 +123,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private struct AttackPointCommandHandleJob : IJobEntityBatch
+        internal struct AttackPointCommandHandleJob : IJobEntityBatch
         {
             [ReadOnly] private float2 _targetPoint;
             [ReadOnly] private GlobalMap _globalMap;

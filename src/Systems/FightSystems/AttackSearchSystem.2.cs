@@ -137,7 +137,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             /// <summary>
             /// The write-access lookups below turn off the parallel-for safety check. Each batch

@@ -28,7 +28,7 @@ namespace Systems.FightSystems
 {
     public partial class AttackSearchSystem : SystemBaseSimulation
     {
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             /// <summary>
             /// Builds one job instance per scheduling from the current system state. The caller

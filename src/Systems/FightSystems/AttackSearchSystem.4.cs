@@ -16,7 +16,7 @@ namespace Systems.FightSystems
 {
     public partial class AttackSearchSystem : SystemBaseSimulation
     {
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             private void ProcessRegularFightTarget(ref Random random, ref CurrentInfo state)
             {

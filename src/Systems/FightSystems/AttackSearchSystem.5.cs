@@ -28,7 +28,7 @@ namespace Systems.FightSystems
 {
     public partial class AttackSearchSystem : SystemBaseSimulation
     {
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             /// <summary>
             /// Picks the friendly unit with the lowest health ratio inside the heal ring, falling

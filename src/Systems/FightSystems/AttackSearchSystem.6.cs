@@ -22,7 +22,7 @@ namespace Systems.FightSystems
 {
     public partial class AttackSearchSystem : SystemBaseSimulation
     {
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             private partial struct CurrentInfo
             {

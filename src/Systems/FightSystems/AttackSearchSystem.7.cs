@@ -21,7 +21,7 @@ namespace Systems.FightSystems
     public partial class AttackSearchSystem : SystemBaseSimulation
     {
         [BurstCompile]
-        private struct AttackSearch_PopulateUnitsMap_Job : IJobEntityBatch
+        internal struct AttackSearch_PopulateUnitsMap_Job : IJobEntityBatch
         {
             public SpatialSearchMap enemiesSpatialMapHighPriority;
             public SpatialSearchMap enemiesSpatialMapMediumPriority;
@@ -83,7 +83,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private struct Attack_Search_InconsistentStateCleanup_Job : IJobEntityBatch
+        internal struct Attack_Search_InconsistentStateCleanup_Job : IJobEntityBatch
         {
             [NativeDisableParallelForRestriction] public UnitFightState.Accessor unitFightStateAccessor;
             [ReadOnly] public EntityTypeHandle __eTypeHandle;
@@ -108,7 +108,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private struct AttackSearch_PopulateBuildingsMap_Job : IJobEntityBatch
+        internal struct AttackSearch_PopulateBuildingsMap_Job : IJobEntityBatch
         {
             public SpatialSearchMap friendsBuildingSpatialMap;
             public SpatialSearchMap enemiesBuildingSpatialMap;
@@ -173,7 +173,7 @@ namespace Systems.FightSystems
         }
 
         // Can't be readonly due to collection fields modification
-        private partial struct AttackSearchJob : IJobEntityBatch
+        internal partial struct AttackSearchJob : IJobEntityBatch
         {
             private partial struct CurrentInfo
             {

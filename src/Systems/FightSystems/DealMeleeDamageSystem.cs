@@ -24,7 +24,7 @@ namespace Systems.FightSystems
     public partial class DealMeleeDamageSystem : SystemBaseSimulation
     {
         [BurstCompile]
-        private struct DealMeleeDamageJob : IJobEntityBatch
+        internal struct DealMeleeDamageJob : IJobEntityBatch
         {
             #region ComponentTypeHandles
 

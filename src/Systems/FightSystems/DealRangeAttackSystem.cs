@@ -127,7 +127,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private struct DealRangeAttackJob : IJobEntityBatch
+        internal struct DealRangeAttackJob : IJobEntityBatch
         {
             private ComponentTypeHandle<Rotation> _rotationHandleRW;
             private ComponentTypeHandle<AttackCooldown> _attackCooldownHandleRW;

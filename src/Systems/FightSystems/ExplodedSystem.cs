@@ -97,7 +97,7 @@ namespace Systems.FightSystems
         }
         
         [BurstCompile]
-        private struct ExplodedTrackJob : IJobEntityBatch
+        internal struct ExplodedTrackJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;
             private ComponentTypeHandle<Translation> _translationHandleRW;

@@ -543,7 +543,7 @@ namespace Systems.FightSystems
 
 		//Основной цикл перемещения снарядов
 		[BurstCompile]
-		private struct ProjectileFlyTrackJob : Unity.Entities.IJobEntityBatch
+		internal struct ProjectileFlyTrackJob : Unity.Entities.IJobEntityBatch
 		{
 			#region Containers
 
@@ -1939,7 +1939,7 @@ namespace Systems.FightSystems
 
 		[NoAlias]
 		[BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
-		private struct Process_stuck_projectiles_Job : IJobEntityBatchWithIndex
+		internal struct Process_stuck_projectiles_Job : IJobEntityBatchWithIndex
 		{
 			public EntityCommandBuffer.ParallelWriter destroyBuffer;
 			public EntityCommandBuffer.ParallelWriter changeBuffer;
@@ -2026,7 +2026,7 @@ namespace Systems.FightSystems
 
 		[BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
 		[NoAlias]
-		private struct projectile_build_single_map_Job : IJobEntityBatch
+		internal struct projectile_build_single_map_Job : IJobEntityBatch
 		{
 			public SpatialSearchMap friendsSpatialMap;
 			public SpatialSearchMap enemiesSpatialMap;
@@ -2083,7 +2083,7 @@ namespace Systems.FightSystems
 
 		[BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
 		[NoAlias]
-		private struct projectile_build_united_map_Job : IJobEntityBatch
+		internal struct projectile_build_united_map_Job : IJobEntityBatch
 		{
 			public SpatialSearchMap unitedSpatialMap;
 			[ReadOnly] public EntityTypeHandle __eTypeHandle;
@@ -2110,7 +2110,7 @@ namespace Systems.FightSystems
 		}
 
 		[BurstCompile]
-		private struct ProcessTriggered : IJobParallelForDefer
+		internal struct ProcessTriggered : IJobParallelForDefer
 		{
 			[ReadOnly] public NativeArray<EntityMappable> _triggeredDeferredListRO;
 			[ReadOnly] public NativeParallelHashMap<EntityMappable, float2> _triggeredUniqueMapRO;
@@ -2214,7 +2214,7 @@ namespace Systems.FightSystems
 		}
 
 		[BurstCompile]
-		private struct ProcessExploded : IJobParallelForDefer
+		internal struct ProcessExploded : IJobParallelForDefer
 		{
 			[ReadOnly] public float AfterExplosionDelay;
 			[ReadOnly] public float Time;

@@ -34,7 +34,7 @@ namespace Systems.FightSystems
 
         [NoAlias]
         [BurstCompile]
-        private struct Process_Stop_Hold_Job : IJobEntityBatchWithIndex
+        internal struct Process_Stop_Hold_Job : IJobEntityBatchWithIndex
         {
             public Navigation navigationUtility;
             public bool isHold;
@@ -367,7 +367,7 @@ namespace Systems.FightSystems
         
         [NoAlias]
         [BurstCompile]
-        private struct StopHoldSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
+        internal struct StopHoldSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
         {
             public Navigation navigationUtility;
             public EntityCommandBuffer.ParallelWriter bufferParallel;

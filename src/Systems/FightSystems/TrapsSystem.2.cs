@@ -16,7 +16,7 @@ namespace Systems.FightSystems
 
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
         [NoAlias]
-        partial struct Traps_construct_friendly_map_Job : IJobEntityBatch
+        internal partial struct Traps_construct_friendly_map_Job : IJobEntityBatch
         {
             [ReadOnly] public GlobalMap globalMap;
             public NativeParallelMultiHashMap<int, Entity>.ParallelWriter friendlyMapParallel;

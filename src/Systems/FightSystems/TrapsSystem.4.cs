@@ -22,7 +22,7 @@ namespace Systems.FightSystems
     public partial class TrapsSystem
     {
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
-        private partial struct ProcessOilTrapVisualJob : IJobEntityBatch
+        internal partial struct ProcessOilTrapVisualJob : IJobEntityBatch
         {
             [ReadOnly] private ComponentDataFromEntity<CurrentBuildingForConstruction> _currentBuildingForConstructionDataRO;
             [ReadOnly] private ComponentDataFromEntity<BuildingDestroyRequest> _buildingDestroyRequestDataRO;
@@ -103,7 +103,7 @@ namespace Systems.FightSystems
         }
         
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
-        private partial struct OilTrapProcessJob : IJobEntityBatch
+        internal partial struct OilTrapProcessJob : IJobEntityBatch
         {
             /// <summary>
             /// Opened with write access because cooldownEndTime is written back after each trap

@@ -21,7 +21,7 @@ namespace Systems.FightSystems
     {
         
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
-        private partial struct MineTrapProcessJob : IJobEntityBatch
+        internal partial struct MineTrapProcessJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MineTrapBase> _mineTrapBaseHandleRW;
             [ReadOnly] private EntityTypeHandle _entityHandleRO;

@@ -15,7 +15,7 @@ namespace Systems.FightSystems
     {
         
         [BurstCompile(FloatPrecision.Standard, FloatMode.Default, CompileSynchronously = false)]
-        private partial struct SpikeTrapProcessJob : IJobEntityBatch
+        internal partial struct SpikeTrapProcessJob : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entityHandleRO;
             [ReadOnly] private ComponentTypeHandle<Translation> _translationHandleRO;

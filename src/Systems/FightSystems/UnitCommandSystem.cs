@@ -48,7 +48,7 @@ namespace Systems.FightSystems
 		/// unit's queue. The default value has HasCommand false, and then the job only advances
 		/// existing queues.
 		/// </summary>
-		private struct EnqueueCommand
+		internal struct EnqueueCommand
 		{
 			public bool               HasCommand;
 			/// <summary>
@@ -520,7 +520,7 @@ namespace Systems.FightSystems
 		/// utility before formations are solved.
 		/// </summary>
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct PrepareFormationJob : IJobEntityBatch
+		internal struct PrepareFormationJob : IJobEntityBatch
 		{
 			[ReadOnly] private bool _refreshWayPoint;
 
@@ -596,7 +596,7 @@ namespace Systems.FightSystems
 		/// formation positions.
 		/// </summary>
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct PrepareTowerFormationOutJob : IJobEntityBatch
+		internal struct PrepareTowerFormationOutJob : IJobEntityBatch
 		{
 			[ReadOnly] private int    _towerOutIndex;
 			
@@ -687,7 +687,7 @@ namespace Systems.FightSystems
 		/// a formation move, or places the units outside the tower to defend it.
 		/// </summary>
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct TowerFormationOutJob : IJobEntityBatch
+		internal struct TowerFormationOutJob : IJobEntityBatch
 		{
 			[ReadOnly] private int    _towerOutIndex;
 			[ReadOnly] private bool   _withMove;
@@ -1060,7 +1060,7 @@ namespace Systems.FightSystems
 		/// excluded.
 		/// </summary>
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct TowerCastHealJob : IJobEntityBatch
+		internal struct TowerCastHealJob : IJobEntityBatch
 		{
 			[ReadOnly] private Entity _target;
 
@@ -1194,7 +1194,7 @@ namespace Systems.FightSystems
 		}
 		
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct TowerAttackTargetJob : IJobEntityBatch
+		internal struct TowerAttackTargetJob : IJobEntityBatch
 		{
 			[ReadOnly] private Entity _target;
 
@@ -1326,7 +1326,7 @@ namespace Systems.FightSystems
 		/// loitering.
 		/// </summary>
 		[BurstCompile(FloatMode = FloatMode.Default, CompileSynchronously = false)]
-		private struct QueueCommandJob : IJobEntityBatch
+		internal struct QueueCommandJob : IJobEntityBatch
 		{
 			[ReadOnly] private bool                _isInPause;
 			[ReadOnly] private float               _deltaTime;
@@ -2700,7 +2700,7 @@ namespace Systems.FightSystems
 			}
 		}
 		
-		private class Context : SystemJobContext<UnitCommandSystem>
+		internal class Context : SystemJobContext<UnitCommandSystem>
 		{
 			public TowerPlacesUtility.PlacesRWMetadataRW towerPlacesUtility;
 			public Navigation                    navigationUtility;

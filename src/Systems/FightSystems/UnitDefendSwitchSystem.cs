@@ -152,7 +152,7 @@ namespace Systems.FightSystems
 
         #region Types
         [BurstCompile]
-        private struct UnitDefendSwitchSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex
+        internal struct UnitDefendSwitchSystem_LambdaJob_0_Job : IJobEntityBatchWithIndex
         {
             public UnitSearchFilter filterValue;
 
@@ -188,7 +188,7 @@ namespace Systems.FightSystems
         }
 
         [BurstCompile]
-        private struct UnitDefendSwitchSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
+        internal struct UnitDefendSwitchSystem_LambdaJob_1_Job : IJobEntityBatchWithIndex
         {
             public UnitSearchFilter filterValue;
 

@@ -60,7 +60,7 @@ namespace Systems.FightSystems
         private const int UNIT_FIGHT_STATES_COUNT = 13;
 
         [BurstCompile]
-        private struct ProcessFightStateChangeJob : IJobEntityBatch
+        internal struct ProcessFightStateChangeJob : IJobEntityBatch
         {
             private ComponentTypeHandle<UnitFightState> _unitFightStateHandleRW;
             [ReadOnly]

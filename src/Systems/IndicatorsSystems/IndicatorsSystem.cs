@@ -364,7 +364,7 @@ namespace Systems.IndicatorsSystems
 
 		[global::Unity.Burst.BurstCompile]
 		[global::Unity.Burst.NoAlias]
-		struct Indicator_Cleanup_On_WinLose_Job : IJobEntityBatchWithIndex
+		internal struct Indicator_Cleanup_On_WinLose_Job : IJobEntityBatchWithIndex
 		{
 			public Unity.Entities.EntityCommandBuffer.ParallelWriter parallelDestroyBuffer;
 			[global::Unity.Collections.ReadOnlyAttribute] public Unity.Entities.EntityTypeHandle __eTypeHandle;
@@ -394,7 +394,7 @@ namespace Systems.IndicatorsSystems
 
 		[global::Unity.Burst.BurstCompile]
 		[global::Unity.Burst.NoAlias]
-		struct Indicator_reference_Cleanup_On_WinLose_Job : IJobEntityBatchWithIndex
+		internal struct Indicator_reference_Cleanup_On_WinLose_Job : IJobEntityBatchWithIndex
 		{
 			public Unity.Entities.EntityCommandBuffer.ParallelWriter parallelChangeBuffer;
 			[global::Unity.Collections.ReadOnlyAttribute] public Unity.Entities.EntityTypeHandle __eTypeHandle;
@@ -423,7 +423,7 @@ namespace Systems.IndicatorsSystems
 
 		[global::Unity.Burst.BurstCompile]
 		[global::Unity.Burst.NoAlias]
-		struct Indicator_Request_Pre_Process_Job : IJobEntityBatchWithIndex
+		internal struct Indicator_Request_Pre_Process_Job : IJobEntityBatchWithIndex
 		{
 			public Unity.Entities.EntityCommandBuffer.ParallelWriter parallelDestroyBuffer;
 			public Unity.Collections.NativeParallelMultiHashMap<Unity.Entities.Entity, Components.IndicatorRequest>.ParallelWriter
@@ -469,7 +469,7 @@ namespace Systems.IndicatorsSystems
 
 		[global::Unity.Burst.BurstCompile]
 		[global::Unity.Burst.NoAlias]
-		struct Indicator_Update_Position_Job : IJobEntityBatchWithIndex
+		internal struct Indicator_Update_Position_Job : IJobEntityBatchWithIndex
 		{
 			[global::Unity.Collections.ReadOnlyAttribute] public Unity.Entities.BufferFromEntity<Components.IndicatorPool> indicatorPoolBuffer;
 			[global::Unity.Collections.ReadOnlyAttribute]

@@ -179,7 +179,7 @@ namespace Systems.IndicatorsSystems
         }
 
         [BurstCompile]
-        private struct CheckBuildersInRadius : IJobEntityBatch
+        internal struct CheckBuildersInRadius : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entityHandleRO;
             [ReadOnly] private ComponentTypeHandle<ConstructionWorkCollector> _constructionWorkCollectorHandleRO;
@@ -384,7 +384,7 @@ namespace Systems.IndicatorsSystems
 
         [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard)]
         [NoAlias]
-        private struct Indicator_PopulateBuildersAreasHashSet_Job : IJobEntityBatchWithIndex
+        internal struct Indicator_PopulateBuildersAreasHashSet_Job : IJobEntityBatchWithIndex
         {
             [ReadOnly] public GlobalMap globalMap;
             public NativeParallelMultiHashMap<int, Entity>.ParallelWriter buildersAreasParallel;

@@ -381,7 +381,7 @@ namespace Systems.IndicatorsSystems
 #region Lambdas
 
         [BurstCompile]
-        private struct handle_UI_indicators_left_commands_Job : IJobEntityBatch
+        internal struct handle_UI_indicators_left_commands_Job : IJobEntityBatch
         {
             public EntityCommandBuffer changeBuffer;
             public BufferFromEntity<UiIndicatorsBufferSingleton> uiIndicatorsBufferDataRW;
@@ -481,7 +481,7 @@ namespace Systems.IndicatorsSystems
 
 
         [BurstCompile]
-        private struct handle_UI_indicators_right_commands_Job : IJobEntityBatchWithIndex
+        internal struct handle_UI_indicators_right_commands_Job : IJobEntityBatchWithIndex
         {
             [ReadOnly]
             public GameStateArchetypesStorage gameStateArchetypesStorage;
@@ -530,7 +530,7 @@ namespace Systems.IndicatorsSystems
 
 
         [BurstCompile]
-        private struct focus_info_property_worker_Job : IJobEntityBatch
+        internal struct focus_info_property_worker_Job : IJobEntityBatch
         {
             public EntityCommandBuffer changeBuffer;
             public IndicatorType clickedUIIndicatorPropertyType;
@@ -626,7 +626,7 @@ namespace Systems.IndicatorsSystems
         }
 
         [BurstCompile]
-        private struct UI_Indicator_Request_Pre_Process_Job : IJobEntityBatchWithIndex
+        internal struct UI_Indicator_Request_Pre_Process_Job : IJobEntityBatchWithIndex
         {
             public NativeParallelMultiHashMap<short, UiIndicatorRequest>.ParallelWriter processedSetParallel;
             public EntityCommandBuffer.ParallelWriter parallelDestroyBuffer;

@@ -21,7 +21,7 @@ namespace Systems.MissionEventsSystems
 		/// </summary>
 		[Unity.Burst.NoAlias]
 		[Unity.Burst.BurstCompile]
-		private struct InnerMissionEventSystem_LambdaJob_11_Job : Unity.Entities.IJobEntityBatchWithIndex
+		internal struct InnerMissionEventSystem_LambdaJob_11_Job : Unity.Entities.IJobEntityBatchWithIndex
 		{
 			public Unity.Entities.EntityCommandBuffer.ParallelWriter buffer;
 
@@ -96,7 +96,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// Tracks one caravan for the 6b goal and records its position.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_12_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_12_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -145,7 +145,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// Shows the labyrinth message once, for the first unit that comes within range.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_13_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_13_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -201,7 +201,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// The 6a caravan tracker works like the 6b one, but it also drives the final wave.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_14_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_14_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -247,7 +247,7 @@ namespace Systems.MissionEventsSystems
 			}
 		}
 
-		private struct InnerMissionEventSystem_LambdaJob_15_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_15_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float3 position;
 
@@ -277,7 +277,7 @@ namespace Systems.MissionEventsSystems
 		/// Counts how long each marked object has existed and reports when any of them passes the
 		/// enemy attack time.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_16_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_16_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -316,7 +316,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// Checks whether every tracked entity is already scheduled for removal.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_17_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_17_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -359,7 +359,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// Shows the king's town hall message whenever a building's current bounds are visible.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_18_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_18_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -394,7 +394,7 @@ namespace Systems.MissionEventsSystems
 		/// Boss handling: it drives the health bar, shows one-off messages at health fractions, and
 		/// hides the boss in fog.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_19_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_19_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -479,7 +479,7 @@ namespace Systems.MissionEventsSystems
 			}
 		}
 
-		private struct InnerMissionEventSystem_LambdaJob_20_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_20_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float3 position;
 
@@ -505,7 +505,7 @@ namespace Systems.MissionEventsSystems
 			}
 		}
 
-		private struct InnerMissionEventSystem_LambdaJob_21_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_21_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float3 position;
 
@@ -531,7 +531,7 @@ namespace Systems.MissionEventsSystems
 			}
 		}
 
-		private struct InnerMissionEventSystem_LambdaJob_22_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_22_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float3 position;
 
@@ -561,7 +561,7 @@ namespace Systems.MissionEventsSystems
 		/// Counts the escort units standing inside the target range and keeps marker components in
 		/// step with that.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_23_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_23_Job : Unity.Entities.IJobEntityBatch
 		{
 			public InnerMissionEventSystem __this;
 
@@ -650,7 +650,7 @@ namespace Systems.MissionEventsSystems
 		/// <summary>
 		/// Records where a matching entity is, on xz, and whether any entity matched.
 		/// </summary>
-		private struct InnerMissionEventSystem_LambdaJob_24_Job : Unity.Entities.IJobEntityBatch
+		internal struct InnerMissionEventSystem_LambdaJob_24_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float2 position;
 
@@ -683,7 +683,7 @@ namespace Systems.MissionEventsSystems
 			}
 		}
 
-		private partial struct InnerMissionEventSystem_LambdaJob_25_Job : Unity.Entities.IJobEntityBatch
+		internal partial struct InnerMissionEventSystem_LambdaJob_25_Job : Unity.Entities.IJobEntityBatch
 		{
 			public Unity.Mathematics.float3 position;
 

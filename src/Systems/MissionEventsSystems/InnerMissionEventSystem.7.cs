@@ -49,7 +49,7 @@ namespace Systems.MissionEventsSystems
         /// Fires the building-area step: shows the character message and queues trigger 2 for every
         /// matching building whose world bounds are visible.
         /// </summary>
-        struct InnerMissionEventSystem_LambdaJob_26_Job : IJobEntityBatch
+        internal struct InnerMissionEventSystem_LambdaJob_26_Job : IJobEntityBatch
         {
             public InnerMissionEventSystem __this;
             
@@ -99,7 +99,7 @@ namespace Systems.MissionEventsSystems
         /// Records the tracked unit's position; hasScott starts as whatever the caller set and only
         /// ever turns true here.
         /// </summary>
-        struct InnerMissionEventSystem_LambdaJob_27_Job : IJobEntityBatch
+        internal struct InnerMissionEventSystem_LambdaJob_27_Job : IJobEntityBatch
         {
             public InnerMissionEventSystem __this;
             public bool hasScott;
@@ -145,7 +145,7 @@ namespace Systems.MissionEventsSystems
         /// Gathers the boss's combat, health, visibility and detection state into the job's fields
         /// for the caller to read back.
         /// </summary>
-        struct InnerMissionEventSystem_LambdaJob_28_Job : IJobEntityBatch
+        internal struct InnerMissionEventSystem_LambdaJob_28_Job : IJobEntityBatch
         {
             public InnerMissionEventSystem __this;
             /// <summary>
@@ -274,7 +274,7 @@ namespace Systems.MissionEventsSystems
         /// Totals picked-up mission items and queues every pickup event entity for destruction, so
         /// each pickup is counted once.
         /// </summary>
-        struct InnerMissionEventSystem_LambdaJob_29_Job : IJobEntityBatch
+        internal struct InnerMissionEventSystem_LambdaJob_29_Job : IJobEntityBatch
         {
             public InnerMissionEventSystem __this;
             public int count;

@@ -91,7 +91,7 @@ namespace Systems.ResourceSystems
         }
 
         [BurstCompile]
-        private struct ResourceProduceJob : IJobEntityBatch
+        internal struct ResourceProduceJob : IJobEntityBatch
         {
             [ReadOnly] private EntityTypeHandle _entitiesHandleRO;
             [ReadOnly] private BufferTypeHandle<WorkerPlace> _workerPlaceHandleRO;

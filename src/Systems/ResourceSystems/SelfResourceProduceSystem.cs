@@ -138,7 +138,7 @@ namespace Systems.ResourceSystems
         }
 
         [BurstCompile]
-        private struct SelfProducerPauseJob : IJobEntityBatch
+        internal struct SelfProducerPauseJob : IJobEntityBatch
         {
             [ReadOnly] private GameStateArchetypesStorage _gameStateArchetypesStorage;
             [ReadOnly] private EntityTypeHandle _entityTypeHandleRO;
@@ -212,7 +212,7 @@ namespace Systems.ResourceSystems
         }
 
         [BurstCompile]
-        private struct SelfResourceProduceJob : IJobEntityBatch
+        internal struct SelfResourceProduceJob : IJobEntityBatch
         {
             private ComponentTypeHandle<SelfProducer> _selfProducerHandleRW;
             private NativeReference<ResourcesChangeTracker> _resourcesContainerRW;

@@ -39,7 +39,7 @@ namespace Systems.ResourceSystems
         /// This is one queued conversion: the citizen and the bones its converter would yield.
         /// </summary>
         [System.Serializable]
-        private struct ConvertedUndeadCitizenData
+        internal struct ConvertedUndeadCitizenData
         {
             public Entity undeadCitizen;
             public int expectedBonesCount;
@@ -224,7 +224,7 @@ namespace Systems.ResourceSystems
         }
 
         [BurstCompile]
-        private struct MassUndeadSendCommandJob : IJobEntityBatch
+        internal struct MassUndeadSendCommandJob : IJobEntityBatch
         {
             // rw components
             private ComponentTypeHandle<Navigation.AgentStatus> _agentStatusHandleRW;
@@ -501,7 +501,7 @@ namespace Systems.ResourceSystems
         }
         
         [BurstCompile]
-        private struct UndeadCitizenCancelConvertJob : IJobEntityBatchWithIndex
+        internal struct UndeadCitizenCancelConvertJob : IJobEntityBatchWithIndex
         {
             // rw components
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;
@@ -649,7 +649,7 @@ namespace Systems.ResourceSystems
         }
         
         [BurstCompile]
-        private struct UndeadCitizenConvertJob : IJobEntityBatch
+        internal struct UndeadCitizenConvertJob : IJobEntityBatch
         {
             // ro components
             [ReadOnly] private EntityTypeHandle _entityHandleRO;

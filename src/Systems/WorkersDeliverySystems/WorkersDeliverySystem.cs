@@ -572,7 +572,7 @@ namespace Systems.WorkersDeliverySystems
         }
 
         [BurstCompile]
-        private struct WorkerDelivery_HandleRadiusChangeCommand_Job : IJobEntityBatchWithIndex
+        internal struct WorkerDelivery_HandleRadiusChangeCommand_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter parallelChangeBuffer;
@@ -637,7 +637,7 @@ namespace Systems.WorkersDeliverySystems
         }
         
         [BurstCompile]
-        private struct WorkerDelivery_HandleStorageRestrictionCommand_Job : IJobEntityBatchWithIndex
+        internal struct WorkerDelivery_HandleStorageRestrictionCommand_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter parallelChangeBuffer;

@@ -359,7 +359,7 @@ namespace Systems.WorkersDistribution
 
         [BurstCompile]
         [NoAlias]
-        private struct WorkerDistribution_HandleEmploymentChangeCommand_Job : IJobEntityBatchWithIndex
+        internal struct WorkerDistribution_HandleEmploymentChangeCommand_Job : IJobEntityBatchWithIndex
         {
             public GameStateArchetypesStorage gameStateArchetypesStorage;
             public EntityCommandBuffer.ParallelWriter parallelChangeBuffer;
@@ -527,7 +527,7 @@ namespace Systems.WorkersDistribution
 
         [BurstCompile]
         [NoAlias]
-        private struct WorkerDistribution_HandleWorkerPlaceDestroy_Job : IJobEntityBatchWithIndex
+        internal struct WorkerDistribution_HandleWorkerPlaceDestroy_Job : IJobEntityBatchWithIndex
         {
             public EntityCommandBuffer.ParallelWriter parallelChangeBuffer;
             [ReadOnly] public EntityTypeHandle __eTypeHandle;

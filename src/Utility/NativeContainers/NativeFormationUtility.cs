@@ -799,7 +799,7 @@ namespace Utility.NativeContainers
         }
 
         [BurstCompile]
-        private struct ProcessUnitPositionJob : IJobParallelForDefer
+        internal struct ProcessUnitPositionJob : IJobParallelForDefer
         {
             [ReadOnly] private NativeArray<int> _objectIdDefer;
             [ReadOnly] private NativeReference<TargetData> _targetData;
@@ -951,7 +951,7 @@ namespace Utility.NativeContainers
         }
         
         [BurstCompile]
-        private struct ShowFormationCursorJob : IJobEntityBatch
+        internal struct ShowFormationCursorJob : IJobEntityBatch
         {
             [ReadOnly] private bool _isAnimated;
             [ReadOnly] private float4 _mainColor;

@@ -66,7 +66,7 @@ namespace Systems.FightSystems.SkillSystems
 
 
         [BurstCompile]
-        private struct BranderExplosionCheckJob : IJobEntityBatch
+        internal struct BranderExplosionCheckJob : IJobEntityBatch
         {
             [Unity.Collections.ReadOnly] private ComponentTypeHandle<BranderExplodeSkillData> _branderExplodeSkillDataHandleRO;
 

@@ -56,7 +56,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct CocoonSkillJob : IJobEntityBatch
+        internal struct CocoonSkillJob : IJobEntityBatch
         {
             private BufferTypeHandle<CocoonSkillTargets> _cocoonSkillTargetsBufferHandleRW;
 

@@ -148,7 +148,7 @@ namespace Systems.FightSystems.SkillSystems
         }
         
         [BurstCompile]
-        private struct EnemyResurrectionSkillJob  : IJobEntityBatch
+        internal struct EnemyResurrectionSkillJob  : IJobEntityBatch
         {
             [ReadOnly] private NativeParallelHashMap<int, Entity> _prefabsMap;
             [ReadOnly] private UnitSpawnUtility.JobThread _unitSpawnUtility;

@@ -51,7 +51,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct FinalStandCheckJob : IJobEntityBatch
+        internal struct FinalStandCheckJob : IJobEntityBatch
         {
             /// <summary>
             /// Parallel writes are allowed because the bar entity is reached through the unit's own

@@ -195,7 +195,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct MassHealCommandJob : IJobEntityBatch
+        internal struct MassHealCommandJob : IJobEntityBatch
         {
             private ComponentTypeHandle<Navigation.AgentStatus> _agentStatusHandleRW;
             private ComponentTypeHandle<Navigation.AgentTarget> _agentTargetHandleRW;
@@ -347,7 +347,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct MassHealSkillJob : IJobEntityBatch
+        internal struct MassHealSkillJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;
             private ComponentTypeHandle<MmAnimationPropertyTime> _mmAnimationPropertyTimeHandleRW;

@@ -75,7 +75,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct MeteorCastSkillJob : IJobEntityBatch
+        internal struct MeteorCastSkillJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MmAnimationPropertyTime> _mmAnimationPropertyTimeHandleRW;
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;

@@ -363,7 +363,7 @@ namespace Systems.FightSystems.SkillSystems
 		}
 
 		[BurstCompile]
-		private struct PlayerResurrectionAutoConvertCommandJob : IJobEntityBatch
+		internal struct PlayerResurrectionAutoConvertCommandJob : IJobEntityBatch
 		{
 			private ComponentTypeHandle<PlayerResurrector> _playerResurrectorHandleRW;
 
@@ -413,7 +413,7 @@ namespace Systems.FightSystems.SkillSystems
 		}
 
 		[BurstCompile]
-		private struct PlayerResurrectionCommandJob : IJobEntityBatch
+		internal struct PlayerResurrectionCommandJob : IJobEntityBatch
 		{
 			private ComponentTypeHandle<AgentStatus> _agentStatusHandleRW;
 			private ComponentTypeHandle<AgentTarget> _agentTargetHandleRW;
@@ -579,7 +579,7 @@ namespace Systems.FightSystems.SkillSystems
 		}
 
 		[BurstCompile]
-		private struct PlayerResurrectionSkillJob : IJobEntityBatch
+		internal struct PlayerResurrectionSkillJob : IJobEntityBatch
 		{
 			private ComponentTypeHandle<MmAnimationPropertyTime> _mmAnimationPropertyTimeHandleRW;
 			private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;

@@ -12,7 +12,7 @@ namespace Systems.FightSystems.SkillSystems
         /// Counts down the global shared delay between skill casts on every entity with SkillsData.
         /// </summary>
         [BurstCompile]
-        private struct GeneralSkillsCooldownJob : IJobEntityBatch
+        internal struct GeneralSkillsCooldownJob : IJobEntityBatch
         {
             private ComponentTypeHandle<SkillsData> _skillsDataHandleRW;
             private float _deltaTime;

@@ -20,7 +20,7 @@ namespace Systems.FightSystems.SkillSystems
         /// garrisoned in a selected tower place.
         /// </summary>
         [BurstCompile]
-        private struct ProcessAutoCastCommandJob : IJobEntityBatch
+        internal struct ProcessAutoCastCommandJob : IJobEntityBatch
         {
             /// <summary>
             /// Parallel writes through lookup are allowed here; each unit should appear under only

@@ -18,7 +18,7 @@ namespace Systems.FightSystems.SkillSystems
         /// units where Rage is already running or cooling down.
         /// </summary>
         [BurstCompile]
-        private struct ProcessRageCommandJob : IJobEntityBatch
+        internal struct ProcessRageCommandJob : IJobEntityBatch
         {
             [ReadOnly]
             private ComponentTypeHandle<TowerPlace> _towerPlaceHandleRO;

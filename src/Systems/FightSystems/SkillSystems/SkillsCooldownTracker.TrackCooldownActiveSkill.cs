@@ -18,7 +18,7 @@ namespace Systems.FightSystems.SkillSystems
         /// ending the effect and then removing the component.
         /// </summary>
         [BurstCompile]
-        private struct TrackCooldownActiveSkill<TSkillData> : IJobEntityBatch
+        internal struct TrackCooldownActiveSkill<TSkillData> : IJobEntityBatch
             where TSkillData : unmanaged, ISkillActive, ISkillCooldown, IComponentData
         {
             private ComponentTypeHandle<TSkillData> _skillHandleRW;

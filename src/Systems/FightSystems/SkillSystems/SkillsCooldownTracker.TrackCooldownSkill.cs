@@ -16,7 +16,7 @@ namespace Systems.FightSystems.SkillSystems
         /// out.
         /// </summary>
         [BurstCompile]
-        private struct TrackCooldownSkill<TSkillData> : IJobEntityBatch
+        internal struct TrackCooldownSkill<TSkillData> : IJobEntityBatch
             where TSkillData : unmanaged, ISkillCooldown, IComponentData
         {
             private ComponentTypeHandle<TSkillData> _skillHandleRW;

@@ -135,7 +135,7 @@ namespace Systems.FightSystems.SkillSystems
 #endregion
 
         [BurstCompile]
-        private struct PlayerSummonCommandJob : IJobEntityBatch
+        internal struct PlayerSummonCommandJob : IJobEntityBatch
         {
             private ComponentTypeHandle<AgentStatus> _agentStatusHandleRW;
             private ComponentTypeHandle<AgentTarget> _agentTargetHandleRW;
@@ -235,7 +235,7 @@ namespace Systems.FightSystems.SkillSystems
 #region Summon
 
         [BurstCompile]
-        private struct SummonSkillJob : IJobEntityBatch
+        internal struct SummonSkillJob : IJobEntityBatch
         {
             private ComponentTypeHandle<MmAnimationPropertyTime> _mmAnimationPropertyTimeHandleRW;
             private ComponentTypeHandle<MmAnimationPropertyType> _mmAnimationPropertyTypeHandleRW;

@@ -59,7 +59,7 @@ namespace Systems.FightSystems.SkillSystems
         }
 
         [BurstCompile]
-        private struct UnblockSkillWithHealthJob : IJobEntityBatch
+        internal struct UnblockSkillWithHealthJob : IJobEntityBatch
         {
             /// <summary>
             /// Each entity's buffer is touched only by the batch that owns its chunk, so parallel
