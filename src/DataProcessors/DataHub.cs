@@ -404,7 +404,8 @@ namespace DataProcessors
                 entityManager.SetComponentData(objectsUIDataMape, objectUIDataSingleton);
             }
 
-            var audioSourceEntity = entityManager.CreateEntity(typeof(AudioDataSingleton));
+            var audioSourceEntity = entityManager.GetOrCacheQuery(typeof(Audio.AudioManager)).GetSingletonEntity();
+            entityManager.AddComponentData(audioSourceEntity, new AudioDataSingleton());
 
             var defaultSettingsEntity = entityManager.CreateEntity(typeof(DefaultSettingsSingleton));
             // A fresh MainSettingsDefinition replaces whatever the loaded asset held, before the

@@ -79,15 +79,16 @@ namespace UnityStubs
         // Loads a scene at once, alone, as the player opens scene 0 before the first frame.
         public static void LoadScene(int buildIndex) => SceneRegistry.LoadNow(buildIndex, LoadSceneMode.Single);
 
-        // One frame: Time advances by deltaTime (unscaled), waiting scene and asset loads finish, then
-        // initialization, Start, Update, coroutines, simulation, LateUpdate, presentation, and the Destroy calls.
+        // One frame: Time advances by deltaTime (unscaled), initialization, then waiting scene and asset loads
+        // finish (after the initialization phase, as in Unity), Start, Update, coroutines, simulation, LateUpdate,
+        // presentation, and the Destroy calls.
         // The three actions are where the start runs the ECS world's groups.
         public static void RunFrame(float deltaTime, Action initialization = null, Action simulation = null,
             Action presentation = null)
         {
             Time.BeginFrame(deltaTime);
-            FrameQueue.RunDue();
             RunPhase(initialization);
+            FrameQueue.RunDue();
             Lifecycle.RunStart();
             Lifecycle.RunUpdate();
             Coroutines.RunFrame();
