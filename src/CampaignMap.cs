@@ -293,7 +293,7 @@ using UnityEngine.UI;
 
                 button.gameObject.SetActive(true);
 
-                button.GetComponentInChildren<TMPro.TMP_Text>().text = LocalizationStrings.GetMissionsString( difficulties[index].difficultyName);
+                button.GetComponentInChildren<TMPro.TMP_Text>(true).text = LocalizationStrings.GetMissionsString( difficulties[index].difficultyName);
                 // Buttons are reused across missions, so old listeners are removed first.
                 // Otherwise one click would start a previously viewed mission's difficulty.
                 button.onClick.RemoveAllListeners();
