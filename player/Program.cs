@@ -1,6 +1,7 @@
 // The start: does the host's part of Unity's player and no more. It runs the [RuntimeInitializeOnLoadMethod]
 // hooks, creates the default world, opens scene 0 and runs frames until Application.Quit or the frame count
-// given on the command line. The tests start the game through the same calls.
+// given on the command line; with `newgame` on the command line, it starts a new game from the main menu as a player
+// does (NewGameStep). The tests start the game through the same calls.
 using System;
 using System.IO;
 using System.Reflection;
@@ -17,7 +18,11 @@ public static class Program
 
     static int Main(string[] args)
     {
-        int frames = args.Length > 0 ? int.Parse(args[0]) : int.MaxValue;
+        int frames = int.MaxValue;
+        foreach (string arg in args)
+            if (int.TryParse(arg, out int count))
+                frames = count;
+        bool newGame = Array.IndexOf(args, "newgame") >= 0;
         var world = Boot(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
         Console.WriteLine($"systems created: {world.Systems.Count}");
         foreach (var group in new ComponentSystemGroup[] { world.GetExistingSystem<InitializationSystemGroup>(),
@@ -26,13 +31,18 @@ public static class Program
 
         OpenFirstScene();
         int frame = 0;
+        bool clicked = false;
         while (frame < frames && !PlayerHost.QuitRequested)
         {
+            if (newGame)
+                clicked = NewGameStep(clicked);
             RunFrame(world);
             frame++;
         }
 
         Console.WriteLine($"frames run: {frame}");
+        if (newGame)
+            Console.WriteLine(Scenes.MatchReport(world));
         world.Dispose();
         return 0;
     }
@@ -55,6 +65,24 @@ public static class Program
         Scenes.Register();
         PlayerHost.LoadScene(0);
         PlayerHost.RunRuntimeInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, Assemblies);
+    }
+
+    // Before a frame of a new game from the menu: once the main menu is up, clicks its new game (the campaign's first
+    // mission at its first difficulty); while the loading screen waits for a key, holds one. Returns whether the
+    // click was made.
+    public static bool NewGameStep(bool clicked)
+    {
+        var loading = UnityEngine.Object.FindObjectOfType<UI.LoadingProgressBar>();
+        PlayerHost.SetKey(KeyCode.Return, loading != null && !UI.LoadingProgressBar.inProgress);
+        try
+        {
+            return clicked || Scenes.ClickNewGame();
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            return true;
+        }
     }
 
     // One frame of the player loop, with the world's three root groups in their places.

@@ -136,7 +136,10 @@ namespace UnityStubs
                 try
                 {
                     foreach (var (target, fields) in fieldsToRead)
+                    {
                         UnityJson.Populate(fields.ToString(), target);
+                        FillEmpty(target, 0);
+                    }
                 }
                 finally
                 {
@@ -151,9 +154,40 @@ namespace UnityStubs
             s_loaded[address] = asset;
             if (entry["fields"] is JObject assetFields)
                 UnityJson.Populate(assetFields.ToString(), asset);
+            FillEmpty(asset, 0);
             if (asset is ScriptableObject so)
                 Lifecycle.ScriptableObjectCreated(so);
             return asset;
+        }
+
+        // As in Unity's loaded data, a serialized field of a plain serializable class, an array, a list or a string
+        // that the catalogue leaves out is empty, not null (to a depth, as Unity's serializer goes).
+        private static object FillEmpty(object target, int depth)
+        {
+            if (depth > 7 || SerializedFields.IsStubType(target.GetType()))
+                return target;
+            foreach (System.Reflection.FieldInfo field in SerializedFields.Of(target.GetType()))
+            {
+                Type type = field.FieldType;
+                if (type.IsPrimitive || type.IsEnum || typeof(UnityEngine.Object).IsAssignableFrom(type))
+                    continue;
+                object value = field.GetValue(target);
+                if (type == typeof(string))
+                    value ??= "";
+                else if (type.IsArray || type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    Type element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                    value ??= type.IsArray ? Array.CreateInstance(element, 0) : Activator.CreateInstance(type);
+                    var items = (System.Collections.IList)value;
+                    if (!element.IsPrimitive && !element.IsEnum && element != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(element))
+                        for (int i = 0; i < items.Count; i++)
+                            items[i] = FillEmpty(items[i] ?? UnityJson.Create(element), depth + 1);
+                }
+                else
+                    value = FillEmpty(value ?? UnityJson.Create(type), depth + 1);
+                field.SetValue(target, value);
+            }
+            return target;
         }
 
         private static UnityEngine.Object NewObject(Type type, JObject fields)

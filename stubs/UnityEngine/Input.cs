@@ -1,5 +1,5 @@
-// Stands in for UnityEngine.Input and KeyCode (Unity's key numbers): there is no input device, so nothing is pressed
-// and the mouse rests at the origin.
+// Stands in for UnityEngine.Input and KeyCode (Unity's key numbers): there is no input device, so only the keys the
+// start holds (UnityStubs.PlayerHost.SetKey) are pressed, and the mouse rests at the origin.
 namespace UnityEngine
 {
     public enum KeyCode
@@ -156,11 +156,13 @@ namespace UnityEngine
 
         public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
 
-        public static bool anyKey => false;
+        internal static readonly System.Collections.Generic.HashSet<KeyCode> s_held = new System.Collections.Generic.HashSet<KeyCode>();
+
+        public static bool anyKey => s_held.Count > 0;
 
         public static bool anyKeyDown => false;
 
-        public static bool GetKey(KeyCode key) => false;
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => false;
 

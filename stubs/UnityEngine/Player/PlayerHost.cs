@@ -112,6 +112,15 @@ namespace UnityStubs
             }
         }
 
+        // Holds a key down (Input.anyKey, Input.GetKey) until it is let go.
+        public static void SetKey(KeyCode key, bool held)
+        {
+            if (held)
+                Input.s_held.Add(key);
+            else
+                Input.s_held.Remove(key);
+        }
+
         // True once Application.Quit was called and no wantsToQuit handler refused.
         public static bool QuitRequested => Application.s_quitRequested;
     }
