@@ -230,7 +230,14 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        // Its serialized name, so prefab data can give the mesh.
+        [SerializeField] private Mesh m_Mesh;
+
+        public Mesh sharedMesh
+        {
+            get => m_Mesh;
+            set => m_Mesh = value;
+        }
 
         public Mesh mesh
         {
