@@ -195,7 +195,14 @@ namespace UnityEngine
     {
         private Material _material;
 
-        public Material sharedMaterial { get; set; }
+        // Its serialized name, so prefab data can give the materials.
+        [SerializeField] private Material[] m_Materials;
+
+        public Material sharedMaterial
+        {
+            get => m_Materials != null && m_Materials.Length > 0 ? m_Materials[0] : null;
+            set => m_Materials = new[] { value };
+        }
 
         // Unity gives the renderer its own copy of the shared material the first time this is read.
         public Material material
