@@ -1,0 +1,180 @@
+using System.IO;
+using System.Linq;
+using Components.RawComponents;
+using ScriptableObjectDefinitions;
+using TMPro;
+using UI;
+using UI.HelpersStorage;
+using UI.MainMenuScripts;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
+using Xunit;
+
+namespace Tests
+{
+    public class MenuTests : MenuTest
+    {
+        static bool Shown(Component c) => c.gameObject.activeSelf;
+
+        void Confirm(ConfirmWindow window)
+        {
+            Assert.True(window.Active);
+            Field<Button>(window, "_confirmButton").onClick.Invoke();
+        }
+
+        ProfileManager CreateProfile(MainMenu menu, string name)
+        {
+            var profiles = Field<ProfileManager>(menu, "_profileManager");
+            profiles.OpenNewProfilePanel();
+            Field<TMP_InputField>(profiles, "_profileNameInputField").text = name;
+            profiles.OnTextChange();
+            profiles.CreateNewProfile();
+            return profiles;
+        }
+
+        // 1.5 / 2.1: with no profile the menu offers only a new profile; once one is made, the hub's buttons show,
+        // with its name, and Continue without saves opens the campaign map.
+        [Fact]
+        public void TheMenuOffersTheHubOnceAProfileExists()
+        {
+            var menu = OpenMenu();
+            Assert.True(Shown(Field<MainMenuButton>(menu, "newGameButton")));
+            Assert.False(Shown(Field<MainMenuButton>(menu, "campaignButton")));
+            Assert.False(Shown(Field<MainMenuButton>(menu, "loadButton")));
+
+            CreateProfile(menu, "Alice");
+
+            Assert.False(Shown(Field<MainMenuButton>(menu, "newGameButton")));
+            Assert.True(Shown(Field<MainMenuButton>(menu, "campaignButton")));
+            Assert.True(Shown(Field<MainMenuButton>(menu, "sandboxButton")));
+            Assert.Equal("Alice", Field<MainMenuButton>(menu, "currentProfileButton").GetComponentInChildren<TMP_Text>().text);
+
+            menu.ContinueGame();
+            RunFrames(2);
+
+            Assert.True(Field<CampaignMap>(menu, "campaignMap").Active);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.2: an option changed on the options screen is applied, confirmed into CurrentSettings.json, and what
+        // was saved comes back when a later change is discarded.
+        [Fact]
+        public void AChangedOptionIsSavedAndReadBack()
+        {
+            var menu = OpenMenu();
+            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            menu.ShowOptions();
+            RunFrames(3);
+            Assert.True(options.Active);
+            var music = Field<MenuSliderItem>(options, "_musicVolumeSlider").slider;
+
+            music.value = 0.25f;
+            Assert.True(options.Changed);
+            options.ConfirmChanges();
+
+            Assert.False(options.Changed);
+            var saved = File.ReadAllText(Application.persistentDataPath + "/CurrentSettings.json");
+            Assert.Contains("0.25", saved);
+
+            music.value = 0.75f;
+            options.DiscardChanges();
+
+            Assert.Equal(0.25f, DefaultSettings.сommonConfiguration.currentMainSettings.data.musicVolumeLevel);
+            Assert.False(options.Changed);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start.
+        [Fact]
+        public void ProfilesAreCreatedSelectedAndRemoved()
+        {
+            var menu = OpenMenu();
+            var profiles = CreateProfile(menu, "Alice");
+            CreateProfile(menu, "Bob");
+            RunFrames(3);
+            Assert.True(Directory.Exists(Profiles.ProfilesPath + "Alice"));
+            Assert.Equal("Bob", Profiles.ProfileName);
+
+            var items = Field<System.Collections.Generic.List<ProfileItem>>(profiles, "_profileItems");
+            Assert.Equal(2, items.Count);
+            var alice = items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice"));
+            Field<Button>(alice, "_profileButton").onClick.Invoke();
+            RunFrames(2);
+
+            Assert.Equal("Alice", Profiles.ProfileName);
+            Assert.Equal("Alice", File.ReadAllText(Profiles.ProfilesPath + "lastProfile.txt"));
+            Assert.Equal("Alice", Field<MainMenuButton>(menu, "currentProfileButton").GetComponentInChildren<TMP_Text>().text);
+
+            Field<Button>(alice, "_removeButton").onClick.Invoke();
+            Confirm(Field<ConfirmWindow>(profiles, "_confirmWindow"));
+
+            Assert.False(Directory.Exists(Profiles.ProfilesPath + "Alice"));
+            Assert.False(Profiles.HasProfile);
+            Assert.True(Shown(Field<MainMenuButton>(menu, "newGameButton")));
+            Assert.Single(Field<System.Collections.Generic.List<ProfileItem>>(profiles, "_profileItems"));
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.5: the saved-games screen lists the profile's saves on disk under their mission's title; loading one
+        // asks the save system for it, deleting one removes its files.
+        [Fact]
+        public void TheSavedGamesScreenListsLoadsAndDeletesSaves()
+        {
+            string folder = Profiles.ProfilesPath + "Alice/";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
+            File.WriteAllText(folder + "Evening", "save");
+            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(7, 0, 5), out string header));
+            File.WriteAllText(folder + "Evening.dat", header);
+
+            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.endlessMissions = new[]
+            {
+                new MissionConfiguration { missionId = 7, type = MissionConfiguration.MissionType.Endless, missionTitle = "Valley",
+                    difficulties = new DifficultyConfiguration[0] }
+            });
+            Assert.True(Shown(Field<MainMenuButton>(menu, "continueButton")));
+            menu.LoadGame();
+            RunFrames(3);
+
+            var saves = Field<SavedGames>(menu, "savedGamesPanel");
+            Assert.True(saves.Active);
+            var item = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items")["Evening"];
+            Assert.Contains("Valley", Field<TextMeshProUGUI>(item, "_missionText").text);
+
+            Field<Button>(item, "_loadButton").onClick.Invoke();
+            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
+            var request = EntityManager.CreateEntityQuery(typeof(LoadRequest)).GetSingleton<LoadRequest>();
+            Assert.Equal("Evening", request.NameToLoad.ToString());
+            Assert.True(request.FromMenu);
+            EntityManager.DestroyEntity(EntityManager.CreateEntityQuery(typeof(LoadRequest)));
+
+            Field<Button>(item, "_removeButton").onClick.Invoke();
+            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
+
+            Assert.False(File.Exists(folder + "Evening"));
+            Assert.False(File.Exists(folder + "Evening.dat"));
+            Assert.False(Shown(Field<MainMenuButton>(menu, "continueButton")));
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.10: the credits roll over the hidden menu; a click skips them back to the menu.
+        [Fact]
+        public void CreditsRollAndAClickReturnsToTheMenu()
+        {
+            var menu = OpenMenu();
+            var credits = Field<Credits>(menu, "_credits");
+            menu.ShowCredits();
+            RunFrames(3);
+            Assert.True(Field<Canvas>(credits, "_canvas").enabled);
+            Assert.False(menu.Active);
+
+            credits.Click();
+
+            Assert.False(Field<Canvas>(credits, "_canvas").enabled);
+            Assert.True(menu.Active);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}

@@ -1,0 +1,62 @@
+// Test support: the game opened as the start opens it (scene 0, the boot data, then scene 1) and frames run until
+// the main menu is up; the scene's objects read the way the player sees them.
+using System;
+using System.Reflection;
+using Components.SingletonComponents;
+using UI.MainMenuScripts;
+using Unity.Entities;
+using UnityEngine.SceneManagement;
+using Utility;
+using Xunit;
+
+namespace Tests
+{
+    public abstract class MenuTest : GameTest
+    {
+        // Opens scene 0 and runs frames until scene 1's main menu has woken (a few frames: the boot data load,
+        // the prefab conversion, the scene switch), then a few more so its delayed tasks and Start have run.
+        protected MainMenu OpenMenu(Action beforeMenu = null)
+        {
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            Program.OpenFirstScene();
+            for (int i = 0; i < 100 && LoadedScene.buildIndex != 1; i++)
+            {
+                RunFrames();
+                if (beforeMenu != null && EntityManager.GetOrCacheQuery(typeof(DefaultSettingsSingleton)).CalculateEntityCount() == 1)
+                {
+                    beforeMenu();
+                    beforeMenu = null;
+                }
+            }
+            Assert.Equal(1, LoadedScene.buildIndex);
+            RunFrames(5);
+            Assert.True(MainMenu.Instance != null, "no main menu\n" + Logged);
+            return MainMenu.Instance;
+        }
+
+        // The scene loaded last.
+        protected Scene LoadedScene { get; private set; }
+
+        void OnSceneLoaded(Scene scene, LoadSceneMode mode) => LoadedScene = scene;
+
+        public override void Dispose()
+        {
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            base.Dispose();
+        }
+
+        protected DefaultSettingsSingleton DefaultSettings => EntityManager.GetObjectSingleton<DefaultSettingsSingleton>();
+
+        // A serialized field of a scene object, as the scene wires it.
+        protected static T Field<T>(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (f != null)
+                    return (T)f.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().FullName, name);
+        }
+    }
+}
