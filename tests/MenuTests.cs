@@ -9,8 +9,13 @@ using UI.MainMenuScripts;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Collections.Generic;
+using ScriptableObjectDefinitions.ConfigOverrides;
+using UI.Sandbox;
+using Unity.Mathematics;
 using Utility;
 using Xunit;
+using static ScriptableObjectDefinitions.MissionConfiguration;
 
 namespace Tests
 {
@@ -174,6 +179,133 @@ namespace Tests
 
             Assert.False(Field<Canvas>(credits, "_canvas").enabled);
             Assert.True(menu.Active);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // A profile folder on disk, opened at the next start.
+        static string ProfileOnDisk(string name)
+        {
+            string folder = Profiles.ProfilesPath + name + "/";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", name);
+            return folder;
+        }
+
+        // 2.6: past the tutorial offer, the campaign map opens a mission's details and starts it with the
+        // difficulty chosen and the seed typed in.
+        [Fact]
+        public void TheCampaignMapStartsTheChosenMissionWithItsDifficultyAndSeed()
+        {
+            var menu = OpenMenu(() =>
+            {
+                var tree = DefaultSettings.сommonConfiguration.campaignMissionsTree;
+                tree.items = new List<MissionTreeItem>
+                {
+                    new MissionTreeItem { config = MenuMissions.Mission(100, MissionType.Campaign, "Dawn", difficulties: 2), nextMissionsIds = new List<int> { 101 } },
+                    new MissionTreeItem { config = MenuMissions.Mission(101, MissionType.Campaign, "Dusk"), nextMissionsIds = new List<int>() }
+                };
+                tree.rootId = 100;
+                tree.Init();
+            });
+            CreateProfile(menu, "Alice");
+            var map = Field<CampaignMap>(menu, "campaignMap");
+
+            menu.CampaignButton();
+            Assert.False(map.Active);
+            SkipTutorialOffer(menu);
+            Assert.True(map.Active);
+            Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
+
+            map.OpenMissionDetails(100);
+            Assert.Contains("Dawn", Field<TMP_Text>(map, "missionTittle").text);
+            Field<TMP_InputField>(map, "seedField").text = "1234";
+            map.OnCustomSeedChange();
+            map.SelectDifficulty(1);
+
+            var game = RequestedGame();
+            Assert.Equal(100, game.missionConfiguration.missionId);
+            Assert.Equal(1, game.difficultyIndex);
+            Assert.True(game.isNewGame);
+            Assert.Equal(1234, game.missionConfiguration.difficulties[1].mapGenerator.data.seedOverride);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.7: the special missions screen counts the block's missions done and starts the one chosen at the
+        // difficulty chosen.
+        [Fact]
+        public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
+        {
+            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.specialMissionBlocks = new[]
+            {
+                new SpecialMissionBlockConfiguration
+                {
+                    blockTitle = "Isles", blockDescription = "",
+                    missions = new[] { MenuMissions.Mission(21, MissionType.Block, "North", difficulties: 3),
+                        MenuMissions.Mission(22, MissionType.Block, "South", difficulties: 3) }
+                }
+            });
+            CreateProfile(menu, "Alice");
+            Profiles.CurrentProfileData.completedMissionsData.Add(new ProfileData.CompletedMissionData(21, new[] { 0 }));
+            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+
+            menu.SpecialMissionsButton();
+            SkipTutorialOffer(menu);
+
+            Assert.Equal("0/1", Field<TMP_Text>(panel, "_passedBlocksCount").text);
+            Assert.Equal("1/2", Field<TMP_Text>(panel, "_passedMissionCount").text);
+            var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
+            Field<Button>(missions[1], "_button").onClick.Invoke();
+            Assert.Contains("South", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
+            panel.SetDifficulty(2);
+            panel.StartMission();
+
+            var game = RequestedGame();
+            Assert.Equal(22, game.missionConfiguration.missionId);
+            Assert.Equal(2, game.difficultyIndex);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.8: the endless screen filters its maps by size, shows the chosen map's local record, and starts it
+        // with the survival option the player left off.
+        [Fact]
+        public void TheEndlessScreenFiltersShowsTheRecordAndStartsTheChosenMap()
+        {
+            string folder = ProfileOnDisk("Alice");
+            var record = new EndlessGameLeaderboard.LeaderBoard();
+            record.dayWavesEnemiesWithNoInfinityWaves.Add(new Vector3(9, 2, 30));
+            Assert.True(JSONSafe.SerializeObject(record, out string json));
+            File.WriteAllText(folder + "Leaderboard12.json", json);
+            var menu = OpenMenu(() =>
+            {
+                var configuration = DefaultSettings.сommonConfiguration;
+                configuration.endlessMissions = new[]
+                {
+                    MenuMissions.Mission(11, MissionType.Endless, "Small", mapSize: 50),
+                    MenuMissions.Mission(12, MissionType.Endless, "Large", mapSize: 150)
+                };
+                configuration.globalSandboxConfig.sandboxSizeAmountRange = new[] { new int2(0, 1000), new int2(100, 200) };
+                configuration.globalSettings.data.loadHintsSettings = ScriptableObject.CreateInstance<LoadHintsSettings>();
+                configuration.globalSettings.data.loadHintsSettings.hints = new LoadHintsSettings.LoadHintData[0];
+            });
+            var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
+
+            menu.OpenEndlessGameButton();
+            SkipTutorialOffer(menu);
+            RunFrames(2);
+            var maps = Field<List<SandboxToggle>>(panel, "_mapTypesButtons");
+            Assert.Equal(2, maps.Count);
+
+            panel.SortBySize(1);
+            Assert.Single(maps);
+            maps[0].isOn = true;
+
+            Assert.Equal("150x150", Field<TMP_Text>(panel, "_mapSize").text);
+            Assert.Equal("9", Field<TMP_Text>(panel, "_commonRecord").text);
+            panel.StartMission();
+
+            var game = RequestedGame();
+            Assert.Equal(12, game.missionConfiguration.missionId);
+            Assert.False(game.endlessOverride.Value.waveUnitsHealthIncrease);
             Assert.DoesNotContain("Exception", Logged);
         }
     }

@@ -18,6 +18,8 @@ namespace Tests
         protected MainMenu OpenMenu(Action beforeMenu = null)
         {
             SceneManager.sceneLoaded += OnSceneLoaded;
+            // A run of the player starts with the tutorial offer not yet dismissed (the flag is static).
+            MainMenu.tutorialClosed = false;
             Program.OpenFirstScene();
             for (int i = 0; i < 100 && LoadedScene.buildIndex != 1; i++)
             {
@@ -32,6 +34,21 @@ namespace Tests
             RunFrames(5);
             Assert.True(MainMenu.Instance != null, "no main menu\n" + Logged);
             return MainMenu.Instance;
+        }
+
+        // The tutorial offer the menu shows before a first mission screen: the player skips it.
+        protected static void SkipTutorialOffer(MainMenu menu)
+        {
+            Assert.True(Field<UnityEngine.GameObject>(menu, "tutorialPanel").activeSelf);
+            Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton").onClick.Invoke();
+        }
+
+        // The new game the menu asked for: its settings and the request for the loading scene.
+        protected CurrentSettingsSingleton RequestedGame()
+        {
+            Assert.Equal(2, EntityManager.CreateEntityQuery(typeof(Components.RawComponents.LoadSceneData))
+                .GetSingleton<Components.RawComponents.LoadSceneData>().sceneIndex);
+            return EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
         }
 
         // The scene loaded last.
