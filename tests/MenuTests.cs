@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Linq;
 using Components.RawComponents;
 using ScriptableObjectDefinitions;
@@ -122,8 +124,9 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.5: the saved-games screen lists the profile's saves on disk under their mission's title; loading one
-        // asks the save system for it, deleting one removes its files.
+        // 2.5: the saved-games screen lists the profile's saves on disk under their mission's title (a save of a
+        // mission the game doesn't know is left out); loading one asks the save system for it, deleting one
+        // removes its files.
         [Fact]
         public void TheSavedGamesScreenListsLoadsAndDeletesSaves()
         {
@@ -133,6 +136,9 @@ namespace Tests
             File.WriteAllText(folder + "Evening", "save");
             Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(7, 0, 5), out string header));
             File.WriteAllText(folder + "Evening.dat", header);
+            File.WriteAllText(folder + "Unknown", "save");
+            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(999, 0, 5), out header));
+            File.WriteAllText(folder + "Unknown.dat", header);
 
             var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.endlessMissions = new[]
             {
@@ -145,7 +151,9 @@ namespace Tests
 
             var saves = Field<SavedGames>(menu, "savedGamesPanel");
             Assert.True(saves.Active);
-            var item = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items")["Evening"];
+            var items = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items");
+            Assert.Equal(new[] { "Evening" }, items.Keys);
+            var item = items["Evening"];
             Assert.Contains("Valley", Field<TextMeshProUGUI>(item, "_missionText").text);
 
             Field<Button>(item, "_loadButton").onClick.Invoke();
@@ -160,7 +168,7 @@ namespace Tests
 
             Assert.False(File.Exists(folder + "Evening"));
             Assert.False(File.Exists(folder + "Evening.dat"));
-            Assert.False(Shown(Field<MainMenuButton>(menu, "continueButton")));
+            Assert.Empty(items);
             Assert.DoesNotContain("Exception", Logged);
         }
 
@@ -307,6 +315,71 @@ namespace Tests
             Assert.Equal(12, game.missionConfiguration.missionId);
             Assert.False(game.endlessOverride.Value.waveUnitsHealthIncrease);
             Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.2: settings read back from CurrentSettings.json apply only when the file is of the current settings
+        // version; another version's file gives way to the defaults, written over it.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SavedSettingsOfAnotherVersionGiveWayToTheDefaults(bool otherVersion)
+        {
+            var menu = OpenMenu();
+            string path = Application.persistentDataPath + "/CurrentSettings.json";
+            float defaultMusic = DefaultSettings.сommonConfiguration.mainSettings.data.musicVolumeLevel;
+            string saved = Regex.Replace(File.ReadAllText(path), "\"musicVolumeLevel\": [^,]*,", "\"musicVolumeLevel\": 0.33,");
+            if (otherVersion)
+                saved = Regex.Replace(saved, "\"version\": [0-9]+,", "\"version\": 99,");
+            File.WriteAllText(path, saved);
+
+            Field<MenuOptions>(menu, "menuOptionsPanel").LoadSavedSettings();
+
+            Assert.Equal(otherVersion ? defaultMusic : 0.33f, DefaultSettings.сommonConfiguration.currentMainSettings.data.musicVolumeLevel);
+            Assert.DoesNotContain("\"version\": 99", File.ReadAllText(path));
+        }
+
+        // 2.4: a profile's progress is written in the background and read back when the profile is chosen again;
+        // a name with characters a folder can't have can't be submitted, trailing blanks are dropped.
+        [Fact]
+        public void AProfilesProgressIsWrittenAndReadBackAndItsNameChecked()
+        {
+            var menu = OpenMenu();
+            var profiles = CreateProfile(menu, "Alice");
+            Options.Options.Instance.SetMissionCompleted(100, 1);
+            string data = Profiles.ProfilesPath + "Alice/profileData.json";
+            for (int i = 0; i < 100 && !(File.Exists(data) && File.ReadAllText(data).Contains("100")); i++)
+            {
+                RunFrames();
+                Thread.Sleep(10);
+            }
+
+            profiles.OpenNewProfilePanel();
+            Field<TMP_InputField>(profiles, "_profileNameInputField").text = "Bob/Eve";
+            profiles.OnTextChange();
+            Assert.False(Field<Button>(profiles, "_createProfileButton").interactable);
+            profiles.OnSubmit(null);
+            Assert.Equal("Alice", Profiles.ProfileName);
+            CreateProfile(menu, "Bob \t ");
+            Assert.Equal("Bob", Profiles.ProfileName);
+            Assert.Empty(Profiles.CurrentProfileData.completedMissionIds);
+
+            var items = Field<List<ProfileItem>>(profiles, "_profileItems");
+            Field<Button>(items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice ")), "_profileButton").onClick.Invoke();
+            RunFrames(2);
+
+            Assert.Equal("Alice", Profiles.ProfileName);
+            Assert.Contains(100, Profiles.CurrentProfileData.completedMissionIds);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 1.5: back from a campaign mission, the menu reopens the campaign map, once.
+        [Fact]
+        public void TheMenuReopensTheCampaignMapAfterACampaignMission()
+        {
+            var menu = OpenMenu(() => Options.Options.Instance.currentMenuOpenState = MenuOpenState.CampaignWin);
+
+            Assert.True(Field<CampaignMap>(menu, "campaignMap").Active);
+            Assert.Equal(MenuOpenState.Default, Options.Options.Instance.currentMenuOpenState);
         }
     }
 }
