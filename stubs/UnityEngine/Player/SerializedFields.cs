@@ -70,7 +70,7 @@ namespace UnityStubs
                 return false;
             if (IsStubType(t))
                 return true;
-            if (t.Namespace != null && t.Namespace.StartsWith("System"))
+            if (t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System.")))
                 return false;
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
