@@ -74,5 +74,22 @@ namespace Tests
             Assert.NotNull(GameObject.Find("DataHub"));
             Assert.NotNull(Options.Options.Instance);
         }
+
+        // 2.10: the boot's loading screen fills as the data loads and shows what it is doing.
+        [Fact]
+        public void TheLoadingScreenFillsAsTheBootDataLoads()
+        {
+            Program.OpenFirstScene();
+            var bar = Object.FindObjectOfType<LoadingProgressBar>();
+            var progress = Field<UnityEngine.UI.Slider>(bar, "_progressSlider");
+            Assert.Equal(0f, progress.value);
+
+            for (int i = 0; i < 20 && EntityManager.CreateEntityQuery(typeof(DefaultSettingsSingleton)).IsEmpty; i++)
+                RunFrames();
+
+            Assert.Equal(1f, progress.value);
+            Assert.Equal("100%", Field<TMPro.TMP_Text>(bar, "_progressPercentage").text);
+            Assert.False(string.IsNullOrEmpty(Field<TMPro.TMP_Text>(bar, "_hintText").text));
+        }
     }
 }

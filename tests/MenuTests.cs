@@ -381,5 +381,39 @@ namespace Tests
             Assert.True(Field<CampaignMap>(menu, "campaignMap").Active);
             Assert.Equal(MenuOpenState.Default, Options.Options.Instance.currentMenuOpenState);
         }
+
+        // 2.3: a rebinding saved by an earlier run is in force at the start; the controls page's "default"
+        // button, confirmed, drops it and the hotkey has its default key again.
+        [Fact]
+        public void SavedRebindingsApplyAtTheStartAndTheDefaultButtonDropsThem()
+        {
+            var hotkey = ScriptableObject.CreateInstance<ScriptableObjectDefinitions.Input.PlayerHotkey>();
+            hotkey.name = "Build";
+            hotkey.hotkeyIdStore = global::System.Guid.NewGuid().ToString();
+            hotkey.sourceType = Systems.InputSystems.Raw.RawSourceType.Keyboard;
+            hotkey.buttonId = (int)KeyCode.A;
+            string overrides = Application.persistentDataPath + "/inputOverrides.json";
+            File.WriteAllText(overrides, JsonUtility.ToJson(new Systems.InputSystems.PlayerInputManager.HotkeyOverrides
+            {
+                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = hotkey.hotkeyIdStore, keyCode = KeyCode.B } }
+            }));
+            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Add(hotkey));
+            var input = Systems.InputSystems.PlayerInputManager.Instance;
+            Assert.Equal(KeyCode.B, input.CurrentKeyCodes[hotkey.HotkeyId]);
+            Assert.Contains("[B]", input.HotkeyStrings[hotkey.HotkeyId]);
+
+            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            menu.ShowOptions();
+            RunFrames(3);
+            options.ShowControlsCallback();
+            var panel = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
+            Assert.True(panel.Active);
+            panel.OnDefaultCallback();
+            Confirm(options.confirmWindow);
+
+            Assert.False(File.Exists(overrides));
+            Assert.Equal(KeyCode.A, input.CurrentKeyCodes[hotkey.HotkeyId]);
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }
