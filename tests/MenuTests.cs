@@ -415,5 +415,42 @@ namespace Tests
             Assert.Equal(KeyCode.A, input.CurrentKeyCodes[hotkey.HotkeyId]);
             Assert.DoesNotContain("Exception", Logged);
         }
+
+        // 2.9: the sandbox screen starts its map in the biome chosen, with the starting gold the player typed held
+        // to the most the sandbox allows, on a copy of the preset; the choice is kept in the profile for next time.
+        [Fact]
+        public void TheSandboxStartsItsMapWithTheResourcesChosenWithinTheLimits()
+        {
+            var preset = MenuMissions.Mission(31, MissionType.Sandbox, "Meadow");
+            var level = preset.difficulties[0];
+            level.playerInitialDataConfig = ScriptableObject.CreateInstance<PlayerInitialDataConfig>();
+            level.initialArmyConfig = ScriptableObject.CreateInstance<InitialArmySettingsDefinition>();
+            level.optionalSandboxConfig = ScriptableObject.CreateInstance<SandboxConfig>();
+            var menu = OpenMenu(() =>
+            {
+                var sandbox = DefaultSettings.сommonConfiguration.globalSandboxConfig;
+                sandbox.presets = new[] { preset };
+                sandbox.biomes = new[] { new SandboxBiomeDefinition { biomeDefinitionId = 0, biomeName = "Steppe" },
+                    new SandboxBiomeDefinition { biomeDefinitionId = 1, biomeName = "Tundra" } };
+                sandbox.maxInitialGold = 1000;
+            });
+            CreateProfile(menu, "Alice");
+            var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
+
+            menu.SandboxButton();
+            SkipTutorialOffer(menu);
+            Field<SandBoxOption>(panel, "_biomeIdOption").value = 1;
+            Field<TMP_InputField>(panel, "_goldField").text = "5000";
+            panel.StartMission();
+
+            var game = RequestedGame();
+            Assert.Equal(31, game.missionConfiguration.missionId);
+            Assert.Equal(1000, game.sandboxOverride.Value.initialResources.money);
+            Assert.Equal(1, game.sandboxOverride.Value.biomeDefinitionId);
+            Assert.Equal(1000, game.missionConfiguration.difficulties[0].playerInitialDataConfig.money);
+            Assert.Equal(0, level.playerInitialDataConfig.money);
+            Assert.Equal(1000, Profiles.CurrentProfileData.lastSandBoxOverrideData.Value.initialResources.money);
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }

@@ -2,6 +2,7 @@
 // difficulties, each with a map size, the player's info and an empty set of waves and events).
 using System.Collections.Generic;
 using ScriptableObjectDefinitions;
+using ScriptableObjectDefinitions.Structs;
 using UnityEngine;
 
 namespace Tests
@@ -20,6 +21,7 @@ namespace Tests
                 level.mapGenerator = ScriptableObject.CreateInstance<MapGeneratorDefinition>();
                 level.mapGenerator.data.common = ScriptableObject.CreateInstance<MapGeneratorCommon>();
                 level.mapGenerator.data.common.playableMapSize = mapSize;
+                level.mapGenerator.data.initialMapObjects = new List<MapObjectSpawn>();
                 level.infoForPlayerConfig = ScriptableObject.CreateInstance<InfoForPlayerDefinition>();
                 level.infoForPlayerConfig.enemyIcons = new Sprite[0];
                 level.wavesSettings = ScriptableObject.CreateInstance<WavesConfig>();
