@@ -452,5 +452,24 @@ namespace Tests
             Assert.Equal(1000, Profiles.CurrentProfileData.lastSandBoxOverrideData.Value.initialResources.money);
             Assert.DoesNotContain("Exception", Logged);
         }
+
+        // 1.9 / 1.5: back from an endless mission, the menu reopens the endless screen, three frames after it
+        // opens, through the UI updater's delayed tasks of the per-frame loop.
+        [Fact]
+        public void TheMenuReopensTheEndlessScreenAFewFramesAfterItOpens()
+        {
+            var menu = OpenMenu(() =>
+            {
+                Options.Options.Instance.currentMenuOpenState = MenuOpenState.Endless;
+                DefaultSettings.сommonConfiguration.endlessMissions = new[] { MenuMissions.Mission(11, MissionType.Endless, "Small", mapSize: 50) };
+            }, framesAfter: 0);
+            var maps = Field<List<SandboxToggle>>(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "_mapTypesButtons");
+            Assert.Empty(maps);
+
+            RunFrames(4);
+
+            Assert.Single(maps);
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }

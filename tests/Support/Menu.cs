@@ -15,7 +15,7 @@ namespace Tests
     {
         // Opens scene 0 and runs frames until scene 1's main menu has woken (a few frames: the boot data load,
         // the prefab conversion, the scene switch), then a few more so its delayed tasks and Start have run.
-        protected MainMenu OpenMenu(Action beforeMenu = null)
+        protected MainMenu OpenMenu(Action beforeMenu = null, int framesAfter = 5)
         {
             SceneManager.sceneLoaded += OnSceneLoaded;
             // A run of the player starts with the tutorial offer not yet dismissed (the flag is static).
@@ -31,7 +31,7 @@ namespace Tests
                 }
             }
             Assert.Equal(1, LoadedScene.buildIndex);
-            RunFrames(5);
+            RunFrames(framesAfter);
             Assert.True(MainMenu.Instance != null, "no main menu\n" + Logged);
             return MainMenu.Instance;
         }
