@@ -58,13 +58,30 @@ namespace Unity.Entities
     }
 
     /// <summary>A query; the default value behaves as an empty query.</summary>
+    /// <remarks>Unmanaged, as in Unity (the game keeps queries in native containers): it holds the number of its
+    /// implementation in a table, not a reference.</remarks>
     public struct EntityQuery : IDisposable, IEquatable<EntityQuery>
     {
-        internal EntityQueryImpl Impl;
+        private static readonly List<EntityQueryImpl> s_impls = new List<EntityQueryImpl>();
+
+        private readonly int _id;
+
+        internal EntityQueryImpl Impl
+        {
+            get
+            {
+                lock (s_impls)
+                    return _id == 0 ? null : s_impls[_id - 1];
+            }
+        }
 
         internal EntityQuery(EntityQueryImpl impl)
         {
-            Impl = impl;
+            lock (s_impls)
+            {
+                s_impls.Add(impl);
+                _id = s_impls.Count;
+            }
         }
 
         public unsafe struct GatherEntitiesResult
