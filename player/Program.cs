@@ -32,12 +32,17 @@ public static class Program
         OpenFirstScene();
         int frame = 0;
         bool clicked = false;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         while (frame < frames && !PlayerHost.QuitRequested)
         {
             if (newGame)
                 clicked = NewGameStep(clicked);
             RunFrame(world);
             frame++;
+            // Frames keep to real time, as a player's do: the map is generated on a thread meanwhile.
+            var ahead = TimeSpan.FromSeconds(frame * FrameTime) - clock.Elapsed;
+            if (ahead > TimeSpan.Zero)
+                System.Threading.Thread.Sleep(ahead);
         }
 
         Console.WriteLine($"frames run: {frame}");
