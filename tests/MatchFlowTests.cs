@@ -1,4 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
+using ScriptableObjectDefinitions.ConfigOverrides;
+using TMPro;
+using UI.MainMenuScripts;
+using UI.Sandbox;
+using UnityEngine;
+using UnityEngine.UI;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
@@ -51,6 +58,82 @@ namespace Tests
             Assert.True(EntityManager.GetOrCacheQuery(typeof(RestartData)).IsEmpty);
             Assert.Equal(1, EntityManager.GetOrCacheQuery(typeof(GlobalMapFriendlySingleton)).CalculateEntityCount());
             Assert.True(InGameMenu() != menu);
+        }
+    
+        // The first campaign mission's difficulty as the catalogue holds it, copied for a mission of another kind.
+        DifficultyConfiguration CatalogueLevel() => UnityEngine.Object.Instantiate(
+            DefaultSettings.сommonConfiguration.campaignMissionsTree.items[0].config.difficulties[0]);
+
+        // 1.6: an endless map started from the endless screen with survival off runs its match on a copy of the map's
+        // waves with the infinite health growth turned off (the map's own waves keep it); quitting to the missions reopens the
+        // endless screen.
+        [Fact]
+        public void AnEndlessMapRunsOnACopyOfItsWavesAndQuitsBackToTheEndlessScreen()
+        {
+            var waves = UnityEngine.ScriptableObject.CreateInstance<WavesConfig>();
+            waves.waves = new[] { new Wave { increaseHealthMode = HealthIncreaseMode.Infinite, waveComponents = new WaveComponent[0] } };
+            var menu = OpenMenu(() =>
+            {
+                var level = CatalogueLevel();
+                level.wavesSettings = waves;
+                DefaultSettings.сommonConfiguration.endlessMissions = new[]
+                {
+                    new MissionConfiguration { missionId = 11, type = MissionConfiguration.MissionType.Endless, missionTitle = "Valley",
+                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
+                };
+            });
+            menu.OpenEndlessGameButton();
+            SkipTutorialOffer(menu);
+            RunFrames(2);
+            var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
+            Field<List<SandboxToggle>>(panel, "_mapTypesButtons")[0].isOn = true;
+            Field<SandBoxOption>(panel, "_endlessSurvivalMode").value = 1;
+            Confirm(Field<ConfirmWindow>(panel, "_confirmWindow"));
+            panel.StartMission();
+            RunUntilMatch();
+
+            var game = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
+            Assert.Equal(11, game.missionConfiguration.missionId);
+            Assert.NotNull(game.endlessOverride);
+            Assert.Equal(HealthIncreaseMode.None, game.missionDifficultyConfiguration.wavesSettings.waves[0].increaseHealthMode);
+            Assert.Equal(HealthIncreaseMode.Infinite, waves.waves[0].increaseHealthMode);
+
+            var inGame = InGameMenu();
+            inGame.ConfirmQuitToMissions();
+            Confirm(Field<ConfirmWindow>(inGame, "confirmWindow"));
+            RunUntilMenu();
+            Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
+        }
+
+        // 1.6 / 1.7: a sandbox started from the sandbox screen runs its match with the starting resources chosen there.
+        [Fact]
+        public void ASandboxRunsItsMatchWithTheResourcesChosen()
+        {
+            var menu = OpenMenu(() =>
+            {
+                var level = CatalogueLevel();
+                level.optionalSandboxConfig = UnityEngine.ScriptableObject.CreateInstance<SandboxConfig>();
+                var sandbox = DefaultSettings.сommonConfiguration.globalSandboxConfig;
+                sandbox.presets = new[]
+                {
+                    new MissionConfiguration { missionId = 31, type = MissionConfiguration.MissionType.Sandbox, missionTitle = "Meadow",
+                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
+                };
+                sandbox.biomes = new[] { new SandboxBiomeDefinition { biomeDefinitionId = 0, biomeName = "Steppe",
+                    dayNightCycleConfig = level.dayNightCycleConfig, animals = level.animalsConfig } };
+                sandbox.maxInitialGold = 1000;
+            });
+            var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
+            menu.SandboxButton();
+            SkipTutorialOffer(menu);
+            Field<TMP_InputField>(panel, "_goldField").text = "700";
+            Field<TMP_InputField>(panel, "_woodField").text = "40";
+            panel.StartMission();
+            RunUntilMatch();
+
+            Assert.Equal(MissionConfiguration.MissionType.Sandbox, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.type);
+            Assert.Equal(700, EntityManager.GetOrCacheQuery(typeof(CurrentMoney)).GetSingleton<CurrentMoney>().CurrentAmount());
+            Assert.Equal(40, EntityManager.GetOrCacheQuery(typeof(CurrentWood)).GetSingleton<CurrentWood>().CurrentAmount());
         }
     }
 }
