@@ -113,7 +113,7 @@ namespace Systems
 
         private void SaveWorkersPriority(ref SaveContainer saveContainer)
         {
-            DynamicBuffer<WorkersPriorityBuffer> workersPriorityBuffer = EntityManager.GetBuffer<WorkersPriorityBuffer>(GetSingletonEntity<GameRunningSingleton>());
+            DynamicBuffer<WorkersPriorityBuffer> workersPriorityBuffer = EntityManager.GetBuffer<WorkersPriorityBuffer>(GetSingletonEntity<WorkersDistributionPriority>());
             saveContainer.workersPrioritySaveData = workersPriorityBuffer.Reinterpret<WorkersPrioritySaveData>().ToNativeArray(Allocator.Temp).ToArray();
         }
 
