@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ScriptableObjectDefinitions.ConfigOverrides;
 using TMPro;
@@ -10,6 +11,7 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
+using UI;
 using UI.HelpersStorage;
 using Utility;
 using Xunit;
@@ -134,6 +136,47 @@ namespace Tests
             Assert.Equal(MissionConfiguration.MissionType.Sandbox, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.type);
             Assert.Equal(700, EntityManager.GetOrCacheQuery(typeof(CurrentMoney)).GetSingleton<CurrentMoney>().CurrentAmount());
             Assert.Equal(40, EntityManager.GetOrCacheQuery(typeof(CurrentWood)).GetSingleton<CurrentWood>().CurrentAmount());
+        }
+    
+        // 1.6 / 3.28: a game saved from the in-game menu under a name the player types, loaded back from the main
+        // menu's saved-games screen, runs its match again with what it held (the mission, the gold).
+        [Fact]
+        public void AGameSavedInTheMatchLoadsBackFromTheSavedGamesScreen()
+        {
+            Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
+            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
+            var menu = StartMatch();
+            var money = EntityManager.GetOrCacheQuery(typeof(CurrentMoney));
+            var gold = money.GetSingleton<CurrentMoney>();
+            gold.IncreaseAmount(123);
+            money.SetSingleton(gold);
+            int held = gold.CurrentAmount();
+
+            menu.SaveGame();
+            RunFrames(30);
+            var saves = Field<SavedGames>(menu, "savedGamesPanel");
+            saves.ShowEnterNameWindow();
+            Field<TMP_InputField>(saves, "_saveEnterNameField").text = "Evening";
+            Field<Button>(saves, "_saveEnterNameButton").onClick.Invoke();
+            for (int i = 0; i < 600 && !EntityManager.GetOrCacheQuery(typeof(SaveRequest)).IsEmpty; i++)
+                RunFrames();
+            RunFrames(30);
+            Assert.True(File.Exists(Profiles.CurrentProfilePath + "Evening"), "no save\n" + Logged);
+
+            menu.ConfirmQuitToMenu();
+            Confirm(Field<ConfirmWindow>(menu, "confirmWindow"));
+            menu = RunUntilMenu();
+            menu.LoadGame();
+            RunFrames(30);
+            saves = Field<SavedGames>(menu, "savedGamesPanel");
+            var item = Field<Dictionary<string, SavedGameItem>>(saves, "_items")["Evening"];
+            Field<Button>(item, "_loadButton").onClick.Invoke();
+            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
+            RunUntilMatch();
+
+            Assert.Equal(100, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId);
+            Assert.Equal(held, money.GetSingleton<CurrentMoney>().CurrentAmount());
+            Assert.True(EntityManager.GetOrCacheQuery(typeof(LoadData)).IsEmpty);
         }
     }
 }
