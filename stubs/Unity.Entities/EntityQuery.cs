@@ -60,11 +60,15 @@ namespace Unity.Entities
     /// <summary>A query; the default value behaves as an empty query.</summary>
     public struct EntityQuery : IDisposable, IEquatable<EntityQuery>
     {
-        internal EntityQueryImpl Impl;
+        // A handle, not a reference: the game keeps queries in native containers, which the garbage collector neither
+        // sees nor updates when it moves the query.
+        private readonly IntPtr _impl;
+
+        internal EntityQueryImpl Impl => _impl == IntPtr.Zero ? null : (EntityQueryImpl)GCHandle.FromIntPtr(_impl).Target;
 
         internal EntityQuery(EntityQueryImpl impl)
         {
-            Impl = impl;
+            _impl = impl?.Handle ?? IntPtr.Zero;
         }
 
         public unsafe struct GatherEntitiesResult
@@ -315,6 +319,10 @@ namespace Unity.Entities
     /// <summary>One query: its shared matching data and its own filters.</summary>
     internal sealed class EntityQueryImpl
     {
+        private IntPtr _handle;
+
+        internal IntPtr Handle => _handle != IntPtr.Zero ? _handle : _handle = GCHandle.ToIntPtr(GCHandle.Alloc(this));
+
         public readonly EntityComponentStore Store;
         public readonly EntityQueryData Data;
         public readonly List<int> ChangedFilter = new List<int>(2);
