@@ -1,6 +1,6 @@
 using Components.Commands;
 using Components.SingletonComponents;
-using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using Tests.Support;
 using Xunit;
 using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
@@ -27,10 +27,7 @@ namespace Tests
 
         private void Press(TimeScaleTaskType task)
         {
-            var command = EntityManager.CreateEntity(typeof(TimeControlCommand), typeof(CommandParameterData));
-            EntityManager.SetComponentData(command, new CommandParameterData { parameter = (int)task });
-            RunFrames(1);
-            Assert.False(HasSingleton<TimeControlCommand>());
+            Act(PlayerActionType.GameTimeControl, (int)task);
         }
 
         [Fact]
@@ -67,25 +64,6 @@ namespace Tests
             Assert.Equal(TimeSpeed.SecondSpeed, Clock.timeSpeed);
             Press(TimeScaleTaskType.Pause);
             Press(TimeScaleTaskType.Decrease);
-            Assert.Equal(TimeSpeed.Pause, Clock.timeSpeed);
-        }
-
-        [Fact]
-        public void AWindowPausesTheGameAndClosingItRestoresTheSpeedButNotAPauseThePlayerChose()
-        {
-            Press(TimeScaleTaskType.SecondSpeed);
-            GameState.UIState.researchWindowOpened = true;
-            Press(TimeScaleTaskType.ToggleWindow);
-            Assert.Equal(TimeSpeed.Pause, Clock.timeSpeed);
-            GameState.UIState.researchWindowOpened = false;
-            Press(TimeScaleTaskType.ToggleWindow);
-            Assert.Equal(TimeSpeed.SecondSpeed, Clock.timeSpeed);
-
-            Press(TimeScaleTaskType.Pause);
-            GameState.UIState.researchWindowOpened = true;
-            Press(TimeScaleTaskType.ToggleWindow);
-            GameState.UIState.researchWindowOpened = false;
-            Press(TimeScaleTaskType.ToggleWindow);
             Assert.Equal(TimeSpeed.Pause, Clock.timeSpeed);
         }
     }

@@ -1,12 +1,14 @@
 // Test support for the session systems (clock, day cycle, research, market, fight, ...): a match as the loader leaves
 // it, without the map generator and the environment (which take long here): the boot data, the current settings of
 // the small mission, an open all-grass map, and the loader's own new-game singletons
-// (GameWorldLoaderSystem.NewGameInitializeSingletons), then the running game.
+// (GameWorldLoaderSystem.NewGameInitializeSingletons), then the game scene.
 using System.Reflection;
+using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems;
 using Unity.Collections;
 using Unity.Entities;
+using Utility;
 using Utility.NativeContainers;
 
 namespace Tests.Support
@@ -21,6 +23,7 @@ namespace Tests.Support
             // The player's profile, made on first use, reads the sandbox's first size range.
             common.globalSandboxConfig.sandboxSizeAmountRange = new[] { new Unity.Mathematics.int2(1, 1) };
             BootData(common);
+            AddPrefabs();
             var em = EntityManager;
             Settings = new CurrentSettingsSingleton
             {
@@ -31,9 +34,10 @@ namespace Tests.Support
             em.SetComponentData(em.CreateEntity(typeof(CurrentSettingsSingleton)), Settings);
             Systems.GameStateSystems.GameState.Settings = Settings;
             // The formation arrow the loader instantiates.
-            var arrow = em.CreateEntity(typeof(Prefab), typeof(Components.RawComponents.ObjectId));
-            em.SetComponentData(arrow, new Components.RawComponents.ObjectId { value = Settings.globalSettings.data.formationDirectionArrow });
-            Prefabs.Add(Settings.globalSettings.data.formationDirectionArrow, arrow);
+            AddPrefab(Settings.globalSettings.data.formationDirectionArrow);
+
+            // The skills container that prefab conversion publishes (ConversionPostProcessingSystem), with no skills.
+            SharedNativeContainersUtility.CreateSharedContainer<SkillsContainer, SkillsContainerSingleton>(em, SkillsContainer.Initialize(null));
 
             var map = new GlobalMap(64, 4, 32, Allocator.Persistent);
             var enemyMap = new GlobalMap(64, 4, 32, Allocator.Persistent);
@@ -42,8 +46,34 @@ namespace Tests.Support
             typeof(GameWorldLoaderSystem).GetField("_currentSettings", flags).SetValue(loader, Settings);
             typeof(GameWorldLoaderSystem).GetField("_prefabsMap", flags).SetValue(loader, Prefabs);
             typeof(GameWorldLoaderSystem).GetMethod("NewGameInitializeSingletons", flags).Invoke(loader, new object[] { map, enemyMap });
-            em.CreateEntity(typeof(GameRunningSingleton));
+            // The game scene, as the loader opens it when the player starts (GameWorldLoaderSystem).
+            em.SetComponentData(em.CreateEntity(typeof(LoadSceneData)), new LoadSceneData { sceneIndex = 3, sceneLoadMode = UnityEngine.SceneManagement.LoadSceneMode.Single });
+            RunUntil(() => HasSingleton<GameRunningSingleton>(), 10, "the game scene");
             RunFrames(2);
+        }
+
+        // The converted prefabs a test needs in the prefab map, added before the loader reads it.
+        protected virtual void AddPrefabs()
+        {
+        }
+
+        // Adds a prefab in its plainest form: a Prefab entity with its ObjectId.
+        protected Entity AddPrefab(int id, params ComponentType[] types)
+        {
+            var prefab = EntityManager.CreateEntity(typeof(Prefab), typeof(Components.RawComponents.ObjectId));
+            foreach (var type in types)
+                EntityManager.AddComponent(prefab, type);
+            EntityManager.SetComponentData(prefab, new Components.RawComponents.ObjectId { value = id });
+            Prefabs.Add(id, prefab);
+            return prefab;
+        }
+
+        // A player action as the HUD and the panels queue it (UIInputHandler.PlayerActionContainer); the input handler
+        // turns it into its command entity, which the systems read that frame.
+        protected void Act(Systems.InputSystems.PlayerActionGroups.PlayerActionType action, int parameter, int frames = 2)
+        {
+            Systems.GameStateSystems.UIInputHandler.PlayerActionContainer.Add(action, parameter);
+            RunFrames(frames);
         }
     }
 }
