@@ -102,6 +102,8 @@ namespace Tests.Support
     public static class MatchSettings
     {
         public const int MissionId = 7;
+        // The ids of the environment prefabs: one-cell tiles of water and ground.
+        public const int WaterTile = 101, GroundTile = 102;
 
         public static CommonConfigurationDefinition Common(MissionConfiguration.GameFaction faction = MissionConfiguration.GameFaction.Default,
             MissionConfiguration.MissionType type = MissionConfiguration.MissionType.Campaign)
@@ -111,6 +113,7 @@ namespace Tests.Support
             data.loadCursorAnimations.Add(new Texture2D(1, 1));
             data.loadCursorAnimationTimePerFrame = 0.1f;
             var mission = Asset.New<MissionConfiguration>();
+            common.globalSandboxConfig.sandboxSizeAmountRange = new[] { new int2(1, 10) };
             mission.missionId = MissionId;
             mission.type = type;
             mission.faction = faction;
@@ -146,8 +149,8 @@ namespace Tests.Support
             generator.data.seed = seed;
             generator.data.bioms = new[]
             {
-                Biom("water", 0, 0.3f, GlobalMapCellFlags.Water),
-                Biom("grass", 1, 1f, GlobalMapCellFlags.Grass | GlobalMapCellFlags.Walkable),
+                Biom("water", 0, 0.3f, GlobalMapCellFlags.Water, WaterTile),
+                Biom("grass", 1, 1f, GlobalMapCellFlags.Grass | GlobalMapCellFlags.Walkable, GroundTile),
             };
             generator.data.walkableBioms = new[] { 1 };
             generator.data.forestGenerationConfig.placeBiom = 1;
@@ -166,9 +169,14 @@ namespace Tests.Support
             return generator;
         }
 
-        // A biome with its (empty) set of environment prefabs.
-        public static BiomType Biom(string name, int id, float height, GlobalMapCellFlags cellMask) =>
-            new BiomType { name = name, id = id, height = height, cellMask = cellMask, prefabsSet = Asset.Create<EnvironmentPrefabsSet>() };
+        // A biome with its set of environment prefabs: one size of one cell holding the given prefab, or none.
+        public static BiomType Biom(string name, int id, float height, GlobalMapCellFlags cellMask, int prefab = 0)
+        {
+            var set = Asset.Create<EnvironmentPrefabsSet>();
+            if (prefab != 0)
+                set.sizes = new[] { new EnvironmentPrefabsElement { spawnCellSize = 1, prefabs = new[] { prefab } } };
+            return new BiomType { name = name, id = id, height = height, cellMask = cellMask, prefabsSet = set };
+        }
     }
 
     // A test over a match: the data the boot scene leaves (DefaultSettingsSingleton, the prefab map, ...), the scenes
@@ -204,6 +212,26 @@ namespace Tests.Support
             Systems.GameStateSystems.GameState.ObjectsUIDataMap = uiData.ObjectsUIDataMap;
             Prefabs = new NativeParallelHashMap<int, Entity>(16, Allocator.Persistent);
             em.SetComponentData(em.CreateEntity(typeof(PrefabsMapSingleton)), new PrefabsMapSingleton { prefabsMap = Prefabs });
+            Tile(MatchSettings.WaterTile, true);
+            Tile(MatchSettings.GroundTile, false);
+        }
+
+        // A converted environment prefab: a one-cell tile placed only inside its biome, with its mesh and material.
+        private void Tile(int id, bool water)
+        {
+            var em = EntityManager;
+            var entity = em.CreateEntity(typeof(Prefab), typeof(ObjectId), typeof(Unity.Transforms.Translation), typeof(Unity.Transforms.Rotation),
+                typeof(Unity.Transforms.LocalToWorld));
+            em.SetComponentData(entity, new ObjectId { value = id });
+            var validator = new GameObject("Tile").AddComponent<Components.EnvironmentPrefabValidator>();
+            validator.cellSize = 1;
+            validator.allowedAsInner = true;
+            validator.Convert(entity, em, null);
+            Object.Destroy(validator.gameObject);
+            em.AddSharedComponentData(entity, new Unity.Rendering.RenderMesh { mesh = new Mesh(), material = new Material((Shader)null) });
+            if (water)
+                em.AddComponentData(entity, new Components.NavigationObstacleBase());
+            Prefabs.Add(id, entity);
         }
 
         // MainMenu.StartNewGame, then the loader's frames until the loading screen offers the start, the player's key
@@ -225,12 +253,12 @@ namespace Tests.Support
         // The loading screen's frames until it offers the start, the key press, and the frames until the match runs.
         protected void RunUntilStarted()
         {
-            RunUntil(() => StartAction() != null, 600, "the loading screen to offer the start");
+            RunUntil(() => StartAction() != null, 60, "the loading screen to offer the start");
             var bar = Object.FindObjectOfType<UI.LoadingProgressBar>();
             var start = StartAction();
             StartActionField.SetValue(bar, null);
             start.Invoke();
-            RunUntil(() => HasSingleton<GameRunningSingleton>(), 20, "the game scene");
+            RunUntil(() => HasSingleton<GameRunningSingleton>(), 10, "the game scene");
             RunFrames(2);
         }
 
@@ -238,15 +266,19 @@ namespace Tests.Support
 
         protected T Singleton<T>() where T : struct, IComponentData => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
 
-        protected void RunUntil(Func<bool> done, int maxFrames, string what)
+        // Frames until done, for at most the given seconds (the map generator and the spawner work on threads, and
+        // this machine is shared).
+        protected void RunUntil(Func<bool> done, int maxSeconds, string what)
         {
-            for (int i = 0; i < maxFrames && !done(); i++)
+            var watch = global::System.Diagnostics.Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < maxSeconds && !done() && !Logged.Contains("Exception"))
             {
                 RunFrames(1);
-                // The map generator and the environment spawner work on threads.
                 global::System.Threading.Thread.Sleep(1);
             }
-            Xunit.Assert.True(done(), $"waited for {what}; logged:\n{Logged}");
+            var loader = System<Systems.GameWorldLoaderSystem>();
+            var state = typeof(Systems.GameWorldLoaderSystem).GetField("_worldLoadState", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(loader);
+            Xunit.Assert.True(done(), $"waited for {what} (loader: {state}); logged:\n{Logged}");
         }
 
         private static readonly FieldInfo StartActionField = typeof(UI.LoadingProgressBar).GetField("_startAction", BindingFlags.Instance | BindingFlags.NonPublic);
