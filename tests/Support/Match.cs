@@ -98,12 +98,14 @@ namespace Tests.Support
         }
     }
 
-    // The settings of one small mission: a 64-cell map (32 playable), water and grass.
+    // The settings of one small mission: a 64-cell map (40 playable: 160 world units, a whole number of the caches' 20-unit cells), water and grass.
     public static class MatchSettings
     {
         public const int MissionId = 7;
         // The ids of the environment prefabs: one-cell tiles of water and ground.
         public const int WaterTile = 101, GroundTile = 102;
+        // The id of a prefab that only shows (the formation direction arrow).
+        public const int View = 103;
 
         public static CommonConfigurationDefinition Common(MissionConfiguration.GameFaction faction = MissionConfiguration.GameFaction.Default,
             MissionConfiguration.MissionType type = MissionConfiguration.MissionType.Campaign)
@@ -112,6 +114,7 @@ namespace Tests.Support
             var data = common.globalSettings.data;
             data.loadCursorAnimations.Add(new Texture2D(1, 1));
             data.loadCursorAnimationTimePerFrame = 0.1f;
+            data.formationDirectionArrow = View;
             var mission = Asset.New<MissionConfiguration>();
             common.globalSandboxConfig.sandboxSizeAmountRange = new[] { new int2(1, 10) };
             mission.missionId = MissionId;
@@ -137,7 +140,7 @@ namespace Tests.Support
             var common = Asset.Create<MapGeneratorCommon>();
             common.mapWidth = 64;
             common.mapHeight = 64;
-            common.playableMapSize = 32;
+            common.playableMapSize = 40;
             common.cellSize = 4;
             common.nonBuildBufferCellsSize = 2;
             common.noiseScale = 20f;
@@ -214,24 +217,35 @@ namespace Tests.Support
             em.SetComponentData(em.CreateEntity(typeof(PrefabsMapSingleton)), new PrefabsMapSingleton { prefabsMap = Prefabs });
             Tile(MatchSettings.WaterTile, true);
             Tile(MatchSettings.GroundTile, false);
+            Plain(MatchSettings.View);
+        }
+
+        // A converted prefab with only its id and transform.
+        protected Entity Plain(int id)
+        {
+            var em = EntityManager;
+            var entity = em.CreateEntity(typeof(Prefab), typeof(ObjectId), typeof(Unity.Transforms.Translation), typeof(Unity.Transforms.Rotation),
+                typeof(Unity.Transforms.LocalToWorld));
+            em.SetComponentData(entity, new ObjectId { value = id });
+            Prefabs.Add(id, entity);
+            return entity;
         }
 
         // A converted environment prefab: a one-cell tile placed only inside its biome, with its mesh and material.
         private void Tile(int id, bool water)
         {
             var em = EntityManager;
-            var entity = em.CreateEntity(typeof(Prefab), typeof(ObjectId), typeof(Unity.Transforms.Translation), typeof(Unity.Transforms.Rotation),
-                typeof(Unity.Transforms.LocalToWorld));
-            em.SetComponentData(entity, new ObjectId { value = id });
-            var validator = new GameObject("Tile").AddComponent<Components.EnvironmentPrefabValidator>();
+            var entity = Plain(id);
+            var tile = new GameObject("Tile");
+            var validator = tile.AddComponent<Components.EnvironmentPrefabValidator>();
             validator.cellSize = 1;
             validator.allowedAsInner = true;
-            validator.Convert(entity, em, null);
-            Object.Destroy(validator.gameObject);
-            em.AddSharedComponentData(entity, new Unity.Rendering.RenderMesh { mesh = new Mesh(), material = new Material((Shader)null) });
             if (water)
-                em.AddComponentData(entity, new Components.NavigationObstacleBase());
-            Prefabs.Add(id, entity);
+                tile.AddComponent<Components.NavigationObstacleProxy>().baseData = new Components.Structs.NavigationObstacleBaseData { width = 4, length = 4 };
+            foreach (var authoring in tile.GetComponents<IConvertGameObjectToEntity>())
+                authoring.Convert(entity, em, null);
+            Object.Destroy(tile);
+            em.AddSharedComponentData(entity, new Unity.Rendering.RenderMesh { mesh = new Mesh(), material = new Material((Shader)null) });
         }
 
         // MainMenu.StartNewGame, then the loader's frames until the loading screen offers the start, the player's key
