@@ -119,9 +119,16 @@ namespace Unity.Collections
         }
     }
 
-    [StructLayout(LayoutKind.Sequential, Size = 64)]
-    public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>
+    [Serializable, StructLayout(LayoutKind.Sequential, Size = 64)]
+    public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>, System.Runtime.Serialization.ISerializable
     {
+        // Saved as its text (the save's BinaryFormatter cannot write the fixed buffer).
+        private FixedString64Bytes(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : this(info.GetString("value")) { }
+
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) =>
+            info.AddValue("value", ToString());
+
         private ushort utf8LengthInBytes;
         private fixed byte bytes[62];
 
