@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using Utility;
+using Xunit;
+
+namespace Tests
+{
+    // 3.28: what a save writes. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own
+    // thread and reads it back the same way on load; every type the container holds (the game's save records and
+    // the stand-ins' maths and collection types in them) has to go through.
+    public class SaveLoadTests : GameTest
+    {
+        [Fact]
+        public void ASaveContainerWithEveryRecordIsWrittenAndReadBack()
+        {
+            var save = (SaveContainer)Filled(typeof(SaveContainer), 0);
+            save.missionIndex = 7;
+            var path = Path.Combine(UnityEngine.Application.persistentDataPath, "Quick.sav");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+#pragma warning disable SYSLIB0011
+            using (var file = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                new BinaryFormatter().Serialize(file, save);
+            SaveContainer loaded;
+            using (var file = File.OpenRead(path))
+                loaded = (SaveContainer)new BinaryFormatter().Deserialize(file);
+#pragma warning restore SYSLIB0011
+
+            Assert.Equal(7, loaded.missionIndex);
+            foreach (var field in typeof(SaveContainer).GetFields(BindingFlags.Instance | BindingFlags.Public).Where(f => f.FieldType.IsArray))
+                Assert.Single((Array)field.GetValue(loaded));
+        }
+
+        // A value of the type with every serialized field set: arrays and lists with one element, nested records
+        // filled in turn (to a few levels).
+        private static object Filled(Type type, int depth)
+        {
+            if (type == typeof(string))
+                return "x";
+            if (type.IsArray)
+            {
+                var array = Array.CreateInstance(type.GetElementType(), 1);
+                array.SetValue(Filled(type.GetElementType(), depth + 1), 0);
+                return array;
+            }
+            if (type.IsPrimitive || type.IsEnum || type.IsAbstract || type.IsInterface || depth > 6 ||
+                typeof(UnityEngine.Object).IsAssignableFrom(type) || type.ContainsGenericParameters)
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
+            object value;
+            try { value = Activator.CreateInstance(type, true); }
+            catch (MissingMethodException) { return null; }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>))
+            {
+                ((System.Collections.IList)value).Add(Filled(type.GetGenericArguments()[0], depth + 1));
+                return value;
+            }
+            if (!type.IsDefined(typeof(SerializableAttribute)) || type.Namespace?.StartsWith("System") == true)
+                return value;
+            foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (!field.IsInitOnly && !field.IsNotSerialized)
+                {
+                    var fieldValue = Filled(field.FieldType, depth + 1);
+                    if (fieldValue != null)
+                        field.SetValue(value, fieldValue);
+                }
+            return value;
+        }
+    }
+}
