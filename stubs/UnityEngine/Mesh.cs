@@ -195,7 +195,14 @@ namespace UnityEngine
     {
         private Material _material;
 
-        public Material sharedMaterial { get; set; }
+        // Its serialized name, so prefab data can give the materials.
+        [SerializeField] private Material[] m_Materials;
+
+        public Material sharedMaterial
+        {
+            get => m_Materials != null && m_Materials.Length > 0 ? m_Materials[0] : null;
+            set => m_Materials = new[] { value };
+        }
 
         // Unity gives the renderer its own copy of the shared material the first time this is read.
         public Material material
@@ -230,7 +237,14 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        // Its serialized name, so prefab data can give the mesh.
+        [SerializeField] private Mesh m_Mesh;
+
+        public Mesh sharedMesh
+        {
+            get => m_Mesh;
+            set => m_Mesh = value;
+        }
 
         public Mesh mesh
         {
