@@ -20,8 +20,6 @@ namespace Tests.Support
         protected void StartSession(ScriptableObjectDefinitions.CommonConfigurationDefinition common = null)
         {
             common ??= MatchSettings.Common();
-            // The player's profile, made on first use, reads the sandbox's first size range.
-            common.globalSandboxConfig.sandboxSizeAmountRange = new[] { new Unity.Mathematics.int2(1, 1) };
             BootData(common);
             AddPrefabs();
             var em = EntityManager;
@@ -33,14 +31,13 @@ namespace Tests.Support
             };
             em.SetComponentData(em.CreateEntity(typeof(CurrentSettingsSingleton)), Settings);
             Systems.GameStateSystems.GameState.Settings = Settings;
-            // The formation arrow the loader instantiates.
-            AddPrefab(Settings.globalSettings.data.formationDirectionArrow);
 
             // The skills container that prefab conversion publishes (ConversionPostProcessingSystem), with no skills.
             SharedNativeContainersUtility.CreateSharedContainer<SkillsContainer, SkillsContainerSingleton>(em, SkillsContainer.Initialize(null));
 
-            var map = new GlobalMap(64, 4, 32, Allocator.Persistent);
-            var enemyMap = new GlobalMap(64, 4, 32, Allocator.Persistent);
+            var size = Settings.missionDifficultyConfiguration.mapGenerator.data.common;
+            var map = new GlobalMap(size.mapWidth, size.cellSize, size.playableMapSize, Allocator.Persistent);
+            var enemyMap = new GlobalMap(size.mapWidth, size.cellSize, size.playableMapSize, Allocator.Persistent);
             var loader = System<GameWorldLoaderSystem>();
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             typeof(GameWorldLoaderSystem).GetField("_currentSettings", flags).SetValue(loader, Settings);
@@ -57,14 +54,12 @@ namespace Tests.Support
         {
         }
 
-        // Adds a prefab in its plainest form: a Prefab entity with its ObjectId.
+        // Adds a prefab in its plainest form (its id and transform) with the given components.
         protected Entity AddPrefab(int id, params ComponentType[] types)
         {
-            var prefab = EntityManager.CreateEntity(typeof(Prefab), typeof(Components.RawComponents.ObjectId));
+            var prefab = Plain(id);
             foreach (var type in types)
                 EntityManager.AddComponent(prefab, type);
-            EntityManager.SetComponentData(prefab, new Components.RawComponents.ObjectId { value = id });
-            Prefabs.Add(id, prefab);
             return prefab;
         }
 
