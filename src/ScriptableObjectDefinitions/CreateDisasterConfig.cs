@@ -162,7 +162,7 @@ namespace ScriptableObjectDefinitions
             var repeatTime = duration + repeatInterval;
             // The clamp keeps lastSpawnTime at startTime before the first spawn, so the floor
             // never yields a negative cycle index.
-            var sub = math.max(0f, elapsedTime - lastSpawnTime);
+            var sub = repeat ? math.max(0f, elapsedTime - lastSpawnTime) : 0f;
             lastSpawnTime += math.floor(sub / repeatTime) * repeatTime;
 
             return previousElapsedTime < lastSpawnTime && lastSpawnTime <= elapsedTime;
@@ -187,7 +187,7 @@ namespace ScriptableObjectDefinitions
             var lastSpawnTime = startTime + duration;
 
             var repeatTime = duration + repeatInterval;
-            var sub = math.max(0f, elapsedTime - lastSpawnTime);
+            var sub = repeat ? math.max(0f, elapsedTime - lastSpawnTime) : 0f;
             lastSpawnTime += math.floor(sub / repeatTime) * repeatTime;
 
             return previousElapsedTime <= lastSpawnTime && lastSpawnTime < elapsedTime;
