@@ -55,7 +55,7 @@ namespace Tests
         {
             var trap = Place(SpikeTrap, new float2(80f, 80f));
             var raider = Place(Raider, new float2(100f, 100f));
-            RunFrames(3);
+            RunFrames(65);
             Assert.Equal(10f, Health(trap));
 
             EntityManager.SetComponentData(raider, new Translation { Value = new float3(80f, 0f, 80f) });
