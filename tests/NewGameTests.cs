@@ -1,4 +1,5 @@
 using System.Linq;
+using Components;
 using Components.SharedContainerSingletons;
 using Utility.EnumsStorage;
 using Xunit;
@@ -16,6 +17,16 @@ namespace Tests
                 EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).GetSingletonEntity()).Container;
             Assert.True(map.FullCellMap.Length > 0);
             Assert.Contains(map.FullCellMap.ToArray(), cell => (cell & GlobalMapCellFlags.Walkable) != 0);
+        }
+
+        [Fact]
+        public void ANewGameSpawnsTheTownHallAndTheStartingCitizens()
+        {
+            Assert.True(NewGame.Start(World));
+            RunFrames(30);
+
+            Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(TownHall), typeof(BuildingBase)).CalculateEntityCount());
+            Assert.True(EntityManager.CreateEntityQuery(typeof(Citizen)).CalculateEntityCount() > 0);
         }
     }
 }
