@@ -1,5 +1,8 @@
 using System.Linq;
 using Components;
+using Components.Commands;
+using Components.Commands.ConstructionCommands;
+using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Utility.EnumsStorage;
 using Xunit;
@@ -27,6 +30,18 @@ namespace Tests
 
             Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(TownHall), typeof(BuildingBase)).CalculateEntityCount());
             Assert.True(EntityManager.CreateEntityQuery(typeof(Citizen)).CalculateEntityCount() > 0);
+        }
+
+        [Fact]
+        public void TheConstructionCommandTakesUpAHouseFromTheCatalogue()
+        {
+            Assert.True(NewGame.Start(World));
+            var command = EntityManager.CreateEntity(typeof(ConstructionSelectCommand), typeof(CommandDataTag));
+            EntityManager.AddComponentData(command, new CommandParameterData { parameter = 101 });
+            RunFrames(10);
+
+            var preview = EntityManager.CreateEntityQuery(typeof(CurrentBuildingForConstruction), typeof(HouseBase));
+            Assert.Equal(1, preview.CalculateEntityCount());
         }
     }
 }
