@@ -4,6 +4,7 @@ using Components.Commands;
 using Components.Commands.ConstructionCommands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
+using Unity.Entities;
 using Utility.EnumsStorage;
 using Xunit;
 
@@ -42,6 +43,19 @@ namespace Tests
 
             var preview = EntityManager.CreateEntityQuery(typeof(CurrentBuildingForConstruction), typeof(HouseBase));
             Assert.Equal(1, preview.CalculateEntityCount());
+
+            var move = EntityManager.CreateEntity(typeof(ConstructionMoveCommand), typeof(CommandDataTag));
+            EntityManager.AddComponentData(move, new CommandGroundPositionData { value = new Unity.Mathematics.float2(12, 12) });
+            RunFrames(5);
+            EntityManager.CreateEntity(typeof(ConstructionBuildCommand), typeof(CommandDataTag));
+            RunFrames(10);
+
+            var ordered = EntityManager.CreateEntityQuery(new EntityQueryDesc
+            {
+                All = new ComponentType[] { typeof(HouseBase), typeof(InConstruction) },
+                None = new ComponentType[] { typeof(CurrentBuildingForConstruction) }
+            });
+            Assert.Equal(1, ordered.CalculateEntityCount());
         }
     }
 }
