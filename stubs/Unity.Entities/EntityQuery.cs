@@ -58,17 +58,30 @@ namespace Unity.Entities
     }
 
     /// <summary>A query; the default value behaves as an empty query.</summary>
+    /// <remarks>Unmanaged, as in Unity (the game keeps queries in native containers): it holds the number of its
+    /// implementation in a table, not a reference.</remarks>
     public struct EntityQuery : IDisposable, IEquatable<EntityQuery>
     {
-        // A handle, not a reference: the game keeps queries in native containers, which the garbage collector neither
-        // sees nor updates when it moves the query.
-        private readonly IntPtr _impl;
+        private static readonly List<EntityQueryImpl> s_impls = new List<EntityQueryImpl>();
 
-        internal EntityQueryImpl Impl => _impl == IntPtr.Zero ? null : (EntityQueryImpl)GCHandle.FromIntPtr(_impl).Target;
+        private readonly int _id;
+
+        internal EntityQueryImpl Impl
+        {
+            get
+            {
+                lock (s_impls)
+                    return _id == 0 ? null : s_impls[_id - 1];
+            }
+        }
 
         internal EntityQuery(EntityQueryImpl impl)
         {
-            _impl = impl?.Handle ?? IntPtr.Zero;
+            lock (s_impls)
+            {
+                s_impls.Add(impl);
+                _id = s_impls.Count;
+            }
         }
 
         public unsafe struct GatherEntitiesResult
@@ -319,10 +332,6 @@ namespace Unity.Entities
     /// <summary>One query: its shared matching data and its own filters.</summary>
     internal sealed class EntityQueryImpl
     {
-        private IntPtr _handle;
-
-        internal IntPtr Handle => _handle != IntPtr.Zero ? _handle : _handle = GCHandle.ToIntPtr(GCHandle.Alloc(this));
-
         public readonly EntityComponentStore Store;
         public readonly EntityQueryData Data;
         public readonly List<int> ChangedFilter = new List<int>(2);
