@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     // 3.16 Spatial caches: a unit on the map is entered in the unit cache (what search, collisions and the minimap
-    // read), marked as an enemy or not.
+    // read), marked as an enemy or not, and leaves it when it dies.
     public class SpatialCacheTests : SessionTest
     {
         private const int Raider = 40;
@@ -25,14 +25,15 @@ namespace Tests
             StartSession(common);
         }
 
-        // An enemy foot soldier as its prefab is authored (unit, size and health authoring, converted).
+        // An enemy foot soldier as its prefab is authored (unit, size and health authoring, converted), walking on its
+        // navigation agent (whose status the cache reads for an enemy).
         protected override void AddPrefabs()
         {
             var raider = new GameObject("Raider");
             raider.AddComponent<UnitProxy>().baseData.type = Utility.EnumsStorage.UnitType.Swordsman;
             raider.AddComponent<UnitSizeProxy>().baseData.radius = 1f;
             raider.AddComponent<HealthProxy>().baseData.maxHealth = 50f;
-            var prefab = AddPrefab(Raider, typeof(Enemy));
+            var prefab = AddPrefab(Raider, typeof(Enemy), typeof(Navigation.AgentStatus));
             foreach (var authoring in raider.GetComponents<IConvertGameObjectToEntity>())
                 authoring.Convert(prefab, EntityManager, null);
             Object.Destroy(raider);
@@ -52,6 +53,44 @@ namespace Tests
             Assert.True(state.isEnemy);
             Assert.Equal(raider, Cache.Cache[state.cacheIndex]);
 
+            // It dies as a blow brings it to zero (the health system marks it Dead): it leaves the cache.
+            var blow = EntityManager.CreateEntity(typeof(HealthChangeRequest));
+            EntityManager.SetComponentData(blow, new HealthChangeRequest { Target = raider, Value = -100f });
+            RunFrames(4);
+            Assert.True(EntityManager.HasComponent<Dead>(raider), Logged);
+            Assert.False(EntityManager.HasComponent<UnitCacheState>(raider), Logged);
+            Assert.False(Cache.Cache.HasItem(state.cacheIndex));
+        }
+
+        // Three in one cell of the unit layout (what search and collisions read by cell); one dies: the cell holds the
+        // other two.
+        [Fact]
+        public void ADeadUnitLeavesItsCellAndItsNeighboursStay()
+        {
+            var position = new float3(20f, 0f, -30f);
+            var raiders = new Entity[3];
+            for (var i = 0; i < raiders.Length; i++)
+            {
+                raiders[i] = EntityManager.Instantiate(Prefabs[Raider]);
+                EntityManager.SetComponentData(raiders[i], new Translation { Value = position });
+            }
+            RunFrames(3);
+
+            var cell = Cache.UnitSpace.WorldToIndex(position.xz);
+            var blow = EntityManager.CreateEntity(typeof(HealthChangeRequest));
+            EntityManager.SetComponentData(blow, new HealthChangeRequest { Target = raiders[0], Value = -100f });
+            RunFrames(4);
+
+            Assert.False(EntityManager.HasComponent<UnitCacheState>(raiders[0]), Logged);
+            var inCell = Cache.UniformLayout.AsNativeArray(cell).ToArray();
+            var survivors = new[]
+            {
+                EntityManager.GetComponentData<UnitCacheState>(raiders[1]).cacheIndex,
+                EntityManager.GetComponentData<UnitCacheState>(raiders[2]).cacheIndex
+            };
+            global::System.Array.Sort(inCell);
+            global::System.Array.Sort(survivors);
+            Assert.Equal(survivors, inCell);
         }
     }
 }
