@@ -3,10 +3,13 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SystemStateComponents;
 using Tests.Support;
+using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility.NativeContainers;
+using Utility.NativeContainers.UniformContainers;
+using Utility.Uniform;
 using UnityEngine;
 using Xunit;
 
@@ -91,6 +94,30 @@ namespace Tests
             global::System.Array.Sort(inCell);
             global::System.Array.Sort(survivors);
             Assert.Equal(survivors, inCell);
+        }
+    }
+
+    // The bound layout the obstacle caches keep (nav and ray obstacles, by the cells their bound covers): an obstacle
+    // removed (a building destroyed, a tree felled) leaves its cells and the one beside it stays.
+    public class ObstacleLayoutTests
+    {
+        [Fact]
+        public void ARemovedObstacleLeavesItsCells()
+        {
+            var space = UniformSpace.Create(64, 32, 4);
+            var layout = new NativeUniformMultiBoundLayout(4, space, Allocator.Persistent);
+            var bound = new float4(-6f, -6f, 6f, 6f);
+            var writer = layout.AsUpdateParallelBuffer();
+            writer.Add(0, 16, bound);
+            writer.Add(1, 16, bound);
+            layout.PlaybackChanges(default, true).Complete();
+            var cell = space.WorldToIndex(float2.zero);
+            Assert.Equal(2, layout.AsNativeArray(cell).Length);
+
+            layout.AsUpdateParallelBuffer().Remove2(0, out _);
+            layout.PlaybackChanges(default, true).Complete();
+            Assert.Equal(new[] { 1 }, layout.AsNativeArray(cell).ToArray());
+            layout.Dispose();
         }
     }
 }
