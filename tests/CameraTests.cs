@@ -14,12 +14,12 @@ using Xunit;
 
 namespace Tests
 {
-    public class CameraTests : GameTest
+    public class CameraTests : PlayTest
     {
         // The mission's camera settings (the catalogue's are all zero): a 100 m square to move in, zoom 10..40 from 20.
-        private void StartMatch(float rotation = 0f, params PlayerHotkey[] hotkeys)
+        private void StartMatch(float rotation, params PlayerHotkey[] hotkeys)
         {
-            Play.Fill<GameSettingsDefinition>("Settings/GameSettings", settings =>
+            Fill<GameSettingsDefinition>("Settings/GameSettings", settings =>
             {
                 var camera = settings.data;
                 camera.cameraAllowedMovementAreaSize = 100f;
@@ -33,9 +33,8 @@ namespace Tests
                 camera.commandRotationSpeed = 1f;
                 camera.northRotationSpeed = 10f;
             });
-            Play.Fill<PlayerInputSettings>("Settings/PlayerInput", input => input.playerHotkeys.AddRange(hotkeys));
-            Assert.True(NewGame.Start(World));
-            RunFrames(1);
+            Fill<PlayerInputSettings>("Settings/PlayerInput", input => input.playerHotkeys.AddRange(hotkeys));
+            base.StartMatch();
         }
 
         // The camera's heading in degrees from north (its forward on the ground).
@@ -43,12 +42,12 @@ namespace Tests
         {
             get
             {
-                var forward = math.mul(EntityManager.GetComponentData<Rotation>(EntityManager.SingletonEntity<MainCameraRoot>()).Value, new float3(0f, 0f, 1f));
+                var forward = math.mul(EntityManager.GetComponentData<Rotation>(SingletonEntity<MainCameraRoot>()).Value, new float3(0f, 0f, 1f));
                 return math.degrees(math.atan2(forward.x, forward.z));
             }
         }
 
-        private float3 Rig => EntityManager.GetComponentData<Translation>(EntityManager.SingletonEntity<MainCameraRoot>()).Value;
+        private float3 Rig => EntityManager.GetComponentData<Translation>(SingletonEntity<MainCameraRoot>()).Value;
 
         // 3.1: a held key bound to the camera's horizontal move goes through the player's input (raw key, interaction,
         // action, camera command) and pans the camera to the right, up to the edge of the allowed area.
@@ -81,7 +80,7 @@ namespace Tests
         [Fact]
         public void AMinimapPointPutsTheCameraThereWithinTheAllowedArea()
         {
-            StartMatch();
+            StartMatch(0f);
 
             EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(20f, 0f, -30f) });
             RunFrames(1);
@@ -97,7 +96,7 @@ namespace Tests
         [Fact]
         public void ACameraSlotBringsTheSavedViewBack()
         {
-            StartMatch();
+            StartMatch(0f);
             EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(10f, 0f, 10f) });
             RunFrames(1);
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraSavePosition, 1);
@@ -133,8 +132,8 @@ namespace Tests
         [Fact]
         public void ZoomStopsAtTheLimits()
         {
-            StartMatch();
-            var camera = EntityManager.Singleton<MainCameraRoot>().camera;
+            StartMatch(0f);
+            var camera = Singleton<MainCameraRoot>().camera;
             Assert.Equal(-20f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
 
             EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraSetZoomCommandData { zoom = 100f });

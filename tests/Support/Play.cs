@@ -1,22 +1,97 @@
 // Test support for play in a match started through the program's own path (NewGame.Start): a catalogue asset filled in
-// as the game loads it (what the catalogue leaves at its defaults), and a match's singletons.
+// as the game loads it (what the catalogue leaves at its defaults), a match's singletons, and the orders a player
+// gives through the HUD, made as the HUD's input handler makes them.
 using System;
+using System.Collections.Generic;
+using Components.Commands;
+using Components.Commands.ConstructionCommands;
 using Unity.Entities;
+using Unity.Mathematics;
 using UnityEngine.AddressableAssets;
 
 namespace Tests
 {
-    public static class Play
+    public abstract class PlayTest : GameTest
     {
         // Fills in the catalogue's asset at address when it loads: called before NewGame.Start, the load runs first in
         // the first frame, so the boot's own loads of it get the object filled in.
-        public static void Fill<T>(string address, Action<T> fill) where T : UnityEngine.Object =>
+        protected static void Fill<T>(string address, Action<T> fill) where T : UnityEngine.Object =>
             Addressables.LoadAssetAsync<T>(address).Completed += handle => fill(handle.Result);
 
-        public static T Singleton<T>(this EntityManager em) where T : struct, IComponentData =>
-            em.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
+        // The catalogue's building prefab at address made selectable as the game's are (a SelectableProxy naming its
+        // selection and hover marks, child objects of the prefab); the catalogue's prefabs have none.
+        protected static void Selectable(string address) => Fill<UnityEngine.GameObject>(address, prefab =>
+        {
+            var selectable = prefab.AddComponent<Components.SelectableProxy>();
+            selectable.selectable = new UnityEngine.GameObject("Selection");
+            selectable.selectable.transform.SetParent(prefab.transform, false);
+            selectable.weakSelectable = new UnityEngine.GameObject("Hover");
+            selectable.weakSelectable.transform.SetParent(prefab.transform, false);
+        });
 
-        public static Entity SingletonEntity<T>(this EntityManager em) =>
-            em.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingletonEntity();
+        // A new game from the menu, run until its systems have started.
+        protected void StartMatch()
+        {
+            Xunit.Assert.True(NewGame.Start(World));
+            RunFrames(1);
+        }
+
+        protected T Singleton<T>() where T : struct, IComponentData =>
+            EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
+
+        protected Entity SingletonEntity<T>() =>
+            EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingletonEntity();
+
+        protected int Count(params ComponentType[] types) => EntityManager.CreateEntityQuery(types).CalculateEntityCount();
+
+        // A command entity as UIInputHandler makes it in the next frame (CommandDataTag, the command tag, its parameter
+        // and target), where it makes it: it lives until UIInputHandler's update a frame later.
+        protected void Command<T>(int parameter = -1, Entity target = default) where T : struct, IComponentData
+        {
+            var input = World.GetExistingSystem<CommandsOfInput>();
+            if (input == null)
+            {
+                input = World.CreateSystem<CommandsOfInput>();
+                var group = World.GetExistingSystem<SimulationSystemGroup>();
+                group.AddSystemToUpdateList(input);
+                group.SortSystems();
+            }
+            input.Queue.Add(em =>
+            {
+                var command = em.CreateEntity(typeof(CommandDataTag), typeof(T));
+                em.AddComponentData(command, new CommandParameterData { parameter = parameter });
+                em.AddComponentData(command, new CommandTargetData { value = target });
+            });
+        }
+
+        // The construction panel's order of a building (ConstructionSelectCommand with its shop id), moved to a ground
+        // point and built there, some frames between the clicks.
+        protected void OrderBuilding(int prefabId, float2 position)
+        {
+            Command<ConstructionSelectCommand>(prefabId);
+            RunFrames(5);
+            Command<ConstructionMoveCommand>();
+            World.GetExistingSystem<CommandsOfInput>().Queue.Add(em =>
+                em.AddComponentData(em.CreateEntityQuery(typeof(ConstructionMoveCommand)).GetSingletonEntity(), new CommandGroundPositionData { value = position }));
+            RunFrames(5);
+            Command<ConstructionBuildCommand>();
+            RunFrames(5);
+        }
+    }
+
+    // Where UIInputHandler's commands appear in a frame: right after its update.
+    [DisableAutoCreation]
+    [UpdateInGroup(typeof(SimulationSystemGroup))]
+    [UpdateAfter(typeof(Systems.GameStateSystems.UIInputHandler))]
+    public class CommandsOfInput : SystemBase
+    {
+        public readonly List<Action<EntityManager>> Queue = new List<Action<EntityManager>>();
+
+        protected override void OnUpdate()
+        {
+            foreach (var make in Queue)
+                make(EntityManager);
+            Queue.Clear();
+        }
     }
 }
