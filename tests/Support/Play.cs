@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using Components.Commands;
 using Components.Commands.ConstructionCommands;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine.AddressableAssets;
@@ -29,11 +31,18 @@ namespace Tests
             selectable.weakSelectable.transform.SetParent(prefab.transform, false);
         });
 
-        // A new game from the menu, run until its systems have started.
+        // A new game from the menu, run until its systems have started, its mission panel (open at the start) closed
+        // with the HUD's button.
         protected void StartMatch()
         {
             Xunit.Assert.True(NewGame.Start(World));
-            RunFrames(1);
+            RunFrames(2);
+            if (GameState.UIState.missionPanelOpened)
+            {
+                UIInputHandler.PlayerActionContainer.Add(PlayerActionType.MissionPanel);
+                RunFrames(2);
+            }
+            Xunit.Assert.False(GameState.UIState.missionPanelOpened);
         }
 
         protected T Singleton<T>() where T : struct, IComponentData =>
