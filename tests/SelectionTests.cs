@@ -1,5 +1,7 @@
 using Components;
 using Components.Commands.SelectionCommands;
+using Components.Commands.SquadCommands;
+using Utility.EnumsStorage;
 using Components.RawComponents;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -50,6 +52,37 @@ namespace Tests
             Command<ObjectSelectCommand>();
             RunFrames(2);
             Assert.Equal(0, Count(typeof(Selected)));
+        }
+    
+        // 3.2: the selection made a squad (ctrl+number: SquadCreateCommand) comes back with its number
+        // (SelectSquadCommand) after another selection, without what was selected since.
+        [Fact]
+        public void ASquadComesBackWithItsNumber()
+        {
+            Selectable("Prefabs/TownHall");
+            Selectable("Prefabs/House");
+            StartMatch();
+            OrderBuilding(101, new float2(12f, 12f));
+            var townHall = SingletonEntity<TownHall>();
+            var house = EntityManager.CreateEntityQuery(new EntityQueryDesc
+            {
+                All = new ComponentType[] { typeof(HouseBase), typeof(InConstruction) },
+                None = new ComponentType[] { typeof(TownHall), typeof(CurrentBuildingForConstruction) }
+            }).GetSingletonEntity();
+            Command<ObjectSelectCommand>(-1, townHall);
+            RunFrames(2);
+            Command<SquadCreateCommand>((int)SquadMarkerType.Squad1);
+            RunFrames(2);
+            Assert.Equal(SquadMarkerType.Squad1, EntityManager.GetComponentData<SquadMarker>(townHall).markerType);
+
+            Command<ObjectSelectCommand>(-1, house);
+            RunFrames(2);
+            Assert.False(IsSelected(townHall));
+
+            Command<SelectSquadCommand>((int)SquadMarkerType.Squad1);
+            RunFrames(2);
+            Assert.True(IsSelected(townHall));
+            Assert.False(IsSelected(house));
         }
     }
 }

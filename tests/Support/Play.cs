@@ -89,10 +89,13 @@ namespace Tests
         }
     }
 
-    // Where UIInputHandler's commands appear in a frame: right after its update.
+    // Where UIInputHandler's commands appear in a frame: right after its update, before the systems after it that read
+    // the commands of these tests (a system with no order of its own is sorted by name, so this one would come last).
     [DisableAutoCreation]
     [UpdateInGroup(typeof(SimulationSystemGroup))]
     [UpdateAfter(typeof(Systems.GameStateSystems.UIInputHandler))]
+    [UpdateBefore(typeof(Systems.GameStateSystems.UIBridge))]
+    [UpdateBefore(typeof(Systems.SquadsSystem))]
     public class CommandsOfInput : SystemBase
     {
         public readonly List<Action<EntityManager>> Queue = new List<Action<EntityManager>>();
