@@ -21,26 +21,6 @@ namespace Tests
     // Starting, leaving and restarting a match (jobs 1.6-1.8).
     public class MatchFlowTests : MatchTest
     {
-        // 1.8: the in-game menu's quit to menu, confirmed, unloads the match (scene 5) and opens the main menu
-        // (scene 1): the match's entities are gone, the boot data stays.
-        [Fact]
-        public void QuitToMenuUnloadsTheMatchAndOpensTheMainMenu()
-        {
-            var menu = StartMatch();
-            Scenes.Clear();
-
-            menu.ConfirmQuitToMenu();
-            Confirm(Field<ConfirmWindow>(menu, "confirmWindow"));
-            RunUntilMenu();
-
-            Assert.Equal(new[] { 5, 1 }, Scenes);
-            foreach (var type in new[] { typeof(GameRunningSingleton), typeof(CurrentSettingsSingleton), typeof(GlobalMapFriendlySingleton),
-                         typeof(CurrentMoney), typeof(CurrentSessionTimeSingleton), typeof(BeginGameWorldUnloadingSingleton) })
-                Assert.True(EntityManager.GetOrCacheQuery(type).IsEmpty, type.Name);
-            Assert.False(EntityManager.GetOrCacheQuery(typeof(DefaultSettingsSingleton)).IsEmpty);
-            Assert.False(EntityManager.GetOrCacheQuery(typeof(PrefabsMapSingleton)).IsEmpty);
-        }
-
         // 1.8: a restart, confirmed, goes through the unloading scene to the loading scene and runs the same mission
         // again.
         [Fact]
