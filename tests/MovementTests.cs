@@ -1,0 +1,27 @@
+using Components.Commands.UnitCommands;
+using Tests.Support;
+using Unity.Mathematics;
+using Xunit;
+
+namespace Tests
+{
+    // 3.16 Pathfinding, movement: a move order to a selected unit walks it there over the generated map.
+    public class MovementTests : ArmyTest
+    {
+        public MovementTests() => StartGame();
+
+        [Fact]
+        public void ASelectedSwordsmanOrderedToAPointWalksThere()
+        {
+            var swordsman = Place(Swordsman, new float2(12f, 0f));
+            Select(swordsman);
+            var target = TownHall.xz + new float2(12f, 20f);
+            MoveTo<UnitMoveCommand>(target);
+            RunFrames(30);
+            Assert.True(math.distance(Position(swordsman).xz, target) < 19f, "under way");
+            RunFrames(600);
+
+            Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");
+        }
+    }
+}
