@@ -1,0 +1,64 @@
+using Components;
+using Components.Commands.UnitCommands;
+using Components.Skills;
+using Tests.Support;
+using Unity.Entities;
+using Unity.Mathematics;
+using Xunit;
+
+namespace Tests
+{
+    // 3.13 Combat, the attack systems: a swordsman next to an enemy strikes it, an archer shoots arrows that hit it;
+    // 3.14 Unit skills: the HUD's rage button puts a selected swordsman with the skill in a rage.
+    public class AttackTests : ArmyTest
+    {
+        public AttackTests() => StartGame();
+
+        private float HealthOf(Entity unit) => EntityManager.GetComponentData<Health>(unit).currentHealth;
+
+        [Fact]
+        public void ASwordsmanNextToAnEnemyStrikesIt()
+        {
+            Place(Swordsman, new float2(12f, 0f));
+            var enemy = Place(EnemySwordsman, new float2(13.5f, 0f));
+            RunFrames(3);
+            var full = HealthOf(enemy);
+            RunFrames(150);
+
+            Assert.True(HealthOf(enemy) < full, $"{HealthOf(enemy)} of {full}\n{Logged}");
+            Assert.True(HealthOf(enemy) > 0f);
+        }
+
+        [Fact]
+        public void AnArcherShootsArrowsThatHitAnEnemyInRange()
+        {
+            Place(Archer, new float2(12f, 0f));
+            var enemy = Place(EnemySwordsman, new float2(12f, 8f));
+            RunFrames(3);
+            var full = HealthOf(enemy);
+            var arrows = EntityManager.CreateEntityQuery(typeof(Components.RawComponents.ObjectId), typeof(Unity.Transforms.Translation));
+            var seen = false;
+            for (int i = 0; i < 150 && !seen; i++)
+            {
+                RunFrames(1);
+                foreach (var item in arrows.ToComponentDataArray<Components.RawComponents.ObjectId>(Unity.Collections.Allocator.Temp))
+                    seen |= item.value == Arrow;
+            }
+            RunFrames(60);
+
+            Assert.True(seen, "no arrow flew\n" + Logged);
+            Assert.True(HealthOf(enemy) < full, $"{HealthOf(enemy)} of {full}");
+        }
+
+        [Fact]
+        public void TheRageButtonPutsASelectedSwordsmanInARage()
+        {
+            var swordsman = Place(Swordsman, new float2(12f, 0f));
+            Select(swordsman);
+            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+
+            Assert.True(EntityManager.HasComponent<RageSkillData>(swordsman), Logged);
+            Assert.True(EntityManager.GetComponentData<RageSkillData>(swordsman).IsInActiveState());
+        }
+    }
+}
