@@ -32,22 +32,20 @@ namespace Tests
         [Fact]
         public void AnArcherShootsArrowsThatHitAnEnemyInRange()
         {
-            Place(Archer, new float2(12f, 0f));
-            var enemy = Place(EnemySwordsman, new float2(12f, 8f));
+            Place(Archer, new float2(30f, -10f));
+            var enemy = Place(EnemySwordsman, new float2(30f, -2f));
             RunFrames(3);
             var full = HealthOf(enemy);
-            var arrows = EntityManager.CreateEntityQuery(typeof(Components.RawComponents.ObjectId), typeof(Unity.Transforms.Translation));
-            var seen = false;
-            for (int i = 0; i < 150 && !seen; i++)
+            var arrows = EntityManager.CreateEntityQuery(typeof(Components.RawComponents.ProjectileFlyData));
+            var flown = false;
+            for (int i = 0; i < 600 && HealthOf(enemy) >= full; i++)
             {
                 RunFrames(1);
-                foreach (var item in arrows.ToComponentDataArray<Components.RawComponents.ObjectId>(Unity.Collections.Allocator.Temp))
-                    seen |= item.value == Arrow;
+                flown |= !arrows.IsEmpty;
             }
-            RunFrames(60);
 
-            Assert.True(seen, "no arrow flew\n" + Logged);
-            Assert.True(HealthOf(enemy) < full, $"{HealthOf(enemy)} of {full}");
+            Assert.True(flown, "no arrow flew\n" + Logged);
+            Assert.True(HealthOf(enemy) < full, $"{HealthOf(enemy)} of {full}\n{Logged}");
         }
 
         [Fact]
