@@ -4,6 +4,9 @@ using Components.Commands;
 using Components.Commands.ConstructionCommands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
+using Components.SingletonComponents;
+using UI.HelpersStorage;
+using UI.MainMenuScripts;
 using Unity.Entities;
 using Utility.EnumsStorage;
 using Xunit;
@@ -56,6 +59,23 @@ namespace Tests
                 None = new ComponentType[] { typeof(CurrentBuildingForConstruction) }
             });
             Assert.Equal(1, ordered.CalculateEntityCount());
+        }
+
+        [Fact]
+        public void QuitToMenuFromTheInGameMenuUnloadsTheMatchAndReturnsToTheMainMenu()
+        {
+            Assert.True(NewGame.Start(World));
+
+            MainMenu.Instance.ConfirmQuitToMenu();
+            var confirm = UnityEngine.Object.FindObjectOfType<ConfirmWindow>();
+            ((UnityEngine.UI.Button)typeof(ConfirmWindow).GetField("_confirmButton",
+                global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance).GetValue(confirm)).onClick.Invoke();
+            for (int i = 0; i < 600 && (MainMenu.Instance == null || MainMenu.Instance.inGame); i++)
+                RunFrames();
+
+            Assert.False(MainMenu.Instance.inGame);
+            Assert.True(EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty);
+            Assert.True(EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).IsEmpty);
         }
     }
 }
