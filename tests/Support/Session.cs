@@ -20,6 +20,10 @@ namespace Tests.Support
         protected void StartSession(ScriptableObjectDefinitions.CommonConfigurationDefinition common = null)
         {
             common ??= MatchSettings.Common();
+            // A new player's profile: formation presets that an earlier test's match saved name units these settings'
+            // formation groups don't have (the profile is static and outlives a test's world).
+            var profile = (UI.ProfileData)typeof(UI.Profiles).GetField("_currentProfileData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            profile?.formationPresets?.Clear();
             BootData(common);
             AddPrefabs();
             var em = EntityManager;
