@@ -58,5 +58,19 @@ namespace Tests
             Assert.True(EntityManager.HasComponent<RageSkillData>(swordsman), Logged);
             Assert.True(EntityManager.GetComponentData<RageSkillData>(swordsman).IsInActiveState());
         }
+
+        [Fact]
+        public void ARageUnderWayIsNotRestartedByTheButton()
+        {
+            var swordsman = Place(Swordsman, new float2(12f, 0f));
+            Select(swordsman);
+            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+            RunFrames(120);
+            var left = EntityManager.GetComponentData<RageSkillData>(swordsman).activeTimeLeft;
+            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+
+            Assert.True(EntityManager.GetComponentData<RageSkillData>(swordsman).activeTimeLeft <= left);
+            Assert.True(left < 10f && left > 0f, left.ToString());
+        }
     }
 }

@@ -23,5 +23,19 @@ namespace Tests
 
             Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");
         }
+
+        [Fact]
+        public void AnOrderMovesOnlyTheSelectedUnits()
+        {
+            var selected = Place(Swordsman, new float2(12f, 0f));
+            var other = Place(Swordsman, new float2(12f, -6f));
+            Select(selected);
+            var start = Position(other);
+            MoveTo<UnitMoveCommand>(TownHall.xz + new float2(12f, 20f));
+            RunFrames(300);
+
+            Assert.True(math.distance(Position(selected).xz, TownHall.xz + new float2(12f, 20f)) < 10f);
+            Assert.True(math.distance(Position(other).xz, start.xz) < 0.5f, $"{Position(other)} from {start}");
+        }
     }
 }
