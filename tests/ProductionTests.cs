@@ -1,0 +1,26 @@
+using Components;
+using Components.RawComponents;
+using Unity.Entities;
+using Unity.Mathematics;
+using Xunit;
+
+namespace Tests
+{
+    public class ProductionTests : PlayTest
+    {
+        // 3.7: once built, the sawmill's woodcutters cut the map's trees near it and bring the wood to storage.
+        [Fact]
+        public void ASawmillsWoodcuttersBringWoodToStorage()
+        {
+            StartMatch();
+            Assert.NotEqual(0, Count(typeof(Tree)));
+            OrderBuilding(102, new float2(14f, 14f));
+            RunFrames(600);
+            Assert.Equal(0, Count(typeof(SawmillHouse), typeof(InConstruction)));
+
+            var wood = Singleton<CurrentWood>().CurrentAmount();
+            RunFrames(1800);
+            Assert.True(Singleton<CurrentWood>().CurrentAmount() > wood);
+        }
+    }
+}
