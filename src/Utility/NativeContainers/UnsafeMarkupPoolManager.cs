@@ -107,17 +107,21 @@ namespace Utility.NativeContainers
         }
 
         /// <summary>
-        /// Gives the key a block of at least count ints at once; the old contents are not kept.
+        /// Gives the key a block of exactly count ints at once (none for 0): the callers read the
+        /// block's length as the number of requests written to it. The old contents are not kept.
         /// Safe from parallel jobs as long as each key is resized by one thread.
         /// </summary>
         public void AtomicResizeBlock(int key, int count)
         {
-            if (_data->Capacities[key] >= count)
+            if (_data->Capacities[key] == count)
             {
                 return;
             }
             FreeBlock(_data, key);
-            AllocateBlock(_data, key, math.ceilpow2(count));
+            if (count > 0)
+            {
+                AllocateBlock(_data, key, count);
+            }
         }
 
         public void AtomicAddExceedResizeRequest(int key, int capacity)
