@@ -12,8 +12,10 @@ namespace Utility.NativeContainers
     /// One int block per key (a uniform cell or an item), resized in batches. Jobs post
     /// requests in parallel (grow, shrink, release; at most one of each kind counts per key and
     /// batch, the largest grow and the smallest shrink win), and the playback methods apply them
-    /// in the order the caller schedules: pool changes (releases), then grows, later shrinks. A
-    /// grow or shrink keeps the block's leading contents; a released key has an empty block.
+    /// in the order the caller schedules: pool changes (none here: each block is its own
+    /// allocation), grows, and shrinks with releases (after the jobs that still read a released
+    /// block). A grow or shrink keeps the block's leading contents; a released key has an empty
+    /// block.
     /// ClearRequests drops the requests of the batch. Copies share one state, so the manager can
     /// be passed into jobs by value.
     /// </summary>
@@ -150,7 +152,7 @@ namespace Utility.NativeContainers
 
         public JobHandle PlaybackPoolChanges(JobHandle dependency)
         {
-            return new PlaybackReleaseJob { _data = _data }.ScheduleBatch(_data->Length, BatchSize, dependency);
+            return dependency;
         }
 
         public JobHandle PlaybackExceedResize(JobHandle dependency)
@@ -160,6 +162,7 @@ namespace Utility.NativeContainers
 
         public JobHandle PlaybackReduceResize(JobHandle dependency)
         {
+            dependency = new PlaybackReleaseJob { _data = _data }.ScheduleBatch(_data->Length, BatchSize, dependency);
             return new PlaybackRequestsJob { _data = _data, _grow = false }.ScheduleBatch(_data->Length, BatchSize, dependency);
         }
 
