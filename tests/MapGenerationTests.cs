@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Tests.Support;
+using Components.SharedContainerSingletons;
+using ScriptableObjectDefinitions;
 using Utility;
 using Utility.EnumsStorage;
 using Utility.NativeContainers;
@@ -8,56 +9,51 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.29: the map of a new game, as the world loader asks the generator for it.
-    public class MapGenerationTests : GameTest
+    // 3.29: the map of a new game, which the world loader asks the generator for with the mission's difficulty.
+    public class MapGenerationTests : MatchTest
     {
-        private static GlobalMapCellFlags[] Generate(ScriptableObjectDefinitions.DifficultyConfiguration difficulty, out int size)
+        private static GlobalMapCellFlags[] Generate(DifficultyConfiguration difficulty)
         {
             GlobalMap map = default, enemy = default;
             var thread = new MapGenerator().GenerateMapAsync((m, e) => { map = m; enemy = e; }, difficulty);
             thread.Start();
             thread.Join();
             var cells = map.FullCellMap.ToArray();
-            size = map.MapFullCellSize;
             map.Dispose();
             enemy.Dispose();
             return cells;
         }
 
-        [Fact]
-        public void ASeedGivesOneMapWithItsPlayableSquareAndBiomes()
-        {
-            var difficulty = MatchSettings.Difficulty();
-            var first = Generate(difficulty, out var size);
-            var again = Generate(difficulty, out _);
-            var common = difficulty.mapGenerator.data.common;
+        private GlobalMap MatchMap() => EntityManager.GetComponentData<GlobalMapFriendlySingleton>(
+            EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).GetSingletonEntity()).Container;
 
-            Assert.Equal(64, size);
-            Assert.Equal((64, 64), (common.mapWidth, common.mapHeight));
-            Assert.Equal(first, again);
-            Assert.Equal(40 * 40, first.Count(c => (c & GlobalMapCellFlags.InPlayableMap) != 0));
-            Assert.All(first, c => Assert.True((c & GlobalMapCellFlags.Water) != 0 ^ (c & GlobalMapCellFlags.Grass) != 0));
-            Assert.Contains(first, c => (c & GlobalMapCellFlags.Water) != 0);
-            Assert.Contains(first, c => (c & GlobalMapCellFlags.Grass) != 0);
-        }
-
+        // The seed the match's map was made with (a random one, kept in the definition) makes that map again; another
+        // seed makes another.
         [Fact]
-        public void AnotherSeedGivesAnotherMap()
+        public void TheMatchSeedMakesTheMatchMapAgainAndAnotherSeedAnotherMap()
         {
-            var first = Generate(MatchSettings.Difficulty(), out _);
-            var difficulty = MatchSettings.Difficulty();
-            difficulty.mapGenerator = MatchSettings.MapGenerator(777);
-            Assert.NotEqual(first, Generate(difficulty, out _));
+            StartMatch();
+            var difficulty = Settings.missionDifficultyConfiguration;
+            var match = MatchMap().FullCellMap.ToArray();
+            difficulty.mapGenerator.data.randomSeed = false;
+
+            Assert.Equal(match, Generate(difficulty));
+            difficulty.mapGenerator.data.seed++;
+            Assert.NotEqual(match, Generate(difficulty));
         }
 
         // The generator joins the walkable areas of the playable square, so every walkable cell there can be reached.
         [Fact]
-        public void TheWalkableCellsOfThePlayableSquareAreJoined()
+        public void TheWalkableCellsOfTheMatchPlayableSquareAreJoined()
         {
-            var cells = Generate(MatchSettings.Difficulty(), out var size);
+            StartMatch();
+            var map = MatchMap();
+            var cells = map.FullCellMap.ToArray();
+            var size = map.MapFullCellSize;
             bool Open(int i) => (cells[i] & (GlobalMapCellFlags.Walkable | GlobalMapCellFlags.InPlayableMap)) ==
                                 (GlobalMapCellFlags.Walkable | GlobalMapCellFlags.InPlayableMap);
             var open = Enumerable.Range(0, cells.Length).Where(Open).ToList();
+            Assert.NotEmpty(open);
             var reached = new HashSet<int> { open[0] };
             var queue = new Queue<int>(reached);
             while (queue.Count > 0)

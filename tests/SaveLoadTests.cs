@@ -3,7 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
+using Components.RawComponents;
+using Systems;
+using Systems.InputSystems.PlayerActionGroups;
+using UI;
+using UI.MainMenuScripts;
 using Utility;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
@@ -11,8 +17,31 @@ namespace Tests
     // 3.28: what a save writes. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own
     // thread and reads it back the same way on load; every type the container holds (the game's save records and
     // the stand-ins' maths and collection types in them) has to go through.
-    public class SaveLoadTests : GameTest
+    public class SaveLoadTests : MatchTest
     {
+        // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
+        // load hotkey reads it back and hands it to the loader with the unloading scene. (The loaded match itself is
+        // not run here: it grows until the machine kills the test host.)
+        [Fact]
+        public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyReadsItBack()
+        {
+            StartMatch();
+            var path = Profiles.CurrentProfilePath + "QuickSave";
+            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
+            RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 30, "the quick save");
+            Assert.DoesNotContain("Game not saved", Logged);
+            Assert.True(new FileInfo(path).Length > 0);
+
+            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
+            RunUntil(() => Has<LoadData>(), 30, "the quick load");
+
+            Assert.DoesNotContain("Game not loaded", Logged);
+            var loaded = EntityManager.GetComponentObject<LoadData>(EntityManager.CreateEntityQuery(typeof(LoadData)).GetSingletonEntity()).LoadedData;
+            Assert.Equal(Settings.missionConfiguration.missionId, loaded.missionIndex);
+            Assert.Equal(5, Singleton<LoadSceneData>().sceneIndex);
+            Assert.Equal(MissionOpenState.Load, Options.Options.Instance.currentMissionOpenState);
+        }
+
         [Fact]
         public void ASaveContainerWithEveryRecordIsWrittenAndReadBack()
         {
