@@ -1,0 +1,26 @@
+using Components.RawComponents;
+using Components.SingletonComponents;
+using Door407.Integrations.Runtime;
+using Systems;
+using Xunit;
+
+namespace Tests
+{
+    // 4.x: the outside services a match talks to, each through its stand-in.
+    public class IntegrationTests : MatchTest
+    {
+        // 4.3: the store is never ready, so the game's check stays in force: the achievements system keeps waiting
+        // (it stays enabled), makes no achievements data and consumes no trigger, and nothing is unlocked.
+        [Fact]
+        public void WithTheStoreNotReadyNoAchievementIsTracked()
+        {
+            StartMatch();
+            EntityManager.CreateEntity(typeof(GoldPickedAchievementTrigger));
+            RunFrames(10);
+
+            Assert.True(System<SteamIntegrationSystem>().Enabled);
+            Assert.False(Has<AchievementsDataSingleton>());
+            Assert.True(Has<GoldPickedAchievementTrigger>());
+        }
+    }
+}
