@@ -22,5 +22,17 @@ namespace Tests
             Assert.False(Has<AchievementsDataSingleton>());
             Assert.True(Has<GoldPickedAchievementTrigger>());
         }
+
+        // 4.2: Twitch connects only when the player (here a test) connects it; a match without a connection switches
+        // the Twitch system off for the mission at its start: no poll is set up and nothing is spawned.
+        [Fact]
+        public void WithoutATwitchConnectionTheMatchSwitchesTwitchOff()
+        {
+            TwitchAPI.Disconnect();
+            StartMatch();
+
+            Assert.False(System<TwitchIntegrationSystem>().Enabled);
+            Assert.False(Has<TwitchPollSingleton>());
+        }
     }
 }
