@@ -42,6 +42,21 @@ namespace Tests
             Assert.Equal(MissionOpenState.Load, Options.Options.Instance.currentMissionOpenState);
         }
 
+        // Once the match is won or lost, a save the menu asks for is dropped and nothing is written.
+        [Fact]
+        public void AfterWinOrLoseASaveRequestIsDroppedUnwritten()
+        {
+            StartMatch();
+            EntityManager.CreateEntity(typeof(Components.SingletonComponents.WinLoseSingleton));
+            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(SaveRequest)), new SaveRequest { SaveName = "Manual" });
+            RunFrames(3);
+            global::System.Threading.Thread.Sleep(200);
+            RunFrames(2);
+
+            Assert.False(Has<SaveRequest>());
+            Assert.False(File.Exists(Profiles.CurrentProfilePath + "Manual"));
+        }
+
         [Fact]
         public void ASaveContainerWithEveryRecordIsWrittenAndReadBack()
         {
