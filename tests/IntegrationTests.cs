@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     // 4.x: the outside services a match talks to, each through its stand-in.
-    public class IntegrationTests : MatchTest
+    public class IntegrationTests : RunningMatchTest
     {
         // 4.3: the store is never ready, so the game's check stays in force: the achievements system keeps waiting
         // (it stays enabled), makes no achievements data and consumes no trigger, and nothing is unlocked.

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     // 3.29: the map of a new game, which the world loader asks the generator for with the mission's difficulty.
-    public class MapGenerationTests : MatchTest
+    public class MapGenerationTests : RunningMatchTest
     {
         private static GlobalMapCellFlags[] Generate(DifficultyConfiguration difficulty)
         {
@@ -37,9 +37,13 @@ namespace Tests
             var match = MatchMap().FullCellMap.ToArray();
             difficulty.mapGenerator.data.randomSeed = false;
 
-            Assert.Equal(match, Generate(difficulty));
+            // The loader then takes the cells under the starting buildings off the walkable ones: the ground stays.
+            const GlobalMapCellFlags ground = GlobalMapCellFlags.Water | GlobalMapCellFlags.Grass | GlobalMapCellFlags.InPlayableMap;
+            var again = Generate(difficulty);
+            Assert.Equal(again, Generate(difficulty));
+            Assert.Equal(match.Select(c => c & ground), again.Select(c => c & ground));
             difficulty.mapGenerator.data.seed++;
-            Assert.NotEqual(match, Generate(difficulty));
+            Assert.NotEqual(again, Generate(difficulty));
         }
 
         // The generator joins the walkable areas of the playable square, so every walkable cell there can be reached.

@@ -17,7 +17,7 @@ namespace Tests
     // 3.28: what a save writes. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own
     // thread and reads it back the same way on load; every type the container holds (the game's save records and
     // the stand-ins' maths and collection types in them) has to go through.
-    public class SaveLoadTests : MatchTest
+    public class SaveLoadTests : RunningMatchTest
     {
         // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
         // load hotkey reads it back and hands it to the loader with the unloading scene. (The loaded match itself is

@@ -1,0 +1,47 @@
+// Test support for a match: a new game started through the program's own path (NewGame.Start), frames run until
+// something the player would see happens, the match's singletons read, and the player's actions pushed as the
+// game's hotkeys and buttons push them.
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Components.SingletonComponents;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
+using Unity.Entities;
+using Xunit;
+
+namespace Tests
+{
+    public abstract class RunningMatchTest : GameTest
+    {
+        // A new game from the menu, run until the match is up and a few frames on.
+        protected void StartMatch()
+        {
+            Assert.True(NewGame.Start(World), "no match\n" + Logged);
+            RunFrames(5);
+        }
+
+        // Frames until done, for at most the given seconds (saves, loads and the map generator work on threads).
+        protected void RunUntil(Func<bool> done, int maxSeconds, string what)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < maxSeconds)
+            {
+                RunFrames();
+                Thread.Sleep(1);
+            }
+            Assert.True(done(), $"waited for {what}; logged:\n{Logged}");
+        }
+
+        protected bool Has<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
+
+        protected T Singleton<T>() where T : struct, IComponentData =>
+            EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
+
+        // What a hotkey or a button of the HUD hands to the input handler.
+        protected static void PlayerAction(PlayerActionType action, int parameter = -1) =>
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
+
+        protected static CurrentSettingsSingleton Settings => GameState.Settings;
+    }
+}
