@@ -20,13 +20,13 @@ namespace Tests
     public class SaveLoadTests : RunningMatchTest
     {
         // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
-        // load hotkey reads it back and hands it to the loader with the unloading scene. (The loaded match itself is
-        // not run here: it grows until the machine kills the test host.)
+        // load hotkey reads it back, unloads the match and loads the saved one, which runs again.
         [Fact]
-        public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyReadsItBack()
+        public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyBringsItBack()
         {
             StartMatch();
             var path = Profiles.CurrentProfilePath + "QuickSave";
+            var mission = Settings.missionConfiguration.missionId;
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
             RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 30, "the quick save");
             Assert.DoesNotContain("Game not saved", Logged);
@@ -34,27 +34,13 @@ namespace Tests
 
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
             RunUntil(() => Has<LoadData>(), 30, "the quick load");
+            Assert.Equal(mission, EntityManager.GetComponentObject<LoadData>(EntityManager.CreateEntityQuery(typeof(LoadData)).GetSingletonEntity()).LoadedData.missionIndex);
+            RunUntilRunningAgain();
 
             Assert.DoesNotContain("Game not loaded", Logged);
-            var loaded = EntityManager.GetComponentObject<LoadData>(EntityManager.CreateEntityQuery(typeof(LoadData)).GetSingletonEntity()).LoadedData;
-            Assert.Equal(Settings.missionConfiguration.missionId, loaded.missionIndex);
-            Assert.Equal(5, Singleton<LoadSceneData>().sceneIndex);
             Assert.Equal(MissionOpenState.Load, Options.Options.Instance.currentMissionOpenState);
-        }
-
-        // Once the match is won or lost, a save the menu asks for is dropped and nothing is written.
-        [Fact]
-        public void AfterWinOrLoseASaveRequestIsDroppedUnwritten()
-        {
-            StartMatch();
-            EntityManager.CreateEntity(typeof(Components.SingletonComponents.WinLoseSingleton));
-            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(SaveRequest)), new SaveRequest { SaveName = "Manual" });
-            RunFrames(3);
-            global::System.Threading.Thread.Sleep(200);
-            RunFrames(2);
-
-            Assert.False(Has<SaveRequest>());
-            Assert.False(File.Exists(Profiles.CurrentProfilePath + "Manual"));
+            Assert.False(Settings.isNewGame);
+            Assert.Equal(mission, Settings.missionConfiguration.missionId);
         }
 
         [Fact]

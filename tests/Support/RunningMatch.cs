@@ -21,6 +21,21 @@ namespace Tests
             RunFrames(5);
         }
 
+        // After a load from the match: the frames of the unloading and loading scenes, with the key the loading
+        // screen waits for, until the match runs again.
+        protected void RunUntilRunningAgain(int maxSeconds = 60)
+        {
+            RunUntil(() => !Has<GameRunningSingleton>(), maxSeconds, "the match to unload");
+            var clock = Stopwatch.StartNew();
+            while (!Has<GameRunningSingleton>() && clock.Elapsed.TotalSeconds < maxSeconds)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            Assert.True(Has<GameRunningSingleton>(), "the match did not run again\n" + Logged);
+        }
+
         // Frames until done, for at most the given seconds (saves, loads and the map generator work on threads).
         protected void RunUntil(Func<bool> done, int maxSeconds, string what)
         {
