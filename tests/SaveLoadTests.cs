@@ -3,7 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
+using Components.RawComponents;
+using Systems;
+using Systems.InputSystems.PlayerActionGroups;
+using UI;
+using UI.MainMenuScripts;
 using Utility;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
@@ -11,8 +17,32 @@ namespace Tests
     // 3.28: what a save writes. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own
     // thread and reads it back the same way on load; every type the container holds (the game's save records and
     // the stand-ins' maths and collection types in them) has to go through.
-    public class SaveLoadTests : GameTest
+    public class SaveLoadTests : RunningMatchTest
     {
+        // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
+        // load hotkey reads it back, unloads the match and loads the saved one, which runs again.
+        [Fact]
+        public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyBringsItBack()
+        {
+            StartMatch();
+            var path = Profiles.CurrentProfilePath + "QuickSave";
+            var mission = Settings.missionConfiguration.missionId;
+            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
+            RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 30, "the quick save");
+            Assert.DoesNotContain("Game not saved", Logged);
+            Assert.True(new FileInfo(path).Length > 0);
+
+            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
+            RunUntil(() => Has<LoadData>(), 30, "the quick load");
+            Assert.Equal(mission, EntityManager.GetComponentObject<LoadData>(EntityManager.CreateEntityQuery(typeof(LoadData)).GetSingletonEntity()).LoadedData.missionIndex);
+            RunUntilRunningAgain();
+
+            Assert.DoesNotContain("Game not loaded", Logged);
+            Assert.Equal(MissionOpenState.Load, Options.Options.Instance.currentMissionOpenState);
+            Assert.False(Settings.isNewGame);
+            Assert.Equal(mission, Settings.missionConfiguration.missionId);
+        }
+
         [Fact]
         public void ASaveContainerWithEveryRecordIsWrittenAndReadBack()
         {

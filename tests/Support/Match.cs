@@ -1,7 +1,7 @@
-// Test support for a match: settings assets as an empty asset of the project would load them (Unity's serializer
-// fills every serialized field: nested classes and structs made, arrays and lists empty, strings ""), a small
-// mission with its map generator, the scenes the loader moves through, and a new game started the way the menu
-// starts it and run through the game's own loader.
+// Test support for a session built by hand (tests/Support/Session.cs): settings assets as an empty asset of the
+// project would load them (Unity's serializer fills every serialized field: nested classes and structs made, arrays
+// and lists empty, strings ""), a small mission with its map generator, the boot data and the scenes the loader
+// moves through. A match from the menu is tests/Support/RunningMatch.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -182,8 +182,8 @@ namespace Tests.Support
         }
     }
 
-    // A test over a match: the data the boot scene leaves (DefaultSettingsSingleton, the prefab map, ...), the scenes
-    // the loader moves through, and a new game started as the menu starts it and run through the game's loader.
+    // A test over a match: the data the boot scene leaves (DefaultSettingsSingleton, the prefab map, ...) and the
+    // scenes the loader moves through.
     public abstract class MatchTest : GameTest
     {
         protected CommonConfigurationDefinition Common;
@@ -248,34 +248,6 @@ namespace Tests.Support
             em.AddSharedComponentData(entity, new Unity.Rendering.RenderMesh { mesh = new Mesh(), material = new Material((Shader)null) });
         }
 
-        // MainMenu.StartNewGame, then the loader's frames until the loading screen offers the start, the player's key
-        // press, and the frames until the game scene is up.
-        protected void StartNewGame(MissionConfiguration mission, int difficultyIndex = 0)
-        {
-            var em = EntityManager;
-            em.SetComponentData(em.CreateEntity(typeof(CurrentSettingsSingleton)), new CurrentSettingsSingleton
-            {
-                globalSettings = Common.globalSettings,
-                missionConfiguration = mission,
-                difficultyIndex = difficultyIndex,
-                isNewGame = true
-            });
-            em.SetComponentData(em.CreateEntity(typeof(LoadSceneData)), new LoadSceneData { sceneIndex = 2, sceneLoadMode = LoadSceneMode.Single });
-            RunUntilStarted();
-        }
-
-        // The loading screen's frames until it offers the start, the key press, and the frames until the match runs.
-        protected void RunUntilStarted()
-        {
-            RunUntil(() => StartAction() != null, 60, "the loading screen to offer the start");
-            var bar = Object.FindObjectOfType<UI.LoadingProgressBar>();
-            var start = StartAction();
-            StartActionField.SetValue(bar, null);
-            start.Invoke();
-            RunUntil(() => HasSingleton<GameRunningSingleton>(), 10, "the game scene");
-            RunFrames(2);
-        }
-
         protected bool HasSingleton<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
 
         protected T Singleton<T>() where T : struct, IComponentData => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
@@ -295,21 +267,12 @@ namespace Tests.Support
             Xunit.Assert.True(done(), $"waited for {what} (loader: {state}); logged:\n{Logged}");
         }
 
-        private static readonly FieldInfo StartActionField = typeof(UI.LoadingProgressBar).GetField("_startAction", BindingFlags.Instance | BindingFlags.NonPublic);
-
-        private static UnityEngine.Events.UnityAction StartAction()
-        {
-            var bar = Object.FindObjectOfType<UI.LoadingProgressBar>();
-            return bar == null ? null : (UnityEngine.Events.UnityAction)StartActionField.GetValue(bar);
-        }
-
         // The scenes' contents: authoring singletons converted into the world, the loading screen, the camera rig.
         private static void RegisterScenes()
         {
             PlayerHost.RegisterScene(2, "WorldLoading", () =>
             {
                 Authoring<BeginGameWorldLoadingSingletonAuthoring>("WorldLoading");
-                LoadingScreen();
             });
             PlayerHost.RegisterScene(3, "Game", () =>
             {
@@ -332,33 +295,6 @@ namespace Tests.Support
             gameObject.AddComponent<T>();
             gameObject.AddComponent<ConvertToEntity>();
             return gameObject;
-        }
-
-        private static void LoadingScreen()
-        {
-            var root = new GameObject("LoadingProgressBar");
-            root.AddComponent<RectTransform>();
-            GameObject Child(string name)
-            {
-                var child = new GameObject(name);
-                child.transform.SetParent(root.transform, false);
-                return child;
-            }
-            var progress = Child("Progress");
-            var values = new Dictionary<string, object>
-            {
-                ["_chickenAlphaTime"] = 0.5f,
-                ["_progress"] = progress,
-                ["_progressSlider"] = Child("Slider").AddComponent<UnityEngine.UI.Slider>(),
-                ["_progressPercentage"] = Child("Percentage").AddComponent<TMPro.TextMeshProUGUI>(),
-                ["_hintText"] = Child("Hint").AddComponent<TMPro.TextMeshProUGUI>(),
-                ["_startText"] = Child("Start").AddComponent<TMPro.TextMeshProUGUI>(),
-                ["_nextHintText"] = Child("NextHint").AddComponent<TMPro.TextMeshProUGUI>(),
-                ["_chickenAnimation"] = Child("Chicken").AddComponent<UnityEngine.UI.Image>(),
-            };
-            var bar = root.AddComponent<UI.LoadingProgressBar>();
-            foreach (var value in values)
-                typeof(UI.LoadingProgressBar).GetField(value.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bar, value.Value);
         }
     }
 }
