@@ -108,6 +108,8 @@ namespace Systems.GameStateSystems
             GameState.SelectedBuildingsState.workerEmploymentCount = _selectedWorkersEmploymentQuery.CalculateEntityCountWithoutFiltering();
 
             GameState.SelectedBuildingsState.unitTrainersCount = _selectedTrainersQuery.CalculateEntityCountWithoutFiltering();
+            var selectedTrainers = _selectedTrainersQuery.ToComponentDataArray<UnitTrainer>(Allocator.Temp);
+            GameState.SelectedBuildingsState.currentTrainerType = selectedTrainers.Length > 0 && selectedTrainers.All(t => t.Type.Value == selectedTrainers[0].Type.Value) ? selectedTrainers[0].Type.Value : UnitTrainerType.None;
 
             GameState.SelectedBuildingsState.nextLevelCount = _selectedNextLevelQuery.CalculateEntityCountWithoutFiltering();
 
