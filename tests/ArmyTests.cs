@@ -24,11 +24,8 @@ namespace Tests
             return ids.ToArray().Count(id => id.value == objectId);
         }
 
-        // 3.10: a finished barracks on the map (placed as the mission's initial objects are), selected, trains the archer
-        // bought from its shop (UnitTrainCommand with the unit's id, as the shop's button makes it): the archer comes
-        // out after its training time and the town pays its price.
-        [Fact]
-        public void TheBarracksTrainsAUnitBoughtFromItsShop()
+        // A new game with a finished barracks on the map (placed as the mission's initial objects are), selected.
+        private Entity StartWithBarracksSelected()
         {
             Fill<MapGeneratorDefinition>("Missions/Mission0/MapGenerator", map => map.data.initialMapObjects.Add(new MapObjectSpawn
             {
@@ -40,6 +37,15 @@ namespace Tests
             Command<ObjectSelectCommand>(-1, barracks);
             RunFrames(2);
             Assert.True(EntityManager.HasComponent<Selected>(barracks));
+            return barracks;
+        }
+
+        // 3.10: the selected barracks trains the archer bought from its shop (UnitTrainCommand with the unit's id, as the
+        // shop's button makes it): the archer comes out after its training time and the town pays its price.
+        [Fact]
+        public void TheBarracksTrainsAUnitBoughtFromItsShop()
+        {
+            StartWithBarracksSelected();
             Assert.Equal(0, CountOf(301));
             var wood = Singleton<CurrentWood>().CurrentAmount();
 

@@ -14,17 +14,23 @@ namespace Tests
 {
     public class UnitOrderTests : PlayTest
     {
-        // 3.11: a swordsman of the mission's initial army, selected with a click, walks to the ground point of a move
-        // order (UnitMoveCommand with its ground position, as the HUD's right click makes it).
-        [Fact]
-        public void ASelectedUnitWalksToTheOrderedPoint()
+        // A new game whose mission's initial army is one swordsman, near the town hall.
+        private Entity StartWithASwordsman()
         {
             Fill<InitialArmySettingsDefinition>("Missions/Mission0/InitialArmyConfig", army => army.initialArmy = new[]
             {
                 new InitialArmyData { spawnType = InitialArmySpawnType.Random, spawnCenterPosition = new float2(10f, 0f), spawnRadius = 1f, count = 1, prefab = 300 }
             });
             StartMatch();
-            var unit = EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Translation)).GetSingletonEntity();
+            return EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Translation)).GetSingletonEntity();
+        }
+
+        // 3.11: a swordsman of the mission's initial army, selected with a click, walks to the ground point of a move
+        // order (UnitMoveCommand with its ground position, as the HUD's right click makes it).
+        [Fact]
+        public void ASelectedUnitWalksToTheOrderedPoint()
+        {
+            var unit = StartWithASwordsman();
             Command<ObjectSelectCommand>(-1, unit);
             RunFrames(2);
             Assert.True(EntityManager.HasComponent<Selected>(unit));
