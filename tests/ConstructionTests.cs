@@ -18,7 +18,7 @@ namespace Tests
         }).CalculateEntityCount();
 
         // 3.4: the barracks ordered over the town hall is refused, the preview staying for another place; ordered on free
-        // ground it is laid out in construction (its price is paid by the builders' deliveries, not at the order).
+        // ground it is laid out in construction.
         [Fact]
         public void ABuildingIsPlacedOnFreeGroundAndNotOverTheTownHall()
         {

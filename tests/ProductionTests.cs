@@ -22,5 +22,16 @@ namespace Tests
             RunFrames(1800);
             Assert.True(Singleton<CurrentWood>().CurrentAmount() > wood);
         }
+
+        // 3.4: a building's price is taken from the storages when it is ordered (the house's wood price, 10).
+        [Fact]
+        public void AnOrderedBuildingsPriceIsTakenFromStorage()
+        {
+            StartMatch();
+            var wood = Singleton<CurrentWood>().CurrentAmount();
+
+            OrderBuilding(101, new float2(14f, 14f));
+            Assert.Equal(wood - 10, Singleton<CurrentWood>().CurrentAmount());
+        }
     }
 }
