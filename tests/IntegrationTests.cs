@@ -1,7 +1,10 @@
+using System.Linq;
+using Audio;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Door407.Integrations.Runtime;
 using Systems;
+using UI;
 using Xunit;
 
 namespace Tests
@@ -33,6 +36,44 @@ namespace Tests
 
             Assert.False(System<TwitchIntegrationSystem>().Enabled);
             Assert.False(Has<TwitchPollSingleton>());
+        }
+
+        // 4.1: the match's music follows the waves: at the start the idle music plays; a wave's music marker (what
+        // WavesSpawnSystem adds at the wave) switches AudioBridge to battle music, whose emitter holds a started FMOD
+        // instance of the biome's battle event at full volume while the idle emitter's instance is stopped. (The
+        // scene's AudioManager names no events; the battle event is given as the game's scene gives it.)
+        [Fact]
+        public void AWaveSwitchesTheMusicToBattle()
+        {
+            StartMatch();
+            var audio = EntityManager.GetComponentObject<AudioManager>(
+                EntityManager.CreateEntityQuery(typeof(AudioDataSingleton)).GetSingletonEntity());
+            FMODUnity.StudioEventEmitter Emitter(string name) =>
+                audio.GetComponentsInChildren<FMODUnity.StudioEventEmitter>().Single(e => e.gameObject.name == name);
+            Assert.Equal(MusicState.Idle, AudioManager.CurrentMusicState);
+            audio.defaultBattleEventReference = FMODUnity.RuntimeManager.PathToEventReference("event:/Music/Battle");
+
+            EntityManager.CreateEntity(typeof(ActiveWaveSwitchMusic));
+            RunFrames(3);
+
+            Assert.Equal(MusicState.Battle, AudioManager.CurrentMusicState);
+            Assert.Equal("event:/Music/Battle", Emitter("_battleMusicEmitter").Event);
+            var battle = Emitter("_battleMusicEmitter").EventInstance;
+            Assert.True(battle.isValid(), "no battle music instance\n" + Logged);
+            battle.getVolume(out var volume);
+            Assert.Equal(1f, volume);
+            Assert.False(Emitter("_idleMusicEmitter").EventInstance.isValid());
+        }
+
+        // 4.5: the UI's strings are read from the catalogue's string table for the selected locale; a key the table
+        // lacks shows as the game's visible placeholder rather than failing.
+        [Fact]
+        public void AMissingUIStringShowsThePlaceholder()
+        {
+            StartMatch();
+
+            Assert.Equal("UI_en", LocalizationStrings.currentTables["UI"].name);
+            Assert.Equal("!!!Key not found!!! <no_such_key>", "no_such_key".GetUIString());
         }
     }
 }
