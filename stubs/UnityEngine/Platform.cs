@@ -179,7 +179,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static bool supportsComputeShaders => true;
+        public static bool supportsComputeShaders => false; // no GPU runs a shader here: a game asking takes its CPU path
 
         public static int maxComputeWorkGroupSize => 1024;
 
