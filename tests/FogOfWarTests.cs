@@ -1,0 +1,59 @@
+using Components;
+using Components.Commands.UnitCommands;
+using Components.SingletonComponents;
+using Systems;
+using Tests.Support;
+using Unity.Mathematics;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+
+namespace Tests
+{
+    // 3.30 Fog of war: FogOfWarCalculationSystem opens the cells around the player's units in the fog maps the game
+    // keeps (static: explored, dynamic: seen now), and they follow a unit that walks.
+    public class FogOfWarTests : ArmyTest
+    {
+        public FogOfWarTests()
+        {
+            // The catalogue's swordsman reveals no fog: its plainest AffectFogProxy (a sight of 4 cells).
+            Addressables.LoadAssetAsync<GameObject>("Prefabs/Swordsman").Completed += handle =>
+            {
+                if (handle.Result.GetComponent<AffectFogProxy>() == null)
+                    handle.Result.AddComponent<AffectFogProxy>().baseData.affectRadius = 4;
+            };
+            StartGame();
+        }
+
+        private int Cell(Unity.Collections.NativeArray<int> map, float2 position)
+        {
+            FogOfWarCalculationSystem.FogMapDynamicDependency.Complete();
+            var size = EntityManager.CreateEntityQuery(typeof(CurrentSettingsSingleton)).GetSingleton<CurrentSettingsSingleton>()
+                .missionDifficultyConfiguration.GlobalFieldSize;
+            var cell = math.floor(math.clamp(position + size / 2, 0, size - 0.01f));
+            return map[(int)(cell.y * size + cell.x)];
+        }
+
+        [Fact]
+        public void AUnitRevealsTheCellsAroundItAndTheyFollowItWhereItWalks()
+        {
+            var swordsman = Place(Swordsman, new float2(12f, 0f));
+            var start = Position(swordsman).xz;
+            var target = TownHall.xz + new float2(12f, 20f);
+            RunFrames(60);
+            Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, start + new float2(2f, 0f)));
+            Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapDynamic, start));
+            Assert.Equal(0, Cell(FogOfWarCalculationSystem.FogMapStatic, target));
+
+            Select(swordsman);
+            MoveTo<UnitMoveCommand>(target);
+            RunFrames(600);
+
+            Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");
+            Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, target));
+            Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapDynamic, target));
+            Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, start));
+            Assert.Equal(0, Cell(FogOfWarCalculationSystem.FogMapDynamic, start));
+        }
+    }
+}
