@@ -18,8 +18,6 @@ namespace Tests
         [Fact]
         public void ClicksSelectAndDropBuildings()
         {
-            Selectable("Prefabs/TownHall");
-            Selectable("Prefabs/House");
             StartMatch();
             RunFrames(10);
             OrderBuilding(101, new float2(12f, 12f));
@@ -59,8 +57,6 @@ namespace Tests
         [Fact]
         public void ASquadComesBackWithItsNumber()
         {
-            Selectable("Prefabs/TownHall");
-            Selectable("Prefabs/House");
             StartMatch();
             OrderBuilding(101, new float2(12f, 12f));
             var townHall = SingletonEntity<TownHall>();

@@ -10,7 +10,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 namespace Tests.Support
@@ -22,19 +21,9 @@ namespace Tests.Support
 
         protected float3 TownHall;
 
-        // A new game from the menu, the catalogue's units made selectable as the game's are (a SelectableProxy naming
-        // its selection and hover marks, child objects of the prefab; the catalogue's have none).
+        // A new game from the menu, run until the town hall stands.
         protected void StartGame()
         {
-            foreach (var address in new[] { "Prefabs/Swordsman", "Prefabs/Archer" })
-                Addressables.LoadAssetAsync<GameObject>(address).Completed += handle =>
-                {
-                    var selectable = handle.Result.AddComponent<SelectableProxy>();
-                    selectable.selectable = new GameObject("Selection");
-                    selectable.selectable.transform.SetParent(handle.Result.transform, false);
-                    selectable.weakSelectable = new GameObject("Hover");
-                    selectable.weakSelectable.transform.SetParent(handle.Result.transform, false);
-                };
             Assert.True(NewGame.Start(World), Logged);
             RunFrames(10);
             TownHall = EntityManager.CreateEntityQuery(typeof(TownHall), typeof(Translation)).GetSingleton<Translation>().Value;

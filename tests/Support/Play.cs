@@ -20,18 +20,6 @@ namespace Tests
         protected static void Fill<T>(string address, Action<T> fill) where T : UnityEngine.Object =>
             Addressables.LoadAssetAsync<T>(address).Completed += handle => fill(handle.Result);
 
-        // The catalogue's prefab at address made selectable as the game's are (a SelectableProxy naming its selection
-        // and hover marks, child objects of the prefab, and its selection state); the catalogue's prefabs have none.
-        protected static void Selectable(string address) => Fill<UnityEngine.GameObject>(address, prefab =>
-        {
-            prefab.AddComponent<Components.SelectableStateProxy>();
-            var selectable = prefab.AddComponent<Components.SelectableProxy>();
-            selectable.selectable = new UnityEngine.GameObject("Selection");
-            selectable.selectable.transform.SetParent(prefab.transform, false);
-            selectable.weakSelectable = new UnityEngine.GameObject("Hover");
-            selectable.weakSelectable.transform.SetParent(prefab.transform, false);
-        });
-
         // A new game from the menu, run until its systems have started, its mission panel (open at the start) closed
         // with the HUD's button.
         protected void StartMatch()
