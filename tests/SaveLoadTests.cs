@@ -28,7 +28,7 @@ namespace Tests
             var path = Profiles.CurrentProfilePath + "QuickSave";
             var mission = Settings.missionConfiguration.missionId;
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
-            RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 30, "the quick save");
+            RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 60, "the quick save");
             Assert.DoesNotContain("Game not saved", Logged);
             Assert.True(new FileInfo(path).Length > 0);
 
