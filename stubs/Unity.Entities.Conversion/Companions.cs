@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities' companion GameObjects: engine components the game reads from entities (Camera, its URP data, ParticleSystem) live on a companion copy that follows the entity's LocalToWorld.
+// Stand-in for Unity.Entities' companion GameObjects: engine components the game reads from entities (Camera, its URP data, Light, ParticleSystem) live on a companion copy that follows the entity's LocalToWorld.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +24,7 @@ namespace Unity.Entities
     [UpdateInGroup(typeof(GameObjectConversionGroup), OrderFirst = true)]
     internal class CompanionComponentConversion : GameObjectConversionSystem
     {
-        private static readonly Type[] s_CompanionTypes = { typeof(Camera), typeof(UniversalAdditionalCameraData), typeof(ParticleSystem) };
+        private static readonly Type[] s_CompanionTypes = { typeof(Camera), typeof(UniversalAdditionalCameraData), typeof(Light), typeof(ParticleSystem) };
 
         protected override void OnUpdate()
         {

@@ -1,6 +1,6 @@
 // Test support for a match: a new game started through the program's own path (NewGame.Start), frames run until
 // something the player would see happens, the match's singletons read, and the player's actions pushed as the
-// game's hotkeys and buttons push them.
+// game's hotkeys and buttons push them (the game's speed too).
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -8,6 +8,7 @@ using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
@@ -19,6 +20,30 @@ namespace Tests
         {
             Assert.True(NewGame.Start(World), "no match\n" + Logged);
             RunFrames(5);
+        }
+
+        // The mission panel (open at the start) closed with its HUD button, then the HUD's time button of the speed
+        // pressed (the third: four seconds of session time a second).
+        protected void Play(TimeScaleTaskType speed = TimeScaleTaskType.ThirdSpeed)
+        {
+            if (GameState.UIState.missionPanelOpened)
+                PlayerAction(PlayerActionType.MissionPanel);
+            RunFrames(2);
+            PlayerAction(PlayerActionType.GameTimeControl, (int)speed);
+            RunFrames(2);
+            Assert.False(GameState.UIState.missionPanelOpened);
+        }
+
+        // The session clock, in seconds.
+        protected float Now => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+
+        // Frames until the session clock reaches the second.
+        protected void RunUntilSecond(float second)
+        {
+            var clock = Stopwatch.StartNew();
+            while (Now < second && clock.Elapsed.TotalSeconds < 120)
+                RunFrames(5);
+            Assert.True(Now >= second, $"the session clock stopped at {Now}\n{Logged}");
         }
 
         // After a load from the match: the frames of the unloading and loading scenes, with the key the loading
@@ -58,5 +83,11 @@ namespace Tests
             UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
 
         protected static CurrentSettingsSingleton Settings => GameState.Settings;
+
+        public override void Dispose()
+        {
+            UnityEngine.Time.timeScale = 1f;
+            base.Dispose();
+        }
     }
 }
