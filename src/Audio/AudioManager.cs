@@ -885,6 +885,11 @@ namespace Audio
             instance.release();
         }
 
+        public void PlayHorseMovingAudio(Vector3 position)
+        {
+            Play3dOneShotEvent(position, "event:/SFX/Unit_sfx/horse_moving");
+        }
+
         public void PlayMassGroupAudio(int crowdStartSize, int crowdSize, Vector3 position)
         {
             if (!RuntimeManager.IsInitializedCustom) return;

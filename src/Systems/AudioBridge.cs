@@ -19,6 +19,7 @@ using Utility.EnumsStorage;
 using Utility.NativeContainers;
 using Debug = UnityEngine.Debug;
 using EnumsStorage = Utility.EnumsStorage;
+using Unit = Utility.Jobs.Unit;
 
 namespace Systems
 {
@@ -363,7 +364,7 @@ namespace Systems
 							targetEvent = "event:/SFX/UI/default_selection";
 						_manager.PlayBuildingSelectionAudio(targetEvent);
 					}
-					else if (HasComponent<Unit>(e) && HasComponent<PotentialAudioSource>(e))
+					else if (HasComponent<Components.Unit>(e) && HasComponent<PotentialAudioSource>(e))
 					{
 						// A click on a different unit always plays Select and leaves the click
 						// count as it is.
@@ -1091,10 +1092,9 @@ namespace Systems
 
 			try
 			{
-				// This query has no Translation filter, so it also matches the entities handled
-				// just above. Those still have their task here, because the removal is only
-				// recorded in ChangeCommandBuffer.
-				Entities.ForEach((Entity e, in OneShotEventTask task) =>
+				// Only the carriers without a Translation: an entity handled just above (a gate,
+				// a trap, a healed unit) keeps standing and only loses its task.
+				Entities.WithNone<Translation>().ForEach((Entity e, in OneShotEventTask task) =>
 				{
 					AudioManager.Play3dOneShotEvent(task.type, task.translation, task.parameter);
 					destroyBuffer.DestroyEntity(e);
@@ -1268,12 +1268,64 @@ namespace Systems
 
 			}).WithoutBurst().Run();
 
+			// Look and cooldown speeds are forced back to normal whenever the game runs without a
+			// pending time control command.
+			if (GameState.CommonState.timeSpeed != EnumsStorage.TimeSpeed.Pause && !HasSingleton<Components.Commands.TimeControlCommand>())
+			{
+				Entities.WithoutBurst().ForEach((ref Com_LookSpeed speed) => { speed.value = 1; }).ScheduleParallel();
+				Entities.WithoutBurst().ForEach((ref CooldownOverdrive overdrive) => { overdrive.speed = 1; })
+					.ScheduleParallel();
+			}
+			
+			soundCounter = 0;
+			Entities.WithoutBurst().
+				ForEach(
+					(ref Horse horse, in Translation translation) =>
+					{
+						float3 pos = new float3(translation.Value.x, translation.Value.y, translation.Value.z);
+						// At most 15 horses within 35 units of the target play movement sound per
+						// frame.
+						if (math.distance(pos, playerLocation) > 35 || soundCounter >=  15)
+						{
+							return;
+						}
+						
+						soundCounter++;
+						_manager.PlayHorseMovingAudio(pos);
+					}).Run();
+			
 				// The counters are reset only after the crowd audio has read them; moving this
 				// reset above that call would always report an empty crowd.
 				_agressionCounter.Count = 0;
                 _counter.Count = 0;
                 _centerOfMassX.Count = 0;
                 _centerOfMassY.Count = 0;
+				var agressionCounterParallel = _agressionCounter.AsParallelWriter();
+                var counterParallel = _counter.AsParallelWriter();
+                var centerOfMassXParallel = _centerOfMassX.AsParallelWriter();
+                var centerOfMassYParallel = _centerOfMassY.AsParallelWriter();
+				// Scheduled in parallel, so the counts and position sums are complete only once
+				// the job finishes, and they are consumed next frame. Example: two units at x 10
+				// and 30 give count 2 and center x 40 / 2 = 20.
+				Entities.WithoutBurst().
+					ForEach(
+						(ref Unit.Test _, in Translation translation, in UnitLie lie ) =>
+						{
+							if (math.distance(translation.Value, playerLocation) > massGroupUnitRange)
+							{
+								return;
+							}
+							
+							if (HasComponent<Dead>(lie.masterEntity))
+							{
+								return;
+							}
+
+                            counterParallel.Increment();
+                            agressionCounterParallel.Increment();
+                            centerOfMassXParallel.AddOrSubstract(translation.Value.x);
+                            centerOfMassYParallel.AddOrSubstract(translation.Value.z);
+					    }).ScheduleParallel();
 
 			// The 3D emitter pause state is pushed only when the time speed changes, not on every
 			// frame.

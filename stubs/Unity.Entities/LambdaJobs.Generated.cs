@@ -23,6 +23,8 @@ namespace Unity.Entities.UniversalDelegates
 
     public delegate void III<T0, T1, T2>(in T0 t0, in T1 t1, in T2 t2);
 
+    public delegate void RII<T0, T1, T2>(ref T0 t0, in T1 t1, in T2 t2);
+
     public delegate void VII<T0, T1, T2>(T0 t0, in T1 t1, in T2 t2);
 
     public delegate void VRI<T0, T1, T2>(T0 t0, ref T1 t1, in T2 t2);
@@ -386,6 +388,13 @@ namespace Unity.Entities
             return this;
         }
 
+        public ForEachLambdaJobDescription ForEach<T0, T1, T2>(RII<T0, T1, T2> codeToRun)
+        {
+            var data = m_Data;
+            data.SetLambda(codeToRun, "RII", new[] { typeof(T0), typeof(T1), typeof(T2) }, () => LambdaRunners.Run(data, codeToRun));
+            return this;
+        }
+
         public ForEachLambdaJobDescription ForEach<T0, T1, T2>(VII<T0, T1, T2> codeToRun)
         {
             var data = m_Data;
@@ -729,6 +738,22 @@ namespace Unity.Entities
                     continue;
                 for (var i = 0; i < count; i++)
                     codeToRun(in a0.Ref(i), in a1.Ref(i), in a2.Ref(i));
+                data.EndBatch(batch);
+            }
+        }
+
+        public static void Run<T0, T1, T2>(LambdaJobData data, RII<T0, T1, T2> codeToRun)
+        {
+            var a0 = (ParamAccessor<T0>)data.Accessors[0];
+            var a1 = (ParamAccessor<T1>)data.Accessors[1];
+            var a2 = (ParamAccessor<T2>)data.Accessors[2];
+            for (var batch = 0; batch < data.BatchCount; batch++)
+            {
+                var count = data.BeginBatch(batch);
+                if (count == 0)
+                    continue;
+                for (var i = 0; i < count; i++)
+                    codeToRun(ref a0.Ref(i), in a1.Ref(i), in a2.Ref(i));
                 data.EndBatch(batch);
             }
         }

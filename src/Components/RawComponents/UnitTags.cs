@@ -107,4 +107,25 @@ namespace Components.RawComponents
     public struct UnitTrainerFlagHidden : IComponentData
     {
     }
+
+    // Unit state the audio bridge reads and resets (AudioBridge's look-speed, horse and crowd passes).
+
+    public struct Horse : IComponentData
+    {
+    }
+
+    public struct Com_LookSpeed : IComponentData
+    {
+        public float value;
+    }
+
+    public struct CooldownOverdrive : IComponentData
+    {
+        public float speed;
+    }
+
+    public struct UnitLie : IComponentData
+    {
+        public Entity masterEntity;
+    }
 }

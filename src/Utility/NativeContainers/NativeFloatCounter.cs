@@ -67,6 +67,9 @@ namespace Utility.NativeContainers
                 }
                 while (Interlocked.CompareExchange(ref *_counter, current + value, current) != current);
             }
+
+            /// <summary>Adds a value of either sign (the audio bridge's crowd centre sums).</summary>
+            public void AddOrSubstract(float value) => Increment(value);
         }
     }
 }
