@@ -1,5 +1,6 @@
-// Stands in for UnityEngine.Input and KeyCode (Unity's key numbers): there is no input device, so only the keys the
-// start holds (UnityStubs.PlayerHost.SetKey) are pressed, and the mouse rests at the origin.
+// Stands in for UnityEngine.Input and KeyCode (Unity's key numbers): there is no input device, so only the keys and
+// mouse buttons the start or a test holds (UnityStubs.PlayerHost.SetKey / SetMouseButton) are pressed, and the mouse
+// is where the host puts it (SetMousePosition). A key is down or up in the frame its state changed.
 namespace UnityEngine
 {
     public enum KeyCode
@@ -152,27 +153,49 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static Vector3 mousePosition => new Vector3(0f, 0f, 0f);
-
-        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
+        internal static Vector3 s_mousePosition;
 
         internal static readonly System.Collections.Generic.HashSet<KeyCode> s_held = new System.Collections.Generic.HashSet<KeyCode>();
 
+        // The keys held in the last frame, and those that went down or up at the start of this one.
+        private static readonly System.Collections.Generic.HashSet<KeyCode> s_before = new System.Collections.Generic.HashSet<KeyCode>();
+        private static readonly System.Collections.Generic.HashSet<KeyCode> s_down = new System.Collections.Generic.HashSet<KeyCode>();
+        private static readonly System.Collections.Generic.HashSet<KeyCode> s_up = new System.Collections.Generic.HashSet<KeyCode>();
+
+        // At the start of a frame: what changed since the last frame.
+        internal static void BeginFrame()
+        {
+            s_down.Clear();
+            s_up.Clear();
+            foreach (KeyCode key in s_held)
+                if (!s_before.Contains(key))
+                    s_down.Add(key);
+            foreach (KeyCode key in s_before)
+                if (!s_held.Contains(key))
+                    s_up.Add(key);
+            s_before.Clear();
+            s_before.UnionWith(s_held);
+        }
+
+        public static Vector3 mousePosition => s_mousePosition;
+
+        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
+
         public static bool anyKey => s_held.Count > 0;
 
-        public static bool anyKeyDown => false;
+        public static bool anyKeyDown => s_down.Count > 0;
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
-        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
 
-        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
-        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => 0f;
     }

@@ -87,6 +87,7 @@ namespace UnityStubs
             Action presentation = null)
         {
             Time.BeginFrame(deltaTime);
+            Input.BeginFrame();
             RunPhase(initialization);
             FrameQueue.RunDue();
             Lifecycle.RunStart();
@@ -112,7 +113,8 @@ namespace UnityStubs
             }
         }
 
-        // Holds a key down (Input.anyKey, Input.GetKey) until it is let go.
+        // Holds a key down (Input.anyKey, Input.GetKey; GetKeyDown in the next frame) until it is let go (GetKeyUp in
+        // the frame after).
         public static void SetKey(KeyCode key, bool held)
         {
             if (held)
@@ -120,6 +122,12 @@ namespace UnityStubs
             else
                 Input.s_held.Remove(key);
         }
+
+        // Holds a mouse button (0 left, 1 right, 2 middle) down as a key, until it is let go.
+        public static void SetMouseButton(int button, bool held) => SetKey(KeyCode.Mouse0 + button, held);
+
+        // Puts the mouse at a point of the screen, in pixels from its bottom left corner.
+        public static void SetMousePosition(Vector2 position) => Input.s_mousePosition = new Vector3(position.x, position.y, 0f);
 
         // True once Application.Quit was called and no wantsToQuit handler refused.
         public static bool QuitRequested => Application.s_quitRequested;
