@@ -98,12 +98,24 @@ namespace Unity.Entities
             return Created[index];
         }
 
-        public void Patch<T>(ref T value)
+        // Entity references inside components and buffers are fixed at the end of playback, as Unity does, so they may
+        // name deferred entities that later commands of the buffer create: once for each entity's component or buffer.
+        public readonly Dictionary<(Entity, int), Action<EcbPlayback>> Fixups = new Dictionary<(Entity, int), Action<EcbPlayback>>();
+
+        public void Patch<T>(Entity entity, T value) where T : struct, IComponentData
         {
             var info = TypeManager.GetInfo(TypeManager.GetTypeIndex<T>());
-            if (info.IsManaged || info.EntityOffsets.Length == 0)
+            var bytes = (byte*)Unsafe.AsPointer(ref value);
+            if (info.IsManaged || !info.EntityOffsets.Any(offset => ((Entity*)(bytes + offset))->Index < 0))
                 return;
-            PatchRaw((byte*)Unsafe.AsPointer(ref value), info.EntityOffsets);
+            Fixups[(entity, info.TypeIndex)] = p =>
+            {
+                if (!EntityManager.Exists(entity) || !EntityManager.HasComponent<T>(entity))
+                    return;
+                var current = EntityManager.GetComponentData<T>(entity);
+                PatchRaw((byte*)Unsafe.AsPointer(ref current), info.EntityOffsets);
+                EntityManager.SetComponentData(entity, current);
+            };
         }
 
         public void PatchRaw(byte* value, int[] offsets)
@@ -116,14 +128,25 @@ namespace Unity.Entities
             }
         }
 
-        public void CopyBuffer<T>(DynamicBuffer<T> source, DynamicBuffer<T> target) where T : struct
+        public void CopyBuffer<T>(DynamicBuffer<T> source, Entity entity, DynamicBuffer<T> target) where T : struct, IBufferElementData
         {
             target.CopyFrom(source);
+            PatchBuffer<T>(entity);
+        }
+
+        public void PatchBuffer<T>(Entity entity) where T : struct, IBufferElementData
+        {
             var info = TypeManager.GetInfo(TypeManager.GetTypeIndex<T>());
             if (info.EntityOffsets.Length == 0)
                 return;
-            for (var i = 0; i < target.Length; i++)
-                PatchRaw((byte*)Unsafe.AsPointer(ref target.ElementAt(i)), info.EntityOffsets);
+            Fixups[(entity, info.TypeIndex)] = p =>
+            {
+                if (!EntityManager.Exists(entity) || !EntityManager.HasComponent<T>(entity))
+                    return;
+                var buffer = EntityManager.GetBuffer<T>(entity);
+                for (var i = 0; i < buffer.Length; i++)
+                    PatchRaw((byte*)Unsafe.AsPointer(ref buffer.ElementAt(i)), info.EntityOffsets);
+            };
         }
     }
 
@@ -156,7 +179,7 @@ namespace Unity.Entities
             var data = Data;
             var playback = new EcbPlayback { EntityManager = mgr, Created = new Entity[data.DeferredCount] };
             var commands = data.MainCommands.Concat(data.ParallelCommands.OrderBy(c => c.SortKey).Select(c => c.Command)).ToArray();
-            foreach (var command in commands)
+            foreach (var command in commands.Concat(playback.Fixups.Values))
             {
                 try
                 {
@@ -196,17 +219,15 @@ namespace Unity.Entities
         internal static void AddComponent<T>(EntityCommandBufferData data, int? sortKey, Entity entity, T component) where T : struct, IComponentData =>
             data.Add(sortKey, p =>
             {
-                var value = component;
-                p.Patch(ref value);
-                p.EntityManager.AddComponentData(p.Resolve(entity), value);
+                p.EntityManager.AddComponentData(p.Resolve(entity), component);
+                p.Patch(p.Resolve(entity), component);
             });
 
         internal static void SetComponent<T>(EntityCommandBufferData data, int? sortKey, Entity entity, T component) where T : struct, IComponentData =>
             data.Add(sortKey, p =>
             {
-                var value = component;
-                p.Patch(ref value);
-                p.EntityManager.SetComponentData(p.Resolve(entity), value);
+                p.EntityManager.SetComponentData(p.Resolve(entity), component);
+                p.Patch(p.Resolve(entity), component);
             });
 
         internal static void RemoveComponent(EntityCommandBufferData data, int? sortKey, Entity entity, ComponentType type) =>
@@ -215,23 +236,22 @@ namespace Unity.Entities
         internal static DynamicBuffer<T> AddBuffer<T>(EntityCommandBufferData data, int? sortKey, Entity entity) where T : struct, IBufferElementData
         {
             var buffer = data.NewOwnedBuffer<T>();
-            data.Add(sortKey, p => p.CopyBuffer(buffer, p.EntityManager.AddBuffer<T>(p.Resolve(entity))));
+            data.Add(sortKey, p => p.CopyBuffer(buffer, p.Resolve(entity), p.EntityManager.AddBuffer<T>(p.Resolve(entity))));
             return buffer;
         }
 
         internal static DynamicBuffer<T> SetBuffer<T>(EntityCommandBufferData data, int? sortKey, Entity entity) where T : struct, IBufferElementData
         {
             var buffer = data.NewOwnedBuffer<T>();
-            data.Add(sortKey, p => p.CopyBuffer(buffer, p.EntityManager.GetBuffer<T>(p.Resolve(entity))));
+            data.Add(sortKey, p => p.CopyBuffer(buffer, p.Resolve(entity), p.EntityManager.GetBuffer<T>(p.Resolve(entity))));
             return buffer;
         }
 
         internal static void AppendToBuffer<T>(EntityCommandBufferData data, int? sortKey, Entity entity, T element) where T : struct, IBufferElementData =>
             data.Add(sortKey, p =>
             {
-                var value = element;
-                p.Patch(ref value);
-                p.EntityManager.GetBuffer<T>(p.Resolve(entity)).Add(value);
+                p.EntityManager.GetBuffer<T>(p.Resolve(entity)).Add(element);
+                p.PatchBuffer<T>(p.Resolve(entity));
             });
 
         // ---- the recording API --------------------------------------------------------------------
