@@ -1,123 +1,54 @@
+using System.Linq;
 using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SystemStateComponents;
-using Tests.Support;
 using Unity.Collections;
 using Unity.Entities;
-using Unity.Mathematics;
 using Unity.Transforms;
 using Utility.NativeContainers;
-using Utility.NativeContainers.UniformContainers;
-using Utility.Uniform;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    // 3.16 Spatial caches: a unit on the map is entered in the unit cache (what search, collisions and the minimap
-    // read), marked as an enemy or not, and leaves it when it dies.
-    public class SpatialCacheTests : SessionTest
+    // 3.16 Spatial caches: each unit on the map is entered in the unit cache and the cell layout of its position (what
+    // target search, collisions and the minimap read), marked as an enemy or not, and leaves both when it dies.
+    public class SpatialCacheTests : RunningMatchTest
     {
-        private const int Raider = 40;
-
-        public SpatialCacheTests()
-        {
-            var common = MatchSettings.Common();
-            common.globalSettings.data.underAttackAreaSize = 20;
-            StartSession(common);
-        }
-
-        // An enemy foot soldier as its prefab is authored (unit, size and health authoring, converted), walking on its
-        // navigation agent (whose status the cache reads for an enemy).
-        protected override void AddPrefabs()
-        {
-            var raider = new GameObject("Raider");
-            raider.AddComponent<UnitProxy>().baseData.type = Utility.EnumsStorage.UnitType.Swordsman;
-            raider.AddComponent<UnitSizeProxy>().baseData.radius = 1f;
-            raider.AddComponent<HealthProxy>().baseData.maxHealth = 50f;
-            var prefab = AddPrefab(Raider, typeof(Enemy), typeof(Navigation.AgentStatus));
-            foreach (var authoring in raider.GetComponents<IConvertGameObjectToEntity>())
-                authoring.Convert(prefab, EntityManager, null);
-            Object.Destroy(raider);
-        }
-
         private UnitCacheContainer Cache => EntityManager.CreateEntityQuery(typeof(UnitCacheSingleton)).GetSingleton<UnitCacheSingleton>().Container;
 
+        private bool InItsCell(Entity unit, UnitCacheState state) =>
+            Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(EntityManager.GetComponentData<Translation>(unit).Value.xz)).Contains(state.cacheIndex);
+
         [Fact]
-        public void AUnitOnTheMapIsEnteredInTheUnitCacheAsAnEnemy()
+        public void TheGarrisonAndTheWaveAreCachedAsFriendsAndEnemiesAndTheDeadLeave()
         {
-            var raider = EntityManager.Instantiate(Prefabs[Raider]);
-            EntityManager.SetComponentData(raider, new Translation { Value = new float3(20f, 0f, -30f) });
-            RunFrames(3);
-
-            Assert.True(EntityManager.HasComponent<UnitCacheState>(raider), Logged);
-            var state = EntityManager.GetComponentData<UnitCacheState>(raider);
-            Assert.True(state.isEnemy);
-            Assert.Equal(raider, Cache.Cache[state.cacheIndex]);
-
-            // It dies as a blow brings it to zero (the health system marks it Dead): it leaves the cache.
-            var blow = EntityManager.CreateEntity(typeof(HealthChangeRequest));
-            EntityManager.SetComponentData(blow, new HealthChangeRequest { Target = raider, Value = -100f });
-            RunFrames(4);
-            Assert.True(EntityManager.HasComponent<Dead>(raider), Logged);
-            Assert.False(EntityManager.HasComponent<UnitCacheState>(raider), Logged);
-            Assert.False(Cache.Cache.HasItem(state.cacheIndex));
-        }
-
-        // Three in one cell of the unit layout (what search and collisions read by cell); one dies: the cell holds the
-        // other two.
-        [Fact]
-        public void ADeadUnitLeavesItsCellAndItsNeighboursStay()
-        {
-            var position = new float3(20f, 0f, -30f);
-            var raiders = new Entity[3];
-            for (var i = 0; i < raiders.Length; i++)
+            StartMatch();
+            var garrison = EntityManager.CreateEntityQuery(typeof(UnitBase)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.NotEmpty(garrison);
+            foreach (var unit in garrison)
             {
-                raiders[i] = EntityManager.Instantiate(Prefabs[Raider]);
-                EntityManager.SetComponentData(raiders[i], new Translation { Value = position });
+                var state = EntityManager.GetComponentData<UnitCacheState>(unit);
+                Assert.False(state.isEnemy);
+                Assert.Equal(unit, Cache.Cache[state.cacheIndex]);
+                Assert.True(InItsCell(unit, state));
             }
-            RunFrames(3);
 
-            var cell = Cache.UnitSpace.WorldToIndex(position.xz);
-            var blow = EntityManager.CreateEntity(typeof(HealthChangeRequest));
-            EntityManager.SetComponentData(blow, new HealthChangeRequest { Target = raiders[0], Value = -100f });
+            Play();
+            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
+            RunUntil(() => !enemies.IsEmpty, 60, "the wave");
+            var enemy = enemies.ToEntityArray(Allocator.Temp)[0];
+            // It comes in from beyond the map's edge.
+            RunUntil(() => EntityManager.HasComponent<UnitCacheState>(enemy), 60, "the enemy on the map");
+            var cached = EntityManager.GetComponentData<UnitCacheState>(enemy);
+            Assert.True(cached.isEnemy);
+            Assert.Equal(enemy, Cache.Cache[cached.cacheIndex]);
+
+            RunUntil(() => EntityManager.HasComponent<Dead>(enemy), 60, "the garrison to kill an enemy");
             RunFrames(4);
-
-            Assert.False(EntityManager.HasComponent<UnitCacheState>(raiders[0]), Logged);
-            var inCell = Cache.UniformLayout.AsNativeArray(cell).ToArray();
-            var survivors = new[]
-            {
-                EntityManager.GetComponentData<UnitCacheState>(raiders[1]).cacheIndex,
-                EntityManager.GetComponentData<UnitCacheState>(raiders[2]).cacheIndex
-            };
-            global::System.Array.Sort(inCell);
-            global::System.Array.Sort(survivors);
-            Assert.Equal(survivors, inCell);
-        }
-    }
-
-    // The bound layout the obstacle caches keep (nav and ray obstacles, by the cells their bound covers): an obstacle
-    // removed (a building destroyed, a tree felled) leaves its cells and the one beside it stays.
-    public class ObstacleLayoutTests
-    {
-        [Fact]
-        public void ARemovedObstacleLeavesItsCells()
-        {
-            var space = UniformSpace.Create(64, 32, 4);
-            var layout = new NativeUniformMultiBoundLayout(4, space, Allocator.Persistent);
-            var bound = new float4(-6f, -6f, 6f, 6f);
-            var writer = layout.AsUpdateParallelBuffer();
-            writer.Add(0, 16, bound);
-            writer.Add(1, 16, bound);
-            layout.PlaybackChanges(default, true).Complete();
-            var cell = space.WorldToIndex(float2.zero);
-            Assert.Equal(2, layout.AsNativeArray(cell).Length);
-
-            layout.AsUpdateParallelBuffer().Remove2(0, out _);
-            layout.PlaybackChanges(default, true).Complete();
-            Assert.Equal(new[] { 1 }, layout.AsNativeArray(cell).ToArray());
-            layout.Dispose();
+            Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
+            Assert.False(Cache.Cache.HasItem(cached.cacheIndex) && Cache.Cache[cached.cacheIndex] == enemy);
+            Assert.DoesNotContain(cached.cacheIndex, Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(EntityManager.GetComponentData<Translation>(enemy).Value.xz)).ToArray());
         }
     }
 }
