@@ -65,6 +65,9 @@ namespace Tests
         public void QuitToMenuFromTheInGameMenuUnloadsTheMatchAndReturnsToTheMainMenu()
         {
             Assert.True(NewGame.Start(World));
+            // The match camera's companion object (conversion's copy of its GameObject) goes with the match.
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager
+                .CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
 
             MainMenu.Instance.ConfirmQuitToMenu();
             var confirm = UnityEngine.Object.FindObjectOfType<ConfirmWindow>();
@@ -76,6 +79,7 @@ namespace Tests
             Assert.False(MainMenu.Instance.inGame);
             Assert.True(EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty);
             Assert.True(EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).IsEmpty);
+            Assert.True(camera == null);
         }
     }
 }

@@ -46,6 +46,8 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
+        public UnityEngine.SceneManagement.Scene scene => new UnityEngine.SceneManagement.Scene(_sceneHandle);
+
         public bool CompareTag(string tag) => this.tag == tag;
 
         public bool activeSelf => _activeSelf;
