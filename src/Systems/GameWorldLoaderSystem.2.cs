@@ -278,7 +278,7 @@ namespace Systems
                     {
                         Value = float4x4.TRS(position, rotationsConst[(byte)o.placement.orientation], new float3(1.0f))
                     };
-                    ProcessUniquePrefabChilds(ref random, prefab, localToWorld, o.placement.orientation, _currentSettings.missionDifficultyConfiguration.mapGenerator.data.common.cellSize, rotationsConst, processedObjects,
+                    ProcessUniquePrefabChilds(ref random, prefab, localToWorld, o.placement.orientation, towersToFill, rotationsConst, processedObjects,
                         false, EntityManager, uniquePrefab, _prefabsMap, default, default, default, default, default, 0, 0, 0, 0, 0);
                     processedObjectsOuterOut.AddRange(processedObjects);
                     // The temp list is cleared so each unique prefab contributes its children only

@@ -587,6 +587,24 @@ namespace Systems
         }
 
         /// <summary>
+        /// The initial objects' form: the pass hands its towers list where the placement job hands
+        /// the cell size. A unique prefab's towers join that list when its children are spawned
+        /// (NewGameSpawnUniquePrefabs, from their TowerPlace prefill), so the children are collected
+        /// over the mission's cells.
+        /// </summary>
+        private bool ProcessUniquePrefabChilds(ref Random rnd, Entity prefabWrapper, LocalToWorld ltwParent,
+            OrientationType wrapperOrientation, List<(Entity tower, MapObjectSpawn initialMapObject)> towersToFill,
+            NativeArray<quaternion> rotations, NativeList<UniquePrefabSpawnData> processedObjectsInner, bool withFitCheck,
+            EntityManager em, UniquePrefab uniquePrefabData, NativeParallelHashMap<int, Entity> prefabsMap,
+            NativeParallelHashSet<int> processedListInner, NativeParallelHashMap<int, bool> unitedBlockedCells,
+            NativeParallelHashSet<int> optionalBlockedCells, NativeParallelHashMap<int, int> tempCellMap, GlobalMap map,
+            int playableMapSize, int playableMapSizeHalf, int fullMapSize, int fullMapSizeHalf, int nonBuildBufferSize) =>
+            ProcessUniquePrefabChilds(ref rnd, prefabWrapper, ltwParent, wrapperOrientation,
+                _currentSettings.missionDifficultyConfiguration.mapGenerator.data.common.cellSize, rotations, processedObjectsInner,
+                withFitCheck, em, uniquePrefabData, prefabsMap, processedListInner, unitedBlockedCells, optionalBlockedCells,
+                tempCellMap, map, playableMapSize, playableMapSizeHalf, fullMapSize, fullMapSizeHalf, nonBuildBufferSize);
+
+        /// <summary>
         /// Unique-prefab placement: for every spawn circle, each of its prefabs is placed a random
         /// number of times (its countOnMapRange) on random free cells of that circle, as listed by
         /// LambdaJob_0. A placement is kept only when every child of the wrapper fits the map; the
