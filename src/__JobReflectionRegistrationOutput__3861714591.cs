@@ -550,16 +550,6 @@ partial class __JobReflectionRegistrationOutput__3861714591
             // Every SaveLoadSystem job uses the plain entity batch form. Each saved kind of object
             // is its own job type, so a new save job gets no reflection data from the entries
             // already here.
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.SaveLoadSystem_LambdaJob_0_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.SaveLoadSystem_LambdaJob_0_Job));
-        }
-        try {
-            Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_decorations_Job>();
-        } catch (System.Exception ex) {
-            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_decorations_Job));
-        }
-        try {
             Unity.Entities.JobEntityBatchExtensions.EarlyJobInit<Systems.SaveLoadSystem.Save_simple_animals_Job>();
         } catch (System.Exception ex) {
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.SaveLoadSystem.Save_simple_animals_Job));

@@ -258,10 +258,6 @@ namespace Systems
             public delegate void RunWithoutJobSystemDelegate(IntPtr jobPtr);
         }
 
-        private EntityQuery SaveLoadSystem_LambdaJob_0_Query;
-
-        private EntityQuery Save_decorations_Query;
-
         private EntityQuery Save_simple_animals_Query;
 
         private EntityQuery Save_enemy_citizens_Query;
@@ -317,8 +313,6 @@ namespace Systems
         protected override void OnCreateForCompiler()
         {
             base.OnCreateForCompiler();
-            SaveLoadSystem_LambdaJob_0_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] {  } });
-            Save_decorations_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Decoration>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Orientation>(), ComponentType.ReadOnly<ObjectId>() } });
             Save_simple_animals_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<AnimalTarget>() } });
             Save_enemy_citizens_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<EnemyCitizen>() } });
             Save_caravans_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<ObjectId>(), ComponentType.ReadOnly<Caravan>(), ComponentType.ReadOnly<Health>() } });
@@ -349,84 +343,6 @@ namespace Systems
             __Components_FarmField_RO_ComponentTypeHandle = GetComponentTypeHandle<FarmField>(true);
             __Components_RawComponents_Orientation_RO_ComponentTypeHandle = GetComponentTypeHandle<Orientation>(true);
             __Components_WaveHolder_RO_ComponentTypeHandle = GetComponentTypeHandle<WaveHolder>(true);
-        }
-
-        /// <summary>
-        /// BuildMapping: gives every entity a reference id, counting up from refId, so the save
-        /// passes can write references between entities as plain integers.
-        /// </summary>
-        [BurstCompile]
-        internal struct SaveLoadSystem_LambdaJob_0_Job : IJobEntityBatch
-        {
-            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
-
-            public int refId;
-
-            [ReadOnly]
-            public EntityTypeHandle __eTypeHandle;
-
-            [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private void OriginalLambdaBody(Entity e)
-            {
-                mapping.Add(e, new EntityMappingRef(refId));
-                refId++;
-            }
-
-            public void Execute(ArchetypeChunk chunk, int batchIndex)
-            {
-                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
-                int count = chunk.Count;
-                for (int i = 0; i != count; i++)
-                {
-                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i));
-                }
-            }
-        }
-
-        [BurstCompile]
-        internal struct Save_decorations_Job : IJobEntityBatch
-        {
-            public NativeParallelHashMap<Entity, EntityMappingRef> mapping;
-
-            public NativeList<DecorationsSaveData> decorationsSaveData;
-
-            [ReadOnly]
-            public EntityTypeHandle __eTypeHandle;
-            [ReadOnly]
-            public ComponentTypeHandle<Translation> __translationTypeHandle;
-            [ReadOnly]
-            public ComponentTypeHandle<Orientation> __orientationTypeHandle;
-            [ReadOnly]
-            public ComponentTypeHandle<ObjectId> __objectIdTypeHandle;
-
-            [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private void OriginalLambdaBody(Entity e, [NoAlias] in Translation translation, [NoAlias] in Orientation orientation, [NoAlias] in ObjectId objectId)
-            {
-                // A decoration nothing refers to keeps reference id 0, which the loader skips.
-                decorationsSaveData.Add(new DecorationsSaveData
-                {
-                    objectId = objectId.value,
-                    referenceId = mapping.ContainsKey(e) ? mapping[e].referenceId : 0,
-                    position = translation.Value.xz,
-                    orientation = (byte)orientation.value
-                });
-            }
-
-            public void Execute(ArchetypeChunk chunk, int batchIndex)
-            {
-                IntPtr entities = InternalCompilerInterface.UnsafeGetChunkEntityArrayIntPtr(chunk, __eTypeHandle);
-                IntPtr translations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Translation>(chunk, __translationTypeHandle);
-                IntPtr orientations = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<Orientation>(chunk, __orientationTypeHandle);
-                IntPtr objectIds = InternalCompilerInterface.UnsafeGetChunkNativeArrayReadOnlyIntPtr<ObjectId>(chunk, __objectIdTypeHandle);
-                int count = chunk.Count;
-                for (int i = 0; i != count; i++)
-                {
-                    OriginalLambdaBody(InternalCompilerInterface.UnsafeGetCopyOfNativeArrayPtrElement<Entity>(entities, i),
-                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Translation>(translations, i),
-                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<Orientation>(orientations, i),
-                        in InternalCompilerInterface.UnsafeGetRefToNativeArrayPtrElement<ObjectId>(objectIds, i));
-                }
-            }
         }
 
         [BurstCompile]

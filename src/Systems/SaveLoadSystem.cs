@@ -210,19 +210,45 @@ namespace Systems
         }
 
         /// <summary>
-        /// Assigns every entity a sequential reference id starting at the incoming refId, so
-        /// references between entities survive the save as plain integers.
+        /// Assigns every entity in any LinkedEntityGroup a sequential reference id starting at the
+        /// incoming refId, so references between entities survive the save as plain integers.
+        /// Members other than the group root are also listed in the root's linkedReferences.
         /// </summary>
         private void BuildMapping(NativeParallelHashMap<Entity, EntityMappingRef> mapping, ref int refId)
         {
             var refId_local = refId;
 
-            var job = new SaveLoadSystem_LambdaJob_0_Job { mapping = mapping, refId = refId_local, __eTypeHandle = GetEntityTypeHandle() };
-            JobEntityBatchExtensions.RunWithoutJobs(ref job, SaveLoadSystem_LambdaJob_0_Query);
-            refId_local = job.refId;
+            Entities
+                .ForEach((ref DynamicBuffer<LinkedEntityGroup> entityGroup) =>
+                {
+                    for (int i = 0; i < entityGroup.Length; i++)
+                    {
+                        // TryAdd keeps the first id if an entity is listed in more than one group,
+                        // but refId_local is still advanced, so ids can have gaps. Each new entry
+                        // allocates a TempJob list that is not disposed here.
+                        mapping.TryAdd(entityGroup[i].Value, new EntityMappingRef()
+                        {
+                            referenceId = refId_local,
+                            linkedReferences = new NativeList<int>(Allocator.TempJob)
+                        });
 
-            // Hands the next free id back to the caller; with refId = 1 and 5 entities, ids 1..5
-            // are used and refId returns as 6.
+                        // Index 0 is the group root; only the other members are appended to the
+                        // root's list. The root entry was inserted on the i = 0 pass, so the
+                        // lookup cannot miss.
+                        if (entityGroup[i].Value != entityGroup[0].Value)
+                        {
+                            NativeList<int> nativeList = mapping[entityGroup[0].Value].linkedReferences;
+                            nativeList.Add(ref refId_local);
+                        }
+
+                        refId_local++;
+                    }
+                })
+                .WithoutBurst()
+                .Run();
+
+            // Hands the next free id back to the caller; with refId = 1 and groups of 3 and 2
+            // entities, ids 1..5 are used and refId returns as 6.
             refId = refId_local;
         }
 
@@ -276,15 +302,22 @@ namespace Systems
         {
             var decorationsSaveData = new NativeList<DecorationsSaveData>(Allocator.Temp);
 
-            new Save_decorations_Job
-            {
-                mapping = mapping,
-                decorationsSaveData = decorationsSaveData,
-                __eTypeHandle = GetEntityTypeHandle(),
-                __translationTypeHandle = GetComponentTypeHandle<Translation>(true),
-                __orientationTypeHandle = GetComponentTypeHandle<Orientation>(true),
-                __objectIdTypeHandle = GetComponentTypeHandle<ObjectId>(true),
-            }.Run(Save_decorations_Query);
+            Entities
+                .WithName("Save_decorations")
+                .WithAll<Decoration, Translation, Orientation>()
+                .WithNone<EnemySpawner>()
+                .ForEach((Entity entity, in Translation translation, in Orientation orientation, in ObjectId objectId) =>
+                {
+                    decorationsSaveData.Add(new DecorationsSaveData()
+                    {
+                        objectId = objectId.value,
+                        referenceId = mapping[entity].referenceId,
+                        position = translation.Value.xz,
+                        orientation = (byte)orientation.value
+                    });
+                })
+                .WithoutBurst()
+                .Run();
 
             saveContainer.decorationsSaveData = decorationsSaveData.ToArray();
             decorationsSaveData.Dispose();

@@ -1,4 +1,5 @@
 using System;
+using Unity.Collections;
 using Unity.Entities;
 
 namespace Components.RawComponents
@@ -10,6 +11,9 @@ namespace Components.RawComponents
     public struct EntityMappingRef : IComponentData
     {
         public int referenceId;
+
+        /// <summary>The reference ids of the other members of the entity's LinkedEntityGroup, when it is the group root.</summary>
+        public NativeList<int> linkedReferences;
 
         public EntityMappingRef(int referenceId)
         {
