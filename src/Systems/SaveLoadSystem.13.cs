@@ -330,7 +330,7 @@ namespace Systems
             Save_farm_fields_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<FarmField>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
             Save_wave_data_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<WaveHolder>() } });
             Save_units_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Unit>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
-            Save_citizens_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Citizen>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
+            Save_citizens_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Citizen>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() }, None = new ComponentType[] { ComponentType.ReadOnly<Unit>() } });
             Save_corpses_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadOnly<Dead>() } });
             Save_resource_sources_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<ResourceSource>(), ComponentType.ReadOnly<ResourceSourceBase>(), ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>() } });
             Save_army_training_Query = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<UnitTrainingProcess>() } });
