@@ -46,14 +46,14 @@ namespace Tests
         public void TheBarracksTrainsAUnitBoughtFromItsShop()
         {
             StartWithBarracksSelected();
-            Assert.Equal(0, CountOf(301));
+            var archers = CountOf(301);
             var wood = Singleton<CurrentWood>().CurrentAmount();
 
             Command<UnitTrainCommand>(301);
             RunFrames(2);
-            Assert.Equal(0, CountOf(301));
+            Assert.Equal(archers, CountOf(301));
             RunFrames(60 * 8);
-            Assert.Equal(1, CountOf(301));
+            Assert.Equal(archers + 1, CountOf(301));
             Assert.Equal(wood - 5, Singleton<CurrentWood>().CurrentAmount());
         }
     }
