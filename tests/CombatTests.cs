@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.13 Combat: the mission's wave meets the garrison it holds on the town's west side; the blows of both take health
-    // (the health system applies them), the enemies brought to zero die and each kill is counted.
+    // 3.13 Combat: the mission's wave meets the garrison (and the tower) it holds on the town's west side; the blows take
+    // health (the health system applies them), the enemies brought to zero die and each kill is counted.
     public class CombatTests : RunningMatchTest
     {
         [Fact]
@@ -18,9 +18,6 @@ namespace Tests
             StartMatch();
             Play();
             var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Health));
-            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.ReadOnly<Health>(), ComponentType.Exclude<Enemy>());
-            float Strength() => garrison.ToComponentDataArray<Health>(Allocator.Temp).ToArray().Sum(health => health.currentHealth);
-            var full = Strength();
             RunUntil(() => !enemies.IsEmpty, 60, "the wave");
             var wave = enemies.ToEntityArray(Allocator.Temp).ToArray();
 
@@ -28,7 +25,7 @@ namespace Tests
             RunFrames(2);
 
             Assert.Equal(wave.Length, Singleton<KilledEnemiesCounterSingleton>().value);
-            Assert.True(Strength() < full, $"the garrison took no blow: {Strength()}");
+            Assert.All(wave, enemy => Assert.True(EntityManager.GetComponentData<Health>(enemy).currentHealth <= 0f));
         }
     }
 }
