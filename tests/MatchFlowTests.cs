@@ -41,10 +41,6 @@ namespace Tests
             Assert.Equal(1, EntityManager.GetOrCacheQuery(typeof(GlobalMapFriendlySingleton)).CalculateEntityCount());
             Assert.True(InGameMenu() != menu);
         }
-    
-        // The first campaign mission's difficulty as the catalogue holds it, copied for a mission of another kind.
-        DifficultyConfiguration CatalogueLevel() => UnityEngine.Object.Instantiate(
-            DefaultSettings.сommonConfiguration.campaignMissionsTree.items[0].config.difficulties[0]);
 
         // 1.6: an endless map started from the endless screen with survival off runs its match on a copy of the map's
         // waves with the infinite health growth turned off (the map's own waves keep it); quitting to the missions reopens the
@@ -52,18 +48,8 @@ namespace Tests
         [Fact]
         public void AnEndlessMapRunsOnACopyOfItsWavesAndQuitsBackToTheEndlessScreen()
         {
-            var waves = UnityEngine.ScriptableObject.CreateInstance<WavesConfig>();
-            waves.waves = new[] { new Wave { increaseHealthMode = HealthIncreaseMode.Infinite, waveComponents = new WaveComponent[0] } };
-            var menu = OpenMenu(() =>
-            {
-                var level = CatalogueLevel();
-                level.wavesSettings = waves;
-                DefaultSettings.сommonConfiguration.endlessMissions = new[]
-                {
-                    new MissionConfiguration { missionId = 11, type = MissionConfiguration.MissionType.Endless, missionTitle = "Valley",
-                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
-                };
-            });
+            var menu = OpenMenu();
+            var waves = DefaultSettings.сommonConfiguration.endlessMissions[0].difficulties[0].wavesSettings;
             menu.OpenEndlessGameButton();
             SkipTutorialOffer(menu);
             RunFrames(2);
@@ -75,7 +61,7 @@ namespace Tests
             RunUntilMatch();
 
             var game = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
-            Assert.Equal(11, game.missionConfiguration.missionId);
+            Assert.Equal(200, game.missionConfiguration.missionId);
             Assert.NotNull(game.endlessOverride);
             Assert.Equal(HealthIncreaseMode.None, game.missionDifficultyConfiguration.wavesSettings.waves[0].increaseHealthMode);
             Assert.Equal(HealthIncreaseMode.Infinite, waves.waves[0].increaseHealthMode);
@@ -91,20 +77,7 @@ namespace Tests
         [Fact]
         public void ASandboxRunsItsMatchWithTheResourcesChosen()
         {
-            var menu = OpenMenu(() =>
-            {
-                var level = CatalogueLevel();
-                level.optionalSandboxConfig = UnityEngine.ScriptableObject.CreateInstance<SandboxConfig>();
-                var sandbox = DefaultSettings.сommonConfiguration.globalSandboxConfig;
-                sandbox.presets = new[]
-                {
-                    new MissionConfiguration { missionId = 31, type = MissionConfiguration.MissionType.Sandbox, missionTitle = "Meadow",
-                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
-                };
-                sandbox.biomes = new[] { new SandboxBiomeDefinition { biomeDefinitionId = 0, biomeName = "Steppe",
-                    dayNightCycleConfig = level.dayNightCycleConfig, animals = level.animalsConfig } };
-                sandbox.maxInitialGold = 1000;
-            });
+            var menu = OpenMenu();
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
             menu.SandboxButton();
             SkipTutorialOffer(menu);

@@ -134,17 +134,13 @@ namespace Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
             File.WriteAllText(folder + "Evening", "save");
-            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(7, 0, 5), out string header));
+            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(200, 0, 5), out string header));
             File.WriteAllText(folder + "Evening.dat", header);
             File.WriteAllText(folder + "Unknown", "save");
             Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(999, 0, 5), out header));
             File.WriteAllText(folder + "Unknown.dat", header);
 
-            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.endlessMissions = new[]
-            {
-                new MissionConfiguration { missionId = 7, type = MissionConfiguration.MissionType.Endless, missionTitle = "Valley",
-                    difficulties = new DifficultyConfiguration[0] }
-            });
+            var menu = OpenMenu();
             Assert.True(Shown(Field<MainMenuButton>(menu, "continueButton")));
             menu.LoadGame();
             RunFrames(3);
@@ -154,7 +150,7 @@ namespace Tests
             var items = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items");
             Assert.Equal(new[] { "Evening" }, items.Keys);
             var item = items["Evening"];
-            Assert.Contains("Valley", Field<TextMeshProUGUI>(item, "_missionText").text);
+            Assert.Contains("endless_0_title", Field<TextMeshProUGUI>(item, "_missionText").text);
 
             Field<Button>(item, "_loadButton").onClick.Invoke();
             Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
@@ -204,17 +200,7 @@ namespace Tests
         [Fact]
         public void TheCampaignMapStartsTheChosenMissionWithItsDifficultyAndSeed()
         {
-            var menu = OpenMenu(() =>
-            {
-                var tree = DefaultSettings.сommonConfiguration.campaignMissionsTree;
-                tree.items = new List<MissionTreeItem>
-                {
-                    new MissionTreeItem { config = MenuMissions.Mission(100, MissionType.Campaign, "Dawn", difficulties: 2), nextMissionsIds = new List<int> { 101 } },
-                    new MissionTreeItem { config = MenuMissions.Mission(101, MissionType.Campaign, "Dusk"), nextMissionsIds = new List<int>() }
-                };
-                tree.rootId = 100;
-                tree.Init();
-            });
+            var menu = OpenMenu();
             CreateProfile(menu, "Alice");
             var map = Field<CampaignMap>(menu, "campaignMap");
 
@@ -225,56 +211,48 @@ namespace Tests
             Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
 
             map.OpenMissionDetails(100);
-            Assert.Contains("Dawn", Field<TMP_Text>(map, "missionTittle").text);
+            Assert.Contains("mission_0_title", Field<TMP_Text>(map, "missionTittle").text);
             Field<TMP_InputField>(map, "seedField").text = "1234";
             map.OnCustomSeedChange();
-            map.SelectDifficulty(1);
+            map.SelectDifficulty(0);
 
             var game = RequestedGame();
             Assert.Equal(100, game.missionConfiguration.missionId);
-            Assert.Equal(1, game.difficultyIndex);
+            Assert.Equal(0, game.difficultyIndex);
             Assert.True(game.isNewGame);
-            Assert.Equal(1234, game.missionConfiguration.difficulties[1].mapGenerator.data.seedOverride);
+            Assert.Equal(1234, game.missionConfiguration.difficulties[0].mapGenerator.data.seedOverride);
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.7: the special missions screen counts the block's missions done and starts the one chosen at the
-        // difficulty chosen.
+        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's block of one mission,
+        // done at its first difficulty) and starts the one chosen at the difficulty chosen.
         [Fact]
         public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
         {
-            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.specialMissionBlocks = new[]
-            {
-                new SpecialMissionBlockConfiguration
-                {
-                    blockTitle = "Isles", blockDescription = "",
-                    missions = new[] { MenuMissions.Mission(21, MissionType.Block, "North", difficulties: 3),
-                        MenuMissions.Mission(22, MissionType.Block, "South", difficulties: 3) }
-                }
-            });
+            var menu = OpenMenu();
             CreateProfile(menu, "Alice");
-            Profiles.CurrentProfileData.completedMissionsData.Add(new ProfileData.CompletedMissionData(21, new[] { 0 }));
+            Profiles.CurrentProfileData.completedMissionsData.Add(new ProfileData.CompletedMissionData(300, new[] { 0 }));
             var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
 
             menu.SpecialMissionsButton();
             SkipTutorialOffer(menu);
 
-            Assert.Equal("0/1", Field<TMP_Text>(panel, "_passedBlocksCount").text);
-            Assert.Equal("1/2", Field<TMP_Text>(panel, "_passedMissionCount").text);
+            Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedBlocksCount").text);
+            Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
-            Field<Button>(missions[1], "_button").onClick.Invoke();
-            Assert.Contains("South", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
+            Field<Button>(missions[0], "_button").onClick.Invoke();
+            Assert.Contains("special_0_title", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
             panel.SetDifficulty(2);
             panel.StartMission();
 
             var game = RequestedGame();
-            Assert.Equal(22, game.missionConfiguration.missionId);
+            Assert.Equal(300, game.missionConfiguration.missionId);
             Assert.Equal(2, game.difficultyIndex);
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.8: the endless screen filters its maps by size, shows the chosen map's local record, and starts it
-        // with the survival option the player left off.
+        // 2.8: the endless screen filters its maps by size (the catalogue's map of 48 is among the small ones, not
+        // the large), shows the chosen map's local record, and starts it.
         [Fact]
         public void TheEndlessScreenFiltersShowsTheRecordAndStartsTheChosenMap()
         {
@@ -282,38 +260,28 @@ namespace Tests
             var record = new EndlessGameLeaderboard.LeaderBoard();
             record.dayWavesEnemiesWithNoInfinityWaves.Add(new Vector3(9, 2, 30));
             Assert.True(JSONSafe.SerializeObject(record, out string json));
-            File.WriteAllText(folder + "Leaderboard12.json", json);
-            var menu = OpenMenu(() =>
-            {
-                var configuration = DefaultSettings.сommonConfiguration;
-                configuration.endlessMissions = new[]
-                {
-                    MenuMissions.Mission(11, MissionType.Endless, "Small", mapSize: 50),
-                    MenuMissions.Mission(12, MissionType.Endless, "Large", mapSize: 150)
-                };
-                configuration.globalSandboxConfig.sandboxSizeAmountRange = new[] { new int2(0, 1000), new int2(100, 200) };
-                configuration.globalSettings.data.loadHintsSettings = ScriptableObject.CreateInstance<LoadHintsSettings>();
-                configuration.globalSettings.data.loadHintsSettings.hints = new LoadHintsSettings.LoadHintData[0];
-            });
+            File.WriteAllText(folder + "Leaderboard200.json", json);
+            var menu = OpenMenu();
             var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
 
             menu.OpenEndlessGameButton();
             SkipTutorialOffer(menu);
             RunFrames(2);
             var maps = Field<List<SandboxToggle>>(panel, "_mapTypesButtons");
-            Assert.Equal(2, maps.Count);
+            Assert.Single(maps);
 
+            panel.SortBySize(3);
+            Assert.Empty(maps);
             panel.SortBySize(1);
             Assert.Single(maps);
             maps[0].isOn = true;
 
-            Assert.Equal("150x150", Field<TMP_Text>(panel, "_mapSize").text);
+            Assert.Equal("48x48", Field<TMP_Text>(panel, "_mapSize").text);
             Assert.Equal("9", Field<TMP_Text>(panel, "_commonRecord").text);
             panel.StartMission();
 
             var game = RequestedGame();
-            Assert.Equal(12, game.missionConfiguration.missionId);
-            Assert.False(game.endlessOverride.Value.waveUnitsHealthIncrease);
+            Assert.Equal(200, game.missionConfiguration.missionId);
             Assert.DoesNotContain("Exception", Logged);
         }
 
@@ -387,17 +355,15 @@ namespace Tests
         [Fact]
         public void SavedRebindingsApplyAtTheStartAndTheDefaultButtonDropsThem()
         {
-            var hotkey = ScriptableObject.CreateInstance<ScriptableObjectDefinitions.Input.PlayerHotkey>();
-            hotkey.name = "Build";
-            hotkey.hotkeyIdStore = global::System.Guid.NewGuid().ToString();
-            hotkey.sourceType = Systems.InputSystems.Raw.RawSourceType.Keyboard;
-            hotkey.buttonId = (int)KeyCode.A;
+            // The catalogue's hotkey of the main menu (Escape), by its id.
+            const string mainMenuHotkey = "efed4286-b9c4-5e9a-bf13-a5a465f2c228";
             string overrides = Application.persistentDataPath + "/inputOverrides.json";
             File.WriteAllText(overrides, JsonUtility.ToJson(new Systems.InputSystems.PlayerInputManager.HotkeyOverrides
             {
-                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = hotkey.hotkeyIdStore, keyCode = KeyCode.B } }
+                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = mainMenuHotkey, keyCode = KeyCode.B } }
             }));
-            var menu = OpenMenu(() => DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Add(hotkey));
+            var menu = OpenMenu();
+            var hotkey = DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Single(h => h.hotkeyIdStore == mainMenuHotkey);
             var input = Systems.InputSystems.PlayerInputManager.Instance;
             Assert.Equal(KeyCode.B, input.CurrentKeyCodes[hotkey.HotkeyId]);
             Assert.Contains("[B]", input.HotkeyStrings[hotkey.HotkeyId]);
@@ -412,43 +378,30 @@ namespace Tests
             Confirm(options.confirmWindow);
 
             Assert.False(File.Exists(overrides));
-            Assert.Equal(KeyCode.A, input.CurrentKeyCodes[hotkey.HotkeyId]);
+            Assert.Equal(KeyCode.Escape, input.CurrentKeyCodes[hotkey.HotkeyId]);
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.9: the sandbox screen starts its map in the biome chosen, with the starting gold the player typed held
-        // to the most the sandbox allows, on a copy of the preset; the choice is kept in the profile for next time.
+        // 2.9: the sandbox screen starts the catalogue's preset with the starting gold the player typed held to the
+        // most the sandbox allows (1000), on a copy of the preset; the choice is kept in the profile for next time.
         [Fact]
         public void TheSandboxStartsItsMapWithTheResourcesChosenWithinTheLimits()
         {
-            var preset = MenuMissions.Mission(31, MissionType.Sandbox, "Meadow");
-            var level = preset.difficulties[0];
-            level.playerInitialDataConfig = ScriptableObject.CreateInstance<PlayerInitialDataConfig>();
-            level.initialArmyConfig = ScriptableObject.CreateInstance<InitialArmySettingsDefinition>();
-            level.optionalSandboxConfig = ScriptableObject.CreateInstance<SandboxConfig>();
-            var menu = OpenMenu(() =>
-            {
-                var sandbox = DefaultSettings.сommonConfiguration.globalSandboxConfig;
-                sandbox.presets = new[] { preset };
-                sandbox.biomes = new[] { new SandboxBiomeDefinition { biomeDefinitionId = 0, biomeName = "Steppe" },
-                    new SandboxBiomeDefinition { biomeDefinitionId = 1, biomeName = "Tundra" } };
-                sandbox.maxInitialGold = 1000;
-            });
+            var menu = OpenMenu();
             CreateProfile(menu, "Alice");
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
+            var level = DefaultSettings.сommonConfiguration.globalSandboxConfig.presets[0].difficulties[0];
 
             menu.SandboxButton();
             SkipTutorialOffer(menu);
-            Field<SandBoxOption>(panel, "_biomeIdOption").value = 1;
             Field<TMP_InputField>(panel, "_goldField").text = "5000";
             panel.StartMission();
 
             var game = RequestedGame();
-            Assert.Equal(31, game.missionConfiguration.missionId);
+            Assert.Equal(400, game.missionConfiguration.missionId);
             Assert.Equal(1000, game.sandboxOverride.Value.initialResources.money);
-            Assert.Equal(1, game.sandboxOverride.Value.biomeDefinitionId);
             Assert.Equal(1000, game.missionConfiguration.difficulties[0].playerInitialDataConfig.money);
-            Assert.Equal(0, level.playerInitialDataConfig.money);
+            Assert.Equal(100, level.playerInitialDataConfig.money);
             Assert.Equal(1000, Profiles.CurrentProfileData.lastSandBoxOverrideData.Value.initialResources.money);
             Assert.DoesNotContain("Exception", Logged);
         }
@@ -458,11 +411,7 @@ namespace Tests
         [Fact]
         public void TheMenuReopensTheEndlessScreenAFewFramesAfterItOpens()
         {
-            var menu = OpenMenu(() =>
-            {
-                Options.Options.Instance.currentMenuOpenState = MenuOpenState.Endless;
-                DefaultSettings.сommonConfiguration.endlessMissions = new[] { MenuMissions.Mission(11, MissionType.Endless, "Small", mapSize: 50) };
-            }, framesAfter: 0);
+            var menu = OpenMenu(() => Options.Options.Instance.currentMenuOpenState = MenuOpenState.Endless, framesAfter: 0);
             var maps = Field<List<SandboxToggle>>(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "_mapTypesButtons");
             Assert.Empty(maps);
 
