@@ -13,7 +13,10 @@ using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
 using UI;
 using UI.HelpersStorage;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using Utility;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
@@ -72,6 +75,39 @@ namespace Tests
             RunUntilMenu();
             Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
         }
+
+        // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, at the third speed,
+        // lets them): the loss is recorded in the map's local leaderboard, the lose screen shows it, and the player's
+        // cancel (the default keys' Escape) leaves for the main menu.
+        [Fact]
+        public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
+        {
+            Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
+            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
+            var menu = OpenMenu();
+            menu.OpenEndlessGameButton();
+            SkipTutorialOffer(menu);
+            RunFrames(2);
+            Field<EndlessMissionsPanel>(menu, "_endlessPanel").StartMission();
+            RunUntilMatch();
+            Act(PlayerActionType.MissionPanel, -1);
+            RunFrames(2);
+            Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+
+            for (int i = 0; i < 4000 && EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).IsEmpty; i++)
+                RunFrames();
+            Assert.False(EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).GetSingleton<WinLoseSingleton>().isWin);
+            RunFrames(5);
+            var record = EndlessGameLeaderboard.LoadData(200);
+            Assert.Single(record.dayWavesEnemies);
+            Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
+
+            Act(PlayerActionType.CurrentCancel, -1);
+            RunUntilMenu();
+        }
+
+        static void Act(PlayerActionType action, int parameter) =>
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
 
         // 1.6 / 1.7: a sandbox started from the sandbox screen runs its match with the starting resources chosen there.
         [Fact]
