@@ -1,27 +1,64 @@
-using Components.Commands;
+using Components;
+using Components.Commands.SelectionCommands;
+using Components.Commands.UnitCommands;
+using Components.RawComponents;
 using Components.SingletonComponents;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
+using UI;
+using UI.MainMenuScripts;
+using Unity.Entities;
+using Unity.Mathematics;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
 {
-    // 3.26 Mission targets: the catalogue's mission has one Win target pulled by a custom trigger (as the inner mission
-    // systems pull theirs); met, the game sets the win: WinLoseSingleton isWin, the menu to open on the campaign's win.
+    // 3.26 / 2.13 Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
+    // third speed, trains archers at a barracks east of the town hall, where the wave comes from, and they kill it;
+    // the win screen shows, the player's cancel (the default keys' Escape) leaves it, and the main menu is back with
+    // the campaign map open on the mission won.
     public class MissionTargetsTests : PlayTest
     {
+        private void Act(PlayerActionType action, int parameter) =>
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
+
+        private void RunUntil(System.Func<bool> done, int frames)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+                RunFrames();
+            Assert.True(done(), Logged);
+        }
+
         [Fact]
-        public void TheMissionsWinTargetMetWinsTheMission()
+        public void DestroyingTheWaveWinsTheMissionAndTheWinScreenLeadsBackToTheMenu()
         {
             StartMatch();
-            RunFrames(10);
+            Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            OrderBuilding(104, new float2(16f, 0f));
+            RunFrames(200);
+            var barracks = EntityManager.CreateEntityQuery(new EntityQueryDesc
+            {
+                All = new ComponentType[] { typeof(Barraks) }, None = new ComponentType[] { typeof(CurrentBuildingForConstruction), typeof(InConstruction) }
+            }).GetSingletonEntity();
+            Command<ObjectSelectCommand>(-1, barracks);
+            RunFrames(2);
+            for (int i = 0; i < 3; i++)
+            {
+                Command<UnitTrainCommand>(301);
+                RunFrames(3);
+            }
             Assert.Equal(0, Count(typeof(WinLoseSingleton)));
 
-            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(PerformCustomTriggerCommand)),
-                new PerformCustomTriggerCommand { count = 1, isWin = true });
-            RunFrames(10);
+            RunUntil(() => Count(typeof(WinLoseSingleton)) > 0, 3000);
+            Assert.True(Singleton<WinLoseSingleton>().isWin);
+            RunUntil(() => GameState.UIState.winLosePanelOpened, 120);
+            Assert.Contains(100, Profiles.CurrentProfileData.completedMissionIds);
 
-            Assert.True(Singleton<WinLoseSingleton>().isWin, Logged);
-            Assert.Equal(UI.MainMenuScripts.MenuOpenState.CampaignWin, Options.Options.Instance.currentMenuOpenState);
-            Assert.Equal(0, Count(typeof(PerformCustomTriggerCommand)));
+            Act(PlayerActionType.CurrentCancel, -1);
+            RunUntil(() => MainMenu.Instance != null && !MainMenu.Instance.inGame, 600);
+            RunFrames(5);
+            Assert.True(UnityEngine.Object.FindObjectOfType<CampaignMap>().Active);
         }
     }
 }
