@@ -251,7 +251,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.8: the endless screen filters its maps by size (the catalogue's map of 48 is among the small ones, not
+        // 2.8: the endless screen filters its maps by size (the catalogue's map of 40 is among the small ones, not
         // the large), shows the chosen map's local record, and starts it.
         [Fact]
         public void TheEndlessScreenFiltersShowsTheRecordAndStartsTheChosenMap()
@@ -276,7 +276,7 @@ namespace Tests
             Assert.Single(maps);
             maps[0].isOn = true;
 
-            Assert.Equal("48x48", Field<TMP_Text>(panel, "_mapSize").text);
+            Assert.Equal("40x40", Field<TMP_Text>(panel, "_mapSize").text);
             Assert.Equal("9", Field<TMP_Text>(panel, "_commonRecord").text);
             panel.StartMission();
 
