@@ -24,7 +24,9 @@ namespace Tests
         public void TheGarrisonAndTheWaveAreCachedAsFriendsAndEnemiesAndTheDeadLeave()
         {
             StartMatch();
-            var garrison = EntityManager.CreateEntityQuery(typeof(UnitBase)).ToEntityArray(Allocator.Temp).ToArray();
+            // The garrison on the ground (the archers on the tower are out of the ground's cache).
+            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<UnitOnTower>())
+                .ToEntityArray(Allocator.Temp).ToArray();
             Assert.NotEmpty(garrison);
             foreach (var unit in garrison)
             {
