@@ -38,12 +38,11 @@ namespace Tests
             Assert.False(Has<TwitchPollSingleton>());
         }
 
-        // 4.1: the match's music follows the waves: at the start the idle music plays; a wave's music marker (what
-        // WavesSpawnSystem adds at the wave) switches AudioBridge to battle music, whose emitter holds a started FMOD
-        // instance of the biome's battle event at full volume while the idle emitter's instance is stopped. (The
-        // scene's AudioManager names no events; the battle event is given as the game's scene gives it.)
+        // 4.1: the match's music follows the waves: at the start the idle music plays; when the mission's wave comes,
+        // AudioBridge switches to battle music: the battle emitter holds a started FMOD instance, at full volume, of the
+        // scene's battle event for the mission's sound biome, and the idle emitter's instance is stopped.
         [Fact]
-        public void AWaveSwitchesTheMusicToBattle()
+        public void TheMissionsWaveSwitchesTheMusicToBattle()
         {
             StartMatch();
             var audio = EntityManager.GetComponentObject<AudioManager>(
@@ -51,13 +50,12 @@ namespace Tests
             FMODUnity.StudioEventEmitter Emitter(string name) =>
                 audio.GetComponentsInChildren<FMODUnity.StudioEventEmitter>().Single(e => e.gameObject.name == name);
             Assert.Equal(MusicState.Idle, AudioManager.CurrentMusicState);
-            audio.defaultBattleEventReference = FMODUnity.RuntimeManager.PathToEventReference("event:/Music/Battle");
 
-            EntityManager.CreateEntity(typeof(ActiveWaveSwitchMusic));
-            RunFrames(3);
+            Play();
+            RunUntil(() => AudioManager.CurrentMusicState == MusicState.Battle, 60, "the battle music");
 
-            Assert.Equal(MusicState.Battle, AudioManager.CurrentMusicState);
-            Assert.Equal("event:/Music/Battle", Emitter("_battleMusicEmitter").Event);
+            Assert.Equal(audio.defaultBattleEventReference.Path, Emitter("_battleMusicEmitter").Event);
+            Assert.StartsWith("event:/", Emitter("_battleMusicEmitter").Event);
             var battle = Emitter("_battleMusicEmitter").EventInstance;
             Assert.True(battle.isValid(), "no battle music instance\n" + Logged);
             battle.getVolume(out var volume);
