@@ -1,0 +1,45 @@
+using Components;
+using Components.RawComponents;
+using Components.SingletonComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using Xunit;
+using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
+
+namespace Tests
+{
+    // 3.8 Population, food and fear on mission 0's lifecycle settings (2 food a citizen every 10 s, a birth every
+    // 30 s) and the game settings' fear radius, at the HUD's third speed.
+    public class PopulationTests : RunningMatchTest
+    {
+        public override void Dispose()
+        {
+            UnityEngine.Time.timeScale = 1f;
+            base.Dispose();
+        }
+
+        private int Count<T>() => EntityManager.CreateEntityQuery(typeof(T)).CalculateEntityCount();
+
+        private int Food => Singleton<CurrentFood>().CurrentAmount();
+
+        [Fact]
+        public void CitizensAreBornEatTheStockFearTheWaveAndGoHungryWhenTheFoodRunsOut()
+        {
+            StartMatch();
+            PlayerAction(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            int food = Food, citizens = Count<Citizen>();
+            float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+
+            RunUntil(() => Food < food, 30, "a food tick");
+            RunUntil(() => Now() > 31f, 30, "a birth");
+            Assert.True(Count<Citizen>() > citizens);
+            Assert.Equal(0, Count<InFear>() + Count<FearTrigger>());
+
+            RunUntil(() => Count<InFear>() + Count<FearTrigger>() > 0, 60, "the wave's enemies near the citizens");
+            Assert.Equal(0, Count<Hungry>());
+
+            RunUntil(() => Count<Hungry>() > 0, 60, "hunger");
+            Assert.Equal(0, Food);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
