@@ -308,11 +308,6 @@ namespace Systems
                     if (_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative.IsCreated)
                         _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative.Dispose();
 
-                    // Any earlier native copy is disposed first because the Persistent allocation
-                    // would otherwise leak each time a match is loaded. The copy is taken from the
-                    // managed array at this point in the method.
-                    _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative = new NativeArray<DiseaseConfiguration>(_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases, Allocator.Persistent);
-
                     // Index 0 is left as configured. Each later entry gets a start time picked
                     // from its spawnRange, so the same mission can schedule diseases differently
                     // on each new game.
@@ -323,15 +318,16 @@ namespace Systems
                         temp.processed = false;
                         _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases[i] = temp;
                     }
+
+                    // Any earlier native copy is disposed first because the Persistent allocation
+                    // would otherwise leak each time a match is loaded. The copy is taken from the
+                    // managed array once the start times are drawn.
+                    _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative = new NativeArray<DiseaseConfiguration>(_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases, Allocator.Persistent);
                 }
                 else
                 {
                     if (_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative.IsCreated)
                         _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative.Dispose();
-                    
-                    // The same dispose-then-allocate rule as the new-game branch applies here.
-                    // Without it, repeated loads would each keep a Persistent array alive.
-                    _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative = new NativeArray<DiseaseConfiguration>(_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases, Allocator.Persistent);
                     
                     //При загрузке извлекаем также кулдаун таймеры (спавна и окончания диаезов)
                     for (int i = 1; i < _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases.Length; i++)
@@ -341,6 +337,10 @@ namespace Systems
                         temp.processed = _loadData.LoadedData.diseases[i].processed;
                         _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases[i] = temp;
                     }
+
+                    // The same dispose-then-allocate rule as the new-game branch applies here.
+                    // Without it, repeated loads would each keep a Persistent array alive.
+                    _currentSettings.missionDifficultyConfiguration.diseasesConfig.diseasesNative = new NativeArray<DiseaseConfiguration>(_currentSettings.missionDifficultyConfiguration.diseasesConfig.diseases, Allocator.Persistent);
                 }
             }
             
