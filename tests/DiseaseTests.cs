@@ -1,0 +1,46 @@
+using Components;
+using Components.RawComponents;
+using Components.SingletonComponents;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
+using Unity.Entities;
+using Unity.Mathematics;
+using Xunit;
+using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
+
+namespace Tests
+{
+    // 3.9 Disease: mission 0's fever starts on one citizen between 60 and 70 s, and a hospital's doctors cure the
+    // sick in its radius (the HUD's third speed).
+    public class DiseaseTests : PlayTest
+    {
+        public override void Dispose()
+        {
+            UnityEngine.Time.timeScale = 1f;
+            base.Dispose();
+        }
+
+        [Fact]
+        public void TheFeverStartsAtItsTimeAndTheHospitalsDoctorsCureTheSick()
+        {
+            StartMatch();
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed));
+            OrderBuilding(2601, new float2(14f, 14f));
+            var sick = EntityManager.CreateEntityQuery(typeof(Disease), typeof(Citizen));
+            float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+
+            while (sick.IsEmpty && Now() < 80f)
+                RunFrames(1);
+            Assert.InRange(Now(), 60f, 71f);
+            Assert.Equal(2, Count(typeof(Doctor)));
+            var patient = sick.GetSingletonEntity();
+            float since = Now();
+
+            while (EntityManager.HasComponent<Disease>(patient) && Now() < since + 30f)
+                RunFrames(1);
+            Assert.False(EntityManager.HasComponent<Disease>(patient));
+            Assert.False(EntityManager.HasComponent<Dead>(patient));
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
