@@ -1,0 +1,52 @@
+using Components;
+using Components.SingletonComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using Unity.Collections;
+using Unity.Mathematics;
+using Unity.Transforms;
+using Xunit;
+using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
+
+namespace Tests
+{
+    // 3.17 Map spawners: mission 0's lair (the map generator's initial objects, at -64,-64) sends a batch of two
+    // enemy swordsmen every 5 s from 30 s, and stops at its limit of three batches (the HUD's third speed).
+    public class LairTests : RunningMatchTest
+    {
+        public override void Dispose()
+        {
+            UnityEngine.Time.timeScale = 1f;
+            base.Dispose();
+        }
+
+        private int EnemiesAtTheLair()
+        {
+            var lair = EntityManager.CreateEntityQuery(typeof(BuildingBase), typeof(Enemy)).GetSingletonEntity();
+            var at = EntityManager.GetComponentData<Translation>(lair).Value.xz;
+            int count = 0;
+            foreach (var enemy in EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Translation)).ToComponentDataArray<Translation>(Allocator.Temp))
+                if (math.distance(enemy.Value.xz, at) < 12f)
+                    count++;
+            return count;
+        }
+
+        [Fact]
+        public void TheLairSpawnsItsBatchesAndStopsAtItsLimit()
+        {
+            StartMatch();
+            PlayerAction(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+            RunUntil(() => Now() > 29f, 30, "the lair's first spawn time");
+            Assert.Equal(0, EnemiesAtTheLair());
+            Assert.True(Has<EnemySpawner>());
+
+            RunUntil(() => Now() > 31f, 30, "the first batch");
+            Assert.Equal(2, EnemiesAtTheLair());
+
+            RunUntil(() => Now() > 50f, 60, "the limit");
+            Assert.Equal(6, EnemiesAtTheLair());
+            Assert.False(Has<EnemySpawner>());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
