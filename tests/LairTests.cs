@@ -1,7 +1,9 @@
 using Components;
+using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
+using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Xunit;
@@ -19,10 +21,17 @@ namespace Tests
             base.Dispose();
         }
 
+        private Entity Lair()
+        {
+            foreach (var building in EntityManager.CreateEntityQuery(typeof(BuildingBase), typeof(ObjectId)).ToEntityArray(Allocator.Temp))
+                if (EntityManager.GetComponentData<ObjectId>(building).value == 2605)
+                    return building;
+            return Entity.Null;
+        }
+
         private int EnemiesAtTheLair()
         {
-            var lair = EntityManager.CreateEntityQuery(typeof(BuildingBase), typeof(Enemy)).GetSingletonEntity();
-            var at = EntityManager.GetComponentData<Translation>(lair).Value.xz;
+            var at = EntityManager.GetComponentData<Translation>(Lair()).Value.xz;
             int count = 0;
             foreach (var enemy in EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Translation)).ToComponentDataArray<Translation>(Allocator.Temp))
                 if (math.distance(enemy.Value.xz, at) < 12f)
@@ -38,14 +47,14 @@ namespace Tests
             float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
             RunUntil(() => Now() > 29f, 30, "the lair's first spawn time");
             Assert.Equal(0, EnemiesAtTheLair());
-            Assert.True(Has<EnemySpawner>());
+            Assert.True(EntityManager.HasComponent<EnemySpawner>(Lair()));
 
             RunUntil(() => Now() > 31f, 30, "the first batch");
             Assert.Equal(2, EnemiesAtTheLair());
 
             RunUntil(() => Now() > 50f, 60, "the limit");
             Assert.Equal(6, EnemiesAtTheLair());
-            Assert.False(Has<EnemySpawner>());
+            Assert.False(EntityManager.HasComponent<EnemySpawner>(Lair()));
             Assert.DoesNotContain("Exception", Logged);
         }
     }
