@@ -8,24 +8,29 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.13 Combat: the mission's wave meets the garrison (and the tower) it holds on the town's west side; the blows take
-    // health (the health system applies them), the enemies brought to zero die and each kill is counted.
+    // 3.13 Combat: the enemy of the mission's wave that comes from the north meets the garrison the mission holds north
+    // of the town hall; their blows take health (the health system applies them), the enemy brought to zero dies and
+    // the kill is counted.
     public class CombatTests : RunningMatchTest
     {
         [Fact]
-        public void TheGarrisonKillsTheWaveAndEachKillIsCounted()
+        public void TheGarrisonKillsAnEnemyOfTheWaveAndTheKillIsCounted()
         {
             StartMatch();
             Play();
-            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Health));
-            RunUntil(() => !enemies.IsEmpty, 60, "the wave");
-            var wave = enemies.ToEntityArray(Allocator.Temp).ToArray();
+            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.ReadOnly<Health>(),
+                ComponentType.Exclude<Enemy>(), ComponentType.Exclude<UnitOnTower>());
+            float Strength() => garrison.ToComponentDataArray<Health>(Allocator.Temp).ToArray().Sum(health => health.currentHealth);
+            var full = Strength();
+            var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead), typeof(Health));
 
-            RunUntil(() => wave.All(enemy => EntityManager.HasComponent<Dead>(enemy)), 60, "the garrison to kill the wave");
+            RunUntil(() => !dead.IsEmpty, 60, "an enemy of the wave to fall");
             RunFrames(2);
 
-            Assert.Equal(wave.Length, Singleton<KilledEnemiesCounterSingleton>().value);
-            Assert.All(wave, enemy => Assert.True(EntityManager.GetComponentData<Health>(enemy).currentHealth <= 0f));
+            // (The mission's tower may have killed enemies of the lair too.)
+            Assert.InRange(Singleton<KilledEnemiesCounterSingleton>().value, dead.CalculateEntityCount(), int.MaxValue);
+            Assert.All(dead.ToComponentDataArray<Health>(Allocator.Temp).ToArray(), health => Assert.True(health.currentHealth <= 0f));
+            Assert.True(Strength() < full, $"the garrison took no blow: {Strength()} of {full}");
         }
     }
 }

@@ -38,15 +38,16 @@ namespace Tests
 
             Play();
             var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
-            RunUntil(() => !enemies.IsEmpty, 60, "the wave");
-            var enemy = enemies.ToEntityArray(Allocator.Temp)[0];
-            // It comes in from beyond the map's edge.
-            RunUntil(() => EntityManager.HasComponent<UnitCacheState>(enemy), 60, "the enemy on the map");
-            var cached = EntityManager.GetComponentData<UnitCacheState>(enemy);
-            Assert.True(cached.isEnemy);
-            Assert.Equal(enemy, Cache.Cache[cached.cacheIndex]);
+            // The wave comes in from beyond the map's edge.
+            RunUntil(() => enemies.ToEntityArray(Allocator.Temp).ToArray().Any(e => EntityManager.HasComponent<UnitCacheState>(e)), 60, "an enemy on the map");
+            var cachedEnemy = enemies.ToEntityArray(Allocator.Temp).ToArray().First(e => EntityManager.HasComponent<UnitCacheState>(e));
+            Assert.True(EntityManager.GetComponentData<UnitCacheState>(cachedEnemy).isEnemy);
 
-            RunUntil(() => EntityManager.HasComponent<Dead>(enemy), 60, "the garrison to kill an enemy");
+            var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead));
+            RunUntil(() => !dead.IsEmpty, 60, "the garrison to kill an enemy");
+            var enemy = dead.ToEntityArray(Allocator.Temp)[0];
+            var cached = EntityManager.GetComponentData<UnitCacheState>(enemy);
+            Assert.Equal(enemy, Cache.Cache[cached.cacheIndex]);
             RunFrames(4);
             Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
             Assert.False(Cache.Cache.HasItem(cached.cacheIndex) && Cache.Cache[cached.cacheIndex] == enemy);
