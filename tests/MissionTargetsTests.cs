@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     // 3.26 / 2.13 Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
-    // third speed, trains archers at a barracks east of the town hall while the wave comes from the west, and it is destroyed;
+    // third speed, trains archers at a barracks east of the town hall, where the wave comes from, and they kill it;
     // the win screen shows, the player's cancel (the default keys' Escape) leaves it, and the main menu is back with
     // the campaign map open on the mission won.
     public class MissionTargetsTests : PlayTest
