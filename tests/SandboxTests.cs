@@ -1,29 +1,52 @@
 using Components.RawComponents;
-using Utility.EnumsStorage;
+using TMPro;
+using UI.Sandbox;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
 using Xunit;
 
 namespace Tests
 {
-    // 3.32: the sandbox side panel's resource cheat, a one-off command the cheats system turns into resources.
-    public class SandboxTests : RunningMatchTest
+    // 3.32 Sandbox in-match tools: a sandbox match started from the sandbox screen with the cheats the player ticks there.
+    public class SandboxTests : MatchTest
     {
-        // The panel's "+value" button for wood (an amount the town hall's storage has room for), and a zero amount for stone, which adds nothing but is consumed too.
-        [Fact]
-        public void TheResourceCheatAddsItsAmountAndIsConsumed()
+        private SandboxSidePanel StartSandbox(System.Action<SandboxPanel> choose)
         {
-            StartMatch();
-            var wood = Singleton<CurrentWood>().CurrentAmount();
-            var stone = Singleton<CurrentStone>().CurrentAmount();
+            var menu = OpenMenu();
+            var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
+            menu.SandboxButton();
+            SkipTutorialOffer(menu);
+            choose(panel);
+            panel.StartMission();
+            RunUntilMatch();
+            return Object.FindObjectOfType<SandboxSidePanel>();
+        }
 
-            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(AddResourceCheatCommand)),
-                new AddResourceCheatCommand { Type = ResourceType.Wood, Value = 50 });
-            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(AddResourceCheatCommand)),
-                new AddResourceCheatCommand { Type = ResourceType.Stone, Value = 0 });
-            RunUntil(() => !Has<AddResourceCheatCommand>(), 10, "the cheat commands to be consumed");
-            RunFrames(2);
+        private int Amount<T>() where T : struct, IComponentData, Utility.InterfacesStorage.IUserUIResource =>
+            EntityManager.GetOrCacheQuery(typeof(T)).GetSingleton<T>().CurrentAmount();
 
-            Assert.InRange(Singleton<CurrentWood>().CurrentAmount() - wood, 50, 55);
-            Assert.InRange(Singleton<CurrentStone>().CurrentAmount() - stone, -10, 10);
+        // The resources cheat ticked on the sandbox screen gives the side panel its resources tab, whose "+value" buttons
+        // add their amounts (the second rate of each, 50) to the town's storage.
+        [Fact]
+        public void TheResourcesTabsButtonsAddTheirAmounts()
+        {
+            var side = StartSandbox(panel => Field<Toggle>(panel, "_resourcesToggle").isOn = true);
+            Assert.True(side._resourcesButton.activeSelf);
+            int wood = Amount<CurrentWood>(), food = Amount<CurrentFood>();
+
+            foreach (string column in new[] { "_woodButtons", "_foodButtons" })
+            {
+                var plus50 = Field<Transform>(side, column).GetChild(1).GetComponent<SandboxResourceButton>();
+                Assert.Equal("+50", Field<TMP_Text>(plus50, "_text").text);
+                Field<Button>(plus50, "_button").onClick.Invoke();
+            }
+            RunFrames(5);
+
+            Assert.Equal(wood + 50, Amount<CurrentWood>());
+            Assert.Equal(food + 50, Amount<CurrentFood>());
+            Assert.True(EntityManager.GetOrCacheQuery(typeof(AddResourceCheatCommand)).IsEmpty);
         }
     }
 }
