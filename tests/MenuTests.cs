@@ -186,6 +186,27 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 4.4: the main menu asks for the player's consent to analytics; agreeing closes the window and is kept in the
+        // player's preferences (1).
+        [Fact]
+        public void TheAnalyticsConsentWindowKeepsThePlayersAgreement()
+        {
+            OpenMenu();
+            var consent = Object.FindObjectOfType<AnalyticsConsent>();
+
+            Assert.True(consent.gameObject.activeInHierarchy);
+            var agree = consent.GetComponentsInChildren<Button>()[0];
+            Assert.Equal("Agree", agree.name);
+            agree.onClick.Invoke();
+
+            Assert.False(consent.gameObject.activeSelf);
+            // The preferences as the player writes them at quit.
+            PlayerPrefs.Save();
+            var prefs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Application.persistentDataPath + "/PlayerPrefs.json"));
+            Assert.Equal(1, (int)prefs["analytics_consent_taken"]);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
         // A profile folder on disk, opened at the next start.
         static string ProfileOnDisk(string name)
         {
