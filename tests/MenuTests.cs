@@ -245,6 +245,31 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 2.6 / 4.7: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape held
+        // a second skips it, and the mission is marked complete, the campaign map open again.
+        [Fact]
+        public void ACutsceneOnlyMissionsCutsceneIsSkippedWithEscapeAndTheMissionCompleted()
+        {
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            menu.CampaignButton();
+            SkipTutorialOffer(menu);
+            var map = Field<CampaignMap>(menu, "campaignMap");
+            map.OpenMissionDetails(101);
+            map.SelectDifficulty(0);
+            RunFrames(5);
+            Assert.True(CutScene.InPlay);
+
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
+            RunFrames(120);
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
+
+            Assert.False(CutScene.InPlay);
+            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
+            Assert.True(map.Active);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
         // 2.7: the special missions screen counts the blocks and missions done (the catalogue's block of one mission,
         // done at its first difficulty) and starts the one chosen at the difficulty chosen.
         [Fact]

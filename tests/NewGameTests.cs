@@ -26,6 +26,20 @@ namespace Tests
             Assert.Contains(map.FullCellMap.ToArray(), cell => (cell & GlobalMapCellFlags.Walkable) != 0);
         }
 
+        // 4.7: mission 0's start cutscene (a blank timeline) plays over the new match and ends, before its world is shown.
+        [Fact]
+        public void TheMissionsStartCutscenePlaysAndEnds()
+        {
+            Assert.True(NewGame.Start(World));
+
+            var cutScene = UnityEngine.Object.FindObjectOfType<CutScene>(true);
+            var director = (UnityEngine.Playables.PlayableDirector)typeof(CutScene).GetField("_playableDirector",
+                global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance).GetValue(cutScene);
+            Assert.Equal("Timelines/Blank", director.playableAsset.name);
+            Assert.False(CutScene.InPlay);
+            Assert.False(Systems.GameStateSystems.GameState.UIState.cutsceneIsPlaying);
+        }
+
         [Fact]
         public void ANewGameSpawnsTheTownHallAndTheStartingCitizens()
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Timeline package (UnityEngine.Timeline): the asset, track and clip types the game derives from or names; a timeline asset has no tracks.
+// Stand-in for Unity's Timeline package (UnityEngine.Timeline): the asset, track and clip types the game derives from or names; a timeline asset has no tracks, so it lasts its fixed length or nothing.
 using System;
 using UnityEngine.Playables;
 
@@ -33,6 +33,30 @@ namespace UnityEngine.Timeline
 
     public class TimelineAsset : PlayableAsset
     {
+        public enum DurationMode
+        {
+            BasedOnClips,
+            FixedLength
+        }
+
+        [SerializeField] private DurationMode m_DurationMode;
+        [SerializeField] private double m_FixedDuration;
+
+        public DurationMode durationMode
+        {
+            get => m_DurationMode;
+            set => m_DurationMode = value;
+        }
+
+        public double fixedDuration
+        {
+            get => m_FixedDuration;
+            set => m_FixedDuration = value;
+        }
+
+        // With no tracks, a timeline that takes its length from its clips is empty; one of fixed length lasts that long.
+        public override double duration => m_DurationMode == DurationMode.FixedLength ? m_FixedDuration : 0.0;
+
         public override Playable CreatePlayable(PlayableGraph graph, GameObject go)
         {
             return default;
