@@ -224,8 +224,8 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's block of one mission,
-        // done at its first difficulty) and starts the one chosen at the difficulty chosen.
+        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's first block of one mission,
+        // done at its first difficulty, and the undead block, not done) and starts the one chosen at the difficulty chosen.
         [Fact]
         public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
         {
@@ -237,7 +237,7 @@ namespace Tests
             menu.SpecialMissionsButton();
             SkipTutorialOffer(menu);
 
-            Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedBlocksCount").text);
+            Assert.Equal("1/2", Field<TMP_Text>(panel, "_passedBlocksCount").text);
             Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
             Field<Button>(missions[0], "_button").onClick.Invoke();
