@@ -1314,7 +1314,10 @@ namespace Systems.GameStateSystems
                             dropParameters.Add(parameter);
                         }
                     }
-                    else if (!_actionState.IsAvailable(actionType, parameter))
+                    // Allowed by this frame's filters (the squads, the tower-out, flag and main-button
+                    // actions) or available with this parameter in the action state (the HUD's
+                    // per-selection buttons).
+                    else if (!_actionStates[(int)actionType] && !_actionState.IsAvailable(actionType, parameter))
                     {
                         dropParameters.Add(parameter);
                     }
