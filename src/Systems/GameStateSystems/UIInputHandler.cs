@@ -105,7 +105,8 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.BreadCrumbAction,
                 (int)PlayerActionType.ResultScreenAction,
                 (int)PlayerActionType.EmoticonPreviewAction,
-                (int)PlayerActionType.UpgradeBuilding
+                (int)PlayerActionType.UpgradeBuilding,
+                (int)PlayerActionType.StartTrainUnit
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
