@@ -1,19 +1,17 @@
-using System;
-
 namespace Utility.EnumsStorage
 {
     /// <summary>
-    /// Display state of a grid button.
+    /// Display state of a grid button. A button whose data names no state is Active (the building categories, the way
+    /// back to them, the pause and gate toggles).
     /// </summary>
-    [Flags]
     public enum GridButtonState
     {
-        Empty = 0,
-        Active = 1 << 0,
-        Inactive = 1 << 1,
-        AbsoluteInactive = 1 << 2,
-        Pressed = 1 << 3,
-        Aura = 1 << 4,
-        ActivatedAura = Active | Aura
+        Active,
+        Empty,
+        Inactive,
+        AbsoluteInactive,
+        Pressed,
+        Aura,
+        ActivatedAura
     }
 }
