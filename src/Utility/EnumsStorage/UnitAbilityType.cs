@@ -17,16 +17,17 @@ namespace Utility.EnumsStorage
         PlayerAutoResurrection = 9,
         MassHeal = 10,
         PlayerSummon = 11,
-        Summon = 12,
-        TowerHeal = 13,
-        TowerRage = 14,
-        LichZombieConvert = 15,
-        LichSkeletonResurrection = 16,
-        GhoulsBerserkify = 17,
-        SoulsLastStand = 18,
-        HorsemanLightSpeed = 19,
-        EnemyHorsemaHorsesDose = 20,
-        LichHeal = 21,
-        HorsemanFireArrows = 22
+        // The action state offers the buttons' values under the names of the units and towers that have them.
+        Summon = PlayerSummon,
+        TowerHeal = AutoHeal,
+        TowerRage = Rage,
+        LichZombieConvert = PlayerResurrection,
+        LichSkeletonResurrection = PlayerAutoResurrection,
+        GhoulsBerserkify = Berserk,
+        SoulsLastStand = LastStand,
+        HorsemanLightSpeed = Speeds,
+        EnemyHorsemaHorsesDose = HorseDose,
+        LichHeal = MassHeal,
+        HorsemanFireArrows = ExplosiveArrows
     }
 }
