@@ -1,10 +1,7 @@
 using System.Linq;
 using Components;
-using Components.Commands.SelectionCommands;
-using Components.Commands.UnitCommands;
 using Components.RawComponents;
-using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.Structs;
+using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -24,24 +21,25 @@ namespace Tests
             return ids.ToArray().Count(id => id.value == objectId);
         }
 
-        // A new game with a finished barracks on the map (placed as the mission's initial objects are), selected.
-        private Entity StartWithBarracksSelected()
+        // A new game with a barracks built as the player builds it (taken up with the command grid's keys, placed with a
+        // click, the next one taken up dropped with a right click, and built by the town hall's builders), selected
+        // with a click.
+        private void StartWithBarracksSelected()
         {
-            Fill<MapGeneratorDefinition>("Missions/Mission0/MapGenerator", map => map.data.initialMapObjects.Add(new MapObjectSpawn
-            {
-                placement = new MapObjectPlacement { objectId = 104, position = new float2(16f, 0f), orientation = map.data.initialMapObjects[0].placement.orientation }
-            }));
             StartMatch();
+            var place = new float2(14f, 14f);
+            OrderBuilding(104, place);
+            Click(place, 1);
             var barracks = SingletonEntity<Barraks>();
-            Assert.False(EntityManager.HasComponent<InConstruction>(barracks));
-            Command<ObjectSelectCommand>(-1, barracks);
-            RunFrames(2);
+            for (int i = 0; i < 60 && EntityManager.HasComponent<InConstruction>(barracks); i++)
+                RunFrames(30);
+            Assert.False(EntityManager.HasComponent<InConstruction>(barracks), Logged);
+            Click(place);
             Assert.True(EntityManager.HasComponent<Selected>(barracks));
-            return barracks;
         }
 
-        // 3.10: the selected barracks trains the archer bought from its shop (UnitTrainCommand with the unit's id, as the
-        // shop's button makes it): the archer comes out after its training time and the town pays its price.
+        // 3.10: the selected barracks trains the archer bought from its shop (the archer's cell of the command grid):
+        // the archer comes out after its training time and the town pays its price.
         [Fact]
         public void TheBarracksTrainsAUnitBoughtFromItsShop()
         {
@@ -49,8 +47,7 @@ namespace Tests
             Assert.Equal(0, CountOf(301));
             var wood = Singleton<CurrentWood>().CurrentAmount();
 
-            Command<UnitTrainCommand>(301);
-            RunFrames(2);
+            PressGridKey(PlayerActionType.StartTrainUnit, 301);
             Assert.Equal(0, CountOf(301));
             RunFrames(60 * 8);
             Assert.Equal(1, CountOf(301));

@@ -1,5 +1,4 @@
 using Components;
-using Components.Commands.UnitCommands;
 using Components.Skills;
 using Tests.Support;
 using Unity.Entities;
@@ -48,12 +47,16 @@ namespace Tests
             Assert.True(HealthOf(enemy) < full, $"{HealthOf(enemy)} of {full}\n{Logged}");
         }
 
+        // The key the command grid shows on the selection's rage button.
+        private void PressRage() => PressGridKey(Systems.InputSystems.PlayerActionGroups.PlayerActionType.UnitAbility,
+            (int)Utility.EnumsStorage.UnitAbilityType.Rage);
+
         [Fact]
         public void TheRageButtonPutsASelectedSwordsmanInARage()
         {
             var swordsman = Place(Swordsman, new float2(12f, 0f));
             Select(swordsman);
-            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+            PressRage();
 
             Assert.True(EntityManager.HasComponent<RageSkillData>(swordsman), Logged);
             Assert.True(EntityManager.GetComponentData<RageSkillData>(swordsman).IsInActiveState());
@@ -64,10 +67,10 @@ namespace Tests
         {
             var swordsman = Place(Swordsman, new float2(12f, 0f));
             Select(swordsman);
-            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+            PressRage();
             RunFrames(120);
             var left = EntityManager.GetComponentData<RageSkillData>(swordsman).activeTimeLeft;
-            Once(EntityManager.CreateEntity(typeof(UnitRageCommand)));
+            PressRage();
 
             Assert.True(EntityManager.GetComponentData<RageSkillData>(swordsman).activeTimeLeft <= left);
             Assert.True(left < 10f && left > 0f, left.ToString());

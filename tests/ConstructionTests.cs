@@ -1,5 +1,4 @@
 using Components;
-using Components.Commands.ConstructionCommands;
 using Components.RawComponents;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -7,6 +6,7 @@ using Xunit;
 
 namespace Tests
 {
+    // 3.4: buildings taken up with the command grid's keys (their category's, then their own) and placed with the mouse.
     public class ConstructionTests : PlayTest
     {
         private const int House = 101, Barracks = 104;
@@ -17,7 +17,7 @@ namespace Tests
             None = new ComponentType[] { typeof(CurrentBuildingForConstruction) }
         }).CalculateEntityCount();
 
-        // 3.4: the barracks ordered over the town hall is refused, the preview staying for another place; ordered on free
+        // The barracks clicked over the town hall is refused, the preview staying for another place; clicked on free
         // ground it is laid out in construction.
         [Fact]
         public void ABuildingIsPlacedOnFreeGroundAndNotOverTheTownHall()
@@ -32,30 +32,31 @@ namespace Tests
             Assert.Equal(1, Ordered<UnitTrainer>());
         }
 
-        // 3.4: with less wood in stock than the barracks' price (30), its order is refused.
+        // Once the mission's stock (100 wood) no longer holds the barracks' price (30), a click orders nothing and the
+        // preview stays.
         [Fact]
         public void ABuildingIsNotOrderedWithoutItsPriceInStock()
         {
-            Fill<ScriptableObjectDefinitions.PlayerInitialDataConfig>("Missions/Mission0/PlayerInitialDataConfig", initial => initial.wood = 20);
             StartMatch();
-            Assert.Equal(20, Singleton<CurrentWood>().CurrentAmount());
+            foreach (var place in new[] { new float2(14f, 14f), new float2(-14f, 14f), new float2(14f, 30f) })
+                OrderBuilding(Barracks, place);
+            Assert.Equal(3, Ordered<UnitTrainer>());
+            Assert.Equal(10, Singleton<CurrentWood>().CurrentAmount());
 
-            OrderBuilding(Barracks, new float2(14f, 14f));
-            Assert.Equal(0, Ordered<UnitTrainer>());
+            OrderBuilding(Barracks, new float2(-14f, 30f));
+            Assert.Equal(3, Ordered<UnitTrainer>());
             Assert.Equal(1, Count(typeof(CurrentBuildingForConstruction)));
         }
 
-        // 3.4: a cancel (right click) drops the building taken up on the construction panel and leaves build mode.
+        // A right click drops the building taken up and leaves build mode.
         [Fact]
-        public void ACancelDropsTheBuildingTakenUp()
+        public void ARightClickDropsTheBuildingTakenUp()
         {
             StartMatch();
-            Command<ConstructionSelectCommand>(House);
-            RunFrames(5);
+            TakeUp(House);
             Assert.Equal(1, Count(typeof(CurrentBuildingForConstruction)));
 
-            Command<ConstructionCancelCommand>();
-            RunFrames(5);
+            Click(new float2(14f, 14f), 1);
             Assert.Equal(0, Count(typeof(CurrentBuildingForConstruction)));
             Assert.Equal(0, Ordered<HouseBase>());
         }

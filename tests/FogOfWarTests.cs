@@ -1,5 +1,4 @@
 using Components;
-using Components.Commands.UnitCommands;
 using Components.SingletonComponents;
 using Systems;
 using Tests.Support;
@@ -46,7 +45,7 @@ namespace Tests
             Assert.Equal(0, Cell(FogOfWarCalculationSystem.FogMapStatic, target));
 
             Select(swordsman);
-            MoveTo<UnitMoveCommand>(target);
+            MoveTo(target);
             RunFrames(600);
 
             Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");

@@ -1,30 +1,54 @@
+using System.Reflection;
 using Components.RawComponents;
 using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using TMPro;
 using UI.New;
+using UI.Utility;
+using Unity.Mathematics;
 using UnityEngine;
-using Utility;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Tests
 {
     // The HUD of a running match (jobs 1.10, 2.12).
-    public class HudTests : MatchTest
+    public class HudTests : PlayTest
     {
-        // 1.10 / 2.12: gold the world gains (the sandbox side panel's resource button) shows on the HUD's resources
-        // panel a few frames later (resource singleton -> game state -> the panel, a consumer of the UI update handler).
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        // A left click on the command grid's cell that shows this action.
+        private void ClickCell(PlayerActionType action, int parameter)
+        {
+            var cells = Object.FindObjectOfType<ButtonsGrid>()._buttonsContainer;
+            for (int i = 0; i < cells.childCount; i++)
+                if (GameState.PlayerActionState.GridMap.TryGetValue(i, out var cell) && cell.Equals(new PlayerActionCallback(action, parameter)))
+                {
+                    Field<ExtendedButton>(cells.GetChild(i).GetComponent<GridButton>(), "_button")
+                        .OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 });
+                    RunFrames(5);
+                    return;
+                }
+            Assert.True(false, $"no grid cell for {action} {parameter}");
+        }
+
+        // 1.10 / 2.12: clicks on the command grid's cells (the building category, then the house) take the house up, a
+        // click on the ground orders it, and the HUD's resources panel shows the wood it cost (resource singleton ->
+        // game state -> the panel, a consumer of the UI update handler).
         [Fact]
-        public void TheResourcesPanelShowsTheGoldTheWorldHolds()
+        public void TheGridsCellsOrderAHouseAndTheResourcesPanelShowsItsPrice()
         {
             StartMatch();
-            int gold = EntityManager.GetOrCacheQuery(typeof(CurrentMoney)).GetSingleton<CurrentMoney>().CurrentAmount();
-            EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(AddResourceCheatCommand)),
-                new AddResourceCheatCommand { Type = Utility.EnumsStorage.ResourceType.Money, Value = 4321 - gold });
-            RunFrames(10);
+            int wood = Singleton<CurrentWood>().CurrentAmount();
+
+            ClickCell(PlayerActionType.SelectConstructionCategory, 0);
+            ClickCell(PlayerActionType.ConstructionSelectBuilding, 101);
+            Click(new float2(14f, 14f));
 
             var panel = Field<ResourcesPanel>(Object.FindObjectOfType<UIViewManager>(), "_resourcePanel");
-            Assert.Equal(4321, GameState.ResourceState.moneyValue);
-            Assert.Equal(Utility.UtilityMethods.GetAbbreviatedNumber(4321), Field<TMP_Text>(panel, "_moneyText").text);
+            Assert.Equal(wood - 10, GameState.ResourceState.woodValue);
+            Assert.Equal(Utility.UtilityMethods.GetAbbreviatedNumber(wood - 10), Field<TMP_Text>(panel, "_woodText").text);
         }
     }
 }

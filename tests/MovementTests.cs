@@ -1,4 +1,3 @@
-using Components.Commands.UnitCommands;
 using Tests.Support;
 using Unity.Mathematics;
 using Xunit;
@@ -16,7 +15,7 @@ namespace Tests
             var swordsman = Place(Swordsman, new float2(12f, 0f));
             Select(swordsman);
             var target = TownHall.xz + new float2(12f, 20f);
-            MoveTo<UnitMoveCommand>(target);
+            MoveTo(target);
             RunFrames(30);
             Assert.True(math.distance(Position(swordsman).xz, target) < 19f, "under way");
             RunFrames(600);
@@ -31,7 +30,7 @@ namespace Tests
             var other = Place(Swordsman, new float2(12f, -6f));
             Select(selected);
             var start = Position(other);
-            MoveTo<UnitMoveCommand>(TownHall.xz + new float2(12f, 20f));
+            MoveTo(TownHall.xz + new float2(12f, 20f));
             RunFrames(300);
 
             Assert.True(math.distance(Position(selected).xz, TownHall.xz + new float2(12f, 20f)) < 10f);

@@ -1,15 +1,18 @@
 // Test support for play in a match started through the program's own path (NewGame.Start): a catalogue asset filled in
 // as the game loads it (what the catalogue leaves at its defaults), a match's singletons, and the orders a player
-// gives through the HUD, made as the HUD's input handler makes them.
+// gives: keys and mouse clicks through the host, read by the game's own input.
 using System;
-using System.Collections.Generic;
-using Components.Commands;
-using Components.Commands.ConstructionCommands;
+using System.Linq;
+using Components;
 using Systems.GameStateSystems;
+using Systems.InputSystems;
+using Utility;
 using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
 using Unity.Mathematics;
+using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityStubs;
 
 namespace Tests
 {
@@ -34,6 +37,13 @@ namespace Tests
             Xunit.Assert.False(GameState.UIState.missionPanelOpened);
         }
 
+        // The mouse back at the screen's corner, where the next test finds it.
+        public override void Dispose()
+        {
+            PlayerHost.SetMousePosition(Vector2.zero);
+            base.Dispose();
+        }
+
         protected T Singleton<T>() where T : struct, IComponentData =>
             EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
 
@@ -42,57 +52,68 @@ namespace Tests
 
         protected int Count(params ComponentType[] types) => EntityManager.CreateEntityQuery(types).CalculateEntityCount();
 
-        // A command entity as UIInputHandler makes it in the next frame (CommandDataTag, the command tag, its parameter
-        // and target), where it makes it: it lives until UIInputHandler's update a frame later.
-        protected void Command<T>(int parameter = -1, Entity target = default) where T : struct, IComponentData
+        // A key pressed and let go, with the modifier keys held around it (let go after it).
+        protected void Press(KeyCode key, params KeyCode[] modifiers)
         {
-            var input = World.GetExistingSystem<CommandsOfInput>();
-            if (input == null)
-            {
-                input = World.CreateSystem<CommandsOfInput>();
-                var group = World.GetExistingSystem<SimulationSystemGroup>();
-                group.AddSystemToUpdateList(input);
-                group.SortSystems();
-            }
-            input.Queue.Add(em =>
-            {
-                var command = em.CreateEntity(typeof(CommandDataTag), typeof(T));
-                em.AddComponentData(command, new CommandParameterData { parameter = parameter });
-                em.AddComponentData(command, new CommandTargetData { value = target });
-            });
+            foreach (var modifier in modifiers)
+                PlayerHost.SetKey(modifier, true);
+            PlayerHost.SetKey(key, true);
+            RunFrames(2);
+            PlayerHost.SetKey(key, false);
+            RunFrames(2);
+            foreach (var modifier in modifiers)
+                PlayerHost.SetKey(modifier, false);
+            RunFrames(3);
         }
 
-        // The construction panel's order of a building (ConstructionSelectCommand with its shop id), moved to a ground
-        // point and built there, some frames between the clicks.
+        // The key the HUD's command grid shows on the cell with this action, pressed.
+        protected void PressGridKey(PlayerActionType action, int parameter)
+        {
+            var cells = GameState.PlayerActionState.GridMap;
+            for (int i = 0; i < 15; i++)
+                if (cells.TryGetValue(i, out var cell) && cell.Equals(new PlayerActionCallback(action, parameter)))
+                {
+                    Press((KeyCode)PlayerInputManager.Instance.GetGridHotkey(i).buttonId);
+                    return;
+                }
+            Xunit.Assert.True(false, $"no grid cell for {action} {parameter}\n{Logged}");
+        }
+
+        // The mouse moved over a point of the ground (where the game's own projection shows it) and a button (0 left,
+        // 1 right) clicked there, with the modifier keys held.
+        protected void Click(float2 ground, int button = 0, params KeyCode[] modifiers)
+        {
+            var camera = EntityManager.GetComponentObject<Camera>(Singleton<MainCameraRoot>().camera);
+            var screen = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera));
+            Xunit.Assert.True(math.all(screen >= 0f & screen < new float2(Screen.width, Screen.height)), $"{ground} is off the screen");
+            PlayerHost.SetMousePosition(screen);
+            RunFrames(2);
+            foreach (var modifier in modifiers)
+                PlayerHost.SetKey(modifier, true);
+            PlayerHost.SetMouseButton(button, true);
+            RunFrames(2);
+            PlayerHost.SetMouseButton(button, false);
+            RunFrames(3);
+            foreach (var modifier in modifiers)
+                PlayerHost.SetKey(modifier, false);
+            // Longer than a double click's wait, so that the next click is one of its own.
+            RunFrames(20);
+        }
+
+        // A building taken up with the command grid's keys and ordered with a click on a ground point.
         protected void OrderBuilding(int prefabId, float2 position)
         {
-            Command<ConstructionSelectCommand>(prefabId);
-            RunFrames(5);
-            Command<ConstructionMoveCommand>();
-            World.GetExistingSystem<CommandsOfInput>().Queue.Add(em =>
-                em.AddComponentData(em.CreateEntityQuery(typeof(ConstructionMoveCommand)).GetSingletonEntity(), new CommandGroundPositionData { value = position }));
-            RunFrames(5);
-            Command<ConstructionBuildCommand>();
-            RunFrames(5);
+            TakeUp(prefabId);
+            Click(position);
         }
-    }
 
-    // Where UIInputHandler's commands appear in a frame: right after its update, before the systems after it that read
-    // the commands of these tests (a system with no order of its own is sorted by name, so this one would come last).
-    [DisableAutoCreation]
-    [UpdateInGroup(typeof(SimulationSystemGroup))]
-    [UpdateAfter(typeof(Systems.GameStateSystems.UIInputHandler))]
-    [UpdateBefore(typeof(Systems.GameStateSystems.UIBridge))]
-    [UpdateBefore(typeof(Systems.SquadsSystem))]
-    public class CommandsOfInput : SystemBase
-    {
-        public readonly List<Action<EntityManager>> Queue = new List<Action<EntityManager>>();
-
-        protected override void OnUpdate()
+        // The building taken up for construction with the command grid's keys: its category's, then its own.
+        protected void TakeUp(int prefabId)
         {
-            foreach (var make in Queue)
-                make(EntityManager);
-            Queue.Clear();
+            if (!GameState.PlayerActionState.GridMap.GetValueArray(Unity.Collections.Allocator.Temp).ToArray()
+                    .Contains(new PlayerActionCallback(PlayerActionType.ConstructionSelectBuilding, prefabId)))
+                PressGridKey(PlayerActionType.SelectConstructionCategory, 0);
+            PressGridKey(PlayerActionType.ConstructionSelectBuilding, prefabId);
         }
     }
 }
