@@ -13,7 +13,10 @@ using Components.SingletonComponents;
 using ScriptableObjectDefinitions;
 using UI;
 using UI.HelpersStorage;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using Utility;
+using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
@@ -41,10 +44,6 @@ namespace Tests
             Assert.Equal(1, EntityManager.GetOrCacheQuery(typeof(GlobalMapFriendlySingleton)).CalculateEntityCount());
             Assert.True(InGameMenu() != menu);
         }
-    
-        // The first campaign mission's difficulty as the catalogue holds it, copied for a mission of another kind.
-        DifficultyConfiguration CatalogueLevel() => UnityEngine.Object.Instantiate(
-            DefaultSettings.сommonConfiguration.campaignMissionsTree.items[0].config.difficulties[0]);
 
         // 1.6: an endless map started from the endless screen with survival off runs its match on a copy of the map's
         // waves with the infinite health growth turned off (the map's own waves keep it); quitting to the missions reopens the
@@ -52,18 +51,8 @@ namespace Tests
         [Fact]
         public void AnEndlessMapRunsOnACopyOfItsWavesAndQuitsBackToTheEndlessScreen()
         {
-            var waves = UnityEngine.ScriptableObject.CreateInstance<WavesConfig>();
-            waves.waves = new[] { new Wave { increaseHealthMode = HealthIncreaseMode.Infinite, waveComponents = new WaveComponent[0] } };
-            var menu = OpenMenu(() =>
-            {
-                var level = CatalogueLevel();
-                level.wavesSettings = waves;
-                DefaultSettings.сommonConfiguration.endlessMissions = new[]
-                {
-                    new MissionConfiguration { missionId = 11, type = MissionConfiguration.MissionType.Endless, missionTitle = "Valley",
-                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
-                };
-            });
+            var menu = OpenMenu();
+            var waves = DefaultSettings.сommonConfiguration.endlessMissions[0].difficulties[0].wavesSettings;
             menu.OpenEndlessGameButton();
             SkipTutorialOffer(menu);
             RunFrames(2);
@@ -75,7 +64,7 @@ namespace Tests
             RunUntilMatch();
 
             var game = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
-            Assert.Equal(11, game.missionConfiguration.missionId);
+            Assert.Equal(200, game.missionConfiguration.missionId);
             Assert.NotNull(game.endlessOverride);
             Assert.Equal(HealthIncreaseMode.None, game.missionDifficultyConfiguration.wavesSettings.waves[0].increaseHealthMode);
             Assert.Equal(HealthIncreaseMode.Infinite, waves.waves[0].increaseHealthMode);
@@ -87,24 +76,44 @@ namespace Tests
             Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
         }
 
+        // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, at the third speed,
+        // lets them): the loss is recorded in the map's local leaderboard, the lose screen shows it, and the player's
+        // cancel (the default keys' Escape) leaves for the main menu.
+        [Fact]
+        public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
+        {
+            Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
+            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
+            var menu = OpenMenu();
+            menu.OpenEndlessGameButton();
+            SkipTutorialOffer(menu);
+            RunFrames(2);
+            Field<EndlessMissionsPanel>(menu, "_endlessPanel").StartMission();
+            RunUntilMatch();
+            Act(PlayerActionType.MissionPanel, -1);
+            RunFrames(2);
+            Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+
+            for (int i = 0; i < 4000 && EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).IsEmpty; i++)
+                RunFrames();
+            Assert.False(EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).GetSingleton<WinLoseSingleton>().isWin);
+            RunFrames(5);
+            var record = EndlessGameLeaderboard.LoadData(200);
+            Assert.Single(record.dayWavesEnemies);
+            Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
+
+            Act(PlayerActionType.CurrentCancel, -1);
+            RunUntilMenu();
+        }
+
+        static void Act(PlayerActionType action, int parameter) =>
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
+
         // 1.6 / 1.7: a sandbox started from the sandbox screen runs its match with the starting resources chosen there.
         [Fact]
         public void ASandboxRunsItsMatchWithTheResourcesChosen()
         {
-            var menu = OpenMenu(() =>
-            {
-                var level = CatalogueLevel();
-                level.optionalSandboxConfig = UnityEngine.ScriptableObject.CreateInstance<SandboxConfig>();
-                var sandbox = DefaultSettings.сommonConfiguration.globalSandboxConfig;
-                sandbox.presets = new[]
-                {
-                    new MissionConfiguration { missionId = 31, type = MissionConfiguration.MissionType.Sandbox, missionTitle = "Meadow",
-                        difficulties = new[] { level }, orderOfDifficulties = new[] { 0 } }
-                };
-                sandbox.biomes = new[] { new SandboxBiomeDefinition { biomeDefinitionId = 0, biomeName = "Steppe",
-                    dayNightCycleConfig = level.dayNightCycleConfig, animals = level.animalsConfig } };
-                sandbox.maxInitialGold = 1000;
-            });
+            var menu = OpenMenu();
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
             menu.SandboxButton();
             SkipTutorialOffer(menu);
