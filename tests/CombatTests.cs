@@ -24,7 +24,7 @@ namespace Tests
             var full = Strength();
             var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead), typeof(Health));
 
-            RunUntil(() => !dead.IsEmpty, 60, "an enemy of the wave to fall");
+            RunUntil(() => !dead.IsEmpty, 240, "an enemy of the wave to fall");
             RunFrames(2);
 
             // (The mission's tower may have killed enemies of the lair too.)

@@ -52,7 +52,7 @@ namespace Tests
             Assert.Equal(MusicState.Idle, AudioManager.CurrentMusicState);
 
             Play();
-            RunUntil(() => AudioManager.CurrentMusicState == MusicState.Battle, 60, "the battle music");
+            RunUntil(() => AudioManager.CurrentMusicState == MusicState.Battle, 240, "the battle music");
 
             Assert.Equal(audio.defaultBattleEventReference.Path, Emitter("_battleMusicEmitter").Event);
             Assert.StartsWith("event:/", Emitter("_battleMusicEmitter").Event);

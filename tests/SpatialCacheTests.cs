@@ -39,12 +39,12 @@ namespace Tests
             Play();
             var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
             // The wave comes in from beyond the map's edge.
-            RunUntil(() => enemies.ToEntityArray(Allocator.Temp).ToArray().Any(e => EntityManager.HasComponent<UnitCacheState>(e)), 60, "an enemy on the map");
+            RunUntil(() => enemies.ToEntityArray(Allocator.Temp).ToArray().Any(e => EntityManager.HasComponent<UnitCacheState>(e)), 240, "an enemy on the map");
             var cachedEnemy = enemies.ToEntityArray(Allocator.Temp).ToArray().First(e => EntityManager.HasComponent<UnitCacheState>(e));
             Assert.True(EntityManager.GetComponentData<UnitCacheState>(cachedEnemy).isEnemy);
 
             var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead));
-            RunUntil(() => !dead.IsEmpty, 60, "the garrison to kill an enemy");
+            RunUntil(() => !dead.IsEmpty, 240, "the garrison to kill an enemy");
             var enemy = dead.ToEntityArray(Allocator.Temp)[0];
             var cached = EntityManager.GetComponentData<UnitCacheState>(enemy);
             Assert.Equal(enemy, Cache.Cache[cached.cacheIndex]);

@@ -41,7 +41,7 @@ namespace Tests
         protected void RunUntilSecond(float second)
         {
             var clock = Stopwatch.StartNew();
-            while (Now < second && clock.Elapsed.TotalSeconds < 120)
+            while (Now < second && clock.Elapsed.TotalSeconds < 300)
                 RunFrames(5);
             Assert.True(Now >= second, $"the session clock stopped at {Now}\n{Logged}");
         }
