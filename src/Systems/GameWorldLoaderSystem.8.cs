@@ -384,6 +384,7 @@ namespace Systems
                     var whsd = _loadData.LoadedData.waveHolderSaveData[i];
                     var waveEntity =
                         EntityManager.CreateEntity(ComponentType.ReadWrite<WaveHolder>());
+                    EntityManager.AddBuffer<LinkedEntityGroup>(waveEntity).Add(waveEntity);
                     // Registered in the mapping so later loaders can resolve references to this
                     // wave by its saved id.
                     mapping.Add(whsd.referenceId, waveEntity);

@@ -525,8 +525,9 @@ namespace Systems
                 CalculateCountIncrease(ref wave);
 
                 // This entity becomes the wave holder once the WaveHolder component is added in
-                // ProcessWaveHolderSet.
+                // ProcessWaveHolderSet. It is a linked group of its own, so the save maps it.
                 Entity worldVisualHolderIndicator = _commandBuffer.CreateEntity();
+                _commandBuffer.AddBuffer<LinkedEntityGroup>(worldVisualHolderIndicator).Add(worldVisualHolderIndicator);
 
                 TriggerFinalWave(ref wave);
 
