@@ -6,6 +6,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using Components.RawComponents;
 using Systems;
 using Systems.InputSystems.PlayerActionGroups;
+using Unity.Entities;
 using UI;
 using UI.MainMenuScripts;
 using Utility;
@@ -20,7 +21,8 @@ namespace Tests
     public class SaveLoadTests : RunningMatchTest
     {
         // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
-        // load hotkey reads it back, unloads the match and loads the saved one, which runs again.
+        // load hotkey reads it back, unloads the match and loads the saved one, which runs again with what the player
+        // had (buildings, citizens and units by object id, the stock) and logs no exception.
         [Fact]
         public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyBringsItBack()
         {
@@ -31,6 +33,7 @@ namespace Tests
             RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 60, "the quick save");
             Assert.DoesNotContain("Game not saved", Logged);
             Assert.True(new FileInfo(path).Length > 0);
+            var had = Holdings();
 
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
             RunUntil(() => Has<LoadData>(), 30, "the quick load");
@@ -41,7 +44,18 @@ namespace Tests
             Assert.Equal(MissionOpenState.Load, Options.Options.Instance.currentMissionOpenState);
             Assert.False(Settings.isNewGame);
             Assert.Equal(mission, Settings.missionConfiguration.missionId);
+            Assert.Equal(had, Holdings());
+            Assert.DoesNotContain("Exception", Logged);
         }
+
+        private string Holdings() =>
+            string.Join(" ", EntityManager.CreateEntityQuery(new EntityQueryDesc
+                {
+                    All = new ComponentType[] { typeof(ObjectId) },
+                    Any = new ComponentType[] { typeof(Components.BuildingBase), typeof(Components.Citizen), typeof(Components.Unit) }
+                }).ToComponentDataArray<ObjectId>(Unity.Collections.Allocator.Temp).ToArray()
+                .GroupBy(id => id.value).OrderBy(g => g.Key).Select(g => $"{g.Key}:{g.Count()}")) +
+            $" food {Singleton<CurrentFood>().valueContainer.value} wood {Singleton<CurrentWood>().valueContainer.value} stone {Singleton<CurrentStone>().valueContainer.value}";
 
         [Fact]
         public void ASaveContainerWithEveryRecordIsWrittenAndReadBack()
