@@ -495,11 +495,11 @@ namespace Systems.GameStateSystems
                     // Unloading
                     if (HasSingleton<AirshipWaitForStorage>())
                     {
-                        GameState.CommonState.airshipState = AirshipState.UnloadingWaitingForPlacement;
+                        GameState.CommonState.airshipState = AirshipState.WaitingForEmptyStorage;
                     }
                     else
                     {
-                        GameState.CommonState.airshipState = AirshipState.UnloadingResources;
+                        GameState.CommonState.airshipState = AirshipState.Unloading;
                     }
 
                     if (HasSingleton<AirshipUnloading>() && HasSingleton<AirshipResourcesDeal>())

@@ -8,8 +8,6 @@ namespace Utility.EnumsStorage
         NotExist = 0,
         ForwardFlight = 1,
         Unloading = 2,
-        UnloadingResources = 3,
-        UnloadingWaitingForPlacement = 4,
         ReadyToDeal = 5,
         WaitingForEmptyStorage = 6,
         WaitingForRepeat = 7,
