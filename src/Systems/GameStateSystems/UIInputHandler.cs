@@ -105,7 +105,8 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.BreadCrumbAction,
                 (int)PlayerActionType.ResultScreenAction,
                 (int)PlayerActionType.EmoticonPreviewAction,
-                (int)PlayerActionType.UpgradeBuilding
+                (int)PlayerActionType.UpgradeBuilding,
+                (int)PlayerActionType.StartTrainUnit
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
@@ -1314,7 +1315,10 @@ namespace Systems.GameStateSystems
                             dropParameters.Add(parameter);
                         }
                     }
-                    else if (!_actionState.IsAvailable(actionType, parameter))
+                    // Allowed by this frame's filters (the squads, the tower-out, flag and main-button
+                    // actions) or available with this parameter in the action state (the HUD's
+                    // per-selection buttons).
+                    else if (!_actionStates[(int)actionType] && !_actionState.IsAvailable(actionType, parameter))
                     {
                         dropParameters.Add(parameter);
                     }
