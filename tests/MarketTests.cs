@@ -1,0 +1,64 @@
+using System.Linq;
+using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
+using Unity.Mathematics;
+using UnityEngine.UI;
+using Utility.EnumsStorage;
+using Xunit;
+
+namespace Tests
+{
+    // 3.21 Market and airship: once the market (2612) is built, a deal made on its panel (opened with the HUD's market
+    // button: 20 wood sold for 10 stone at the settings' rate of 0.5) takes its price from storage, the airship flies
+    // out and back, and the stone comes in while it unloads (the HUD's third speed).
+    public class MarketTests : PlayTest
+    {
+        public override void Dispose()
+        {
+            UnityEngine.Time.timeScale = 1f;
+            base.Dispose();
+        }
+
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        private void RunUntil(System.Func<bool> done, int frames)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+                RunFrames(1);
+            Assert.True(done(), Logged);
+        }
+
+        [Fact]
+        public void ADealOnTheMarketPanelIsPaidFromStorageAndTheAirshipBringsTheGoods()
+        {
+            StartMatch();
+            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed));
+            OrderBuilding(2612, new float2(14f, 14f));
+            // A right click drops the market taken up (its preview is a market too).
+            Click(new float2(0f, 10f), 1);
+            RunUntil(() => Count(typeof(Airship)) == 1, 900);
+
+            UnityEngine.Object.FindObjectOfType<UI.MarketButton>().GetComponent<Button>().onClick.Invoke();
+            RunFrames(3);
+            var panel = UnityEngine.Object.FindObjectOfType<MarketPanel>();
+            Assert.True(panel.Opened);
+            Field<Toggle>(panel, "_woodSellToggle").isOn = true;
+            Field<Toggle>(panel, "_stoneBuyToggle").isOn = true;
+            Field<Slider>(panel, "_slider").value = 10;
+            int wood = Singleton<CurrentWood>().CurrentAmount(), stone = Singleton<CurrentStone>().CurrentAmount();
+            Enumerable.First(panel.GetComponentsInChildren<Button>(true), b => b.name == "Deal").onClick.Invoke();
+            RunFrames(3);
+            Assert.Equal(wood - 20, Singleton<CurrentWood>().CurrentAmount());
+            Assert.Equal(AirshipState.ForwardFlight, GameState.CommonState.airshipState);
+
+            RunUntil(() => GameState.CommonState.airshipState == AirshipState.Unloading, 600);
+            RunUntil(() => GameState.CommonState.airshipState == AirshipState.ReadyToDeal, 600);
+            Assert.Equal(stone + 10, Singleton<CurrentStone>().CurrentAmount());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
