@@ -11,7 +11,7 @@ using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
 
 namespace Tests
 {
-    // 3.17 Map spawners: mission 0's lair (the map generator's initial objects, at -64,-64) sends a batch of two
+    // 3.17 Map spawners: mission 0's lair (the map generator's initial objects, at -16,-72) sends a batch of two
     // enemy swordsmen every 5 s from 30 s, and stops at its limit of three batches (the HUD's third speed).
     public class LairTests : RunningMatchTest
     {
