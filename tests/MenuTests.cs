@@ -186,6 +186,27 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 4.4: the main menu asks for the player's consent to analytics; agreeing closes the window and is kept in the
+        // player's preferences (1).
+        [Fact]
+        public void TheAnalyticsConsentWindowKeepsThePlayersAgreement()
+        {
+            OpenMenu();
+            var consent = Object.FindObjectOfType<AnalyticsConsent>();
+
+            Assert.True(consent.gameObject.activeInHierarchy);
+            var agree = consent.GetComponentsInChildren<Button>()[0];
+            Assert.Equal("Agree", agree.name);
+            agree.onClick.Invoke();
+
+            Assert.False(consent.gameObject.activeSelf);
+            // The preferences as the player writes them at quit.
+            PlayerPrefs.Save();
+            var prefs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Application.persistentDataPath + "/PlayerPrefs.json"));
+            Assert.Equal(1, (int)prefs["analytics_consent_taken"]);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
         // A profile folder on disk, opened at the next start.
         static string ProfileOnDisk(string name)
         {
@@ -224,8 +245,33 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's block of one mission,
-        // done at its first difficulty) and starts the one chosen at the difficulty chosen.
+        // 2.6 / 4.7: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape held
+        // a second skips it, and the mission is marked complete, the campaign map open again.
+        [Fact]
+        public void ACutsceneOnlyMissionsCutsceneIsSkippedWithEscapeAndTheMissionCompleted()
+        {
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            menu.CampaignButton();
+            SkipTutorialOffer(menu);
+            var map = Field<CampaignMap>(menu, "campaignMap");
+            map.OpenMissionDetails(101);
+            map.SelectDifficulty(0);
+            RunFrames(5);
+            Assert.True(CutScene.InPlay);
+
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
+            RunFrames(120);
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
+
+            Assert.False(CutScene.InPlay);
+            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
+            Assert.True(map.Active);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's first block of one mission,
+        // done at its first difficulty, and the undead block, not done) and starts the one chosen at the difficulty chosen.
         [Fact]
         public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
         {
@@ -237,7 +283,7 @@ namespace Tests
             menu.SpecialMissionsButton();
             SkipTutorialOffer(menu);
 
-            Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedBlocksCount").text);
+            Assert.Equal("1/2", Field<TMP_Text>(panel, "_passedBlocksCount").text);
             Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
             Field<Button>(missions[0], "_button").onClick.Invoke();
