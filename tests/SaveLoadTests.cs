@@ -1,11 +1,11 @@
 using System.IO;
-using Components;
+using System.Linq;
 using Components.RawComponents;
 using Systems;
 using Systems.InputSystems.PlayerActionGroups;
+using Unity.Entities;
 using UI;
 using UI.MainMenuScripts;
-using Unity.Entities;
 using Utility.EnumsStorage;
 using Xunit;
 
@@ -17,7 +17,8 @@ namespace Tests
     {
         // The quick save hotkey in a running match writes the save and its header in the profile's folder; the quick
         // load hotkey reads it back, unloads the match and loads the saved one, which runs again where it was saved:
-        // its clock, its stock, its buildings and units.
+        // its clock and what the player had (buildings, citizens and units by object id, the stock), and logs no
+        // exception.
         [Fact]
         public void TheQuickSaveHotkeyWritesTheMatchAndTheQuickLoadHotkeyBringsItBack()
         {
@@ -26,12 +27,12 @@ namespace Tests
             RunUntilSecond(10f);
             var path = Profiles.CurrentProfilePath + "QuickSave";
             var mission = Settings.missionConfiguration.missionId;
-            int Count<T>() => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).CalculateEntityCount();
-            var (saved, wood, buildings, units) = (Now, Singleton<CurrentWood>().CurrentAmount(), Count<BuildingBase>(), Count<UnitBase>());
+            var saved = Now;
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
             RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 240, "the quick save");
             Assert.DoesNotContain("Game not saved", Logged);
             Assert.True(new FileInfo(path).Length > 0);
+            var had = Holdings();
 
             PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
             RunUntil(() => Has<LoadData>(), 120, "the quick load");
@@ -43,9 +44,17 @@ namespace Tests
             Assert.False(Settings.isNewGame);
             Assert.Equal(mission, Settings.missionConfiguration.missionId);
             Assert.InRange(Now, saved, saved + 2f);
-            Assert.Equal(wood, Singleton<CurrentWood>().CurrentAmount());
-            Assert.Equal(buildings, Count<BuildingBase>());
-            Assert.Equal(units, Count<UnitBase>());
+            Assert.Equal(had, Holdings());
+            Assert.DoesNotContain("Exception", Logged);
         }
+
+        private string Holdings() =>
+            string.Join(" ", EntityManager.CreateEntityQuery(new EntityQueryDesc
+                {
+                    All = new ComponentType[] { typeof(ObjectId) },
+                    Any = new ComponentType[] { typeof(Components.BuildingBase), typeof(Components.Citizen), typeof(Components.Unit) }
+                }).ToComponentDataArray<ObjectId>(Unity.Collections.Allocator.Temp).ToArray()
+                .GroupBy(id => id.value).OrderBy(g => g.Key).Select(g => $"{g.Key}:{g.Count()}")) +
+            $" food {Singleton<CurrentFood>().valueContainer.value} wood {Singleton<CurrentWood>().valueContainer.value} stone {Singleton<CurrentStone>().valueContainer.value}";
     }
 }
