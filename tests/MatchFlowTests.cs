@@ -78,7 +78,7 @@ namespace Tests
 
         // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, at the third speed,
         // lets them): the loss is recorded in the map's local leaderboard, the lose screen shows it, and the player's
-        // cancel (the default keys' Escape) leaves for the main menu.
+        // Escape (the default keys' cancel) leaves for the main menu.
         [Fact]
         public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
         {
@@ -102,7 +102,9 @@ namespace Tests
             Assert.Single(record.dayWavesEnemies);
             Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
 
-            Act(PlayerActionType.CurrentCancel, -1);
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
             RunUntilMenu();
         }
 

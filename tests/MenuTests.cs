@@ -401,15 +401,15 @@ namespace Tests
         [Fact]
         public void SavedRebindingsApplyAtTheStartAndTheDefaultButtonDropsThem()
         {
-            // The catalogue's hotkey of the main menu (Escape), by its id.
-            const string mainMenuHotkey = "efed4286-b9c4-5e9a-bf13-a5a465f2c228";
+            // The catalogue's hotkey of the cancel (Escape), by its id.
+            const string cancelHotkey = "003b51f3-1b59-56cc-8a5a-87f2aa16c3b4";
             string overrides = Application.persistentDataPath + "/inputOverrides.json";
             File.WriteAllText(overrides, JsonUtility.ToJson(new Systems.InputSystems.PlayerInputManager.HotkeyOverrides
             {
-                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = mainMenuHotkey, keyCode = KeyCode.B } }
+                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = cancelHotkey, keyCode = KeyCode.B } }
             }));
             var menu = OpenMenu();
-            var hotkey = DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Single(h => h.hotkeyIdStore == mainMenuHotkey);
+            var hotkey = DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Single(h => h.hotkeyIdStore == cancelHotkey);
             var input = Systems.InputSystems.PlayerInputManager.Instance;
             Assert.Equal(KeyCode.B, input.CurrentKeyCodes[hotkey.HotkeyId]);
             Assert.Contains("[B]", input.HotkeyStrings[hotkey.HotkeyId]);
