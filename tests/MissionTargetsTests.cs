@@ -1,13 +1,10 @@
 using Components;
-using Components.Commands.SelectionCommands;
-using Components.Commands.UnitCommands;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using UI;
 using UI.MainMenuScripts;
-using Unity.Entities;
 using Unity.Mathematics;
 using Utility.EnumsStorage;
 using Xunit;
@@ -15,8 +12,9 @@ using Xunit;
 namespace Tests
 {
     // 3.26 / 2.13 Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
-    // third speed, trains archers at a barracks east of the town hall, where the wave comes from, and they kill it;
-    // the win screen shows, the player's cancel (the default keys' Escape) leaves it, and the main menu is back with
+    // third speed, builds a barracks east of the town hall, where the wave comes from, and trains archers there with the
+    // command grid's keys; they kill the wave;
+    // the win screen shows, the player's Escape (the default keys' cancel) leaves it, and the main menu is back with
     // the campaign map open on the mission won.
     public class MissionTargetsTests : PlayTest
     {
@@ -35,19 +33,14 @@ namespace Tests
         {
             StartMatch();
             Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
-            OrderBuilding(104, new float2(16f, 0f));
-            RunFrames(200);
-            var barracks = EntityManager.CreateEntityQuery(new EntityQueryDesc
-            {
-                All = new ComponentType[] { typeof(Barraks) }, None = new ComponentType[] { typeof(CurrentBuildingForConstruction), typeof(InConstruction) }
-            }).GetSingletonEntity();
-            Command<ObjectSelectCommand>(-1, barracks);
-            RunFrames(2);
+            var place = new float2(16f, 0f);
+            OrderBuilding(104, place);
+            Click(place, 1);
+            var barracks = SingletonEntity<Barraks>();
+            RunUntil(() => !EntityManager.HasComponent<InConstruction>(barracks), 600);
+            Click(place);
             for (int i = 0; i < 3; i++)
-            {
-                Command<UnitTrainCommand>(301);
-                RunFrames(3);
-            }
+                PressGridKey(PlayerActionType.StartTrainUnit, 301);
             Assert.Equal(0, Count(typeof(WinLoseSingleton)));
 
             RunUntil(() => Count(typeof(WinLoseSingleton)) > 0, 3000);
@@ -55,7 +48,7 @@ namespace Tests
             RunUntil(() => GameState.UIState.winLosePanelOpened, 120);
             Assert.Contains(100, Profiles.CurrentProfileData.completedMissionIds);
 
-            Act(PlayerActionType.CurrentCancel, -1);
+            Press(UnityEngine.KeyCode.Escape);
             RunUntil(() => MainMenu.Instance != null && !MainMenu.Instance.inGame, 600);
             RunFrames(5);
             Assert.True(UnityEngine.Object.FindObjectOfType<CampaignMap>().Active);

@@ -100,27 +100,6 @@ namespace Tests
             RunFrames(20);
         }
 
-        // A command entity as UIInputHandler makes it in the next frame (CommandDataTag, the command tag, its parameter
-        // and target), where it makes it: it lives until UIInputHandler's update a frame later. Kept while
-        // MissionTargetsTests gives its orders this way.
-        protected void Command<T>(int parameter = -1, Entity target = default) where T : struct, IComponentData
-        {
-            var input = World.GetExistingSystem<CommandsOfInput>();
-            if (input == null)
-            {
-                input = World.CreateSystem<CommandsOfInput>();
-                var group = World.GetExistingSystem<SimulationSystemGroup>();
-                group.AddSystemToUpdateList(input);
-                group.SortSystems();
-            }
-            input.Queue.Add(em =>
-            {
-                var command = em.CreateEntity(typeof(Components.Commands.CommandDataTag), typeof(T));
-                em.AddComponentData(command, new Components.Commands.CommandParameterData { parameter = parameter });
-                em.AddComponentData(command, new Components.Commands.CommandTargetData { value = target });
-            });
-        }
-
         // A building taken up with the command grid's keys and ordered with a click on a ground point.
         protected void OrderBuilding(int prefabId, float2 position)
         {
@@ -135,25 +114,6 @@ namespace Tests
                     .Contains(new PlayerActionCallback(PlayerActionType.ConstructionSelectBuilding, prefabId)))
                 PressGridKey(PlayerActionType.SelectConstructionCategory, 0);
             PressGridKey(PlayerActionType.ConstructionSelectBuilding, prefabId);
-        }
-    }
-
-    // Where UIInputHandler's commands appear in a frame: right after its update, before the systems after it that read
-    // the commands of these tests (a system with no order of its own is sorted by name, so this one would come last).
-    [DisableAutoCreation]
-    [UpdateInGroup(typeof(SimulationSystemGroup))]
-    [UpdateAfter(typeof(Systems.GameStateSystems.UIInputHandler))]
-    [UpdateBefore(typeof(Systems.GameStateSystems.UIBridge))]
-    [UpdateBefore(typeof(Systems.SquadsSystem))]
-    public class CommandsOfInput : SystemBase
-    {
-        public readonly System.Collections.Generic.List<Action<EntityManager>> Queue = new System.Collections.Generic.List<Action<EntityManager>>();
-
-        protected override void OnUpdate()
-        {
-            foreach (var make in Queue)
-                make(EntityManager);
-            Queue.Clear();
         }
     }
 }
