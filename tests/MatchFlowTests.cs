@@ -102,10 +102,38 @@ namespace Tests
             Assert.Single(record.dayWavesEnemies);
             Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
 
-            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
-            RunFrames(2);
-            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
+            Tap(KeyCode.Escape);
             RunUntilMenu();
+        }
+
+        // 3.27: the main menu's tutorial starts the tutorial mission; its first step (move the camera every way) advances
+        // when the player, the mission panel closed with Escape, pans the camera with each arrow key.
+        [Fact]
+        public void TheTutorialsFirstStepAdvancesWhenThePlayerPansTheCamera()
+        {
+            OpenMenu().NewTutorialGame();
+            RunUntilMatch();
+            Tap(KeyCode.Escape);
+            var tutorial = EntityManager.GetOrCacheQuery(typeof(Tutorial));
+            Assert.Equal(0, tutorial.GetSingleton<Tutorial>().CurrentStepIndex);
+
+            foreach (var key in new[] { KeyCode.UpArrow, KeyCode.RightArrow, KeyCode.DownArrow, KeyCode.LeftArrow })
+            {
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(60);
+                UnityStubs.PlayerHost.SetKey(key, false);
+            }
+            RunFrames(5);
+
+            Assert.Equal(1, tutorial.GetSingleton<Tutorial>().CurrentStepIndex);
+        }
+
+        void Tap(KeyCode key)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
         }
 
         static void Act(PlayerActionType action, int parameter) =>
