@@ -106,7 +106,25 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.ResultScreenAction,
                 (int)PlayerActionType.EmoticonPreviewAction,
                 (int)PlayerActionType.UpgradeBuilding,
-                (int)PlayerActionType.StartTrainUnit
+                (int)PlayerActionType.StartTrainUnit,
+                // The selected buildings' grid functions, as the action state offers them.
+                (int)PlayerActionType.UpBuildPriority,
+                (int)PlayerActionType.GateToggleBuilding,
+                (int)PlayerActionType.WorkerDistributionLimit,
+                (int)PlayerActionType.SetResourceRestriction,
+                (int)PlayerActionType.WorkersRadiusChange,
+                (int)PlayerActionType.OpenResearchBuilding,
+                (int)PlayerActionType.RepairBuilding,
+                (int)PlayerActionType.AutoRepairBuilding,
+                (int)PlayerActionType.CancelUpgradeBuilding,
+                (int)PlayerActionType.TogglePauseBuild,
+                (int)PlayerActionType.TogglePauseSelfProducer,
+                (int)PlayerActionType.ToggleBurialAutoConvert,
+                (int)PlayerActionType.UnitTrainerFlag,
+                (int)PlayerActionType.CancelTrainUnit,
+                (int)PlayerActionType.WorkTargetLinkFlag,
+                (int)PlayerActionType.ResetLinkFlag,
+                (int)PlayerActionType.OpenMarketBuilding
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
