@@ -92,13 +92,13 @@ namespace Systems.GameStateSystems
             {
                 if (buildingsCount > 1 || selectedBuilding.unitTrainersCount == 0)
                 {
-                    var gold = new PlayerActionCallback(PlayerActionType.SetResourceRestriction, (ResourceType.Gold).AsInt());
+                    var wood = new PlayerActionCallback(PlayerActionType.SetResourceRestriction, (ResourceType.Wood).AsInt());
                     var iron = new PlayerActionCallback(PlayerActionType.SetResourceRestriction, (ResourceType.Iron).AsInt());
-                    var meat = new PlayerActionCallback(PlayerActionType.SetResourceRestriction, (ResourceType.Meat).AsInt());
+                    var stone = new PlayerActionCallback(PlayerActionType.SetResourceRestriction, (ResourceType.Stone).AsInt());
 
-                    playerActionState.AddAvailable(gold);
+                    playerActionState.AddAvailable(wood);
                     playerActionState.AddAvailable(iron);
-                    playerActionState.AddAvailable(meat);
+                    playerActionState.AddAvailable(stone);
                 }
             }
 
