@@ -128,6 +128,19 @@ namespace Tests
             Assert.Equal(0f, Heading, 1);
         }
 
+        // 3.1 / 3.3: the mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll) zooms
+        // the match's camera in by the game settings' zoom step, from 30 m to 25 m.
+        [Fact]
+        public void TheMouseWheelZoomsTheCameraIn()
+        {
+            base.StartMatch();
+            var camera = Singleton<MainCameraRoot>().camera;
+            Assert.Equal(-30f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
+            UnityStubs.PlayerHost.SetMouseWheel(1f);
+            RunFrames(300);
+            Assert.Equal(-25f, EntityManager.GetComponentData<Translation>(camera).Value.z, 1);
+        }
+
         // 3.3: a zoom asked beyond the limits (the tutorial's CameraSetZoomCommandData) stops at the nearest limit.
         [Fact]
         public void ZoomStopsAtTheLimits()

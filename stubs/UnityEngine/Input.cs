@@ -1,6 +1,7 @@
 // Stands in for UnityEngine.Input and KeyCode (Unity's key numbers): there is no input device, so only the keys and
 // mouse buttons the start or a test holds (UnityStubs.PlayerHost.SetKey / SetMouseButton) are pressed, and the mouse
-// is where the host puts it (SetMousePosition). A key is down or up in the frame its state changed.
+// is where the host puts it (SetMousePosition). A key is down or up in the frame its state changed; the mouse axes are
+// the mouse's move since the last frame, and the wheel turns in the frame after the host turns it (SetMouseWheel).
 namespace UnityEngine
 {
     public enum KeyCode
@@ -162,9 +163,23 @@ namespace UnityEngine
         private static readonly System.Collections.Generic.HashSet<KeyCode> s_down = new System.Collections.Generic.HashSet<KeyCode>();
         private static readonly System.Collections.Generic.HashSet<KeyCode> s_up = new System.Collections.Generic.HashSet<KeyCode>();
 
+        // The wheel's turn the host set for the next frame, this frame's, and the mouse's position in the last frame and
+        // its move since then.
+        internal static Vector2 s_wheel;
+        private static Vector2 s_scrollDelta;
+        private static Vector3 s_lastMousePosition;
+        private static Vector3 s_mouseDelta;
+
+        // What the axes "Mouse X" and "Mouse Y" give for a pixel of the mouse's move.
+        private const float MouseSensitivity = 0.1f;
+
         // At the start of a frame: what changed since the last frame.
         internal static void BeginFrame()
         {
+            s_mouseDelta = s_mousePosition - s_lastMousePosition;
+            s_lastMousePosition = s_mousePosition;
+            s_scrollDelta = s_wheel;
+            s_wheel = Vector2.zero;
             s_down.Clear();
             s_up.Clear();
             foreach (KeyCode key in s_held)
@@ -179,7 +194,7 @@ namespace UnityEngine
 
         public static Vector3 mousePosition => s_mousePosition;
 
-        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
+        public static Vector2 mouseScrollDelta => s_scrollDelta;
 
         public static bool anyKey => s_held.Count > 0;
 
@@ -197,6 +212,11 @@ namespace UnityEngine
 
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static float GetAxis(string axisName) => 0f;
+        public static float GetAxis(string axisName) => axisName switch
+        {
+            "Mouse X" => s_mouseDelta.x * MouseSensitivity,
+            "Mouse Y" => s_mouseDelta.y * MouseSensitivity,
+            _ => 0f
+        };
     }
 }

@@ -129,6 +129,9 @@ namespace UnityStubs
         // Puts the mouse at a point of the screen, in pixels from its bottom left corner.
         public static void SetMousePosition(Vector2 position) => Input.s_mousePosition = new Vector3(position.x, position.y, 0f);
 
+        // Turns the mouse's wheel for the next frame (Input.mouseScrollDelta): up (forward) is positive.
+        public static void SetMouseWheel(float turn) => Input.s_wheel = new Vector2(0f, turn);
+
         // True once Application.Quit was called and no wantsToQuit handler refused.
         public static bool QuitRequested => Application.s_quitRequested;
     }
