@@ -78,7 +78,7 @@ namespace Tests
 
         // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, at the third speed,
         // lets them): the loss is recorded in the map's local leaderboard, the lose screen shows it, and the player's
-        // cancel (the default keys' Escape) leaves for the main menu.
+        // Escape (the default keys' cancel) leaves for the main menu.
         [Fact]
         public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
         {
@@ -102,8 +102,38 @@ namespace Tests
             Assert.Single(record.dayWavesEnemies);
             Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
 
-            Act(PlayerActionType.CurrentCancel, -1);
+            Tap(KeyCode.Escape);
             RunUntilMenu();
+        }
+
+        // 3.27: the main menu's tutorial starts the tutorial mission; its first step (move the camera every way) advances
+        // when the player, the mission panel closed with Escape, pans the camera with each arrow key.
+        [Fact]
+        public void TheTutorialsFirstStepAdvancesWhenThePlayerPansTheCamera()
+        {
+            OpenMenu().NewTutorialGame();
+            RunUntilMatch();
+            Tap(KeyCode.Escape);
+            var tutorial = EntityManager.GetOrCacheQuery(typeof(Tutorial));
+            Assert.Equal(0, tutorial.GetSingleton<Tutorial>().CurrentStepIndex);
+
+            foreach (var key in new[] { KeyCode.UpArrow, KeyCode.RightArrow, KeyCode.DownArrow, KeyCode.LeftArrow })
+            {
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(60);
+                UnityStubs.PlayerHost.SetKey(key, false);
+            }
+            RunFrames(5);
+
+            Assert.Equal(1, tutorial.GetSingleton<Tutorial>().CurrentStepIndex);
+        }
+
+        void Tap(KeyCode key)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
         }
 
         static void Act(PlayerActionType action, int parameter) =>
