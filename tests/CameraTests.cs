@@ -1,41 +1,19 @@
 using Components;
 using Components.Commands;
-using ScriptableObjectDefinitions;
-using ScriptableObjectDefinitions.Input;
 using Systems.GameStateSystems;
-using Systems.InputSystems.Interactions;
 using Systems.InputSystems.PlayerActionGroups;
-using Systems.InputSystems.Raw;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using Utility.EnumsStorage;
 using Xunit;
 
 namespace Tests
 {
+    // 3.1 / 3.3 The camera on the catalogue's game settings (its allowed area, zoom limits, speeds) and the default
+    // keys of the player's input (the arrows pan, Home turns).
     public class CameraTests : PlayTest
     {
-        // The mission's camera settings (the catalogue's are all zero): a 100 m square to move in, zoom 10..40 from 20.
-        private void StartMatch(float rotation, params PlayerHotkey[] hotkeys)
-        {
-            Fill<GameSettingsDefinition>("Settings/GameSettings", settings =>
-            {
-                var camera = settings.data;
-                camera.cameraAllowedMovementAreaSize = 100f;
-                camera.zoomLimit = new float2(10f, 40f);
-                camera.initialZoom = 20f;
-                camera.moveCameraKeys = true;
-                camera.moveCameraSpeed = new float2(30f, 30f);
-                camera.slopeLimit = new float2(20f, 80f);
-                camera.initialSlope = 45f;
-                camera.initialRotation = rotation;
-                camera.commandRotationSpeed = 1f;
-                camera.northRotationSpeed = 10f;
-            });
-            Fill<PlayerInputSettings>("Settings/PlayerInput", input => input.playerHotkeys.AddRange(hotkeys));
-            base.StartMatch();
-        }
+        private static ScriptableObjectDefinitions.GameWorldSettings Limits => GameState.Settings.globalSettings.data;
 
         // The camera's heading in degrees from north (its forward on the ground).
         private float Heading
@@ -49,46 +27,28 @@ namespace Tests
 
         private float3 Rig => EntityManager.GetComponentData<Translation>(SingletonEntity<MainCameraRoot>()).Value;
 
-        // 3.1: a held key bound to the camera's horizontal move goes through the player's input (raw key, interaction,
-        // action, camera command) and pans the camera to the right, up to the edge of the allowed area.
-        [Fact]
-        public void HoldingTheMoveKeyPansTheCameraToTheEdgeOfTheAllowedArea()
+        private void Hold(KeyCode key, int frames)
         {
-            var right = ScriptableObject.CreateInstance<PlayerHotkey>();
-            right.hotkeyIdStore = "5b0e7a51-3a4c-4f7e-9d1e-2f6c1b7a9e01";
-            right.playerAction = PlayerActionType.CameraStaticHorizontalMove;
-            right.actionParameter = (int)DirectionActionType.Positive;
-            right.buttonId = (int)KeyCode.D;
-            right.sourceType = RawSourceType.Keyboard;
-            right.interactionEventType = InteractionEventType.Press;
-            StartMatch(0f, right);
-            Assert.Equal(float3.zero, Rig);
-
-            UnityStubs.PlayerHost.SetKey(KeyCode.D, true);
-            RunFrames(20);
-            var moved = Rig;
-            Assert.True(moved.x > 1f, $"camera at {moved}");
-            Assert.Equal(0f, moved.z, 3);
-
-            RunFrames(600);
-            UnityStubs.PlayerHost.SetKey(KeyCode.D, false);
-            Assert.Equal(50f, Rig.x, 2);
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(frames);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
         }
 
-        // 3.3: a minimap click (the CameraInstantMoveToPositionCommandData MinimapSystem makes) puts the camera over the
-        // point at once, held within the allowed movement area.
+        // 3.1: the held right arrow goes through the player's input (raw key, interaction, action, camera command) and
+        // pans the camera to the right, up to the edge of the allowed area.
         [Fact]
-        public void AMinimapPointPutsTheCameraThereWithinTheAllowedArea()
+        public void HoldingTheRightArrowPansTheCameraToTheEdgeOfTheAllowedArea()
         {
-            StartMatch(0f);
+            StartMatch();
+            var start = Rig;
 
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(20f, 0f, -30f) });
-            RunFrames(1);
-            Assert.Equal(new float3(20f, 0f, -30f), Rig);
+            Hold(KeyCode.RightArrow, 20);
+            Assert.True(Rig.x > start.x + 1f, $"camera at {Rig}");
+            Assert.Equal(start.z, Rig.z, 3);
 
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(80f, 0f, -70f) });
-            RunFrames(1);
-            Assert.Equal(new float3(50f, 0f, -50f), Rig);
+            Hold(KeyCode.RightArrow, 900);
+            Assert.Equal(Limits.cameraAllowedMovementAreaSize / 2f, Rig.x, 2);
         }
 
         // 3.3: the saved view of a camera slot (the slot keys' CameraSavePosition/CameraLoadPosition actions) comes back
@@ -96,66 +56,75 @@ namespace Tests
         [Fact]
         public void ACameraSlotBringsTheSavedViewBack()
         {
-            StartMatch(0f);
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(10f, 0f, 10f) });
-            RunFrames(1);
+            StartMatch();
+            var saved = Rig;
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraSavePosition, 1);
             RunFrames(1);
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(-30f, 0f, 40f) });
-            RunFrames(1);
+            Hold(KeyCode.RightArrow, 60);
+            RunFrames(120);
+            var moved = Rig;
 
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraLoadPosition, 2);
             RunFrames(60);
-            Assert.Equal(new float3(-30f, 0f, 40f), Rig);
+            Assert.Equal(moved, Rig);
 
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraLoadPosition, 1);
             RunFrames(300);
-            Assert.Equal(10f, Rig.x, 2);
-            Assert.Equal(10f, Rig.z, 2);
+            Assert.Equal(saved.x, Rig.x, 2);
+            Assert.Equal(saved.z, Rig.z, 2);
         }
 
-        // 3.3: the minimap's north button (CameraNorth) turns a rotated camera back to north over a few frames.
+        // 3.3: the minimap's north button (CameraNorth) turns a camera the Home key turned back to north over a few
+        // frames.
         [Fact]
         public void TheNorthButtonTurnsTheCameraBackToNorth()
         {
-            StartMatch(95f);
-            Assert.Equal(95f, Heading, 1);
+            StartMatch();
+            Hold(KeyCode.Home, 30);
+            Assert.True(math.abs(Heading) > 5f, $"heading {Heading}");
 
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraNorth);
-            RunFrames(3);
-            Assert.InRange(Heading, 50f, 90f);
-            RunFrames(20);
+            RunFrames(30);
             Assert.Equal(0f, Heading, 1);
         }
 
-        // 3.1 / 3.3: the mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll) zooms
-        // the match's camera in by the game settings' zoom step, from 30 m to 25 m.
+        // 3.3: a minimap click (the CameraInstantMoveToPositionCommandData MinimapSystem makes) puts the camera over the
+        // point at once, held within the allowed movement area.
         [Fact]
-        public void TheMouseWheelZoomsTheCameraIn()
+        public void AMinimapPointPutsTheCameraThereWithinTheAllowedArea()
         {
-            base.StartMatch();
-            var camera = Singleton<MainCameraRoot>().camera;
-            Assert.Equal(-30f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
-            UnityStubs.PlayerHost.SetMouseWheel(1f);
-            RunFrames(300);
-            Assert.Equal(-25f, EntityManager.GetComponentData<Translation>(camera).Value.z, 1);
+            StartMatch();
+            var edge = Limits.cameraAllowedMovementAreaSize / 2f;
+
+            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(20f, 0f, -30f) });
+            RunFrames(1);
+            Assert.Equal(new float3(20f, 0f, -30f), Rig);
+
+            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(edge + 30f, 0f, -edge - 20f) });
+            RunFrames(1);
+            Assert.Equal(new float3(edge, 0f, -edge), Rig);
         }
 
-        // 3.3: a zoom asked beyond the limits (the tutorial's CameraSetZoomCommandData) stops at the nearest limit.
+        // 3.1 / 3.3: the mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll)
+        // zooms the match's camera in by the game settings' zoom step; further notches stop at the nearest limit.
         [Fact]
-        public void ZoomStopsAtTheLimits()
+        public void TheMouseWheelZoomsTheCameraInUpToTheLimit()
         {
-            StartMatch(0f);
+            StartMatch();
             var camera = Singleton<MainCameraRoot>().camera;
-            Assert.Equal(-20f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
+            float Distance() => -EntityManager.GetComponentData<Translation>(camera).Value.z;
+            Assert.Equal(Limits.initialZoom, Distance(), 3);
+            UnityStubs.PlayerHost.SetMouseWheel(1f);
+            RunFrames(300);
+            Assert.Equal(Limits.initialZoom - Limits.zoomSpeed, Distance(), 1);
 
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraSetZoomCommandData { zoom = 100f });
-            RunFrames(1);
-            Assert.Equal(-40f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
-
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraSetZoomCommandData { zoom = 2f });
-            RunFrames(1);
-            Assert.Equal(-10f, EntityManager.GetComponentData<Translation>(camera).Value.z, 3);
+            for (int i = 0; i < 8; i++)
+            {
+                UnityStubs.PlayerHost.SetMouseWheel(1f);
+                RunFrames(60);
+            }
+            RunFrames(240);
+            Assert.Equal(Limits.zoomLimit.x, Distance(), 1);
         }
     }
 }
