@@ -1,10 +1,10 @@
 using Components;
+using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems;
 using Tests.Support;
 using Unity.Mathematics;
-using UnityEngine;
-using UnityEngine.AddressableAssets;
+using Unity.Entities;
 using Xunit;
 
 namespace Tests
@@ -13,16 +13,7 @@ namespace Tests
     // keeps (static: explored, dynamic: seen now), and they follow a unit that walks.
     public class FogOfWarTests : ArmyTest
     {
-        public FogOfWarTests()
-        {
-            // The catalogue's swordsman reveals no fog: its plainest AffectFogProxy (a sight of 4 cells).
-            Addressables.LoadAssetAsync<GameObject>("Prefabs/Swordsman").Completed += handle =>
-            {
-                if (handle.Result.GetComponent<AffectFogProxy>() == null)
-                    handle.Result.AddComponent<AffectFogProxy>().baseData.affectRadius = 4;
-            };
-            StartGame();
-        }
+        public FogOfWarTests() => StartGame();
 
         private int Cell(Unity.Collections.NativeArray<int> map, float2 position)
         {
@@ -36,7 +27,8 @@ namespace Tests
         [Fact]
         public void AUnitRevealsTheCellsAroundItAndTheyFollowItWhereItWalks()
         {
-            var swordsman = Place(Swordsman, new float2(12f, 0f));
+            // The mission's garrison, north of the town hall.
+            var swordsman = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<UnitOnTower>()).GetSingletonEntity();
             var start = Position(swordsman).xz;
             var target = TownHall.xz + new float2(12f, 20f);
             RunFrames(60);
