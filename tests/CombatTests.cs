@@ -2,34 +2,39 @@ using System.Linq;
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
+using Components.SystemStateComponents;
+using Tests.Support;
 using Unity.Collections;
 using Unity.Entities;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    // 3.13 Combat: the enemy of the mission's wave that comes from the north meets the garrison the mission holds north
-    // of the town hall; their blows take health (the health system applies them), the enemy brought to zero dies and
-    // the kill is counted.
-    public class CombatTests : RunningMatchTest
+    // 3.13 Combat: the player selects the mission's garrison (a double click on one of them) and sends it with a right click
+    // at the enemy of the wave that attacks the town; the blows take health (the health system applies them), the
+    // enemy brought to zero dies, leaves the unit cache, and the kill is counted.
+    public class CombatTests : WaveAtTheTownTest
     {
         [Fact]
-        public void TheGarrisonKillsAnEnemyOfTheWaveAndTheKillIsCounted()
+        public void TheGarrisonSentAtAnEnemyKillsItAndTheKillIsCounted()
         {
-            StartMatch();
-            Play();
-            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.ReadOnly<Health>(),
-                ComponentType.Exclude<Enemy>(), ComponentType.Exclude<UnitOnTower>());
-            float Strength() => garrison.ToComponentDataArray<Health>(Allocator.Temp).ToArray().Sum(health => health.currentHealth);
+            StartFast();
+            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<Enemy>(),
+                ComponentType.Exclude<UnitOnTower>()).ToEntityArray(Allocator.Temp).ToArray();
+            float Strength() => garrison.Sum(unit => EntityManager.GetComponentData<Health>(unit).currentHealth);
             var full = Strength();
-            var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead), typeof(Health));
+            DoubleClick(Position(garrison[0]).xz);
+            Assert.All(garrison, unit => Assert.True(EntityManager.HasComponent<Selected>(unit)));
+            var enemy = EnemyAtRest();
+            UnityEngine.Debug.LogError($"enemy {enemy} exists {EntityManager.Exists(enemy)} garrison {string.Join(" ", garrison.Select(g => g + ":" + EntityManager.Exists(g)))}");
+            Click(Position(enemy).xz, 1);
+            RunUntil(() => EntityManager.HasComponent<Dead>(enemy), 1200, "the garrison to kill the enemy");
+            RunFrames(4);
 
-            RunUntil(() => !dead.IsEmpty, 240, "an enemy of the wave to fall");
-            RunFrames(2);
-
-            // (The mission's tower may have killed enemies of the lair too.)
-            Assert.InRange(Singleton<KilledEnemiesCounterSingleton>().value, dead.CalculateEntityCount(), int.MaxValue);
-            Assert.All(dead.ToComponentDataArray<Health>(Allocator.Temp).ToArray(), health => Assert.True(health.currentHealth <= 0f));
+            Assert.True(EntityManager.GetComponentData<Health>(enemy).currentHealth <= 0f);
+            Assert.InRange(Singleton<KilledEnemiesCounterSingleton>().value, 1, int.MaxValue);
+            Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
             Assert.True(Strength() < full, $"the garrison took no blow: {Strength()} of {full}");
         }
     }

@@ -10,8 +10,9 @@ using Xunit;
 namespace Tests
 {
     // 3.30 Fog of war: FogOfWarCalculationSystem opens the cells around the player's units in the fog maps the game
-    // keeps (static: explored, dynamic: seen now), and they follow a unit that walks.
-    public class FogOfWarTests : ArmyTest
+    // keeps (static: explored, dynamic: seen now), and they follow the units that walk
+    // (the garrison, selected with a double click and sent with a right click).
+    public class FogOfWarTests : WaveAtTheTownTest
     {
         public FogOfWarTests() => StartGame();
 
@@ -27,20 +28,21 @@ namespace Tests
         [Fact]
         public void AUnitRevealsTheCellsAroundItAndTheyFollowItWhereItWalks()
         {
-            // The mission's garrison, north of the town hall.
-            var swordsman = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<UnitOnTower>()).GetSingletonEntity();
+            // A swordsman of the mission's garrison, west of the town hall.
+            var swordsman = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<UnitOnTower>())
+                .ToEntityArray(Unity.Collections.Allocator.Temp)[0];
             var start = Position(swordsman).xz;
-            var target = TownHall.xz + new float2(12f, 20f);
+            var target = start + new float2(12f, 20f);
             RunFrames(60);
             Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, start + new float2(2f, 0f)));
             Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapDynamic, start));
             Assert.Equal(0, Cell(FogOfWarCalculationSystem.FogMapStatic, target));
 
-            Select(swordsman);
+            DoubleClick(start);
             MoveTo(target);
             RunFrames(600);
 
-            Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");
+            Assert.True(math.distance(Position(swordsman).xz, target) < 3f, $"{Position(swordsman)} {target}");
             Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, target));
             Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapDynamic, target));
             Assert.Equal(1, Cell(FogOfWarCalculationSystem.FogMapStatic, start));

@@ -5,6 +5,7 @@ using Components.SharedContainerSingletons;
 using Components.SystemStateComponents;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Transforms;
 using Utility.NativeContainers;
 using Xunit;
@@ -12,7 +13,8 @@ using Xunit;
 namespace Tests
 {
     // 3.16 Spatial caches: each unit on the map is entered in the unit cache and the cell layout of its position (what
-    // target search, collisions and the minimap read), marked as an enemy or not, and leaves both when it dies.
+    // target search, collisions and the minimap read), marked as an enemy or not, and the cell follows a unit that walks
+    // (the dead leave it: CombatTests).
     public class SpatialCacheTests : RunningMatchTest
     {
         private UnitCacheContainer Cache => EntityManager.CreateEntityQuery(typeof(UnitCacheSingleton)).GetSingleton<UnitCacheSingleton>().Container;
@@ -21,7 +23,7 @@ namespace Tests
             Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(EntityManager.GetComponentData<Translation>(unit).Value.xz)).Contains(state.cacheIndex);
 
         [Fact]
-        public void TheGarrisonAndTheWaveAreCachedAsFriendsAndEnemiesAndTheDeadLeave()
+        public void TheGarrisonAndTheWaveAreCachedAsFriendsAndEnemiesInTheCellsTheyStandIn()
         {
             StartMatch();
             // The garrison on the ground (the archers on the tower are out of the ground's cache).
@@ -37,21 +39,18 @@ namespace Tests
             }
 
             Play();
-            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
+            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference));
             // The wave comes in from beyond the map's edge.
             RunUntil(() => enemies.ToEntityArray(Allocator.Temp).ToArray().Any(e => EntityManager.HasComponent<UnitCacheState>(e)), 240, "an enemy on the map");
-            var cachedEnemy = enemies.ToEntityArray(Allocator.Temp).ToArray().First(e => EntityManager.HasComponent<UnitCacheState>(e));
-            Assert.True(EntityManager.GetComponentData<UnitCacheState>(cachedEnemy).isEnemy);
-
-            var dead = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(WaveHolderReference), typeof(Dead));
-            RunUntil(() => !dead.IsEmpty, 240, "the garrison to kill an enemy");
-            var enemy = dead.ToEntityArray(Allocator.Temp)[0];
+            var enemy = enemies.ToEntityArray(Allocator.Temp).ToArray().First(e => EntityManager.HasComponent<UnitCacheState>(e));
             var cached = EntityManager.GetComponentData<UnitCacheState>(enemy);
+            Assert.True(cached.isEnemy);
             Assert.Equal(enemy, Cache.Cache[cached.cacheIndex]);
-            RunFrames(4);
-            Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
-            Assert.False(Cache.Cache.HasItem(cached.cacheIndex) && Cache.Cache[cached.cacheIndex] == enemy);
-            Assert.DoesNotContain(cached.cacheIndex, Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(EntityManager.GetComponentData<Translation>(enemy).Value.xz)).ToArray());
+            // Its cell follows it as it walks to the town.
+            var from = EntityManager.GetComponentData<Translation>(enemy).Value;
+            RunUntil(() => math.distance(EntityManager.GetComponentData<Translation>(enemy).Value, from) > 10f, 240, "the enemy to walk");
+            RunFrames(2);
+            Assert.True(InItsCell(enemy, EntityManager.GetComponentData<UnitCacheState>(enemy)));
         }
     }
 }

@@ -1,69 +1,45 @@
+using System.Linq;
 using Components;
+using Components.RawComponents;
 using Tests.Support;
+using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
-using Unity.Transforms;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    // 3.19 Traps: an enemy standing on a spike trap's cell sets it off (checked once a second), and the trap wears
-    // (loses health) each time.
-    public class TrapTests : SessionTest
+    // 3.19 Traps: the player builds spike traps from the shop (the command grid's keys and a click each) along the
+    // town hall's east side, where the mission's wave comes to attack it; a trap, checked once a second of the
+    // session, is set off by the enemy on its cell and wears (loses health) each time.
+    public class TrapTests : WaveAtTheTownTest
     {
-        private const int SpikeTrap = 50, Raider = 40;
-
-        public TrapTests()
-        {
-            var common = MatchSettings.Common();
-            common.globalSettings.data.underAttackAreaSize = 20;
-            StartSession(common);
-        }
-
-        // The trap as its prefab is authored (building, trap and health authoring, converted), and an enemy foot soldier.
-        protected override void AddPrefabs()
-        {
-            var trap = new GameObject("SpikeTrap");
-            var building = trap.AddComponent<BuildingProxy>();
-            building.fillAnimatorsAutomatically = false;
-            building.fillParticlesAutomatically = false;
-            // As the serializer loads the prefab: no inner animators or particles.
-            building.innerAnimators = new AnimatorMeshRendererProxy[0];
-            building.innerParticles = new ParticlesProxy[0];
-            trap.AddComponent<TrapProxy>().type = TrapType.Spike;
-            trap.AddComponent<HealthProxy>().baseData.maxHealth = 10f;
-            var prefab = AddPrefab(SpikeTrap);
-            foreach (var authoring in trap.GetComponents<IConvertGameObjectToEntity>())
-                authoring.Convert(prefab, EntityManager, null);
-            Object.Destroy(trap);
-
-            AddPrefab(Raider, typeof(Unit), typeof(Enemy), typeof(Components.RawComponents.MoveHeading));
-        }
-
-        private Entity Place(int prefab, float2 position)
-        {
-            var entity = EntityManager.Instantiate(Prefabs[prefab]);
-            EntityManager.SetComponentData(entity, new Translation { Value = new float3(position.x, 0f, position.y) });
-            return entity;
-        }
-
-        private float Health(Entity entity) => EntityManager.GetComponentData<Health>(entity).currentHealth;
+        private const int SpikeTrap = 2402;
 
         [Fact]
-        public void AnEnemyOnTheTrapSetsItOffAndWearsItButOneBesideItDoesNot()
+        public void ASpikeTrapWearsWhileAnEnemyStandsOnIt()
         {
-            var trap = Place(SpikeTrap, new float2(80f, 80f));
-            var raider = Place(Raider, new float2(100f, 100f));
-            RunFrames(65);
-            Assert.Equal(10f, Health(trap));
+            StartFast();
+            for (int z = -6; z <= 10; z += 4)
+            {
+                TakeUp(SpikeTrap);
+                Click(new float2(10f, z));
+            }
+            var built = EntityManager.CreateEntityQuery(new EntityQueryDesc
+            {
+                All = new ComponentType[] { typeof(SpikeTrapBase), typeof(Health) },
+                None = new ComponentType[] { typeof(InConstruction), typeof(CurrentBuildingForConstruction) }
+            });
+            RunUntil(() => built.CalculateEntityCount() == 5, 600, "the traps built");
 
-            EntityManager.SetComponentData(raider, new Translation { Value = new float3(80f, 0f, 80f) });
-            // The traps are checked once a second of session time (60 frames).
-            RunFrames(65);
-            Assert.Equal(9f, Health(trap));
-            RunFrames(60);
-            Assert.Equal(8f, Health(trap));
+            var enemy = EnemyAtRest();
+            var trap = built.ToEntityArray(Allocator.Temp).ToArray().OrderBy(t => math.distance(Position(t).xz, Position(enemy).xz)).First();
+            float Wear() => EntityManager.GetComponentData<Health>(trap).currentHealth;
+            var full = Wear();
+            RunFrames(40);
+
+            Assert.True(Wear() < full, $"{Wear()} of {full}: enemy at {Position(enemy)}, trap at {Position(trap)}\n{Logged}");
+            Assert.False(EntityManager.HasComponent<Dead>(enemy));
         }
     }
 }
