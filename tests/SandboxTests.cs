@@ -1,4 +1,7 @@
+using Components;
 using Components.RawComponents;
+using Components.SingletonComponents;
+using Unity.Mathematics;
 using TMPro;
 using UI.Sandbox;
 using Unity.Entities;
@@ -22,6 +25,25 @@ namespace Tests
             panel.StartMission();
             RunUntilMatch();
             return Object.FindObjectOfType<SandboxSidePanel>();
+        }
+
+        // The mouse over a ground point (where the game's own projection shows it), its left button clicked there.
+        private void Click(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<Camera>(EntityManager.GetOrCacheQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            UnityStubs.PlayerHost.SetMousePosition(new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetMouseButton(0, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetMouseButton(0, false);
+            RunFrames(5);
+        }
+
+        // The mouse back at the screen's corner, where the next test finds it.
+        public override void Dispose()
+        {
+            UnityStubs.PlayerHost.SetMousePosition(Vector2.zero);
+            base.Dispose();
         }
 
         private int Amount<T>() where T : struct, IComponentData, Utility.InterfacesStorage.IUserUIResource =>
@@ -48,5 +70,38 @@ namespace Tests
             Assert.Equal(food + 50, Amount<CurrentFood>());
             Assert.True(EntityManager.GetOrCacheQuery(typeof(AddResourceCheatCommand)).IsEmpty);
         }
-    }
+    
+        // The units tab (with the fog cheat ticked on the sandbox screen, the ground is in sight): the player types a count
+        // for the enemy swordsman (the sandbox's enemy army), switches the brush on and clicks the ground, where that many
+        // enemies appear.
+        [Fact]
+        public void TheBrushSpawnsTheChosenEnemiesWhereTheGroundIsClicked()
+        {
+            var side = StartSandbox(panel => Field<Toggle>(panel, "_fogToggle").isOn = true);
+            Tap(KeyCode.Escape);
+            global::System.Array.Find(side.GetComponentsInChildren<Toggle>(), t => t.name == "UnitsTab").isOn = true;
+            var units = Field<SandboxSideUnitsPanel>(side, "_unitsPanel");
+            var count = Field<TMP_InputField>(Field<Transform>(units, "_unitItemsGrid").GetComponentInChildren<SandboxUnitSpawnItem>(), "_countField");
+            count.ActivateInputField();
+            count.text = "3";
+            count.DeactivateInputField();
+            Field<SandboxToggle>(units, "_drawButton").isOn = true;
+            RunFrames(5);
+            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
+            int before = enemies.CalculateEntityCount();
+
+            Click(new float2(12f, -12f));
+
+            Assert.Equal(before + 3, enemies.CalculateEntityCount());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        private void Tap(KeyCode key)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+        }
+}
 }
