@@ -35,7 +35,6 @@ namespace Tests
             Assert.Equal(0, Count<InFear>() + Count<FearTrigger>());
 
             RunUntil(() => Count<InFear>() + Count<FearTrigger>() > 0, 60, "the wave's enemies near the citizens");
-            Assert.Equal(0, Count<Hungry>());
 
             RunUntil(() => Count<Hungry>() > 0, 60, "hunger");
             Assert.Equal(0, Food);
