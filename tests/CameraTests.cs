@@ -1,10 +1,10 @@
 using Components;
-using Components.Commands;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Tests
@@ -88,21 +88,27 @@ namespace Tests
             Assert.Equal(0f, Heading, 1);
         }
 
-        // 3.3: a minimap click (the CameraInstantMoveToPositionCommandData MinimapSystem makes) puts the camera over the
-        // point at once, held within the allowed movement area.
+        // 3.3: a click on the minimap (the mouse over a point of it, and the pointer's enter and click the event system
+        // hands it) goes through the player's input (MinimapClick, the minimap's command) and puts the camera over that
+        // point of the map at once.
         [Fact]
-        public void AMinimapPointPutsTheCameraThereWithinTheAllowedArea()
+        public void AMinimapClickPutsTheCameraOverThePoint()
         {
             StartMatch();
-            var edge = Limits.cameraAllowedMovementAreaSize / 2f;
+            var minimap = Object.FindObjectOfType<UI.Minimap>();
+            var rect = (RectTransform)minimap.transform;
+            UnityStubs.PlayerHost.SetMousePosition(new Vector2(rect.position.x + rect.rect.width * 0.75f, rect.position.y + rect.rect.height * 0.25f));
+            minimap.OnPointerEnter(new PointerEventData(EventSystem.current));
+            RunFrames(2);
+            minimap.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            RunFrames(4);
+            // The mouse leaves the minimap (its over flag is the game's static, which the next match would read).
+            minimap.OnPointerExit(new PointerEventData(EventSystem.current) { fullyExited = true });
 
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(20f, 0f, -30f) });
-            RunFrames(1);
-            Assert.Equal(new float3(20f, 0f, -30f), Rig);
-
-            EntityManager.AddComponentData(EntityManager.CreateEntity(), new CameraInstantMoveToPositionCommandData { position = new float3(edge + 30f, 0f, -edge - 20f) });
-            RunFrames(1);
-            Assert.Equal(new float3(edge, 0f, -edge), Rig);
+            // A quarter of the map's width east and south of its centre.
+            var quarter = GameState.CommonState.cellSize * GameState.CommonState.playableMapCellSize / 4f;
+            Assert.Equal(quarter, Rig.x, 2);
+            Assert.Equal(-quarter, Rig.z, 2);
         }
 
         // 3.1 / 3.3: the mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll)

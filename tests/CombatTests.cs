@@ -4,7 +4,6 @@ using Components.RawComponents;
 using Components.SingletonComponents;
 using Components.SystemStateComponents;
 using Tests.Support;
-using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
 using Xunit;
@@ -20,14 +19,13 @@ namespace Tests
         public void TheGarrisonSentAtAnEnemyKillsItAndTheKillIsCounted()
         {
             StartFast();
-            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<Enemy>(),
-                ComponentType.Exclude<UnitOnTower>()).ToEntityArray(Allocator.Temp).ToArray();
-            float Strength() => garrison.Sum(unit => EntityManager.GetComponentData<Health>(unit).currentHealth);
+            var garrison = Garrison();
+            // A swordsman fallen in the fight counts nothing.
+            float Strength() => garrison.Where(unit => EntityManager.Exists(unit)).Sum(unit => EntityManager.GetComponentData<Health>(unit).currentHealth);
             var full = Strength();
             DoubleClick(Position(garrison[0]).xz);
             Assert.All(garrison, unit => Assert.True(EntityManager.HasComponent<Selected>(unit)));
             var enemy = EnemyAtRest();
-            UnityEngine.Debug.LogError($"enemy {enemy} exists {EntityManager.Exists(enemy)} garrison {string.Join(" ", garrison.Select(g => g + ":" + EntityManager.Exists(g)))}");
             Click(Position(enemy).xz, 1);
             RunUntil(() => EntityManager.HasComponent<Dead>(enemy), 1200, "the garrison to kill the enemy");
             RunFrames(4);

@@ -14,7 +14,7 @@ namespace Tests
     // (the garrison, selected with a double click and sent with a right click).
     public class FogOfWarTests : WaveAtTheTownTest
     {
-        public FogOfWarTests() => StartGame();
+        public FogOfWarTests() => StartMatch();
 
         private int Cell(Unity.Collections.NativeArray<int> map, float2 position)
         {
@@ -29,8 +29,7 @@ namespace Tests
         public void AUnitRevealsTheCellsAroundItAndTheyFollowItWhereItWalks()
         {
             // A swordsman of the mission's garrison, west of the town hall.
-            var swordsman = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<UnitOnTower>())
-                .ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+            var swordsman = Garrison()[0];
             var start = Position(swordsman).xz;
             var target = start + new float2(12f, 20f);
             RunFrames(60);

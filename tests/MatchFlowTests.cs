@@ -157,19 +157,19 @@ namespace Tests
             Assert.Equal(40, EntityManager.GetOrCacheQuery(typeof(CurrentWood)).GetSingleton<CurrentWood>().CurrentAmount());
         }
     
-        // 1.6 / 3.28: a game saved from the in-game menu under a name the player types, loaded back from the main
-        // menu's saved-games screen, runs its match again with what it held (the mission, the gold).
+        // 1.6 / 3.28: a game saved from the in-game menu under a name the player types, after some play, loads back from
+        // the main menu's saved-games screen and runs its match again with what it held (the mission, its clock).
         [Fact]
         public void AGameSavedInTheMatchLoadsBackFromTheSavedGamesScreen()
         {
             Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
             File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
             var menu = StartMatch();
-            var money = EntityManager.GetOrCacheQuery(typeof(CurrentMoney));
-            var gold = money.GetSingleton<CurrentMoney>();
-            gold.IncreaseAmount(123);
-            money.SetSingleton(gold);
-            int held = gold.CurrentAmount();
+            Act(PlayerActionType.MissionPanel, -1);
+            RunFrames(180);
+            var clock = EntityManager.GetOrCacheQuery(typeof(CurrentSessionTimeSingleton));
+            float played = clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
+            Assert.True(played > 2f, $"the clock at {played}");
 
             menu.SaveGame();
             RunFrames(30);
@@ -194,7 +194,7 @@ namespace Tests
             RunUntilMatch();
 
             Assert.Equal(100, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId);
-            Assert.Equal(held, money.GetSingleton<CurrentMoney>().CurrentAmount());
+            Assert.True(clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime >= played);
             Assert.True(EntityManager.GetOrCacheQuery(typeof(LoadData)).IsEmpty);
         }
     }

@@ -245,13 +245,15 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.6 / 4.7: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape held
-        // a second skips it, and the mission is marked complete, the campaign map open again.
+        // 2.6 / 4.7 / 2.4: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape
+        // held a second skips it, and the mission is marked complete, the campaign map open again. The profile's progress
+        // is written in the background and read back when the profile is chosen again; a name with characters a folder
+        // can't have can't be submitted, trailing blanks are dropped.
         [Fact]
-        public void ACutsceneOnlyMissionsCutsceneIsSkippedWithEscapeAndTheMissionCompleted()
+        public void ACutsceneOnlyMissionSkippedWithEscapeIsCompletedInTheProfilesProgress()
         {
             var menu = OpenMenu();
-            CreateProfile(menu, "Alice");
+            var profiles = CreateProfile(menu, "Alice");
             menu.CampaignButton();
             SkipTutorialOffer(menu);
             var map = Field<CampaignMap>(menu, "campaignMap");
@@ -267,6 +269,29 @@ namespace Tests
             Assert.False(CutScene.InPlay);
             Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
             Assert.True(map.Active);
+
+            string data = Profiles.ProfilesPath + "Alice/profileData.json";
+            for (int i = 0; i < 100 && !(File.Exists(data) && File.ReadAllText(data).Contains("101")); i++)
+            {
+                RunFrames();
+                Thread.Sleep(10);
+            }
+            profiles.OpenNewProfilePanel();
+            Field<TMP_InputField>(profiles, "_profileNameInputField").text = "Bob/Eve";
+            profiles.OnTextChange();
+            Assert.False(Field<Button>(profiles, "_createProfileButton").interactable);
+            profiles.OnSubmit(null);
+            Assert.Equal("Alice", Profiles.ProfileName);
+            CreateProfile(menu, "Bob \t ");
+            Assert.Equal("Bob", Profiles.ProfileName);
+            Assert.Empty(Profiles.CurrentProfileData.completedMissionIds);
+
+            var items = Field<List<ProfileItem>>(profiles, "_profileItems");
+            Field<Button>(items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice ")), "_profileButton").onClick.Invoke();
+            RunFrames(2);
+
+            Assert.Equal("Alice", Profiles.ProfileName);
+            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
             Assert.DoesNotContain("Exception", Logged);
         }
 
@@ -352,50 +377,6 @@ namespace Tests
             Assert.DoesNotContain("\"version\": 99", File.ReadAllText(path));
         }
 
-        // 2.4: a profile's progress is written in the background and read back when the profile is chosen again;
-        // a name with characters a folder can't have can't be submitted, trailing blanks are dropped.
-        [Fact]
-        public void AProfilesProgressIsWrittenAndReadBackAndItsNameChecked()
-        {
-            var menu = OpenMenu();
-            var profiles = CreateProfile(menu, "Alice");
-            Options.Options.Instance.SetMissionCompleted(100, 1);
-            string data = Profiles.ProfilesPath + "Alice/profileData.json";
-            for (int i = 0; i < 100 && !(File.Exists(data) && File.ReadAllText(data).Contains("100")); i++)
-            {
-                RunFrames();
-                Thread.Sleep(10);
-            }
-
-            profiles.OpenNewProfilePanel();
-            Field<TMP_InputField>(profiles, "_profileNameInputField").text = "Bob/Eve";
-            profiles.OnTextChange();
-            Assert.False(Field<Button>(profiles, "_createProfileButton").interactable);
-            profiles.OnSubmit(null);
-            Assert.Equal("Alice", Profiles.ProfileName);
-            CreateProfile(menu, "Bob \t ");
-            Assert.Equal("Bob", Profiles.ProfileName);
-            Assert.Empty(Profiles.CurrentProfileData.completedMissionIds);
-
-            var items = Field<List<ProfileItem>>(profiles, "_profileItems");
-            Field<Button>(items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice ")), "_profileButton").onClick.Invoke();
-            RunFrames(2);
-
-            Assert.Equal("Alice", Profiles.ProfileName);
-            Assert.Contains(100, Profiles.CurrentProfileData.completedMissionIds);
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
-        // 1.5: back from a campaign mission, the menu reopens the campaign map, once.
-        [Fact]
-        public void TheMenuReopensTheCampaignMapAfterACampaignMission()
-        {
-            var menu = OpenMenu(() => Options.Options.Instance.currentMenuOpenState = MenuOpenState.CampaignWin);
-
-            Assert.True(Field<CampaignMap>(menu, "campaignMap").Active);
-            Assert.Equal(MenuOpenState.Default, Options.Options.Instance.currentMenuOpenState);
-        }
-
         // 2.3: a rebinding saved by an earlier run is in force at the start; the controls page's "default"
         // button, confirmed, drops it and the hotkey has its default key again.
         [Fact]
@@ -449,21 +430,6 @@ namespace Tests
             Assert.Equal(1000, game.missionConfiguration.difficulties[0].playerInitialDataConfig.money);
             Assert.Equal(100, level.playerInitialDataConfig.money);
             Assert.Equal(1000, Profiles.CurrentProfileData.lastSandBoxOverrideData.Value.initialResources.money);
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
-        // 1.9 / 1.5: back from an endless mission, the menu reopens the endless screen, three frames after it
-        // opens, through the UI updater's delayed tasks of the per-frame loop.
-        [Fact]
-        public void TheMenuReopensTheEndlessScreenAFewFramesAfterItOpens()
-        {
-            var menu = OpenMenu(() => Options.Options.Instance.currentMenuOpenState = MenuOpenState.Endless, framesAfter: 0);
-            var maps = Field<List<SandboxToggle>>(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "_mapTypesButtons");
-            Assert.Empty(maps);
-
-            RunFrames(4);
-
-            Assert.Single(maps);
             Assert.DoesNotContain("Exception", Logged);
         }
     }

@@ -13,7 +13,7 @@ namespace Tests
 {
     // 3.26 / 2.13 Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
     // third speed, builds a barracks east of the town hall, where the wave comes from, and trains archers there with the
-    // command grid's keys; they kill the wave;
+    // command grid's keys; they kill the wave with their arrows (3.13);
     // the win screen shows, the player's Escape (the default keys' cancel) leaves it, and the main menu is back with
     // the campaign map open on the mission won.
     public class MissionTargetsTests : PlayTest
@@ -43,8 +43,11 @@ namespace Tests
                 PressGridKey(PlayerActionType.StartTrainUnit, 301);
             Assert.Equal(0, Count(typeof(WinLoseSingleton)));
 
-            RunUntil(() => Count(typeof(WinLoseSingleton)) > 0, 3000);
-            Assert.True(Singleton<WinLoseSingleton>().isWin);
+            var arrows = EntityManager.CreateEntityQuery(typeof(ProjectileFlyData));
+            var flown = false;
+            // Until an arrow has flown and the mission is won.
+            RunUntil(() => (flown |= !arrows.IsEmpty) && Count(typeof(WinLoseSingleton)) > 0, 3000);
+            Assert.True(Singleton<WinLoseSingleton>().isWin, Logged);
             RunUntil(() => GameState.UIState.winLosePanelOpened, 120);
             Assert.Contains(100, Profiles.CurrentProfileData.completedMissionIds);
 

@@ -1,40 +1,32 @@
+using System.Linq;
+using Components;
+using Components.RawComponents;
 using Tests.Support;
 using Unity.Mathematics;
 using Xunit;
 
 namespace Tests
 {
-    // 3.16 Pathfinding, movement: a move order to a selected unit walks it there over the generated map.
+    // 3.16 Pathfinding, movement: a click selects one swordsman of the mission's garrison, a right click on the ground
+    // orders it there, and it walks there over the generated map while the others stay.
     public class MovementTests : ArmyTest
     {
-        public MovementTests() => StartGame();
-
         [Fact]
-        public void ASelectedSwordsmanOrderedToAPointWalksThere()
+        public void ASelectedSwordsmanOrderedToAPointWalksThereAndTheOthersStay()
         {
-            var swordsman = Place(Swordsman, new float2(12f, 0f));
-            Select(swordsman);
-            var target = TownHall.xz + new float2(12f, 20f);
+            StartMatch();
+            var swordsman = SelectASwordsman();
+            var others = Garrison().Where(unit => unit != swordsman).ToArray();
+            var start = others.Select(unit => Position(unit).xz).ToArray();
+            var target = Position(swordsman).xz + new float2(12f, 20f);
             MoveTo(target);
             RunFrames(30);
-            Assert.True(math.distance(Position(swordsman).xz, target) < 19f, "under way");
+            Assert.True(math.distance(Position(swordsman).xz, target) < 22f, "under way");
             RunFrames(600);
 
             Assert.True(math.distance(Position(swordsman).xz, target) < 1f, $"{Position(swordsman)} {target}");
-        }
-
-        [Fact]
-        public void AnOrderMovesOnlyTheSelectedUnits()
-        {
-            var selected = Place(Swordsman, new float2(12f, 0f));
-            var other = Place(Swordsman, new float2(12f, -6f));
-            Select(selected);
-            var start = Position(other);
-            MoveTo(TownHall.xz + new float2(12f, 20f));
-            RunFrames(300);
-
-            Assert.True(math.distance(Position(selected).xz, TownHall.xz + new float2(12f, 20f)) < 10f);
-            Assert.True(math.distance(Position(other).xz, start.xz) < 0.5f, $"{Position(other)} from {start}");
+            for (int i = 0; i < others.Length; i++)
+                Assert.True(math.distance(Position(others[i]).xz, start[i]) < 0.5f, $"{Position(others[i])} from {start[i]}");
         }
     }
 }

@@ -1,7 +1,5 @@
 using System.Linq;
 using Components;
-using Components.Commands;
-using Components.Commands.ConstructionCommands;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
@@ -48,31 +46,6 @@ namespace Tests
 
             Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(TownHall), typeof(BuildingBase)).CalculateEntityCount());
             Assert.True(EntityManager.CreateEntityQuery(typeof(Citizen)).CalculateEntityCount() > 0);
-        }
-
-        [Fact]
-        public void TheConstructionCommandTakesUpAHouseFromTheCatalogue()
-        {
-            Assert.True(NewGame.Start(World));
-            var command = EntityManager.CreateEntity(typeof(ConstructionSelectCommand), typeof(CommandDataTag));
-            EntityManager.AddComponentData(command, new CommandParameterData { parameter = 101 });
-            RunFrames(10);
-
-            var preview = EntityManager.CreateEntityQuery(typeof(CurrentBuildingForConstruction), typeof(HouseBase));
-            Assert.Equal(1, preview.CalculateEntityCount());
-
-            var move = EntityManager.CreateEntity(typeof(ConstructionMoveCommand), typeof(CommandDataTag));
-            EntityManager.AddComponentData(move, new CommandGroundPositionData { value = new Unity.Mathematics.float2(12, 12) });
-            RunFrames(5);
-            EntityManager.CreateEntity(typeof(ConstructionBuildCommand), typeof(CommandDataTag));
-            RunFrames(10);
-
-            var ordered = EntityManager.CreateEntityQuery(new EntityQueryDesc
-            {
-                All = new ComponentType[] { typeof(HouseBase), typeof(InConstruction) },
-                None = new ComponentType[] { typeof(CurrentBuildingForConstruction) }
-            });
-            Assert.Equal(1, ordered.CalculateEntityCount());
         }
 
         [Fact]

@@ -1,14 +1,13 @@
 using Components;
-using Tests.Support;
 using Unity.Entities;
 using Xunit;
 
 namespace Tests
 {
     // 3.17 Enemy waves: the mission's wave comes when the session clock reaches its time, its enemies on the map.
-    public class WaveTests : ArmyTest
+    public class WaveTests : PlayTest
     {
-        public WaveTests() => StartGame();
+        public WaveTests() => StartMatch();
 
         [Fact]
         public void TheMissionsWaveArrivesAtItsTime()

@@ -1,54 +1,29 @@
-// Test support for the army jobs (movement, attack, skills, waves): a new game from the menu, the catalogue's units
-// placed on the map's open ground beside the town hall, selected and ordered with the mouse as a player does.
+// Test support for the army jobs (movement, attack, skills, the wave): a new game from the menu, and the mission's
+// garrison (the swordsmen west of the town hall) that the player selects and orders with the mouse.
+using System.Linq;
 using Components;
 using Components.RawComponents;
-using Components.SingletonComponents;
+using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
-using Xunit;
 
 namespace Tests.Support
 {
     public abstract class ArmyTest : PlayTest
     {
-        // The catalogue's prefab ids.
-        public const int Swordsman = 300, Archer = 301, EnemySwordsman = 302, Arrow = 500;
+        // The player's units on the ground (the archers on the mission's tower left out): at the start, the garrison.
+        protected Entity[] Garrison() => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<Enemy>(),
+            ComponentType.Exclude<UnitOnTower>()).ToEntityArray(Allocator.Temp).ToArray();
 
-        protected float3 TownHall;
-
-        // A new game from the menu, its mission panel closed, run until the town hall stands.
-        protected void StartGame()
+        // A click on a swordsman of the garrison, once the match has run a second: the one that it selects.
+        protected Entity SelectASwordsman()
         {
-            StartMatch();
-            RunFrames(10);
-            TownHall = EntityManager.CreateEntityQuery(typeof(TownHall), typeof(Translation)).GetSingleton<Translation>().Value;
-        }
-
-        // A unit of the catalogue at the given offset from the town hall, spawned as the game spawns its units
-        // (UnitSpawnUtility: in defence where it stands).
-        protected Entity Place(int id, float2 offset)
-        {
-            var settings = EntityManager.CreateEntityQuery(typeof(CurrentSettingsSingleton)).GetSingleton<CurrentSettingsSingleton>();
-            var prefabs = EntityManager.CreateEntityQuery(typeof(PrefabsMapSingleton)).GetSingleton<PrefabsMapSingleton>().prefabsMap;
-            var units = EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(Translation));
-            var before = new System.Collections.Generic.HashSet<Entity>(units.ToEntityArray(Unity.Collections.Allocator.Temp));
-            var buffer = new EntityCommandBuffer(Unity.Collections.Allocator.Temp);
-            Utility.UnitSpawnUtility.MainThread.Init(prefabs, settings).Spawn(prefabs[id],
-                TownHall + new float3(offset.x, 0f, offset.y), quaternion.identity, true, false, false, buffer, EntityManager);
-            buffer.Playback(EntityManager);
-            buffer.Dispose();
-            foreach (var unit in units.ToEntityArray(Unity.Collections.Allocator.Temp))
-                if (!before.Contains(unit))
-                    return unit;
-            return Entity.Null;
-        }
-
-        // A click on the unit.
-        protected void Select(Entity unit)
-        {
-            Click(Position(unit).xz);
-            Assert.True(EntityManager.HasComponent<Selected>(unit), "not selected\n" + Logged);
+            RunFrames(60);
+            Click(Position(Garrison()[0]).xz);
+            var selected = Garrison().Where(unit => EntityManager.HasComponent<Selected>(unit)).ToArray();
+            Xunit.Assert.True(selected.Length == 1, $"{selected.Length} selected\n{Logged}");
+            return selected[0];
         }
 
         // A right click on the ground with units selected: they move there.

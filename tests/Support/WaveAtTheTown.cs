@@ -20,7 +20,7 @@ namespace Tests.Support
         // A new game from the menu at the third speed (the HUD's time button).
         protected void StartFast()
         {
-            StartGame();
+            StartMatch();
             UIInputHandler.PlayerActionContainer.Add(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
             RunFrames(2);
         }
