@@ -106,7 +106,9 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.ResultScreenAction,
                 (int)PlayerActionType.EmoticonPreviewAction,
                 (int)PlayerActionType.UpgradeBuilding,
-                (int)PlayerActionType.StartTrainUnit
+                (int)PlayerActionType.StartTrainUnit,
+                (int)PlayerActionType.GateToggleBuilding,
+                (int)PlayerActionType.SelectedUndeadToConvert
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
