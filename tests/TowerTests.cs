@@ -1,0 +1,83 @@
+using System.Linq;
+using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using UI.New;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 3.12 Towers and gates: the mission's tower stands garrisoned at a new game, its archers come down and go up at the
+    // player's orders and move between its places from the HUD's tower panel; the mission's gate closes and opens.
+    public class TowerTests : PlayTest
+    {
+        private float2 Where(Entity entity) => EntityManager.GetComponentData<Translation>(entity).Value.xz;
+
+        private int[] Places() => EntityManager.CreateEntityQuery(typeof(UnitOnTower)).ToComponentDataArray<UnitOnTower>(Allocator.Temp)
+            .ToArray().Select(unit => unit.PositionIndex).OrderBy(index => index).ToArray();
+
+        // The tower-out button and a click on the ground bring every archer down; a click on an archer and a right click
+        // on the tower send it up; a drag on the tower panel moves it from the first place to the fourth.
+        [Fact]
+        public void AnArcherOrderedToTheTowerGoesUpSwitchesPlaceAndComesDown()
+        {
+            StartMatch();
+            var tower = EntityManager.CreateEntityQuery(typeof(TowerData)).GetSingletonEntity();
+            var archers = EntityManager.CreateEntityQuery(typeof(UnitOnTower)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.Equal(new[] { 0, 1 }, Places());
+
+            Click(Where(tower));
+            PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
+            Click(Where(tower) + new float2(8f, -8f));
+            RunFrames(240);
+            Assert.Empty(Places());
+
+            Click(Where(tower) + new float2(20f, -20f));
+            Click(Where(archers[1]));
+            Click(Where(tower), 1);
+            RunFrames(300);
+            Assert.True(EntityManager.HasComponent<UnitOnTower>(archers[1]), Logged);
+            Assert.Equal(new[] { 0 }, Places());
+
+            Click(Where(tower));
+            Field<TowerPlacesPanel>(Object.FindObjectOfType<InfoPanel>(), "_towerPlacePanel").Swap(new int2(0, 0), new int2(3, 0));
+            RunFrames(10);
+            Assert.Equal(new[] { 3 }, Places());
+
+            PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
+            Click(Where(tower) + new float2(8f, -8f));
+            RunFrames(60);
+            Assert.Empty(Places());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // The gate button of the selected gate closes the open gate, and opens it again after its second of motion.
+        [Fact]
+        public void TheGateButtonClosesAndOpensTheGate()
+        {
+            StartMatch();
+            var gate = EntityManager.CreateEntityQuery(typeof(GateState)).GetSingletonEntity();
+            Assert.True(EntityManager.GetComponentData<GateState>(gate).opened);
+
+            Click(Where(gate));
+            PressGridKey(PlayerActionType.GateToggleBuilding, -1);
+            RunFrames(90);
+            Assert.True(EntityManager.Exists(gate), Logged);
+            Assert.False(EntityManager.GetComponentData<GateState>(gate).opened);
+
+            PressGridKey(PlayerActionType.GateToggleBuilding, -1);
+            RunFrames(90);
+            Assert.True(EntityManager.GetComponentData<GateState>(gate).opened);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+    }
+}

@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Components.SharedContainerSingletons;
+using Components.SingletonComponents;
+using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
+using UI.MainMenuScripts;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    // 3.25 Undead faction economy, on the menu's undead special mission: the town hall curses the ground around it, the
+    // burial ground raises zombies, the spirit well makes spirit by itself, and a zombie sent to be converted turns into
+    // bones.
+    public class UndeadTests : PlayTest
+    {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        // The special missions screen's undead block, its mission, started; the loading screen's key pressed.
+        private void StartUndeadMission()
+        {
+            Program.OpenFirstScene();
+            for (int i = 0; i < 200 && (MainMenu.Instance == null || !MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var menu = MainMenu.Instance;
+            menu.SpecialMissionsButton();
+            Field<Button>(menu, "tutorialPanelSkipButton").onClick.Invoke();
+            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+            Field<Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[1], "_button").onClick.Invoke();
+            Field<Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button").onClick.Invoke();
+            panel.StartMission();
+            for (int i = 0; i < 6000 && EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty; i++)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            RunFrames(2);
+            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.MissionPanel);
+            RunFrames(2);
+            Assert.True(GameState.IsUndead, Logged);
+        }
+
+        [Fact]
+        public void TheGroundIsCursedSpiritIsMadeAndAZombieIsConvertedToBones()
+        {
+            StartUndeadMission();
+            RunFrames(60 * 7);
+            var map = EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).GetSingleton<GlobalMapFriendlySingleton>().Container;
+            Assert.True(Enumerable.Range(0, map.CursedGroundCells.Length).Count(i => map.CursedGroundCells[i].x > 0) > 0);
+            Assert.True(GameState.ResourceState.spiritValue > 0);
+            var zombies = EntityManager.CreateEntityQuery(typeof(UndeadCitizen), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.NotEmpty(zombies);
+
+            Click(EntityManager.GetComponentData<Translation>(zombies[0]).Value.xz);
+            var selected = zombies.Single(zombie => EntityManager.HasComponent<Selected>(zombie));
+            PressGridKey(PlayerActionType.SelectedUndeadToConvert, -1);
+            RunFrames(60 * 5);
+
+            Assert.False(EntityManager.Exists(selected));
+            Assert.Equal(2, GameState.ResourceState.bonesValue);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
