@@ -186,6 +186,27 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 4.4: the main menu asks for the player's consent to analytics; agreeing closes the window and is kept in the
+        // player's preferences (1).
+        [Fact]
+        public void TheAnalyticsConsentWindowKeepsThePlayersAgreement()
+        {
+            OpenMenu();
+            var consent = Object.FindObjectOfType<AnalyticsConsent>();
+
+            Assert.True(consent.gameObject.activeInHierarchy);
+            var agree = consent.GetComponentsInChildren<Button>()[0];
+            Assert.Equal("Agree", agree.name);
+            agree.onClick.Invoke();
+
+            Assert.False(consent.gameObject.activeSelf);
+            // The preferences as the player writes them at quit.
+            PlayerPrefs.Save();
+            var prefs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Application.persistentDataPath + "/PlayerPrefs.json"));
+            Assert.Equal(1, (int)prefs["analytics_consent_taken"]);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
         // A profile folder on disk, opened at the next start.
         static string ProfileOnDisk(string name)
         {
@@ -221,6 +242,31 @@ namespace Tests
             Assert.Equal(0, game.difficultyIndex);
             Assert.True(game.isNewGame);
             Assert.Equal(1234, game.missionConfiguration.difficulties[0].mapGenerator.data.seedOverride);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 2.6 / 4.7: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape held
+        // a second skips it, and the mission is marked complete, the campaign map open again.
+        [Fact]
+        public void ACutsceneOnlyMissionsCutsceneIsSkippedWithEscapeAndTheMissionCompleted()
+        {
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            menu.CampaignButton();
+            SkipTutorialOffer(menu);
+            var map = Field<CampaignMap>(menu, "campaignMap");
+            map.OpenMissionDetails(101);
+            map.SelectDifficulty(0);
+            RunFrames(5);
+            Assert.True(CutScene.InPlay);
+
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
+            RunFrames(120);
+            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
+
+            Assert.False(CutScene.InPlay);
+            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
+            Assert.True(map.Active);
             Assert.DoesNotContain("Exception", Logged);
         }
 
