@@ -40,9 +40,10 @@ namespace Tests
 
             Click(Where(tower) + new float2(20f, -20f));
             Click(Where(archers[1]));
+            var archer = archers.Single(unit => EntityManager.HasComponent<Selected>(unit));
             Click(Where(tower), 1);
             RunFrames(300);
-            Assert.True(EntityManager.HasComponent<UnitOnTower>(archers[1]), Logged);
+            Assert.True(EntityManager.HasComponent<UnitOnTower>(archer), Logged);
             Assert.Equal(new[] { 0 }, Places());
 
             Click(Where(tower));
