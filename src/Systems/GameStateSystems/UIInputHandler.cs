@@ -124,7 +124,9 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.CancelTrainUnit,
                 (int)PlayerActionType.WorkTargetLinkFlag,
                 (int)PlayerActionType.ResetLinkFlag,
-                (int)PlayerActionType.OpenMarketBuilding
+                (int)PlayerActionType.OpenMarketBuilding,
+                // The selected zombies' convert button.
+                (int)PlayerActionType.SelectedUndeadToConvert
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
