@@ -23,8 +23,10 @@ namespace Utility.EnumsStorage
         IsZombiesConverter = 1 << 12,
         AvailableMovePosition = 1 << 13,
         AvailableAttackPosition = 1 << 14,
-        AvailableAttackTarget = 1 << 15,
-        AvailableAttackPoint = 1 << 16,
+        // The ray state jobs mark a reachable target with the position flags, which the input and the cursors read
+        // under these names.
+        AvailableAttackTarget = AvailableMovePosition,
+        AvailableAttackPoint = AvailableAttackPosition,
         AvailableUnitHeal = 1 << 17
     }
 }
