@@ -34,6 +34,7 @@ namespace Tests
             Assert.InRange(Singleton<KilledEnemiesCounterSingleton>().value, 1, int.MaxValue);
             Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
             Assert.True(Strength() < full, $"the garrison took no blow: {Strength()} of {full}");
+            Assert.DoesNotContain("Exception", Logged);
         }
     }
 }

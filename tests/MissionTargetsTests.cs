@@ -55,6 +55,7 @@ namespace Tests
             RunUntil(() => MainMenu.Instance != null && !MainMenu.Instance.inGame, 600);
             RunFrames(5);
             Assert.True(UnityEngine.Object.FindObjectOfType<CampaignMap>().Active);
+            Assert.DoesNotContain("Exception", Logged);
         }
     }
 }
