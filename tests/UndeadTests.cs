@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Components;
@@ -38,7 +39,9 @@ namespace Tests
             Field<Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[1], "_button").onClick.Invoke();
             Field<Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button").onClick.Invoke();
             panel.StartMission();
-            for (int i = 0; i < 6000 && EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty; i++)
+            // The map is generated on a thread: the wait is in time, as the other starts' waits are.
+            var clock = Stopwatch.StartNew();
+            while (EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty && clock.Elapsed.TotalSeconds < 120)
             {
                 Program.NewGameStep(true);
                 RunFrames();
