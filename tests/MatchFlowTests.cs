@@ -177,7 +177,9 @@ namespace Tests
             saves.ShowEnterNameWindow();
             Field<TMP_InputField>(saves, "_saveEnterNameField").text = "Evening";
             Field<Button>(saves, "_saveEnterNameButton").onClick.Invoke();
-            for (int i = 0; i < 600 && !EntityManager.GetOrCacheQuery(typeof(SaveRequest)).IsEmpty; i++)
+            // The save is written on a thread: the wait is in time.
+            var writing = global::System.Diagnostics.Stopwatch.StartNew();
+            while (!EntityManager.GetOrCacheQuery(typeof(SaveRequest)).IsEmpty && writing.Elapsed.TotalSeconds < 60)
                 RunFrames();
             RunFrames(30);
             Assert.True(File.Exists(Profiles.CurrentProfilePath + "Evening"), "no save\n" + Logged);
