@@ -14,12 +14,6 @@ namespace Tests
     // sick in its radius (the HUD's third speed).
     public class DiseaseTests : PlayTest
     {
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
-
         [Fact]
         public void TheFeverStartsAtItsTimeAndTheHospitalsDoctorsCureTheSick()
         {

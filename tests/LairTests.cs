@@ -15,12 +15,6 @@ namespace Tests
     // enemy swordsmen every 5 s from 30 s, and stops at its limit of three batches (the HUD's third speed).
     public class LairTests : RunningMatchTest
     {
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
-
         private Entity Lair()
         {
             foreach (var building in EntityManager.CreateEntityQuery(typeof(BuildingBase), typeof(ObjectId)).ToEntityArray(Allocator.Temp))

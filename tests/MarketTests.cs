@@ -16,12 +16,6 @@ namespace Tests
     // out and back, and the stone comes in while it unloads (the HUD's third speed).
     public class MarketTests : PlayTest
     {
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
-
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 

@@ -11,12 +11,6 @@ namespace Tests
     // 30 s) and the game settings' fear radius, at the HUD's third speed.
     public class PopulationTests : RunningMatchTest
     {
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
-
         private int Count<T>() => EntityManager.CreateEntityQuery(typeof(T)).CalculateEntityCount();
 
         private int Food => Singleton<CurrentFood>().CurrentAmount();

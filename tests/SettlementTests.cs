@@ -14,12 +14,6 @@ namespace Tests
     // route of two waypoints, and the animals (three birds) that fly over the map (the HUD's third speed).
     public class SettlementTests : RunningMatchTest
     {
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
-
         private NativeArray<T> All<T>() where T : struct, IComponentData =>
             EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToComponentDataArray<T>(Allocator.Temp);
 

@@ -83,11 +83,5 @@ namespace Tests
             UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
 
         protected static CurrentSettingsSingleton Settings => GameState.Settings;
-
-        public override void Dispose()
-        {
-            UnityEngine.Time.timeScale = 1f;
-            base.Dispose();
-        }
     }
 }
