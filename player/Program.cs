@@ -112,6 +112,8 @@ public static class Program
             var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
             asset.m_RendererDataList[0] = renderer;
             asset.shadowDistance = 50f * (i + 1);
+            // The levels whose antialiasing is MSAA (High and the custom slot) take two samples.
+            asset.msaaSampleCount = i >= 2 ? 2 : 1;
             assets[i] = asset;
         }
         PlayerHost.SetQualityLevels(names, assets, names.Length - 2);

@@ -33,7 +33,7 @@ namespace Tests
             int mission = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId;
             Scenes.Clear();
 
-            menu.ConfirmRestart();
+            Click(menu, "restartButton");
             Confirm(Field<ConfirmWindow>(menu, "confirmWindow"));
             Assert.False(Running);
             RunUntilMatch();
@@ -52,15 +52,16 @@ namespace Tests
         public void AnEndlessMapRunsOnACopyOfItsWavesAndQuitsBackToTheEndlessScreen()
         {
             var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
             var waves = DefaultSettings.сommonConfiguration.endlessMissions[0].difficulties[0].wavesSettings;
-            menu.OpenEndlessGameButton();
+            Click(menu, "endlessGameButton");
             SkipTutorialOffer(menu);
             RunFrames(2);
             var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
             Field<List<SandboxToggle>>(panel, "_mapTypesButtons")[0].isOn = true;
             Field<SandBoxOption>(panel, "_endlessSurvivalMode").value = 1;
             Confirm(Field<ConfirmWindow>(panel, "_confirmWindow"));
-            panel.StartMission();
+            Click(Named(panel, "Start"));
             RunUntilMatch();
 
             var game = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>();
@@ -70,7 +71,7 @@ namespace Tests
             Assert.Equal(HealthIncreaseMode.Infinite, waves.waves[0].increaseHealthMode);
 
             var inGame = InGameMenu();
-            inGame.ConfirmQuitToMissions();
+            Click(inGame, "quitToMissionButton");
             Confirm(Field<ConfirmWindow>(inGame, "confirmWindow"));
             RunUntilMenu();
             Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
@@ -82,13 +83,12 @@ namespace Tests
         [Fact]
         public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
         {
-            Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
-            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
             var menu = OpenMenu();
-            menu.OpenEndlessGameButton();
+            CreateProfile(menu, "Alice");
+            Click(menu, "endlessGameButton");
             SkipTutorialOffer(menu);
             RunFrames(2);
-            Field<EndlessMissionsPanel>(menu, "_endlessPanel").StartMission();
+            Click(Named(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "Start"));
             RunUntilMatch();
             Act(PlayerActionType.MissionPanel, -1);
             RunFrames(2);
@@ -97,6 +97,8 @@ namespace Tests
             for (int i = 0; i < 4000 && EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).IsEmpty; i++)
                 RunFrames();
             Assert.False(EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).GetSingleton<WinLoseSingleton>().isWin);
+            var leaderboard = Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas");
+            Assert.False(leaderboard.enabled);
             RunFrames(5);
             var record = EndlessGameLeaderboard.LoadData(200);
             Assert.Single(record.dayWavesEnemies);
@@ -111,7 +113,9 @@ namespace Tests
         [Fact]
         public void TheTutorialsFirstStepAdvancesWhenThePlayerPansTheCamera()
         {
-            OpenMenu().NewTutorialGame();
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            Click(menu, "tutorialButton");
             RunUntilMatch();
             Tap(KeyCode.Escape);
             var tutorial = EntityManager.GetOrCacheQuery(typeof(Tutorial));
@@ -144,12 +148,13 @@ namespace Tests
         public void ASandboxRunsItsMatchWithTheResourcesChosen()
         {
             var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
-            menu.SandboxButton();
+            Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
             Field<TMP_InputField>(panel, "_goldField").text = "700";
             Field<TMP_InputField>(panel, "_woodField").text = "40";
-            panel.StartMission();
+            Click(Named(panel, "Start"));
             RunUntilMatch();
 
             Assert.Equal(MissionConfiguration.MissionType.Sandbox, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.type);
@@ -157,13 +162,12 @@ namespace Tests
             Assert.Equal(40, EntityManager.GetOrCacheQuery(typeof(CurrentWood)).GetSingleton<CurrentWood>().CurrentAmount());
         }
     
-        // 1.6 / 3.28: a game saved from the in-game menu under a name the player types, after some play, loads back from
-        // the main menu's saved-games screen and runs its match again with what it held (the mission, its clock).
+        // 1.6 / 3.28 / 2.5: games saved from the in-game menu under names the player types, after some play, are listed on
+        // the main menu's saved-games screen under their mission's title; one deleted there loses its files, the other loads
+        // back and runs its match again with what it held (the mission, its clock).
         [Fact]
         public void AGameSavedInTheMatchLoadsBackFromTheSavedGamesScreen()
         {
-            Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
-            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
             var menu = StartMatch();
             Act(PlayerActionType.MissionPanel, -1);
             RunFrames(180);
@@ -171,33 +175,104 @@ namespace Tests
             float played = clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
             Assert.True(played > 2f, $"the clock at {played}");
 
-            menu.SaveGame();
-            RunFrames(30);
+            Tap(KeyCode.Escape);
+            Assert.True(menu.Active);
             var saves = Field<SavedGames>(menu, "savedGamesPanel");
-            saves.ShowEnterNameWindow();
-            Field<TMP_InputField>(saves, "_saveEnterNameField").text = "Evening";
-            Field<Button>(saves, "_saveEnterNameButton").onClick.Invoke();
-            // The save is written on a thread: the wait is in time.
-            var writing = global::System.Diagnostics.Stopwatch.StartNew();
-            while (!EntityManager.GetOrCacheQuery(typeof(SaveRequest)).IsEmpty && writing.Elapsed.TotalSeconds < 60)
-                RunFrames();
-            RunFrames(30);
-            Assert.True(File.Exists(Profiles.CurrentProfilePath + "Evening"), "no save\n" + Logged);
+            foreach (string name in new[] { "Evening", "Morning" })
+            {
+                Click(menu, "saveButton");
+                RunFrames(30);
+                Click(Field<Button>(Field<SavedGameItem>(saves, "_newSaveItem"), "_loadButton"));
+                Field<TMP_InputField>(saves, "_saveEnterNameField").text = name;
+                Click(Field<Button>(saves, "_saveEnterNameButton"));
+                // The save is written on a thread: the wait is in time.
+                var writing = global::System.Diagnostics.Stopwatch.StartNew();
+                while (!EntityManager.GetOrCacheQuery(typeof(SaveRequest)).IsEmpty && writing.Elapsed.TotalSeconds < 60)
+                    RunFrames();
+                RunFrames(30);
+                Assert.True(File.Exists(Profiles.CurrentProfilePath + name), "no save\n" + Logged);
+            }
 
-            menu.ConfirmQuitToMenu();
+            Click(menu, "quitToMenuButton");
             Confirm(Field<ConfirmWindow>(menu, "confirmWindow"));
             menu = RunUntilMenu();
-            menu.LoadGame();
-            RunFrames(30);
             saves = Field<SavedGames>(menu, "savedGamesPanel");
-            var item = Field<Dictionary<string, SavedGameItem>>(saves, "_items")["Evening"];
-            Field<Button>(item, "_loadButton").onClick.Invoke();
+            Assert.False(saves.Active);
+            Click(menu, "loadButton");
+            RunFrames(30);
+            Assert.True(saves.Active);
+            var items = Field<Dictionary<string, SavedGameItem>>(saves, "_items");
+            Assert.Contains("Evening", items.Keys);
+            Assert.Contains("Morning", items.Keys);
+            Assert.Contains("mission_0_title", Field<TextMeshProUGUI>(items["Morning"], "_missionText").text);
+            Click(Field<Button>(items["Morning"], "_removeButton"));
+            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
+            Assert.False(File.Exists(Profiles.CurrentProfilePath + "Morning"));
+            Assert.False(File.Exists(Profiles.CurrentProfilePath + "Morning.dat"));
+            Assert.DoesNotContain("Morning", items.Keys);
+
+            Click(Field<Button>(items["Evening"], "_loadButton"));
             Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
             RunUntilMatch();
 
             Assert.Equal(100, EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId);
             Assert.True(clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime >= played);
             Assert.True(EntityManager.GetOrCacheQuery(typeof(LoadData)).IsEmpty);
+        }
+
+        // 2.3: a key rebound on the controls page (the cancel's row, Escape, clicked and I pressed, then Apply) is the key of
+        // the match started next: Escape no longer closes the mission panel, I does; the controls page's default button,
+        // confirmed in the match's menu, drops the rebinding and Escape is the key again.
+        [Fact]
+        public void AKeyReboundOnTheControlsPageIsTheMatchsKeyUntilTheDefaultButtonDropsIt()
+        {
+            string overrides = Application.persistentDataPath + "/inputOverrides.json";
+            var menu = OpenMenu();
+            var controls = OpenControls(menu);
+            var row = controls.GetComponentsInChildren<UI.ControlOptions.HotkeyOptionItem>()
+                .Single(item => Field<TMP_Text>(item, "nameHotkeyMain").text == "Escape");
+            Click(Field<Button>(row, "buttonHotkeyMain"));
+            Tap(KeyCode.I);
+            Assert.Equal("I", Field<TMP_Text>(row, "nameHotkeyMain").text);
+            Click(Field<GameObject>(controls, "applyButton").transform);
+            Assert.True(File.Exists(overrides));
+            Click(Named(controls, "Back"));
+            Click(Field<MainMenuButton>(Field<MenuOptions>(menu, "menuOptionsPanel"), "_backOptionsButton"));
+
+            Assert.True(Program.NewGameStep(false));
+            RunUntilMatch(120);
+            while (UnityEngine.Object.FindObjectOfType<AutoHider>() != null)
+                RunFrames();
+            Assert.True(GameState.UIState.missionPanelOpened);
+            Tap(KeyCode.Escape);
+            Assert.True(GameState.UIState.missionPanelOpened);
+            Tap(KeyCode.I);
+            Assert.False(GameState.UIState.missionPanelOpened);
+
+            Tap(KeyCode.I);
+            menu = InGameMenu();
+            Assert.True(menu.Active);
+            controls = OpenControls(menu);
+            Click(Named(controls, "Default"));
+            Confirm(Field<MenuOptions>(menu, "menuOptionsPanel").confirmWindow);
+
+            Assert.False(File.Exists(overrides));
+            var cancel = DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Single(h => h.name == "Cancel");
+            Assert.Equal(KeyCode.Escape, Systems.InputSystems.PlayerInputManager.Instance.CurrentKeyCodes[cancel.HotkeyId]);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // The menu's options, then their controls page on its general tab.
+        UI.ControlOptions.HotkeyOptionPanel OpenControls(MainMenu menu)
+        {
+            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            Click(menu, "optionsButton");
+            RunFrames(3);
+            Click(Named(options, "Controls"));
+            var controls = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
+            Assert.True(controls.Active);
+            Click(Field<MainMenuButton>(controls, "generalMenuButton"));
+            return controls;
         }
     }
 }

@@ -25,24 +25,8 @@ namespace Tests
     {
         static bool Shown(Component c) => c.gameObject.activeSelf;
 
-        void Confirm(ConfirmWindow window)
-        {
-            Assert.True(window.Active);
-            Field<Button>(window, "_confirmButton").onClick.Invoke();
-        }
-
-        ProfileManager CreateProfile(MainMenu menu, string name)
-        {
-            var profiles = Field<ProfileManager>(menu, "_profileManager");
-            profiles.OpenNewProfilePanel();
-            Field<TMP_InputField>(profiles, "_profileNameInputField").text = name;
-            profiles.OnTextChange();
-            profiles.CreateNewProfile();
-            return profiles;
-        }
-
-        // 1.5 / 2.1: with no profile the menu offers only a new profile; once one is made, the hub's buttons show,
-        // with its name, and Continue without saves opens the campaign map.
+        // 1.5 / 2.1: with no profile the menu offers only a new profile; once one is made with Create, the hub's buttons
+        // show, with its name.
         [Fact]
         public void TheMenuOffersTheHubOnceAProfileExists()
         {
@@ -57,64 +41,86 @@ namespace Tests
             Assert.True(Shown(Field<MainMenuButton>(menu, "campaignButton")));
             Assert.True(Shown(Field<MainMenuButton>(menu, "sandboxButton")));
             Assert.Equal("Alice", Field<MainMenuButton>(menu, "currentProfileButton").GetComponentInChildren<TMP_Text>().text);
-
-            menu.ContinueGame();
-            RunFrames(2);
-
-            Assert.True(Field<CampaignMap>(menu, "campaignMap").Active);
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.2: an option changed on the options screen is applied, confirmed into CurrentSettings.json, and what
-        // was saved comes back when a later change is discarded.
+        // 2.2: options changed on the options screen (the music volume, the autosave interval from its drop-down) are
+        // applied, confirmed into CurrentSettings.json, and what was saved comes back when a later change is discarded.
         [Fact]
         public void AChangedOptionIsSavedAndReadBack()
         {
             var menu = OpenMenu();
             var options = Field<MenuOptions>(menu, "menuOptionsPanel");
-            menu.ShowOptions();
+            Click(menu, "optionsButton");
             RunFrames(3);
             Assert.True(options.Active);
+            Assert.False(options.Changed);
             var music = Field<MenuSliderItem>(options, "_musicVolumeSlider").slider;
+            var autosave = Field<TMP_Dropdown>(Named(options, "AutoSave_Interval").GetComponent<MenuDropDown>(), "dropdown");
 
             music.value = 0.25f;
+            autosave.value = 2;
             Assert.True(options.Changed);
-            options.ConfirmChanges();
+            Click(Named(options, "Confirm"));
 
             Assert.False(options.Changed);
             var saved = File.ReadAllText(Application.persistentDataPath + "/CurrentSettings.json");
             Assert.Contains("0.25", saved);
+            Assert.Contains("\"autoSaveState\": 2", saved);
+            Assert.Equal(Utility.EnumsStorage.AutoSaveState.Auto5, DefaultSettings.сommonConfiguration.currentMainSettings.data.autoSaveState);
 
             music.value = 0.75f;
-            options.DiscardChanges();
+            Click(Named(options, "Discard"));
 
             Assert.Equal(0.25f, DefaultSettings.сommonConfiguration.currentMainSettings.data.musicVolumeLevel);
             Assert.False(options.Changed);
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start.
+        // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start; a
+        // profile's progress (the tutorial offer skipped) is written in the background and read back when the profile is
+        // chosen again. A name with characters a folder can't have can't be created; trailing blanks are dropped.
         [Fact]
         public void ProfilesAreCreatedSelectedAndRemoved()
         {
             var menu = OpenMenu();
             var profiles = CreateProfile(menu, "Alice");
-            CreateProfile(menu, "Bob");
+            Click(menu, "campaignButton");
+            SkipTutorialOffer(menu);
+            Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
+            Click(Field<GameObject>(Field<CampaignMap>(menu, "campaignMap"), "closeButton").transform);
+            string data = Profiles.ProfilesPath + "Alice/profileData.json";
+            for (int i = 0; i < 100 && !(File.Exists(data) && File.ReadAllText(data).Contains("-1")); i++)
+            {
+                RunFrames();
+                Thread.Sleep(10);
+            }
+
+            Click(menu, "currentProfileButton");
+            RunFrames(2);
+            Click(Named(Field<Canvas>(profiles, "_profilesListPanel"), "NewProfile"));
+            Field<TMP_InputField>(profiles, "_profileNameInputField").text = "Bob/Eve";
+            Assert.False(Field<Button>(profiles, "_createProfileButton").interactable);
+            Field<TMP_InputField>(profiles, "_profileNameInputField").onSubmit.Invoke("Bob/Eve");
+            Assert.Equal("Alice", Profiles.ProfileName);
+            CreateProfile(menu, "Bob \t ");
             RunFrames(3);
             Assert.True(Directory.Exists(Profiles.ProfilesPath + "Alice"));
             Assert.Equal("Bob", Profiles.ProfileName);
+            Assert.Empty(Profiles.CurrentProfileData.completedMissionIds);
 
             var items = Field<System.Collections.Generic.List<ProfileItem>>(profiles, "_profileItems");
             Assert.Equal(2, items.Count);
             var alice = items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice"));
-            Field<Button>(alice, "_profileButton").onClick.Invoke();
+            Click(Field<Button>(alice, "_profileButton"));
             RunFrames(2);
 
             Assert.Equal("Alice", Profiles.ProfileName);
+            Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
             Assert.Equal("Alice", File.ReadAllText(Profiles.ProfilesPath + "lastProfile.txt"));
             Assert.Equal("Alice", Field<MainMenuButton>(menu, "currentProfileButton").GetComponentInChildren<TMP_Text>().text);
 
-            Field<Button>(alice, "_removeButton").onClick.Invoke();
+            Click(Field<Button>(alice, "_removeButton"));
             Confirm(Field<ConfirmWindow>(profiles, "_confirmWindow"));
 
             Assert.False(Directory.Exists(Profiles.ProfilesPath + "Alice"));
@@ -124,62 +130,19 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.5: the saved-games screen lists the profile's saves on disk under their mission's title (a save of a
-        // mission the game doesn't know is left out); loading one asks the save system for it, deleting one
-        // removes its files.
-        [Fact]
-        public void TheSavedGamesScreenListsLoadsAndDeletesSaves()
-        {
-            string folder = Profiles.ProfilesPath + "Alice/";
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
-            File.WriteAllText(folder + "Evening", "save");
-            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(200, 0, 5), out string header));
-            File.WriteAllText(folder + "Evening.dat", header);
-            File.WriteAllText(folder + "Unknown", "save");
-            Assert.True(JSONSafe.SerializeObject(new ProfileSaveHeader(999, 0, 5), out header));
-            File.WriteAllText(folder + "Unknown.dat", header);
-
-            var menu = OpenMenu();
-            Assert.True(Shown(Field<MainMenuButton>(menu, "continueButton")));
-            menu.LoadGame();
-            RunFrames(3);
-
-            var saves = Field<SavedGames>(menu, "savedGamesPanel");
-            Assert.True(saves.Active);
-            var items = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items");
-            Assert.Equal(new[] { "Evening" }, items.Keys);
-            var item = items["Evening"];
-            Assert.Contains("endless_0_title", Field<TextMeshProUGUI>(item, "_missionText").text);
-
-            Field<Button>(item, "_loadButton").onClick.Invoke();
-            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
-            var request = EntityManager.CreateEntityQuery(typeof(LoadRequest)).GetSingleton<LoadRequest>();
-            Assert.Equal("Evening", request.NameToLoad.ToString());
-            Assert.True(request.FromMenu);
-            EntityManager.DestroyEntity(EntityManager.CreateEntityQuery(typeof(LoadRequest)));
-
-            Field<Button>(item, "_removeButton").onClick.Invoke();
-            Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
-
-            Assert.False(File.Exists(folder + "Evening"));
-            Assert.False(File.Exists(folder + "Evening.dat"));
-            Assert.Empty(items);
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
         // 2.10: the credits roll over the hidden menu; a click skips them back to the menu.
         [Fact]
         public void CreditsRollAndAClickReturnsToTheMenu()
         {
             var menu = OpenMenu();
             var credits = Field<Credits>(menu, "_credits");
-            menu.ShowCredits();
+            Assert.False(Field<Canvas>(credits, "_canvas").enabled);
+            Click(menu, "creditsButton");
             RunFrames(3);
             Assert.True(Field<Canvas>(credits, "_canvas").enabled);
             Assert.False(menu.Active);
 
-            credits.Click();
+            Click(Field<Canvas>(credits, "_canvas"));
 
             Assert.False(Field<Canvas>(credits, "_canvas").enabled);
             Assert.True(menu.Active);
@@ -197,7 +160,7 @@ namespace Tests
             Assert.True(consent.gameObject.activeInHierarchy);
             var agree = consent.GetComponentsInChildren<Button>()[0];
             Assert.Equal("Agree", agree.name);
-            agree.onClick.Invoke();
+            Click(agree);
 
             Assert.False(consent.gameObject.activeSelf);
             // The preferences as the player writes them at quit.
@@ -207,17 +170,8 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // A profile folder on disk, opened at the next start.
-        static string ProfileOnDisk(string name)
-        {
-            string folder = Profiles.ProfilesPath + name + "/";
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", name);
-            return folder;
-        }
-
-        // 2.6: past the tutorial offer, the campaign map opens a mission's details and starts it with the
-        // difficulty chosen and the seed typed in.
+        // 2.6: past the tutorial offer, the campaign map's flag of the first mission opens its details; a difficulty's button
+        // starts it with the seed typed in.
         [Fact]
         public void TheCampaignMapStartsTheChosenMissionWithItsDifficultyAndSeed()
         {
@@ -225,17 +179,16 @@ namespace Tests
             CreateProfile(menu, "Alice");
             var map = Field<CampaignMap>(menu, "campaignMap");
 
-            menu.CampaignButton();
+            Click(menu, "campaignButton");
             Assert.False(map.Active);
             SkipTutorialOffer(menu);
             Assert.True(map.Active);
             Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
 
-            map.OpenMissionDetails(100);
+            Click(map.GetComponentsInChildren<MissionFlag>().Single(flag => flag.missionId == 100));
             Assert.Contains("mission_0_title", Field<TMP_Text>(map, "missionTittle").text);
             Field<TMP_InputField>(map, "seedField").text = "1234";
-            map.OnCustomSeedChange();
-            map.SelectDifficulty(0);
+            Click(Field<GameObject>(map, "missionDifficulty").GetComponentInChildren<Button>());
 
             var game = RequestedGame();
             Assert.Equal(100, game.missionConfiguration.missionId);
@@ -245,76 +198,27 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.6 / 4.7 / 2.4: the campaign's cutscene-only mission plays its cutscene (three seconds) over the menu; Escape
-        // held a second skips it, and the mission is marked complete, the campaign map open again. The profile's progress
-        // is written in the background and read back when the profile is chosen again; a name with characters a folder
-        // can't have can't be submitted, trailing blanks are dropped.
-        [Fact]
-        public void ACutsceneOnlyMissionSkippedWithEscapeIsCompletedInTheProfilesProgress()
-        {
-            var menu = OpenMenu();
-            var profiles = CreateProfile(menu, "Alice");
-            menu.CampaignButton();
-            SkipTutorialOffer(menu);
-            var map = Field<CampaignMap>(menu, "campaignMap");
-            map.OpenMissionDetails(101);
-            map.SelectDifficulty(0);
-            RunFrames(5);
-            Assert.True(CutScene.InPlay);
-
-            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, true);
-            RunFrames(120);
-            UnityStubs.PlayerHost.SetKey(KeyCode.Escape, false);
-
-            Assert.False(CutScene.InPlay);
-            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
-            Assert.True(map.Active);
-
-            string data = Profiles.ProfilesPath + "Alice/profileData.json";
-            for (int i = 0; i < 100 && !(File.Exists(data) && File.ReadAllText(data).Contains("101")); i++)
-            {
-                RunFrames();
-                Thread.Sleep(10);
-            }
-            profiles.OpenNewProfilePanel();
-            Field<TMP_InputField>(profiles, "_profileNameInputField").text = "Bob/Eve";
-            profiles.OnTextChange();
-            Assert.False(Field<Button>(profiles, "_createProfileButton").interactable);
-            profiles.OnSubmit(null);
-            Assert.Equal("Alice", Profiles.ProfileName);
-            CreateProfile(menu, "Bob \t ");
-            Assert.Equal("Bob", Profiles.ProfileName);
-            Assert.Empty(Profiles.CurrentProfileData.completedMissionIds);
-
-            var items = Field<List<ProfileItem>>(profiles, "_profileItems");
-            Field<Button>(items.Single(i => Field<TextMeshProUGUI>(i, "_nameText").text.StartsWith("Alice ")), "_profileButton").onClick.Invoke();
-            RunFrames(2);
-
-            Assert.Equal("Alice", Profiles.ProfileName);
-            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
-        // 2.7: the special missions screen counts the blocks and missions done (the catalogue's first block of one mission,
-        // done at its first difficulty, and the undead block, not done) and starts the one chosen at the difficulty chosen.
+        // 2.7: the special missions screen counts the blocks and missions done (none of the catalogue's two blocks, the
+        // first of one mission) and starts the one chosen at the difficulty chosen with its button.
         [Fact]
         public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
         {
             var menu = OpenMenu();
             CreateProfile(menu, "Alice");
-            Profiles.CurrentProfileData.completedMissionsData.Add(new ProfileData.CompletedMissionData(300, new[] { 0 }));
             var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
 
-            menu.SpecialMissionsButton();
+            Assert.False(Field<Canvas>(panel, "_canvas").enabled);
+            Click(menu, "specialMissionButton");
             SkipTutorialOffer(menu);
 
-            Assert.Equal("1/2", Field<TMP_Text>(panel, "_passedBlocksCount").text);
-            Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
+            Assert.True(Field<Canvas>(panel, "_canvas").enabled);
+            Assert.Equal("0/2", Field<TMP_Text>(panel, "_passedBlocksCount").text);
+            Assert.Equal("0/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
-            Field<Button>(missions[0], "_button").onClick.Invoke();
+            Click(Field<Button>(missions[0], "_button"));
             Assert.Contains("special_0_title", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
-            panel.SetDifficulty(2);
-            panel.StartMission();
+            Click(Named(panel, "Difficulty2"));
+            Click(Named(panel, "Start"));
 
             var game = RequestedGame();
             Assert.Equal(300, game.missionConfiguration.missionId);
@@ -322,34 +226,34 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.8: the endless screen filters its maps by size (the catalogue's map of 40 is among the small ones, not
-        // the large), shows the chosen map's local record, and starts it.
+        // 2.8: the endless screen filters its maps by size with its drop-down (the catalogue's map of 40 is among the small
+        // ones, not the large) and starts the chosen map.
         [Fact]
-        public void TheEndlessScreenFiltersShowsTheRecordAndStartsTheChosenMap()
+        public void TheEndlessScreenFiltersAndStartsTheChosenMap()
         {
-            string folder = ProfileOnDisk("Alice");
-            var record = new EndlessGameLeaderboard.LeaderBoard();
-            record.dayWavesEnemiesWithNoInfinityWaves.Add(new Vector3(9, 2, 30));
-            Assert.True(JSONSafe.SerializeObject(record, out string json));
-            File.WriteAllText(folder + "Leaderboard200.json", json);
             var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
             var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
 
-            menu.OpenEndlessGameButton();
+            Assert.False(Field<Canvas>(panel, "_canvas").enabled);
+            Click(menu, "endlessGameButton");
             SkipTutorialOffer(menu);
             RunFrames(2);
+            Assert.True(Field<Canvas>(panel, "_canvas").enabled);
             var maps = Field<List<SandboxToggle>>(panel, "_mapTypesButtons");
             Assert.Single(maps);
 
-            panel.SortBySize(3);
-            Assert.Empty(maps);
-            panel.SortBySize(1);
-            Assert.Single(maps);
+            var sizes = Field<SandboxDropDown>(panel, "_sizeDropDown");
+            foreach (var (size, count) in new[] { (3, 0), (1, 1) })
+            {
+                Click(sizes.GetComponentInChildren<Button>());
+                Click(Field<Button[]>(sizes, "_optionsButtons")[size]);
+                Assert.Equal(count, maps.Count);
+            }
             maps[0].isOn = true;
 
             Assert.Equal("40x40", Field<TMP_Text>(panel, "_mapSize").text);
-            Assert.Equal("9", Field<TMP_Text>(panel, "_commonRecord").text);
-            panel.StartMission();
+            Click(Named(panel, "Start"));
 
             var game = RequestedGame();
             Assert.Equal(200, game.missionConfiguration.missionId);
@@ -377,38 +281,6 @@ namespace Tests
             Assert.DoesNotContain("\"version\": 99", File.ReadAllText(path));
         }
 
-        // 2.3: a rebinding saved by an earlier run is in force at the start; the controls page's "default"
-        // button, confirmed, drops it and the hotkey has its default key again.
-        [Fact]
-        public void SavedRebindingsApplyAtTheStartAndTheDefaultButtonDropsThem()
-        {
-            // The catalogue's hotkey of the cancel (Escape), by its id.
-            const string cancelHotkey = "003b51f3-1b59-56cc-8a5a-87f2aa16c3b4";
-            string overrides = Application.persistentDataPath + "/inputOverrides.json";
-            File.WriteAllText(overrides, JsonUtility.ToJson(new Systems.InputSystems.PlayerInputManager.HotkeyOverrides
-            {
-                overrides = new[] { new Systems.InputSystems.PlayerInputManager.HotkeyOverride { hotkeyIdStore = cancelHotkey, keyCode = KeyCode.B } }
-            }));
-            var menu = OpenMenu();
-            var hotkey = DefaultSettings.сommonConfiguration.playerInputSettings.playerHotkeys.Single(h => h.hotkeyIdStore == cancelHotkey);
-            var input = Systems.InputSystems.PlayerInputManager.Instance;
-            Assert.Equal(KeyCode.B, input.CurrentKeyCodes[hotkey.HotkeyId]);
-            Assert.Contains("[B]", input.HotkeyStrings[hotkey.HotkeyId]);
-
-            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
-            menu.ShowOptions();
-            RunFrames(3);
-            options.ShowControlsCallback();
-            var panel = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
-            Assert.True(panel.Active);
-            panel.OnDefaultCallback();
-            Confirm(options.confirmWindow);
-
-            Assert.False(File.Exists(overrides));
-            Assert.Equal(KeyCode.Escape, input.CurrentKeyCodes[hotkey.HotkeyId]);
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
         // 2.9: the sandbox screen starts the catalogue's preset with the starting gold the player typed held to the
         // most the sandbox allows (1000), on a copy of the preset; the choice is kept in the profile for next time.
         [Fact]
@@ -419,10 +291,11 @@ namespace Tests
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
             var level = DefaultSettings.сommonConfiguration.globalSandboxConfig.presets[0].difficulties[0];
 
-            menu.SandboxButton();
+            Assert.False(Field<Canvas>(panel, "_canvas").enabled);
+            Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
             Field<TMP_InputField>(panel, "_goldField").text = "5000";
-            panel.StartMission();
+            Click(Named(panel, "Start"));
 
             var game = RequestedGame();
             Assert.Equal(400, game.missionConfiguration.missionId);

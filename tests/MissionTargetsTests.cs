@@ -1,3 +1,4 @@
+using System.Linq;
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
@@ -15,7 +16,7 @@ namespace Tests
     // third speed, builds a barracks east of the town hall, where the wave comes from, and trains archers there with the
     // command grid's keys; they kill the wave with their arrows (3.13);
     // the win screen shows, the player's Escape (the default keys' cancel) leaves it, and the main menu is back with
-    // the campaign map open on the mission won.
+    // the campaign map open on the mission won, where the next mission's flag is revealed.
     public class MissionTargetsTests : PlayTest
     {
         private void Act(PlayerActionType action, int parameter) =>
@@ -54,7 +55,23 @@ namespace Tests
             Press(UnityEngine.KeyCode.Escape);
             RunUntil(() => MainMenu.Instance != null && !MainMenu.Instance.inGame, 600);
             RunFrames(5);
-            Assert.True(UnityEngine.Object.FindObjectOfType<CampaignMap>().Active);
+            var map = UnityEngine.Object.FindObjectOfType<CampaignMap>();
+            Assert.True(map.Active);
+
+            // 2.6 / 4.7: the next mission's flag, the campaign's cutscene-only mission, is revealed; clicked with its difficulty,
+            // it plays its cutscene (three seconds) over the menu; Escape held a second skips it, and the mission is marked
+            // complete, the campaign map open again.
+            RunFrames(90);
+            MenuTest.Click(map.GetComponentsInChildren<MissionFlag>().Single(flag => flag.missionId == 101));
+            MenuTest.Click(map.GetComponentsInChildren<UnityEngine.UI.Button>().Single(button => button.name == "Difficulty"));
+            RunFrames(5);
+            Assert.True(CutScene.InPlay);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
+            RunFrames(120);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
+            Assert.False(CutScene.InPlay);
+            Assert.Contains(101, Profiles.CurrentProfileData.completedMissionIds);
+            Assert.True(map.Active);
             Assert.DoesNotContain("Exception", Logged);
         }
     }

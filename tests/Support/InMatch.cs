@@ -61,12 +61,6 @@ namespace Tests
             return MainMenu.Instance;
         }
 
-        protected static void Confirm(ConfirmWindow window)
-        {
-            Assert.True(window.Active);
-            Field<Button>(window, "_confirmButton").onClick.Invoke();
-        }
-
         public override void Dispose()
         {
             SceneManager.sceneLoaded -= OnLoaded;

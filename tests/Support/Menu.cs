@@ -3,6 +3,7 @@
 using System;
 using System.Reflection;
 using Components.SingletonComponents;
+using UI.HelpersStorage;
 using UI.MainMenuScripts;
 using Unity.Entities;
 using UnityEngine.SceneManagement;
@@ -40,7 +41,48 @@ namespace Tests
         protected static void SkipTutorialOffer(MainMenu menu)
         {
             Assert.True(Field<UnityEngine.GameObject>(menu, "tutorialPanel").activeSelf);
-            Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton").onClick.Invoke();
+            Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+        }
+
+        // A left click on the button of a scene object, which is up and interactable.
+        internal static void Click(UnityEngine.Component component)
+        {
+            var button = component.GetComponent<UnityEngine.UI.Button>();
+            Assert.True(button.IsActive() && button.IsInteractable(), component.name + " can't be clicked");
+            button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)
+                { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+        }
+
+        // The object of the name under the parent, as the scene places it.
+        protected static UnityEngine.Transform Named(UnityEngine.Component parent, string name) =>
+            global::System.Linq.Enumerable.First(parent.GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == name);
+
+        // The menu's hub button of the field's name, clicked.
+        protected static void Click(MainMenu menu, string button) => Click(Field<MainMenuButton>(menu, button));
+
+        // A profile made as a player makes one: New game (or, with a profile, the profile list's new profile button), the
+        // name typed, Create.
+        protected UI.ProfileManager CreateProfile(MainMenu menu, string name)
+        {
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            if (Field<MainMenuButton>(menu, "newGameButton").gameObject.activeSelf)
+                Click(menu, "newGameButton");
+            else
+            {
+                Click(menu, "currentProfileButton");
+                RunFrames(2);
+                Click(Named(Field<UnityEngine.Canvas>(profiles, "_profilesListPanel"), "NewProfile"));
+            }
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = name;
+            Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            return profiles;
+        }
+
+        // The confirm window's confirm button, clicked.
+        protected static void Confirm(ConfirmWindow window)
+        {
+            Assert.True(window.Active);
+            Click(Field<UnityEngine.UI.Button>(window, "_confirmButton"));
         }
 
         // The new game the menu asked for: its settings and the request for the loading scene.
