@@ -282,7 +282,8 @@ namespace Tests
         }
 
         // 2.9: the sandbox screen starts the catalogue's preset with the starting gold the player typed held to the
-        // most the sandbox allows (1000), on a copy of the preset; the choice is kept in the profile for next time.
+        // most the sandbox allows (1000) and the unit added from its army window, on a copy of the preset; the choice is
+        // kept in the profile for next time.
         [Fact]
         public void TheSandboxStartsItsMapWithTheResourcesChosenWithinTheLimits()
         {
@@ -295,11 +296,16 @@ namespace Tests
             Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
             Field<TMP_InputField>(panel, "_goldField").text = "5000";
+            Click(Field<Button>(panel, "_unitItemAddButton"));
+            var army = Field<SandboxArmyPanel>(panel, "_sandboxArmyPanel");
+            Click(Field<Button>(Field<Dictionary<int, SandboxComponentUnitGridItem>>(army, "_itemByID")[300], "_button"));
+            Click(Field<Button>(army, "_addSelectedButton"));
             Click(Named(panel, "Start"));
 
             var game = RequestedGame();
             Assert.Equal(400, game.missionConfiguration.missionId);
             Assert.Equal(1000, game.sandboxOverride.Value.initialResources.money);
+            Assert.Equal(300, Assert.Single(game.sandboxOverride.Value.initialArmy).prefabId);
             Assert.Equal(1000, game.missionConfiguration.difficulties[0].playerInitialDataConfig.money);
             Assert.Equal(100, level.playerInitialDataConfig.money);
             Assert.Equal(1000, Profiles.CurrentProfileData.lastSandBoxOverrideData.Value.initialResources.money);

@@ -54,7 +54,7 @@ namespace Tests
         }
 
         // The object of the name under the parent, as the scene places it.
-        protected static UnityEngine.Transform Named(UnityEngine.Component parent, string name) =>
+        internal static UnityEngine.Transform Named(UnityEngine.Component parent, string name) =>
             global::System.Linq.Enumerable.First(parent.GetComponentsInChildren<UnityEngine.Transform>(true), t => t.name == name);
 
         // The menu's hub button of the field's name, clicked.
