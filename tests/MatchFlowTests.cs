@@ -266,10 +266,11 @@ namespace Tests
         UI.ControlOptions.HotkeyOptionPanel OpenControls(MainMenu menu)
         {
             var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            var controls = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
             Click(menu, "optionsButton");
             RunFrames(3);
+            Assert.False(controls.Active);
             Click(Named(options, "Controls"));
-            var controls = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
             Assert.True(controls.Active);
             Click(Field<MainMenuButton>(controls, "generalMenuButton"));
             return controls;
