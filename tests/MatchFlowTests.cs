@@ -241,7 +241,8 @@ namespace Tests
 
             Assert.True(Program.NewGameStep(false));
             RunUntilMatch(120);
-            while (UnityEngine.Object.FindObjectOfType<AutoHider>() != null)
+            // The world is uncovered after the mission's start cutscene.
+            for (int i = 0; i < 600 && UnityEngine.Object.FindObjectOfType<AutoHider>() != null; i++)
                 RunFrames();
             Assert.True(GameState.UIState.missionPanelOpened);
             Tap(KeyCode.Escape);
