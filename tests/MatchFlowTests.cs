@@ -33,6 +33,7 @@ namespace Tests
             int mission = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId;
             Scenes.Clear();
 
+            OpenInGameMenu();
             Click(menu, "restartButton");
             Confirm(Field<ConfirmWindow>(menu, "confirmWindow"));
             Assert.False(Running);
@@ -70,7 +71,7 @@ namespace Tests
             Assert.Equal(HealthIncreaseMode.None, game.missionDifficultyConfiguration.wavesSettings.waves[0].increaseHealthMode);
             Assert.Equal(HealthIncreaseMode.Infinite, waves.waves[0].increaseHealthMode);
 
-            var inGame = InGameMenu();
+            var inGame = OpenInGameMenu();
             Click(inGame, "quitToMissionButton");
             Confirm(Field<ConfirmWindow>(inGame, "confirmWindow"));
             RunUntilMenu();
@@ -175,8 +176,7 @@ namespace Tests
             float played = clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
             Assert.True(played > 2f, $"the clock at {played}");
 
-            Tap(KeyCode.Escape);
-            Assert.True(menu.Active);
+            OpenInGameMenu();
             var saves = Field<SavedGames>(menu, "savedGamesPanel");
             foreach (string name in new[] { "Evening", "Morning" })
             {

@@ -37,6 +37,22 @@ namespace Tests
             return MainMenu.Instance;
         }
 
+        // The in-game menu opened as the player opens it: Escape (the default keys' cancel), pressed until it shows (the
+        // first press closes the mission panel open at the match's start).
+        protected MainMenu OpenInGameMenu()
+        {
+            var menu = InGameMenu();
+            for (int i = 0; i < 3 && !menu.Active; i++)
+            {
+                UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
+                RunFrames(2);
+                UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
+                RunFrames(2);
+            }
+            Assert.True(menu.Active, "the in-game menu did not open");
+            return menu;
+        }
+
         // Frames, with the loading screen's key held while it waits for one, until the match runs.
         protected void RunUntilMatch(int seconds = 60)
         {
