@@ -1,6 +1,5 @@
 using Components;
 using Systems.GameStateSystems;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
@@ -51,24 +50,23 @@ namespace Tests
             Assert.Equal(Limits.cameraAllowedMovementAreaSize / 2f, Rig.x, 2);
         }
 
-        // 3.3: the saved view of a camera slot (the slot keys' CameraSavePosition/CameraLoadPosition actions) comes back
-        // after the camera moved; an empty slot leaves the camera where it is.
+        // 3.3: the saved view of a camera slot (saved with Ctrl and the slot's key, F2, loaded with the key) comes back
+        // after the camera moved; an empty slot (F3) leaves the camera where it is.
         [Fact]
         public void ACameraSlotBringsTheSavedViewBack()
         {
             StartMatch();
             var saved = Rig;
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraSavePosition, 1);
-            RunFrames(1);
+            Press(KeyCode.F2, KeyCode.LeftControl);
             Hold(KeyCode.RightArrow, 60);
             RunFrames(120);
             var moved = Rig;
 
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraLoadPosition, 2);
+            Press(KeyCode.F3);
             RunFrames(60);
             Assert.Equal(moved, Rig);
 
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraLoadPosition, 1);
+            Press(KeyCode.F2);
             RunFrames(300);
             Assert.Equal(saved.x, Rig.x, 2);
             Assert.Equal(saved.z, Rig.z, 2);
@@ -83,7 +81,7 @@ namespace Tests
             Hold(KeyCode.Home, 30);
             Assert.True(math.abs(Heading) > 5f, $"heading {Heading}");
 
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.CameraNorth);
+            Hud.Click("_northButton");
             RunFrames(30);
             Assert.Equal(0f, Heading, 1);
         }

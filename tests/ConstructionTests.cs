@@ -32,8 +32,8 @@ namespace Tests
             Assert.Equal(1, Ordered<UnitTrainer>());
         }
 
-        // Once the mission's stock (100 wood) no longer holds the barracks' price (30), a click orders nothing and the
-        // preview stays.
+        // Once the mission's stock (100 wood) no longer holds the barracks' price (30), a click orders nothing, the
+        // preview stays and the HUD warns of the wood missing.
         [Fact]
         public void ABuildingIsNotOrderedWithoutItsPriceInStock()
         {
@@ -46,6 +46,8 @@ namespace Tests
             OrderBuilding(Barracks, new float2(-14f, 30f));
             Assert.Equal(3, Ordered<UnitTrainer>());
             Assert.Equal(1, Count(typeof(CurrentBuildingForConstruction)));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<UI.WarningMessageUIControl>(), message => message.Active);
+            Assert.DoesNotContain("Exception", Logged);
         }
 
         // A right click drops the building taken up and leaves build mode.

@@ -1,12 +1,9 @@
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Systems.GameStateSystems;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
 using Unity.Mathematics;
 using Xunit;
-using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
 
 namespace Tests
 {
@@ -18,7 +15,7 @@ namespace Tests
         public void TheFeverStartsAtItsTimeAndTheHospitalsDoctorsCureTheSick()
         {
             StartMatch();
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed));
+            Hud.Click("_thirdSpeed");
             OrderBuilding(2601, new float2(14f, 14f));
             var sick = EntityManager.CreateEntityQuery(typeof(Disease), typeof(Citizen));
             float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;

@@ -50,5 +50,24 @@ namespace Tests
             Assert.Equal(wood - 10, GameState.ResourceState.woodValue);
             Assert.Equal(Utility.UtilityMethods.GetAbbreviatedNumber(wood - 10), Field<TMP_Text>(panel, "_woodText").text);
         }
+
+        // 2.14: the HUD's work priority button opens the statistics, its frame lit while they are open; a second click
+        // closes them.
+        [Fact]
+        public void TheWorkPriorityButtonOpensAndClosesTheStatistics()
+        {
+            StartMatch();
+            var frame = global::System.Linq.Enumerable.Single(Object.FindObjectsOfType<UnityEngine.UI.Button>(), b => b.name == "_workerPanelButtonFrame").GetComponent<UnityEngine.UI.Image>();
+            Hud.Click("_workerPanelButtonFrame");
+            RunFrames(3);
+            Assert.True(GameState.UIState.statisticPanelOpened);
+            Assert.True(frame.enabled);
+
+            Hud.Click("_workerPanelButtonFrame");
+            RunFrames(3);
+            Assert.False(GameState.UIState.statisticPanelOpened);
+            Assert.False(frame.enabled);
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }

@@ -1,13 +1,11 @@
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Xunit;
-using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
 
 namespace Tests
 {
@@ -37,7 +35,7 @@ namespace Tests
         public void TheLairSpawnsItsBatchesAndStopsAtItsLimit()
         {
             StartMatch();
-            PlayerAction(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Play();
             float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
             RunUntil(() => Now() > 29f, 30, "the lair's first spawn time");
             Assert.Equal(0, EnemiesAtTheLair());

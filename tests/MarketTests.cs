@@ -3,7 +3,6 @@ using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Systems.GameStateSystems;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Mathematics;
 using UnityEngine.UI;
 using Utility.EnumsStorage;
@@ -30,7 +29,7 @@ namespace Tests
         public void ADealOnTheMarketPanelIsPaidFromStorageAndTheAirshipBringsTheGoods()
         {
             StartMatch();
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed));
+            Hud.Click("_thirdSpeed");
             OrderBuilding(2612, new float2(14f, 14f));
             // A right click drops the market taken up (its preview is a market too).
             Click(new float2(0f, 10f), 1);

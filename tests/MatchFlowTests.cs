@@ -90,9 +90,9 @@ namespace Tests
             RunFrames(2);
             Field<EndlessMissionsPanel>(menu, "_endlessPanel").StartMission();
             RunUntilMatch();
-            Act(PlayerActionType.MissionPanel, -1);
+            Hud.Click("MissionPanelButton");
             RunFrames(2);
-            Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Hud.Click("_thirdSpeed");
 
             for (int i = 0; i < 4000 && EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).IsEmpty; i++)
                 RunFrames();
@@ -136,9 +136,6 @@ namespace Tests
             RunFrames(2);
         }
 
-        static void Act(PlayerActionType action, int parameter) =>
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
-
         // 1.6 / 1.7: a sandbox started from the sandbox screen runs its match with the starting resources chosen there.
         [Fact]
         public void ASandboxRunsItsMatchWithTheResourcesChosen()
@@ -165,7 +162,7 @@ namespace Tests
             Directory.CreateDirectory(Profiles.ProfilesPath + "Alice");
             File.WriteAllText(Profiles.ProfilesPath + "lastProfile.txt", "Alice");
             var menu = StartMatch();
-            Act(PlayerActionType.MissionPanel, -1);
+            Hud.Click("MissionPanelButton");
             RunFrames(180);
             var clock = EntityManager.GetOrCacheQuery(typeof(CurrentSessionTimeSingleton));
             float played = clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;

@@ -18,9 +18,6 @@ namespace Tests
     // the campaign map open on the mission won.
     public class MissionTargetsTests : PlayTest
     {
-        private void Act(PlayerActionType action, int parameter) =>
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
-
         private void RunUntil(System.Func<bool> done, int frames)
         {
             for (int i = 0; i < frames && !done(); i++)
@@ -32,7 +29,7 @@ namespace Tests
         public void DestroyingTheWaveWinsTheMissionAndTheWinScreenLeadsBackToTheMenu()
         {
             StartMatch();
-            Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Hud.Click("_thirdSpeed");
             var place = new float2(16f, 0f);
             OrderBuilding(104, place);
             Click(place, 1);

@@ -1,9 +1,7 @@
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Systems.InputSystems.PlayerActionGroups;
 using Xunit;
-using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
 
 namespace Tests
 {
@@ -19,7 +17,7 @@ namespace Tests
         public void CitizensAreBornEatTheStockFearTheWaveAndGoHungryWhenTheFoodRunsOut()
         {
             StartMatch();
-            PlayerAction(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Play();
             int food = Food, citizens = Count<Citizen>();
             float Now() => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
 

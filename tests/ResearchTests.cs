@@ -1,38 +1,53 @@
 using System.Linq;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
+using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using UI.Research;
+using Unity.Mathematics;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    // 3.20 Research: the HUD's research button opens the research window, a click on a research's node starts it (the
-    // research system takes its price), and it completes after its time of the session.
-    public class ResearchTests : RunningMatchTest
+    // 3.20 Research: the school selected with a click, its grid's research cell opens the research window, a click on a
+    // research's node starts it (the research system takes its price), Escape closes the window, and the research
+    // completes after its time of the session (at the HUD's third speed).
+    public class ResearchTests : PlayTest
     {
+        private float Now => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+
         [Fact]
-        public void AResearchClickedInTheResearchWindowIsPaidForAndCompletesAfterItsTime()
+        public void AResearchClickedInTheSchoolsResearchWindowIsPaidForAndCompletesAfterItsTime()
         {
             StartMatch();
-            Play();
-            var research = Settings.missionDifficultyConfiguration.researchConfig.researches[0].researchSetting;
+            Hud.Click("_thirdSpeed");
+            var research = GameState.Settings.missionDifficultyConfiguration.researchConfig.researches[0].researchSetting;
             var container = EntityManager.CreateEntityQuery(typeof(ResearchContainerSingleton)).GetSingleton<ResearchContainerSingleton>().Container;
             var wood = Singleton<CurrentWood>().CurrentAmount();
-            PlayerAction(PlayerActionType.ResearchPanel);
-            RunFrames(2);
+            // The school, south-west of the town hall, brought on the screen with the arrow keys, and clicked.
+            foreach (var key in new[] { KeyCode.DownArrow, KeyCode.LeftArrow })
+            {
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(30);
+                UnityStubs.PlayerHost.SetKey(key, false);
+            }
+            RunFrames(30);
+            Click(new float2(-24f, -12f));
+            PressGridKey(PlayerActionType.ResearchPanel, -1);
             Assert.True(GameState.UIState.researchWindowOpened);
 
-            UnityEngine.Object.FindObjectsOfType<ResearchItemBehaviour>().Single(node => node.researchId == research.id).button.onClick.Invoke();
+            Object.FindObjectsOfType<ResearchItemBehaviour>().Single(node => node.researchId == research.id).button.onClick.Invoke();
             RunFrames(2);
-            PlayerAction(PlayerActionType.ResearchPanel);
-            RunFrames(2);
+            Press(KeyCode.Escape);
             Assert.False(GameState.UIState.researchWindowOpened);
             Assert.Equal(research.id, container.CurrentResearchId.Value);
             Assert.Equal(wood - research.price.woodPrice, Singleton<CurrentWood>().CurrentAmount());
 
-            RunUntilSecond(Now + research.researchTime + 1f);
+            var end = Now + research.researchTime + 1f;
+            for (int i = 0; i < 6000 && Now < end; i++)
+                RunFrames();
             Assert.True(container.CompleteResearches.Contains(research.id), Logged);
             Assert.Equal(-1, container.CurrentResearchId.Value);
         }

@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using Components.RawComponents;
 using Systems;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
 using UI;
 using UI.MainMenuScripts;
@@ -28,13 +27,13 @@ namespace Tests
             var path = Profiles.CurrentProfilePath + "QuickSave";
             var mission = Settings.missionConfiguration.missionId;
             var saved = Now;
-            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Save);
+            Press(UnityEngine.KeyCode.F5);
             RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 240, "the quick save");
             Assert.DoesNotContain("Game not saved", Logged);
             Assert.True(new FileInfo(path).Length > 0);
             var had = Holdings();
 
-            PlayerAction(PlayerActionType.FastGameSaveLoad, (int)GameSaveLoadType.Load);
+            Press(UnityEngine.KeyCode.F9);
             RunUntil(() => Has<LoadData>(), 120, "the quick load");
             Assert.Equal(mission, EntityManager.GetComponentObject<LoadData>(EntityManager.CreateEntityQuery(typeof(LoadData)).GetSingletonEntity()).LoadedData.missionIndex);
             RunUntilRunningAgain(240);

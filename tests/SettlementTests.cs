@@ -1,12 +1,10 @@
 using Components;
 using Components.SingletonComponents;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Xunit;
-using TimeScaleTaskType = Utility.EnumsStorage.TimeScaleTaskType;
 
 namespace Tests
 {
@@ -21,7 +19,7 @@ namespace Tests
         public void TheSettlementsCitizensLiveTheCaravanTravelsItsRouteAndTheAnimalsFly()
         {
             StartMatch();
-            PlayerAction(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Play();
             var citizens = EntityManager.CreateEntityQuery(typeof(EnemyCitizen), typeof(Translation));
             var birds = EntityManager.CreateEntityQuery(typeof(AnimalBase), typeof(Translation));
             Assert.Equal(3, citizens.CalculateEntityCount());

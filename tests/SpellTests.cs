@@ -2,7 +2,6 @@ using System.Linq;
 using Components;
 using Components.RawComponents;
 using Systems.GameStateSystems;
-using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -30,7 +29,7 @@ namespace Tests
             Assert.NotEmpty(trees);
             var souls = GameState.ResourceState.soulsValue;
 
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.ChangeSpellType, (int)Utility.EnumsStorage.SpellType.Meteorite));
+            Hud.Click("_meteoriteSpellButton");
             RunFrames(3);
             Click(point);
             Assert.Equal(souls - 10, GameState.ResourceState.soulsValue);
@@ -40,7 +39,7 @@ namespace Tests
             Assert.All(trees, tree => Assert.True(!EntityManager.Exists(tree) || EntityManager.HasComponent<Exploded>(tree)));
 
             Click(point, 1);
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.ChangeSpellType, (int)Utility.EnumsStorage.SpellType.Summon));
+            Hud.Click("_summonSpellButton");
             RunFrames(3);
             Click(new float2(6f, 4f));
             RunFrames(120);

@@ -48,7 +48,7 @@ namespace Tests
             }
             UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
             RunFrames(2);
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.MissionPanel);
+            Hud.Click("MissionPanelButton");
             RunFrames(2);
             Assert.True(GameState.IsUndead, Logged);
         }

@@ -31,7 +31,7 @@ namespace Tests
             RunFrames(2);
             if (GameState.UIState.missionPanelOpened)
             {
-                UIInputHandler.PlayerActionContainer.Add(PlayerActionType.MissionPanel);
+                Hud.Click("MissionPanelButton");
                 RunFrames(2);
             }
             Xunit.Assert.False(GameState.UIState.missionPanelOpened);

@@ -1,6 +1,6 @@
 // Test support for a match: a new game started through the program's own path (NewGame.Start), frames run until
-// something the player would see happens, the match's singletons read, and the player's actions pushed as the
-// game's hotkeys and buttons push them (the game's speed too).
+// something the player would see happens, the match's singletons read, and the player's keys and the HUD's buttons
+// (the game's speed too).
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -27,9 +27,9 @@ namespace Tests
         protected void Play(TimeScaleTaskType speed = TimeScaleTaskType.ThirdSpeed)
         {
             if (GameState.UIState.missionPanelOpened)
-                PlayerAction(PlayerActionType.MissionPanel);
+                Hud.Click("MissionPanelButton");
             RunFrames(2);
-            PlayerAction(PlayerActionType.GameTimeControl, (int)speed);
+            Hud.Click(Hud.SpeedButton(speed));
             RunFrames(2);
             Assert.False(GameState.UIState.missionPanelOpened);
         }
@@ -78,9 +78,18 @@ namespace Tests
         protected T Singleton<T>() where T : struct, IComponentData =>
             EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).GetSingleton<T>();
 
-        // What a hotkey or a button of the HUD hands to the input handler.
-        protected static void PlayerAction(PlayerActionType action, int parameter = -1) =>
-            UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(action, parameter));
+        // A key the catalogue binds pressed and let go, with the modifier keys held around it.
+        protected void Press(UnityEngine.KeyCode key, params UnityEngine.KeyCode[] modifiers)
+        {
+            foreach (var modifier in modifiers)
+                UnityStubs.PlayerHost.SetKey(modifier, true);
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+            foreach (var modifier in modifiers)
+                UnityStubs.PlayerHost.SetKey(modifier, false);
+        }
 
         protected static CurrentSettingsSingleton Settings => GameState.Settings;
     }

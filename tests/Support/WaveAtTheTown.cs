@@ -21,7 +21,7 @@ namespace Tests.Support
         protected void StartFast()
         {
             StartMatch();
-            UIInputHandler.PlayerActionContainer.Add(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
+            Hud.Click("_thirdSpeed");
             RunFrames(2);
         }
 

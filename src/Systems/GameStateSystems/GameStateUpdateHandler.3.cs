@@ -442,6 +442,8 @@ namespace Systems.GameStateSystems
 			
 			_selectedMarketsQuery = GetSelectedEntityWithComponentQuery<Market>();	
 			
+			_selectedResearchProducersQuery = GetSelectedEntityWithComponentQuery<ResearchProducerData>();
+			
 			_selectedTowersQuery = GetSelectedEntityWithComponentQuery<TowerPlace>();
 			
 			_selectedHospitalsQuery = GetSelectedEntityWithComponentQuery<HospitalBase>();

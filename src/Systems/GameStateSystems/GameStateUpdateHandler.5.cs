@@ -98,6 +98,7 @@ namespace Systems.GameStateSystems
             GameState.SelectedBuildingsState.workshopsCount = _selectedWorkshopsQuery.CalculateEntityCountWithoutFiltering();
             GameState.SelectedBuildingsState.fountainsCount = _selectedFountainsQuery.CalculateEntityCountWithoutFiltering();
             GameState.SelectedBuildingsState.marketCount = _selectedMarketsQuery.CalculateEntityCountWithoutFiltering();
+            GameState.SelectedBuildingsState.researchProducersCount = _selectedResearchProducersQuery.CalculateEntityCountWithoutFiltering();
 
             GameState.SelectedBuildingsState.towersCount = _selectedTowersQuery.CalculateEntityCountWithoutFiltering();
             GameState.SelectedBuildingsState.hospitalsCount = _selectedHospitalsQuery.CalculateEntityCountWithoutFiltering();

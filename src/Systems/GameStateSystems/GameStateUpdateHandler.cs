@@ -128,6 +128,7 @@ namespace Systems.GameStateSystems
         private EntityQuery _selectedFountainsQuery;
         private EntityQuery _selectedTownhallQuery;
         private EntityQuery _selectedMarketsQuery;
+        private EntityQuery _selectedResearchProducersQuery;
         private EntityQuery _selectedTrainersQuery;
         private EntityQuery _selectedWoodStorageRestrictedQuery;
         private EntityQuery _selectedStoneStorageRestrictedQuery;

@@ -459,7 +459,7 @@ namespace UI.MainMenuScripts {
 			else _parallax.AnimateBack(null);
 
 			if (inGame) {
-				entityManager.CreateEntity();
+				ToggleWindowTime();
 
 				// In a match, showing the menu adds one AutoSaveInterruptCommand, and Hide removes
 				// it. The IsEmpty check keeps it a single entity, because GetSingletonEntity in
@@ -514,6 +514,15 @@ namespace UI.MainMenuScripts {
 			EventSystem.current.SetSelectedGameObject(gameObject);
 		}
 
+		/// <summary>
+		/// The session clock's window task: the next frame it stops the clock while the menu is open
+		/// and lets it go on when the menu is closed.
+		/// </summary>
+		private void ToggleWindowTime() {
+			entityManager.SetComponentData(entityManager.CreateEntity(typeof(Components.Commands.TimeControlCommand), typeof(Components.Commands.CommandParameterData)),
+				Components.Commands.CommandParameterData.Get((int)global::Utility.EnumsStorage.TimeScaleTaskType.ToggleWindow));
+		}
+
 		public void UpdateLoadButton() {
 			loadButton.gameObject.SetActive(SavedGames.HasSaves());
 			if (continueButton != null) {
@@ -547,6 +556,7 @@ namespace UI.MainMenuScripts {
 			confirmWindow.Hide();
 
 			if (inGame) {
+				ToggleWindowTime();
 				if (!_autosaveInterruptor.IsEmpty) {
 					entityManager.DestroyEntity(_autosaveInterruptor.GetSingletonEntity());
 				}
