@@ -53,5 +53,18 @@ namespace Tests
             Assert.Equal(archers + 1, CountOf(301));
             Assert.Equal(wood - 5, Singleton<CurrentWood>().CurrentAmount());
         }
+
+        // 3.10: a right click with the barracks selected, on ground the town hall lets the player see, puts the barracks'
+        // rally flag there (the first free place by the point clicked).
+        [Fact]
+        public void ARightClickPutsTheSelectedBarracksRallyFlagThere()
+        {
+            StartWithBarracksSelected();
+            var point = new float2(8f, 4f);
+            Click(point, 1);
+            var flag = EntityManager.GetComponentData<UnitTrainer>(SingletonEntity<Barraks>()).FlagPoint;
+            Assert.True(math.distance(flag, point) < 2f, $"the flag at {flag}\n{Logged}");
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }
