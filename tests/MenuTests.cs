@@ -77,6 +77,44 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 2.3: the alternative keys, chosen with the controls page's drop-down: the general tab's cancel row gives way to
+        // the main panel tab's menu key, which rebinds (Escape clicked, M pressed, Apply) into the alternative keys' own
+        // file; the advanced tab shows the mouse's controls fixed, with their modifier.
+        [Fact]
+        public void TheAlternativeKeysMenuKeyRebindsOnTheMainPanelTab()
+        {
+            var menu = OpenMenu();
+            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            var controls = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
+            Click(menu, "optionsButton");
+            RunFrames(3);
+            Click(Named(options, "Controls"));
+            Field<TMP_Dropdown>(Field<MenuDropDown>(controls, "inputTypeOption"), "dropdown").value = 1;
+            Click(Field<MainMenuButton>(controls, "mainPanelMenuButton"));
+
+            var rows = controls.GetComponentsInChildren<UI.ControlOptions.HotkeyOptionItem>(true).Where(Shown).ToList();
+            var row = rows.Single(item => Field<TMP_Text>(item, "nameHotkeyMain").text == "Escape");
+            Assert.True(row.gameObject.activeInHierarchy);
+            Click(Field<Button>(row, "buttonHotkeyMain"));
+            foreach (bool down in new[] { true, false })
+            {
+                UnityStubs.PlayerHost.SetKey(KeyCode.M, down);
+                RunFrames(2);
+            }
+            Assert.Equal("M", Field<TMP_Text>(row, "nameHotkeyMain").text);
+            Click(Field<GameObject>(controls, "applyButton").transform);
+            Assert.True(File.Exists(Application.persistentDataPath + "/inputAlternativeOverrides.json"));
+            var mainMenu = DefaultSettings.сommonConfiguration.playerAlternativeInputSettings.playerHotkeys.Single(h => h.name == "MainMenu");
+            Assert.Equal(KeyCode.M, Systems.InputSystems.PlayerInputManager.Instance.CurrentKeyCodes[mainMenu.HotkeyId]);
+
+            Click(Field<MainMenuButton>(controls, "advancedMenuButton"));
+            var selectAdd = rows.Single(item => Field<ScriptableObjectDefinitions.Input.PlayerHotkeyOption>(item, "_hotkeyItemData")?.name == "SelectAdd");
+            Assert.True(selectAdd.gameObject.activeInHierarchy);
+            Assert.Equal("Shift + ", Field<TMP_Text>(selectAdd, "staticIconText").text);
+            Assert.DoesNotContain("Exception", Logged);
+            Assert.DoesNotContain("keyboard binding", Logged);
+        }
+
         // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start; a
         // profile's progress (the tutorial offer skipped) is written in the background and read back when the profile is
         // chosen again. A name with characters a folder can't have can't be created; trailing blanks are dropped.
