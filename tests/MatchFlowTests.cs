@@ -78,9 +78,10 @@ namespace Tests
             Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
         }
 
-        // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, at the third speed,
-        // lets them): the loss is recorded in the map's local leaderboard, the lose screen shows it, and the player's
-        // Escape (the default keys' cancel) leaves for the main menu.
+        // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, the mission panel
+        // closed with Escape, at the third speed, lets them): the loss is recorded in the map's local leaderboard, the lose
+        // screen shows it, the player's Escape (the default keys' cancel) leaves for the main menu, and the endless screen,
+        // opened again, shows the record.
         [Fact]
         public void AnEndlessMapsLossIsRecordedAndTheLoseScreenLeadsBackToTheMenu()
         {
@@ -91,8 +92,9 @@ namespace Tests
             RunFrames(2);
             Click(Named(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "Start"));
             RunUntilMatch();
-            Act(PlayerActionType.MissionPanel, -1);
-            RunFrames(2);
+            Assert.True(GameState.UIState.missionPanelOpened);
+            Tap(KeyCode.Escape);
+            Assert.False(GameState.UIState.missionPanelOpened);
             Act(PlayerActionType.GameTimeControl, (int)TimeScaleTaskType.ThirdSpeed);
 
             for (int i = 0; i < 4000 && EntityManager.GetOrCacheQuery(typeof(WinLoseSingleton)).IsEmpty; i++)
@@ -106,7 +108,14 @@ namespace Tests
             Assert.True(Field<Canvas>(UnityEngine.Object.FindObjectOfType<EndlessGameLeaderboard>(), "_canvas").enabled);
 
             Tap(KeyCode.Escape);
-            RunUntilMenu();
+            menu = RunUntilMenu();
+            // Back on the menu, the endless screen opened with its button shows the map's survival record: the loss's day.
+            var panel = Field<EndlessMissionsPanel>(menu, "_endlessPanel");
+            Click(menu, "endlessGameButton");
+            RunFrames(2);
+            Assert.True(Field<Canvas>(panel, "_canvas").enabled);
+            Assert.Equal(((int)record.dayWavesEnemies[0].x).ToString(), Field<TMP_Text>(panel, "_survivalRecord").text);
+            Assert.DoesNotContain("Exception", Logged);
         }
 
         // 3.27: the main menu's tutorial starts the tutorial mission; its first step (move the camera every way) advances
