@@ -1,5 +1,8 @@
 using Components.SingletonComponents;
+using RenderFeature;
+using Systems.WeatherSystems;
 using UnityEngine;
+using Utility;
 using Xunit;
 
 namespace Tests
@@ -22,6 +25,24 @@ namespace Tests
 
             Assert.Equal(1f, Singleton<CurrentSessionTimeSingleton>().nightIntensity);
             Assert.Equal(cycle.nightLightIntensity, sun.intensity, 3);
+        }
+
+        // 3.23 Weather: the mission's weather turns the wind on (its strength in the settings' range, its time running on
+        // with the match for the shaders) and the precipitation's render feature.
+        [Fact]
+        public void TheMissionsWindBlowsAndItsPrecipitationIsOn()
+        {
+            StartMatch();
+            var weather = Settings.missionDifficultyConfiguration.weatherConfig;
+            var windTime = Shader.GetGlobalFloat("_WindTime");
+            Play();
+            RunUntilSecond(20f);
+
+            Assert.True(System<WindSystem>().Enabled);
+            Assert.True(Shader.GetGlobalFloat("_WindTime") > windTime);
+            Assert.InRange(Shader.GetGlobalVector("_WindCurrentData").w, weather.windMinimumSpeed, weather.windMaximumSpeed);
+            Assert.True(RenderFeatureUtilities.TryGetRenderFeature(out PrecipitationRenderFeature precipitation));
+            Assert.True(precipitation.isActive);
         }
     }
 }

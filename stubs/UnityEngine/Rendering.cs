@@ -79,6 +79,14 @@ namespace UnityEngine
 
         public static void SetGlobalBuffer(string name, ComputeBuffer value) => SetGlobalBuffer(PropertyToID(name), value);
 
+        public static float GetGlobalFloat(int nameID) => s_globals.Get<float>(nameID);
+
+        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
+
+        public static Vector4 GetGlobalVector(int nameID) => s_globals.Get<Vector4>(nameID);
+
+        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
+
         public static void EnableKeyword(string keyword) => s_globals.Keywords.Add(keyword);
 
         public static void DisableKeyword(string keyword) => s_globals.Keywords.Remove(keyword);
