@@ -1,9 +1,11 @@
 using System.Linq;
 using Audio;
+using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Door407.Integrations.Runtime;
 using Systems;
+using TwitchSDK.Interop;
 using UI;
 using Xunit;
 
@@ -36,6 +38,35 @@ namespace Tests
 
             Assert.False(System<TwitchIntegrationSystem>().Enabled);
             Assert.False(Has<TwitchPollSingleton>());
+        }
+
+        // 4.2: with a stream connected, the mission's Twitch config sets up its polls, and a raid from another channel
+        // comes as the wave's enemies do: as many enemies as the raid has viewers, the first named for the raider.
+        [Fact]
+        public void AConnectedStreamsRaidComesAsEnemiesLedByTheRaider()
+        {
+            TwitchAPI.Connect("streamer");
+            try
+            {
+                StartMatch();
+                Play();
+                var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(Unit));
+                var count = enemies.CalculateEntityCount();
+                Assert.True(System<TwitchIntegrationSystem>().Enabled);
+                Assert.True(Has<TwitchPollSingleton>());
+
+                Assert.True(TwitchAPI.EventsService.FeedRaidEvent(new ChannelRaidEvent { FromBroadcasterName = "raider", Viewers = 5 }));
+                RunFrames(5);
+
+                Assert.Equal(count + 5, enemies.CalculateEntityCount());
+                var raider = EntityManager.CreateEntityQuery(typeof(TwitchUserNameComponent)).GetSingletonEntity();
+                Assert.Equal("raider", EntityManager.GetComponentData<TwitchUserNameComponent>(raider).value.ToString());
+                Assert.True(EntityManager.HasComponent<Enemy>(raider));
+            }
+            finally
+            {
+                TwitchAPI.Disconnect();
+            }
         }
 
         // 4.1: the match's music follows the waves: at the start the idle music plays; when the mission's wave comes,
