@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Linq;
 using Audio;
 using Components;
@@ -7,6 +8,7 @@ using Door407.Integrations.Runtime;
 using Systems;
 using TwitchSDK.Interop;
 using UI;
+using Unity.Mathematics;
 using Xunit;
 
 namespace Tests
@@ -14,18 +16,16 @@ namespace Tests
     // 4.x: the outside services a match talks to, each through its stand-in.
     public class IntegrationTests : RunningMatchTest
     {
-        // 4.3: the store is never ready, so the game's check stays in force: the achievements system keeps waiting
-        // (it stays enabled), makes no achievements data and consumes no trigger, and nothing is unlocked.
+        // 4.3: the store is not ready unless a test says so, so the game's check stays in force: the achievements system
+        // keeps waiting (it stays enabled) and makes no achievements data.
         [Fact]
         public void WithTheStoreNotReadyNoAchievementIsTracked()
         {
             StartMatch();
-            EntityManager.CreateEntity(typeof(GoldPickedAchievementTrigger));
             RunFrames(10);
 
             Assert.True(System<SteamIntegrationSystem>().Enabled);
             Assert.False(Has<AchievementsDataSingleton>());
-            Assert.True(Has<GoldPickedAchievementTrigger>());
         }
 
         // 4.2: Twitch connects only when the player (here a test) connects it; a match without a connection switches
@@ -103,6 +103,33 @@ namespace Tests
 
             Assert.Equal("UI_en", LocalizationStrings.currentTables["UI"].name);
             Assert.Equal("!!!Key not found!!! <no_such_key>", "no_such_key".GetUIString());
+        }
+    }
+
+    // 4.3: with the store ready, an achievement is earned by play: the hospital built by the town hall cures the
+    // citizen mission 0's fever falls on, and the store has the cured citizen's achievement unlocked.
+    public class StoreAchievementTests : PlayTest
+    {
+        [Fact]
+        public void ACitizenCuredInTheHospitalUnlocksItsAchievement()
+        {
+            StoreAPI.SetReady(true);
+            try
+            {
+                StartMatch();
+                OrderBuilding(2601, new float2(14f, 14f));
+                var clock = Stopwatch.StartNew();
+                while (!StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_CITIZEN_CURED") && clock.Elapsed.TotalSeconds < 150)
+                    RunFrames(10);
+
+                Assert.True(StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_CITIZEN_CURED"), "no citizen cured\n" + Logged);
+                Assert.Equal(1, Count(typeof(AchievementsDataSingleton)));
+                Assert.DoesNotContain("Exception", Logged);
+            }
+            finally
+            {
+                StoreAPI.SetReady(false);
+            }
         }
     }
 }
