@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Audio;
 using Components;
@@ -94,15 +95,19 @@ namespace Tests
             Assert.False(Emitter("_idleMusicEmitter").EventInstance.isValid());
         }
 
-        // 4.5: the UI's strings are read from the catalogue's string table for the selected locale; a key the table
-        // lacks shows as the game's visible placeholder rather than failing.
+        // 4.5: the strings come from the catalogue's tables for the selected locale: the mission's title and the UI's
+        // prefix name the autosave a new game makes at the mission's start, written in the profile's folder.
         [Fact]
-        public void AMissingUIStringShowsThePlaceholder()
+        public void TheMissionStartAutosaveIsNamedFromTheStringTables()
         {
             StartMatch();
+            var title = Settings.missionDifficultyConfiguration.missionEvents.missionTittle.GetMissionsString();
+            var name = LocalizationStrings.GetUIString("autosave_prefix_mission_begin", title);
 
             Assert.Equal("UI_en", LocalizationStrings.currentTables["UI"].name);
-            Assert.Equal("!!!Key not found!!! <no_such_key>", "no_such_key".GetUIString());
+            Assert.DoesNotContain("Key not found", name);
+            Assert.Contains(title, name);
+            RunUntil(() => File.Exists(Profiles.CurrentProfilePath + name + SaveLoadSystem.ProfileHeaderFileExtension), 60, "the autosave");
         }
     }
 

@@ -150,7 +150,7 @@ namespace Tests
             var items = Field<System.Collections.Generic.Dictionary<string, SavedGameItem>>(saves, "_items");
             Assert.Equal(new[] { "Evening" }, items.Keys);
             var item = items["Evening"];
-            Assert.Contains("endless_0_title", Field<TextMeshProUGUI>(item, "_missionText").text);
+            Assert.Contains("endless_0_title".GetMissionsString(), Field<TextMeshProUGUI>(item, "_missionText").text);
 
             Field<Button>(item, "_loadButton").onClick.Invoke();
             Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
@@ -232,7 +232,7 @@ namespace Tests
             Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
 
             map.OpenMissionDetails(100);
-            Assert.Contains("mission_0_title", Field<TMP_Text>(map, "missionTittle").text);
+            Assert.Contains("mission_0_title".GetMissionsString(), Field<TMP_Text>(map, "missionTittle").text);
             Field<TMP_InputField>(map, "seedField").text = "1234";
             map.OnCustomSeedChange();
             map.SelectDifficulty(0);
@@ -312,7 +312,7 @@ namespace Tests
             Assert.Equal("1/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
             Field<Button>(missions[0], "_button").onClick.Invoke();
-            Assert.Contains("special_0_title", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
+            Assert.Contains("special_0_title".GetMissionsString(), Field<TMP_Text>(panel, "_chosenMissionTittle").text);
             panel.SetDifficulty(2);
             panel.StartMission();
 
