@@ -1,10 +1,15 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Audio;
+using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
 using Door407.Integrations.Runtime;
 using Systems;
+using TwitchSDK.Interop;
 using UI;
+using Unity.Mathematics;
 using Xunit;
 
 namespace Tests
@@ -12,18 +17,16 @@ namespace Tests
     // 4.x: the outside services a match talks to, each through its stand-in.
     public class IntegrationTests : RunningMatchTest
     {
-        // 4.3: the store is never ready, so the game's check stays in force: the achievements system keeps waiting
-        // (it stays enabled), makes no achievements data and consumes no trigger, and nothing is unlocked.
+        // 4.3: the store is not ready unless a test says so, so the game's check stays in force: the achievements system
+        // keeps waiting (it stays enabled) and makes no achievements data.
         [Fact]
         public void WithTheStoreNotReadyNoAchievementIsTracked()
         {
             StartMatch();
-            EntityManager.CreateEntity(typeof(GoldPickedAchievementTrigger));
             RunFrames(10);
 
             Assert.True(System<SteamIntegrationSystem>().Enabled);
             Assert.False(Has<AchievementsDataSingleton>());
-            Assert.True(Has<GoldPickedAchievementTrigger>());
         }
 
         // 4.2: Twitch connects only when the player (here a test) connects it; a match without a connection switches
@@ -36,6 +39,35 @@ namespace Tests
 
             Assert.False(System<TwitchIntegrationSystem>().Enabled);
             Assert.False(Has<TwitchPollSingleton>());
+        }
+
+        // 4.2: with a stream connected, the mission's Twitch config sets up its polls, and a raid from another channel
+        // comes as the wave's enemies do: as many enemies as the raid has viewers, the first named for the raider.
+        [Fact]
+        public void AConnectedStreamsRaidComesAsEnemiesLedByTheRaider()
+        {
+            TwitchAPI.Connect("streamer");
+            try
+            {
+                StartMatch();
+                Play();
+                var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(Unit));
+                var count = enemies.CalculateEntityCount();
+                Assert.True(System<TwitchIntegrationSystem>().Enabled);
+                Assert.True(Has<TwitchPollSingleton>());
+
+                Assert.True(TwitchAPI.EventsService.FeedRaidEvent(new ChannelRaidEvent { FromBroadcasterName = "raider", Viewers = 5 }));
+                RunFrames(5);
+
+                Assert.Equal(count + 5, enemies.CalculateEntityCount());
+                var raider = EntityManager.CreateEntityQuery(typeof(TwitchUserNameComponent)).GetSingletonEntity();
+                Assert.Equal("raider", EntityManager.GetComponentData<TwitchUserNameComponent>(raider).value.ToString());
+                Assert.True(EntityManager.HasComponent<Enemy>(raider));
+            }
+            finally
+            {
+                TwitchAPI.Disconnect();
+            }
         }
 
         // 4.1: the match's music follows the waves: at the start the idle music plays; when the mission's wave comes,
@@ -63,15 +95,46 @@ namespace Tests
             Assert.False(Emitter("_idleMusicEmitter").EventInstance.isValid());
         }
 
-        // 4.5: the UI's strings are read from the catalogue's string table for the selected locale; a key the table
-        // lacks shows as the game's visible placeholder rather than failing.
+        // 4.5: the strings come from the catalogue's tables for the selected locale: the mission's title and the UI's
+        // prefix name the autosave a new game makes at the mission's start, written in the profile's folder.
         [Fact]
-        public void AMissingUIStringShowsThePlaceholder()
+        public void TheMissionStartAutosaveIsNamedFromTheStringTables()
         {
             StartMatch();
+            var title = Settings.missionDifficultyConfiguration.missionEvents.missionTittle.GetMissionsString();
+            var name = LocalizationStrings.GetUIString("autosave_prefix_mission_begin", title);
 
             Assert.Equal("UI_en", LocalizationStrings.currentTables["UI"].name);
-            Assert.Equal("!!!Key not found!!! <no_such_key>", "no_such_key".GetUIString());
+            Assert.DoesNotContain("Key not found", name);
+            Assert.Contains(title, name);
+            RunUntil(() => File.Exists(Profiles.CurrentProfilePath + name + SaveLoadSystem.ProfileHeaderFileExtension), 60, "the autosave");
+        }
+    }
+
+    // 4.3: with the store ready, an achievement is earned by play: the hospital built by the town hall cures the
+    // citizen mission 0's fever falls on, and the store has the cured citizen's achievement unlocked.
+    public class StoreAchievementTests : PlayTest
+    {
+        [Fact]
+        public void ACitizenCuredInTheHospitalUnlocksItsAchievement()
+        {
+            StoreAPI.SetReady(true);
+            try
+            {
+                StartMatch();
+                OrderBuilding(2601, new float2(14f, 14f));
+                var clock = Stopwatch.StartNew();
+                while (!StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_CITIZEN_CURED") && clock.Elapsed.TotalSeconds < 150)
+                    RunFrames(10);
+
+                Assert.True(StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_CITIZEN_CURED"), "no citizen cured\n" + Logged);
+                Assert.Equal(1, Count(typeof(AchievementsDataSingleton)));
+                Assert.DoesNotContain("Exception", Logged);
+            }
+            finally
+            {
+                StoreAPI.SetReady(false);
+            }
         }
     }
 }

@@ -210,7 +210,7 @@ namespace Tests
             var items = Field<Dictionary<string, SavedGameItem>>(saves, "_items");
             Assert.Contains("Evening", items.Keys);
             Assert.Contains("Morning", items.Keys);
-            Assert.Contains("mission_0_title", Field<TextMeshProUGUI>(items["Morning"], "_missionText").text);
+            Assert.Contains("mission_0_title".GetMissionsString(), Field<TextMeshProUGUI>(items["Morning"], "_missionText").text);
             Click(Field<Button>(items["Morning"], "_removeButton"));
             Confirm(Field<ConfirmWindow>(saves, "_confirmWindow"));
             Assert.False(File.Exists(Profiles.CurrentProfilePath + "Morning"));

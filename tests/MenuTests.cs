@@ -224,7 +224,7 @@ namespace Tests
             Assert.Contains(-1, Profiles.CurrentProfileData.completedMissionIds);
 
             Click(map.GetComponentsInChildren<MissionFlag>().Single(flag => flag.missionId == 100));
-            Assert.Contains("mission_0_title", Field<TMP_Text>(map, "missionTittle").text);
+            Assert.Contains("mission_0_title".GetMissionsString(), Field<TMP_Text>(map, "missionTittle").text);
             Field<TMP_InputField>(map, "seedField").text = "1234";
             Click(Field<GameObject>(map, "missionDifficulty").GetComponentInChildren<Button>());
 
@@ -254,7 +254,7 @@ namespace Tests
             Assert.Equal("0/1", Field<TMP_Text>(panel, "_passedMissionCount").text);
             var missions = Field<List<SpecialMissionButton>>(panel, "_missionButtons");
             Click(Field<Button>(missions[0], "_button"));
-            Assert.Contains("special_0_title", Field<TMP_Text>(panel, "_chosenMissionTittle").text);
+            Assert.Contains("special_0_title".GetMissionsString(), Field<TMP_Text>(panel, "_chosenMissionTittle").text);
             Click(Named(panel, "Difficulty2"));
             Click(Named(panel, "Start"));
 
