@@ -1,5 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
 using Xunit;
 
 namespace Tests
@@ -21,7 +28,75 @@ namespace Tests
             Assert.Collection(rows, row => Assert.Contains("target_destroy_wave", Field<TMPro.TMP_Text>(row, "_text").text),
                 row => Assert.Contains("target_keep_town_hall", Field<TMPro.TMP_Text>(row, "_text").text));
             Assert.All(rows, row => Assert.False(Field<UnityEngine.RectTransform>(row, "_checkOnMark").gameObject.activeSelf));
+            Assert.DoesNotContain("Exception", Logged);
         }
 
+        // 3.7: the town hall's stock of wood shows as stacks on it, a piece a unit, which grow as the sawmill's woodcutters
+        // bring wood.
+        [Fact]
+        public void AStoragesStacksGrowWithItsWood()
+        {
+            StartMatch();
+            var hall = SingletonEntity<TownHall>();
+            var pieces = EntityManager.CreateEntityQuery(typeof(Wood), typeof(OnStorage), typeof(Parent));
+            int Stacked() => pieces.ToComponentDataArray<Parent>(Allocator.Temp).ToArray().Count(parent => parent.Value == hall);
+            int Stored() => EntityManager.GetComponentData<WoodStorage>(hall).stored;
+            Assert.Equal(Stored(), Stacked());
+
+            OrderBuilding(102, new float2(14f, 14f));
+            RunFrames(600);
+            var before = Stacked();
+            Assert.Equal(Stored(), before);
+            RunFrames(1800);
+            Assert.True(Stacked() > before, Logged);
+            Assert.Equal(Stored(), Stacked());
+        }
+
+        // 3.5: a built house, selected with a click, is upgraded with the grid's upgrade key: the builders work at it
+        // again, and it becomes the next level (house II, 108) with the price's difference taken.
+        [Fact]
+        public void ABuildingIsUpgradedToItsNextLevel()
+        {
+            StartMatch();
+            var place = new float2(14f, 14f);
+            OrderBuilding(101, place);
+            Click(place, 1);
+            RunFrames(600);
+            Assert.Equal(0, Count(typeof(InConstruction)));
+
+            Click(place);
+            var wood = Singleton<CurrentWood>().CurrentAmount();
+            PressGridKey(Systems.InputSystems.PlayerActionGroups.PlayerActionType.UpgradeBuilding, -1);
+            Assert.Equal(1, Count(typeof(HouseBase), typeof(InUpgrade)));
+            Assert.Equal(wood - 15, Singleton<CurrentWood>().CurrentAmount());
+            RunFrames(600);
+            var houses = EntityManager.CreateEntityQuery(typeof(HouseBase), typeof(ObjectId), ComponentType.Exclude<InUpgrade>(), ComponentType.Exclude<Prefab>())
+                .ToComponentDataArray<ObjectId>(Allocator.Temp).ToArray();
+            Assert.Contains(houses, id => id.value == 108);
+            Assert.DoesNotContain(houses, id => id.value == 101);
+        }
+    }
+
+    // 3.7: what the wave's enemies drop when they fall, picked up by the player's units.
+    public class PickableTests : Support.WaveAtTheTownTest
+    {
+        // An enemy swordsman killed by the garrison sent at it (a double click, a right click on it) drops a purse of 10
+        // money where it falls; the garrison fighting there picks it up, and the money is the player's.
+        [Fact]
+        public void APurseDroppedByAFallenEnemyIsPickedUp()
+        {
+            StartFast();
+            DoubleClick(Position(Garrison()[0]).xz);
+            var enemy = EnemyAtRest();
+            var money = Singleton<CurrentMoney>().CurrentAmount();
+            Click(Position(enemy).xz, 1);
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(PickableResourceCustomValue));
+            RunUntil(() => !purses.IsEmpty, 1200, "the fallen enemy's purse");
+            var purse = purses.ToEntityArray(Allocator.Temp)[0];
+            RunUntil(() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse), 600,
+                $"the purse at {Position(purse)} to be picked up by the garrison at {string.Join(", ", Garrison().Select(unit => Position(unit)))}");
+            RunFrames(5);
+            Assert.True(Singleton<CurrentMoney>().CurrentAmount() >= money + 10, Logged);
+        }
     }
 }
