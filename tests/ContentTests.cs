@@ -75,6 +75,28 @@ namespace Tests
             Assert.Contains(houses, id => id.value == 108);
             Assert.DoesNotContain(houses, id => id.value == 101);
         }
+
+        // 3.4: the wall taken up with the grid's keys is drawn as a line of sections: a click at its start, one at its end
+        // and one more there to build it, then a right click to put it away; each cell of the line (4 m) is a wall section
+        // in construction, in one row, paid for (2 stone each).
+        [Fact]
+        public void AWallIsDrawnAsALine()
+        {
+            StartMatch();
+            TakeUp(106);
+            Click(new float2(-6f, 24f));
+            Click(new float2(14f, 24f));
+            Click(new float2(14f, 24f));
+            Click(new float2(14f, 24f), 1);
+            var walls = EntityManager.CreateEntityQuery(typeof(SectionBuilding), typeof(InConstruction), typeof(Translation))
+                .ToComponentDataArray<Translation>(Allocator.Temp).ToArray();
+            Assert.Equal(6, walls.Length);
+            Assert.All(walls, wall => Assert.Equal(walls[0].Value.z, wall.Value.z));
+            Assert.Equal(20f, walls.Max(wall => wall.Value.x) - walls.Min(wall => wall.Value.x), 1);
+            Assert.Equal(0, Count(typeof(CurrentBuildingForConstruction)));
+            Assert.Equal(50 - 6 * 2, Singleton<CurrentStone>().CurrentAmount());
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 
     // 3.7: what the wave's enemies drop when they fall, picked up by the player's units.
