@@ -122,3 +122,64 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
+    public class TutorialTests : Support.WaveAtTheTownTest
+    {
+        private int Step => Singleton<Components.SingletonComponents.Tutorial>().CurrentStepIndex;
+
+        private void Hold(UnityEngine.KeyCode key, int frames)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(frames);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+        }
+
+        // The camera panned every way with the arrows, zoomed with the wheel and turned with End; the town hall clicked;
+        // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
+        // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt: each step passes to
+        // the next, up to the berry pickers' step (9).
+        [Fact]
+        public void TheTutorialRunsFromTheCameraStepsThroughTheDemoFight()
+        {
+            Program.OpenFirstScene();
+            RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
+            RunFrames(5);
+            UI.MainMenuScripts.MainMenu.Instance.NewTutorialGame();
+            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            Press(UnityEngine.KeyCode.Escape);
+            Assert.Equal(0, Step);
+
+            foreach (var key in new[] { UnityEngine.KeyCode.UpArrow, UnityEngine.KeyCode.RightArrow, UnityEngine.KeyCode.DownArrow, UnityEngine.KeyCode.LeftArrow })
+                Hold(key, 60);
+            RunUntil(() => Step == 1, 300, "the camera step");
+            UnityStubs.PlayerHost.SetMouseWheel(1f);
+            RunUntil(() => Step == 2, 300, "the zoom step");
+            Hold(UnityEngine.KeyCode.End, 30);
+            RunUntil(() => Step == 3, 300, "the rotation step");
+            Click(new float2(0f, 0f));
+            RunUntil(() => Step == 4, 300, "the town hall's step");
+            DoubleClick(Position(Garrison()[0]).xz);
+            RunUntil(() => Step == 6, 300, "the units' step");
+
+            var peasants = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(InnerMissionEventObject)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.Equal(new[] { 207, 208 }, peasants.Select(e => EntityManager.GetComponentData<ObjectId>(e).value).OrderBy(id => id));
+            RunFrames(150);
+            Click(Position(peasants[0]).xz, 1);
+            RunUntil(() => Step == 8, 4000, "the demo fight");
+            Press(UnityEngine.KeyCode.LeftAlt);
+            RunUntil(() => Step == 9, 300, "the bars' step");
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
