@@ -179,6 +179,21 @@ namespace Tests
             RunUntil(() => Step == 8, 4000, "the demo fight");
             Press(UnityEngine.KeyCode.LeftAlt);
             RunUntil(() => Step == 9, 300, "the bars' step");
+
+            // Back over the town with the arrows, the garrison let go with a click on the ground: the berry pickers, the
+            // fisher and the sawmill built beside it, each dropped after its order with a right click.
+            float3 Rig() => EntityManager.GetComponentData<Unity.Transforms.Translation>(SingletonEntity<MainCameraRoot>()).Value;
+            for (int i = 0; i < 30 && Rig().x > 2f; i++)
+                Hold(UnityEngine.KeyCode.LeftArrow, 10);
+            for (int i = 0; i < 30 && Rig().z < 6f; i++)
+                Hold(UnityEngine.KeyCode.UpArrow, 10);
+            Click(new float2(-14f, 30f));
+            foreach (var (building, place, step) in new[] { (2701, new float2(14f, 14f), 10), (2702, new float2(-14f, 14f), 11), (102, new float2(14f, 30f), 12) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+                RunUntil(() => Step == step, 1800, $"the building {building}");
+            }
             Assert.DoesNotContain("Exception", Logged);
         }
     }
