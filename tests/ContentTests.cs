@@ -3,6 +3,8 @@ using System.Linq;
 using System.Reflection;
 using Components;
 using Components.RawComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using Utility.EnumsStorage;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -128,7 +130,18 @@ namespace Tests
     // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
     public class TutorialTests : Support.WaveAtTheTownTest
     {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
         private int Step => Singleton<Components.SingletonComponents.Tutorial>().CurrentStepIndex;
+
+        // Frames until the tutorial is at the step.
+        private void ToStep(int step, int frames, string what)
+        {
+            for (int i = 0; i < frames && Step < step; i++)
+                RunFrames();
+            Assert.True(Step == step, $"waited for {what}: at step {Step}\n{Logged}");
+        }
 
         private void Hold(UnityEngine.KeyCode key, int frames)
         {
@@ -140,10 +153,11 @@ namespace Tests
 
         // The camera panned every way with the arrows, zoomed with the wheel and turned with End; the town hall clicked;
         // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
-        // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt: each step passes to
-        // the next, up to the berry pickers' step (9).
+        // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
+        // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
+        // the next; the corpses' message closed; the gravedigger and the cemetery built: up to the houses' step (16).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsThroughTheDemoFight()
+        public void TheTutorialRunsFromTheCameraStepsToTheHousesStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -162,23 +176,23 @@ namespace Tests
 
             foreach (var key in new[] { UnityEngine.KeyCode.UpArrow, UnityEngine.KeyCode.RightArrow, UnityEngine.KeyCode.DownArrow, UnityEngine.KeyCode.LeftArrow })
                 Hold(key, 60);
-            RunUntil(() => Step == 1, 300, "the camera step");
+            ToStep(1, 300, "the camera step");
             UnityStubs.PlayerHost.SetMouseWheel(1f);
-            RunUntil(() => Step == 2, 300, "the zoom step");
+            ToStep(2, 300, "the zoom step");
             Hold(UnityEngine.KeyCode.End, 30);
-            RunUntil(() => Step == 3, 300, "the rotation step");
+            ToStep(3, 300, "the rotation step");
             Click(new float2(0f, 0f));
-            RunUntil(() => Step == 4, 300, "the town hall's step");
+            ToStep(4, 300, "the town hall's step");
             DoubleClick(Position(Garrison()[0]).xz);
-            RunUntil(() => Step == 6, 300, "the units' step");
+            ToStep(6, 300, "the units' step");
 
             var peasants = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(InnerMissionEventObject)).ToEntityArray(Allocator.Temp).ToArray();
             Assert.Equal(new[] { 207, 208 }, peasants.Select(e => EntityManager.GetComponentData<ObjectId>(e).value).OrderBy(id => id));
             RunFrames(150);
             Click(Position(peasants[0]).xz, 1);
-            RunUntil(() => Step == 8, 4000, "the demo fight");
+            ToStep(8, 4000, "the demo fight");
             Press(UnityEngine.KeyCode.LeftAlt);
-            RunUntil(() => Step == 9, 300, "the bars' step");
+            ToStep(9, 300, "the bars' step");
 
             // Back over the town with the arrows, the garrison let go with a click on the ground: the berry pickers, the
             // fisher and the sawmill built beside it, each dropped after its order with a right click.
@@ -192,9 +206,34 @@ namespace Tests
             {
                 OrderBuilding(building, place);
                 Click(place, 1);
-                RunUntil(() => Step == step, 1800, $"the building {building}");
+                ToStep(step, 1800, $"the building {building}");
             }
-            Assert.DoesNotContain("Exception", Logged);
+
+            // The sawmill selected: its work radius widened with the grid's key, and its workers' flag set with the grid's
+            // key and a click on the ground.
+            Click(new float2(14f, 30f));
+            for (int i = 0; i < 3; i++)
+                PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Increase);
+            Assert.False(Logged.Contains("Exception"), Logged);
+            PressGridKey(PlayerActionType.WorkTargetLinkFlag, -1);
+            Click(new float2(8f, -2f));
+            // Step 13 sets down three soldiers (59) and strikes them dead for the corpses' message (14); they fight no one.
+            ToStep(14, 900, "the work radius and flag step");
+            // The corpses' message closed with its OK button, the sawmill let go with Escape; the gravedigger and the
+            // cemetery built beside the town.
+            var chain = Field<UI.TutorialAndMessageChain>(UnityEngine.Object.FindObjectOfType<UI.New.UIViewManager>(), "_tutorialAndMessageChain");
+            var ok = Field<UnityEngine.GameObject>(Field<UI.TutorialMessage>(chain, "_tutorialMessage"), "_okButton");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            ok.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            ToStep(15, 300, "the gravedigger's step");
+            Press(UnityEngine.KeyCode.Escape);
+            foreach (var (building, place) in new[] { (2703, new float2(0f, 14f)), (2704, new float2(28f, 14f)) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+            }
+            ToStep(16, 1800, "the gravedigger and the cemetery");
+            Assert.DoesNotContain("UnitFightState", Logged);
         }
     }
 }

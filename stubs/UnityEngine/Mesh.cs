@@ -246,9 +246,10 @@ namespace UnityEngine
             set => m_Mesh = value;
         }
 
+        // As in Unity, a filter without a mesh is given a new one when its mesh is asked for.
         public Mesh mesh
         {
-            get => sharedMesh;
+            get => m_Mesh != null ? m_Mesh : m_Mesh = new Mesh();
             set => sharedMesh = value;
         }
     }

@@ -565,6 +565,7 @@ namespace Systems.MissionEventsSystems
                             Entity attackSoldier = EntityManager.Instantiate(prefabsMap[59]);
                             EntityManager.SetComponentData(attackSoldier,
                                 new Translation { Value = startTranslation.Value + new float3(i * 2, 0, 0) });
+                            EntityManager.AddComponentData(attackSoldier, new UnitFightState(UnitFightStates.InDefend));
                             // The damage request goes through the command buffer. The kill
                             // therefore happens on playback, after this system, not immediately.
                             EntityCommandBuffer bufferCommands = ChangeCommandBuffer;
