@@ -1,0 +1,239 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using Utility.EnumsStorage;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using Xunit;
+
+namespace Tests
+{
+    // The catalogue's and scene 3's content that the jobs read, played from a match started from the menu.
+    public class ContentTests : PlayTest
+    {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        // 2.13: the mission panel lists mission 0's targets, a row each with its text, none done yet.
+        [Fact]
+        public void TheMissionPanelListsTheMissionsTargets()
+        {
+            StartMatch();
+            var rows = Field<List<ToggleCheck>>(UnityEngine.Object.FindObjectOfType<MissionPanel>(), "_targetItems");
+            Assert.All(rows, row => Assert.True(row.IsActive));
+            // The text is the string table's, or shows the target's key where the table holds none.
+            Assert.Collection(rows, row => Assert.Contains("target_destroy_wave", Field<TMPro.TMP_Text>(row, "_text").text),
+                row => Assert.Contains("target_keep_town_hall", Field<TMPro.TMP_Text>(row, "_text").text));
+            Assert.All(rows, row => Assert.False(Field<UnityEngine.RectTransform>(row, "_checkOnMark").gameObject.activeSelf));
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 3.7: the town hall's stock of wood shows as stacks on it, a piece a unit, which grow as the sawmill's woodcutters
+        // bring wood.
+        [Fact]
+        public void AStoragesStacksGrowWithItsWood()
+        {
+            StartMatch();
+            var hall = SingletonEntity<TownHall>();
+            var pieces = EntityManager.CreateEntityQuery(typeof(Wood), typeof(OnStorage), typeof(Parent));
+            int Stacked() => pieces.ToComponentDataArray<Parent>(Allocator.Temp).ToArray().Count(parent => parent.Value == hall);
+            int Stored() => EntityManager.GetComponentData<WoodStorage>(hall).stored;
+            Assert.Equal(Stored(), Stacked());
+
+            OrderBuilding(102, new float2(14f, 14f));
+            RunFrames(600);
+            var before = Stacked();
+            Assert.Equal(Stored(), before);
+            RunFrames(1800);
+            Assert.True(Stacked() > before, Logged);
+            Assert.Equal(Stored(), Stacked());
+        }
+
+        // 3.5: a built house, selected with a click, is upgraded with the grid's upgrade key: the builders work at it
+        // again, and it becomes the next level (house II, 108) with the price's difference taken.
+        [Fact]
+        public void ABuildingIsUpgradedToItsNextLevel()
+        {
+            StartMatch();
+            var place = new float2(14f, 14f);
+            OrderBuilding(101, place);
+            Click(place, 1);
+            RunFrames(600);
+            Assert.Equal(0, Count(typeof(InConstruction)));
+
+            Click(place);
+            var wood = Singleton<CurrentWood>().CurrentAmount();
+            PressGridKey(Systems.InputSystems.PlayerActionGroups.PlayerActionType.UpgradeBuilding, -1);
+            Assert.Equal(1, Count(typeof(HouseBase), typeof(InUpgrade)));
+            Assert.Equal(wood - 15, Singleton<CurrentWood>().CurrentAmount());
+            RunFrames(600);
+            var houses = EntityManager.CreateEntityQuery(typeof(HouseBase), typeof(ObjectId), ComponentType.Exclude<InUpgrade>(), ComponentType.Exclude<Prefab>())
+                .ToComponentDataArray<ObjectId>(Allocator.Temp).ToArray();
+            Assert.Contains(houses, id => id.value == 108);
+            Assert.DoesNotContain(houses, id => id.value == 101);
+        }
+
+        // 3.4: the wall taken up with the grid's keys is drawn as a line of sections: a click at its start, one at its end
+        // and one more there to build it, then a right click to put it away; each cell of the line (4 m) is a wall section
+        // in construction, in one row, paid for (2 stone each).
+        [Fact]
+        public void AWallIsDrawnAsALine()
+        {
+            StartMatch();
+            TakeUp(106);
+            Click(new float2(-6f, 24f));
+            Click(new float2(14f, 24f));
+            Click(new float2(14f, 24f));
+            Click(new float2(14f, 24f), 1);
+            var walls = EntityManager.CreateEntityQuery(typeof(SectionBuilding), typeof(InConstruction), typeof(Translation))
+                .ToComponentDataArray<Translation>(Allocator.Temp).ToArray();
+            Assert.Equal(6, walls.Length);
+            Assert.All(walls, wall => Assert.Equal(walls[0].Value.z, wall.Value.z));
+            Assert.Equal(20f, walls.Max(wall => wall.Value.x) - walls.Min(wall => wall.Value.x), 1);
+            Assert.Equal(0, Count(typeof(CurrentBuildingForConstruction)));
+            Assert.Equal(50 - 6 * 2, Singleton<CurrentStone>().CurrentAmount());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+
+    // 3.7: what the wave's enemies drop when they fall, picked up by the player's units.
+    public class PickableTests : Support.WaveAtTheTownTest
+    {
+        // An enemy swordsman killed by the garrison sent at it (a double click, a right click on it) drops a purse of 10
+        // money where it falls; the garrison fighting there picks it up, and the money is the player's.
+        [Fact]
+        public void APurseDroppedByAFallenEnemyIsPickedUp()
+        {
+            StartFast();
+            DoubleClick(Position(Garrison()[0]).xz);
+            var enemy = EnemyAtRest();
+            var money = Singleton<CurrentMoney>().CurrentAmount();
+            Click(Position(enemy).xz, 1);
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(PickableResourceCustomValue));
+            RunUntil(() => !purses.IsEmpty, 1200, "the fallen enemy's purse");
+            var purse = purses.ToEntityArray(Allocator.Temp)[0];
+            RunUntil(() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse), 600,
+                $"the purse at {Position(purse)} to be picked up by the garrison at {string.Join(", ", Garrison().Select(unit => Position(unit)))}");
+            RunFrames(5);
+            Assert.True(Singleton<CurrentMoney>().CurrentAmount() >= money + 10, Logged);
+        }
+    }
+}
+
+namespace Tests
+{
+    // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
+    public class TutorialTests : Support.WaveAtTheTownTest
+    {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        private int Step => Singleton<Components.SingletonComponents.Tutorial>().CurrentStepIndex;
+
+        // Frames until the tutorial is at the step.
+        private void ToStep(int step, int frames, string what)
+        {
+            for (int i = 0; i < frames && Step < step; i++)
+                RunFrames();
+            Assert.True(Step == step, $"waited for {what}: at step {Step}\n{Logged}");
+        }
+
+        private void Hold(UnityEngine.KeyCode key, int frames)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(frames);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+        }
+
+        // The camera panned every way with the arrows, zoomed with the wheel and turned with End; the town hall clicked;
+        // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
+        // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
+        // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
+        // the next; the corpses' message closed; the gravedigger and the cemetery built: up to the houses' step (16).
+        [Fact]
+        public void TheTutorialRunsFromTheCameraStepsToTheHousesStep()
+        {
+            Program.OpenFirstScene();
+            RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
+            RunFrames(5);
+            UI.MainMenuScripts.MainMenu.Instance.NewTutorialGame();
+            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            Press(UnityEngine.KeyCode.Escape);
+            Assert.Equal(0, Step);
+
+            foreach (var key in new[] { UnityEngine.KeyCode.UpArrow, UnityEngine.KeyCode.RightArrow, UnityEngine.KeyCode.DownArrow, UnityEngine.KeyCode.LeftArrow })
+                Hold(key, 60);
+            ToStep(1, 300, "the camera step");
+            UnityStubs.PlayerHost.SetMouseWheel(1f);
+            ToStep(2, 300, "the zoom step");
+            Hold(UnityEngine.KeyCode.End, 30);
+            ToStep(3, 300, "the rotation step");
+            Click(new float2(0f, 0f));
+            ToStep(4, 300, "the town hall's step");
+            DoubleClick(Position(Garrison()[0]).xz);
+            ToStep(6, 300, "the units' step");
+
+            var peasants = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(InnerMissionEventObject)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.Equal(new[] { 207, 208 }, peasants.Select(e => EntityManager.GetComponentData<ObjectId>(e).value).OrderBy(id => id));
+            RunFrames(150);
+            Click(Position(peasants[0]).xz, 1);
+            ToStep(8, 4000, "the demo fight");
+            Press(UnityEngine.KeyCode.LeftAlt);
+            ToStep(9, 300, "the bars' step");
+
+            // Back over the town with the arrows, the garrison let go with a click on the ground: the berry pickers, the
+            // fisher and the sawmill built beside it, each dropped after its order with a right click.
+            float3 Rig() => EntityManager.GetComponentData<Unity.Transforms.Translation>(SingletonEntity<MainCameraRoot>()).Value;
+            for (int i = 0; i < 30 && Rig().x > 2f; i++)
+                Hold(UnityEngine.KeyCode.LeftArrow, 10);
+            for (int i = 0; i < 30 && Rig().z < 6f; i++)
+                Hold(UnityEngine.KeyCode.UpArrow, 10);
+            Click(new float2(-14f, 30f));
+            foreach (var (building, place, step) in new[] { (2701, new float2(14f, 14f), 10), (2702, new float2(-14f, 14f), 11), (102, new float2(14f, 30f), 12) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+                ToStep(step, 1800, $"the building {building}");
+            }
+
+            // The sawmill selected: its work radius widened with the grid's key, and its workers' flag set with the grid's
+            // key and a click on the ground.
+            Click(new float2(14f, 30f));
+            for (int i = 0; i < 3; i++)
+                PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Increase);
+            Assert.False(Logged.Contains("Exception"), Logged);
+            PressGridKey(PlayerActionType.WorkTargetLinkFlag, -1);
+            Click(new float2(8f, -2f));
+            // Step 13 sets down three soldiers (59) and strikes them dead for the corpses' message (14); they fight no one.
+            ToStep(14, 900, "the work radius and flag step");
+            // The corpses' message closed with its OK button, the sawmill let go with Escape; the gravedigger and the
+            // cemetery built beside the town.
+            var chain = Field<UI.TutorialAndMessageChain>(UnityEngine.Object.FindObjectOfType<UI.New.UIViewManager>(), "_tutorialAndMessageChain");
+            var ok = Field<UnityEngine.GameObject>(Field<UI.TutorialMessage>(chain, "_tutorialMessage"), "_okButton");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            ok.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            ToStep(15, 300, "the gravedigger's step");
+            Press(UnityEngine.KeyCode.Escape);
+            foreach (var (building, place) in new[] { (2703, new float2(0f, 14f)), (2704, new float2(28f, 14f)) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+            }
+            ToStep(16, 1800, "the gravedigger and the cemetery");
+            Assert.DoesNotContain("UnitFightState", Logged);
+        }
+    }
+}
