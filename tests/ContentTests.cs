@@ -26,9 +26,9 @@ namespace Tests
             StartMatch();
             var rows = Field<List<ToggleCheck>>(UnityEngine.Object.FindObjectOfType<MissionPanel>(), "_targetItems");
             Assert.All(rows, row => Assert.True(row.IsActive));
-            // The text is the string table's, or shows the target's key where the table holds none.
-            Assert.Collection(rows, row => Assert.Contains("target_destroy_wave", Field<TMPro.TMP_Text>(row, "_text").text),
-                row => Assert.Contains("target_keep_town_hall", Field<TMPro.TMP_Text>(row, "_text").text));
+            // The text is the string table's.
+            Assert.Collection(rows, row => Assert.Contains(UI.LocalizationStrings.GetMissionsString("target_destroy_wave"), Field<TMPro.TMP_Text>(row, "_text").text),
+                row => Assert.Contains(UI.LocalizationStrings.GetMissionsString("target_keep_town_hall"), Field<TMPro.TMP_Text>(row, "_text").text));
             Assert.All(rows, row => Assert.False(Field<UnityEngine.RectTransform>(row, "_checkOnMark").gameObject.activeSelf));
             Assert.DoesNotContain("Exception", Logged);
         }
