@@ -123,6 +123,7 @@ namespace Tests
             {
                 StartMatch();
                 OrderBuilding(2601, new float2(14f, 14f));
+                Hud.Click("_thirdSpeed");
                 var clock = Stopwatch.StartNew();
                 while (!StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_CITIZEN_CURED") && clock.Elapsed.TotalSeconds < 150)
                     RunFrames(10);
