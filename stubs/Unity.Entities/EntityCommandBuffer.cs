@@ -173,12 +173,13 @@ namespace Unity.Entities
 
         public ParallelWriter AsParallelWriter() => new ParallelWriter { m_Id = m_Id };
 
-        /// <summary>Runs the recorded commands: those recorded directly in order, then the parallel ones by sort key.</summary>
+        /// <summary>Runs the recorded commands: the parallel ones by sort key, then those recorded directly, in order (Unity
+        /// gives them the sort key Int32.MaxValue).</summary>
         public void Playback(EntityManager mgr)
         {
             var data = Data;
             var playback = new EcbPlayback { EntityManager = mgr, Created = new Entity[data.DeferredCount] };
-            var commands = data.MainCommands.Concat(data.ParallelCommands.OrderBy(c => c.SortKey).Select(c => c.Command)).ToArray();
+            var commands = data.ParallelCommands.OrderBy(c => c.SortKey).Select(c => c.Command).Concat(data.MainCommands).ToArray();
             foreach (var command in commands.Concat(playback.Fixups.Values))
             {
                 try
