@@ -53,5 +53,24 @@ namespace Tests
             Assert.Equal(archers + 1, CountOf(301));
             Assert.Equal(wood - 5, Singleton<CurrentWood>().CurrentAmount());
         }
+
+        // 3.10: the barracks' flag key and a click on the ground set its rally point there: the archer it trains next walks
+        // to the flag.
+        [Fact]
+        public void ATrainedUnitWalksToItsBarracksFlag()
+        {
+            StartWithBarracksSelected();
+            var flag = new float2(-6f, -4f);
+            PressGridKey(PlayerActionType.UnitTrainerFlag, -1);
+            Click(flag);
+            Assert.True(math.distance(EntityManager.GetComponentData<UnitTrainer>(SingletonEntity<Barraks>()).FlagPoint, flag) < 2f, Logged);
+
+            PressGridKey(PlayerActionType.StartTrainUnit, 301);
+            RunFrames(60 * 15);
+            var archer = EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(ObjectId)).ToEntityArray(Allocator.Temp).ToArray()
+                .Single(unit => EntityManager.GetComponentData<ObjectId>(unit).value == 301 && !EntityManager.HasComponent<UnitOnTower>(unit));
+            var at = EntityManager.GetComponentData<Unity.Transforms.Translation>(archer).Value.xz;
+            Assert.True(math.distance(at, flag) < 3f, $"{at}\n{Logged}");
+        }
     }
 }
