@@ -1,6 +1,9 @@
 using System.Linq;
 using Components;
 using Components.RawComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using Unity.Entities;
+using Utility.EnumsStorage;
 using Tests.Support;
 using Unity.Mathematics;
 using UnityEngine;
@@ -47,6 +50,46 @@ namespace Tests
 
             Drag(max + 6f, max + 12f, 0);
             Assert.Equal(0, Count(typeof(Selected)));
+        }
+
+        // The garrison selected with a frame.
+        private Entity[] SelectTheGarrison()
+        {
+            StartMatch();
+            RunFrames(60);
+            var garrison = Garrison();
+            var where = garrison.Select(unit => Position(unit).xz).ToArray();
+            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
+            Assert.True(garrison.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
+            return garrison;
+        }
+
+        // A right drag on the ground lines the selected swordsmen up along it.
+        [Fact]
+        public void AFormationDragMovesTheSelectedUnits()
+        {
+            var garrison = SelectTheGarrison();
+            var from = new float2(-14f, -6f);
+            var to = new float2(-4f, -6f);
+            Drag(from, to, 1);
+            RunFrames(600);
+            foreach (var unit in garrison)
+                Assert.True(math.abs(Position(unit).z - from.y) < 2f && Position(unit).x > from.x - 2f && Position(unit).x < to.x + 2f,
+                    $"{Position(unit)}\n{Logged}");
+        }
+
+        // The patrol key and a click on the ground: the selected swordsmen walk there, and back.
+        [Fact]
+        public void APatrolOrderMovesTheSelectedUnits()
+        {
+            var garrison = SelectTheGarrison();
+            var start = garrison.Select(unit => Position(unit).xz).ToArray();
+            var point = new float2(-4f, -6f);
+            PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Patrol);
+            Click(point);
+            RunFrames(300);
+            Assert.True(garrison.All(unit => EntityManager.HasComponent<Components.RawComponents.FightComponents.InPatrol>(unit)), Logged);
+            Assert.True(garrison.Select((unit, i) => math.distance(Position(unit).xz, start[i])).Max() > 6f, Logged);
         }
     }
 }
