@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     // 3.2 and 3.11: the player's orders to the mission's garrison given with the mouse's drags.
-    public class OrderTests : ArmyTest
+    public class OrderTests : WaveAtTheTownTest
     {
         // A drag of a mouse button (0 left, 1 right) over the ground, from one point to another in steps, held a moment
         // at the end before it is let go.
@@ -90,6 +90,30 @@ namespace Tests
             RunFrames(300);
             Assert.True(garrison.All(unit => EntityManager.HasComponent<Components.RawComponents.FightComponents.InPatrol>(unit)), Logged);
             Assert.True(garrison.Select((unit, i) => math.distance(Position(unit).xz, start[i])).Max() > 6f, Logged);
+        }
+
+        // The mission's two archers brought down from their tower, framed, ordered with the attack key and a left click on a
+        // wave's enemy at rest: their arrows fly and hurt it.
+        [Fact]
+        public void ArchersOrderedToAttackAnEnemyShootIt()
+        {
+            StartFast();
+            var tower = Position(EntityManager.CreateEntityQuery(typeof(TowerData)).GetSingletonEntity()).xz;
+            var archers = EntityManager.CreateEntityQuery(typeof(UnitOnTower)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
+            Click(tower);
+            PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
+            Click(tower + new float2(8f, -8f));
+            RunFrames(120);
+            var where = archers.Select(unit => Position(unit).xz).ToArray();
+            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
+            Assert.True(archers.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
+
+            var enemy = EnemyAtRest();
+            var health = EntityManager.GetComponentData<Health>(enemy).currentHealth;
+            PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Attack);
+            Click(Position(enemy).xz);
+            RunUntil(() => !EntityManager.Exists(enemy) || EntityManager.GetComponentData<Health>(enemy).currentHealth < health, 900, "an arrow's hit");
+            Assert.DoesNotContain("Exception", Logged);
         }
     }
 }
