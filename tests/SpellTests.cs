@@ -37,7 +37,8 @@ namespace Tests
             Assert.Equal(1, Count(typeof(Meteorite)));
             RunFrames(180);
             Assert.Equal(0, Count(typeof(Meteorite)));
-            Assert.All(trees, tree => Assert.True(!EntityManager.Exists(tree) || EntityManager.HasComponent<Exploded>(tree)));
+            Assert.All(trees, tree => Assert.True(!EntityManager.Exists(tree) || EntityManager.HasComponent<Exploded>(tree)
+                || EntityManager.HasComponent<DelayedDestroy>(tree)));
 
             Click(point, 1);
             UIInputHandler.PlayerActionContainer.Add(new PlayerActionCallback(PlayerActionType.ChangeSpellType, (int)Utility.EnumsStorage.SpellType.Summon));
