@@ -73,5 +73,23 @@ namespace Tests
             Assert.Equal(2, GameState.ResourceState.bonesValue);
             Assert.DoesNotContain("Exception", Logged);
         }
+
+        // A zombie clicked and sent to base with its grid key walks to the town hall.
+        [Fact]
+        public void AZombieSentToBaseWalksToTheTownHall()
+        {
+            StartUndeadMission();
+            RunFrames(60 * 7);
+            var zombies = EntityManager.CreateEntityQuery(typeof(UndeadCitizen), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray();
+            Click(EntityManager.GetComponentData<Translation>(zombies[0]).Value.xz);
+            var zombie = zombies.Single(z => EntityManager.HasComponent<Selected>(z));
+            PressGridKey(PlayerActionType.SelectedUndeadToBase, -1);
+            RunFrames(60 * 5);
+
+            var townHall = EntityManager.CreateEntityQuery(typeof(TownHall), typeof(Translation)).GetSingleton<Translation>().Value.xz;
+            var at = EntityManager.GetComponentData<Translation>(zombie).Value.xz;
+            Assert.True(Unity.Mathematics.math.distance(at, townHall) < 8f, $"{at}");
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }

@@ -125,8 +125,11 @@ namespace Systems.GameStateSystems
                 (int)PlayerActionType.WorkTargetLinkFlag,
                 (int)PlayerActionType.ResetLinkFlag,
                 (int)PlayerActionType.OpenMarketBuilding,
-                // The selected zombies' convert button.
-                (int)PlayerActionType.SelectedUndeadToConvert
+                // The selected zombies' convert and to-base buttons, a spreader's curse and a lich's auto-convert.
+                (int)PlayerActionType.SelectedUndeadToConvert,
+                (int)PlayerActionType.SelectedUndeadToBase,
+                (int)PlayerActionType.CurseGround,
+                (int)PlayerActionType.TogglePlayerResurrectAutoConvert
             };
             
             // Every UI-related action except ConstructionMenu cancels an active spell in the
