@@ -9,6 +9,8 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityStubs;
 using Xunit;
 
 namespace Tests
@@ -23,7 +25,7 @@ namespace Tests
             .ToArray().Select(unit => unit.PositionIndex).OrderBy(index => index).ToArray();
 
         // The tower-out button and a click on the ground bring every archer down; a click on an archer and a right click
-        // on the tower send it up; a drag on the tower panel moves it from the first place to the fourth.
+        // on the tower send it up; a drag of its icon on the tower panel moves it from the first place to the fourth.
         [Fact]
         public void AnArcherOrderedToTheTowerGoesUpSwitchesPlaceAndComesDown()
         {
@@ -47,7 +49,8 @@ namespace Tests
             Assert.Equal(new[] { 0 }, Places());
 
             Click(Where(tower));
-            Field<TowerPlacesPanel>(Object.FindObjectOfType<InfoPanel>(), "_towerPlacePanel").Swap(new int2(0, 0), new int2(3, 0));
+            var places = Field<TowerPlaceElement[]>(Field<TowerPlacesPanel>(Object.FindObjectOfType<InfoPanel>(), "_towerPlacePanel"), "_placeElements");
+            DragIcon(places[0], places[3]);
             RunFrames(10);
             Assert.Equal(new[] { 3 }, Places());
 
@@ -76,6 +79,21 @@ namespace Tests
             RunFrames(90);
             Assert.True(EntityManager.GetComponentData<GateState>(gate).opened);
             Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // A place's icon pressed, dragged over the panel with the mouse onto another place and let go there.
+        private void DragIcon(TowerPlaceElement from, TowerPlaceElement to)
+        {
+            var press = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            PlayerHost.SetMousePosition(from.transform.position);
+            RunFrames(2);
+            from.OnPointerDown(press);
+            for (int i = 1; i <= 10; i++)
+            {
+                PlayerHost.SetMousePosition(Vector3.Lerp(from.transform.position, to.transform.position, i / 10f));
+                RunFrames(2);
+            }
+            from.OnPointerUp(press);
         }
 
         private static T Field<T>(object target, string name) =>
