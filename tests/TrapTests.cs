@@ -10,14 +10,14 @@ using Xunit;
 namespace Tests
 {
     // 3.19 Traps: the player builds spike traps from the shop (the command grid's keys and a click each) along the
-    // town hall's east side, where the mission's wave comes to attack it; a trap, checked once a second of the
-    // session, is set off by the enemy on its cell and wears (loses health) each time.
+    // town hall's east side, where the mission's wave comes to attack it; an enemy walking over a trap's cell is slowed
+    // down (to half its speed).
     public class TrapTests : WaveAtTheTownTest
     {
         private const int SpikeTrap = 2402;
 
         [Fact]
-        public void ASpikeTrapWearsWhileAnEnemyStandsOnIt()
+        public void AnEnemyWalkingOverASpikeTrapIsSlowedDown()
         {
             StartFast();
             for (int z = -6; z <= 10; z += 4)
@@ -32,14 +32,28 @@ namespace Tests
             });
             RunUntil(() => built.CalculateEntityCount() == 5, 600, "the traps built");
 
-            var enemy = EnemyAtRest();
-            var trap = built.ToEntityArray(Allocator.Temp).ToArray().OrderBy(t => math.distance(Position(t).xz, Position(enemy).xz)).First();
-            float Wear() => EntityManager.GetComponentData<Health>(trap).currentHealth;
-            var full = Wear();
-            RunFrames(40);
-
-            Assert.True(Wear() < full, $"{Wear()} of {full}: enemy at {Position(enemy)}, trap at {Position(trap)}\n{Logged}");
-            Assert.False(EntityManager.HasComponent<Dead>(enemy));
+            // The wave's enemies followed a frame at a time as they walk in: their steps on a trap's cell, and off them.
+            var traps = built.ToEntityArray(Allocator.Temp).ToArray().Select(t => Position(t).xz).ToArray();
+            var wave = EntityManager.CreateEntityQuery(typeof(WaveHolderReference));
+            var onTraps = new System.Collections.Generic.List<float>();
+            var offTraps = new System.Collections.Generic.List<float>();
+            for (int frame = 0; frame < 1200 && onTraps.Count < 10; frame++)
+            {
+                var enemies = wave.ToEntityArray(Allocator.Temp).ToArray();
+                var before = enemies.Select(Position).ToArray();
+                RunFrames();
+                for (int i = 0; i < enemies.Length; i++)
+                {
+                    if (!EntityManager.Exists(enemies[i]) || EntityManager.HasComponent<Dead>(enemies[i]))
+                        continue;
+                    var step = math.distance(Position(enemies[i]).xz, before[i].xz);
+                    if (step < 0.01f)
+                        continue;
+                    (traps.Any(t => math.all(math.abs(t - before[i].xz) < 1.9f)) ? onTraps : offTraps).Add(step);
+                }
+            }
+            Assert.True(onTraps.Count >= 10, $"{onTraps.Count} steps on a trap");
+            Assert.True(onTraps.Average() < 0.7f * offTraps.Average(), $"{onTraps.Average()} on a trap, {offTraps.Average()} off");
         }
     }
 }
