@@ -91,5 +91,31 @@ namespace Tests
             Assert.True(Unity.Mathematics.math.distance(at, townHall) < 8f, $"{at}");
             Assert.DoesNotContain("Exception", Logged);
         }
+
+        // The spreader of the mission's army, clicked, curses the ground with its grid key: it becomes a cursed totem
+        // where it stands, which curses the cells around it.
+        [Fact]
+        public void ASpreaderCursesTheGroundWhereItStands()
+        {
+            StartUndeadMission();
+            RunFrames(60);
+            var spreader = EntityManager.CreateEntityQuery(typeof(CursedGroundSpreader), typeof(UnitBase)).GetSingletonEntity();
+            var at = EntityManager.GetComponentData<Translation>(spreader).Value.xz;
+            var map = EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).GetSingleton<GlobalMapFriendlySingleton>().Container;
+            int Cursed() => Enumerable.Range(0, map.CursedGroundCells.Length).Count(i => map.CursedGroundCells[i].x > 0);
+            var cursed = Cursed();
+
+            Click(at);
+            Assert.True(EntityManager.HasComponent<Selected>(spreader));
+            PressGridKey(PlayerActionType.CurseGround, -1);
+            RunFrames(30);
+
+            Assert.False(EntityManager.HasComponent<UnitBase>(spreader));
+            var totem = EntityManager.CreateEntityQuery(typeof(CursedGroundSpreader), typeof(BuildingBase), typeof(ObjectId)).ToEntityArray(Allocator.Temp)
+                .ToArray().Single(building => EntityManager.GetComponentData<ObjectId>(building).value == 153);
+            Assert.True(Unity.Mathematics.math.distance(EntityManager.GetComponentData<Translation>(totem).Value.xz, at) < 4f);
+            Assert.True(Cursed() > cursed, $"{Cursed()} cells cursed, {cursed} before");
+            Assert.DoesNotContain("Exception", Logged);
+        }
     }
 }
