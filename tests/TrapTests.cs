@@ -10,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     // 3.19 Traps: the player builds spike traps from the shop (the command grid's keys and a click each) along the
-    // town hall's east side, where the mission's wave comes to attack it; an enemy walking over a trap's cell is slowed
-    // down (to half its speed).
+    // town hall's east side, where the mission's wave and the lair's enemies come to attack it; an enemy walking over a
+    // trap's cell is slowed down (to half its speed).
     public class TrapTests : WaveAtTheTownTest
     {
         private const int SpikeTrap = 2402;
@@ -32,12 +32,13 @@ namespace Tests
             });
             RunUntil(() => built.CalculateEntityCount() == 5, 600, "the traps built");
 
-            // The wave's enemies followed a frame at a time as they walk in: their steps on a trap's cell, and off them.
+            // The enemies (the wave's and the lair's) followed a frame at a time as they walk in: their steps on a trap's cell,
+            // and off them.
             var traps = built.ToEntityArray(Allocator.Temp).ToArray().Select(t => Position(t).xz).ToArray();
-            var wave = EntityManager.CreateEntityQuery(typeof(WaveHolderReference));
+            var wave = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
             var onTraps = new System.Collections.Generic.List<float>();
             var offTraps = new System.Collections.Generic.List<float>();
-            for (int frame = 0; frame < 1200 && onTraps.Count < 10; frame++)
+            for (int frame = 0; frame < 2400 && onTraps.Count < 10; frame++)
             {
                 var enemies = wave.ToEntityArray(Allocator.Temp).ToArray();
                 var before = enemies.Select(Position).ToArray();
