@@ -6,13 +6,14 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
+using Tests.Support;
 using Xunit;
 
 namespace Tests
 {
     // 3.15 Player spells: spells chosen with the HUD's spell buttons and cast with a click on ground the town hall lets
     // the player see.
-    public class SpellTests : PlayTest
+    public class SpellTests : WaveAtTheTownTest
     {
         private int Knights => EntityManager.CreateEntityQuery(typeof(Summoned)).CalculateEntityCount();
 
@@ -47,6 +48,25 @@ namespace Tests
             Assert.Equal(2, Knights);
             RunFrames(60 * 15);
             Assert.Equal(0, Knights);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // The death ray cast on a wave's enemy at rest by the town hall (a step from it towards the town hall, on ground the
+        // town hall lets the player see): its first blast (20 at most) throws the enemy up, and its beam keeps hurting it a
+        // half second at a time while it lasts.
+        [Fact]
+        public void TheDeathRaysBeamKeepsHurtingTheEnemyItBlasts()
+        {
+            StartFast();
+            var enemy = EnemyAtRest();
+            var health = EntityManager.GetComponentData<Health>(enemy).currentHealth;
+            Hud.Click("_deathRaySpellButton");
+            RunFrames(3);
+            Click(Position(enemy).xz - math.normalize(Position(enemy).xz) * 1.5f);
+            RunFrames(60);
+
+            var left = EntityManager.Exists(enemy) && !EntityManager.HasComponent<Dead>(enemy) ? EntityManager.GetComponentData<Health>(enemy).currentHealth : 0f;
+            Assert.True(health - left > 21f, $"{left} of {health} left, the enemy at {(EntityManager.Exists(enemy) ? Position(enemy) : default)}");
             Assert.DoesNotContain("Exception", Logged);
         }
     }
