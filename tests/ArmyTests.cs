@@ -84,6 +84,7 @@ namespace Tests
                 .Single(unit => EntityManager.GetComponentData<ObjectId>(unit).value == 301 && !EntityManager.HasComponent<UnitOnTower>(unit));
             var at = EntityManager.GetComponentData<Unity.Transforms.Translation>(archer).Value.xz;
             Assert.True(math.distance(at, flag) < 3f, $"{at}\n{Logged}");
+            Assert.DoesNotContain("Exception", Logged);
         }
     }
 }
