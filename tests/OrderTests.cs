@@ -1,6 +1,7 @@
 using System.Linq;
 using Components;
 using Components.RawComponents;
+using Components.RawComponents.FightComponents;
 using Systems.InputSystems.PlayerActionGroups;
 using Unity.Entities;
 using Utility.EnumsStorage;
@@ -13,7 +14,8 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.2 and 3.11: the player's orders to the mission's garrison given with the mouse's drags.
+    // 3.2, 3.11 and 3.13: the player's orders given with the mouse's drags and clicks to the mission's garrison and the
+    // archers of its tower.
     public class OrderTests : WaveAtTheTownTest
     {
         // A drag of a mouse button (0 left, 1 right) over the ground, from one point to another in steps, held a moment
@@ -35,21 +37,12 @@ namespace Tests
             RunFrames(5);
         }
 
-        // A left drag over the garrison selects its three swordsmen; a drag over empty ground clears the selection.
-        [Fact]
-        public void AFrameSelectsWhatItHolds()
+        // A left drag over the units, a frame round them with 3 m to spare.
+        private void Frame(Entity[] units)
         {
-            StartMatch();
-            RunFrames(60);
-            var garrison = Garrison();
-            var where = garrison.Select(unit => Position(unit).xz).ToArray();
-            var min = where.Aggregate((a, b) => math.min(a, b)) - 3f;
-            var max = where.Aggregate((a, b) => math.max(a, b)) + 3f;
-            Drag(min, max, 0);
-            Assert.True(garrison.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
-
-            Drag(max + 6f, max + 12f, 0);
-            Assert.Equal(0, Count(typeof(Selected)));
+            var where = units.Select(unit => Position(unit).xz).ToArray();
+            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
+            Assert.True(units.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
         }
 
         // The garrison selected with a frame.
@@ -58,10 +51,18 @@ namespace Tests
             StartMatch();
             RunFrames(60);
             var garrison = Garrison();
-            var where = garrison.Select(unit => Position(unit).xz).ToArray();
-            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
-            Assert.True(garrison.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
+            Frame(garrison);
             return garrison;
+        }
+
+        // A left drag over the garrison selects its three swordsmen; a drag over empty ground clears the selection.
+        [Fact]
+        public void AFrameSelectsWhatItHolds()
+        {
+            var garrison = SelectTheGarrison();
+            var corner = Position(garrison[0]).xz + new float2(10f, 10f);
+            Drag(corner, corner + 6f, 0);
+            Assert.Equal(0, Count(typeof(Selected)));
         }
 
         // A right drag on the ground lines the selected swordsmen up along it.
@@ -88,7 +89,7 @@ namespace Tests
             PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Patrol);
             Click(point);
             RunFrames(300);
-            Assert.True(garrison.All(unit => EntityManager.HasComponent<Components.RawComponents.FightComponents.InPatrol>(unit)), Logged);
+            Assert.True(garrison.All(unit => EntityManager.HasComponent<InPatrol>(unit)), Logged);
             Assert.True(garrison.Select((unit, i) => math.distance(Position(unit).xz, start[i])).Max() > 6f, Logged);
         }
 
@@ -104,9 +105,7 @@ namespace Tests
             PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
             Click(tower + new float2(8f, -8f));
             RunFrames(120);
-            var where = archers.Select(unit => Position(unit).xz).ToArray();
-            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
-            Assert.True(archers.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
+            Frame(archers);
 
             var enemy = EnemyAtRest();
             var health = EntityManager.GetComponentData<Health>(enemy).currentHealth;
