@@ -91,7 +91,36 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public static void WriteArrayElement<T>(void* destination, int index, T value)
         {
+            if (System.Runtime.CompilerServices.RuntimeHelpers.IsReferenceOrContainsReferences<T>())
+                PinReferences(value);
             SysUnsafe.Write((byte*)destination + (long)index * SysUnsafe.SizeOf<T>(), value);
+        }
+
+        // Unity's garbage collector does not move objects, so a struct that holds an array may be kept in unmanaged memory
+        // (the game's NativeHeap keeps the environment sets' prefab lists so); .NET's moves them where nothing sees the
+        // reference, so the arrays of blittable elements such a struct refers to are pinned, once, when it is written.
+        private static readonly System.Collections.Generic.HashSet<object> s_pinned =
+            new System.Collections.Generic.HashSet<object>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
+
+        private static void PinReferences(object value)
+        {
+            if (value == null)
+                return;
+            Type type = value.GetType();
+            if (type.IsArray)
+            {
+                if (type.GetElementType().IsValueType)
+                    lock (s_pinned)
+                        if (s_pinned.Add(value))
+                            try { GCHandle.Alloc(value, GCHandleType.Pinned); }
+                            catch (ArgumentException) { } // elements that hold references: no pinning
+                return;
+            }
+            if (!type.IsValueType)
+                return;
+            foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                if (!field.FieldType.IsPrimitive && !field.FieldType.IsEnum)
+                    PinReferences(field.GetValue(value));
         }
 
         public static ref T ArrayElementAsRef<T>(void* ptr, int index) where T : struct
