@@ -78,6 +78,19 @@ namespace Tests
             Assert.False(EntityManager.Exists(selected));
             Assert.Equal(2, GameState.ResourceState.bonesValue);
             Assert.DoesNotContain("Exception", Logged);
+
+            // 2.7: the conversion wins the mission; Escape leaves the win screen for the special missions screen, which counts
+            // the undead block passed.
+            Assert.True(Singleton<WinLoseSingleton>().isWin, Logged);
+            for (int i = 0; i < 120 && !GameState.UIState.winLosePanelOpened; i++)
+                RunFrames();
+            Press(UnityEngine.KeyCode.Escape);
+            for (int i = 0; i < 600 && (MainMenu.Instance == null || MainMenu.Instance.inGame || !MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var panel = Field<SpecialMissionsPanel>(MainMenu.Instance, "_specialMissionsPanel");
+            Assert.True(Field<UnityEngine.Canvas>(panel, "_canvas").enabled);
+            Assert.Equal("1/2", Field<TMPro.TMP_Text>(panel, "_passedBlocksCount").text);
         }
 
         // A zombie clicked and sent to base with its grid key walks to the town hall.
