@@ -1,6 +1,9 @@
 using Components;
+using Utility;
 using Utility.EnumsStorage;
 using Components.RawComponents;
+using System.Linq;
+using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -73,6 +76,54 @@ namespace Tests
             Press(KeyCode.Alpha1);
             Assert.True(IsSelected(townHall));
             Assert.False(IsSelected(house));
+        }
+
+        // 3.2: the selection keys of both presets: Ctrl+U selects all the player's units (the mission's garrison), N
+        // drops the selection, U selects the units on the screen; a Ctrl+click on a swordsman selects its type on the
+        // screen at once, a Ctrl+Shift+click on a selected one drops its type, a Shift+double click adds it.
+        [Fact]
+        public void KeysSelectAllUnitsAndNone()
+        {
+            StartMatch();
+            RunFrames(60);
+            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<Enemy>(),
+                ComponentType.Exclude<UnitOnTower>()).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.NotEmpty(garrison);
+
+            Press(KeyCode.U, KeyCode.LeftControl);
+            Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
+
+            Press(KeyCode.N);
+            Assert.Equal(0, Count(typeof(Selected)));
+
+            Press(KeyCode.U);
+            Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
+
+            Press(KeyCode.N);
+            Click(Where(garrison[0]), 0, KeyCode.LeftControl);
+            Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
+
+            Click(Where(garrison[0]), 0, KeyCode.LeftControl, KeyCode.LeftShift);
+            Assert.Equal(0, Count(typeof(Selected)));
+
+            // The town hall clicked, then a Shift+double click on a swordsman adds its type on the screen.
+            Click(Where(SingletonEntity<TownHall>()));
+            var camera = EntityManager.GetComponentObject<Camera>(Singleton<MainCameraRoot>().camera);
+            var swordsman = new float3(Where(garrison[0]).x, 0f, Where(garrison[0]).y);
+            UnityStubs.PlayerHost.SetMousePosition(swordsman.ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+            UnityStubs.PlayerHost.SetKey(KeyCode.LeftShift, true);
+            for (int i = 0; i < 2; i++)
+            {
+                RunFrames(2);
+                UnityStubs.PlayerHost.SetMouseButton(0, true);
+                RunFrames(2);
+                UnityStubs.PlayerHost.SetMouseButton(0, false);
+            }
+            RunFrames(3);
+            UnityStubs.PlayerHost.SetKey(KeyCode.LeftShift, false);
+            RunFrames(3);
+            Assert.True(IsSelected(SingletonEntity<TownHall>()), Logged);
+            Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
         }
     }
 }
