@@ -155,9 +155,9 @@ namespace Tests
         // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
         // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
-        // the next; the corpses' message closed; the gravedigger and the cemetery built: up to the houses' step (16).
+        // the next; the corpses' message closed; the gravedigger, the cemetery and two houses built: up to the builders' house step (17).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheHousesStep()
+        public void TheTutorialRunsFromTheCameraStepsToTheBuildersHouseStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -234,6 +234,14 @@ namespace Tests
             }
             ToStep(16, 1800, "the gravedigger and the cemetery");
             Assert.DoesNotContain("UnitFightState", Logged);
+            // Two houses south and east of the town hall (north of it the lake's shore, which the map's seed moves,
+            // may take a house's cells), built by the town hall's builders.
+            foreach (var place in new[] { new float2(14f, -14f), new float2(30f, 0f) })
+            {
+                OrderBuilding(101, place);
+                Click(place, 1);
+            }
+            ToStep(17, 3600, "the two houses");
         }
     }
 }
