@@ -155,9 +155,10 @@ namespace Tests
         // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
         // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
-        // the next; the corpses' message closed; the gravedigger, the cemetery and two houses built: up to the builders' house step (17).
+        // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
+        // its message closed, the global auto-repair turned on with the HUD's button: up to the research step (20).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheBuildersHouseStep()
+        public void TheTutorialRunsFromTheCameraStepsToTheResearchStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -242,6 +243,16 @@ namespace Tests
                 Click(place, 1);
             }
             ToStep(17, 3600, "the two houses");
+            // The builders' house built; its message (18) closed; the global auto-repair turned on with the HUD's button.
+            var builders = new float2(-14f, -14f);
+            OrderBuilding(2705, builders);
+            Click(builders, 1);
+            ToStep(18, 1800, "the builders' house");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            Hud.Click("_okButton");
+            ToStep(19, 300, "the builders' message");
+            Hud.Click("GlobalAutoRepairButton");
+            ToStep(20, 300, "the global auto-repair");
         }
     }
 }
