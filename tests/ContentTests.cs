@@ -156,9 +156,10 @@ namespace Tests
         // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
         // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
-        // its message closed, the global auto-repair turned on with the HUD's button: up to the research step (20).
+        // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
+        // HUD's button opens; the hospital built and the wave's message closed: up to the barracks' step (25).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheResearchStep()
+        public void TheTutorialRunsFromTheCameraStepsToTheBarracksStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -253,6 +254,26 @@ namespace Tests
             ToStep(19, 300, "the builders' message");
             Hud.Click("GlobalAutoRepairButton");
             ToStep(20, 300, "the global auto-repair");
+            // Once the sawmill has brought the research's wood, the research window opened with the HUD's button, the
+            // first research clicked and the window closed with Escape.
+            var research = Systems.GameStateSystems.GameState.Settings.missionDifficultyConfiguration.researchConfig.researches[0].researchSetting;
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= research.price.woodPrice, 12000, "the research's wood");
+            Hud.Click("_researchButton");
+            RunFrames(2);
+            UnityEngine.Object.FindObjectsOfType<UI.Research.ResearchItemBehaviour>().Single(node => node.researchId == research.id).button.onClick.Invoke();
+            RunFrames(2);
+            Press(UnityEngine.KeyCode.Escape);
+            // Step 21 infects two citizens and passes on: a hospital built once its wood is in, its message (24) closed.
+            ToStep(22, 300, "the research");
+            RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= 20, 12000, "the hospital's wood");
+            var hospital = new float2(0f, -24f);
+            OrderBuilding(2601, hospital);
+            Click(hospital, 1);
+            ToStep(24, 3600, "the hospital");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            Hud.Click("_okButton");
+            ToStep(25, 300, "the wave's message");
         }
     }
 }
