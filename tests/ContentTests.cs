@@ -155,9 +155,11 @@ namespace Tests
         // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
         // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
-        // the next; the corpses' message closed; the gravedigger and the cemetery built: up to the houses' step (16).
+        // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
+        // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
+        // HUD's button opens; the hospital built and the wave's message closed: up to the barracks' step (25).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheHousesStep()
+        public void TheTutorialRunsFromTheCameraStepsToTheBarracksStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -234,6 +236,44 @@ namespace Tests
             }
             ToStep(16, 1800, "the gravedigger and the cemetery");
             Assert.DoesNotContain("UnitFightState", Logged);
+            // Two houses south and east of the town hall (north of it the lake's shore, which the map's seed moves,
+            // may take a house's cells), built by the town hall's builders.
+            foreach (var place in new[] { new float2(14f, -14f), new float2(30f, 0f) })
+            {
+                OrderBuilding(101, place);
+                Click(place, 1);
+            }
+            ToStep(17, 3600, "the two houses");
+            // The builders' house built; its message (18) closed; the global auto-repair turned on with the HUD's button.
+            var builders = new float2(-14f, -14f);
+            OrderBuilding(2705, builders);
+            Click(builders, 1);
+            ToStep(18, 1800, "the builders' house");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            Hud.Click("_okButton");
+            ToStep(19, 300, "the builders' message");
+            Hud.Click("GlobalAutoRepairButton");
+            ToStep(20, 300, "the global auto-repair");
+            // Once the sawmill has brought the research's wood, the research window opened with the HUD's button, the
+            // first research clicked and the window closed with Escape.
+            var research = Systems.GameStateSystems.GameState.Settings.missionDifficultyConfiguration.researchConfig.researches[0].researchSetting;
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= research.price.woodPrice, 12000, "the research's wood");
+            Hud.Click("_researchButton");
+            RunFrames(2);
+            UnityEngine.Object.FindObjectsOfType<UI.Research.ResearchItemBehaviour>().Single(node => node.researchId == research.id).button.onClick.Invoke();
+            RunFrames(2);
+            Press(UnityEngine.KeyCode.Escape);
+            // Step 21 infects two citizens and passes on: a hospital built once its wood is in, its message (24) closed.
+            ToStep(22, 300, "the research");
+            RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= 20, 12000, "the hospital's wood");
+            var hospital = new float2(0f, -24f);
+            OrderBuilding(2601, hospital);
+            Click(hospital, 1);
+            ToStep(24, 3600, "the hospital");
+            RunUntil(() => ok.activeSelf, 300, "the OK button");
+            Hud.Click("_okButton");
+            ToStep(25, 300, "the wave's message");
         }
     }
 }
