@@ -1,5 +1,6 @@
 using System.Linq;
 using Components;
+using Components.RawComponents;
 using ScriptableObjectDefinitions;
 using Systems;
 using Unity.Entities;
@@ -18,7 +19,9 @@ namespace Tests
             StartMatch();
             var disaster = Settings.missionDifficultyConfiguration.optionalDisastersConfig.disasters.Single();
             var day = Settings.missionDifficultyConfiguration.dayNightCycleConfig.dayCycleLength;
-            var cold = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<Citizen>(), ComponentType.ReadOnly<Cold>());
+            // The living citizens that are cold (the dead keep what they died with).
+            var cold = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<Citizen>(), ComponentType.ReadOnly<Cold>(), ComponentType.Exclude<Dead>(),
+                ComponentType.Exclude<DelayedDestroy>());
             Play();
             RunUntilSecond(disaster.startTime - 1f);
             Assert.False(Has<CurrentDisasterSingleton>());
