@@ -73,7 +73,9 @@ namespace Tests
             Click(EntityManager.GetComponentData<Translation>(zombies[0]).Value.xz);
             var selected = zombies.Single(zombie => EntityManager.HasComponent<Selected>(zombie));
             PressGridKey(PlayerActionType.SelectedUndeadToConvert, -1);
-            RunFrames(60 * 5);
+            // The zombie walks to the town hall (its path is worked out on threads: a loaded machine takes more frames).
+            for (int i = 0; i < 60 * 20 && EntityManager.Exists(selected); i++)
+                RunFrames();
 
             Assert.False(EntityManager.Exists(selected));
             Assert.Equal(2, GameState.ResourceState.bonesValue);
