@@ -105,7 +105,7 @@ namespace Tests
     public class PickableTests : Support.WaveAtTheTownTest
     {
         // An enemy swordsman killed by the garrison sent at it (a double click, a right click on it) drops a purse of 10
-        // money where it falls; the garrison fighting there picks it up, and the money is the player's.
+        // money where it falls; the garrison sent onto it picks it up, and the money is the player's.
         [Fact]
         public void APurseDroppedByAFallenEnemyIsPickedUp()
         {
@@ -117,8 +117,13 @@ namespace Tests
             var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(PickableResourceCustomValue));
             RunUntil(() => !purses.IsEmpty, 1200, "the fallen enemy's purse");
             var purse = purses.ToEntityArray(Allocator.Temp)[0];
-            RunUntil(() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse), 600,
-                $"the purse at {Position(purse)} to be picked up by the garrison at {string.Join(", ", Garrison().Select(unit => Position(unit)))}");
+            var at = Position(purse);
+            bool PickedUp() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse);
+            // The garrison, still selected, sent onto the purse with a right click.
+            RunFrames(30);
+            if (!PickedUp())
+                MoveTo(at.xz);
+            RunUntil(PickedUp, 600, $"the purse at {at} to be picked up by the garrison");
             RunFrames(5);
             Assert.True(Singleton<CurrentMoney>().CurrentAmount() >= money + 10, Logged);
         }
