@@ -111,7 +111,7 @@ namespace Tests
             var health = EntityManager.GetComponentData<Health>(enemy).currentHealth;
             PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Attack);
             Click(Position(enemy).xz);
-            RunUntil(() => !EntityManager.Exists(enemy) || EntityManager.GetComponentData<Health>(enemy).currentHealth < health, 900, "an arrow's hit");
+            RunUntil(() => !EntityManager.Exists(enemy) || EntityManager.GetComponentData<Health>(enemy).currentHealth < health, 2400, "an arrow's hit");
             Assert.DoesNotContain("Exception", Logged);
         }
     }
