@@ -274,6 +274,15 @@ namespace Tests
             RunUntil(() => ok.activeSelf, 300, "the OK button");
             Hud.Click("_okButton");
             ToStep(25, 300, "the wave's message");
+            // The barracks built south-east of the town and selected; the map holds berry bushes for the berry pickers.
+            RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= 30, 12000, "the barracks' wood");
+            var barracks = new float2(30f, -20f);
+            OrderBuilding(104, barracks);
+            Click(barracks, 1);
+            RunUntil(() => Count(typeof(Barraks)) > 0 && !EntityManager.HasComponent<InConstruction>(SingletonEntity<Barraks>()), 3600, "the barracks");
+            Click(barracks);
+            Assert.True(EntityManager.HasComponent<Selected>(SingletonEntity<Barraks>()));
+            Assert.NotEqual(0, Count(typeof(BerryBush)));
         }
     }
 }
