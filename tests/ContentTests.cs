@@ -162,9 +162,10 @@ namespace Tests
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
         // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
         // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
-        // HUD's button opens; the hospital built and the wave's message closed: up to the barracks' step (25).
+        // HUD's button opens; the hospital built and the wave's message closed; the barracks built and five archers trained
+        // from its shop with the food the berry pickers gather: up to the walls' step (26).
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheBarracksStep()
+        public void TheTutorialRunsFromTheCameraStepsToTheWallsStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -288,6 +289,21 @@ namespace Tests
             Click(barracks);
             Assert.True(EntityManager.HasComponent<Selected>(SingletonEntity<Barraks>()));
             Assert.NotEqual(0, Count(typeof(BerryBush)));
+            // The berry pickers selected, their work radius widened with the grid's key to the bushes; the barracks selected again.
+            Click(new float2(14f, 14f));
+            for (int i = 0; i < 3; i++)
+                PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Increase);
+            Click(barracks);
+            // Five archers trained from the barracks' shop, its grid's archer key pressed whenever the button is
+            // enabled (the archer's food, wood and person in the town): the berry pickers bring in the food. Up to
+            // the walls' step (26).
+            for (int i = 0; i < 600 && Step < 26; i++)
+            {
+                if (!Systems.GameStateSystems.GameState.PlayerActionState.IsRestricted(PlayerActionType.StartTrainUnit, 301))
+                    PressGridKey(PlayerActionType.StartTrainUnit, 301);
+                RunFrames(60);
+            }
+            ToStep(26, 1, "the five archers");
         }
     }
 }
