@@ -9,6 +9,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
+using Utility;
 using Xunit;
 
 namespace Tests
@@ -156,21 +157,28 @@ namespace Tests
             RunFrames(2);
         }
 
-        // The camera panned every way with the arrows, zoomed with the wheel and turned with End; the town hall clicked;
+        // A profile made and the menu's tutorial button clicked; the camera panned every way with the arrows, zoomed with the wheel and turned with End; the town hall clicked;
         // the garrison selected with a double click; the two peasants the tutorial then sets at 48,-41 (207, 208) killed
         // by the garrison sent at them with a right click; the units' bars shown with a tap of Alt; the berry pickers, the
         // fisher and the sawmill built; the sawmill's work radius widened and its workers' flag set: each step passes to
         // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
         // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
         // HUD's button opens; the hospital built and the wave's message closed; the barracks built and five archers trained
-        // from its shop with the food the berry pickers gather: up to the walls' step (26).
+        // from its shop with the food the berry pickers gather; a wall drawn; the archers sent up the tower and the gate;
+        // a summon cast for the dark knights: up to the wave's step (30), the wave sent.
         [Fact]
-        public void TheTutorialRunsFromTheCameraStepsToTheWallsStep()
+        public void TheTutorialRunsFromTheMenuToTheWavesStep()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
             RunFrames(5);
-            UI.MainMenuScripts.MainMenu.Instance.NewTutorialGame();
+            // A profile (New game, a name, Create), then the menu's tutorial button.
+            var menu = UI.MainMenuScripts.MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "tutorialButton"));
             var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
             var clock = global::System.Diagnostics.Stopwatch.StartNew();
             while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
@@ -293,6 +301,16 @@ namespace Tests
             Click(new float2(14f, 14f));
             for (int i = 0; i < 3; i++)
                 PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Increase);
+            // Two more berry pickers' houses west of the town, by the bushes, as the town hungers.
+            Press(UnityEngine.KeyCode.Escape);
+            foreach (var place in new[] { new float2(-34f, 2f), new float2(-34f, -8f) })
+            {
+                PanTo(place);
+                RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= 10, 12000, "the berry pickers' wood");
+                OrderBuilding(2701, place);
+                Click(place, 1);
+            }
+            PanTo(barracks);
             Click(barracks);
             // Five archers trained from the barracks' shop, its grid's archer key pressed whenever the button is
             // enabled (the archer's food, wood and person in the town): the berry pickers bring in the food. Up to
@@ -304,6 +322,57 @@ namespace Tests
                 RunFrames(60);
             }
             ToStep(26, 1, "the five archers");
+
+            // The barracks let go; the mission's tower and gate are the step's two towers: a wall drawn south of the town
+            // through cell centres (eleven sections of 2 stone), built by the builders.
+            Press(UnityEngine.KeyCode.Escape);
+            var (wallFrom, wallTo) = (new float2(-22f, -34f), new float2(18f, -34f));
+            PanTo((wallFrom + wallTo) / 2f);
+            TakeUp(106);
+            Click(wallFrom);
+            Click(wallTo);
+            Click(wallTo);
+            Click(wallTo, 1);
+            ToStep(27, 3000, "the walls");
+            // The five archers selected with a double click on one and sent up the tower with a right click (its two
+            // free places); the three left, still selected, sent up the gate.
+            var onGround = EntityManager.CreateEntityQuery(typeof(Archer), typeof(UnitBase), ComponentType.Exclude<UnitOnTower>(), ComponentType.Exclude<Dead>());
+            var archer = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
+            PanTo(archer);
+            DoubleClick(archer);
+            var tower = Position(SingletonEntity<TowerData>()).xz;
+            PanTo(tower);
+            Click(tower, 1);
+            RunUntil(() => Count(typeof(UnitOnTower)) >= 4, 1200, "the tower's four places");
+            RunFrames(300);
+            Click(Position(SingletonEntity<GateBase>()).xz, 1);
+            ToStep(28, 1200, "the archers on the towers");
+            // The summon cast with the HUD's spell button and a click by the town hall: its knights are dark knights.
+            PanTo(new float2(6f, 4f));
+            Hud.Click("_summonSpellButton");
+            RunFrames(3);
+            Click(new float2(6f, 4f));
+            // Step 29 sends the tutorial's wave.
+            ToStep(30, 600, "the dark knight and the wave");
+            Assert.False(EntityManager.CreateEntityQuery(typeof(WaveHolderReference)).IsEmpty);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // The camera panned with the arrows until the ground point is near the screen's middle.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            for (int i = 0; i < 60; i++)
+            {
+                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
+                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
+                if (math.all(math.abs(off) < 120f))
+                    return;
+                if (math.abs(off.x) >= 120f)
+                    Hold(off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow, 5);
+                if (math.abs(off.y) >= 120f)
+                    Hold(off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow, 5);
+            }
         }
     }
 }
