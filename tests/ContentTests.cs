@@ -334,19 +334,41 @@ namespace Tests
             Click(wallTo);
             Click(wallTo, 1);
             ToStep(27, 3000, "the walls");
-            // The five archers selected with a double click on one and sent up the tower with a right click (its two
-            // free places); the three left, still selected, sent up the gate.
-            var onGround = EntityManager.CreateEntityQuery(typeof(Archer), typeof(UnitBase), ComponentType.Exclude<UnitOnTower>(), ComponentType.Exclude<Dead>());
+            // The five archers selected with a double click on one and sent up the tower with a right click (as many as
+            // its free places take).
+            var onGround = EntityManager.CreateEntityQuery(typeof(Archer), typeof(UnitBase), ComponentType.Exclude<UnitOnTower>(), ComponentType.Exclude<Dead>(),
+                ComponentType.Exclude<InTraining>());
             var archer = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
             PanTo(archer);
             DoubleClick(archer);
             var tower = Position(SingletonEntity<TowerData>()).xz;
             PanTo(tower);
             Click(tower, 1);
-            RunUntil(() => Count(typeof(UnitOnTower)) >= 4, 1200, "the tower's four places");
-            RunFrames(300);
-            Click(Position(SingletonEntity<GateBase>()).xz, 1);
-            ToStep(28, 1200, "the archers on the towers");
+            RunFrames(900);
+            // One archer on the ground at a time sent up the gate with a click on it and a right click on the gate; where
+            // the town's hunger has killed archers and none is left, one more trained at the barracks.
+            var gate = Position(SingletonEntity<GateBase>()).xz;
+            for (int round = 0; round < 6 && Step < 28; round++)
+            {
+                if (onGround.IsEmpty)
+                {
+                    PanTo(barracks);
+                    Click(barracks);
+                    RunUntil(() => !Systems.GameStateSystems.GameState.PlayerActionState.IsRestricted(PlayerActionType.StartTrainUnit, 301), 12000, "an archer's food");
+                    PressGridKey(PlayerActionType.StartTrainUnit, 301);
+                    RunUntil(() => !onGround.IsEmpty, 3000, "a new archer");
+                    RunFrames(60);
+                }
+                var left = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
+                PanTo(left);
+                Click(left);
+                PanTo(gate);
+                Click(gate, 1);
+                for (int i = 0; i < 900 && Step < 28 && !onGround.IsEmpty; i++)
+                    RunFrames();
+                RunFrames(30);
+            }
+            ToStep(28, 1, "the archers on the towers");
             // The summon cast with the HUD's spell button and a click by the town hall: its knights are dark knights.
             PanTo(new float2(6f, 4f));
             Hud.Click("_summonSpellButton");
