@@ -165,9 +165,9 @@ namespace Tests
         // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
         // HUD's button opens; the hospital built and the wave's message closed; the barracks built and five archers trained
         // from its shop with the food the berry pickers gather; a wall drawn; the archers sent up the tower and the gate;
-        // a summon cast for the dark knights: up to the wave's step (30), the wave sent.
+        // a summon cast for the dark knights; the wave met by the tower's archers brought down: to the tutorial's end (31).
         [Fact]
-        public void TheTutorialRunsFromTheMenuToTheWavesStep()
+        public void TheTutorialRunsFromTheMenuToItsEnd()
         {
             Program.OpenFirstScene();
             RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
@@ -374,9 +374,34 @@ namespace Tests
             Hud.Click("_summonSpellButton");
             RunFrames(3);
             Click(new float2(6f, 4f));
-            // Step 29 sends the tutorial's wave.
+            // Step 29 sends the tutorial's wave from the west. Once it is at the town, the tower's archers brought down with
+            // the tower's out key and a click beside it, selected with a double click on one and sent at an enemy with a
+            // right click: the wave beaten, the tutorial ends (31).
             ToStep(30, 600, "the dark knight and the wave");
-            Assert.False(EntityManager.CreateEntityQuery(typeof(WaveHolderReference)).IsEmpty);
+            var wave = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<WaveHolderReference>(), ComponentType.Exclude<Dead>());
+            Entity[] AtTheTown() => wave.ToEntityArray(Allocator.Temp).ToArray().Where(enemy => math.length(Position(enemy).xz) < 45f).ToArray();
+            RunUntil(() => AtTheTown().Length > 0, 6000, "the wave at the town");
+            Press(UnityEngine.KeyCode.Escape);
+            PanTo(tower);
+            Click(tower);
+            PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
+            Click(tower + new float2(8f, -8f));
+            RunFrames(240);
+            var down = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
+            DoubleClick(down);
+            for (int k = 0; k < 20 && Step < 31; k++)
+            {
+                var enemies = wave.ToEntityArray(Allocator.Temp).ToArray();
+                if (enemies.Length > 0)
+                {
+                    PanTo(Position(enemies[0]).xz);
+                    if (EntityManager.Exists(enemies[0]))
+                        Click(Position(enemies[0]).xz, 1);
+                }
+                for (int i = 0; i < 300 && Step < 31; i++)
+                    RunFrames();
+            }
+            ToStep(31, 1, "the wave beaten");
             Assert.DoesNotContain("Exception", Logged);
         }
 
