@@ -164,8 +164,8 @@ namespace Tests
         // the next; the corpses' message closed; the gravedigger, the cemetery, two houses and the builders' house built;
         // its message closed, the global auto-repair turned on with the HUD's button; a research started in the window the
         // HUD's button opens; the hospital built and the wave's message closed; the barracks built and five archers trained
-        // from its shop with the food the berry pickers gather; a wall drawn; the archers sent up the tower and the gate;
-        // a summon cast for the dark knights; the wave met by the tower's archers brought down: to the tutorial's end (31).
+        // from its shop; a wall drawn; the archers sent up the tower and the gate; a summon cast for the dark knights; the
+        // wave met by the tower's archers brought down (or the knights): to the tutorial's end (31).
         [Fact]
         public void TheTutorialRunsFromTheMenuToItsEnd()
         {
@@ -297,24 +297,8 @@ namespace Tests
             Click(barracks);
             Assert.True(EntityManager.HasComponent<Selected>(SingletonEntity<Barraks>()));
             Assert.NotEqual(0, Count(typeof(BerryBush)));
-            // The berry pickers selected, their work radius widened with the grid's key to the bushes; the barracks selected again.
-            Click(new float2(14f, 14f));
-            for (int i = 0; i < 3; i++)
-                PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Increase);
-            // Two more berry pickers' houses west of the town, by the bushes, as the town hungers.
-            Press(UnityEngine.KeyCode.Escape);
-            foreach (var place in new[] { new float2(-34f, 2f), new float2(-34f, -8f) })
-            {
-                PanTo(place);
-                RunUntil(() => Singleton<CurrentWood>().CurrentAmount() >= 10, 12000, "the berry pickers' wood");
-                OrderBuilding(2701, place);
-                Click(place, 1);
-            }
-            PanTo(barracks);
-            Click(barracks);
             // Five archers trained from the barracks' shop, its grid's archer key pressed whenever the button is
-            // enabled (the archer's food, wood and person in the town): the berry pickers bring in the food. Up to
-            // the walls' step (26).
+            // enabled (the archer's food, wood and person in the town). Up to the walls' step (26).
             for (int i = 0; i < 600 && Step < 26; i++)
             {
                 if (!Systems.GameStateSystems.GameState.PlayerActionState.IsRestricted(PlayerActionType.StartTrainUnit, 301))
@@ -345,20 +329,10 @@ namespace Tests
             PanTo(tower);
             Click(tower, 1);
             RunFrames(900);
-            // One archer on the ground at a time sent up the gate with a click on it and a right click on the gate; where
-            // the town's hunger has killed archers and none is left, one more trained at the barracks.
+            // One archer on the ground at a time sent up the gate with a click on it and a right click on the gate.
             var gate = Position(SingletonEntity<GateBase>()).xz;
             for (int round = 0; round < 6 && Step < 28; round++)
             {
-                if (onGround.IsEmpty)
-                {
-                    PanTo(barracks);
-                    Click(barracks);
-                    RunUntil(() => !Systems.GameStateSystems.GameState.PlayerActionState.IsRestricted(PlayerActionType.StartTrainUnit, 301), 12000, "an archer's food");
-                    PressGridKey(PlayerActionType.StartTrainUnit, 301);
-                    RunUntil(() => !onGround.IsEmpty, 3000, "a new archer");
-                    RunFrames(60);
-                }
                 var left = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
                 PanTo(left);
                 Click(left);
@@ -387,26 +361,35 @@ namespace Tests
             PressGridKey(PlayerActionType.TowerOutSwitchState, 50);
             Click(tower + new float2(8f, -8f));
             RunFrames(240);
-            var down = Position(onGround.ToEntityArray(Allocator.Temp)[0]).xz;
-            DoubleClick(down);
+            // Each round the player's unit on the ground nearest to an enemy left (an archer, or a dark knight where the
+            // archers have fallen) selected with a double click on it, with those of its kind beside it, and sent at the
+            // enemy with a right click.
+            var fighters = EntityManager.CreateEntityQuery(typeof(UnitBase), ComponentType.Exclude<Enemy>(), ComponentType.Exclude<UnitOnTower>(),
+                ComponentType.Exclude<Dead>(), ComponentType.Exclude<InTraining>());
             for (int k = 0; k < 20 && Step < 31; k++)
             {
                 var enemies = wave.ToEntityArray(Allocator.Temp).ToArray();
-                if (enemies.Length > 0)
+                if (enemies.Length > 0 && !fighters.IsEmpty)
                 {
-                    PanTo(Position(enemies[0]).xz);
-                    if (EntityManager.Exists(enemies[0]))
-                        Click(Position(enemies[0]).xz, 1);
+                    var target = Position(enemies[0]).xz;
+                    var nearest = fighters.ToEntityArray(Allocator.Temp).ToArray().Select(unit => Position(unit).xz).OrderBy(at => math.distance(at, target)).First();
+                    if (PanTo(nearest))
+                    {
+                        DoubleClick(nearest);
+                        if (PanTo(target) && EntityManager.Exists(enemies[0]))
+                            Click(Position(enemies[0]).xz, 1);
+                    }
                 }
                 for (int i = 0; i < 300 && Step < 31; i++)
                     RunFrames();
             }
-            ToStep(31, 1, "the wave beaten");
+            var remaining = string.Join(", ", wave.ToEntityArray(Allocator.Temp).ToArray().Select(enemy => Position(enemy).xz));
+            Assert.True(Step == 31, $"the wave beaten: enemies left at {remaining}, {fighters.CalculateEntityCount()} units of the player on the ground, food {Singleton<CurrentFood>().CurrentAmount()}");
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // The camera panned with the arrows until the ground point is near the screen's middle.
-        private void PanTo(float2 ground)
+        // The camera panned with the arrows until the ground point is near the screen's middle (false where it did not get there).
+        private bool PanTo(float2 ground)
         {
             var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
             for (int i = 0; i < 60; i++)
@@ -414,12 +397,13 @@ namespace Tests
                 var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
                           new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
                 if (math.all(math.abs(off) < 120f))
-                    return;
+                    return true;
                 if (math.abs(off.x) >= 120f)
                     Hold(off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow, 5);
                 if (math.abs(off.y) >= 120f)
                     Hold(off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow, 5);
             }
+            return false;
         }
     }
 }
