@@ -24,13 +24,21 @@ namespace Tests
     // Starting, leaving and restarting a match (jobs 1.6-1.8).
     public class MatchFlowTests : MatchTest
     {
-        // 1.8: a restart, confirmed, goes through the unloading scene to the loading scene and runs the same mission
-        // again.
+        // 2.11 / 1.8: the in-game menu's return button closes the menu and the clock runs again; a restart, confirmed,
+        // goes through the unloading scene to the loading scene and runs the same mission again.
         [Fact]
         public void ARestartReloadsTheSameMission()
         {
             var menu = StartMatch();
             int mission = EntityManager.GetObjectSingleton<CurrentSettingsSingleton>().missionConfiguration.missionId;
+            var clock = EntityManager.GetOrCacheQuery(typeof(CurrentSessionTimeSingleton));
+            OpenInGameMenu();
+            Click(menu, "returnButton");
+            RunFrames(3);
+            Assert.False(menu.Active || GameState.UIState.mainMenuOpened);
+            float closed = clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
+            RunFrames(30);
+            Assert.True(clock.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime > closed);
             Scenes.Clear();
 
             OpenInGameMenu();

@@ -25,12 +25,24 @@ namespace Tests
     {
         static bool Shown(Component c) => c.gameObject.activeSelf;
 
-        // 1.5 / 2.1: with no profile the menu offers only a new profile; once one is made with Create, the hub's buttons
-        // show, with its name.
+        void Escape()
+        {
+            foreach (bool down in new[] { true, false })
+            {
+                UnityStubs.PlayerHost.SetKey(KeyCode.Escape, down);
+                RunFrames(2);
+            }
+        }
+
+        // 1.5 / 2.1 / 2.5: the menu starts up with no window over it; with no profile it offers only a new profile; once one
+        // is made with Create, the hub's buttons show, with its name.
         [Fact]
         public void TheMenuOffersTheHubOnceAProfileExists()
         {
             var menu = OpenMenu();
+            Assert.True(menu.Active);
+            Assert.False(Field<ConfirmWindow>(menu, "confirmWindow").Active);
+            Assert.False(Shown(Field<SavedGameItem>(Field<SavedGames>(menu, "savedGamesPanel"), "_newSaveItem")));
             Assert.True(Shown(Field<MainMenuButton>(menu, "newGameButton")));
             Assert.False(Shown(Field<MainMenuButton>(menu, "campaignButton")));
             Assert.False(Shown(Field<MainMenuButton>(menu, "loadButton")));
@@ -44,8 +56,9 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.2: options changed on the options screen (the music volume, the autosave interval from its drop-down) are
-        // applied, confirmed into CurrentSettings.json, and what was saved comes back when a later change is discarded.
+        // 2.2 / 2.1: options changed on the options screen (the music volume, the autosave interval from its drop-down) are
+        // applied, confirmed into CurrentSettings.json, and what was saved comes back when a later change is discarded;
+        // Escape leaves the screen for the menu's root.
         [Fact]
         public void AChangedOptionIsSavedAndReadBack()
         {
@@ -74,6 +87,9 @@ namespace Tests
 
             Assert.Equal(0.25f, DefaultSettings.сommonConfiguration.currentMainSettings.data.musicVolumeLevel);
             Assert.False(options.Changed);
+            Escape();
+            Assert.False(options.Active);
+            Assert.True(Field<Canvas>(menu, "menuButtons").enabled);
             Assert.DoesNotContain("Exception", Logged);
         }
 
@@ -168,7 +184,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.10: the credits roll over the hidden menu; a click skips them back to the menu.
+        // 2.10 / 2.1: the credits roll over the hidden menu; a click skips them back to the menu, and so does Escape.
         [Fact]
         public void CreditsRollAndAClickReturnsToTheMenu()
         {
@@ -182,6 +198,11 @@ namespace Tests
 
             Click(Field<Canvas>(credits, "_canvas"));
 
+            Assert.False(Field<Canvas>(credits, "_canvas").enabled);
+            Assert.True(menu.Active);
+            Click(menu, "creditsButton");
+            RunFrames(3);
+            Escape();
             Assert.False(Field<Canvas>(credits, "_canvas").enabled);
             Assert.True(menu.Active);
             Assert.DoesNotContain("Exception", Logged);

@@ -1,4 +1,5 @@
-// Stand-in for uGUI's EventSystem (UnityEngine.EventSystems): tracks the current system and the selected object; no input is polled.
+// Stand-in for uGUI's EventSystem (UnityEngine.EventSystems): tracks the current system and the selected object; of the
+// input module's work it sends only the cancel (Escape, the default Cancel button) to the selected object.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -72,6 +73,22 @@ namespace UnityEngine.EventSystems
             finally
             {
                 _selectionGuard = false;
+            }
+        }
+
+        /// <summary>
+        /// As the standalone input module of the current system does: when Escape goes down, the selected object's cancel
+        /// handlers get OnCancel.
+        /// </summary>
+        protected virtual void Update()
+        {
+            if (current != this || _currentSelected == null || !Input.GetKeyDown(KeyCode.Escape))
+                return;
+            var data = new BaseEventData(this);
+            foreach (var handler in _currentSelected.GetComponents<ICancelHandler>())
+            {
+                if (!(handler is Behaviour behaviour) || behaviour.isActiveAndEnabled)
+                    handler.OnCancel(data);
             }
         }
 

@@ -37,11 +37,12 @@ namespace Tests
             return MainMenu.Instance;
         }
 
-        // The in-game menu opened as the player opens it: Escape (the default keys' cancel), pressed until it shows (the
-        // first press closes the mission panel open at the match's start).
+        // The in-game menu, hidden until then, opened as the player opens it: Escape (the default keys' cancel), pressed
+        // until it shows (the first press closes the mission panel open at the match's start).
         protected MainMenu OpenInGameMenu()
         {
             var menu = InGameMenu();
+            Assert.False(menu.Active || Systems.GameStateSystems.GameState.UIState.mainMenuOpened, "the in-game menu was open");
             for (int i = 0; i < 3 && !menu.Active; i++)
             {
                 UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
@@ -49,7 +50,7 @@ namespace Tests
                 UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
                 RunFrames(2);
             }
-            Assert.True(menu.Active, "the in-game menu did not open");
+            Assert.True(menu.Active && Systems.GameStateSystems.GameState.UIState.mainMenuOpened, "the in-game menu did not open");
             return menu;
         }
 
