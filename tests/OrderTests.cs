@@ -79,7 +79,7 @@ namespace Tests
                     $"{Position(unit)}\n{Logged}");
         }
 
-        // The patrol key and a click on the ground: the selected swordsmen walk there, and back.
+        // The patrol key and a click on the ground: the selected swordsmen walk there, and back; the stop key: they stand.
         [Fact]
         public void APatrolOrderMovesTheSelectedUnits()
         {
@@ -91,6 +91,10 @@ namespace Tests
             RunFrames(300);
             Assert.True(garrison.All(unit => EntityManager.HasComponent<InPatrol>(unit)), Logged);
             Assert.True(garrison.Select((unit, i) => math.distance(Position(unit).xz, start[i])).Max() > 6f, Logged);
+            PressGridKey(PlayerActionType.UnitStateAction, (int)UnitStateCommandType.Stop);
+            var stopped = garrison.Select(unit => Position(unit).xz).ToArray();
+            RunFrames(120);
+            Assert.True(garrison.Select((unit, i) => math.distance(Position(unit).xz, stopped[i])).Max() < 1f, Logged);
         }
 
         // The mission's two archers brought down from their tower, framed, ordered with the attack key and a left click on a

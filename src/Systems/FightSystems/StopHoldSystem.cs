@@ -212,7 +212,7 @@ namespace Systems.FightSystems
             var command = (UnitStateCommandType) GetComponent<CommandParameterData>(commandEntity).parameter;
             // For these two command values this system does nothing; every other value reaches the
             // jobs below.
-            if (command == UnitStateCommandType.Stop
+            if (command == UnitStateCommandType.Defend
                 || command == UnitStateCommandType.DefendPriority)
                 return;
             
