@@ -37,11 +37,13 @@ namespace Tests
             RunFrames(5);
         }
 
-        // A left drag over the units, a frame round them with 3 m to spare.
-        private void Frame(Entity[] units)
+        // A left drag over the units, a frame round them with 3 m (or the given metres) to spare, drawn from its lower-left
+        // corner on the screen or, backwards, from its upper-right one.
+        private void Frame(Entity[] units, float spare = 3f, bool backwards = false)
         {
             var where = units.Select(unit => Position(unit).xz).ToArray();
-            Drag(where.Aggregate((a, b) => math.min(a, b)) - 3f, where.Aggregate((a, b) => math.max(a, b)) + 3f, 0);
+            var (min, max) = (where.Aggregate((a, b) => math.min(a, b)) - spare, where.Aggregate((a, b) => math.max(a, b)) + spare);
+            Drag(backwards ? max : min, backwards ? min : max, 0);
             Assert.True(units.All(unit => EntityManager.HasComponent<Selected>(unit)), Logged);
         }
 
@@ -55,7 +57,8 @@ namespace Tests
             return garrison;
         }
 
-        // A left drag over the garrison selects its three swordsmen; a drag over empty ground clears the selection.
+        // A left drag over the garrison selects its three swordsmen; a drag over empty ground clears the selection; a
+        // small frame drawn backwards selects them again.
         [Fact]
         public void AFrameSelectsWhatItHolds()
         {
@@ -63,6 +66,7 @@ namespace Tests
             var corner = Position(garrison[0]).xz + new float2(10f, 10f);
             Drag(corner, corner + 6f, 0);
             Assert.Equal(0, Count(typeof(Selected)));
+            Frame(garrison, 1f, true);
         }
 
         // A right drag on the ground lines the selected swordsmen up along it.

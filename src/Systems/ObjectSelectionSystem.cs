@@ -2004,6 +2004,7 @@ namespace Systems
         private void BorderSelection(SystemJobContext context)
         {
             float4 screenBound = GetSingletonComponent<BorderPreSelectCommand, ScreenRectCommandData>().value;
+            screenBound = new float4(math.min(screenBound.xy, screenBound.zw), math.max(screenBound.xy, screenBound.zw));
             EnumsStorage.SelectModificationType preSelectionState = (EnumsStorage.SelectModificationType)GetSingletonComponent<BorderPreSelectCommand, CommandParameterData>().parameter;
             PrepareRaySelections();
             PreSelectionResolveJob.ScheduleDiscardParallel(context);
