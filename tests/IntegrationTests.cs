@@ -42,7 +42,8 @@ namespace Tests
         }
 
         // 4.2: with a stream connected, the mission's Twitch config sets up its polls, and a raid from another channel
-        // comes as the wave's enemies do: as many enemies as the raid has viewers, the first named for the raider.
+        // comes as the wave's enemies do: as many enemies as the raid has viewers, the first named for the raider, whose
+        // minimap indicator the UI shows each second while it lives, with no exception.
         [Fact]
         public void AConnectedStreamsRaidComesAsEnemiesLedByTheRaider()
         {
@@ -63,6 +64,9 @@ namespace Tests
                 var raider = EntityManager.CreateEntityQuery(typeof(TwitchUserNameComponent)).GetSingletonEntity();
                 Assert.Equal("raider", EntityManager.GetComponentData<TwitchUserNameComponent>(raider).value.ToString());
                 Assert.True(EntityManager.HasComponent<Enemy>(raider));
+                RunFrames(180);
+                Assert.False(EntityManager.HasComponent<Dead>(raider));
+                Assert.DoesNotContain("Exception", Logged);
             }
             finally
             {
