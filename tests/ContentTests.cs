@@ -81,23 +81,30 @@ namespace Tests
 
         // 3.4: the wall taken up with the grid's keys is drawn as a line of sections: a click at its start, one at its end
         // and one more there to build it, then a right click to put it away; each cell of the line (4 m) is a wall section
-        // in construction, in one row, paid for (2 stone each).
+        // in construction, in one row, paid for (2 stone each); a tower built first beside the line's end merges with
+        // the end section: both have a merge group, and the merge piece 7108 stands between them.
         [Fact]
         public void AWallIsDrawnAsALine()
         {
             StartMatch();
+            OrderBuilding(105, new float2(24f, 24f));
+            Click(new float2(24f, 24f), 1);
+            var stone = Singleton<CurrentStone>().CurrentAmount();
             TakeUp(106);
-            Click(new float2(-6f, 24f));
-            Click(new float2(14f, 24f));
-            Click(new float2(14f, 24f));
-            Click(new float2(14f, 24f), 1);
+            Click(new float2(-2f, 24f));
+            Click(new float2(18f, 24f));
+            Click(new float2(18f, 24f));
+            Click(new float2(18f, 24f), 1);
             var walls = EntityManager.CreateEntityQuery(typeof(SectionBuilding), typeof(InConstruction), typeof(Translation))
                 .ToComponentDataArray<Translation>(Allocator.Temp).ToArray();
             Assert.Equal(6, walls.Length);
             Assert.All(walls, wall => Assert.Equal(walls[0].Value.z, wall.Value.z));
             Assert.Equal(20f, walls.Max(wall => wall.Value.x) - walls.Min(wall => wall.Value.x), 1);
             Assert.Equal(0, Count(typeof(CurrentBuildingForConstruction)));
-            Assert.Equal(50 - 6 * 2, Singleton<CurrentStone>().CurrentAmount());
+            Assert.Equal(stone - 6 * 2, Singleton<CurrentStone>().CurrentAmount());
+            var merged = EntityManager.CreateEntityQuery(typeof(WallMergeGroup), typeof(ObjectId)).ToComponentDataArray<ObjectId>(Allocator.Temp).ToArray();
+            Assert.Equal(new[] { 105, 106 }, merged.Select(id => id.value).OrderBy(id => id));
+            Assert.Single(EntityManager.CreateEntityQuery(typeof(ObjectId)).ToComponentDataArray<ObjectId>(Allocator.Temp).ToArray(), id => id.value == 7108);
             Assert.DoesNotContain("Exception", Logged);
         }
     }
