@@ -1,5 +1,6 @@
 using Components;
 using Systems.GameStateSystems;
+using Tests.Support;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
@@ -9,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     // 3.1 / 3.3 The camera on the catalogue's game settings (its allowed area, zoom limits, speeds) and the default
-    // keys of the player's input (the arrows pan, Home turns).
-    public class CameraTests : PlayTest
+    // keys of the player's input (the arrows pan, Home turns, Space goes to the next event).
+    public class CameraTests : WaveAtTheTownTest
     {
         private static ScriptableObjectDefinitions.GameWorldSettings Limits => GameState.Settings.globalSettings.data;
 
@@ -129,6 +130,21 @@ namespace Tests
             }
             RunFrames(240);
             Assert.Equal(Limits.zoomLimit.x, Distance(), 1);
+        }
+
+        // 3.3: with the wave attacking the town and the game paused (P), Space (the next event: the under-attack
+        // indicator, which lasts the game settings' lifetime) puts the camera over an attacked place of the town.
+        [Fact]
+        public void SpaceGoesToTheAttackOnTheTown()
+        {
+            StartFast();
+            EnemyAtRest();
+            Hold(KeyCode.LeftArrow, 120);
+            Press(KeyCode.P);
+            var away = Rig;
+            Press(KeyCode.Space);
+            var townHall = EntityManager.GetComponentData<Translation>(SingletonEntity<TownHall>()).Value;
+            Assert.True(math.distance(Rig.xz, away.xz) > 20f && math.distance(Rig.xz, townHall.xz) < 15f, $"camera at {Rig} (from {away})\n{Logged}");
         }
     }
 }
