@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Components;
 using Components.RawComponents;
@@ -38,14 +40,27 @@ namespace Tests
             Assert.False(Systems.GameStateSystems.GameState.UIState.cutsceneIsPlaying);
         }
 
+        // 4.5: and no string the menus, the loading and the HUD look up on the way is missing from its table (the game
+        // logs each one missing).
         [Fact]
         public void ANewGameSpawnsTheTownHallAndTheStartingCitizens()
         {
-            Assert.True(NewGame.Start(World));
-            RunFrames(30);
+            var stdout = Console.Out;
+            var logged = new StringWriter();
+            Console.SetOut(logged);
+            try
+            {
+                Assert.True(NewGame.Start(World));
+                RunFrames(30);
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
 
             Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(TownHall), typeof(BuildingBase)).CalculateEntityCount());
             Assert.True(EntityManager.CreateEntityQuery(typeof(Citizen)).CalculateEntityCount() > 0);
+            Assert.DoesNotContain("has no key", logged.ToString());
         }
 
         [Fact]
