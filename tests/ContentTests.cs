@@ -120,16 +120,11 @@ namespace Tests
             var purse = purses.ToEntityArray(Allocator.Temp)[0];
             var at = Position(purse);
             bool PickedUp() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse);
-            // The garrison, still selected, sent onto the purse with a right click (once more where it is still there).
-            for (int i = 0; i < 2 && !PickedUp(); i++)
-            {
-                RunFrames(30);
-                if (!PickedUp())
-                    MoveTo(at.xz);
-                for (int frame = 0; frame < 600 && !PickedUp(); frame++)
-                    RunFrames();
-            }
-            RunUntil(PickedUp, 1, $"the purse at {at} to be picked up by the garrison");
+            // The garrison, still selected, sent onto the purse with a right click.
+            RunFrames(30);
+            if (!PickedUp())
+                MoveTo(at.xz);
+            RunUntil(PickedUp, 600, $"the purse at {at} to be picked up by the garrison");
             RunFrames(5);
             Assert.True(Singleton<CurrentMoney>().CurrentAmount() >= money + 10, Logged);
         }

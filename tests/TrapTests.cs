@@ -38,7 +38,7 @@ namespace Tests
             var wave = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase));
             var onTraps = new System.Collections.Generic.List<float>();
             var offTraps = new System.Collections.Generic.List<float>();
-            for (int frame = 0; frame < 4800 && onTraps.Count < 10; frame++)
+            for (int frame = 0; frame < 2400 && onTraps.Count < 10; frame++)
             {
                 var enemies = wave.ToEntityArray(Allocator.Temp).ToArray();
                 var before = enemies.Select(Position).ToArray();
