@@ -19,8 +19,10 @@ namespace Tests
     {
         private UnitCacheContainer Cache => EntityManager.CreateEntityQuery(typeof(UnitCacheSingleton)).GetSingleton<UnitCacheSingleton>().Container;
 
-        private bool InItsCell(Entity unit, UnitCacheState state) =>
-            Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(EntityManager.GetComponentData<Translation>(unit).Value.xz)).Contains(state.cacheIndex);
+        private float2 At(Entity unit) => EntityManager.GetComponentData<Translation>(unit).Value.xz;
+
+        private bool InItsCell(float2 at, UnitCacheState state) =>
+            Cache.UniformLayout.AsNativeArray(Cache.UnitSpace.WorldToIndex(at)).Contains(state.cacheIndex);
 
         [Fact]
         public void TheGarrisonAndTheWaveAreCachedAsFriendsAndEnemiesInTheCellsTheyStandIn()
@@ -35,7 +37,7 @@ namespace Tests
                 var state = EntityManager.GetComponentData<UnitCacheState>(unit);
                 Assert.False(state.isEnemy);
                 Assert.Equal(unit, Cache.Cache[state.cacheIndex]);
-                Assert.True(InItsCell(unit, state));
+                Assert.True(InItsCell(At(unit), state));
             }
 
             Play();
@@ -49,8 +51,11 @@ namespace Tests
             // Its cell follows it as it walks to the town.
             var from = EntityManager.GetComponentData<Translation>(enemy).Value;
             RunUntil(() => math.distance(EntityManager.GetComponentData<Translation>(enemy).Value, from) > 10f, 240, "the enemy to walk");
-            RunFrames(2);
-            Assert.True(InItsCell(enemy, EntityManager.GetComponentData<UnitCacheState>(enemy)));
+            RunFrames();
+            // The caches are made at the start of a frame, from where the units stand before the frame moves them.
+            var at = At(enemy);
+            RunFrames();
+            Assert.True(InItsCell(at, EntityManager.GetComponentData<UnitCacheState>(enemy)));
         }
     }
 }
