@@ -100,8 +100,12 @@ namespace Tests
         public void AZombieSentToBaseWalksToTheTownHall()
         {
             StartUndeadMission();
-            RunFrames(60 * 7);
-            var zombies = EntityManager.CreateEntityQuery(typeof(UndeadCitizen), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray();
+            // A zombie clicked as soon as the burial ground raises it, where it rises: loitering may take it 21 m from the
+            // town hall, more than it walks in the 5 s.
+            var raised = EntityManager.CreateEntityQuery(typeof(UndeadCitizen), typeof(Translation));
+            for (int i = 0; i < 60 * 7 && raised.IsEmpty; i++)
+                RunFrames();
+            var zombies = raised.ToEntityArray(Allocator.Temp).ToArray();
             Click(EntityManager.GetComponentData<Translation>(zombies[0]).Value.xz);
             var zombie = zombies.Single(z => EntityManager.HasComponent<Selected>(z));
             PressGridKey(PlayerActionType.SelectedUndeadToBase, -1);
