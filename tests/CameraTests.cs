@@ -1,6 +1,8 @@
+using System.Linq;
 using Components;
 using Systems.GameStateSystems;
 using Tests.Support;
+using UI.HelpersStorage;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
@@ -145,6 +147,13 @@ namespace Tests
             Press(KeyCode.Space);
             var townHall = EntityManager.GetComponentData<Translation>(SingletonEntity<TownHall>()).Value;
             Assert.True(math.distance(Rig.xz, away.xz) > 20f && math.distance(Rig.xz, townHall.xz) < 15f, $"camera at {Rig} (from {away})\n{Logged}");
+
+            // An attacked area raises its next event only after the settings' per-area cooldown: at third speed an
+            // indicator's life sees at most four from one place, where every hit used to add one.
+            var underAttack = EntityManager.GetBuffer<UiIndicatorsBufferSingleton>(SingletonEntity<UiIndicatorsBufferSingleton>())
+                .AsNativeArray().ToArray().First(b => b.uiIndicatorType == UIIndicatorType.UnderAttack).positions;
+            var places = Enumerable.Range(0, underAttack.Length).Select(i => underAttack[i]).ToArray();
+            Assert.True(places.Length <= 4 * places.Distinct().Count(), $"{places.Length} events from {places.Distinct().Count()} places");
         }
     }
 }
