@@ -78,6 +78,33 @@ namespace Tests
             Assert.False(IsSelected(house));
         }
 
+        // 3.2: the building keys of both presets, keypad 1 for the guardians (towers and gates): with two towers ordered
+        // (selectable from the order on, built or not), keypad 1 selects the one ordered first, then the other (the
+        // mission's tower and gate, set before the match's clock, come after them), and Ctrl+keypad 1 every tower and gate.
+        [Fact]
+        public void TheNextBuildingKeyGoesFromTowerToTowerAndCtrlSelectsThemAll()
+        {
+            StartMatch();
+            OrderBuilding(105, new float2(14f, 14f));
+            Click(new float2(24f, 24f));
+            Click(new float2(24f, 24f), 1);
+            var towers = EntityManager.CreateEntityQuery(typeof(TowerData), typeof(InConstruction)).ToEntityArray(Allocator.Temp).ToArray()
+                .OrderBy(tower => Where(tower).x).ToArray();
+            Assert.Equal(2, towers.Length);
+
+            Press(KeyCode.Keypad1);
+            Assert.True(IsSelected(towers[0]), Logged);
+            Assert.Equal(1, Count(typeof(Selected)));
+
+            Press(KeyCode.Keypad1);
+            Assert.True(IsSelected(towers[1]));
+            Assert.Equal(1, Count(typeof(Selected)));
+
+            Press(KeyCode.Keypad1, KeyCode.LeftControl);
+            Assert.All(towers, tower => Assert.True(IsSelected(tower)));
+            Assert.Equal(Count(typeof(TowerData)) + Count(typeof(GateBase)), Count(typeof(Selected)));
+        }
+
         // 3.2: the selection keys of both presets: Ctrl+U selects all the player's units (the mission's garrison), N
         // drops the selection, U selects the units on the screen; a Ctrl+click on a swordsman selects its type on the
         // screen at once, a Ctrl+Shift+click on a selected one drops its type, a Shift+double click adds it.
