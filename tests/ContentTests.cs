@@ -176,26 +176,7 @@ namespace Tests
         [Fact]
         public void TheTutorialRunsFromTheMenuToItsEnd()
         {
-            Program.OpenFirstScene();
-            RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
-            RunFrames(5);
-            // A profile (New game, a name, Create), then the menu's tutorial button.
-            var menu = UI.MainMenuScripts.MainMenu.Instance;
-            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
-            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
-            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
-            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "tutorialButton"));
-            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
-            var clock = global::System.Diagnostics.Stopwatch.StartNew();
-            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
-            {
-                Program.NewGameStep(true);
-                RunFrames();
-            }
-            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
-            Press(UnityEngine.KeyCode.Escape);
-            Assert.Equal(0, Step);
+            StartTutorial();
 
             foreach (var key in new[] { UnityEngine.KeyCode.UpArrow, UnityEngine.KeyCode.RightArrow, UnityEngine.KeyCode.DownArrow, UnityEngine.KeyCode.LeftArrow })
                 Hold(key, 60);
@@ -393,6 +374,58 @@ namespace Tests
             var remaining = string.Join(", ", wave.ToEntityArray(Allocator.Temp).ToArray().Select(enemy => Position(enemy).xz));
             Assert.True(Step == 31, $"the wave beaten: enemies left at {remaining}, {fighters.CalculateEntityCount()} units of the player on the ground, food {Singleton<CurrentFood>().CurrentAmount()}");
             Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // 3.7: berry bushes grow on the tutorial's map (mission 0's generator places none), two at -66,±2. The berry pickers
+        // built beside them, with a storage by the bushes for the berries (the town hall's 500 food is over its room of
+        // 200), empty one, which regrows over the game settings' regrow time (60 s): it is not full 5 s after (75 frames
+        // at the HUD's third speed), and full again once the time has passed.
+        [Fact]
+        public void AnEmptiedBerryBushRegrowsOverItsRegrowTime()
+        {
+            StartTutorial();
+            PanTo(new float2(-55f, 0f));
+            foreach (var (building, place) in new[] { (2701, new float2(-50f, 0f)), (103, new float2(-60f, 0f)) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+            }
+            Hud.Click("_thirdSpeed");
+            var emptied = EntityManager.CreateEntityQuery(typeof(BerryBush), typeof(EmptyingTime));
+            RunUntil(() => !emptied.IsEmpty, 6000, "a bush emptied by the berry pickers");
+            var bush = emptied.ToEntityArray(Allocator.Temp)[0];
+            var since = EntityManager.GetComponentData<EmptyingTime>(bush).time;
+            float Now() => Singleton<Components.SingletonComponents.CurrentSessionTimeSingleton>().elapsedTime;
+            BerryBush Berries() => EntityManager.GetComponentData<BerryBush>(bush);
+            RunFrames(75);
+            Assert.True(Berries().currentFoodAmount < Berries().maxFoodAmount, $"{Berries().currentFoodAmount} berries {Now() - since} s after");
+            RunUntil(() => Berries().currentFoodAmount == Berries().maxFoodAmount, 1200, "the bush full again");
+            Assert.InRange(Now() - since, 60f, 61f);
+        }
+
+        // A profile made (New game, a name, Create), then the menu's tutorial button clicked; the tutorial's first message
+        // closed with Escape once its match runs.
+        private void StartTutorial()
+        {
+            Program.OpenFirstScene();
+            RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
+            RunFrames(5);
+            var menu = UI.MainMenuScripts.MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "tutorialButton"));
+            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            Press(UnityEngine.KeyCode.Escape);
+            Assert.Equal(0, Step);
         }
 
         // The camera panned with the arrows until the ground point is near the screen's middle (false where it did not get there).
