@@ -95,7 +95,8 @@ namespace Tests
 
         // 2.3: the alternative keys, chosen with the controls page's drop-down: the general tab's cancel row gives way to
         // the main panel tab's menu key, which rebinds (Escape clicked, M pressed, Apply) into the alternative keys' own
-        // file; the advanced tab shows the mouse's controls fixed, with their modifier.
+        // file; the advanced tab shows the mouse's controls fixed, with their modifier. 4.5: rebound again to the camera's
+        // up key, it asks first, and the page's Cancel asks too; no string of theirs is missing from its table.
         [Fact]
         public void TheAlternativeKeysMenuKeyRebindsOnTheMainPanelTab()
         {
@@ -122,6 +123,18 @@ namespace Tests
             Assert.True(File.Exists(Application.persistentDataPath + "/inputAlternativeOverrides.json"));
             var mainMenu = DefaultSettings.сommonConfiguration.playerAlternativeInputSettings.playerHotkeys.Single(h => h.name == "MainMenu");
             Assert.Equal(KeyCode.M, Systems.InputSystems.PlayerInputManager.Instance.CurrentKeyCodes[mainMenu.HotkeyId]);
+            // Up, the camera's, taken once its confirm is confirmed; the change dropped with Cancel and its confirm.
+            Click(Field<Button>(row, "buttonHotkeyMain"));
+            foreach (bool down in new[] { true, false })
+            {
+                UnityStubs.PlayerHost.SetKey(KeyCode.UpArrow, down);
+                RunFrames(2);
+            }
+            Confirm(options.confirmWindow);
+            Click(Field<GameObject>(controls, "cancelButton").transform);
+            Confirm(options.confirmWindow);
+            Assert.Equal("M", Field<TMP_Text>(row, "nameHotkeyMain").text);
+            Assert.DoesNotContain("has no key", Output);
 
             Click(Field<MainMenuButton>(controls, "advancedMenuButton"));
             var selectAdd = rows.Single(item => Field<ScriptableObjectDefinitions.Input.PlayerHotkeyOption>(item, "_hotkeyItemData")?.name == "SelectAdd");

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Components;
 using Components.RawComponents;
@@ -13,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class NewGameTests : GameTest
+    public class NewGameTests : Support.ArmyTest
     {
         [Fact]
         public void ANewGameFromTheMenuGeneratesTheMapAndRunsTheMatch()
@@ -41,26 +39,17 @@ namespace Tests
         }
 
         // 4.5: and no string the menus, the loading and the HUD look up on the way is missing from its table (the game
-        // logs each one missing).
+        // logs each one missing), nor those of the garrison's skill button once a swordsman is clicked.
         [Fact]
         public void ANewGameSpawnsTheTownHallAndTheStartingCitizens()
         {
-            var stdout = Console.Out;
-            var logged = new StringWriter();
-            Console.SetOut(logged);
-            try
-            {
-                Assert.True(NewGame.Start(World));
-                RunFrames(30);
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-            }
+            StartMatch();
+            RunFrames(30);
 
             Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(TownHall), typeof(BuildingBase)).CalculateEntityCount());
             Assert.True(EntityManager.CreateEntityQuery(typeof(Citizen)).CalculateEntityCount() > 0);
-            Assert.DoesNotContain("has no key", logged.ToString());
+            SelectASwordsman();
+            Assert.DoesNotContain("has no key", Output);
         }
 
         [Fact]

@@ -12,14 +12,16 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.32 Sandbox in-match tools: a sandbox match started from the sandbox screen with the cheats the player ticks there.
+    // 3.32 Sandbox in-match tools: a sandbox match started from the sandbox screen (the hub's button, once a profile is
+    // made) with the cheats the player ticks there.
     public class SandboxTests : MatchTest
     {
         private SandboxSidePanel StartSandbox(System.Action<SandboxPanel> choose)
         {
             var menu = OpenMenu();
             var panel = Field<SandboxPanel>(menu, "_sandboxPanel");
-            menu.SandboxButton();
+            CreateProfile(menu, "Alice");
+            Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
             choose(panel);
             panel.StartMission();
@@ -50,7 +52,8 @@ namespace Tests
             EntityManager.GetOrCacheQuery(typeof(T)).GetSingleton<T>().CurrentAmount();
 
         // The resources cheat ticked on the sandbox screen gives the side panel its resources tab, whose "+value" buttons
-        // add their amounts (the second rate of each, 50) to the town's storage.
+        // add their amounts (the second rate of each, 50) to the town's storage. 4.5: no string the start looks up (the
+        // mission panel, the start's autosave) is missing from its table; the game logs each one missing.
         [Fact]
         public void TheResourcesTabsButtonsAddTheirAmounts()
         {
@@ -69,6 +72,7 @@ namespace Tests
             Assert.Equal(wood + 50, Amount<CurrentWood>());
             Assert.Equal(food + 50, Amount<CurrentFood>());
             Assert.True(EntityManager.GetOrCacheQuery(typeof(AddResourceCheatCommand)).IsEmpty);
+            Assert.DoesNotContain("has no key", Output);
         }
     
         // The units tab (with the fog cheat ticked on the sandbox screen, the ground is in sight): the player types a count
