@@ -216,9 +216,6 @@ namespace Tests
             ToStep(8, 4000, "the demo fight");
             Press(UnityEngine.KeyCode.LeftAlt);
             ToStep(9, 300, "the bars' step");
-            // 4.5: no string these first steps look up (the mission panel, the town hall's info and its alert, the
-            // garrison's skill button, the fight's indicator) is missing from its table; the game logs each one missing.
-            Assert.DoesNotContain("has no key", Output);
 
             // Back over the town with the arrows, the garrison let go with a click on the ground: the berry pickers, the
             // fisher and the sawmill built beside it, each dropped after its order with a right click.
@@ -396,9 +393,10 @@ namespace Tests
             var remaining = string.Join(", ", wave.ToEntityArray(Allocator.Temp).ToArray().Select(enemy => Position(enemy).xz));
             Assert.True(Step == 31, $"the wave beaten: enemies left at {remaining}, {fighters.CalculateEntityCount()} units of the player on the ground, food {Singleton<CurrentFood>().CurrentAmount()}");
             Assert.DoesNotContain("Exception", Logged);
-            // Nor, on the way, a building's name in the construction grid or an indicator's hint.
-            Assert.DoesNotMatch(@"has no key \w+_name", Output);
-            Assert.DoesNotContain("table not exist or has no key", Output);
+            // 4.5: nor is a string the tutorial looks up on the way missing from its table (the mission panel, the
+            // selected objects' info, alerts and indicators, the grids' buttons, the research window); the game logs
+            // each one missing.
+            Assert.DoesNotContain("has no key", Output);
         }
 
         // The camera panned with the arrows until the ground point is near the screen's middle (false where it did not get there).
