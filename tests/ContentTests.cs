@@ -374,6 +374,10 @@ namespace Tests
             var remaining = string.Join(", ", wave.ToEntityArray(Allocator.Temp).ToArray().Select(enemy => Position(enemy).xz));
             Assert.True(Step == 31, $"the wave beaten: enemies left at {remaining}, {fighters.CalculateEntityCount()} units of the player on the ground, food {Singleton<CurrentFood>().CurrentAmount()}");
             Assert.DoesNotContain("Exception", Logged);
+            // 4.5: nor is a string the tutorial looks up on the way missing from its table (the mission panel, the
+            // selected objects' info, alerts and indicators, the grids' buttons, the research window); the game logs
+            // each one missing.
+            Assert.DoesNotContain("has no key", Output);
         }
 
         // 3.7: berry bushes grow on the tutorial's map (mission 0's generator places none), two at -66,±2. The berry pickers
