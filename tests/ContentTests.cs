@@ -127,10 +127,10 @@ namespace Tests
             var purse = purses.ToEntityArray(Allocator.Temp)[0];
             var at = Position(purse);
             bool PickedUp() => !EntityManager.Exists(purse) || EntityManager.HasComponent<DelayedDestroy>(purse);
-            // The garrison, still selected, sent onto the purse with a right click.
-            RunFrames(30);
-            if (!PickedUp())
-                MoveTo(at.xz);
+            // The garrison, still selected, sent onto the purse with the move key and a click on it: a right click there is an
+            // attack on the wave's other enemy where it stands before the purse on the screen.
+            PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Move);
+            Click(at.xz);
             RunUntil(PickedUp, 600, $"the purse at {at} to be picked up by the garrison");
             RunFrames(5);
             Assert.True(Singleton<CurrentMoney>().CurrentAmount() >= money + 10, Logged);
