@@ -492,8 +492,9 @@ namespace Utility
         }
 
         /// <summary>
-        /// Crossings of the segment with an upright cylinder standing on base; crossings outside
-        /// the cylinder's height do not count.
+        /// Where the segment enters and leaves an upright cylinder standing on base: a crossing of
+        /// its wall, or an end of the segment that lies inside it. Points outside the cylinder's
+        /// height do not count.
         /// </summary>
         public static bool2 LineCylinderIntersections(float3 basePosition, float radius, float height, float3 from,
             float3 to, out float3 first, out float3 second)
@@ -504,6 +505,18 @@ namespace Utility
             var horizontalLengthSq = math.lengthsq(direction.xz);
             var t1 = horizontalLengthSq > math.EPSILON ? math.dot(firstXZ - from.xz, direction.xz) / horizontalLengthSq : 0f;
             var t2 = horizontalLengthSq > math.EPSILON ? math.dot(secondXZ - from.xz, direction.xz) / horizontalLengthSq : 0f;
+            // A segment that starts or ends inside the circle meets the cylinder there, without
+            // crossing its wall on the segment.
+            if (math.distancesq(from.xz, basePosition.xz) <= radius * radius)
+            {
+                t1 = 0f;
+                result.x = true;
+            }
+            if (math.distancesq(to.xz, basePosition.xz) <= radius * radius)
+            {
+                t2 = 1f;
+                result.y = true;
+            }
             first = from + direction * t1;
             second = from + direction * t2;
             var bottom = basePosition.y;
