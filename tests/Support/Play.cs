@@ -107,12 +107,19 @@ namespace Tests
             Click(position);
         }
 
-        // The building taken up for construction with the command grid's keys: its category's, then its own.
+        // The building taken up for construction with the command grid's keys: its category's (after the grid's Back
+        // when another category is open), then its own.
         protected void TakeUp(int prefabId)
         {
-            if (!GameState.PlayerActionState.GridMap.GetValueArray(Unity.Collections.Allocator.Temp).ToArray()
-                    .Contains(new PlayerActionCallback(PlayerActionType.ConstructionSelectBuilding, prefabId)))
-                PressGridKey(PlayerActionType.SelectConstructionCategory, 0);
+            var cells = GameState.PlayerActionState.GridMap.GetValueArray(Unity.Collections.Allocator.Temp).ToArray();
+            if (!cells.Contains(new PlayerActionCallback(PlayerActionType.ConstructionSelectBuilding, prefabId)))
+            {
+                var category = GameState.CurrentBuildingsShop.Categories
+                    .First(c => c.types.Any(t => t.buildingUniqueIds.Contains(prefabId))).index;
+                if (!cells.Contains(new PlayerActionCallback(PlayerActionType.SelectConstructionCategory, category)))
+                    PressGridKey(PlayerActionType.OpenBuildingShop, -1);
+                PressGridKey(PlayerActionType.SelectConstructionCategory, category);
+            }
             PressGridKey(PlayerActionType.ConstructionSelectBuilding, prefabId);
         }
     }
