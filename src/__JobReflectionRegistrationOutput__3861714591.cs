@@ -129,6 +129,38 @@ partial class __JobReflectionRegistrationOutput__3861714591
             Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.ArmyUndeadTrainingSystem.ClearTrainProcessJob));
         }
         try {
+            // AddAffectedBufferJob is a deferred job. Every other BuildingModifiersSystem job
+            // listed here uses the index form.
+            Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.AddAffectedBufferJob>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.AddAffectedBufferJob));
+        }
+        try {
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Affectors_Clear_Job_Job>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Affectors_Clear_Job_Job));
+        }
+        try {
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Modifiers_Houses_Clear_Job_Job>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Modifiers_Houses_Clear_Job_Job));
+        }
+        try {
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_MaxHousematesModifiers_Houses_Clear_Job_Job>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_MaxHousematesModifiers_Houses_Clear_Job_Job));
+        }
+        try {
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Building_Modifiers_Clear_Job_Job>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Building_Modifiers_Clear_Job_Job));
+        }
+        try {
+            Unity.Entities.JobEntityBatchIndexExtensions.EarlyJobInit<Systems.BuildingModifiersSystem.Calculate_modifiers_job_Job>();
+        } catch (System.Exception ex) {
+            Unity.Jobs.EarlyInitHelpers.JobReflectionDataCreationFailed(ex, typeof(Systems.BuildingModifiersSystem.Calculate_modifiers_job_Job));
+        }
+        try {
             // ReorderWorkersJob is a deferred job, while the two BuildingPlacementSystem lambda
             // jobs after it use the plain entity batch form.
             Unity.Jobs.IJobParallelForDeferExtensions.EarlyJobInit<Systems.BuildingPlacementSystem.ReorderWorkersJob>();
