@@ -6,7 +6,6 @@ using Components.RawComponents;
 using Components.SingletonComponents;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
-using UI;
 using UI.New;
 using Unity.Collections;
 using Unity.Entities;
@@ -94,7 +93,7 @@ namespace Tests
             var cell = UnityEngine.Object.FindObjectOfType<ButtonsGrid>()._buttonsContainer.GetChild(0).GetComponent<GridButton>();
             var aura = (UI.HelpersStorage.GridButtonData)typeof(GridButton)
                 .GetField("_buttonData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cell);
-            Assert.Equal(LocalizationStrings.GetHintsString("hint_functions_aura_tavern_description", 20), aura.HintData.Tittle);
+            Assert.Equal("The citizens of the houses in range eat 20% less food", aura.HintData.Tittle);
 
             var (eaten, citizens) = FoodTick();
             Assert.InRange(eaten, 1.6 * citizens, 1.6 * citizens + 1);
