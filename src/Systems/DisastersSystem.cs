@@ -242,7 +242,7 @@ namespace Systems
                             var uiCommandEntity = _changeBuffer.CreateEntity();
                             _changeBuffer.AddComponent(uiCommandEntity, new UIBridgeCommandPredefinedWarning
                             {
-                                messageType = disasterNative.type == DisasterType.DroughtAndPestilence ? Utility.EnumsStorage.PredefinedWarningMessageType.Drought : Utility.EnumsStorage.PredefinedWarningMessageType.Strength
+                                messageType = disasterNative.type == DisasterType.DroughtAndPestilence ? Utility.EnumsStorage.PredefinedWarningMessageType.DroughtStarted : Utility.EnumsStorage.PredefinedWarningMessageType.RitualStarted
                             });
                         }
                     }

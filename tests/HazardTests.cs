@@ -1,0 +1,155 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Components;
+using Components.RawComponents;
+using Components.SingletonComponents;
+using ScriptableObjectDefinitions;
+using Systems;
+using Tests.Support;
+using UI.MainMenuScripts;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Utility;
+using Utility.EnumsStorage;
+using Xunit;
+
+namespace Tests
+{
+    // The disasters, the trap and the spell gate of the menu's special mission and of mission 0: the special mission's
+    // easy difficulty has a drought (mission 0's map with berry bushes, the berry pickers in its shop, no wave), its hard
+    // one the rituals.
+    public class HazardTests : WaveAtTheTownTest
+    {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        // A profile (New game, a name, Create), the special missions past the tutorial offer, the first block's mission at
+        // the difficulty's button, Start, and the loading screen's key; the mission panel closed.
+        private void StartSpecialMission(int difficulty)
+        {
+            Program.OpenFirstScene();
+            for (int i = 0; i < 200 && (MainMenu.Instance == null || !MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var menu = MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[0], "_button"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
+            MenuTest.Click(MenuTest.Named(panel, "Difficulty" + difficulty));
+            MenuTest.Click(MenuTest.Named(panel, "Start"));
+            var running = EntityManager.CreateEntityQuery(typeof(GameRunningSingleton));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            RunFrames(2);
+            Hud.Click("MissionPanelButton");
+            RunFrames(2);
+            Assert.Equal(300, Systems.GameStateSystems.GameState.Settings.missionConfiguration.missionId);
+        }
+
+        private float Now => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
+
+        // The camera panned with the arrows until the ground point is near the screen's middle.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            for (int i = 0; i < 60; i++)
+            {
+                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
+                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
+                if (math.all(math.abs(off) < 120f))
+                    return;
+                var key = math.abs(off.x) >= 120f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : (off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(5);
+                UnityStubs.PlayerHost.SetKey(key, false);
+                RunFrames(2);
+            }
+            Assert.True(false, $"the camera did not get to {ground}");
+        }
+
+        // A view of the indicator's type among the building's indicators.
+        private bool HasIndicator(Entity building, IndicatorType type)
+        {
+            if (!EntityManager.HasComponent<IndicatorReference>(building))
+                return false;
+            var indicator = EntityManager.GetComponentData<IndicatorReference>(building).IndicatorEntity;
+            return EntityManager.HasComponent<LinkedEntityGroup>(indicator) && EntityManager.GetBuffer<LinkedEntityGroup>(indicator).AsNativeArray()
+                .ToArray().Any(v => EntityManager.HasComponent<IndicatorViewType>(v.Value) && EntityManager.GetComponentData<IndicatorViewType>(v.Value).Value == type);
+        }
+
+        // The special mission's drought (60 s from the first minute): the berry pickers built by the bushes west of the town
+        // (with a storage beside them) pick berries before it, pick none while it lasts and show its indicator, and pick
+        // again without it once it is over.
+        [Fact]
+        public void ADroughtStopsTheBerryPickersWithItsIndicatorUntilItEnds()
+        {
+            StartSpecialMission(0);
+            var drought = Settings.missionDifficultyConfiguration.optionalDisastersConfig.disasters.Single();
+            Assert.Equal(DisasterType.DroughtAndPestilence, drought.type);
+            PanTo(new float2(-55f, 0f));
+            foreach (var (building, place) in new[] { (2701, new float2(-50f, 0f)), (103, new float2(-60f, 0f)) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+            }
+            Hud.Click("_thirdSpeed");
+            var pickers = EntityManager.CreateEntityQuery(typeof(BerryPickerHouse)).GetSingletonEntity();
+            var bushes = EntityManager.CreateEntityQuery(typeof(BerryBush));
+            var last = new Dictionary<Entity, float>();
+            // The berries picked since the last look: what the bushes lost (regrowth only adds).
+            float Picked()
+            {
+                float picked = 0f;
+                foreach (var bush in bushes.ToEntityArray(Allocator.Temp))
+                {
+                    var now = EntityManager.GetComponentData<BerryBush>(bush).currentFoodAmount;
+                    if (last.TryGetValue(bush, out var before) && now < before)
+                        picked += before - now;
+                    last[bush] = now;
+                }
+                return picked;
+            }
+            float PickedUntil(float second)
+            {
+                float picked = 0f;
+                while (Now < second)
+                {
+                    RunFrames(5);
+                    picked += Picked();
+                }
+                return picked;
+            }
+
+            Picked();
+            Assert.True(PickedUntil(drought.startTime - 1f) > 0f, "no berries picked before the drought\n" + Logged);
+            Assert.False(HasIndicator(pickers, IndicatorType.DroughtAndPestilence));
+            // The pickers at a bush when it starts finish their picking.
+            PickedUntil(drought.startTime + 10f);
+            Assert.Equal(DisasterType.DroughtAndPestilence, Singleton<CurrentDisasterSingleton>().type);
+            Assert.True(HasIndicator(pickers, IndicatorType.DroughtAndPestilence), "no drought indicator");
+            Assert.Equal(0f, PickedUntil(drought.startTime + drought.duration - 1f));
+            Assert.True(PickedUntil(drought.startTime + drought.duration + 40f) > 0f, "no berries picked after the drought\n" + Logged);
+            Assert.False(Has<CurrentDisasterSingleton>());
+            Assert.False(HasIndicator(pickers, IndicatorType.DroughtAndPestilence));
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        private bool Has<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
+
+        private static CurrentSettingsSingleton Settings => Systems.GameStateSystems.GameState.Settings;
+    }
+}
