@@ -148,6 +148,44 @@ namespace Tests
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
+        // The heal needs an obelisk (level 1): in mission 0 its button is off and its hint asks for the obelisk, so its click
+        // chooses no spell; the obelisk built from the shop's second category opens it, and a heal cast by the garrison
+        // takes its souls.
+        [Fact]
+        public void TheHealIsRefusedWithItsHintUntilAnObeliskIsBuilt()
+        {
+            StartMatch();
+            var hint = Field<UI.HintableElement>(UnityEngine.Object.FindObjectOfType<UI.MainButtonsManager>(), "_healSpellHintable");
+            var obelisk = UI.LocalizationStrings.GetObjectString("obelisk_1_name");
+            Assert.Equal("Obelisk", obelisk);
+            RunFrames(10);
+            Assert.StartsWith("<sprite=1>", hint.data.Restrictions);
+            Assert.Contains(obelisk, hint.data.Restrictions);
+            var souls = Systems.GameStateSystems.GameState.ResourceState.soulsValue;
+            var garrison = Position(Garrison()[0]).xz;
+            Hud.Click("_healSpellButton");
+            RunFrames(3);
+            Assert.Equal(SpellType.None, Singleton<SpellCastSingleton>().spellType);
+            Click(new float2(14f, 14f));
+            Assert.Equal(souls, Systems.GameStateSystems.GameState.ResourceState.soulsValue);
+
+            OrderBuilding(3001, new float2(14f, 14f));
+            var built = EntityManager.CreateEntityQuery(new EntityQueryDesc
+            {
+                All = new ComponentType[] { typeof(Obelisk) },
+                None = new ComponentType[] { typeof(InConstruction), typeof(CurrentBuildingForConstruction) }
+            });
+            RunUntil(() => !built.IsEmpty, 1200, "the obelisk built");
+            RunFrames(10);
+            Assert.StartsWith("<sprite=0>", hint.data.Restrictions);
+            Hud.Click("_healSpellButton");
+            RunFrames(3);
+            Assert.Equal(SpellType.Heal, Singleton<SpellCastSingleton>().spellType);
+            Click(garrison);
+            Assert.Equal(souls - 10, Systems.GameStateSystems.GameState.ResourceState.soulsValue);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
         private bool Has<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
 
         private static CurrentSettingsSingleton Settings => Systems.GameStateSystems.GameState.Settings;
