@@ -186,6 +186,46 @@ namespace Tests
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
+        // The oil research (the school's third, 10 s) done, walls drawn across the wave's way east of the town hall: an enemy
+        // of the wave striking them gets the oil the struck wall pours on the cells around it (20, half at its corners),
+        // its effect shown there.
+        [Fact]
+        public void AfterTheOilResearchAnEnemyStrikingAWallIsHurtByTheOil()
+        {
+            StartMatch();
+            TakeUp(106);
+            Click(new float2(12f, -12f));
+            Click(new float2(12f, 12f));
+            Click(new float2(12f, 12f));
+            Click(new float2(12f, 12f), 1);
+            foreach (var key in new[] { UnityEngine.KeyCode.DownArrow, UnityEngine.KeyCode.LeftArrow })
+            {
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(30);
+                UnityStubs.PlayerHost.SetKey(key, false);
+            }
+            RunFrames(30);
+            Click(new float2(-24f, -12f));
+            PressGridKey(Systems.InputSystems.PlayerActionGroups.PlayerActionType.ResearchPanel, -1);
+            UnityEngine.Object.FindObjectsOfType<UI.Research.ResearchItemBehaviour>().Single(node => node.researchId == 3).button.onClick.Invoke();
+            RunFrames(2);
+            Press(UnityEngine.KeyCode.Escape);
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => Has<OilTrapSingleton>(), 600, "the oil research");
+
+            var walls = EntityManager.CreateEntityQuery(typeof(OilTrapBase), typeof(SectionBuilding));
+            var enemies = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Health));
+            Dictionary<Entity, float> Healths() => enemies.ToEntityArray(Allocator.Temp).ToArray()
+                .ToDictionary(e => e, e => EntityManager.GetComponentData<Health>(e).currentHealth);
+            bool Fired() => walls.ToComponentDataArray<OilTrapBase>(Allocator.Temp).ToArray().Any(w => w.cooldownEndTime > 0f);
+            RunUntil(() => Fired(), 3000, "a wall struck pouring oil");
+            var before = Healths();
+            RunFrames(3);
+            var lost = before.Where(e => EntityManager.Exists(e.Key)).Select(e => e.Value - EntityManager.GetComponentData<Health>(e.Key).currentHealth).ToArray();
+            Assert.True(lost.Any(l => l >= 10f), string.Join(", ", lost) + "\n" + Logged);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
         private bool Has<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
 
         private static CurrentSettingsSingleton Settings => Systems.GameStateSystems.GameState.Settings;

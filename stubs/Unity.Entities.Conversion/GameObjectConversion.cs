@@ -25,7 +25,8 @@ namespace Unity.Entities
     /// One conversion. Every GameObject of the given hierarchies, and of the prefabs their IDeclareReferencedPrefabs
     /// components name (again and again, as prefabs can name prefabs), gets a primary entity in the destination world:
     /// named like it, with Translation, Rotation, LocalToWorld (Parent and LocalToParent under a converted parent,
-    /// NonUniformScale when scaled), Prefab for prefab objects and Disabled for inactive ones. Then the conversion
+    /// NonUniformScale when scaled), Prefab for prefab objects and Disabled for inactive ones (the top one of an inactive
+    /// part of a hierarchy with a LinkedEntityGroup of that part). Then the conversion
     /// systems run in the conversion world (GameObjectBeforeConversionGroup, GameObjectConversionGroup, where each
     /// IConvertGameObjectToEntity.Convert runs, GameObjectAfterConversionGroup), and each prefab root and each
     /// GameObject passed to DeclareLinkedEntityGroup gets a LinkedEntityGroup of its hierarchy (itself first).
@@ -108,10 +109,16 @@ namespace Unity.Entities
             entityManager.SetName(entity, gameObject.name);
             if (_prefabObjects.Contains(gameObject))
                 entityManager.AddComponent<Prefab>(entity);
-            if (!gameObject.activeInHierarchy)
-                entityManager.AddComponent<Disabled>(entity);
-
             var transform = gameObject.transform;
+            if (!gameObject.activeInHierarchy)
+            {
+                entityManager.AddComponent<Disabled>(entity);
+                // The top of an inactive part of a hierarchy gets a linked group of its own, so that enabling it
+                // enables its children too.
+                if (!gameObject.activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy))
+                    DeclareLinkedEntityGroup(gameObject);
+            }
+
             var parent = transform.parent != null ? GetPrimaryEntity(transform.parent.gameObject) : Entity.Null;
             if (parent != Entity.Null)
             {
