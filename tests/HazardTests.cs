@@ -11,6 +11,7 @@ using UI.MainMenuScripts;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Transforms;
 using Utility;
 using Utility.EnumsStorage;
 using Xunit;
@@ -223,6 +224,39 @@ namespace Tests
             RunFrames(3);
             var lost = before.Where(e => EntityManager.Exists(e.Key)).Select(e => e.Value - EntityManager.GetComponentData<Health>(e.Key).currentHealth).ToArray();
             Assert.True(lost.Any(l => l >= 10f), string.Join(", ", lost) + "\n" + Logged);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // The special mission's ritual (10 s to 50 s): the pinata appears at the map's ritual circle, the garrison sent at it
+        // (a double click, a right click on it) strikes it and its blows count, and at the ritual's end it dies and the loot
+        // of its damage (three purses) lies around the circle.
+        [Fact]
+        public void TheRitualsPinataAppearsAtTheCircleCountsTheBlowsAndLeavesItsLootThere()
+        {
+            StartSpecialMission(2);
+            var ritual = Settings.missionDifficultyConfiguration.optionalDisastersConfig.disasters.Single();
+            Assert.Equal(DisasterType.SarangaRituals, ritual.type);
+            var circle = Position(EntityManager.CreateEntityQuery(typeof(RitualCircleTag)).GetSingletonEntity()).xz;
+            Hud.Click("_thirdSpeed");
+            var pinatas = EntityManager.CreateEntityQuery(typeof(PinataComponent), typeof(Enemy), ComponentType.Exclude<Prefab>());
+            RunUntil(() => !pinatas.IsEmpty, 1200, "the pinata");
+            var pinata = pinatas.GetSingletonEntity();
+            Assert.True(math.distance(Position(pinata).xz, circle) < 1f, $"the pinata at {Position(pinata)}, the circle at {circle}");
+            Assert.Equal(DisasterType.SarangaRituals, Singleton<CurrentDisasterSingleton>().type);
+
+            // The camera's turn to the circle at the ritual's start over.
+            RunFrames(150);
+            DoubleClick(Position(Garrison()[0]).xz);
+            Click(Position(pinata).xz, 1);
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => EntityManager.GetComponentData<PinataComponent>(pinata).gatheredDamageAmount > 0f, 1200, "a blow on the pinata");
+
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(Translation));
+            RunUntil(() => EntityManager.HasComponent<Dead>(pinata), 2400, "the ritual's end");
+            Assert.True(Now >= ritual.startTime + ritual.duration, $"the pinata died at {Now}");
+            RunFrames(2);
+            var loot = purses.ToComponentDataArray<Translation>(Allocator.Temp).ToArray();
+            Assert.Equal(3, loot.Count(p => math.distance(p.Value.xz, circle) <= 12.5f));
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 

@@ -912,6 +912,8 @@ namespace Systems
 					var changed = false;
 					var pinataComponentTmp = pinataComponent[changeRequestEntity];
 					var savedDamageAmount = pinataComponentTmp.gatheredDamageAmount;
+					// The health loop above has run the values' enumerator to its end.
+					changeRequestValues = changeCollectorMap.GetValuesForKey(changeRequestEntity);
 					while (changeRequestValues.MoveNext())
 					{
 						if (changeRequestValues.Current.Value >= 0)
