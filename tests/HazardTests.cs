@@ -18,9 +18,10 @@ using Xunit;
 
 namespace Tests
 {
-    // The disasters, the trap and the spell gate of the menu's special mission and of mission 0: the special mission's
-    // easy difficulty has a drought (mission 0's map with berry bushes, the berry pickers in its shop, no wave), its hard
-    // one the rituals.
+    // The disasters, the trap and the spell gate: the menu's special mission has a drought at its easy difficulty (the
+    // tutorial's map with its berry bushes and its shop with the berry pickers, no wave) and the rituals at its hard one
+    // (mission 0's map with a ritual circle, no wave); in mission 0 the walls pour oil after the school's oil research,
+    // and the heal needs the obelisk of the shop's second category.
     public class HazardTests : WaveAtTheTownTest
     {
         private static T Field<T>(object target, string name) =>
