@@ -122,7 +122,7 @@ namespace Tests
             var enemy = EnemyAtRest();
             var money = Singleton<CurrentMoney>().CurrentAmount();
             Click(Position(enemy).xz, 1);
-            var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(PickableResourceCustomValue));
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResource), typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>());
             RunUntil(() => !purses.IsEmpty, 1200, "the fallen enemy's purse");
             var purse = purses.ToEntityArray(Allocator.Temp)[0];
             var at = Position(purse);
