@@ -5,6 +5,8 @@ using Systems.InputSystems.PlayerActionGroups;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Transforms;
+using Utility;
 using Utility.EnumsStorage;
 using Xunit;
 
@@ -15,6 +17,32 @@ namespace Tests
     public class RuleTests : Support.WaveAtTheTownTest
     {
         private bool Gone(Entity entity) => !EntityManager.Exists(entity) || EntityManager.HasComponent<DelayedDestroy>(entity);
+
+        // The camera moved with the arrow keys until the ground point is by the screen's centre.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            for (int i = 0; i < 60; i++)
+            {
+                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
+                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
+                if (math.all(math.abs(off) < 120f))
+                    return;
+                if (math.abs(off.x) >= 120f)
+                    Hold(off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow);
+                if (math.abs(off.y) >= 120f)
+                    Hold(off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
+            }
+            Assert.True(false, $"the camera did not come to {ground}");
+        }
+
+        private void Hold(UnityEngine.KeyCode key)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(5);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+        }
 
         // A swordsman of the garrison, ordered to attack an enemy of the wave (the grid's attack key and a click on it),
         // kills it, and the heal pickup the enemy drops beside its purse heals the swordsman, hurt in the fight, when it
@@ -40,6 +68,26 @@ namespace Tests
             RunUntil(() => Gone(heal), 600, $"the heal pickup at {Position(heal)}: the swordsman at {Position(swordsman)}");
             RunFrames(3);
             Assert.Equal(50f, Health());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // Mission 0's brothel (south-west of the town, a host of the plague, index 1 of its diseases) makes the citizens
+        // that come near it ill: the builders of a house ordered beside it.
+        [Fact]
+        public void TheBuildersOfAHouseBesideTheBrothelFallIll()
+        {
+            StartFast();
+            var brothel = SingletonEntity<Brothel>();
+            var at = Position(brothel).xz;
+            Assert.Equal(1, EntityManager.GetComponentData<Disease>(brothel).Index);
+            PanTo(at);
+            var place = at + new float2(10f, 0f);
+            OrderBuilding(101, place);
+            Click(place, 1);
+            var sick = EntityManager.CreateEntityQuery(typeof(Citizen), typeof(Disease), typeof(Translation));
+            bool IllBeside() => sick.ToEntityArray(Allocator.Temp).ToArray().Any(citizen => EntityManager.GetComponentData<Disease>(citizen).Index == 1
+                && math.distance(Position(citizen).xz, at) < 12.5f);
+            RunUntil(IllBeside, 3000, "a citizen ill beside the brothel");
             Assert.DoesNotContain("Exception", Logged);
         }
     }

@@ -29,6 +29,8 @@ namespace Components
                 spreadRadius = spreadRadius,
                 spreadChance = spreadChance
             });
+            // The brothel is a disease host from the start: the disease of its index in the mission's disease settings.
+            dstManager.AddComponentData(entity, new Components.RawComponents.Disease { Index = diseaseIndexInSettings });
         }
     }
 }
