@@ -1,7 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Components;
 using Components.RawComponents;
+using Components.SingletonComponents;
+using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
+using UI.HelpersStorage;
+using UI.New;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -89,6 +95,68 @@ namespace Tests
                 && math.distance(Position(citizen).xz, at) < 12.5f);
             RunUntil(IllBeside, 3000, "a citizen ill beside the brothel");
             Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
+
+namespace Tests
+{
+    // Detection: the enemy swordsman carries DetectableObjectProxy, and the sandbox's one character message waits for the
+    // detection of one.
+    public class DetectionTests : MatchTest
+    {
+        private bool Pulled()
+        {
+            var entity = EntityManager.CreateEntityQuery(typeof(PulledTriggersSingleton)).GetSingletonEntity();
+            return EntityManager.GetBuffer<PulledTriggersElement>(entity).AsNativeArray().ToArray()
+                .Any(element => element.trigger.type == ScriptableObjectDefinitions.EventTriggerType.ObjectDetection);
+        }
+
+        // A sandbox match (the hub's sandbox button, once a profile is made); the side panel's units tab with one enemy
+        // swordsman to draw, drawn with a click on ground the town hall sees: the message fires as the town sees it come
+        // out of the fog it is spawned in.
+        [Fact]
+        public void TheSandboxsMessageFiresWhenTheTownSeesAnEnemy()
+        {
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            Click(menu, "sandboxButton");
+            SkipTutorialOffer(menu);
+            Field<UI.Sandbox.SandboxPanel>(menu, "_sandboxPanel").StartMission();
+            RunUntilMatch();
+            var side = UnityEngine.Object.FindObjectOfType<UI.Sandbox.SandboxSidePanel>();
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
+            RunFrames(2);
+            global::System.Array.Find(side.GetComponentsInChildren<UnityEngine.UI.Toggle>(), t => t.name == "UnitsTab").isOn = true;
+            var units = Field<UI.Sandbox.SandboxSideUnitsPanel>(side, "_unitsPanel");
+            var count = Field<TMPro.TMP_InputField>(Field<UnityEngine.Transform>(units, "_unitItemsGrid").GetComponentInChildren<UI.Sandbox.SandboxUnitSpawnItem>(), "_countField");
+            count.ActivateInputField();
+            count.text = "1";
+            count.DeactivateInputField();
+            Field<UI.Sandbox.SandboxToggle>(units, "_drawButton").isOn = true;
+            RunFrames(60);
+            Assert.False(Pulled());
+
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            UnityStubs.PlayerHost.SetMousePosition(new float3(6f, 0f, -6f).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetMouseButton(0, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetMouseButton(0, false);
+            RunFrames(30);
+            var enemy = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(DetectableObject), typeof(HideUnitInFog)).ToEntityArray(Allocator.Temp).ToArray()
+                .Single(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, new float2(6f, -6f)) < 4f);
+            Assert.Equal(0f, EntityManager.GetComponentData<HideUnitInFog>(enemy).Value);
+            Assert.True(Pulled(), Logged);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        public override void Dispose()
+        {
+            UnityStubs.PlayerHost.SetMousePosition(UnityEngine.Vector2.zero);
+            base.Dispose();
         }
     }
 }
