@@ -101,9 +101,9 @@ namespace Tests
 
 namespace Tests
 {
-    // Detection: the enemy swordsman carries DetectableObjectProxy, and the sandbox's one character message waits for the
-    // detection of one.
-    public class DetectionTests : MatchTest
+    // A sandbox match (the hub's sandbox button, once a profile is made), whose side panel's brush draws the enemies of the
+    // sandbox's enemy army: detection and armour.
+    public class SandboxRuleTests : MatchTest
     {
         private bool Pulled()
         {
@@ -112,17 +112,23 @@ namespace Tests
                 .Any(element => element.trigger.type == ScriptableObjectDefinitions.EventTriggerType.ObjectDetection);
         }
 
-        // A sandbox match (the hub's sandbox button, once a profile is made); the side panel's units tab with one enemy
-        // swordsman to draw, drawn with a click on ground the town hall sees: the message fires as the town sees it come
-        // out of the fog it is spawned in.
-        [Fact]
-        public void TheSandboxsMessageFiresWhenTheTownSeesAnEnemy()
+        // The sandbox started (with the whole army panel's army added to its initial army, if asked: a swordsman and an
+        // archer at 12,12), its units tab open with one of the enemy army's unit (by its place in the tab) to draw.
+        private void StartSandboxToDraw(int unit, bool army = false)
         {
             var menu = OpenMenu();
             CreateProfile(menu, "Alice");
             Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
-            Field<UI.Sandbox.SandboxPanel>(menu, "_sandboxPanel").StartMission();
+            var panel = Field<UI.Sandbox.SandboxPanel>(menu, "_sandboxPanel");
+            if (army)
+            {
+                Click(Field<UnityEngine.UI.Button>(panel, "_unitItemAddButton"));
+                RunFrames(2);
+                Click(Field<UnityEngine.UI.Button>(Field<UI.Sandbox.SandboxArmyPanel>(panel, "_sandboxArmyPanel"), "_addAllButton"));
+                RunFrames(2);
+            }
+            panel.StartMission();
             RunUntilMatch();
             var side = UnityEngine.Object.FindObjectOfType<UI.Sandbox.SandboxSidePanel>();
             UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
@@ -131,25 +137,67 @@ namespace Tests
             RunFrames(2);
             global::System.Array.Find(side.GetComponentsInChildren<UnityEngine.UI.Toggle>(), t => t.name == "UnitsTab").isOn = true;
             var units = Field<UI.Sandbox.SandboxSideUnitsPanel>(side, "_unitsPanel");
-            var count = Field<TMPro.TMP_InputField>(Field<UnityEngine.Transform>(units, "_unitItemsGrid").GetComponentInChildren<UI.Sandbox.SandboxUnitSpawnItem>(), "_countField");
+            var count = Field<TMPro.TMP_InputField>(Field<UnityEngine.Transform>(units, "_unitItemsGrid").GetComponentsInChildren<UI.Sandbox.SandboxUnitSpawnItem>()[unit], "_countField");
             count.ActivateInputField();
             count.text = "1";
             count.DeactivateInputField();
             Field<UI.Sandbox.SandboxToggle>(units, "_drawButton").isOn = true;
             RunFrames(60);
-            Assert.False(Pulled());
+        }
 
+        // Clicks of a mouse button on a ground point, where the game's own projection shows it.
+        private void ClickAt(float2 ground, int button = 0, int clicks = 1)
+        {
             var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
-            UnityStubs.PlayerHost.SetMousePosition(new float3(6f, 0f, -6f).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+            UnityStubs.PlayerHost.SetMousePosition(new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
             RunFrames(2);
-            UnityStubs.PlayerHost.SetMouseButton(0, true);
-            RunFrames(2);
-            UnityStubs.PlayerHost.SetMouseButton(0, false);
-            RunFrames(30);
-            var enemy = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(DetectableObject), typeof(HideUnitInFog)).ToEntityArray(Allocator.Temp).ToArray()
-                .Single(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, new float2(6f, -6f)) < 4f);
+            for (int i = 0; i < clicks; i++)
+            {
+                UnityStubs.PlayerHost.SetMouseButton(button, true);
+                RunFrames(2);
+                UnityStubs.PlayerHost.SetMouseButton(button, false);
+                RunFrames(2);
+            }
+        }
+
+        // A left click on a ground point: the brush draws there.
+        private Entity DrawAt(float2 ground)
+        {
+            ClickAt(ground);
+            var drawn = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.True(drawn.Count(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, ground) < 4f) == 1,
+                string.Join(", ", drawn.Select(e => EntityManager.GetComponentData<Translation>(e).Value)));
+            return drawn.Single(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, ground) < 4f);
+        }
+
+        // The enemy swordsman drawn where the town hall sees it: the message fires as the town sees it come out of the fog
+        // it is spawned in.
+        [Fact]
+        public void TheSandboxsMessageFiresWhenTheTownSeesAnEnemy()
+        {
+            StartSandboxToDraw(0);
+            Assert.False(Pulled());
+            var enemy = DrawAt(new float2(6f, -6f));
+            RunFrames(28);
+            Assert.True(EntityManager.HasComponent<DetectableObject>(enemy));
             Assert.Equal(0f, EntityManager.GetComponentData<HideUnitInFog>(enemy).Value);
             Assert.True(Pulled(), Logged);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // Armour: the lair guard (heavy armour; the game settings' matrix takes half of a cold weapon's blow on it), drawn
+        // beside the sandbox's initial army (the army panel's swordsman and archer), takes half of their first blow.
+        [Fact]
+        public void AnArmouredLairGuardTakesHalfASwordsmansBlow()
+        {
+            StartSandboxToDraw(1, true);
+            var guard = DrawAt(new float2(12f, 5f));
+            Assert.True(EntityManager.HasComponent<ArmorData>(guard));
+            float Health() => EntityManager.GetComponentData<Health>(guard).currentHealth;
+            for (int i = 0; i < 1200 && Health() == 50f; i++)
+                RunFrames();
+            // The swordsman's blow of 5 or the archer's arrow of 3, halved.
+            Assert.Contains(Health(), new[] { 47.5f, 48.5f });
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
