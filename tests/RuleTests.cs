@@ -39,7 +39,7 @@ namespace Tests
                 if (math.abs(off.y) >= 120f)
                     Hold(off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
             }
-            Assert.True(false, $"the camera did not come to {ground}");
+            Assert.Fail($"the camera did not come to {ground}");
         }
 
         private void Hold(UnityEngine.KeyCode key)
@@ -114,7 +114,7 @@ namespace Tests
 
         // The sandbox started (with the whole army panel's army added to its initial army, if asked: a swordsman and an
         // archer at 12,12), its units tab open with one of the enemy army's unit (by its place in the tab) to draw.
-        private void StartSandboxToDraw(int unit, bool army = false)
+        private void StartSandboxToDraw(int unit, bool army = false, int swordsmen = 1, bool noFog = false)
         {
             var menu = OpenMenu();
             CreateProfile(menu, "Alice");
@@ -127,7 +127,12 @@ namespace Tests
                 RunFrames(2);
                 Click(Field<UnityEngine.UI.Button>(Field<UI.Sandbox.SandboxArmyPanel>(panel, "_sandboxArmyPanel"), "_addAllButton"));
                 RunFrames(2);
+                var swordsmenField = Field<TMPro.TMP_InputField>(Field<List<UI.Sandbox.SandboxUnitUIItem>>(panel, "_unitItems").Single(item => item.prefabId == 300), "_countField");
+                swordsmenField.ActivateInputField();
+                swordsmenField.text = swordsmen.ToString();
+                swordsmenField.DeactivateInputField();
             }
+            Field<UnityEngine.UI.Toggle>(panel, "_fogToggle").isOn = noFog;
             panel.StartMission();
             RunUntilMatch();
             var side = UnityEngine.Object.FindObjectOfType<UI.Sandbox.SandboxSidePanel>();
@@ -135,6 +140,8 @@ namespace Tests
             RunFrames(2);
             UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
             RunFrames(2);
+            if (unit < 0)
+                return;
             global::System.Array.Find(side.GetComponentsInChildren<UnityEngine.UI.Toggle>(), t => t.name == "UnitsTab").isOn = true;
             var units = Field<UI.Sandbox.SandboxSideUnitsPanel>(side, "_unitsPanel");
             var count = Field<TMPro.TMP_InputField>(Field<UnityEngine.Transform>(units, "_unitItemsGrid").GetComponentsInChildren<UI.Sandbox.SandboxUnitSpawnItem>()[unit], "_countField");
@@ -198,6 +205,79 @@ namespace Tests
                 RunFrames();
             // The swordsman's blow of 5 or the archer's arrow of 3, halved.
             Assert.Contains(Health(), new[] { 47.5f, 48.5f });
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // The camera moved with the arrow keys until the ground point it looks at is by the point (or the camera stops at
+        // its limits), the point on the screen.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            float2 Focus()
+            {
+                var from = (float3)camera.transform.position;
+                var forward = (float3)camera.transform.forward;
+                return (from + forward * (-from.y / forward.y)).xz;
+            }
+            for (int i = 0; i < 80; i++)
+            {
+                var off = ground - Focus();
+                if (math.all(math.abs(off) < 6f))
+                    break;
+                var key = math.abs(off.x) >= 6f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow;
+                var before = Focus();
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(3);
+                UnityStubs.PlayerHost.SetKey(key, false);
+                RunFrames(2);
+                if (math.all(math.abs(Focus() - before) < 0.01f) && math.abs(off.x) < 6f)
+                    break;
+            }
+            var screen = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera));
+            Assert.True(math.all(screen > 20f & screen < new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) - 20f),
+                $"{ground} is off the screen: {screen}, the camera looking at {Focus()}");
+        }
+
+        // A lair's defenders: the sandbox's initial army of forty swordsmen (and the archer), all selected with Ctrl+U
+        // and sent at mission 0's lair (-16,-72; the sandbox's map) with a right click on it, destroy it, and it lets out its
+        // two guards, who stand in defence.
+        [Fact]
+        public void ADestroyedLairLetsOutItsGuards()
+        {
+            StartSandboxToDraw(-1, true, 40, true);
+            RunFrames(30);
+            Hud.Click("_thirdSpeed");
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.LeftControl, true);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.U, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.U, false);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.LeftControl, false);
+            RunFrames(2);
+            Assert.Equal(41, EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Selected)).CalculateEntityCount());
+            var lair = EntityManager.CreateEntityQuery(typeof(DestroyUnitSpawner), typeof(Translation)).GetSingletonEntity();
+            var at = EntityManager.GetComponentData<Translation>(lair).Value.xz;
+            // The camera zoomed out with the mouse's wheel (the lair lies by the map's southern edge) and moved over it.
+            for (int i = 0; i < 8; i++)
+            {
+                UnityStubs.PlayerHost.SetMouseWheel(-1f);
+                RunFrames(30);
+            }
+            RunFrames(120);
+            PanTo(at);
+            ClickAt(at, 1);
+            var guards = new HashSet<Entity>();
+            var query = EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(UnitBase), typeof(Translation), typeof(InDefend));
+            for (int i = 0; i < 6000 && guards.Count < 2; i++)
+            {
+                RunFrames();
+                foreach (var unit in query.ToEntityArray(Allocator.Temp))
+                    if (EntityManager.GetComponentData<ObjectId>(unit).value == 3103 && math.distance(EntityManager.GetComponentData<Translation>(unit).Value.xz, at) < 6f)
+                        guards.Add(unit);
+            }
+            Assert.True(guards.Count == 2, $"{guards.Count} guards; the lair {EntityManager.Exists(lair)} {(EntityManager.Exists(lair) ? $"{EntityManager.HasComponent<BuildingBase>(lair)} {EntityManager.HasComponent<DelayedDestroy>(lair)} {EntityManager.HasComponent<Translation>(lair)}" : "")}; guards anywhere: " +
+                string.Join(", ", EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray().Where(e => EntityManager.GetComponentData<ObjectId>(e).value == 3103).Select(e => EntityManager.GetComponentData<Translation>(e).Value)) + $"\n{Logged}");
+            Assert.True(!EntityManager.Exists(lair) || EntityManager.HasComponent<DelayedDestroy>(lair) || EntityManager.HasComponent<Dead>(lair));
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
