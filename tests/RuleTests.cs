@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
-using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
 using UI.HelpersStorage;
 using UI.New;
@@ -24,22 +22,30 @@ namespace Tests
     {
         private bool Gone(Entity entity) => !EntityManager.Exists(entity) || EntityManager.HasComponent<DelayedDestroy>(entity);
 
-        // The camera moved with the arrow keys until the ground point is by the screen's centre.
+        // The camera moved with the arrow keys (along its own right and forward on the ground) until the ground point it
+        // looks at is by the point.
         private void PanTo(float2 ground)
         {
             var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
-            for (int i = 0; i < 60; i++)
+            float2 Focus()
             {
-                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
-                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
-                if (math.all(math.abs(off) < 120f))
-                    return;
-                if (math.abs(off.x) >= 120f)
-                    Hold(off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow);
-                if (math.abs(off.y) >= 120f)
-                    Hold(off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
+                var from = (float3)camera.transform.position;
+                var forward = (float3)camera.transform.forward;
+                return (from + forward * (-from.y / forward.y)).xz;
             }
-            Assert.Fail($"the camera did not come to {ground}");
+            for (int i = 0; i < 100; i++)
+            {
+                var off = ground - Focus();
+                if (math.length(off) < 6f)
+                    return;
+                var right = math.normalize(((float3)camera.transform.right).xz);
+                var forward = math.normalize(((float3)camera.transform.forward).xz);
+                float along = math.dot(off, right), ahead = math.dot(off, forward);
+                var key = math.abs(along) >= math.abs(ahead) ? (along > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : ahead > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow;
+                Hold(key);
+            }
+            Assert.Fail($"the camera did not come to {ground}: it looks at {Focus()}");
         }
 
         private void Hold(UnityEngine.KeyCode key)
@@ -193,7 +199,7 @@ namespace Tests
         }
 
         // Armour: the lair guard (heavy armour; the game settings' matrix takes half of a cold weapon's blow on it), drawn
-        // beside the sandbox's initial army (the army panel's swordsman and archer), takes half of their first blow.
+        // beside the sandbox's initial army (the army panel's swordsman and archer), takes half of their first blows.
         [Fact]
         public void AnArmouredLairGuardTakesHalfASwordsmansBlow()
         {
@@ -203,8 +209,8 @@ namespace Tests
             float Health() => EntityManager.GetComponentData<Health>(guard).currentHealth;
             for (int i = 0; i < 1200 && Health() == 50f; i++)
                 RunFrames();
-            // The swordsman's blow of 5 or the archer's arrow of 3, halved.
-            Assert.Contains(Health(), new[] { 47.5f, 48.5f });
+            // The swordsman's blow of 5, the archer's arrow of 3 or both in the same frame, halved (unarmoured: 5, 3 or 8).
+            Assert.Contains(50f - Health(), new[] { 2.5f, 1.5f, 4f });
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
@@ -280,6 +286,29 @@ namespace Tests
             Assert.True(!EntityManager.Exists(lair) || EntityManager.HasComponent<DelayedDestroy>(lair) || EntityManager.HasComponent<Dead>(lair));
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
+
+        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers (no unit of the player
+        // comes to take it), clicked, is selected, and the info panel shows its value: 10 money.
+        [Fact]
+        public void AClickedPurseShowsItsValue()
+        {
+            StartSandboxToDraw(0, noFog: true);
+            var enemy = DrawAt(new float2(-22f, 20f));
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>());
+            for (int i = 0; i < 3000 && purses.IsEmpty; i++)
+                RunFrames();
+            var purse = purses.ToEntityArray(Allocator.Temp)[0];
+            ClickAt(new float2(0f, 0f), 1);
+            RunFrames(30);
+            ClickAt(EntityManager.GetComponentData<Translation>(purse).Value.xz);
+            RunFrames(5);
+            Assert.True(EntityManager.HasComponent<Selected>(purse), Logged);
+            Assert.Contains(("Money", "10"), Parameters());
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        private static (string hint, string text)[] Parameters() => Field<List<ObjectInfoUIParameterData>>(UnityEngine.Object.FindObjectOfType<InfoPanel>(), "_parameters")
+            .Select(parameter => (parameter.hint.Tittle, parameter.text)).ToArray();
 
         public override void Dispose()
         {
