@@ -16,8 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Rules the catalogue reaches through its data: heal pickups, armour, a lair's defenders, detection, the undead
-    // limits, the brothel, a selected bush or purse.
+    // Rules the catalogue reaches through its data, on mission 0: heal pickups and the brothel.
     public class RuleTests : Support.WaveAtTheTownTest
     {
         private bool Gone(Entity entity) => !EntityManager.Exists(entity) || EntityManager.HasComponent<DelayedDestroy>(entity);
@@ -77,7 +76,7 @@ namespace Tests
                 $"the fallen enemy's heal pickup: the swordsman at {Position(swordsman)}, {Health()}");
             var heal = heals.ToEntityArray(Allocator.Temp)[0];
             Assert.InRange(lowest, 1f, 49f);
-            RunUntil(() => Gone(heal), 600, $"the heal pickup at {Position(heal)}: the swordsman at {Position(swordsman)}");
+            RunUntil(() => Gone(heal), 600, "the heal pickup taken");
             RunFrames(3);
             Assert.Equal(50f, Health());
             Assert.DoesNotContain("Exception", Logged);
@@ -108,7 +107,7 @@ namespace Tests
 namespace Tests
 {
     // A sandbox match (the hub's sandbox button, once a profile is made), whose side panel's brush draws the enemies of the
-    // sandbox's enemy army: detection and armour.
+    // sandbox's enemy army: detection, armour, a lair's defenders and a selected purse.
     public class SandboxRuleTests : MatchTest
     {
         private bool Pulled()
@@ -287,20 +286,30 @@ namespace Tests
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
-        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers (no unit of the player
-        // comes to take it), clicked, is selected, and the info panel shows its value: 10 money.
+        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers, where the archers do not
+        // take it (a swordsman that falls at the tower's foot drops it within their reach: another is drawn), clicked, is
+        // selected, and the info panel shows its value: 10 money.
         [Fact]
         public void AClickedPurseShowsItsValue()
         {
             StartSandboxToDraw(0, noFog: true);
-            var enemy = DrawAt(new float2(-22f, 20f));
             var purses = EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>());
-            for (int i = 0; i < 3000 && purses.IsEmpty; i++)
-                RunFrames();
+            for (int attempt = 0; attempt < 5 && purses.IsEmpty; attempt++)
+            {
+                var enemy = DrawAt(new float2(-22f, 20f));
+                // Until its body is gone from the ground where its purse lies (the mouse would show the body).
+                for (int i = 0; i < 6000 && EntityManager.Exists(enemy); i++)
+                    RunFrames();
+                RunFrames(30);
+            }
             var purse = purses.ToEntityArray(Allocator.Temp)[0];
             ClickAt(new float2(0f, 0f), 1);
-            RunFrames(30);
-            ClickAt(EntityManager.GetComponentData<Translation>(purse).Value.xz);
+            RunFrames(5);
+            // Clicked on its side away from the heal pickup that fell beside it (the mouse over both shows the nearer).
+            var at = EntityManager.GetComponentData<Translation>(purse).Value.xz;
+            var heal = EntityManager.CreateEntityQuery(typeof(HealPickable), typeof(Translation)).ToComponentDataArray<Translation>(Allocator.Temp).ToArray()
+                .Select(t => t.Value.xz).OrderBy(p => math.distance(p, at)).First();
+            ClickAt(at + math.normalizesafe(at - heal) * 0.8f);
             RunFrames(5);
             Assert.True(EntityManager.HasComponent<Selected>(purse), Logged);
             Assert.Contains(("Money", "10"), Parameters());
