@@ -1,0 +1,401 @@
+using System.Collections.Generic;
+using System.Linq;
+using Components;
+using Components.RawComponents;
+using Components.SingletonComponents;
+using Systems.InputSystems.PlayerActionGroups;
+using UI.HelpersStorage;
+using UI.New;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using Utility;
+using Utility.EnumsStorage;
+using Xunit;
+
+namespace Tests
+{
+    // Rules the catalogue reaches through its data, on mission 0: heal pickups and the brothel.
+    public class RuleTests : Support.WaveAtTheTownTest
+    {
+        private bool Gone(Entity entity) => !EntityManager.Exists(entity) || EntityManager.HasComponent<DelayedDestroy>(entity);
+
+        // The camera moved with the arrow keys (along its own right and forward on the ground) until the ground point it
+        // looks at is by the point.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            float2 Focus()
+            {
+                var from = (float3)camera.transform.position;
+                var forward = (float3)camera.transform.forward;
+                return (from + forward * (-from.y / forward.y)).xz;
+            }
+            for (int i = 0; i < 100; i++)
+            {
+                var off = ground - Focus();
+                if (math.length(off) < 6f)
+                    return;
+                var right = math.normalize(((float3)camera.transform.right).xz);
+                var forward = math.normalize(((float3)camera.transform.forward).xz);
+                float along = math.dot(off, right), ahead = math.dot(off, forward);
+                var key = math.abs(along) >= math.abs(ahead) ? (along > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : ahead > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow;
+                Hold(key);
+            }
+            Assert.Fail($"the camera did not come to {ground}: it looks at {Focus()}");
+        }
+
+        private void Hold(UnityEngine.KeyCode key)
+        {
+            UnityStubs.PlayerHost.SetKey(key, true);
+            RunFrames(5);
+            UnityStubs.PlayerHost.SetKey(key, false);
+            RunFrames(2);
+        }
+
+        // A swordsman of the garrison, ordered to attack an enemy of the wave (the grid's attack key and a click on it),
+        // kills it, and the heal pickup the enemy drops beside its purse heals the swordsman, hurt in the fight, when it
+        // walks over it.
+        [Fact]
+        public void AHurtSwordsmanWalkingOverAFallenEnemysHealPickupIsHealed()
+        {
+            StartFast();
+            var swordsman = SelectASwordsman();
+            float Health() => EntityManager.GetComponentData<Health>(swordsman).currentHealth;
+            var enemy = EnemyAtRest();
+            // Halfway there first: ordered from the garrison's place, the swordsman alone does not set out.
+            MoveTo(Position(enemy).xz * 0.5f + Position(swordsman).xz * 0.5f);
+            RunFrames(60);
+            PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Attack);
+            Click(Position(enemy).xz);
+            var heals = EntityManager.CreateEntityQuery(typeof(HealPickable));
+            var lowest = Health();
+            RunUntil(() => (lowest = math.min(lowest, Health())) > 0f && !heals.IsEmpty, 1200,
+                $"the fallen enemy's heal pickup: the swordsman at {Position(swordsman)}, {Health()}");
+            var heal = heals.ToEntityArray(Allocator.Temp)[0];
+            Assert.InRange(lowest, 1f, 49f);
+            RunUntil(() => Gone(heal), 600, "the heal pickup taken");
+            RunFrames(3);
+            Assert.Equal(50f, Health());
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
+        // Mission 0's brothel (south-west of the town, a host of the plague, index 1 of its diseases) makes the citizens
+        // that come near it ill: the builders of a house ordered beside it.
+        [Fact]
+        public void TheBuildersOfAHouseBesideTheBrothelFallIll()
+        {
+            StartFast();
+            var brothel = SingletonEntity<Brothel>();
+            var at = Position(brothel).xz;
+            Assert.Equal(1, EntityManager.GetComponentData<Disease>(brothel).Index);
+            PanTo(at);
+            var place = at + new float2(10f, 0f);
+            OrderBuilding(101, place);
+            Click(place, 1);
+            var sick = EntityManager.CreateEntityQuery(typeof(Citizen), typeof(Disease), typeof(Translation));
+            bool IllBeside() => sick.ToEntityArray(Allocator.Temp).ToArray().Any(citizen => EntityManager.GetComponentData<Disease>(citizen).Index == 1
+                && math.distance(Position(citizen).xz, at) < 12.5f);
+            RunUntil(IllBeside, 3000, "a citizen ill beside the brothel");
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
+
+namespace Tests
+{
+    // A sandbox match (the hub's sandbox button, once a profile is made), whose side panel's brush draws the enemies of the
+    // sandbox's enemy army: detection, armour, a lair's defenders and a selected purse.
+    public class SandboxRuleTests : MatchTest
+    {
+        private bool Pulled()
+        {
+            var entity = EntityManager.CreateEntityQuery(typeof(PulledTriggersSingleton)).GetSingletonEntity();
+            return EntityManager.GetBuffer<PulledTriggersElement>(entity).AsNativeArray().ToArray()
+                .Any(element => element.trigger.type == ScriptableObjectDefinitions.EventTriggerType.ObjectDetection);
+        }
+
+        // The sandbox started (with the whole army panel's army added to its initial army, if asked: a swordsman and an
+        // archer at 12,12), its units tab open with one of the enemy army's unit (by its place in the tab) to draw.
+        private void StartSandboxToDraw(int unit, bool army = false, int swordsmen = 1, bool noFog = false)
+        {
+            var menu = OpenMenu();
+            CreateProfile(menu, "Alice");
+            Click(menu, "sandboxButton");
+            SkipTutorialOffer(menu);
+            var panel = Field<UI.Sandbox.SandboxPanel>(menu, "_sandboxPanel");
+            if (army)
+            {
+                Click(Field<UnityEngine.UI.Button>(panel, "_unitItemAddButton"));
+                RunFrames(2);
+                Click(Field<UnityEngine.UI.Button>(Field<UI.Sandbox.SandboxArmyPanel>(panel, "_sandboxArmyPanel"), "_addAllButton"));
+                RunFrames(2);
+                var swordsmenField = Field<TMPro.TMP_InputField>(Field<List<UI.Sandbox.SandboxUnitUIItem>>(panel, "_unitItems").Single(item => item.prefabId == 300), "_countField");
+                swordsmenField.ActivateInputField();
+                swordsmenField.text = swordsmen.ToString();
+                swordsmenField.DeactivateInputField();
+            }
+            Field<UnityEngine.UI.Toggle>(panel, "_fogToggle").isOn = noFog;
+            panel.StartMission();
+            RunUntilMatch();
+            var side = UnityEngine.Object.FindObjectOfType<UI.Sandbox.SandboxSidePanel>();
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, false);
+            RunFrames(2);
+            if (unit < 0)
+                return;
+            global::System.Array.Find(side.GetComponentsInChildren<UnityEngine.UI.Toggle>(), t => t.name == "UnitsTab").isOn = true;
+            var units = Field<UI.Sandbox.SandboxSideUnitsPanel>(side, "_unitsPanel");
+            var count = Field<TMPro.TMP_InputField>(Field<UnityEngine.Transform>(units, "_unitItemsGrid").GetComponentsInChildren<UI.Sandbox.SandboxUnitSpawnItem>()[unit], "_countField");
+            count.ActivateInputField();
+            count.text = "1";
+            count.DeactivateInputField();
+            Field<UI.Sandbox.SandboxToggle>(units, "_drawButton").isOn = true;
+            RunFrames(60);
+        }
+
+        // Clicks of a mouse button on a ground point, where the game's own projection shows it.
+        private void ClickAt(float2 ground, int button = 0, int clicks = 1)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            UnityStubs.PlayerHost.SetMousePosition(new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+            RunFrames(2);
+            for (int i = 0; i < clicks; i++)
+            {
+                UnityStubs.PlayerHost.SetMouseButton(button, true);
+                RunFrames(2);
+                UnityStubs.PlayerHost.SetMouseButton(button, false);
+                RunFrames(2);
+            }
+        }
+
+        // A left click on a ground point: the brush draws there.
+        private Entity DrawAt(float2 ground)
+        {
+            ClickAt(ground);
+            var drawn = EntityManager.CreateEntityQuery(typeof(Enemy), typeof(UnitBase), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.True(drawn.Count(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, ground) < 4f) == 1,
+                string.Join(", ", drawn.Select(e => EntityManager.GetComponentData<Translation>(e).Value)));
+            return drawn.Single(e => math.distance(EntityManager.GetComponentData<Translation>(e).Value.xz, ground) < 4f);
+        }
+
+        // The enemy swordsman drawn where the town hall sees it: the message fires as the town sees it come out of the fog
+        // it is spawned in.
+        [Fact]
+        public void TheSandboxsMessageFiresWhenTheTownSeesAnEnemy()
+        {
+            StartSandboxToDraw(0);
+            Assert.False(Pulled());
+            var enemy = DrawAt(new float2(6f, -6f));
+            RunFrames(28);
+            Assert.True(EntityManager.HasComponent<DetectableObject>(enemy));
+            Assert.Equal(0f, EntityManager.GetComponentData<HideUnitInFog>(enemy).Value);
+            Assert.True(Pulled(), Logged);
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // Armour: the lair guard (heavy armour; the game settings' matrix takes half of a cold weapon's blow on it), drawn
+        // beside the sandbox's initial army (the army panel's swordsman and archer), takes half of their first blows.
+        [Fact]
+        public void AnArmouredLairGuardTakesHalfASwordsmansBlow()
+        {
+            StartSandboxToDraw(1, true);
+            var guard = DrawAt(new float2(12f, 5f));
+            Assert.True(EntityManager.HasComponent<ArmorData>(guard));
+            float Health() => EntityManager.GetComponentData<Health>(guard).currentHealth;
+            for (int i = 0; i < 1200 && Health() == 50f; i++)
+                RunFrames();
+            // The swordsman's blow of 5, the archer's arrow of 3 or both in the same frame, halved (unarmoured: 5, 3 or 8).
+            Assert.Contains(50f - Health(), new[] { 2.5f, 1.5f, 4f });
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // The camera moved with the arrow keys until the ground point it looks at is by the point (or the camera stops at
+        // its limits), the point on the screen.
+        private void PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            float2 Focus()
+            {
+                var from = (float3)camera.transform.position;
+                var forward = (float3)camera.transform.forward;
+                return (from + forward * (-from.y / forward.y)).xz;
+            }
+            for (int i = 0; i < 80; i++)
+            {
+                var off = ground - Focus();
+                if (math.all(math.abs(off) < 6f))
+                    break;
+                var key = math.abs(off.x) >= 6f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow;
+                var before = Focus();
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(3);
+                UnityStubs.PlayerHost.SetKey(key, false);
+                RunFrames(2);
+                if (math.all(math.abs(Focus() - before) < 0.01f) && math.abs(off.x) < 6f)
+                    break;
+            }
+            var screen = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera));
+            Assert.True(math.all(screen > 20f & screen < new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) - 20f),
+                $"{ground} is off the screen: {screen}, the camera looking at {Focus()}");
+        }
+
+        // A lair's defenders: the sandbox's initial army of forty swordsmen (and the archer), all selected with Ctrl+U
+        // and sent at mission 0's lair (-16,-72; the sandbox's map) with a right click on it, destroy it, and it lets out its
+        // two guards, who stand in defence.
+        [Fact]
+        public void ADestroyedLairLetsOutItsGuards()
+        {
+            StartSandboxToDraw(-1, true, 40, true);
+            RunFrames(30);
+            Hud.Click("_thirdSpeed");
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.LeftControl, true);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.U, true);
+            RunFrames(2);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.U, false);
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.LeftControl, false);
+            RunFrames(2);
+            Assert.Equal(41, EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Selected)).CalculateEntityCount());
+            var lair = EntityManager.CreateEntityQuery(typeof(DestroyUnitSpawner), typeof(Translation)).GetSingletonEntity();
+            var at = EntityManager.GetComponentData<Translation>(lair).Value.xz;
+            // The camera zoomed out with the mouse's wheel (the lair lies by the map's southern edge) and moved over it.
+            for (int i = 0; i < 8; i++)
+            {
+                UnityStubs.PlayerHost.SetMouseWheel(-1f);
+                RunFrames(30);
+            }
+            RunFrames(120);
+            PanTo(at);
+            ClickAt(at, 1);
+            var guards = new HashSet<Entity>();
+            var query = EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(UnitBase), typeof(Translation), typeof(InDefend));
+            for (int i = 0; i < 6000 && guards.Count < 2; i++)
+            {
+                RunFrames();
+                foreach (var unit in query.ToEntityArray(Allocator.Temp))
+                    if (EntityManager.GetComponentData<ObjectId>(unit).value == 3103 && math.distance(EntityManager.GetComponentData<Translation>(unit).Value.xz, at) < 6f)
+                        guards.Add(unit);
+            }
+            Assert.True(guards.Count == 2, $"{guards.Count} guards; the lair {EntityManager.Exists(lair)} {(EntityManager.Exists(lair) ? $"{EntityManager.HasComponent<BuildingBase>(lair)} {EntityManager.HasComponent<DelayedDestroy>(lair)} {EntityManager.HasComponent<Translation>(lair)}" : "")}; guards anywhere: " +
+                string.Join(", ", EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray().Where(e => EntityManager.GetComponentData<ObjectId>(e).value == 3103).Select(e => EntityManager.GetComponentData<Translation>(e).Value)) + $"\n{Logged}");
+            Assert.True(!EntityManager.Exists(lair) || EntityManager.HasComponent<DelayedDestroy>(lair) || EntityManager.HasComponent<Dead>(lair));
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers, where the archers do not
+        // take it (a swordsman that falls at the tower's foot drops it within their reach: another is drawn), clicked, is
+        // selected, and the info panel shows its value: 10 money.
+        [Fact]
+        public void AClickedPurseShowsItsValue()
+        {
+            StartSandboxToDraw(0, noFog: true);
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>());
+            for (int attempt = 0; attempt < 5 && purses.IsEmpty; attempt++)
+            {
+                var enemy = DrawAt(new float2(-22f, 20f));
+                // Until its body is gone from the ground where its purse lies (the mouse would show the body).
+                for (int i = 0; i < 6000 && EntityManager.Exists(enemy); i++)
+                    RunFrames();
+                RunFrames(30);
+            }
+            var purse = purses.ToEntityArray(Allocator.Temp)[0];
+            ClickAt(new float2(0f, 0f), 1);
+            RunFrames(5);
+            // Clicked on its side away from the heal pickup that fell beside it (the mouse over both shows the nearer).
+            var at = EntityManager.GetComponentData<Translation>(purse).Value.xz;
+            var heal = EntityManager.CreateEntityQuery(typeof(HealPickable), typeof(Translation)).ToComponentDataArray<Translation>(Allocator.Temp).ToArray()
+                .Select(t => t.Value.xz).OrderBy(p => math.distance(p, at)).First();
+            ClickAt(at + math.normalizesafe(at - heal) * 0.8f);
+            RunFrames(5);
+            Assert.True(EntityManager.HasComponent<Selected>(purse), Logged);
+            Assert.Contains(("Money", "10"), Parameters());
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        private static (string hint, string text)[] Parameters() => Field<List<ObjectInfoUIParameterData>>(UnityEngine.Object.FindObjectOfType<InfoPanel>(), "_parameters")
+            .Select(parameter => (parameter.hint.Tittle, parameter.text)).ToArray();
+
+        public override void Dispose()
+        {
+            UnityStubs.PlayerHost.SetMousePosition(UnityEngine.Vector2.zero);
+            base.Dispose();
+        }
+    }
+}
+
+namespace Tests
+{
+    // The undead limits, on the menu's undead special mission: the undead town hall's spreader limit (its
+    // CursedSpreaderLimiterProxy) and the burial ground's army allowance (its UndeadArmyLimiterProxy).
+    public class UndeadLimitTests : PlayTest
+    {
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Public).GetValue(target);
+
+        // The special missions screen's undead block, its mission, started with the screen's buttons (as UndeadTests does).
+        private void StartUndeadMission()
+        {
+            Program.OpenFirstScene();
+            for (int i = 0; i < 200 && (UI.MainMenuScripts.MainMenu.Instance == null || !UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var menu = UI.MainMenuScripts.MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+            var panel = Field<UI.MainMenuScripts.SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_blockButtons")[1], "_button"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
+            MenuTest.Click(MenuTest.Named(panel, "Start"));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while (EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            RunFrames(2);
+            Hud.Click("MissionPanelButton");
+            RunFrames(2);
+            Assert.True(Systems.GameStateSystems.GameState.IsUndead, Logged);
+        }
+
+        // The town hall (a limit of two spreaders, the mission's one among them), clicked, trains spreaders from the
+        // burial ground's zombies with its grid's key: of three ordered, one comes out, and the other two wait at the
+        // limit the panel shows; the burial ground's allowance of five is the army's limit.
+        [Fact]
+        public void SpreaderTrainingStopsAtTheTownHallsLimit()
+        {
+            StartUndeadMission();
+            var zombies = EntityManager.CreateEntityQuery(typeof(UndeadCitizen));
+            for (int i = 0; i < 60 * 20 && zombies.CalculateEntityCount() < 3; i++)
+                RunFrames();
+            var spreaders = EntityManager.CreateEntityQuery(typeof(CursedGroundSpreader), typeof(UnitBase));
+            Assert.Equal(1, spreaders.CalculateEntityCount());
+            Assert.Equal(2, Systems.GameStateSystems.GameState.CommonState.undeadMaxSpreader);
+            Assert.Equal(5, Systems.GameStateSystems.GameState.CommonState.undeadArmyMaxAllowance);
+
+            // A click on the town hall, again at another of its points where a zombie stood in the way.
+            var selected = EntityManager.CreateEntityQuery(typeof(TownHall), typeof(Selected));
+            foreach (var point in new[] { new float2(3f, -3f), new float2(-3f, -3f), new float2(3f, 3f), new float2(-3f, 3f) })
+                if (selected.IsEmpty)
+                    Click(point);
+            var townHall = selected.GetSingletonEntity();
+            for (int i = 0; i < 3; i++)
+                PressGridKey(PlayerActionType.StartTrainUnit, 251);
+            RunFrames(60 * 10);
+
+            Assert.Equal(2, spreaders.CalculateEntityCount());
+            Assert.Equal(2, Systems.GameStateSystems.GameState.CommonState.undeadSpreader);
+            Assert.Equal(2, EntityManager.GetBuffer<UnitTrainingProcess>(townHall).Length);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
