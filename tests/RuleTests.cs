@@ -138,7 +138,7 @@ namespace Tests
                 swordsmenField.DeactivateInputField();
             }
             Field<UnityEngine.UI.Toggle>(panel, "_fogToggle").isOn = noFog;
-            panel.StartMission();
+            Click(Named(panel, "Start"));
             RunUntilMatch();
             var side = UnityEngine.Object.FindObjectOfType<UI.Sandbox.SandboxSidePanel>();
             UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Escape, true);

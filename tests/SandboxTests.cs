@@ -24,7 +24,7 @@ namespace Tests
             Click(menu, "sandboxButton");
             SkipTutorialOffer(menu);
             choose(panel);
-            panel.StartMission();
+            Click(Named(panel, "Start"));
             RunUntilMatch();
             return Object.FindObjectOfType<SandboxSidePanel>();
         }
