@@ -468,7 +468,7 @@ namespace Systems.WorkersDeliverySystems
                         ApplyWorkerProcess(ref data);
                         return;
                     }
-                    BackToWorkerPlace(ref data, true);
+                    BackToWorkerPlace(ref data, false);
                     break;
             }
         }

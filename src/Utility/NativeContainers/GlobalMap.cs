@@ -413,7 +413,9 @@ namespace Utility.NativeContainers
         {
             if (cells % 2 == 0)
             {
-                return math.round(value / _cellSize) * _cellSize;
+                // A cell centre lies half way between two borders: it is taken away from zero
+                // alike on every cell (math.round takes the even one, every other border).
+                return (float)Math.Round(value / _cellSize, MidpointRounding.AwayFromZero) * _cellSize;
             }
 
             return math.floor(value / _cellSize) * _cellSize + _cellSize / 2f;

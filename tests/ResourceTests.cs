@@ -1,0 +1,139 @@
+using System.Linq;
+using Components;
+using Components.RawComponents;
+using Systems.GameStateSystems;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using Utility;
+using Utility.EnumsStorage;
+using Xunit;
+
+namespace Tests
+{
+    // Issue 50: the producers that draw on the map (mines at their deposits, the fisher at a shoal, the farm and its
+    // fields, the forester, the soul stone mine), each built from the shop with the grid's keys and clicks, at the HUD's
+    // third speed. Mission 0's map (seed 1) holds a stone deposit at -18,16, an iron deposit at -30,8 and a shoal at
+    // 4,42; a click's cell decides where an even-sized building's centre goes (the cell's border away from zero).
+    public class ResourceTests : Support.WaveAtTheTownTest
+    {
+        private Entity Built<T>() => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>(), ComponentType.Exclude<CurrentBuildingForConstruction>()).GetSingletonEntity();
+
+        // The building ordered at the place and dropped with a right click; the one built.
+        private Entity Order<T>(int prefabId, float2 place)
+        {
+            OrderBuilding(prefabId, place);
+            Click(place, 1);
+            return Built<T>();
+        }
+
+        private bool Shows(Entity building, IndicatorType type) =>
+            EntityManager.HasComponent<IndicatorReference>(building) &&
+            EntityManager.GetBuffer<LinkedEntityGroup>(EntityManager.GetComponentData<IndicatorReference>(building).IndicatorEntity).AsNativeArray().ToArray()
+                .Skip(1).Any(l => EntityManager.HasComponent<IndicatorViewType>(l.Value) && EntityManager.GetComponentData<IndicatorViewType>(l.Value).Value == type);
+
+        // Frames until the town's food goes up from one frame to the next (the citizens eat it in ticks).
+        private void FoodRises(int frames, string what)
+        {
+            var food = Singleton<CurrentFood>().CurrentAmount();
+            RunUntil(() =>
+            {
+                var now = Singleton<CurrentFood>().CurrentAmount();
+                var rose = now > food;
+                food = now;
+                return rose;
+            }, frames, what);
+        }
+
+        private bool PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            for (int i = 0; i < 60; i++)
+            {
+                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
+                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
+                if (math.all(math.abs(off) < 120f))
+                    return true;
+                var key = math.abs(off.x) >= 120f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : (off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(5);
+                UnityStubs.PlayerHost.SetKey(key, false);
+                RunFrames(2);
+            }
+            return false;
+        }
+
+        // A stone mine against the deposit west of the town: its stonecutters bring stone to the town hall until the
+        // deposit runs out, when the mine shows its no-stone indicator.
+        [Fact]
+        public void AStoneMineAtADepositRaisesTheTownsStoneAndEmptiedShowsNoStone()
+        {
+            StartFast();
+            var stone = Singleton<CurrentStone>().CurrentAmount();
+            var mine = Order<StoneMine>(2811, new float2(-10f, 14f));
+            Assert.NotEqual(Entity.Null, EntityManager.GetComponentData<ResourceSourceReference>(mine).sourceReference);
+            RunUntil(() => Singleton<CurrentStone>().CurrentAmount() > stone, 60 * 60, "the mine's stone");
+            RunUntil(() => Shows(mine, IndicatorType.NoStone), 60 * 60, "the no-stone indicator");
+        }
+
+        // An iron mine against the deposit at -30,8: its steelmakers bring iron.
+        [Fact]
+        public void AnIronMineAtADepositRaisesTheTownsIron()
+        {
+            StartFast();
+            var mine = Order<IronMine>(2812, new float2(-22f, 6f));
+            RunUntil(() => Singleton<CurrentIron>().CurrentAmount() > 0, 60 * 60, "the mine's iron");
+        }
+
+        // A fisher on the shore by the shoal north of the town: its fishers bring food.
+        [Fact]
+        public void AFisherAtTheShoreRaisesFood()
+        {
+            StartFast();
+            var place = new float2(2f, 34f);
+            Assert.True(PanTo(place));
+            var fisher = Order<FisherHouse>(2702, place);
+            Assert.True(EntityManager.HasComponent<ResourceSourceReference>(fisher), Logged);
+            FoodRises(60 * 60, "the fishers' food");
+        }
+
+        // A farm south-east of the town with its five fields laid round it, a click each: its farmers bring food.
+        [Fact]
+        public void AFarmWithItsFiveFieldsRaisesFood()
+        {
+            StartFast();
+            Assert.True(PanTo(new float2(18f, -14f)));
+            OrderBuilding(2813, new float2(14f, -14f));
+            foreach (var field in new[] { new float2(6f, -14f), new float2(22f, -14f), new float2(14f, -6f), new float2(14f, -22f), new float2(30f, -14f) })
+                Click(field);
+            var farm = Built<Farm>();
+            Assert.Equal(5, EntityManager.GetBuffer<FarmFieldElement>(farm).Length);
+            Click(new float2(14f, -14f), 1);
+            FoodRises(60 * 90, "the farmers' food");
+        }
+
+        // A forester east of the town, on open ground, and a sawmill beside it: the foresters plant trees on free
+        // ground, and the woodcutters cut them.
+        [Fact]
+        public void AForestersTreesAreCutByASawmillsWoodcutters()
+        {
+            StartFast();
+            var trees = EntityManager.CreateEntityQuery(typeof(Tree)).ToEntityArray(Allocator.Temp).ToArray();
+            Assert.True(PanTo(new float2(26f, -14f)));
+            Order<ForesterHouse>(2815, new float2(22f, -14f));
+            Order<SawmillHouse>(102, new float2(30f, -14f));
+            // A woodcutter that goes for a tree the foresters planted, until that tree is cut down.
+            var target = Entity.Null;
+            RunUntil(() =>
+            {
+                var planted = EntityManager.CreateEntityQuery(typeof(Tree)).ToEntityArray(Allocator.Temp).ToArray().Except(trees).ToArray();
+                target = EntityManager.CreateEntityQuery(typeof(Woodcutter), typeof(WorkerTarget)).ToComponentDataArray<WorkerTarget>(Allocator.Temp)
+                    .ToArray().Select(t => t.target).FirstOrDefault(planted.Contains);
+                return target != Entity.Null;
+            }, 60 * 180, "a woodcutter at a planted tree");
+            RunUntil(() => !EntityManager.Exists(target), 60 * 60, "the planted tree cut");
+        }
+    }
+}
