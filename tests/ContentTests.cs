@@ -199,15 +199,26 @@ namespace Tests
             ToStep(9, 300, "the bars' step");
 
             // Back over the town with the arrows, the garrison let go with a click on the ground: the berry pickers, the
-            // fisher and the sawmill built beside it, each dropped after its order with a right click.
+            // fisher (on the shore east of the shoal at -2,36, north of the town) and the sawmill built beside it, each
+            // dropped after its order with a right click.
             float3 Rig() => EntityManager.GetComponentData<Unity.Transforms.Translation>(SingletonEntity<MainCameraRoot>()).Value;
             for (int i = 0; i < 30 && Rig().x > 2f; i++)
                 Hold(UnityEngine.KeyCode.LeftArrow, 10);
             for (int i = 0; i < 30 && Rig().z < 6f; i++)
                 Hold(UnityEngine.KeyCode.UpArrow, 10);
             Click(new float2(-14f, 30f));
-            foreach (var (building, place, step) in new[] { (2701, new float2(14f, 14f), 10), (2702, new float2(-14f, 14f), 11), (102, new float2(14f, 30f), 12) })
+            foreach (var (building, place, step) in new[] { (2701, new float2(14f, 14f), 10), (2702, new float2(2f, 34f), 11), (102, new float2(14f, 30f), 12) })
             {
+                // The fisher's two fishers leave no citizen for the sawmill's workers: the fisher selected, its grid's
+                // "workers -" key lets them go, and Escape lets the fisher go.
+                if (building == 102)
+                {
+                    Click(new float2(2f, 34f));
+                    for (int i = 0; i < 2; i++)
+                        PressGridKey(PlayerActionType.WorkerDistributionLimit, (int)BuildingWorkerActionType.RemoveWorker);
+                    Press(UnityEngine.KeyCode.Escape);
+                    RunUntil(() => Count(typeof(Citizen), typeof(Unemployed)) >= 2, 600, "two citizens for the sawmill");
+                }
                 OrderBuilding(building, place);
                 Click(place, 1);
                 ToStep(step, 1800, $"the building {building}");

@@ -1,4 +1,11 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using Components.SharedContainerSingletons;
+using Components.SingletonComponents;
+using UI.MainMenuScripts;
+using UnityEngine.UI;
 using Components;
 using Components.RawComponents;
 using Systems.GameStateSystems;
@@ -134,6 +141,59 @@ namespace Tests
                 return target != Entity.Null;
             }, 60 * 180, "a woodcutter at a planted tree");
             RunUntil(() => !EntityManager.Exists(target), 60 * 60, "the planted tree cut");
+        }
+
+        // The soul stone mine in the undead mission (the special missions' undead block), taken up from the shop's
+        // second category and clicked at its placement on the map: its soul blacksmiths make souls.
+        [Fact]
+        public void TheSoulStoneMineInTheUndeadMissionRaisesSouls()
+        {
+            StartUndeadMission();
+            Hud.Click("_thirdSpeed");
+            var souls = Singleton<CurrentSouls>().CurrentAmount();
+            var place = new float2(-8f, -12f);
+            Assert.True(PanTo(place));
+            // The undead build only on cursed ground: the town hall curses it round itself.
+            var map = EntityManager.CreateEntityQuery(typeof(GlobalMapFriendlySingleton)).GetSingleton<GlobalMapFriendlySingleton>().Container;
+            RunUntil(() => map.Cursed(map.GetFullMapCellIndexByPos(place - 2f)) && map.Cursed(map.GetFullMapCellIndexByPos(place + 2f)), 60 * 30, "the cursed ground");
+            var mine = Order<SoulMine>(2816, place + 2f);
+            Assert.Equal(place, EntityManager.GetComponentData<Translation>(mine).Value.xz);
+            RunUntil(() => Singleton<CurrentSouls>().CurrentAmount() > souls, 60 * 90, "the mine's souls");
+        }
+
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        // The special missions screen's undead block, its mission, started with the screen's buttons after a profile
+        // made; the loading screen's key pressed; the mission panel closed.
+        private void StartUndeadMission()
+        {
+            Program.OpenFirstScene();
+            for (int i = 0; i < 200 && (MainMenu.Instance == null || !MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var menu = MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
+            MenuTest.Click(Field<Button>(menu, "tutorialPanelSkipButton"));
+            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+            MenuTest.Click(Field<Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[1], "_button"));
+            MenuTest.Click(Field<Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
+            MenuTest.Click(MenuTest.Named(panel, "Start"));
+            var clock = Stopwatch.StartNew();
+            while (EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            RunFrames(2);
+            Hud.Click("MissionPanelButton");
+            RunFrames(2);
+            Assert.True(GameState.IsUndead, Logged);
         }
     }
 }
