@@ -87,8 +87,8 @@ namespace Tests
         public void AWallIsDrawnAsALine()
         {
             StartMatch();
-            OrderBuilding(105, new float2(24f, 24f));
-            Click(new float2(24f, 24f), 1);
+            OrderBuilding(105, new float2(22f, 22f));
+            Click(new float2(22f, 22f), 1);
             var stone = Singleton<CurrentStone>().CurrentAmount();
             TakeUp(106);
             Click(new float2(-2f, 24f));
