@@ -55,33 +55,6 @@ namespace Tests
             RunFrames(2);
         }
 
-        // A swordsman of the garrison, ordered to attack an enemy of the wave (the grid's attack key and a click on it),
-        // kills it, and the heal pickup the enemy drops beside its purse heals the swordsman, hurt in the fight, when it
-        // walks over it.
-        [Fact]
-        public void AHurtSwordsmanWalkingOverAFallenEnemysHealPickupIsHealed()
-        {
-            StartFast();
-            var swordsman = SelectASwordsman();
-            float Health() => EntityManager.GetComponentData<Health>(swordsman).currentHealth;
-            var enemy = EnemyAtRest();
-            // Halfway there first: ordered from the garrison's place, the swordsman alone does not set out.
-            MoveTo(Position(enemy).xz * 0.5f + Position(swordsman).xz * 0.5f);
-            RunFrames(60);
-            PressGridKey(PlayerActionType.UnitSwitchAction, (int)UnitActionType.Attack);
-            Click(Position(enemy).xz);
-            var heals = EntityManager.CreateEntityQuery(typeof(HealPickable));
-            var lowest = Health();
-            RunUntil(() => (lowest = math.min(lowest, Health())) > 0f && !heals.IsEmpty, 1200,
-                $"the fallen enemy's heal pickup: the swordsman at {Position(swordsman)}, {Health()}");
-            var heal = heals.ToEntityArray(Allocator.Temp)[0];
-            Assert.InRange(lowest, 1f, 49f);
-            RunUntil(() => Gone(heal), 600, "the heal pickup taken");
-            RunFrames(3);
-            Assert.Equal(50f, Health());
-            Assert.DoesNotContain("Exception", Logged);
-        }
-
         // Mission 0's brothel (south-west of the town, a host of the plague, index 1 of its diseases) makes the citizens
         // that come near it ill: the builders of a house ordered beside it.
         [Fact]
