@@ -141,7 +141,7 @@ namespace Tests
 namespace Tests
 {
     // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
-    public class TutorialTests : Support.WaveAtTheTownTest
+    public partial class TutorialTests : Support.WaveAtTheTownTest
     {
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);

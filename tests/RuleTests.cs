@@ -399,3 +399,45 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    public partial class TutorialTests
+    {
+        // A berry bush at -66,2 on the tutorial's map, clicked once a swordsman of the garrison sent beside it sees it (a bush
+        // under the fog is not picked, and the fog's map follows the units a third of a second behind), shows its food left;
+        // emptied by the berry pickers built by it (as the regrow test builds them), its regrow timer counts down.
+        [Fact]
+        public void AClickedBerryBushShowsItsFoodAndRegrowTimer()
+        {
+            StartTutorial();
+            var swordsman = Position(Garrison()[0]).xz;
+            PanTo(swordsman);
+            Click(swordsman);
+            PanTo(new float2(-55f, 0f));
+            Click(new float2(-62f, 4f), 1);
+            Press(UnityEngine.KeyCode.Escape);
+            foreach (var (building, place) in new[] { (2701, new float2(-50f, 0f)), (103, new float2(-60f, 0f)) })
+            {
+                OrderBuilding(building, place);
+                Click(place, 1);
+            }
+            RunUntil(() => Garrison().Any(unit => math.distance(Position(unit).xz, new float2(-62f, 4f)) < 0.5f), 1200, "a swordsman by the bushes");
+            RunFrames(60);
+            Click(new float2(-66f, 2f));
+            var bush = EntityManager.CreateEntityQuery(typeof(BerryBush), typeof(Selected)).GetSingletonEntity();
+            var panel = UnityEngine.Object.FindObjectOfType<UI.New.InfoPanel>();
+            Assert.Contains(Field<List<UI.HelpersStorage.ObjectInfoUIParameterData>>(panel, "_parameters"),
+                p => p.hint.Tittle == "Food left" && p.text == EntityManager.GetComponentData<BerryBush>(bush).currentFoodAmount.ToString());
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => EntityManager.HasComponent<EmptyingTime>(bush), 6000, "the bush emptied by the berry pickers");
+            RunFrames(10);
+            var alerts = Field<List<string>>(panel, "_alerts");
+            var first = alerts.Single(alert => alert.StartsWith("Berries grow again in 0:"));
+            RunFrames(60);
+            var later = alerts.Single(alert => alert.StartsWith("Berries grow again in 0:"));
+            Assert.True(string.CompareOrdinal(later, first) < 0, $"{first}, then {later}");
+            Assert.DoesNotContain("Exception", Logged);
+        }
+    }
+}
