@@ -6,6 +6,7 @@ using Components.SystemStateComponents;
 using Tests.Support;
 using Unity.Entities;
 using UnityEngine;
+using Unity.Mathematics;
 using Xunit;
 
 namespace Tests
@@ -27,13 +28,15 @@ namespace Tests
             Assert.All(garrison, unit => Assert.True(EntityManager.HasComponent<Selected>(unit)));
             var enemy = EnemyAtRest();
             Click(Position(enemy).xz, 1);
-            RunUntil(() => EntityManager.HasComponent<Dead>(enemy), 1200, "the garrison to kill the enemy");
+            // The lowest strength in the fight: the heal pickup the enemy drops heals the swordsman that takes it.
+            var lowest = full;
+            RunUntil(() => { lowest = math.min(lowest, Strength()); return EntityManager.HasComponent<Dead>(enemy); }, 1200, "the garrison to kill the enemy");
             RunFrames(4);
 
             Assert.True(EntityManager.GetComponentData<Health>(enemy).currentHealth <= 0f);
             Assert.InRange(Singleton<KilledEnemiesCounterSingleton>().value, 1, int.MaxValue);
             Assert.False(EntityManager.HasComponent<UnitCacheState>(enemy));
-            Assert.True(Strength() < full, $"the garrison took no blow: {Strength()} of {full}");
+            Assert.True(lowest < full, $"the garrison took no blow: {lowest} of {full}");
             Assert.DoesNotContain("Exception", Logged);
         }
     }

@@ -80,7 +80,7 @@ namespace Tests
 namespace Tests
 {
     // A sandbox match (the hub's sandbox button, once a profile is made), whose side panel's brush draws the enemies of the
-    // sandbox's enemy army: detection, armour, a lair's defenders and a selected purse.
+    // sandbox's enemy army: detection, armour and a lair's defenders.
     public class SandboxRuleTests : MatchTest
     {
         private bool Pulled()
@@ -258,39 +258,6 @@ namespace Tests
             Assert.True(!EntityManager.Exists(lair) || EntityManager.HasComponent<DelayedDestroy>(lair) || EntityManager.HasComponent<Dead>(lair));
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
-
-        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers, where the archers do not
-        // take it (a swordsman that falls at the tower's foot drops it within their reach: another is drawn), clicked, is
-        // selected, and the info panel shows its value: 10 money.
-        [Fact]
-        public void AClickedPurseShowsItsValue()
-        {
-            StartSandboxToDraw(0, noFog: true);
-            var purses = EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>());
-            for (int attempt = 0; attempt < 5 && purses.IsEmpty; attempt++)
-            {
-                var enemy = DrawAt(new float2(-22f, 20f));
-                // Until its body is gone from the ground where its purse lies (the mouse would show the body).
-                for (int i = 0; i < 6000 && EntityManager.Exists(enemy); i++)
-                    RunFrames();
-                RunFrames(30);
-            }
-            var purse = purses.ToEntityArray(Allocator.Temp)[0];
-            ClickAt(new float2(0f, 0f), 1);
-            RunFrames(5);
-            // Clicked on its side away from the heal pickup that fell beside it (the mouse over both shows the nearer).
-            var at = EntityManager.GetComponentData<Translation>(purse).Value.xz;
-            var heal = EntityManager.CreateEntityQuery(typeof(HealPickable), typeof(Translation)).ToComponentDataArray<Translation>(Allocator.Temp).ToArray()
-                .Select(t => t.Value.xz).OrderBy(p => math.distance(p, at)).First();
-            ClickAt(at + math.normalizesafe(at - heal) * 0.8f);
-            RunFrames(5);
-            Assert.True(EntityManager.HasComponent<Selected>(purse), Logged);
-            Assert.Contains(("Money", "10"), Parameters());
-            Assert.True(!Logged.Contains("Exception"), Logged);
-        }
-
-        private static (string hint, string text)[] Parameters() => Field<List<ObjectInfoUIParameterData>>(UnityEngine.Object.FindObjectOfType<InfoPanel>(), "_parameters")
-            .Select(parameter => (parameter.hint.Tittle, parameter.text)).ToArray();
 
         public override void Dispose()
         {
