@@ -27,37 +27,10 @@ namespace Tests
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
-        // A profile (New game, a name, Create), the special missions past the tutorial offer, the first block's mission at
-        // the difficulty's button, Start, and the loading screen's key; the mission panel closed.
+        // The special missions' first block's mission at the difficulty's button, started from the menu.
         private void StartSpecialMission(int difficulty)
         {
-            Program.OpenFirstScene();
-            for (int i = 0; i < 200 && (MainMenu.Instance == null || !MainMenu.Instance.isActiveAndEnabled); i++)
-                RunFrames();
-            RunFrames(5);
-            var menu = MainMenu.Instance;
-            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
-            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
-            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
-            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
-            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[0], "_button"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
-            MenuTest.Click(MenuTest.Named(panel, "Difficulty" + difficulty));
-            MenuTest.Click(MenuTest.Named(panel, "Start"));
-            var running = EntityManager.CreateEntityQuery(typeof(GameRunningSingleton));
-            var clock = global::System.Diagnostics.Stopwatch.StartNew();
-            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
-            {
-                Program.NewGameStep(true);
-                RunFrames();
-            }
-            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
-            RunFrames(2);
-            Hud.Click("MissionPanelButton");
-            RunFrames(2);
+            StartSpecialMission(0, difficulty);
             Assert.Equal(300, Systems.GameStateSystems.GameState.Settings.missionConfiguration.missionId);
         }
 

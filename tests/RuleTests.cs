@@ -276,37 +276,6 @@ namespace Tests
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Public).GetValue(target);
 
-        // The special missions screen's undead block, its mission, started with the screen's buttons (as UndeadTests does).
-        private void StartUndeadMission()
-        {
-            Program.OpenFirstScene();
-            for (int i = 0; i < 200 && (UI.MainMenuScripts.MainMenu.Instance == null || !UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled); i++)
-                RunFrames();
-            RunFrames(5);
-            var menu = UI.MainMenuScripts.MainMenu.Instance;
-            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
-            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
-            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
-            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
-            var panel = Field<UI.MainMenuScripts.SpecialMissionsPanel>(menu, "_specialMissionsPanel");
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_blockButtons")[1], "_button"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
-            MenuTest.Click(MenuTest.Named(panel, "Start"));
-            var clock = global::System.Diagnostics.Stopwatch.StartNew();
-            while (EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty && clock.Elapsed.TotalSeconds < 120)
-            {
-                Program.NewGameStep(true);
-                RunFrames();
-            }
-            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
-            RunFrames(2);
-            Hud.Click("MissionPanelButton");
-            RunFrames(2);
-            Assert.True(Systems.GameStateSystems.GameState.IsUndead, Logged);
-        }
-
         // The town hall (a limit of two spreaders, the mission's one among them), clicked, trains spreaders from the
         // burial ground's zombies with its grid's key: of three ordered, one comes out, and the other two wait at the
         // limit the panel shows; the burial ground's allowance of five is the army's limit.

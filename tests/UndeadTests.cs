@@ -25,40 +25,6 @@ namespace Tests
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
-        // The special missions screen's undead block, its mission, started with the screen's buttons; the loading screen's
-        // key pressed.
-        private void StartUndeadMission()
-        {
-            Program.OpenFirstScene();
-            for (int i = 0; i < 200 && (MainMenu.Instance == null || !MainMenu.Instance.isActiveAndEnabled); i++)
-                RunFrames();
-            RunFrames(5);
-            var menu = MainMenu.Instance;
-            // A profile (New game, a name, Create), then the special missions past the tutorial offer.
-            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
-            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
-            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
-            MenuTest.Click(Field<Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
-            MenuTest.Click(Field<Button>(menu, "tutorialPanelSkipButton"));
-            var panel = Field<SpecialMissionsPanel>(menu, "_specialMissionsPanel");
-            MenuTest.Click(Field<Button>(Field<List<SpecialMissionButton>>(panel, "_blockButtons")[1], "_button"));
-            MenuTest.Click(Field<Button>(Field<List<SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
-            MenuTest.Click(MenuTest.Named(panel, "Start"));
-            // The map is generated on a thread: the wait is in time, as the other starts' waits are.
-            var clock = Stopwatch.StartNew();
-            while (EntityManager.CreateEntityQuery(typeof(GameRunningSingleton)).IsEmpty && clock.Elapsed.TotalSeconds < 120)
-            {
-                Program.NewGameStep(true);
-                RunFrames();
-            }
-            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
-            RunFrames(2);
-            Hud.Click("MissionPanelButton");
-            RunFrames(2);
-            Assert.True(GameState.IsUndead, Logged);
-        }
-
         [Fact]
         public void TheGroundIsCursedSpiritIsMadeAndAZombieIsConvertedToBones()
         {

@@ -37,6 +37,51 @@ namespace Tests
             Xunit.Assert.False(GameState.UIState.missionPanelOpened);
         }
 
+        // The undead special mission (the second block's), started from the menu.
+        protected void StartUndeadMission()
+        {
+            StartSpecialMission(1);
+            Xunit.Assert.True(GameState.IsUndead, Logged);
+        }
+
+        // A profile made (New game, a name, Create), the special missions past the tutorial offer, the block's mission (at
+        // the difficulty's button, if one is given: else the one chosen last), Start, and the loading screen's key, until
+        // the world is uncovered; the mission panel closed.
+        protected void StartSpecialMission(int block, int difficulty = -1)
+        {
+            T Field<T>(object target, string name) => (T)target.GetType().GetField(name, global::System.Reflection.BindingFlags.Instance
+                | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Public).GetValue(target);
+            Program.OpenFirstScene();
+            for (int i = 0; i < 200 && (UI.MainMenuScripts.MainMenu.Instance == null || !UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled); i++)
+                RunFrames();
+            RunFrames(5);
+            var menu = UI.MainMenuScripts.MainMenu.Instance;
+            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
+            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
+            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
+            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+            var panel = Field<UI.MainMenuScripts.SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_blockButtons")[block], "_button"));
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
+            if (difficulty >= 0)
+                MenuTest.Click(MenuTest.Named(panel, "Difficulty" + difficulty));
+            MenuTest.Click(MenuTest.Named(panel, "Start"));
+            // The map is generated on a thread: the wait is in time, as the other starts' waits are.
+            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<Components.RawComponents.AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
+            {
+                Program.NewGameStep(true);
+                RunFrames();
+            }
+            UnityStubs.PlayerHost.SetKey(KeyCode.Return, false);
+            RunFrames(2);
+            Hud.Click("MissionPanelButton");
+            RunFrames(2);
+        }
+
         // The mouse back at the screen's corner, where the next test finds it.
         public override void Dispose()
         {
