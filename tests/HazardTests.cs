@@ -36,26 +36,6 @@ namespace Tests
 
         private float Now => Singleton<CurrentSessionTimeSingleton>().elapsedTime;
 
-        // The camera panned with the arrows until the ground point is near the screen's middle.
-        private void PanTo(float2 ground)
-        {
-            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
-            for (int i = 0; i < 60; i++)
-            {
-                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
-                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
-                if (math.all(math.abs(off) < 120f))
-                    return;
-                var key = math.abs(off.x) >= 120f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
-                    : (off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
-                UnityStubs.PlayerHost.SetKey(key, true);
-                RunFrames(5);
-                UnityStubs.PlayerHost.SetKey(key, false);
-                RunFrames(2);
-            }
-            Assert.True(false, $"the camera did not get to {ground}");
-        }
-
         // A view of the indicator's type among the building's indicators.
         private bool HasIndicator(Entity building, IndicatorType type)
         {
@@ -75,7 +55,7 @@ namespace Tests
             StartSpecialMission(0);
             var drought = Settings.missionDifficultyConfiguration.optionalDisastersConfig.disasters.Single();
             Assert.Equal(DisasterType.DroughtAndPestilence, drought.type);
-            PanTo(new float2(-55f, 0f));
+            Assert.True(PanTo(new float2(-55f, 0f)));
             foreach (var (building, place) in new[] { (2701, new float2(-50f, 0f)), (103, new float2(-60f, 0f)) })
             {
                 OrderBuilding(building, place);

@@ -53,25 +53,6 @@ namespace Tests
             }, frames, what);
         }
 
-        private bool PanTo(float2 ground)
-        {
-            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
-            for (int i = 0; i < 60; i++)
-            {
-                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)) -
-                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
-                if (math.all(math.abs(off) < 120f))
-                    return true;
-                var key = math.abs(off.x) >= 120f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
-                    : (off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
-                UnityStubs.PlayerHost.SetKey(key, true);
-                RunFrames(5);
-                UnityStubs.PlayerHost.SetKey(key, false);
-                RunFrames(2);
-            }
-            return false;
-        }
-
         // A stone mine against the deposit west of the town: its stonecutters bring stone to the town hall until the
         // deposit runs out, when the mine shows its no-stone indicator.
         [Fact]

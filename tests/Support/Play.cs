@@ -82,6 +82,26 @@ namespace Tests
             RunFrames(2);
         }
 
+        // The camera panned with the arrows until the ground point is near the screen's middle (false where it did not get there).
+        protected bool PanTo(float2 ground)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(Singleton<MainCameraRoot>().camera);
+            for (int i = 0; i < 60; i++)
+            {
+                var off = new float3(ground.x, 0f, ground.y).ConvertWorldToScreenCoordinates(Utility.WorldToScreen.Create(camera)) -
+                          new float2(UnityEngine.Screen.width, UnityEngine.Screen.height) / 2f;
+                if (math.all(math.abs(off) < 120f))
+                    return true;
+                var key = math.abs(off.x) >= 120f ? (off.x > 0 ? UnityEngine.KeyCode.RightArrow : UnityEngine.KeyCode.LeftArrow)
+                    : (off.y > 0 ? UnityEngine.KeyCode.UpArrow : UnityEngine.KeyCode.DownArrow);
+                UnityStubs.PlayerHost.SetKey(key, true);
+                RunFrames(5);
+                UnityStubs.PlayerHost.SetKey(key, false);
+                RunFrames(2);
+            }
+            return false;
+        }
+
         // The mouse back at the screen's corner, where the next test finds it.
         public override void Dispose()
         {
