@@ -133,6 +133,31 @@ namespace Tests
             RunUntil(() => Singleton<CurrentSouls>().CurrentAmount() > souls, 60 * 90, "the mine's souls");
         }
 
+        // The stone deposit west of the town, clicked once a swordsman of the garrison sent beside it has lifted the fog
+        // there (resources under fog are hidden from the mouse): selected, the info panel shows the stone left in it, and
+        // the stone a mine built against it draws from it.
+        [Fact]
+        public void AClickedDepositShowsTheStoneLeftInIt()
+        {
+            StartFast();
+            var deposit = new float2(-18f, 16f);
+            SelectASwordsman();
+            MoveTo(deposit - new float2(4f, 0f));
+            Press(UnityEngine.KeyCode.Escape);
+            var mine = Order<StoneMine>(2811, new float2(-10f, 14f));
+            RunUntil(() => Garrison().Any(unit => math.distance(Position(unit).xz, deposit - new float2(4f, 0f)) < 0.5f), 1200, "a swordsman by the deposit");
+            RunFrames(60);
+            Click(deposit);
+            var source = EntityManager.CreateEntityQuery(typeof(ResourceSource), typeof(Selected)).GetSingletonEntity();
+            Assert.Equal(source, EntityManager.GetComponentData<ResourceSourceReference>(mine).sourceReference);
+            var panel = UnityEngine.Object.FindObjectOfType<UI.New.InfoPanel>();
+            string StoneLeft() => Field<List<UI.HelpersStorage.ObjectInfoUIParameterData>>(panel, "_parameters").Single(p => p.hint.Tittle == "Stone left").text;
+            Assert.Equal("40", StoneLeft());
+            RunUntil(() => EntityManager.GetComponentData<ResourceSource>(source).currentAmount < 40, 60 * 60, "the mine's first stone");
+            RunFrames(2);
+            Assert.Equal(EntityManager.GetComponentData<ResourceSource>(source).currentAmount.ToString(), StoneLeft());
+        }
+
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
