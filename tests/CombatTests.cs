@@ -28,7 +28,7 @@ namespace Tests
             Assert.All(garrison, unit => Assert.True(EntityManager.HasComponent<Selected>(unit)));
             var enemy = EnemyAtRest();
             Click(Position(enemy).xz, 1);
-            // The lowest strength in the fight: the heal pickup the enemy drops heals the swordsman that takes it.
+            // The lowest strength in the fight.
             var lowest = full;
             RunUntil(() => { lowest = math.min(lowest, Strength()); return EntityManager.HasComponent<Dead>(enemy); }, 1200, "the garrison to kill the enemy");
             RunFrames(4);

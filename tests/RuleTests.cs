@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Rules the catalogue reaches through its data, on mission 0: heal pickups and the brothel.
+    // Rules the catalogue reaches through its data, on mission 0: the brothel.
     public class RuleTests : Support.WaveAtTheTownTest
     {
         private bool Gone(Entity entity) => !EntityManager.Exists(entity) || EntityManager.HasComponent<DelayedDestroy>(entity);
@@ -80,7 +80,7 @@ namespace Tests
 namespace Tests
 {
     // A sandbox match (the hub's sandbox button, once a profile is made), whose side panel's brush draws the enemies of the
-    // sandbox's enemy army: detection, armour and a lair's defenders.
+    // sandbox's enemy army: detection, armour, a lair's defenders, heal pickups and a selected purse.
     public class SandboxRuleTests : MatchTest
     {
         private bool Pulled()
@@ -256,6 +256,99 @@ namespace Tests
             Assert.True(guards.Count == 2, $"{guards.Count} guards; the lair {EntityManager.Exists(lair)} {(EntityManager.Exists(lair) ? $"{EntityManager.HasComponent<BuildingBase>(lair)} {EntityManager.HasComponent<DelayedDestroy>(lair)} {EntityManager.HasComponent<Translation>(lair)}" : "")}; guards anywhere: " +
                 string.Join(", ", EntityManager.CreateEntityQuery(typeof(ObjectId), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray().Where(e => EntityManager.GetComponentData<ObjectId>(e).value == 3103).Select(e => EntityManager.GetComponentData<Translation>(e).Value)) + $"\n{Logged}");
             Assert.True(!EntityManager.Exists(lair) || EntityManager.HasComponent<DelayedDestroy>(lair) || EntityManager.HasComponent<Dead>(lair));
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        private float3 At(Entity entity) => EntityManager.GetComponentData<Translation>(entity).Value;
+
+        // The mouse moved over points of an object (its ground within the reach, at the heights) until the game shows the
+        // object under it, and a button (0 left, 1 right) clicked there.
+        private void ClickOn(Entity target, int button, float reach, params float[] heights)
+        {
+            var camera = EntityManager.GetComponentObject<UnityEngine.Camera>(EntityManager.CreateEntityQuery(typeof(MainCameraRoot)).GetSingleton<MainCameraRoot>().camera);
+            var seen = new HashSet<Entity>();
+            foreach (var h in heights)
+                for (float x = -reach; x <= reach + 0.01f; x += reach / 2f)
+                    for (float z = -reach; z <= reach + 0.01f; z += reach / 2f)
+                    {
+                        UnityStubs.PlayerHost.SetMousePosition((At(target) + new float3(x, h, z)).ConvertWorldToScreenCoordinates(WorldToScreen.Create(camera)));
+                        RunFrames(2);
+                        var shown = Systems.InputSystems.PlayerInputSystem.PlayerInputState.rayObject;
+                        seen.Add(shown);
+                        if (shown != target)
+                            continue;
+                        UnityStubs.PlayerHost.SetMouseButton(button, true);
+                        RunFrames(2);
+                        UnityStubs.PlayerHost.SetMouseButton(button, false);
+                        RunFrames(5);
+                        return;
+                    }
+            Assert.Fail($"the mouse showed {target} nowhere about {At(target)}, but {string.Join(", ", seen)}");
+        }
+
+        // A heal pickup is taken only by a unit ordered onto it: of the sandbox's initial army (a swordsman and an archer),
+        // the one that an enemy swordsman drawn beside them hurts most is clicked and sent past the heal pickup and the
+        // purse the enemy dropped (it takes the purse and stays hurt), then ordered onto the pickup with a right click on
+        // it, and is healed to its 50.
+        [Fact]
+        public void AHurtUnitOrderedOntoAHealPickupIsHealed()
+        {
+            StartSandboxToDraw(0, true, noFog: true);
+            var enemy = DrawAt(new float2(12f, 4f));
+            ClickAt(new float2(0f, 0f), 1);
+            for (int i = 0; i < 3000 && !EntityManager.HasComponent<Dead>(enemy); i++)
+                RunFrames();
+            // The army back at its post.
+            RunFrames(300);
+            var army = EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Health), ComponentType.Exclude<Enemy>(), ComponentType.Exclude<UnitOnTower>(), ComponentType.Exclude<Dead>()).ToEntityArray(Allocator.Temp).ToArray();
+            var unit = army.OrderBy(one => EntityManager.GetComponentData<Health>(one).currentHealth).First();
+            float Health() => EntityManager.GetComponentData<Health>(unit).currentHealth;
+            var hurt = Health();
+            Assert.True(hurt < 50f, $"the army took no blow: {string.Join(", ", army.Select(one => $"{EntityManager.GetComponentData<ObjectId>(one).value} {At(one)} {EntityManager.GetComponentData<Health>(one).currentHealth}"))}; the enemy {At(enemy)}\n{Logged}");
+            var heal = EntityManager.CreateEntityQuery(typeof(HealPickable)).GetSingletonEntity();
+            var at = At(heal);
+            ClickOn(unit, 0, 0.5f, 1f, 1.9f, 0.2f);
+            Assert.True(EntityManager.HasComponent<Selected>(unit));
+            Assert.Equal(1, EntityManager.CreateEntityQuery(typeof(UnitBase), typeof(Selected)).CalculateEntityCount());
+
+            var past = at.xz + math.normalize(at.xz - At(unit).xz) * 4.5f;
+            ClickAt(past, 1);
+            for (int i = 0; i < 900 && math.distance(At(unit).xz, past) > 0.5f; i++)
+                RunFrames();
+            Assert.True(EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>()).IsEmpty);
+            Assert.Equal(hurt, Health());
+
+            ClickOn(heal, 1, 0.4f, 0.1f);
+            for (int i = 0; i < 900 && Health() < 50f; i++)
+                RunFrames();
+            Assert.Equal(50f, Health());
+            Assert.True(!EntityManager.Exists(heal) || EntityManager.HasComponent<DelayedDestroy>(heal));
+            Assert.True(!Logged.Contains("Exception"), Logged);
+        }
+
+        // A purse dropped by a swordsman drawn by the mission's tower and shot dead by its archers, where the archers do not
+        // take it (a swordsman that falls at the tower's foot drops it within their reach: another is drawn), clicked where
+        // the mouse shows it (the heal pickup that fell beside it, nearer the camera, covers a part of it), is selected,
+        // and the info panel shows its value: 10 money.
+        [Fact]
+        public void AClickedPurseShowsItsValue()
+        {
+            StartSandboxToDraw(0, noFog: true);
+            var purses = EntityManager.CreateEntityQuery(typeof(PickableResourceCustomValue), ComponentType.Exclude<HealPickable>(), ComponentType.Exclude<DelayedDestroy>());
+            for (int attempt = 0; attempt < 5 && purses.IsEmpty; attempt++)
+            {
+                var enemy = DrawAt(new float2(-22f, 20f));
+                for (int i = 0; i < 6000 && !EntityManager.HasComponent<Dead>(enemy); i++)
+                    RunFrames();
+                RunFrames(30);
+            }
+            var purse = purses.ToEntityArray(Allocator.Temp)[0];
+            ClickAt(new float2(0f, 0f), 1);
+            RunFrames(5);
+            ClickOn(purse, 0, 0.9f, 0.5f, 0f, 1f);
+            Assert.True(EntityManager.HasComponent<Selected>(purse), Logged);
+            var parameters = Field<List<ObjectInfoUIParameterData>>(UnityEngine.Object.FindObjectOfType<InfoPanel>(), "_parameters");
+            Assert.Contains(parameters, parameter => parameter.hint.Tittle == "Money" && parameter.text == "10");
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
