@@ -21,8 +21,9 @@ namespace Tests
 {
     // Issue 50: the producers that draw on the map (mines at their deposits, the fisher at a shoal, the farm and its
     // fields, the forester, the soul stone mine), each built from the shop with the grid's keys and clicks, at the HUD's
-    // third speed. Mission 0's map (seed 1) holds a stone deposit at -18,16, an iron deposit at -30,8 and a shoal at
-    // 4,42; a click's cell decides where an even-sized building's centre goes (the cell's border away from zero).
+    // third speed. Mission 0's map (seed 1) holds a stone deposit at -10,-20, an iron deposit at -22,16, a shoal at 4,42
+    // and an infinite stone deposit at -4,22 (four cells along x); a click's cell decides where an even-sized building's
+    // centre goes (the cell's border away from zero).
     public class ResourceTests : Support.WaveAtTheTownTest
     {
         private Entity Built<T>() => EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>(), ComponentType.Exclude<CurrentBuildingForConstruction>()).GetSingletonEntity();
@@ -53,26 +54,42 @@ namespace Tests
             }, frames, what);
         }
 
-        // A stone mine against the deposit west of the town: its stonecutters bring stone to the town hall until the
+        // A stone mine against the deposit south-west of the town: its stonecutters bring stone to the town hall until the
         // deposit runs out, when the mine shows its no-stone indicator.
         [Fact]
         public void AStoneMineAtADepositRaisesTheTownsStoneAndEmptiedShowsNoStone()
         {
             StartFast();
             var stone = Singleton<CurrentStone>().CurrentAmount();
-            var mine = Order<StoneMine>(2811, new float2(-10f, 14f));
+            Assert.True(PanTo(new float2(-4f, -20f)));
+            var mine = Order<StoneMine>(2811, new float2(-2f, -18f));
             Assert.NotEqual(Entity.Null, EntityManager.GetComponentData<ResourceSourceReference>(mine).sourceReference);
             RunUntil(() => Singleton<CurrentStone>().CurrentAmount() > stone, 60 * 60, "the mine's stone");
             RunUntil(() => Shows(mine, IndicatorType.NoStone), 60 * 60, "the no-stone indicator");
         }
 
-        // An iron mine against the deposit at -30,8: its steelmakers bring iron.
+        // An iron mine against the deposit at -22,16: its steelmakers bring iron.
         [Fact]
         public void AnIronMineAtADepositRaisesTheTownsIron()
         {
             StartFast();
-            Order<IronMine>(2812, new float2(-22f, 6f));
+            Order<IronMine>(2812, new float2(-14f, 14f));
             RunUntil(() => Singleton<CurrentIron>().CurrentAmount() > 0, 60 * 60, "the mine's iron");
+        }
+
+        // An infinite stone mine (the shop's second category) against the infinite deposit north of the town: bound to no
+        // source (the deposit holds no amount, so a mine that drew on it would run dry at its first load), its stonecutters
+        // bring load after load and it never shows no-stone. (The wave's enemies at the town hall scare them off after
+        // about eight loads.)
+        [Fact]
+        public void AnInfiniteStoneMineRaisesTheTownsStoneAndNeverRunsOut()
+        {
+            StartFast();
+            var stone = Singleton<CurrentStone>().CurrentAmount();
+            var mine = Order<InfiniteStoneMine>(2852, new float2(-2f, 14f));
+            Assert.False(EntityManager.HasComponent<ResourceSourceReference>(mine), Logged);
+            RunUntil(() => Singleton<CurrentStone>().CurrentAmount() >= stone + 20, 60 * 60, "the mine's fourth load");
+            Assert.False(Shows(mine, IndicatorType.NoStone));
         }
 
         // A fisher on the shore by the shoal north of the town: its fishers bring food.
