@@ -150,18 +150,19 @@ namespace Tests
             RunUntil(() => Singleton<CurrentSouls>().CurrentAmount() > souls, 60 * 90, "the mine's souls");
         }
 
-        // The stone deposit west of the town, clicked once a swordsman of the garrison sent beside it has lifted the fog
+        // The stone deposit south-west of the town, clicked once a swordsman of the garrison sent beside it has lifted the fog
         // there (resources under fog are hidden from the mouse): selected, the info panel shows the stone left in it, and
         // the stone a mine built against it draws from it.
         [Fact]
         public void AClickedDepositShowsTheStoneLeftInIt()
         {
             StartFast();
-            var deposit = new float2(-18f, 16f);
+            var deposit = new float2(-10f, -20f);
             SelectASwordsman();
+            Assert.True(PanTo(new float2(-8f, -20f)));
             MoveTo(deposit - new float2(4f, 0f));
             Press(UnityEngine.KeyCode.Escape);
-            var mine = Order<StoneMine>(2811, new float2(-10f, 14f));
+            var mine = Order<StoneMine>(2811, new float2(-2f, -18f));
             RunUntil(() => Garrison().Any(unit => math.distance(Position(unit).xz, deposit - new float2(4f, 0f)) < 0.5f), 1200, "a swordsman by the deposit");
             RunFrames(60);
             Click(deposit);
