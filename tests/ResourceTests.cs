@@ -7,6 +7,7 @@ using Components.RawComponents;
 using Components.SharedContainerSingletons;
 using Components.SingletonComponents;
 using Systems.GameStateSystems;
+using Systems.InputSystems.PlayerActionGroups;
 using UI.MainMenuScripts;
 using Unity.Collections;
 using Unity.Entities;
@@ -102,17 +103,42 @@ namespace Tests
             FoodRises(60 * 90, "the farmers' food");
         }
 
-        // A forester east of the town, on open ground: its foresters plant trees on the free ground round it, trees that
-        // a sawmill's woodcutters can cut (Tree). (The woodcutters of a sawmill beside it cut the planted trees in about
-        // two runs of three; in the others the tree they go for is not cut: see the report.)
+        // A forester south of the town and a sawmill beside it, their work radii narrowed with the grid's "radius -" key
+        // while the game is paused: the foresters plant on the cells round the forester alone (radius 1), and the
+        // woodcutters reach two of those cells and no tree of the map (radius 2): they cut a tree the foresters planted.
+        // The wave, coming from the east, goes for the workers and buildings near its way to the town hall (and would
+        // scare them away), and the garrison stays home, as the wave's end wins the mission, which stops every worker.
         [Fact]
-        public void AForestersWorkersPlantTrees()
+        public void AForestersTreesAreCutByASawmillsWoodcutters()
         {
             StartFast();
             var trees = EntityManager.CreateEntityQuery(typeof(Tree)).ToEntityArray(Allocator.Temp).ToArray();
-            Assert.True(PanTo(new float2(26f, -14f)));
-            Order<ForesterHouse>(2815, new float2(22f, -14f));
-            RunUntil(() => EntityManager.CreateEntityQuery(typeof(Tree)).ToEntityArray(Allocator.Temp).ToArray().Except(trees).Count() >= 3, 60 * 60, "the planted trees");
+            Assert.True(PanTo(new float2(8f, -36f)));
+            Hud.Click("_pause");
+            foreach (var (prefabId, place, radius) in new[] { (2815, new float2(2f, -34f), 1), (102, new float2(10f, -34f), 2) })
+            {
+                OrderBuilding(prefabId, place);
+                Click(place, 1);
+                Click(place);
+                for (int i = 20; i > radius; i--)
+                    PressGridKey(PlayerActionType.WorkersRadiusChange, (int)BuildingWorkerRadiusActionType.Decrease);
+                Press(UnityEngine.KeyCode.Escape);
+            }
+            Assert.Equal(2, EntityManager.GetComponentData<WorkRadius>(Built<SawmillHouse>()).Value);
+            Hud.Click("_thirdSpeed");
+            // A planted tree that a woodcutter went for, gone, and the woodcutter carrying its wood.
+            var cutters = new Dictionary<Entity, Entity>();
+            RunUntil(() =>
+            {
+                foreach (var woodcutter in EntityManager.CreateEntityQuery(typeof(Woodcutter), typeof(WorkerTarget)).ToEntityArray(Allocator.Temp).ToArray())
+                {
+                    var tree = EntityManager.GetComponentData<WorkerTarget>(woodcutter).target;
+                    if (EntityManager.HasComponent<Tree>(tree) && !trees.Contains(tree))
+                        cutters[woodcutter] = tree;
+                }
+                return cutters.Any(c => !EntityManager.Exists(c.Value) && EntityManager.Exists(c.Key) && EntityManager.HasComponent<WorkerCatchResource>(c.Key)
+                    && EntityManager.GetComponentData<WorkerCatchResource>(c.Key).type == ResourceType.DirtyWood);
+            }, 60 * 20, "a planted tree cut");
         }
 
         // The soul stone mine in the undead mission (the special missions' undead block), taken up from the shop's

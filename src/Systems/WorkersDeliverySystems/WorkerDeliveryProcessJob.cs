@@ -37,6 +37,7 @@ namespace Systems.WorkersDeliverySystems
         [ReadOnly] private ComponentTypeHandle<Components.Woodcutter> _woodCutterHandleRO;
         [ReadOnly] private ComponentTypeHandle<Components.Forester> _foresterHandleRO;
         [ReadOnly] private ComponentTypeHandle<Components.ToInside> _toInsideHandleRO;
+        [ReadOnly] private ComponentTypeHandle<Components.IsInside> _isInsideHandleRO;
         [ReadOnly] private ComponentTypeHandle<Components.Builder> _builderHandleRO;
         [ReadOnly] private ComponentTypeHandle<Components.RawComponents.Disease> _diseaseHandleRO;
         [ReadOnly] private ComponentTypeHandle<Components.Fisher> _fisherHandleRO;
@@ -170,6 +171,7 @@ namespace Systems.WorkersDeliverySystems
             workerDeliveryProcessJob._woodCutterHandleRO = system.GetComponentTypeHandle<Components.Woodcutter>(true);
             workerDeliveryProcessJob._foresterHandleRO = system.GetComponentTypeHandle<Components.Forester>(true);
             workerDeliveryProcessJob._toInsideHandleRO = system.GetComponentTypeHandle<Components.ToInside>(true);
+            workerDeliveryProcessJob._isInsideHandleRO = system.GetComponentTypeHandle<Components.IsInside>(true);
             workerDeliveryProcessJob._builderHandleRO = system.GetComponentTypeHandle<Components.Builder>(true);
             workerDeliveryProcessJob._diseaseHandleRO = system.GetComponentTypeHandle<Components.RawComponents.Disease>(true);
             workerDeliveryProcessJob._fisherHandleRO = system.GetComponentTypeHandle<Components.Fisher>(true);
@@ -579,6 +581,13 @@ namespace Systems.WorkersDeliverySystems
                  _constructionOnPauseDataRO.HasComponent(data.WorkerTarget) ||
                  _constructionQueueChanged)
                )
+            {
+                return true;
+            }
+
+            // A worker sent out in the frame it arrived home (the arrival's IsInside and the search's new target
+            // played back together) stands inside with a target outside: the target is dropped and searched anew.
+            if (data.IsInside && !data.WorkerTargetIsBuilding)
             {
                 return true;
             }
@@ -1659,6 +1668,7 @@ namespace Systems.WorkersDeliverySystems
             public readonly bool HasAudio => _hasAudio;
             public readonly bool HasDisease => _hasDisease;
             public readonly bool ToInside => _toInside;
+            public readonly bool IsInside => _isInside;
             public readonly bool CatchResource => _catchResource;
             public readonly bool HasWorkProcess => _hasWorkProcess;
             public readonly bool HasFearTrigger => _hasFearTrigger;
@@ -1684,6 +1694,7 @@ namespace Systems.WorkersDeliverySystems
             private readonly bool _hasDisease;
             private readonly bool _hasAudio;
             private readonly bool _toInside;
+            private readonly bool _isInside;
             private readonly bool _catchResource;
             private readonly bool _hasWorkProcess;
             private readonly bool _hasFearTrigger;
@@ -1699,6 +1710,7 @@ namespace Systems.WorkersDeliverySystems
                 _hasWorkProcess = batchInChunk.Has(jobData._workerProcessHandleRO);
                 _hasFearTrigger = batchInChunk.Has(jobData._fearTriggerHandleRO);
                 _toInside = batchInChunk.Has(jobData._toInsideHandleRO);
+                _isInside = batchInChunk.Has(jobData._isInsideHandleRO);
                 _hasAudio = batchInChunk.Has(jobData._playingAudioSourceHandleRO);
                 _hasDisease = batchInChunk.Has(jobData._diseaseHandleRO);
                 _hasCold = batchInChunk.Has(jobData._coldHandleRO);
