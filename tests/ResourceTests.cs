@@ -75,14 +75,17 @@ namespace Tests
             RunUntil(() => Singleton<CurrentIron>().CurrentAmount() > 0, 60 * 60, "the mine's iron");
         }
 
-        // A fisher on the shore by the shoal north of the town: its fishers bring food.
+        // A fisher on the shore by the shoal north of the town: its fishers bring food. Panned and ordered at the first
+        // speed, so that their first catch reaches the town hall before the mission's wave: once its enemies stand by
+        // the town hall, the fishers carrying food there flee from them and never deliver it.
         [Fact]
         public void AFisherAtTheShoreRaisesFood()
         {
-            StartFast();
+            StartMatch();
             var place = new float2(2f, 34f);
             Assert.True(PanTo(place));
             var fisher = Order<FisherHouse>(2702, place);
+            Hud.Click("_thirdSpeed");
             Assert.True(EntityManager.HasComponent<ResourceSourceReference>(fisher), Logged);
             FoodRises(60 * 60, "the fishers' food");
         }
