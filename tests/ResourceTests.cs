@@ -205,6 +205,25 @@ namespace Tests
             Assert.Equal(EntityManager.GetComponentData<ResourceSource>(source).currentAmount.ToString(), StoneLeft());
         }
 
+        // The infinite stone deposit north of the town, clicked once a swordsman sent behind it has lifted the fog there
+        // (one in front of it would stand in the mouse's way): the info panel shows its stone as endless.
+        [Fact]
+        public void AClickedInfiniteDepositShowsItsStoneEndless()
+        {
+            StartFast();
+            var deposit = new float2(-4f, 22f);
+            SelectASwordsman();
+            MoveTo(deposit + new float2(0f, 4f));
+            Press(UnityEngine.KeyCode.Escape);
+            RunUntil(() => Garrison().Any(unit => math.distance(Position(unit).xz, deposit + new float2(0f, 4f)) < 0.5f), 1200, "a swordsman behind the deposit");
+            RunFrames(60);
+            Click(deposit);
+            var source = EntityManager.CreateEntityQuery(typeof(ResourceSource), typeof(Selected)).GetSingletonEntity();
+            Assert.True(EntityManager.GetComponentData<ResourceSourceBase>(source).value.Value.infinite);
+            var panel = UnityEngine.Object.FindObjectOfType<UI.New.InfoPanel>();
+            Assert.Equal("∞", Field<List<UI.HelpersStorage.ObjectInfoUIParameterData>>(panel, "_parameters").Single(p => p.hint.Tittle == "Stone left").text);
+        }
+
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
