@@ -55,18 +55,23 @@ namespace Tests
             }, frames, what);
         }
 
-        // A stone mine against the deposit south-west of the town: its stonecutters bring stone to the town hall until the
-        // deposit runs out, when the mine shows its no-stone indicator.
+        // A stone mine against the deposit south-west of the town: its stonecutters bring stone to the storage built beside
+        // it until the deposit runs out, when the mine shows its no-stone indicator. (Carried to the town hall, the last
+        // loads would meet the mission's wave standing there, and the stonecutters would flee from it.)
         [Fact]
         public void AStoneMineAtADepositRaisesTheTownsStoneAndEmptiedShowsNoStone()
         {
             StartFast();
             var stone = Singleton<CurrentStone>().CurrentAmount();
             Assert.True(PanTo(new float2(-4f, -20f)));
+            OrderBuilding(103, new float2(4f, -18f));
+            Click(new float2(4f, -18f), 1);
             var mine = Order<StoneMine>(2811, new float2(-2f, -18f));
             Assert.NotEqual(Entity.Null, EntityManager.GetComponentData<ResourceSourceReference>(mine).sourceReference);
             RunUntil(() => Singleton<CurrentStone>().CurrentAmount() > stone, 60 * 60, "the mine's stone");
             RunUntil(() => Shows(mine, IndicatorType.NoStone), 60 * 60, "the no-stone indicator");
+            Assert.True(EntityManager.CreateEntityQuery(typeof(StoneStorage), typeof(Translation)).ToEntityArray(Allocator.Temp).ToArray()
+                .Any(e => EntityManager.GetComponentData<Translation>(e).Value.z < -10f && EntityManager.GetComponentData<StoneStorage>(e).stored > 0));
         }
 
         // An iron mine against the deposit at -22,16: its steelmakers bring iron.
