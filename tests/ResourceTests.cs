@@ -167,7 +167,8 @@ namespace Tests
         }
 
         // The soul stone mine in the undead mission (the special missions' undead block), taken up from the shop's
-        // second category and clicked at its placement on the map: its soul blacksmiths make souls.
+        // second category and clicked at its placement on the map: its soul blacksmiths make souls, and the game logs no
+        // exception while it is ordered and built (the undead's construction helpers are the game settings' own).
         [Fact]
         public void TheSoulStoneMineInTheUndeadMissionRaisesSouls()
         {
@@ -182,6 +183,7 @@ namespace Tests
             var mine = Order<SoulMine>(2816, place + 2f);
             Assert.Equal(place, EntityManager.GetComponentData<Translation>(mine).Value.xz);
             RunUntil(() => Singleton<CurrentSouls>().CurrentAmount() > souls, 60 * 90, "the mine's souls");
+            Assert.DoesNotContain("Exception", Logged);
         }
 
         // The stone deposit south-west of the town, clicked once a swordsman of the garrison sent beside it has lifted the fog
