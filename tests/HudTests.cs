@@ -51,6 +51,29 @@ namespace Tests
             Assert.Equal(Utility.UtilityMethods.GetAbbreviatedNumber(wood - 10), Field<TMP_Text>(panel, "_woodText").text);
         }
 
+        // With nothing selected, the grid's Back key in an open category, and the HUD's shop button, bring back the
+        // grid's list of both categories.
+        [Fact]
+        public void TheGridsBackAndTheShopButtonShowBothCategoriesAgain()
+        {
+            StartMatch();
+            void BothCategoriesShown()
+            {
+                var cells = GameState.PlayerActionState.GridMap.GetValueArray(Unity.Collections.Allocator.Temp).ToArray();
+                Assert.Contains(new PlayerActionCallback(PlayerActionType.SelectConstructionCategory, 0), cells);
+                Assert.Contains(new PlayerActionCallback(PlayerActionType.SelectConstructionCategory, 1), cells);
+            }
+
+            PressGridKey(PlayerActionType.SelectConstructionCategory, 0);
+            PressGridKey(PlayerActionType.OpenBuildingShop, -1);
+            BothCategoriesShown();
+
+            PressGridKey(PlayerActionType.SelectConstructionCategory, 1);
+            Hud.Click("BuildingsShopButton");
+            RunFrames(5);
+            BothCategoriesShown();
+        }
+
         // 2.14: the HUD's work priority button opens the statistics, its frame lit while they are open; a second click
         // closes them.
         [Fact]

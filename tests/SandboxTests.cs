@@ -100,6 +100,26 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // The HUD's setup button opens the wave panel, the add button of its advanced view the sub-panel of the wave's
+        // units: Escape closes the sub-panel alone, a second Escape the wave panel.
+        [Fact]
+        public void EscapeClosesTheWavePanelsSubPanelThenThePanel()
+        {
+            StartSandbox(_ => { });
+            Tap(KeyCode.Escape);
+            Hud.Click("_sandBoxSetupButton");
+            RunFrames(5);
+            var waves = Field<SandboxWavesPanel>(Field<SandboxAttacksSetupPanel>(Object.FindObjectOfType<UI.New.UIViewManager>(), "_sandboxWavePanel"), "_wavesPanel");
+            Click(Field<Button>(waves, "_addSideButton"));
+            Assert.True(waves.SubPanelsShowed);
+
+            Tap(KeyCode.Escape);
+            Assert.False(waves.SubPanelsShowed);
+            Assert.True(Systems.GameStateSystems.GameState.UIState.sandboxWavePanelOpened);
+            Tap(KeyCode.Escape);
+            Assert.False(Systems.GameStateSystems.GameState.UIState.sandboxWavePanelOpened);
+        }
+
         private void Tap(KeyCode key)
         {
             UnityStubs.PlayerHost.SetKey(key, true);

@@ -114,6 +114,14 @@ namespace Components.Commands
     {
     }
 
+    public struct UIBridgeCommandForceRebuildSelectionState : IComponentData
+    {
+    }
+
+    public struct UIBridgeCommandSandboxCloseSubMenu : IComponentData
+    {
+    }
+
     public struct UIBridgeCommandShowGridButtonPress : IComponentData
     {
     }

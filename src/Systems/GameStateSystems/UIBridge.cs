@@ -373,6 +373,11 @@ namespace Systems.GameStateSystems
                 GameStateUpdateTasksUtility.UpdateGameState(EntityManager, GameStateUpdateTaskType.UI);
             }).WithoutBurst().Run();
 
+            Entities.WithStructuralChanges().WithAll<UIBridgeCommandForceRebuildSelectionState>().ForEach((Entity e) =>
+            {
+                GameStateUpdateTasksUtility.UpdateGameState(EntityManager, GameStateUpdateTaskType.Selection);
+            }).WithoutBurst().Run();
+
             //copy building for construction
             Entities.WithStructuralChanges().ForEach((Entity e, ref CommandParameterData parameterData, in UIBridgeCommandCopyBuildingForConstructionCommand commandData) => {
                 // Copying needs at least one selected entity, because its Orientation is copied
@@ -458,6 +463,11 @@ namespace Systems.GameStateSystems
             {
                 UIViewManager.ToggleUIPhotomod();
                 DestroyCommandBuffer.DestroyEntity(e);
+            }).WithoutBurst().Run();
+
+            Entities.WithAll<UIBridgeCommandSandboxCloseSubMenu>().ForEach((Entity e) =>
+            {
+                UIViewManager.HideSandboxSubPanels();
             }).WithoutBurst().Run();
 
             // When the disband hold command is absent, the hold is reset to -1. The UI refreshes

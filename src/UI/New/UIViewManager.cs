@@ -1285,6 +1285,11 @@ namespace UI.New
             _instance._sandboxWavePanel.TogglePanelState();
         }
 
+        public static void HideSandboxSubPanels()
+        {
+            _instance._sandboxWavePanel.HidePanels();
+        }
+
         public static void SetSandboxWaveButton(bool value)
         {
         }

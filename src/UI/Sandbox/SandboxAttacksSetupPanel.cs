@@ -171,6 +171,8 @@ namespace UI.Sandbox
         }
 
         public void GameStateUpdateConsume() { }
+
+        public void HidePanels() => _wavesPanel.HidePanels();
         
         public void Show()
         {

@@ -537,13 +537,15 @@ namespace Systems.GameStateSystems.InputHandle
         [CommandParameter(CommandParameterType.ActionParameter, typeof(TogglePlayerResurrectAutoConvertCommand))]
         [CommandActionLink(PlayerActionType.TogglePlayerResurrectAutoConvert)]
         TogglePlayerResurrectAutoConvert,
-        /// <summary>
-        /// Raised by the input handler but carried by no command component, so the produce job
-        /// skips them.
-        /// </summary>
+        [CommandParameter(CommandParameterType.Non, typeof(UIBridgeCommandForceRebuildSelectionState))]
         ForceRebuildSelectionState,
+        /// <summary>
+        /// The guard state switch and the input analytics are carried by no command component, so
+        /// the produce job skips them.
+        /// </summary>
         PlayerGuardStateSwitch,
         RecordInputAnalytics,
+        [CommandParameter(CommandParameterType.Non, typeof(UIBridgeCommandSandboxCloseSubMenu))]
         SandboxCloseSubMenu
     }
 }
