@@ -6,6 +6,7 @@ using TMPro;
 using UI.Sandbox;
 using Unity.Entities;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Utility;
 using Xunit;
@@ -100,8 +101,9 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // The HUD's setup button opens the wave panel, the add button of its advanced view the sub-panel of the wave's
-        // units: Escape closes the sub-panel alone, a second Escape the wave panel.
+        // The HUD's setup button opens the wave panel: the player adds an attack, selects it and switches it to the advanced
+        // settings (the confirm window's confirm), whose view's add button opens the sub-panel of the wave's units. Escape
+        // closes the sub-panel alone; a second Escape asks whether to keep the new attack and, declined, the panel closes.
         [Fact]
         public void EscapeClosesTheWavePanelsSubPanelThenThePanel()
         {
@@ -109,15 +111,33 @@ namespace Tests
             Tap(KeyCode.Escape);
             Hud.Click("_sandBoxSetupButton");
             RunFrames(5);
-            var waves = Field<SandboxWavesPanel>(Field<SandboxAttacksSetupPanel>(Object.FindObjectOfType<UI.New.UIViewManager>(), "_sandboxWavePanel"), "_wavesPanel");
+            var panel = Field<SandboxAttacksSetupPanel>(Object.FindObjectOfType<UI.New.UIViewManager>(), "_sandboxWavePanel");
+            var confirm = Field<UI.HelpersStorage.ConfirmWindow>(panel, "_confirmWindow");
+            Press(panel, Field<Button>(panel, "_addItemButton"));
+            Press(panel, Field<Transform>(panel, "_sandboxAttackItemRoot").GetComponentInChildren<SandboxAttackItem>());
+            Press(panel, Field<SandboxToggle>(panel, "_advancedTab"));
+            Confirm(confirm);
+            RunFrames(5);
+            var waves = Field<SandboxWavesPanel>(panel, "_wavesPanel");
+            Assert.True(waves.Showed);
             Click(Field<Button>(waves, "_addSideButton"));
             Assert.True(waves.SubPanelsShowed);
 
             Tap(KeyCode.Escape);
             Assert.False(waves.SubPanelsShowed);
-            Assert.True(Systems.GameStateSystems.GameState.UIState.sandboxWavePanelOpened);
+            Assert.True(waves.Showed && Systems.GameStateSystems.GameState.UIState.sandboxWavePanelOpened);
             Tap(KeyCode.Escape);
+            Assert.True(confirm.Active);
+            Click(Field<Button>(confirm, "_cancelButton"));
             Assert.False(Systems.GameStateSystems.GameState.UIState.sandboxWavePanelOpened);
+        }
+
+        // A left click on a widget of the wave panel, which the player sees while the panel's canvas is up.
+        private void Press(SandboxAttacksSetupPanel panel, Component widget)
+        {
+            Assert.True(Field<Canvas>(panel, "_canvas").enabled && (widget is not UnityEngine.UI.Selectable s || s.IsActive() && s.IsInteractable()), widget.name + " can't be clicked");
+            ((IPointerClickHandler)widget).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            RunFrames(5);
         }
 
         private void Tap(KeyCode key)
