@@ -31,6 +31,10 @@ namespace Tests
             RunUntil(() => Count<Hungry>() > 0, 60, "hunger");
             Assert.Equal(0, Food);
             Assert.DoesNotContain("Exception", Logged);
+            // 4.5: nor is a string the HUD shows on the way missing from its table (the hunger indicator's hint); the game
+            // logs each one missing.
+            RunFrames(30);
+            Assert.DoesNotContain("has no key", Output);
         }
     }
 }

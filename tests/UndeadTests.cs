@@ -107,6 +107,9 @@ namespace Tests
             Assert.True(Unity.Mathematics.math.distance(EntityManager.GetComponentData<Translation>(totem).Value.xz, at) < 4f);
             Assert.True(Cursed() > cursed, $"{Cursed()} cells cursed, {cursed} before");
             Assert.DoesNotContain("Exception", Logged);
+            // 4.5: nor is a string the undead HUD shows on the way missing from its table (the spells' hints, the town hall's,
+            // the spreader's and the totem's names, the curse's hint); the game logs each one missing.
+            Assert.DoesNotContain("has no key", Output);
         }
     }
 }
