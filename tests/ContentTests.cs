@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Systems.InputSystems.PlayerActionGroups;
@@ -17,9 +16,6 @@ namespace Tests
     // The catalogue's and scene 3's content that the jobs read, played from a match started from the menu.
     public class ContentTests : PlayTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-
         // 2.13: the mission panel lists mission 0's targets, a row each with its text, none done yet.
         [Fact]
         public void TheMissionPanelListsTheMissionsTargets()
@@ -143,9 +139,6 @@ namespace Tests
     // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
     public partial class TutorialTests : Support.WaveAtTheTownTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
         private int Step => Singleton<Components.SingletonComponents.Tutorial>().CurrentStepIndex;
 
         // Frames until the tutorial is at the step.
@@ -422,23 +415,7 @@ namespace Tests
         // closed with Escape once its match runs.
         private void StartTutorial()
         {
-            Program.OpenFirstScene();
-            RunUntil(() => UI.MainMenuScripts.MainMenu.Instance != null && UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled, 600, "the main menu");
-            RunFrames(5);
-            var menu = UI.MainMenuScripts.MainMenu.Instance;
-            MenuTest.Click(Field<MainMenuButton>(menu, "newGameButton"));
-            var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
-            Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
-            MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "tutorialButton"));
-            var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
-            var clock = global::System.Diagnostics.Stopwatch.StartNew();
-            while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
-            {
-                Program.NewGameStep(true);
-                RunFrames();
-            }
-            UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+            StartFromMenu(menu => MenuTest.Click(Field<MainMenuButton>(menu, "tutorialButton")));
             Press(UnityEngine.KeyCode.Escape);
             Assert.Equal(0, Step);
         }

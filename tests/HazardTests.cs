@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Components.SingletonComponents;
@@ -24,9 +23,6 @@ namespace Tests
     // and the heal needs the obelisk of the shop's second category.
     public class HazardTests : WaveAtTheTownTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-
         // The special missions' first block's mission at the difficulty's button, started from the menu.
         private void StartSpecialMission(int difficulty)
         {

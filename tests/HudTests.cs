@@ -1,4 +1,3 @@
-using System.Reflection;
 using Components.RawComponents;
 using Systems.GameStateSystems;
 using Systems.InputSystems.PlayerActionGroups;
@@ -15,9 +14,6 @@ namespace Tests
     // The HUD of a running match (jobs 1.10, 2.12).
     public class HudTests : PlayTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
         // A left click on the command grid's cell that shows this action.
         private void ClickCell(PlayerActionType action, int parameter)
         {

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Systems.GameStateSystems;
@@ -15,9 +14,6 @@ namespace Tests
     // out and back, and the stone comes in while it unloads (the HUD's third speed).
     public class MarketTests : PlayTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
         private void RunUntil(System.Func<bool> done, int frames)
         {
             for (int i = 0; i < frames && !done(); i++)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
@@ -230,9 +229,5 @@ namespace Tests
             var panel = UnityEngine.Object.FindObjectOfType<UI.New.InfoPanel>();
             Assert.Equal("∞", Field<List<UI.HelpersStorage.ObjectInfoUIParameterData>>(panel, "_parameters").Single(p => p.hint.Tittle == "Stone left").text);
         }
-
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-
     }
 }

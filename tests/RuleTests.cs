@@ -366,9 +366,6 @@ namespace Tests
     // CursedSpreaderLimiterProxy) and the burial ground's army allowance (its UndeadArmyLimiterProxy).
     public class UndeadLimitTests : PlayTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Public).GetValue(target);
-
         // The town hall (a limit of two spreaders, the mission's one among them), clicked, trains spreaders from the
         // burial ground's zombies with its grid's key: of three ordered, one comes out, and the other two wait at the
         // limit the panel shows; the burial ground's allowance of five is the army's limit.

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Systems.InputSystems.PlayerActionGroups;
@@ -95,8 +94,5 @@ namespace Tests
             }
             from.OnPointerUp(press);
         }
-
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
     }
 }

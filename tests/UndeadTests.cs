@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using Components;
 using Components.RawComponents;
 using Components.SharedContainerSingletons;
@@ -22,9 +21,6 @@ namespace Tests
     // bones.
     public class UndeadTests : PlayTest
     {
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-
         [Fact]
         public void TheGroundIsCursedSpiritIsMadeAndAZombieIsConvertedToBones()
         {

@@ -105,17 +105,5 @@ namespace Tests
         }
 
         protected DefaultSettingsSingleton DefaultSettings => EntityManager.GetObjectSingleton<DefaultSettingsSingleton>();
-
-        // A serialized field of a scene object, as the scene wires it.
-        protected static T Field<T>(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
-                    return (T)f.GetValue(target);
-            }
-            throw new MissingFieldException(target.GetType().FullName, name);
-        }
     }
 }

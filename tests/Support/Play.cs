@@ -49,8 +49,26 @@ namespace Tests
         // the world is uncovered; the mission panel closed.
         protected void StartSpecialMission(int block, int difficulty = -1)
         {
-            T Field<T>(object target, string name) => (T)target.GetType().GetField(name, global::System.Reflection.BindingFlags.Instance
-                | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Public).GetValue(target);
+            StartFromMenu(menu =>
+            {
+                MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
+                MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+                var panel = Field<UI.MainMenuScripts.SpecialMissionsPanel>(menu, "_specialMissionsPanel");
+                MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_blockButtons")[block], "_button"));
+                MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
+                if (difficulty >= 0)
+                    MenuTest.Click(MenuTest.Named(panel, "Difficulty" + difficulty));
+                MenuTest.Click(MenuTest.Named(panel, "Start"));
+            });
+            RunFrames(2);
+            Hud.Click("MissionPanelButton");
+            RunFrames(2);
+        }
+
+        // A profile made (New game, a name, Create), then the mission chosen on the menu (choose clicks its buttons), and the
+        // loading screen's key, until the world is uncovered.
+        protected void StartFromMenu(Action<UI.MainMenuScripts.MainMenu> choose)
+        {
             Program.OpenFirstScene();
             for (int i = 0; i < 200 && (UI.MainMenuScripts.MainMenu.Instance == null || !UI.MainMenuScripts.MainMenu.Instance.isActiveAndEnabled); i++)
                 RunFrames();
@@ -60,14 +78,7 @@ namespace Tests
             var profiles = Field<UI.ProfileManager>(menu, "_profileManager");
             Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
             MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
-            MenuTest.Click(Field<MainMenuButton>(menu, "specialMissionButton"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
-            var panel = Field<UI.MainMenuScripts.SpecialMissionsPanel>(menu, "_specialMissionsPanel");
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_blockButtons")[block], "_button"));
-            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<global::System.Collections.Generic.List<UI.MainMenuScripts.SpecialMissionButton>>(panel, "_missionButtons")[0], "_button"));
-            if (difficulty >= 0)
-                MenuTest.Click(MenuTest.Named(panel, "Difficulty" + difficulty));
-            MenuTest.Click(MenuTest.Named(panel, "Start"));
+            choose(menu);
             // The map is generated on a thread: the wait is in time, as the other starts' waits are.
             var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
             var clock = global::System.Diagnostics.Stopwatch.StartNew();
@@ -77,9 +88,6 @@ namespace Tests
                 RunFrames();
             }
             UnityStubs.PlayerHost.SetKey(KeyCode.Return, false);
-            RunFrames(2);
-            Hud.Click("MissionPanelButton");
-            RunFrames(2);
         }
 
         // The camera panned with the arrows until the ground point is near the screen's middle (false where it did not get there).
