@@ -42,6 +42,18 @@ namespace Tests
                 .ToArray().Any(v => EntityManager.HasComponent<IndicatorViewType>(v.Value) && EntityManager.GetComponentData<IndicatorViewType>(v.Value).Value == type);
         }
 
+        // The special mission's normal difficulty, mission 0's without the campaign's start cutscene (the loader preloads
+        // cutscenes for campaign and tutorial missions alone), starts from the menu with its HUD.
+        [Fact]
+        public void TheSpecialMissionsNormalDifficultyStartsWithItsHud()
+        {
+            StartSpecialMission(1);
+            RunFrames(60);
+            Assert.False(Systems.GameStateSystems.GameState.UIState.missionPanelOpened);
+            Assert.DoesNotContain("Exception", Logged);
+            Assert.DoesNotContain("has no key", Output);
+        }
+
         // The special mission's drought (60 s from the first minute): the berry pickers built by the bushes west of the town
         // (with a storage beside them) pick berries before it, pick none while it lasts and show its indicator, and pick
         // again without it once it is over.
