@@ -59,5 +59,7 @@ public class AnimatorSyncStatesOnTransition : MonoBehaviour
                 return;
             }
         }
+
+        _lastTransition = default;
     }
 }
