@@ -1269,10 +1269,15 @@ namespace Audio
             if (focused && Options.Options.Instance != null)
             {
                 // When focus returns in the middle of a fade, every pending fade is completed at
-                // once instead of reapplying the settings. Keys are copied to an array because
+                // once instead of reapplying the settings, and the master bus muted on focus loss
+                // goes back to its setting. Keys are copied to an array because
                 // EndFadeVolumeCoroutine removes entries while the loop runs.
                 if (_vcaFadeCoroutines.Count == 0) Options.Options.Instance.SoundAdjustToCurrentSettings();
-                else foreach (var vcaName in _vcaFadeCoroutines.Keys.ToArray()) EndFadeVolumeCoroutine(vcaName);
+                else
+                {
+                    foreach (var vcaName in _vcaFadeCoroutines.Keys.ToArray()) EndFadeVolumeCoroutine(vcaName);
+                    SetCommonVolume(Systems.GameStateSystems.GameState.DefaultSettings.сommonConfiguration.currentMainSettings.data.commonVolumeLevel);
+                }
             }
             else
             {
