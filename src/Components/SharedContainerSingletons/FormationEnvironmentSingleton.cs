@@ -502,7 +502,7 @@ namespace Components.SharedContainerSingletons
 
                 // Never returns 0, so the order between two items of the same kind at equal
                 // priority is set by the sort algorithm.
-                if (!_isAvailable)
+                if (_isAvailable)
                 {
                     return 1;
                 }
