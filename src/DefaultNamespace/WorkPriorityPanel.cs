@@ -148,6 +148,7 @@ namespace DefaultNamespace
             _workerCount.text = GameState.CommonState.workerCount.ToString();
             _inTrainingCount.text = GameState.CommonState.inTrainingCount.ToString();
             
+            if (_types == null) return;
             foreach (var type in _types)
             {
                 // WorkersCountByTypes is indexed by the byte value of the enum.
