@@ -51,9 +51,9 @@ public class DragableSnapRoot : SnapablePanel, IEndDragHandler
         }
 
         _snappedPanels?.Remove(panel);
-        // Passing false for worldPositionStays keeps the local position when reparenting, so the
-        // panel may shift on screen.
-        panel.transform.SetParent(transform.parent, false);
+        // Passing true for worldPositionStays keeps the world position when reparenting, so the
+        // panel stays in place on screen.
+        panel.transform.SetParent(transform.parent, true);
     }
 
     /// <summary>
@@ -160,6 +160,7 @@ public class DragableSnapRoot : SnapablePanel, IEndDragHandler
         // This flag marks the single ClampPosition call that may snap a new panel. It is cleared
         // right after that call.
         _inSelfSnap = true;
+        _targetPosition = transform.position;
         ClampPosition(transform.position);
         _inSelfSnap = false;
     }
