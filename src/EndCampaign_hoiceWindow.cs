@@ -39,10 +39,10 @@ public class EndCampaignСhoiceWindow : MonoBehaviour
     /// </summary>
     public void ShowTwoButtons(string leftButtonLocale, string rightButtonLocale, UnityAction leftAction, UnityAction rightAction, VideoClip clip)
     {
-        // The left text goes on the right button and the right text on the left; the actions below
+        // The left text goes on the left button and the right text on the right; the actions below
         // keep their own sides.
-        _rightButtonText.text = leftButtonLocale;
-        _leftButtonText.text = rightButtonLocale;
+        _leftButtonText.text = leftButtonLocale;
+        _rightButtonText.text = rightButtonLocale;
         Sequence show = DOTween.Sequence();
         // Alpha is clamped to 1, so fading to 2 reaches full opacity after about half of
         // _showTime; the child fades only after the parent's tween.
