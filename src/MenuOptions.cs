@@ -416,7 +416,8 @@ public class MenuOptions : MonoBehaviour, ICancelHandler, ILocalizationUpdateHan
                                                           (toTemp ? CurrentSettings.data.videoSettings.fpsLimit == 2 : Application.targetFrameRate == -1));
                     break;
                 case "WindowMode":
-                    menuDropDown.Init(MenuColorSet, (int) (toTemp ? CurrentSettings.data.videoSettings.fullScreenMode : Screen.fullScreenMode),
+                    var windowMode = toTemp ? CurrentSettings.data.videoSettings.fullScreenMode : Screen.fullScreenMode;
+                    menuDropDown.Init(MenuColorSet, windowMode == FullScreenMode.Windowed ? 2 : (int) windowMode,
                         new List<string>()
                         {
                             LocalizationStrings.GetUIString("ExclusiveFullScreen"),
