@@ -25,6 +25,7 @@ public class ProactiveStatic : MonoBehaviour
     {
         // Clearing on destroy lets Ready report false instead of leaving a destroyed object
         // behind.
-        _instance = null;
+        if (_instance == this)
+            _instance = null;
     }
 }
