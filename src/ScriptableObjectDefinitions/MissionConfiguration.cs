@@ -72,7 +72,8 @@ namespace ScriptableObjectDefinitions
                 type = type,
                 orderOfDifficulties = orderOfDifficulties,
 
-                faction = faction
+                faction = faction,
+                endScreenType = endScreenType
             };
 
             // A null array throws, but an empty array is cloned as empty.
