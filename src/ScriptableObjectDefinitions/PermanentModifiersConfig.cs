@@ -95,9 +95,9 @@ namespace ScriptableObjectDefinitions
                 // Non-positive modifiers are skipped, so those types fall back to 1 on lookup.
                 if (config.workSpeedModifiers[i].modifier <= 0f)
                     continue;
-                // Add fails on a duplicate key, so two entries with the same citizen type in the
-                // config are a problem here.
-                result._workSpeedModifiers.Add((int)config.workSpeedModifiers[i].type,
+                // TryAdd keeps the first entry when two entries in the config share the same
+                // citizen type.
+                result._workSpeedModifiers.TryAdd((int)config.workSpeedModifiers[i].type,
                     config.workSpeedModifiers[i].modifier);
             }
 
