@@ -92,14 +92,15 @@ namespace ScriptableObjectDefinitions
         }
 
         /// <summary>
-        /// regenerationTime is not checked, so an effect that only changes regenerationTime still
-        /// counts as default.
+        /// Returns true only when every field is zero.
         /// </summary>
         public bool IsDefault()
         {
             if (math.abs(summonCount) > float.Epsilon)
                 return false;
             if (math.abs(healValue) > float.Epsilon)
+                return false;
+            if (math.abs(regenerationTime) > float.Epsilon)
                 return false;
             if (math.abs(deathRayDamagePerSecond) > float.Epsilon)
                 return false;
