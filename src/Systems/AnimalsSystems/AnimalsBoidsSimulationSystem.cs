@@ -299,7 +299,7 @@ namespace Systems.AnimalsSystems
                     mapBoids.BeginIterateParallel(translation.Value.xz, boidBase.Value.Value.flockRadius, 0f, chunkIndex);
                     while (mapBoids.IterateParallel(out var skipEntry, out var _, chunkIndex))
                     {
-                        var iterEntity = mapBoids.GetCurrentEntitySingle();
+                        var iterEntity = mapBoids.GetCurrentEntityParallel(chunkIndex);
                         if (skipEntry)
                             continue;
                         // Empty slots in the spatial map come back as the default entity and carry
