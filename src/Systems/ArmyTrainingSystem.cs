@@ -836,7 +836,9 @@ namespace Systems
                     
                     UnitTrainingProcess = _unitTrainingProcessBufferAccessorRW[_entityIndex];
                     Progress = _progressArrayRW[_entityIndex];
-                    ProgressBarReference = _progressBarReferenceArray[_entityIndex];
+                    ProgressBarReference = _hasProgressBarReference
+                        ? _progressBarReferenceArray[_entityIndex]
+                        : default;
                     _buildingBase = _buildingBaseArray[_entityIndex];
                     _translation = _translationArray[_entityIndex];
                     _unitTrainer = _unitTrainerArray[_entityIndex];
@@ -1281,7 +1283,7 @@ namespace Systems
                 // The people part of the price is checked against the current unemployed count. If
                 // the whole price cannot be paid, the command does nothing and nothing is written
                 // back.
-                resource.SetUnemployed(_totalPrice.peoplePrice);
+                resource.SetUnemployed(_healthyCitizensList.Length + _citizensWithDiseaseList.Length);
                 if (!resource.SpentCurrent(_totalPrice))
                     return;
                 _resourceContainer.Value = resource;
@@ -1710,6 +1712,7 @@ namespace Systems
                 changeBuffer.SetComponent(entity, translation);
                 changeBuffer.SetComponent(entity, rotation);
                 changeBuffer.AddComponent(entity, localToWorld);
+                changeBuffer.AddComponent(entity, citizenData);
                 var currentHealth = health.currentHealth;
                 float maxHealth = healthAffectUtility.GetData(unitEntity).maxHealth;
                 var clampedCurrentHealth = math.clamp(currentHealth, 0, maxHealth);

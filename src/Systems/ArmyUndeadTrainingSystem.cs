@@ -448,7 +448,7 @@ namespace Systems
 
                 var trainItemState = _shopState[_unitId];
                 var resourceChangeTracker = _resourceContainer.Value;
-                resourceChangeTracker.SetUnemployed(trainItemState.buyPrice.peoplePrice);
+                resourceChangeTracker.SetUnemployed(_entityToTraining.Length);
                 resourceChangeTracker.SetAllowance(trainItemState.buyPrice.allowancePrice);
                 resourceChangeTracker.SetSpreader(trainItemState.buyPrice.spreaderPrice);
 
