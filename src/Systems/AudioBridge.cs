@@ -615,11 +615,11 @@ namespace Systems
 
 
 
-				}).Schedule();
+				}).WithoutBurst().Run();
 
-			// The job is scheduled but writes captured locals (soundCounter, priorities) and calls
-			// the manager. It must finish before soundCounter is reset for the 3D pass and before
-			// the next query runs.
+			// The job runs on the main thread because it writes captured locals (soundCounter,
+			// priorities) and calls the manager. It must finish before soundCounter is reset for
+			// the 3D pass and before the next query runs.
 			CompleteDependency();
 
 			#endregion
@@ -769,7 +769,8 @@ namespace Systems
 
 				})
 				.WithChangeFilter<Unit3dVoiceAudioTask>()
-				.Schedule();
+				.WithoutBurst()
+				.Run();
 
 
 			CompleteDependency();
@@ -789,7 +790,8 @@ namespace Systems
 				   _manager.PlayUnit3dAudio(state, task.type, translation.Value);
 			   })
 			   .WithChangeFilter<Unit3dVoiceAudioTask>()
-			   .Schedule();
+			   .WithoutBurst()
+			   .Run();
 
 
 			// This must complete before OnUpdate returns, because the job calls the manager and
