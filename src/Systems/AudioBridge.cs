@@ -995,7 +995,7 @@ namespace Systems
 				ChangeCommandBuffer.AddComponent<MovingAudioSource>(e);
 			}).WithoutBurst().Run();
 
-			Entities.ForEach((Entity e, in DeathRayTrace deathRay, in Translation translation) =>
+			Entities.WithNone<PlayingAudioSource>().ForEach((Entity e, in DeathRayTrace deathRay, in Translation translation) =>
 			{
 				_manager.Set3dEventEmitter(translation.Value, e, "event:/SFX/Magic/death_ray_spell", true);
 				// The ray emitter starts in the Trace state. Later changes come only through
@@ -1033,22 +1033,18 @@ namespace Systems
 			}).WithoutBurst().Run();
 
 			bool oneEventFlag = false;
+			_horseSoundTimer += Time.DeltaTime;
 
-			// Only the first entity this query visits is considered each frame; oneEventFlag is
-			// captured by the closure and set before the cooldown check, so the rest of the units
-			// never reach the timer or the switch.
+			// At most one movement sound plays each frame; oneEventFlag is captured by the closure
+			// and set once a sound plays, so the rest of the units skip the timer and the switch.
 			Entities.ForEach((Entity e, in UnitBase unitBase, in Translation translation) =>
 			{
 				if(oneEventFlag) return;
-				oneEventFlag = true;
 
-				// The timer only advances on frames where at least one UnitBase entity exists,
-				// since it is updated inside the query. With a 0.05 cooldown at 60 fps (about
-				// 0.0167 per frame), a movement sound plays roughly every third frame.
-				_horseSoundTimer += Time.DeltaTime;
+				// The timer advances once per frame, before the query. With a 0.05 cooldown at
+				// 60 fps (about 0.0167 per frame), a movement sound plays roughly every third frame.
 				if( _horseSoundTimer < _horseSoundСooldown)
 					return;
-				_horseSoundTimer = 0.0f;
 
 				string horseEventPath = "";
 				switch (unitBase.value.Value.type)
@@ -1067,12 +1063,13 @@ namespace Systems
 						horseEventPath = "event:/SFX/Unit_sfx/tech_moving";
 						break;
 					default:
-						// Unit types without a movement sound leave the lambda here, after the
-						// timer has already been reset, so that frame's slot is used up with no
-						// sound.
+						// Unit types without a movement sound leave the lambda here, so the next
+						// unit is tried.
 						return;
 				}
 
+				oneEventFlag = true;
+				_horseSoundTimer = 0.0f;
 				AudioManager.Play3dOneShotEvent(translation.Value, horseEventPath, null, 0f);
 			}).WithoutBurst().Run();
 
