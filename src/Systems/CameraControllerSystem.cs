@@ -92,6 +92,7 @@ namespace Systems
             }
 
             UpdateCameraRotation();
+            _zoom = 0f;
             ZoomCamera(-_settings.InitialZoom(initialDataConfig), true);
 
             SetCameraPostProcessingProfile(currentSettingsSingleton.missionDifficultyConfiguration.mapGenerator.data
@@ -786,6 +787,7 @@ namespace Systems
                 translation.Value = _currentFocusCommandData.TargetPositionF3 - curveInterpolation * _focusProcessMoveVector;
                 _slope = _currentFocusCommandData.slope + curveInterpolation * _focusProcessDeltaSlope;
                 _zoom = _currentFocusCommandData.zoom + curveInterpolation * _focusProcessDeltaZoom;
+                UpdateCameraRotation();
                 // A zero-value zoom still clamps the animated _zoom and applies it at once.
                 ZoomCamera(0f, true);
                 EntityManager.SetComponentData(mainCameraRoot, translation);
