@@ -280,11 +280,11 @@ namespace Systems {
                                 });
                             }
 
-                            // Starting at bounds.y + cellSize and stopping before bounds.w leaves
+                            // Starting at bounds.y + cellSize and stopping before bounds.w - cellSize leaves
                             // out the near and far rows, whose corners and edges the x loop
                             // already placed; the side loops fill only the rows between them. A
                             // two-cell-deep footprint therefore gets no side pieces here.
-                            for (int z = bounds.y + cellSize; z < bounds.w; z += cellSize) {
+                            for (int z = bounds.y + cellSize; z < bounds.w - cellSize; z += cellSize) {
                                 float3 pos = new float3(bounds.x + cellSizeHalf, yOffset, z + cellSizeHalf);
                                 int rotInd = 1;
                                 float3 pos2 = new float3(bounds.z - cellSize + cellSizeHalf, yOffset, z + cellSizeHalf);
