@@ -63,6 +63,18 @@ namespace Systems.ConstructionSystems
                 {
                     var entity = selectedBuildings[i];
 
+                    // Buildings that are not queued are left out of the rotation.
+                    var inQueue = false;
+                    for (var j = 0; j < queueBuffer.Length && !inQueue; j++)
+                    {
+                        Entity queued = queueBuffer[j];
+                        inQueue = queued.Equals(entity);
+                    }
+                    if (!inQueue)
+                    {
+                        continue;
+                    }
+
                     // This is a one-step rotation. The building is written into slot 0 and each
                     // earlier entry slides back by one until the building's old slot is reached.
                     // Example: with queue [A,B,C,D] and C selected, writing stops at index 3 and
