@@ -81,7 +81,8 @@ namespace Systems.ConstructionSystems
             var leftCondition = new bool4(true);
             var turnedCondition = new bool4(true);
             // Each bool4 tracks one side: x left, y top, z right, w bottom. A side stays true only
-            // while every cell tested along it has the flag. Once cleared, it is never set back.
+            // while every cell tested along it has the flag. Once cleared, it is never set back
+            // in the loop.
             for (var i = 0; i < length; i++)
             {
                 //is current orientation closest orientation
@@ -97,9 +98,8 @@ namespace Systems.ConstructionSystems
                 if (leftCondition.w && !HasRequiredCell(UtilityMethods.Bottom(localBound.xy + new int2(i, 0)), _space, globalCellFlags, requiredResourceSource, ref globalMap))
                     leftCondition.w = false;
 
-                // The turned footprint is tested only after all four current sides have failed. If
-                // any current side is still valid, turnedCondition stays all true.
-                if (math.any(leftCondition)) continue;
+                // The turned footprint is tested on every cell as well. If any current side is still
+                // valid after the loop, turnedCondition is set back to all true.
 
                 //can turn right
                 if (turnedCondition.x && !HasRequiredCell(UtilityMethods.Left(turnedLocalBound.xy + new int2(0, i)), _space, globalCellFlags, requiredResourceSource, ref globalMap))
@@ -114,13 +114,15 @@ namespace Systems.ConstructionSystems
                 if (turnedCondition.w && !HasRequiredCell(UtilityMethods.Bottom(turnedLocalBound.xy + new int2(i, 0)), _space, globalCellFlags, requiredResourceSource, ref globalMap))
                     turnedCondition.w = false;
 
-                if (math.any(turnedCondition)) continue;
+                if (math.any(leftCondition) || math.any(turnedCondition)) continue;
 
                 // Both footprints have lost every side, so the method returns before orientation,
                 // rotation or the cell map are touched.
                 _constructionIsAllowed.Value = false;
                 return;
             }
+
+            if (math.any(leftCondition)) turnedCondition = new bool4(true);
 
             // Priority is left, top, right, bottom, and the current footprint wins over the turned
             // one. The source lookup below must keep this same order so it reads the side that set
