@@ -250,7 +250,8 @@ namespace Systems.ConstructionSystems
                         outerIterator = new UniformSpaceIterator(localPlacementBound);
                         while (outerIterator.Next(out int2 local))
                         {
-                            _cellFlags.Add(_space.LocalToIndex(local), ConstructionCellType.Placement);
+                            if (_space.IsInSpace(local))
+                                _cellFlags.Add(_space.LocalToIndex(local), ConstructionCellType.Placement);
                         }
                     }
 
