@@ -113,6 +113,7 @@ namespace Systems.ConstructionSystems
                     // processed, not here.
                     bool toReplace = _wallMergeUpgradeResolveMap.ContainsKey(unit.TargetEntity);
                     bool hasWallMerge = _wallMerge.HasComponent(unit.TargetEntity);
+                    Entity targetMergePrefab = toReplace && hasWallMerge ? GetWallMergePrefab(unit.TargetEntity) : Entity.Null;
 
                     // The merge uses this wall's next-level prefab when it has one. Otherwise it
                     // falls back to the neighbour's prefab, but only if the neighbour is also
@@ -121,16 +122,16 @@ namespace Systems.ConstructionSystems
                     {
                         unit.MergeEntity = GetOrCreateMerge(unit.MergeEntity, wallMergePrefab, additionalResolveMergeMap);
                     }
-                    else if (toReplace && hasWallMerge)
+                    else if (targetMergePrefab != Entity.Null)
                     {
-                        unit.MergeEntity = GetOrCreateMerge(unit.MergeEntity, GetWallMergePrefab(unit.TargetEntity), additionalResolveMergeMap);
+                        unit.MergeEntity = GetOrCreateMerge(unit.MergeEntity, targetMergePrefab, additionalResolveMergeMap);
                     }
 
                     if (toReplace)
                     {
-                        if (unit.AdditionalMergeEntity != Entity.Null && hasWallMerge)
+                        if (unit.AdditionalMergeEntity != Entity.Null && targetMergePrefab != Entity.Null)
                         {
-                            unit.AdditionalMergeEntity = GetOrCreateMerge(unit.AdditionalMergeEntity, GetWallMergePrefab(unit.TargetEntity), additionalResolveMergeMap);
+                            unit.AdditionalMergeEntity = GetOrCreateMerge(unit.AdditionalMergeEntity, targetMergePrefab, additionalResolveMergeMap);
                         }
 
                         // Reads the old target's key before overwriting it, so this must stay
