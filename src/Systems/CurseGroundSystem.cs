@@ -114,7 +114,8 @@ namespace Systems
         [ExcludeFromDocs]
         protected override void OnDestroy()
         {
-            // The reference is only dropped here; the buffer is not released in this method.
+            // The buffer is released and the reference dropped here.
+            _cursedCellsBuffer?.Release();
             _cursedCellsBuffer = null;
         }
         
@@ -245,7 +246,7 @@ namespace Systems
                 EntityManager.SetComponentData(building, new Unity.Transforms.Rotation { Value = rotation });
 
                 UtilityMethods.PrecomputeBuildingBounds(building, pos, rotation, globalMap.CellSizeHalf, EntityManager);
-                UtilityMethods.PrecomputeProjectileObstacles(EntityManager, spreader, pos, rotation);
+                UtilityMethods.PrecomputeProjectileObstacles(EntityManager, building, pos, rotation);
 
                 IndicatorsUtility.RemoveUiIndicator(new EntityManagerCommands(EntityManager), UIIndicatorType.UndeadSpreader, spreader);
                 
