@@ -207,13 +207,13 @@ namespace Systems
             quaternion quatPitch, quatYaw;
             if (isDay)
             {
-                // Outside the wrapped range the daytime interpolator is 0. Inside it, the
-                // interpolator grows toward 1 as currentAngleMax shrinks toward sunDayAngle. The
+                // In the wrapped range the daytime interpolator is 1. Outside it, the
+                // interpolator grows toward 1 as currentAngleMax shrinks toward 0. The
                 // clamp keeps the values used for intensity, shadows and ambient colour between
                 // the night and day settings.
-                var interpolator = isNight
-                    ? settings.missionDifficultyConfiguration.dayNightCycleConfig.sunDayAngle / currentAngleMax
-                    : 0;
+                var interpolator = !isNight
+                    ? (1.0f - currentAngleMax / (angleMax - settings.missionDifficultyConfiguration.dayNightCycleConfig.sunDayAngle))
+                    : 1;
                 interpolator = math.clamp(interpolator, 0, 1);
                 lightData.intensity = math.lerp(night, day, interpolator);
                 shader = math.lerp(1, 0, interpolator);
