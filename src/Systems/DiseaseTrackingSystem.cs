@@ -503,9 +503,9 @@ namespace Systems
                 {
                     bool isIncorrect = map.IterateParallel(out var arrayIndex, out bool hasNextElement, nativeThreadIndex);
 
-                    // Once a host has been picked and the iterator reports more elements, the pick
-                    // is applied immediately and the search stops.
-                    if (hasNextElement && index >= 0)
+                    // Once the search is over and a host has been picked, the nearest pick is
+                    // applied and the loop stops.
+                    if (!isIncorrect && index >= 0)
                     {
                         var pickedDisease = diseasesNative[index];
 
