@@ -58,6 +58,13 @@ namespace Systems.DrawSystems
                 if (HasSingleton<GroundAttackArea>())
                 {
                     groundAttackAreaEntity = GetSingletonEntity<GroundAttackArea>();
+                    if (_groundAttackAreaMaterial == null)
+                    {
+                        var existingVisualEntity = EntityManager
+                            .GetComponentData<GroundAttackArea>(groundAttackAreaEntity)
+                            .Visual;
+                        _groundAttackAreaMaterial = EntityManager.GetSharedComponentData<RenderMesh>(existingVisualEntity).material;
+                    }
                 } 
                 else
                 {
@@ -75,9 +82,9 @@ namespace Systems.DrawSystems
                             .GetComponentData<GroundAttackArea>(prefabsMap[defaultSettings.data.groundAttackArea])
                             .Visual;
 
-                        // The material is fetched only inside this instantiation branch.
-                        // UpdateColor and SetFloat below rely on it having been set here at least
-                        // once.
+                        // The material is fetched here, or from the existing entity above.
+                        // UpdateColor and SetFloat below rely on it having been set in one of the
+                        // two.
                         _groundAttackAreaMaterial = EntityManager.GetSharedComponentData<RenderMesh>(visualEntity).material;
                     }
                 }
