@@ -424,6 +424,8 @@ namespace Systems.DrawSystems
             
             if (!HasComponent<RangeUnit>(unitEntity) && !HasComponent<MeleeUnit>(unitEntity))
             {
+                _allPossibleAttackRanges.EndWrite<RangeData>(0);
+                ToggleRangesVisibility(false);
                 return;
             }
 
