@@ -271,6 +271,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithAll<HealthBarShowed>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
                     {
                         var barShowState = barShowStateCdfe[healthBarReference.Bar];
@@ -284,6 +285,7 @@ namespace Systems.DrawSystems
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _newResourceAmountHoveredQuery)
                     .WithAll<ProgressBarShowed>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .ForEach((Entity e, int entityInQueryIndex, in ProgressBarReference progressBarReference) =>
                     {
                         var barShowState = barShowStateCdfe[progressBarReference.Bar];
@@ -307,6 +309,8 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithNone<RawComponents.WaveUnitDisabled, SpikeTrapBase>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
+                    .WithNativeDisableParallelForRestriction(barFillPercentCdfe)
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference,
                         in Health healthData, in HealthBase healthBase) =>
                     {
@@ -321,9 +325,9 @@ namespace Systems.DrawSystems
                         {
                             //Set data for downImage FillAmount (displayed in 0-1 range, health / maxHealth)
                             var barFillPercent = barFillPercentCdfe[healthBarReference.Bar];
-                            // Fill fraction, for example 30 / 100 * 1 = 0.3. The division is done
-                            // before the multiplication by the multiplier.
-                            barFillPercent.Value = (healthData.currentHealth / healthBaseData.maxHealth) * healthBase.GetMaxHealthMultiplier();
+                            // Fill fraction, for example 30 / (100 * 1) = 0.3. The base maximum is
+                            // scaled by the multiplier before the division.
+                            barFillPercent.Value = healthData.currentHealth / (healthBaseData.maxHealth * healthBase.GetMaxHealthMultiplier());
                             barFillPercentCdfe[healthBarReference.Bar] = barFillPercent;
 
                             if (initialDamaged && !HasComponent<RawComponents.Damaged>(e))
@@ -361,6 +365,7 @@ namespace Systems.DrawSystems
                     .WithBurst()
                     .WithNone<RawComponents.Exploded, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy,
                         RawComponents.Damaged, HealthBarShowed, RawComponents.WaveUnitDisabled>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
                     {
                         // HideUnitInFog is optional. Units without it are treated as visible.
@@ -379,6 +384,7 @@ namespace Systems.DrawSystems
                 // progress bar while bars are globally shown.
                 Entities
                     .WithBurst()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAny<ResourceSource, BerryBush>()
                     .WithNone<RawComponents.Progress, ProgressBarShowed>()
                     .ForEach((Entity e, int entityInQueryIndex, in ProgressBarReference progressBarReference) =>
@@ -399,6 +405,7 @@ namespace Systems.DrawSystems
                         .WithAll<HealthBarShowed, RawComponents.Hovered>()
                         .WithNone<RawComponents.Exploded, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy,
                             RawComponents.Damaged>()
+                        .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                         .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
                         {
                             var barShowState = barShowStateCdfe[healthBarReference.Bar];
@@ -416,6 +423,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithAll<HealthBarShowed>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithNone<RawComponents.Exploded, IsInside, RawComponents.Dead, RawComponents.Hovered,
                         RawComponents.DelayedDestroy, RawComponents.Damaged, RawComponents.WaveUnitDisabled>()
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
@@ -433,6 +441,7 @@ namespace Systems.DrawSystems
                     .WithAll<ProgressBarShowed>()
                     .WithAny<ResourceSource, BerryBush>()
                     .WithNone<RawComponents.Progress, RawComponents.Hovered, RawComponents.Selected>()
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .ForEach((Entity e, int entityInQueryIndex, in ProgressBarReference progressBarReference) =>
                     {
                         var barShowState = barShowStateCdfe[progressBarReference.Bar];
@@ -448,6 +457,7 @@ namespace Systems.DrawSystems
                         .WithAll<HealthBarShowed, RawComponents.Hovered>()
                         .WithNone<RawComponents.Exploded, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy,
                             RawComponents.Damaged, RawComponents.WaveUnitDisabled>()
+                        .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                         .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
                         {
                             var barShowState = barShowStateCdfe[healthBarReference.Bar];
@@ -472,6 +482,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _destroyedHealthNotShowedQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<HealthBarShowed>()
                     .WithAny<RawComponents.Exploded, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy, RawComponents.WaveUnitDisabled>()
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
@@ -490,6 +501,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _hoveredHealthNotShowedQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<RawComponents.Hovered>()
                     .WithNone<HealthBarShowed, RawComponents.Exploded, IsInside, RawComponents.Dead,
                         RawComponents.DelayedDestroy, RawComponents.Damaged, RawComponents.WaveUnitDisabled>()
@@ -509,6 +521,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _damagedShowedHealthQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<RawComponents.Damaged>()
                     .WithNone<HealthBarShowed, RawComponents.Exploded, RawComponents.Hovered, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy, RawComponents.WaveUnitDisabled, SpikeTrapBase>()
                     .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference) =>
@@ -532,6 +545,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _newProgressNotShowedQueryQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<RawComponents.Progress>()
                     .WithNone<RawComponents.Exploded, ResourceSource, BerryBush, IsInside, RawComponents.Dead, RawComponents.DelayedDestroy, ProgressBarShowed, RawComponents.WaveUnitDisabled>()
                     .ForEach((Entity e, int entityInQueryIndex, in ProgressBarReference progressBarReference) =>
@@ -551,6 +565,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _removedProgressShowedQueryQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<ProgressBarShowed>()
                     .WithAny<RawComponents.Exploded, IsInside, RawComponents.WaveUnitDisabled, RawComponents.Dead, RawComponents.DelayedDestroy>()
                     .WithNone<RawComponents.Progress, ResourceSource, BerryBush>()
@@ -569,6 +584,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _destroyedProgressShowedQueryQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<ProgressBarShowed>()
                     .WithNone<RawComponents.Progress, ResourceSource, BerryBush>()
                     .ForEach((Entity e, int entityInQueryIndex, in ProgressBarReference progressBarReference) =>
@@ -588,6 +604,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _newResourceAmountHoveredQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<RawComponents.Hovered>()
                     .WithAny<ResourceSource, BerryBush>()
                     .WithNone<RawComponents.Progress, ProgressBarShowed>()
@@ -606,6 +623,7 @@ namespace Systems.DrawSystems
                 Entities
                     .WithBurst()
                     .WithStoreEntityQueryInField(ref _newResourceAmountSelectedQuery)
+                    .WithNativeDisableParallelForRestriction(barShowStateCdfe)
                     .WithAll<RawComponents.Selected>()
                     .WithAny<ResourceSource, BerryBush>()
                     .WithNone<RawComponents.Progress, ProgressBarShowed>()
@@ -626,6 +644,7 @@ namespace Systems.DrawSystems
             Entities
                 .WithBurst()
                 .WithStoreEntityQueryInField(ref _triggerQuery)
+                .WithNativeDisableParallelForRestriction(barFillPercentCdfe)
                 .WithAll<TriggerBarRefresh>()
                 .ForEach((Entity e, int entityInQueryIndex, in HealthBarReference healthBarReference,
                     in Health healthData, in HealthBase healthBase) =>
@@ -634,7 +653,7 @@ namespace Systems.DrawSystems
                     
                     //Set data for downImage FillAmount (displayed in 0-1 range, health / maxHealth)
                     var barFillPercent = barFillPercentCdfe[healthBarReference.Bar];
-                    barFillPercent.Value = (healthData.currentHealth / healthBaseData.maxHealth) * healthBase.GetMaxHealthMultiplier();
+                    barFillPercent.Value = healthData.currentHealth / (healthBaseData.maxHealth * healthBase.GetMaxHealthMultiplier());
                     barFillPercentCdfe[healthBarReference.Bar] = barFillPercent;
 
                     // The trigger is consumed, so a unit's fill is refreshed once per trigger.
