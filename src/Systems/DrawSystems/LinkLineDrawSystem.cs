@@ -64,6 +64,10 @@ namespace Systems.DrawSystems
                     DrawLine();
                 }
             }
+            else if (UIViewManager.LinkLineMeshFilter.mesh.vertexCount > 0)
+            {
+                UIViewManager.LinkLineMeshFilter.mesh.Clear();
+            }
         }
 
         private void DrawLine()
