@@ -489,6 +489,7 @@ namespace Systems.FightSystems.SkillSystems
                 private int _batchIndex;
 
                 private bool _isWaveEnemy;
+                private bool _isChunkWaveEnemy;
                 private bool _hasInAttackInMove;
                 
                 public CurrentInfo(ref ArchetypeChunk chunk, ref EnemyResurrectionSkillJob job, int batchIndex)
@@ -517,8 +518,9 @@ namespace Systems.FightSystems.SkillSystems
 
                     // The chunk-level wave flag is only the starting value; InitPerEntityData may
                     // widen it for each entity.
-                    _isWaveEnemy = chunk.Has(job._waveHolderReferenceHandleRO) ||
-                                   chunk.Has(job._withFinalWaveHandleRO);
+                    _isChunkWaveEnemy = chunk.Has(job._waveHolderReferenceHandleRO) ||
+                                        chunk.Has(job._withFinalWaveHandleRO);
+                    _isWaveEnemy = _isChunkWaveEnemy;
 
                     _enemyResurrectionSkillData = default;
                     _translation = default;
@@ -537,6 +539,7 @@ namespace Systems.FightSystems.SkillSystems
                 public void InitPerEntityData(int index, ref EnemyResurrectionSkillJob job)
                 {
                     _entityIndex = index;
+                    _isWaveEnemy = _isChunkWaveEnemy;
                     
                     MmAnimationPropertyTime = _mmAnimationPropertyTimes[index];
                     MmAnimationPropertyType = _mmAnimationPropertyTypes[index];
