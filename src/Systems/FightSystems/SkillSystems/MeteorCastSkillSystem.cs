@@ -175,8 +175,8 @@ namespace Systems.FightSystems.SkillSystems
                 // cooldownTimeLeft is in (8, 8.1].
                 var during = currentInfo.MeteorCastSkillData.cooldownTimeLeft - _deltaTime <=
                              meteorCastSkill.cooldown - meteorCastSkill.applyDelay &&
-                             currentInfo.MeteorCastSkillData.cooldownTimeLeft >
-                             meteorCastSkill.cooldown - meteorCastSkill.applyDelay;
+                             (currentInfo.MeteorCastSkillData.cooldownTimeLeft >
+                              meteorCastSkill.cooldown - meteorCastSkill.applyDelay || before);
                 if (before)
                 {
                     SpawnCastTargetEffect(ref currentInfo, currentInfo.MeteorCastSkillData.castPoint, meteorCastSkill);
