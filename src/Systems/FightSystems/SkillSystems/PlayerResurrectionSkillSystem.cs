@@ -665,7 +665,9 @@ namespace Systems.FightSystems.SkillSystems
 						_skillsDataHandleRW = system.GetComponentTypeHandle<SkillsData>(),
 						_rotationHandleRW = system.GetComponentTypeHandle<Rotation>(),
 
-						_converterEntity = system._undeadConvertersQuery.GetSingletonEntity(),
+						_converterEntity = system._undeadConvertersQuery.CalculateEntityCount() == 1
+							? system._undeadConvertersQuery.GetSingletonEntity()
+							: Entity.Null,
 						_buildingBaseDataRO = system.GetComponentDataFromEntity<BuildingBase>(isReadOnly: true),
 						_translationDataRO = system.GetComponentDataFromEntity<Translation>(isReadOnly: true),
 						_entityTypeHandleRO = system.GetEntityTypeHandle(),
@@ -699,8 +701,8 @@ namespace Systems.FightSystems.SkillSystems
 
 			public void Execute(ArchetypeChunk chunk, int batchIndex)
 			{
-				// The A* containers are made lazily on the first batch and only exist inside this
-				// job. The safety restriction is turned off because they are job-local scratch
+				// The A* containers are made at the start of each batch and disposed at its end.
+				// The safety restriction is turned off because they are job-local scratch
 				// fields and not inputs.
 				if (!_openSet.IsCreated)
 				{
@@ -730,6 +732,18 @@ namespace Systems.FightSystems.SkillSystems
 
 						currentInfo.WriteEntityDataBack();
 					}
+				}
+
+				if (_openSet.IsCreated)
+				{
+					_openSet.Dispose();
+					_openSet = default;
+				}
+
+				if (_closedSet.IsCreated)
+				{
+					_closedSet.Dispose();
+					_closedSet = default;
 				}
 				
 				if (!hasChangeWithSettings)
