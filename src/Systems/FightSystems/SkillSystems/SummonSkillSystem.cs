@@ -169,6 +169,7 @@ namespace Systems.FightSystems.SkillSystems
                         _changeBufferParallel = changeBufferParallel,
                     }
                     .ScheduleParallel(query, dependency);
+                SharedNativeContainersUtility.AddReadDependency<SkillsContainerSingleton>(system, dependency);
                 return dependency;
             }
             
@@ -546,6 +547,7 @@ namespace Systems.FightSystems.SkillSystems
                 private int _entityIndex;
                 private int _batchIndex;
                 private bool _isWaveEnemy;
+                private bool _chunkIsWaveEnemy;
                 private bool _hasInAttackInMove;
                 private UnitType _summonerUnitType;
 
@@ -584,10 +586,10 @@ namespace Systems.FightSystems.SkillSystems
                     _translations = chunk.GetNativeArray(job._translationHandleRO);
                     _summonSkillDatas = chunk.GetNativeArray(job._summonSkillDataHandleRO);
                     // The wave flag is decided per chunk from archetype membership, so every
-                    // entity in the batch starts from the same value. InitPerEntityData may then
-                    // only widen it to true. Once one entity in the batch sets it, it stays true
-                    // for the rest of the loop.
-                    _isWaveEnemy = chunk.Has(job._waveHolderReferenceHandleRO) || chunk.Has(job._withFinalWaveHandleRO);
+                    // entity in the batch starts from the same value. InitPerEntityData resets it
+                    // to that value for each entity and may then widen it to true.
+                    _chunkIsWaveEnemy = chunk.Has(job._waveHolderReferenceHandleRO) || chunk.Has(job._withFinalWaveHandleRO);
+                    _isWaveEnemy = _chunkIsWaveEnemy;
                     _unitBase = chunk.GetNativeArray(job._unitBaseHandleRO);
                     this._summonerUnitType = UnitType.None;
 
@@ -605,6 +607,7 @@ namespace Systems.FightSystems.SkillSystems
                 public void InitPerEntityData(int index, ref SummonSkillJob job)
                 {
                     _entityIndex = index;
+                    _isWaveEnemy = _chunkIsWaveEnemy;
                     MmAnimationPropertyTime = _mmAnimationPropertyTimes[index];
                     MmAnimationPropertyType = _mmAnimationPropertyTypes[index];
                     SkillsData = _skillsDatas[index];
