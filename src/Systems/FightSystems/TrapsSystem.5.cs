@@ -143,6 +143,11 @@ namespace Systems.FightSystems
                     }
                 }
 
+                if (anyTriggered)
+                {
+                    ProcessExplosionEffect(ref random, mineTrapBase, batchIndex, translation.Value.xz);
+                }
+
                 return anyTriggered;
             }
 
@@ -181,7 +186,6 @@ namespace Systems.FightSystems
                 // Friendly units in the blast are hit too, both launched and damaged.
                 ProcessExploded(ref random, mineTrapBase, batchIndex, cellIndex, _friendlyMap);
                 ProcessExploded(ref random, mineTrapBase, batchIndex, cellIndex, _enemiesMap);
-                ProcessExplosionEffect(ref random, mineTrapBase, batchIndex, position);
                 
                 _changeBufferParallel.AddComponent(batchIndex, mineEntity, new BuildingDestroyRequest { FromDamage = true, WithoutDust = true});
                 
