@@ -1720,6 +1720,7 @@ namespace Systems.FightSystems
 					case UnitQueueCommandType.Attack:
 					case UnitQueueCommandType.UnitToTower:
 					case UnitQueueCommandType.ZombiesConvert:
+					case UnitQueueCommandType.Cast:
 						// Targeted orders move toward the target's current position. Formation
 						// slots are only used for ground orders.
 						var target = _translation[_enqueueCommand.CommandTarget];
