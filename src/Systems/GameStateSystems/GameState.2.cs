@@ -261,7 +261,7 @@ namespace Systems.GameStateSystems
                                 {
                                     noSorting.x = true;
                                 }
-                                else if (unitSortType != EnumsStorage.UnitSearchFilter.DefendPriority)
+                                if (unitSortType != EnumsStorage.UnitSearchFilter.DefendPriority)
                                 {
                                     noSorting.y = true;
                                 }
