@@ -199,9 +199,8 @@ namespace Systems.GameStateSystems
         
         public void Execute(ArchetypeChunk chunk, int chunkIndex)
         {
-            // Declared outside the loop and never reset, so each burial ground adds the largest
-            // housemate modifier seen so far in this chunk, not only its own. A new chunk starts
-            // again from zero.
+            // Declared outside the loop and reset for each burial ground, so each one adds only
+            // its own largest housemate modifier.
             int additionalHousemates = 0;
 
             var state = _stateReference.Value;
@@ -211,6 +210,7 @@ namespace Systems.GameStateSystems
         
             for (int i = 0; i < burials.Length; i++)
             {
+                additionalHousemates = 0;
                 // storing additional housemates value
                 if (maxHousematesBufferAccessor.Length > 0)
                 {
@@ -223,7 +223,7 @@ namespace Systems.GameStateSystems
                 }
 
                 var burial = burials[i];
-                // Each burial ground adds its base born count plus the running housemate bonus to
+                // Each burial ground adds its base born count plus its own housemate bonus to
                 // the shared birth coefficient.
                 int bornTotal = burial.value.Value.bornCount + additionalHousemates;
             
@@ -315,17 +315,17 @@ namespace Systems.GameStateSystems
             
             int additionalHousemates = 0;
 
-            // additionalHousemates is declared outside the loop and never reset, so each house in
-            // the chunk uses the largest modifier seen so far, including those on earlier houses
-            // in the same chunk. Example: modifiers 2 on the first house and none on the second
-            // give both houses +2.
+            // additionalHousemates is declared outside the loop and reset for each house, so each
+            // house uses only its own largest modifier. Example: modifiers 2 on the first house
+            // and none on the second give +2 to the first house only.
             for (int i = 0; i < houses.Length; i++)
             {
+                additionalHousemates = 0;
                 // storing additional housemates value
                 if (maxHousematesBufferAccessor.Length > 0)
                 {
                     // As in burial grounds, the maximum modifier is used, not a sum. An empty
-                    // buffer leaves the running value unchanged.
+                    // buffer leaves the value at zero.
                     for (int j = 0; j < maxHousematesBufferAccessor[i].Length; j++)
                     {
                         if (additionalHousemates < maxHousematesBufferAccessor[i][j].Value)
