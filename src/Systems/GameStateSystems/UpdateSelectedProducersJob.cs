@@ -62,8 +62,8 @@ namespace Systems.GameStateSystems
         {
             var state = _buildingStateReference.Value;
 
-            // These are initialised once per chunk, not per entity, so modifier sums and the
-            // worker ratio carry over between entities in the same chunk.
+            // These are declared once per chunk and reset for each entity, so modifier sums and
+            // the worker ratio do not carry over between entities in the same chunk.
             var produceModifierValue = 1.0f; 
             var workerMaxProduceMultiplier = 1.0f;
 
@@ -80,7 +80,8 @@ namespace Systems.GameStateSystems
 
             for (int i = 0; i < producerBaseNativeArray.Length; i++)
             {
-
+                produceModifierValue = 1.0f;
+                workerMaxProduceMultiplier = 1.0f;
 
                 if (produceModifiersBuffersAccessor.Length > 0)
                 {
