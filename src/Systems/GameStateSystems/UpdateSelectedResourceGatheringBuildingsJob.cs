@@ -30,9 +30,9 @@ namespace Systems.GameStateSystems
         public void Execute(ArchetypeChunk chunk, int chunkIndex)
         {
             var state = _buildingStateReference.Value;
-            // The sum starts once per chunk and keeps growing over all entities, so the reported
-            // value is the chunk total. A later chunk restarts it at 0 and overwrites the result.
-            var produceModifierValue = 0.0f;
+            // The sum starts at 0 on the first chunk and keeps growing over all entities of all
+            // chunks, so the reported value is the total over every selected building.
+            var produceModifierValue = chunkIndex == 0 ? 0.0f : state.produceModifierValue;
 
             var resourceGatheringTimeNativeArray = chunk.GetNativeArray(_resourceGatheringTimeTypeHandler);
             var produceModifiersBuffersAccessor = chunk.GetBufferAccessor(_produceSpeedTypeHandler);
