@@ -130,10 +130,11 @@ namespace Systems.GameStateSystems {
                 if (!hasRange) {
                     // Melee units only count as reaching the target when they share its area; the
                     // first match ends the whole batch.
-                    targetAvailable = ProcessMeleeUnit(areaId, rayState);
-                    if (targetAvailable) {
+                    if (ProcessMeleeUnit(areaId, rayState)) {
+                        targetAvailable = true;
                         break;
                     }
+                    continue;
                 }
                 
                 var unitBase = _unitResearchUtility.GetData(entity);
