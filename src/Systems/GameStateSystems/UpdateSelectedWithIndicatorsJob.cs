@@ -40,8 +40,8 @@ namespace Systems.GameStateSystems
         }
         
         /// <summary>
-        /// The mask starts fresh in each chunk and overwrites buildingIndicators, so when there are
-        /// several chunks only the last chunk's intersection is kept.
+        /// The mask starts fresh in each chunk. The first chunk seeds buildingIndicators and later
+        /// chunks intersect with it.
         /// </summary>
         public void Execute(ArchetypeChunk chunk, int chunkIndex)
         {
@@ -80,7 +80,14 @@ namespace Systems.GameStateSystems
                 }
             }
 
-            state.buildingIndicators = chunkIndicatorMask;
+            if (chunkIndex == 0)
+            {
+                state.buildingIndicators = chunkIndicatorMask;
+            }
+            else
+            {
+                state.buildingIndicators &= chunkIndicatorMask;
+            }
             _buildingStateReference.Value = state;
         }
 
