@@ -88,9 +88,10 @@ namespace Systems
             }
             else
             {
-                // A newly added reserve component starts at its default value, so count is applied
-                // only to a component that already exists.
-                entityManager.AddComponent<TReserve>(entityTarget);
+                // A newly added reserve component starts at its default value before count is applied.
+                var reserveStack = default(TReserve);
+                reserveStack.IncreaseReserve(count);
+                entityManager.AddComponentData(entityTarget, reserveStack);
             }
         }
 

@@ -713,9 +713,11 @@ namespace Systems.WorkersDeliverySystems
             }
             else
             {
-                // When the target has no reserve component yet it is added through the buffer and
-                // remembered so the same frame does not pick it again.
-                _commandBuffer.AddComponent<TReserve>(entityTarget);
+                // When the target has no reserve component yet it is added through the buffer, with
+                // the same count, and remembered so the same frame does not pick it again.
+                var reserve = default(TReserve);
+                reserve.IncreaseReserve(data.CatchResource ? data.CatchResourceCount : 1);
+                _commandBuffer.AddComponent(entityTarget, reserve);
                 _reservedThroughBufferResources.Add(entityTarget);
             }
         }
