@@ -123,19 +123,20 @@ namespace Systems.IndicatorsSystems
         }
 
         /// <summary>
-        /// The bit is cleared on any decrement, even if other requests keep the counter positive.
-        /// With two Increment(NoFood) calls and one Decrement, the counter is 1 but
-        /// HasIndicator(NoFood) is false until the next Increment.
+        /// The bit is cleared only once the counter drops to zero or below, so other requests
+        /// keep the warning shown. With two Increment(NoFood) calls and one Decrement, the counter
+        /// is 1 and HasIndicator(NoFood) stays true.
         /// </summary>
         public void Decrement(IndicatorType type)
         {
+            if (ProcessChange(type, -1))
+                return;
             UtilityMethods.UnsetBit(ref _currentMask, type);
-            ProcessChange(type, -1);
         }
 
         /// <summary>
         /// Counts distinct warning types with a positive counter, not the raw request totals, and
-        /// reads the counters rather than the mask, so it can differ from HasAny after a decrement.
+        /// reads the counters rather than the mask.
         /// </summary>
         public int TotalCount() =>
             (_noFood > 0 ? 1 : 0) +
