@@ -561,8 +561,8 @@ namespace Systems.IndicatorsSystems
 					else
 					{
 						// normalizesafe returns its second argument when the first has zero
-						// length, so a camera at the world origin still yields a direction.
-						var direction = math.normalizesafe(cameraWorldPositionReference.Value, translation.Value);
+						// length, so a camera at the marker's position still yields a direction.
+						var direction = math.normalizesafe(cameraWorldPositionReference.Value - translation.Value, translation.Value);
 						// Only markers without a rotator are turned here; cycling markers keep
 						// their current rotation.
 						rotation.Value = quaternion.LookRotationSafe(direction, math.up());
