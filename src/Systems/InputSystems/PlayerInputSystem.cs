@@ -928,7 +928,7 @@ namespace Systems.InputSystems
 
                         // Border drag is tested before tap. A release past the distance ends the
                         // drag rather than producing a tap.
-                        if (HasBorderDrag(interactionType, lengthSq))
+                        if (HasBorderDrag(interactionType, lengthSq) && !interactionState.downMouseTrigger.Data.Item2)
                         {
                             interactionState.RefreshAllTriggers();
                             return InteractionEventType.BorderDragComplete;
