@@ -121,7 +121,7 @@ namespace Systems
                 {
                     // Time runs during loading so that time-based work, such as the progress bar,
                     // keeps moving even if the previous match left the game paused.
-                    Time.timeScale = 1;
+                    UnityEngine.Time.timeScale = 1;
                     _defaultSettings = GetSingleton<DefaultSettingsSingleton>();
                     _prefabsMap = GetSingleton<PrefabsMapSingleton>().prefabsMap;
                     
@@ -182,7 +182,7 @@ namespace Systems
                     PrepareShaderState();
                     // Time is frozen once the world is ready. Prepare sets timeScale back to 1 for
                     // the next load.
-                    Time.timeScale = 0;
+                    UnityEngine.Time.timeScale = 0;
                     _worldLoadState = WorldLoadState.ReadyToRun;
                     break;
                 }

@@ -350,7 +350,7 @@ namespace Systems
             }
 
             // Uses unscaled time, so the refresh rate does not change with game speed or pause.
-            _refreshTimer -= Time.unscaledDeltaTime;
+            _refreshTimer -= UnityEngine.Time.unscaledDeltaTime;
             _previousCount = count;
         }
 

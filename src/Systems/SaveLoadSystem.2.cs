@@ -574,7 +574,7 @@ namespace Systems
             }
             else
             {
-                _currentCounter += Time.unscaledDeltaTime;
+                _currentCounter += UnityEngine.Time.unscaledDeltaTime;
             }
         }
     }

@@ -591,7 +591,7 @@ namespace Systems
             
             // Unscaled time is used, so the poll timer keeps running while the game is paused or
             // sped up. The value is clamped at 0.
-            twitchPoll.timeLeft = math.max(0, twitchPoll.timeLeft - Time.unscaledDeltaTime);
+            twitchPoll.timeLeft = math.max(0, twitchPoll.timeLeft - UnityEngine.Time.unscaledDeltaTime);
             if (twitchPoll.state == TwitchPollState.Started)
             {
                 int votesOnes = 0;
