@@ -74,8 +74,7 @@ namespace Systems.MissionEventsSystems.Concrete
         protected override EntityQuery GetObjectQuery()
         {
             var query = GetObjectQuery<T1, T2>();
-            query.SetChangedVersionFilter(typeof(T1));
-            query.SetChangedVersionFilter(typeof(T2));
+            query.SetChangedVersionFilter(new ComponentType[] { typeof(T1), typeof(T2) });
             return query;
         }
     }
@@ -88,9 +87,7 @@ namespace Systems.MissionEventsSystems.Concrete
         protected override EntityQuery GetObjectQuery()
         {
             var query = GetObjectQuery<T1, T2, T3>();
-            query.SetChangedVersionFilter(typeof(T1));
-            query.SetChangedVersionFilter(typeof(T2));
-            query.SetChangedVersionFilter(typeof(T3));
+            query.SetChangedVersionFilter(new ComponentType[] { typeof(T1), typeof(T2), typeof(T3) });
             return query;
         }
     }
