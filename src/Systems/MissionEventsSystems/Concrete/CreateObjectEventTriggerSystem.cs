@@ -26,8 +26,8 @@ namespace Systems.MissionEventsSystems.Concrete
         {
             var currentCount = _objectsQuery.CalculateEntityCountWithoutFiltering();
 
-            // Only growth counts; a drop in the total just lowers the baseline below.
-            if (currentCount > previousCount)
+            // Only growth pulls triggers; a drop in the total just lowers the baselines.
+            if (currentCount != previousCount)
             {
                 foreach (var trigger in _triggersCounters.Keys)
                 {
