@@ -20,7 +20,7 @@ namespace Systems.MissionEventsSystems.Concrete
         {
             var currentCount = _objectsQuery.CalculateEntityCountWithoutFiltering();
 
-            if (currentCount < previousCount)
+            if (currentCount != previousCount)
             {
                 foreach (var trigger in _triggersCounters.Keys)
                 {
