@@ -90,9 +90,9 @@ namespace Systems.MissionEventsSystems
                     GameState.missionTargets.Remove(t);
 
                 // The mission is won once every Win target is done, which also holds when no Win
-                // target is left. Win is checked before Lose, so a pull that completes both ends
-                // the mission as a win.
-                if (GameState.missionTargets.All(t => t.data.type != MissionTargetEventType.Win || t.IsDone))
+                // target is left, unless the finished target is a Lose target, which ends the
+                // mission as a loss.
+                if (t.data.type != MissionTargetEventType.Lose && GameState.missionTargets.All(t => t.data.type != MissionTargetEventType.Win || t.IsDone))
                 {
                     ProcessWinEndOfMission();
                 }
