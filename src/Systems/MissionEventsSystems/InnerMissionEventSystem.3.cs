@@ -65,7 +65,7 @@ namespace Systems.MissionEventsSystems
                 {
                     newValue++;
                 }
-            }).Run();
+            }).WithoutBurst().Run();
 
             var resource = GetSingleton<CustomResourceSingleton>();
             // When nothing is visible the singleton is left untouched and the UI is refreshed only
