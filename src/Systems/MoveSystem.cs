@@ -1603,6 +1603,11 @@ namespace Systems
                     {
                         _pinataComponent = _pinataComponents[_entityIndex];
                     }
+                    
+                    if (_hasWorkerCatchResource)
+                    {
+                        _workerCatchResource = _workerCatchResources[_entityIndex];
+                    }
                 }
                 
                 /// <summary>
