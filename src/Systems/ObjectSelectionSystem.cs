@@ -1223,6 +1223,10 @@ namespace Systems
                             // another pass already claimed it.
                             if (_unitProcessMarker.CompareExchangeMark(cacheIndex, ENTITY_PROCESS_SPINLOCK, ENTITY_CAN_BE_PROCESSED) != 0) continue;
                             Entity unitEntity = _unitCache[cacheIndex];
+
+                            //Skip units in fog
+                            if(_hideUnitInFog.HasComponent(unitEntity) && _hideUnitInFog[unitEntity].Value > 0) continue;
+
                             if (_selectable.HasComponent(unitEntity)
                                 && !_enemy.HasComponent(unitEntity)
                                 && !_caravan.HasComponent(unitEntity))
@@ -1715,7 +1719,7 @@ namespace Systems
                 .GetDesc());
             
             _totalUnitSelectQuery = GetEntityQuery(builder
-                .All<UnitBase>()
+                .Any<UnitBase, Selected>()
                 .None<Dead, DelayedDestroy, Enemy>()
                 .None<UnitOnTower>()
                 .GetDesc());
