@@ -387,7 +387,7 @@ namespace Systems
 
                 // Combined demand fits within the budget of 250, so every queued request on both
                 // sides is taken this frame.
-                if (totalLoad <= 1f)
+                if (requestsQueue.Count + requestsQueueEnemy.Count <= 250)
                 {
                     countForProcess.Value = requestsQueue.Count;
                     countForProcessEnemy.Value = requestsQueueEnemy.Count;
