@@ -1433,6 +1433,7 @@ namespace Systems
                 {
                     ComponentType.ReadOnly<InConstruction>(),
                     ComponentType.ReadOnly<DelayedDestroy>(),
+                    ComponentType.ReadOnly<BuildingDestroyRequest>(),
                     ComponentType.ReadOnly<CurrentBuildingForConstruction>()
                 }, 
                 All = new ComponentType[]
