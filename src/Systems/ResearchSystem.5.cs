@@ -306,7 +306,7 @@ namespace Systems {
                         _trainingTimeModify[objectId] = trainingEffect;
                     }
                     else {
-                        _trainingTimeModify.Add(objectId, trainingEffect);
+                        _trainingTimeModify.AsParallelWriter().TryAdd(objectId, trainingEffect);
                     }
                 }
 
