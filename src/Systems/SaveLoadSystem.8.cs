@@ -241,6 +241,10 @@ namespace Systems
                     {
                         data.workTargetLink = mapping[workLink.Value].referenceId;
                     }
+                    else
+                    {
+                        data.workTargetLink = -1;
+                    }
 
                     data.workTargetLinkPoint = float.IsNaN(workLink.Point.x) ? new float2(-9999) : workLink.Point;
                 }
