@@ -62,7 +62,7 @@ namespace Systems
         private void SceneLoadingSystem_LambdaJob_1_LambdaBody(Entity e, in UnloadSceneData sceneData)
         {
             // UnloadSceneAsync can return null for a scene that cannot be unloaded, and the
-            // polling step then reads isDone from that stored value.
+            // polling step then treats that stored value as done.
             EntityManager.AddComponentData(e, new UnloadSceneInProgress
             {
                 sceneLoadingOperation = SceneManager.UnloadSceneAsync(sceneData.sceneIndex)
@@ -106,7 +106,7 @@ namespace Systems
         private void SceneLoadingSystem_LambdaJob_3_LambdaBody(Entity e, UnloadSceneInProgress sceneUnloadingProgress, in UnloadSceneData sceneData)
         {
             // A completed unload clears its request the same way a completed load does.
-            if (sceneUnloadingProgress.sceneLoadingOperation.isDone)
+            if (sceneUnloadingProgress.sceneLoadingOperation == null || sceneUnloadingProgress.sceneLoadingOperation.isDone)
             {
                 EntityManager.DestroyEntity(e);
             }
