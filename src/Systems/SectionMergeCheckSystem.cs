@@ -213,9 +213,9 @@ public class SectionMergeCheckSystem : SystemBaseSimulation {
                     commands.AddBuffer<WallMergeGroup>(entity);
 
                     do {
-                        // Targets without WallMerge (for example enemy walls, which never enter
-                        // the map) keep their group as created, with no cross link.
-                        if(_wallMerge.HasComponent(wallMergeGroup.TargetEntity)) {
+                        // Targets without WallMerge or absent from the map (for example enemy
+                        // walls) keep their group as created, with no cross link.
+                        if(_wallMerge.HasComponent(wallMergeGroup.TargetEntity) && _mergeMap.ContainsKey(wallMergeGroup.TargetEntity)) {
                             // The partner's own merge entity for this pair becomes the additional
                             // merge, so each side links to the join its neighbour created.
                             wallMergeGroup.AdditionalMergeEntity = GetCrossMerge(entity, wallMergeGroup.TargetEntity);
