@@ -461,10 +461,10 @@ namespace Systems
                     {
                         // Each item carries both the flat grid index and the position, so the
                         // queue holds the index alongside the cell it stands for.
-                        _uniformQueue.Add(GetItem(Left(uniformPosition)));
-                        _uniformQueue.Add(GetItem(Top(uniformPosition)));
-                        _uniformQueue.Add(GetItem(Right(uniformPosition)));
-                        _uniformQueue.Add(GetItem(Bottom(uniformPosition)));
+                        if (_boundLayout.Space.IsInSpace(Left(uniformPosition))) _uniformQueue.Add(GetItem(Left(uniformPosition)));
+                        if (_boundLayout.Space.IsInSpace(Top(uniformPosition))) _uniformQueue.Add(GetItem(Top(uniformPosition)));
+                        if (_boundLayout.Space.IsInSpace(Right(uniformPosition))) _uniformQueue.Add(GetItem(Right(uniformPosition)));
+                        if (_boundLayout.Space.IsInSpace(Bottom(uniformPosition))) _uniformQueue.Add(GetItem(Bottom(uniformPosition)));
 
                         // The neighbours vector is ordered x = left, y = top, z = right, w =
                         // bottom. Each value is an index into _tempBuffer, and -1 means there is
