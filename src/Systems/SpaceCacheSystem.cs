@@ -405,6 +405,12 @@ namespace Systems
             [ReadOnly] private NativeArray<UniformSpace> _raySpaces;
             [ReadOnly] private EntityTypeHandle _entityTypeHandle;
             [ReadOnly] private ComponentTypeHandle<Dead> _deadHandle;
+            [ReadOnly] private ComponentTypeHandle<Disabled> _disabledHandle;
+            [ReadOnly] private ComponentTypeHandle<InternalDisable> _internalDisableHandle;
+            [ReadOnly] private ComponentTypeHandle<WaveUnitDisabled> _waveUnitDisabledHandle;
+            [ReadOnly] private ComponentTypeHandle<BuildingDestroyRequest> _buildingDestroyRequestHandle;
+            [ReadOnly] private ComponentTypeHandle<CurrentBuildingForConstruction> _currentBuildingForConstructionHandle;
+            [ReadOnly] private ComponentTypeHandle<CurrentFarmFieldForConstruction> _currentFarmFieldForConstructionHandle;
             [ReadOnly] private ComponentTypeHandle<Enemy> _enemyHandle;
             [ReadOnly] private ComponentTypeHandle<EnemyCitizen> _enemyCitizenHandle;
             [ReadOnly] private ComponentTypeHandle<InFight> _inFightHandle;
@@ -467,6 +473,12 @@ namespace Systems
 
                     _entityTypeHandle = context.System.GetEntityTypeHandle(),
                     _deadHandle = context.System.GetComponentTypeHandle<Dead>(true),
+                    _disabledHandle = context.System.GetComponentTypeHandle<Disabled>(true),
+                    _internalDisableHandle = context.System.GetComponentTypeHandle<InternalDisable>(true),
+                    _waveUnitDisabledHandle = context.System.GetComponentTypeHandle<WaveUnitDisabled>(true),
+                    _buildingDestroyRequestHandle = context.System.GetComponentTypeHandle<BuildingDestroyRequest>(true),
+                    _currentBuildingForConstructionHandle = context.System.GetComponentTypeHandle<CurrentBuildingForConstruction>(true),
+                    _currentFarmFieldForConstructionHandle = context.System.GetComponentTypeHandle<CurrentFarmFieldForConstruction>(true),
                     _enemyHandle = context.System.GetComponentTypeHandle<Enemy>(true),
                     _enemyCitizenHandle = context.System.GetComponentTypeHandle<EnemyCitizen>(true),
                     _inFightHandle = context.System.GetComponentTypeHandle<InFight>(true),
@@ -528,6 +540,12 @@ namespace Systems
                                    batchInChunk.Has(_inTrainingHandle) ||
                                    batchInChunk.Has(_unitOnTowerHandle) ||
                                    batchInChunk.Has(_ghostCitizenHandle) ||
+                                   batchInChunk.Has(_disabledHandle) ||
+                                   batchInChunk.Has(_internalDisableHandle) ||
+                                   batchInChunk.Has(_waveUnitDisabledHandle) ||
+                                   batchInChunk.Has(_buildingDestroyRequestHandle) ||
+                                   batchInChunk.Has(_currentBuildingForConstructionHandle) ||
+                                   batchInChunk.Has(_currentFarmFieldForConstructionHandle) ||
                                    batchInChunk.Has(_delayedDestroyHandle);
 
                 while (iterator.Next(_skillsUtility))
@@ -589,7 +607,7 @@ namespace Systems
                 var maxRadius = math.max(iterator.UnitRadius, sizeData.selectionRadius);
                 var unitUniformSpace = GetUnitUniformSpace(maxRadius);
 
-                var world = UtilityMethods.WorldToWorldBound(position, maxRadius);
+                var world = _unitSpace.Clamp(UtilityMethods.WorldToWorldBound(position, maxRadius));
                 var local = _unitSpace.WorldToLocalBound(world);
 
                 var index = _unitSpace.WorldToIndex(position);
