@@ -477,27 +477,28 @@ namespace Systems
                                             if (spellEffect.SpellType != SpellType.Heal ||
                                                 !HasComponent<Components.Enemy>(unit))
                                             {
-                                                // From the first DeathRay-eligible unit onwards,
-                                                // spellValue and damageAttenuation keep the
-                                                // explosion values for the remaining units of this
-                                                // spell, since the locals are not restored.
+                                                // A DeathRay-eligible unit takes the explosion
+                                                // values. Other units of this spell keep the
+                                                // spell's own values.
+                                                var unitSpellValue = spellValue;
+                                                var unitDamageAttenuation = damageAttenuation;
                                                 if (spellEffect.SpellType == SpellType.DeathRay && 
                                                     !HasComponent<Exploded>(unit) &&
                                                     !skillsUtility.HasEnabledSkill(unit, UnitSkillType.KnockdownImmunity))
                                                 {
-                                                    spellValue = deathRayExplosionDamage;
-                                                    damageAttenuation = deathRayExplosionDamageAttenuationCoefficient;
+                                                    unitSpellValue = deathRayExplosionDamage;
+                                                    unitDamageAttenuation = deathRayExplosionDamageAttenuationCoefficient;
                                                 }
                                                 
                                                 CastSpellEffect(unit, true, 
                                                     HasComponent<ExplodedInFly>(unit), spellEffect.SpellType,
-                                                    groundPos, damageAttenuation,
+                                                    groundPos, unitDamageAttenuation,
                                                     healRadiusLocal + 2 * unitRadius, unitPos.xz,
                                                     GetExplosionVector(unit, healRadiusLocal + 2 * unitRadius,
                                                         groundPos,
                                                         verticalObjectOffsetForExplosion, explosionForceAccelerator,
                                                         gravity, anglesRange, ref Translations) * modifier,
-                                                    ref rng, spellValue,
+                                                    ref rng, unitSpellValue,
                                                     gameStateArchetypesStorage,
                                                     HasComponent<Unemployed>(unit),
                                                     afterExplosionDelay, changeRequestArchetype,
