@@ -361,14 +361,14 @@ namespace Systems
                     // soulPrice and obeliskLevel stay 0, so the check below cannot cancel on them.
                     if (!HasSingleton<DeathRay>())
                     {
-                        if (hasSpellCast)
+                        soulPrice = infinityResource ? 0 : GameState.Settings.globalSettings.data.deathRaySpellData.deathRayCost;
+                        obeliskLevel = infinityResource ? 0 : GameState.Settings.globalSettings.data.deathRaySpellData.deathRayObeliskLevel;
+
+                        if (hasSpellCast && GameState.CommonState.obeliskLevel >= obeliskLevel)
                         {
                             if (settings.missionConfiguration.AchievementsAllowed && StoreAPI.IntegrationEnabledAndReady &&
                                 !StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_ASTRAL_RAY"))
                                 StoreAPI.StatsAndAchievements.UnlockAchievement("DNO_ASTRAL_RAY");
-                            
-                            soulPrice = infinityResource ? 0 : GameState.Settings.globalSettings.data.deathRaySpellData.deathRayCost;
-                            obeliskLevel = infinityResource ? 0 : GameState.Settings.globalSettings.data.deathRaySpellData.deathRayObeliskLevel;
 
                             CheckAndSpentResources(soulPrice);
 
