@@ -49,10 +49,10 @@ namespace Systems
 
                 // Waits for earlier readers and writers of the formation container before writing
                 // to its map.
-                var squadFactorRead = context.System.GetReadDependency<FormationEnvironmentSingleton>(context.System.Dependency);
+                var squadFactorRead = context.System.GetWriteDependency<FormationEnvironmentSingleton>(context.System.Dependency);
                 context.System.Dependency = job.Schedule(squadFactorRead);
                 // Registers this job so later users of the container wait for the map write.
-                context.System.AddReadDependency<FormationEnvironmentSingleton>(context.System.Dependency);
+                context.System.AddWriteDependency<FormationEnvironmentSingleton>(context.System.Dependency);
             }
 
             public void Execute()
