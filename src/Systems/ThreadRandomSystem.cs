@@ -11,6 +11,7 @@ namespace Systems
     /// Holds one Random per job worker thread, so parallel jobs can draw numbers without sharing
     /// generator state.
     /// </summary>
+    [NativeContainer]
     public struct ThreadRandom
     {
         private readonly Allocator allocator;
