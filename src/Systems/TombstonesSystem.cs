@@ -161,9 +161,9 @@ namespace Systems
                     changeBufferParallelCommands.AppendToBuffer(e, new LinkedEntityGroup {Value = prefab});
                     tombstones.tombstonesCount++;
 
-                    // This runs inside the loop, so a full storage may add IsFullStorage and the
-                    // indicator once for each tombstone added in the same pass.
-                    if (storage.stored == baseStorage.value.Value.corpseCapacity)
+                    // This runs inside the loop but only after the last tombstone of the pass, so a
+                    // full storage adds IsFullStorage and the indicator once.
+                    if (tombstones.tombstonesCount == storage.stored && storage.stored == baseStorage.value.Value.corpseCapacity)
                     {
                         changeBufferParallelCommands.AddComponent(e,new IsFullStorage());
                         Systems.IndicatorsSystems.IndicatorsUtility.AddUiIndicator(changeBufferParallelCommands, UI.HelpersStorage.UIIndicatorType.CemeteryFull, e);
