@@ -152,6 +152,12 @@ namespace Systems
             // into the wrong building.
             _updateTowerStack.Clear();
             _unitToTowerMap.Clear();
+            // Each unit adds at most one entry, and the parallel writer cannot grow the map.
+            var unitCount = _unitCollisionQuery.CalculateEntityCount();
+            if (_unitToTowerMap.Capacity < unitCount)
+            {
+                _unitToTowerMap.Capacity = unitCount;
+            }
 
             var towerMarkerSingle = _towerUnitTypeMarker;
             var towerPlacesUtility = TowerPlacesUtility.PlacesRWMetadataRW.Initialize(this);
