@@ -345,8 +345,9 @@ namespace Systems
                         rbf = cleanerData.size / 2f;                    //right-bottom  //second corner
                         ltf = UtilityMethods.FastMulXZ(ltw.Value, ltf);
                         rbf = UtilityMethods.FastMulXZ(ltw.Value, rbf);
-                        ltf = math.min(ltf, rbf) + 0.05f;
+                        var minCorner = math.min(ltf, rbf) + 0.05f;
                         rbf = math.max(ltf, rbf) - 0.05f;
+                        ltf = minCorner;
                         bounds = new float4(ltf, rbf);
                     }
                     
