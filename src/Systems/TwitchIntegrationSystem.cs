@@ -370,7 +370,7 @@ namespace Systems
         private void ProcessPollStart(float elapsedTime, MainSettings currentMainSettings)
         {
             if (!currentMainSettings.twitchVotes || _settings.missionDifficultyConfiguration.optionalTwitchConfig.polls ==
-                TwitchPollType.None)
+                TwitchPollType.None || _handledUserVotes == null)
             {
                 return;
             }
@@ -566,7 +566,7 @@ namespace Systems
         private void ProcessPollProgress(JobThread unitsUtility, WavesTargetUtility wavesTargetUtility, float elapsedTime, MainSettings currentMainSettings)
         {
             if (!currentMainSettings.twitchVotes || _settings.missionDifficultyConfiguration.optionalTwitchConfig.polls ==
-                TwitchPollType.None)
+                TwitchPollType.None || _handledUserVotes == null)
             {
                 return;
             }
