@@ -288,9 +288,10 @@ namespace Systems
                     _elapsedTime = context.System.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime
                 };
                 
+                jobHandle = job.Schedule(query, jobHandle);
                 context.System.AddReadDependency<BuildingCacheSingleton>(jobHandle);
                 context.System.AddWriteDependency<GlobalMapFriendlySingleton>(jobHandle);
-                return job.Schedule(query, jobHandle);
+                return jobHandle;
             }
 
             public void Execute(ArchetypeChunk batchInChunk, int batchIndex)
