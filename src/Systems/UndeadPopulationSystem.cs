@@ -296,16 +296,16 @@ namespace Systems
                     return;
                 }
 
-                // The A* sets are allocated on first use with Persistent allocation and are
+                // The A* sets are allocated on first use with Temp allocation and are
                 // cleared before each region search.
                 if (!_openSet.IsCreated)
                 {
-                    _openSet = new NativeHeap<AStarTopLevelNode>(10, Allocator.Persistent);
+                    _openSet = new NativeHeap<AStarTopLevelNode>(10, Allocator.Temp);
                 }
 
                 if (!_closedSet.IsCreated)
                 {
-                    _closedSet = new NativeParallelHashMap<int, AStarTopLevelNode>(10, Allocator.Persistent);
+                    _closedSet = new NativeParallelHashMap<int, AStarTopLevelNode>(10, Allocator.Temp);
                 }
 
                 var allBurialGrounds = new NativeList<Entity>(_burialGroundEntitiesArrayRO.Length, Allocator.Temp);
