@@ -451,7 +451,7 @@ namespace Systems {
 					if (hasInFight && hasSiegeUnit) {
 						var siegeRegionId = _globalMap.GetRegionIdByPosition(position);
 						if (siegeRegionId >= 0) {
-							return;
+							continue;
 						}
 					}
 
