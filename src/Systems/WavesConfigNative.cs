@@ -138,7 +138,7 @@ namespace Systems
             // Built even when nothing is saved, so that Push has a container to fill.
             waveSpawnPointGroups = new WaveSpawnPointGroups();
             
-            if (wavesConfigSaved.waveSpawnPointGroups.topGroups != null)
+            if (wavesConfigSaved.waveSpawnPointGroups?.topGroups != null)
             {
                 for (int pointsGroupIndex = 0; pointsGroupIndex < wavesConfigSaved.waveSpawnPointGroups.topGroups.Length; pointsGroupIndex++)
                 {
@@ -149,7 +149,7 @@ namespace Systems
                 }    
             }
             
-            if (wavesConfigSaved.waveSpawnPointGroups.rightGroups != null)
+            if (wavesConfigSaved.waveSpawnPointGroups?.rightGroups != null)
             {
                 for (int pointsGroupIndex = 0; pointsGroupIndex < wavesConfigSaved.waveSpawnPointGroups.rightGroups.Length; pointsGroupIndex++)
                 {
@@ -158,7 +158,7 @@ namespace Systems
                 } 
             }
             
-            if (wavesConfigSaved.waveSpawnPointGroups.bottomGroups != null)
+            if (wavesConfigSaved.waveSpawnPointGroups?.bottomGroups != null)
             {
                 for (int pointsGroupIndex = 0; pointsGroupIndex < wavesConfigSaved.waveSpawnPointGroups.bottomGroups.Length; pointsGroupIndex++)
                 {
@@ -167,7 +167,7 @@ namespace Systems
                 } 
             }
             
-            if (wavesConfigSaved.waveSpawnPointGroups.leftGroups != null)
+            if (wavesConfigSaved.waveSpawnPointGroups?.leftGroups != null)
             {
                 for (int pointsGroupIndex = 0; pointsGroupIndex < wavesConfigSaved.waveSpawnPointGroups.leftGroups.Length; pointsGroupIndex++)
                 {
