@@ -151,9 +151,9 @@ namespace Systems.WorkersDistribution
             NativeReference<int> lastFreeCitizenIndex = isInBuild
                 ? _data.LastFreeCitizenIndex
                 : _data.LastFreeCitizenWithDelayIndex;
-            // This is the other cursor. It is pulled back below only when it points at the same
-            // slot as the active cursor, so after the removal it still points inside the shrunken
-            // list.
+            // This is the other cursor. It is pulled back below when it points at the same slot
+            // as the active cursor or past the end of the shrunken list, so after the removal it
+            // still points inside the shrunken list.
             NativeReference<int> lastFreeCitizenCollectableIndex = !isInBuild
                 ? _data.LastFreeCitizenIndex
                 : _data.LastFreeCitizenWithDelayIndex;
@@ -243,7 +243,8 @@ namespace Systems.WorkersDistribution
                 // RemoveAtSwapBack moves the last element into the removed slot. The list shrinks
                 // by one, so both cursors are rechecked against its new length.
                 _data.FreeCitizensList.RemoveAtSwapBack(lastFreeCitizenIndex.Value);
-                if (lastFreeCitizenCollectableIndex.Value == lastFreeCitizenIndex.Value)
+                if (lastFreeCitizenCollectableIndex.Value == lastFreeCitizenIndex.Value ||
+                    lastFreeCitizenCollectableIndex.Value >= _data.FreeCitizensList.Length)
                 {
                     lastFreeCitizenCollectableIndex.Value -= 1;
                 }
@@ -263,7 +264,7 @@ namespace Systems.WorkersDistribution
             int lateWorkersAmount = workerPlace.Length - workersEmployment.currentLimit;
             for (int j = 0; j < lateWorkersAmount; j++)
             {
-                Entity workerEntityToRemove = workerPlace[workerPlace.Length - 1].Worker;
+                Entity workerEntityToRemove = workerPlace[workerPlace.Length - 1 - j].Worker;
 
                 WorkersUtility.ProcessFireCitizen(_data.CommandBuffer, workerEntityToRemove);
                 // Blocks rehiring until ElapsedTime + CitizenWorkDistributionDelay. For example,
