@@ -186,7 +186,7 @@ namespace Systems.WorldLoading
 			                        prefabsSetMetadataHeap,
 			                        false,
 			                        false,
-			                        mapSettings.singleTreeSpawner.setMask,
+			                        mapSettings.singleStoneSpawner.setMask,
 			                        false);
 
 			BuildPrefabSpawnData(globalMap, settings, prefabsValidatorMapping, cellsMapForBioms, prefabsSetMetadataHeap, prefabsSpawnList, fromLoad, TEMP_ONLY_FOR_SAVES_BELOW_V4);
