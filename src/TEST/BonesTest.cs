@@ -38,9 +38,8 @@ namespace TEST
             for (var v = 0; v < _skinnedMeshRenderer.sharedMesh.vertexCount; v++)
             {
                 Vector3 dit = _skinnedMeshRenderer.sharedMesh.vertices[v];
-                // The vertex moves by this object's transform, not the spawned root's, which sits
-                // at the origin.
-                dit = transform.TransformPoint(dit);
+                // The vertex moves by the renderer's transform, the space the mesh is defined in.
+                dit = _skinnedMeshRenderer.transform.TransformPoint(dit);
 
                 BoneWeight weight = _skinnedMeshRenderer.sharedMesh.boneWeights[v];
 
@@ -78,7 +77,7 @@ namespace TEST
                         bone.weight = boneWeights[i];
                         // The offset is taken in the bone's bind-time local space, so moving the
                         // bone carries the vertex with it.
-                        bone.delta = bone.bone.InverseTransformPoint(dit);
+                        bone.delta = bindposes[bindposeIndices[i]].MultiplyPoint3x4(_skinnedMeshRenderer.transform.InverseTransformPoint(dit));
                     }
                 }
             }

@@ -31,6 +31,12 @@ namespace UnityEngine
             }
         }
 
+        // The point moved by the matrix's rotation, scale and translation; the projective row is left out.
+        public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
+            m00 * point.x + m01 * point.y + m02 * point.z + m03,
+            m10 * point.x + m11 * point.y + m12 * point.z + m13,
+            m20 * point.x + m21 * point.y + m22 * point.z + m23);
+
         public bool Equals(Matrix4x4 other) => GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1))
             && GetColumn(2).Equals(other.GetColumn(2)) && GetColumn(3).Equals(other.GetColumn(3));
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
