@@ -21,7 +21,7 @@ public partial class TestTargetSystem : SystemBase
             {
                 var pos = waypoints[testTargetData.targetIndex].position;
                 // Arrival means within about 0.32 units (squared distance 0.1).
-                if (math.distancesq(pos, translation.Value) <= 0.1f)
+                if (math.distancesq(pos.xz, translation.Value.xz) <= 0.1f)
                 {
                     // The pick may repeat the same waypoint; an empty buffer would fail on
                     // indexing.
