@@ -30,7 +30,11 @@ public class TextUpdater : MonoBehaviour
         // Goes backwards, so RemoveAt does not skip entries.
         for (var i = _canvasesWithNotUpdatedTexts.Count - 1; i >= 0; i--)
         {
-            if (_canvasesWithNotUpdatedTexts[i].isActiveAndEnabled)
+            if (_canvasesWithNotUpdatedTexts[i] == null)
+            {
+                _canvasesWithNotUpdatedTexts.RemoveAt(i);
+            }
+            else if (_canvasesWithNotUpdatedTexts[i].isActiveAndEnabled)
             {
                 var texts = _canvasesWithNotUpdatedTexts[i].GetComponentsInChildren<TMP_Text>();
                 foreach (var text in texts)
