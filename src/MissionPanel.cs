@@ -210,6 +210,7 @@ public class MissionPanel : MonoBehaviour, ILocalizationUpdateHandler, IGameStat
         else
             toggleMissionInfo.Hide();   
 
+        _sequence?.Kill();
         _sequence = DOTween.Sequence();
         // The panel grows from its current height to the content height, fading in from time 0.
         // The content fade starts only after the resize, taking a fifth of _showHideTime.

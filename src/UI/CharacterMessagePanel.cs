@@ -114,6 +114,7 @@ namespace UI
             IsStaticNow = false;
             AudioManager.PlayUISound(UIAudioEvent.ScrollOpen);
             canvas.enabled = true;
+            _sequence?.Kill();
             _sequence = DOTween.Sequence();
             // Two stages: width opens at minimum height with an elastic ease, then the height
             // grows to fit the content.
