@@ -162,7 +162,10 @@ namespace UI.ControlOptions
                 nameHotkeyAdditional.text = _hotkeyOptionPanel.GetHotkey(_hotkeyAdditionalId);
             }
             else
+            {
+                _hotkeyAdditionalId = Guid.Empty;
                 nameHotkeyAdditional.text = "";
+            }
 
             // Repeated from Initialize so the modifier prefix follows preset switches and applied
             // changes.
