@@ -170,7 +170,9 @@ namespace UI.ControlOptions
         {
             // A pending edit wins over the saved key, so labels show changes before Apply.
             if (_changeMap.ContainsKey(hotkeyId))
-                return PlayerInputManager.Instance.KeyCodeName[_changeMap[hotkeyId]];
+                return _changeMap[hotkeyId] == KeyCode.None
+                    ? LocalizationStrings.GetUIString(unsetControlOptionText)
+                    : PlayerInputManager.Instance.KeyCodeName[_changeMap[hotkeyId]];
 
             var keyCode = PlayerInputManager.Instance.CurrentKeyCodes[hotkeyId];
             if (keyCode == KeyCode.None)
