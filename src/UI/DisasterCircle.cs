@@ -83,7 +83,7 @@ namespace UI
                 var nextStart = disaster.GetNextSpawnTime(GameState.CommonState.elapsedTime);
                 var previousStart = disaster.GetLastSpawnTime(GameState.CommonState.elapsedTime);
                 if ((nextStart < 0 || nextStart > GameState.CommonState.elapsedTime + _visibleTimeRange / 4f) && (previousStart < 0 || previousStart < GameState.CommonState.elapsedTime - _visibleTimeRange/4f))
-                    return;
+                    continue;
 
                 // Each shown disaster takes the next range image, so _ranges needs at least as
                 // many entries as disasters that pass the check above.
