@@ -54,7 +54,8 @@ namespace UI
 
         private void OnDestroy()
         {
-            inProgress = false;
+            if (_instance == this)
+                inProgress = false;
         }
 
         public static void ChangeProgress(float newValue)
