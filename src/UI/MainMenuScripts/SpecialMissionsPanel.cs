@@ -196,9 +196,9 @@ namespace UI.MainMenuScripts
             _passedMissionCount.text = string.Format("{0}/{1}", passedMissionsCount, config.missions.Length);
 
 
-            // With asButton false, the last chosen mission is shown even if it is not in this
-            // block, while the highlight falls back to button 0.
-            ShowMissionInfo(asButton || Profiles.CurrentProfileData.lastChosenMissionId == null ? config.missions[0] : _menu.defaultSettings.сommonConfiguration.GetMissionById(Profiles.CurrentProfileData.lastChosenMissionId.Value), asButton || wantedButtonState < 0 ? 0 : wantedButtonState);
+            // With asButton false, the last chosen mission is shown only if it is in this
+            // block; otherwise the first mission is shown and button 0 is highlighted.
+            ShowMissionInfo(asButton || Profiles.CurrentProfileData.lastChosenMissionId == null || wantedButtonState < 0 ? config.missions[0] : _menu.defaultSettings.сommonConfiguration.GetMissionById(Profiles.CurrentProfileData.lastChosenMissionId.Value), asButton || wantedButtonState < 0 ? 0 : wantedButtonState);
         }
 
         private void ShowMissionInfo(ScriptableObjectDefinitions.MissionConfiguration missionConfig, int index)
