@@ -71,17 +71,24 @@ namespace UI
         }
         
         /// <summary>
-        /// Ends a pass by swapping buffers. The returned values come from the previous active
-        /// dictionary, which becomes the back buffer and is filled again next pass without being
-        /// cleared, so callers must act on them before the next BumpRefresh. Returns null when
-        /// nothing was dropped.
+        /// Ends a pass by swapping buffers. The returned values are copied from the previous active
+        /// dictionary, which is then cleared and becomes the back buffer filled next pass. Returns
+        /// null when nothing was dropped.
         /// </summary>
         public Dictionary<Entity, T>.ValueCollection GetDestroyed()
         {
             var active = GetActiveBuffer();
             _swapped = !_swapped;
             
-            return (active.Count == 0) ? null : active.Values;
+            if (active.Count == 0)
+            {
+                return null;
+            }
+
+            var destroyed = new Dictionary<Entity, T>(active);
+            active.Clear();
+
+            return destroyed.Values;
         }
     }
 }
