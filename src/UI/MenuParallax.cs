@@ -39,12 +39,13 @@ namespace UI
         
         public void AnimateForward(System.Action callback = null)
         {
-            _onForwardComplete = callback;
+            _onForwardComplete = null;
             _onBackComplete = null;
             // Killing with complete=true jumps the old tweens to their end. Its OnComplete
-            // callback also fires, but both callback fields are already replaced, so it runs the
-            // new callbacks.
+            // callback also fires, but both callback fields are cleared first, so it invokes no
+            // callback.
             _sequence?.Kill(true);
+            _onForwardComplete = callback;
             _sequence = DOTween.Sequence();
 
             // If the panels are already forward, no animation runs; the callback fires now only
@@ -76,8 +77,9 @@ namespace UI
         public void AnimateBack(System.Action callback = null)
         {
             _onForwardComplete = null;
-            _onBackComplete = callback;
+            _onBackComplete = null;
             _sequence?.Kill(true);
+            _onBackComplete = callback;
             _sequence = DOTween.Sequence();
 
             // The early exit needs InProcess to be false as well, so a call made during an
