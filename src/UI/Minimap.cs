@@ -153,7 +153,10 @@ namespace UI
             // When rotation is turned off, the map snaps back to identity at once, so it does not
             // keep the last camera angle.
             if (!_rotateMap)
+            {
                 _container.rotation = quaternion.identity;
+                UpdateMasksAndIndicatorsContainers(_container.position, _container.rotation);
+            }
         }
 
         /// <summary>
