@@ -33,6 +33,8 @@ namespace UI
         public void Init(int countMax)
         {
             _countMax = countMax;
+            _triggerCount = 0;
+            _toggle.isOn = false;
             _counterText.text = 0 + "/" + countMax;
             // A counter is pointless for single-step goals, so it is shown only when more than one
             // trigger is needed.
@@ -42,7 +44,7 @@ namespace UI
 
         public void Trigger()
         {
-            // The trigger count is never reset by Init, so a reused row carries its earlier count.
+            // The trigger count is reset by Init, so a reused row starts again from zero.
             // Triggers past the maximum keep counting, for example "4/3".
             _triggerCount++;
             _counterText.text = _triggerCount + "/" + _countMax;
