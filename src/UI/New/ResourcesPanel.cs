@@ -105,9 +105,10 @@ namespace UI.New
             _populationSlider.value = clampCurrentPopulation;
             _populationText.text = $"{GameState.CommonState.populationValue}/{GameState.CommonState.populationMaxValue}";
             // The sub-slider width is the fill width scaled by the clamped gain over the clamped
-            // total. Example: fill 200, gain clamped to 2, total 50 gives 8. A total of 0 divides
-            // by zero.
+            // total. Example: fill 200, gain clamped to 2, total 50 gives 8. A total of 0 gives
+            // width 0.
             _populationSubSlider.sizeDelta = new Vector2(
+                clampCurrentPopulation == 0 ? 0 :
                 _populationSlider.fillRect.rect.width *
                 Mathf.Clamp(additionalBirthRate, 0,
                     GameState.CommonState.populationMaxValue - GameState.CommonState.populationValue) /
@@ -209,8 +210,8 @@ namespace UI.New
 
                     float width = _foodSlider.fillRect.rect.width;
             // Daily consumption is taken as a share of current stock. With food at 0 the division
-            // gives infinity or NaN, and the clamp below bounds the width to the fill.
-            float foodConsumeRate = GameState.CommonState.foodConsumePerDay / GameState.ResourceState.foodValue;
+            // gives infinity, and the clamp below bounds the width to the fill; no consumption gives 0.
+            float foodConsumeRate = GameState.CommonState.foodConsumePerDay == 0 ? 0 : GameState.CommonState.foodConsumePerDay / GameState.ResourceState.foodValue;
             _foodSubSlider.sizeDelta = new Vector2(Mathf.Clamp(foodConsumeRate * width, 0, width),
                 _foodSubSlider.sizeDelta.y);
 
