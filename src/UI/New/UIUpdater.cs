@@ -81,6 +81,7 @@ namespace UI.New
 
         public static void AddElementToUpdate(IUIUpdateHandler element)
         {
+            _toRemoveUpdateList.Remove(element);
             if (!_updateList.Contains(element))
             {
                 _updateList.Add(element);
