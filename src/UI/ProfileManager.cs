@@ -165,10 +165,9 @@ namespace UI
             // building a new string for every invalid character.
             if(!invalidChars.Any(input.Contains))
                 return input;
-            // Each invalid path character is replaced with a null character rather than removed,
-            // so the string keeps its length and a name made only of invalid characters is not
-            // empty after this call.
-            return invalidChars.Aggregate(input, (current, chr) => current.Replace(chr, '\0'));
+            // Each invalid path character is removed, so a name made only of invalid characters
+            // is empty after this call.
+            return invalidChars.Aggregate(input, (current, chr) => current.Replace(chr.ToString(), string.Empty));
         }
 
         public void SelectProfile(string name)
