@@ -213,16 +213,16 @@ namespace UI.Sandbox
                     a =>
                     {
                         // Keeps only preset attacks after the current half of the current day. For
-                        // an attack on the current day, it is kept only when its day/night half
-                        // differs from the current one.
+                        // an attack on the current day, it is kept only when it is in the night
+                        // half and it is day now.
                         var time = a.WaveTime / GameState.Settings.missionDifficultyConfiguration.dayNightCycleConfig.dayCycleLength;
                         var count = GameState.CommonState.dayCount;
 
                         // frac(time) is the position within a day. Below cycleLengthOffset counts
                         // as the first half of the day, the same test AddNewAttack uses for isDay.
-                        var presetIsNight = math.frac(time) < GameState.Settings.missionDifficultyConfiguration.dayNightCycleConfig.cycleLengthOffset;
+                        var presetIsNight = math.frac(time) >= GameState.Settings.missionDifficultyConfiguration.dayNightCycleConfig.cycleLengthOffset;
                         var days = (int)time;
-                        return (days > count) || (days == count && presetIsNight != GameState.CommonState.isDay);
+                        return (days > count) || (days == count && presetIsNight && GameState.CommonState.isDay);
                     }).ToArray();
 
             preset.attacks = clippedPreset;
