@@ -20,17 +20,19 @@ namespace UI.Sandbox
         [SerializeField] private Button[] _optionsButtons;
         [SerializeField] private GraphicRaycaster _raycaster;
         [SerializeField] private Image _image;
+        private bool _initialized;
 
         private void Start()
         {
             // Without options there is nothing to copy for the header; SetOptions calls Init
             // later.
-            if(_optionsButtons.Length>0)
+            if(_optionsButtons.Length>0 && !_initialized)
                 Init();
         }
 
         private void Init()
         {
+            _initialized = true;
             for (var i = 0; i < _optionsButtons.Length; i++)
             {
                 // Copy of the loop variable so each listener keeps its own index.
