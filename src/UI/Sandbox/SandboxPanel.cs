@@ -134,7 +134,7 @@ namespace UI.Sandbox
         void UpdateView()
         {
             ShowMissionTypeInfo(CurrentConfig);
-            SandboxBiomeDefinition currentBiome = sandboxGlobalConfig.biomes[_sandboxOverride.biomeDefinitionId];
+            SandboxBiomeDefinition currentBiome = sandboxGlobalConfig.biomes.First(b => b.biomeDefinitionId == _sandboxOverride.biomeDefinitionId);
             _biomeImage.sprite = currentBiome.biomeImage;
             
             _maxFood.text = "/" + _foodCapacity;
@@ -865,10 +865,9 @@ namespace UI.Sandbox
                         p.difficulties[0].infoForPlayerConfig.enemyDensity == _enemyDensity))
                 .ToArray();
 
-            bool valueExists = presets.Contains(CurrentConfig);
             // Switch-off stays allowed while toggles are rebuilt, and is set back to false below
             // once one is on. If the current preset is filtered out, no toggle is on.
-            _mapToggleGroup.allowSwitchOff = valueExists;
+            _mapToggleGroup.allowSwitchOff = true;
 
             for (int i = 0; i < presets.Length; i++)
             {
