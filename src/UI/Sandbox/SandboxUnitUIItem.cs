@@ -96,7 +96,7 @@ namespace UI.Sandbox
 
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Right)
+            if (eventData.button == PointerEventData.InputButton.Right && _removeAction != null)
             {
                 _removeAction.Invoke(prefabId);
                 AudioManager.PlayUISound(UIAudioEvent.DiscardClick);
