@@ -365,11 +365,11 @@ namespace UI.Sandbox
             _chicken.SetActive(true);
             foreach (SandboxWaveComponent sandboxWave in wave.waveComponents)
             {
-                // The early return skips the _changed, UpdateView and delayed reveal steps below,
-                // so the canvas stays disabled whenever a wave has more than 12 components.
+                // Components beyond 12 are skipped; the _changed, UpdateView and delayed reveal
+                // steps below still run.
                 if (_items.Count > 11)
                 {
-                    return;
+                    break;
                 }
 
                 SandboxWaveItem waveItem = Instantiate(_itemPrefab, _itemsGrid);
@@ -420,10 +420,10 @@ namespace UI.Sandbox
             Clear();
             foreach (SandboxPresetWaveComponent component in preset.waveComponents)
             {
-                // An early return here skips the view update and the data callback.
+                // Components beyond 12 are skipped; the view update and data callback still run.
                 if (_items.Count > 11)
                 {
-                    return;
+                    break;
                 }
 
                 SandboxWaveItem waveItem = Instantiate(_itemPrefab, _itemsGrid);
