@@ -61,9 +61,9 @@ namespace UI.Sandbox
 
         public void OnEndEdit()
         {
-            // Text that does not parse leaves res at 0, which becomes Day -1 below.
+            // Text that does not parse leaves res at 0, which the clamp raises to day 1.
             int.TryParse(_dayField.text, out int res);
-            res = Unity.Mathematics.math.clamp(res, 0, 9998);
+            res = Unity.Mathematics.math.clamp(res, 1, 9998);
             _dayField.SetTextWithoutNotify(res.ToString());
 
             // Converts the displayed day, which starts at 1, back to Day, which starts at 0.
