@@ -95,6 +95,7 @@ namespace UI.Tutorial
             IsStaticNow = false;
             AudioManager.PlayUISound(UIAudioEvent.ScrollOpen);
             
+            _sequence?.Kill();
             canvas.enabled = true;
             _sequence = DOTween.Sequence();
             
