@@ -130,6 +130,7 @@ namespace UI
 
             // Jumps the chart to the latest days each time the screen opens.
             _plotPanel.SetCurrentRange(GameState.CommonState.dayCount);
+            _plotPanel.UpdateView();
 
             if (_firstShow)
             {

@@ -93,6 +93,7 @@ namespace UI
 			// Range follows the current day count on every show, even when the panel was already
 			// shown before.
 			_plotPanel.SetCurrentRange(GameState.CommonState.dayCount);
+			_plotPanel.UpdateView();
 
 			// The reactivation below runs only on the first show.
 			if (_firstShow == false)
