@@ -150,7 +150,12 @@ namespace UI.Utility
         {
             // The dragged item snaps into the slot it ended in; onComplete fires only when this
             // tween finishes or is completed early.
-            _animations.Add(DOTween.Sequence().Append(MoveTo(DragIndex, DragItem)).OnComplete(() => { onComplete?.Invoke(); }));
+            var sequence = DOTween.Sequence();
+            _animations.Add(sequence.Append(MoveTo(DragIndex, DragItem)).OnComplete(() =>
+            {
+                _animations.RemoveAll(a => a == sequence || !a.IsActive());
+                onComplete?.Invoke();
+            }));
             DragItem = null;
             DragIndex = -1;
         }
@@ -165,7 +170,7 @@ namespace UI.Utility
         {
             // Kill(true) jumps each tween to its end so items land in their slots rather than
             // stopping halfway.
-            _animations.ForEach((a) => { a.Kill(true); });
+            Array.ForEach(_animations.ToArray(), (a) => { a.Kill(true); });
             _animations.Clear();
             onComplete?.Invoke();
         }
