@@ -88,6 +88,19 @@ namespace UI.Utility
 					_layout.enabled = true;
 				};
 			}
+			else
+			{
+				// Without _resetIndexes the list keeps the order the drag left; the siblings, which
+				// the layout follows, are put in that order before the layout is restored.
+				_itemHandle.onComplete = () =>
+				{
+					for (int i = 0; i < _itemHandle.ItemMap.Count; i++)
+					{
+						_itemHandle.ItemMap[i].transform.SetSiblingIndex(i);
+					}
+					_layout.enabled = true;
+				};
+			}
 		}
 
 		public virtual void CleanState()
