@@ -60,6 +60,12 @@ namespace UI.Utility
             UIUpdater.RemoveElementFromUpdate(this);
         }
 
+        protected override void OnDisable()
+        {
+            base.OnDisable();
+            UIUpdater.RemoveElementFromUpdate(this);
+        }
+
         public void OnUiUpdate()
         {
             // Unscaled time keeps hold repeating while the game is paused or slowed.
