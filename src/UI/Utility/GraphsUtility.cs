@@ -77,9 +77,9 @@ namespace UI.Utility
                 // joined directly.
                 foreach (Vector2Int point in graph.points.Where(p => grid.max.x >= p.x && grid.max.y >= p.y && grid.min.x <= p.x && grid.min.y <= p.y))
                 {
-                    // Flips y so larger values draw higher; x is scaled without subtracting
-                    // grid.min.x, unlike the grid lines.
-                    var newPoint = new Vector2Int((int)(point.x * scale.x),(int)(height- point.y * scale.y));
+                    // Flips y so larger values draw higher; both axes are offset by grid.min, like
+                    // the grid lines.
+                    var newPoint = new Vector2Int((int)((point.x - grid.min.x) * scale.x),(int)(height- (point.y - grid.min.y) * scale.y));
                     if (prevPoint != null)
                     {
                         // Half-thickness offset at right angles to the segment gives the quad its
