@@ -46,7 +46,8 @@ namespace Tests
             OrderBuilding(Barracks, new float2(-14f, 30f));
             Assert.Equal(3, Ordered<UnitTrainer>());
             Assert.Equal(1, Count(typeof(CurrentBuildingForConstruction)));
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<UI.WarningMessageUIControl>(), message => message.Active);
+            var warnings = Field<System.Collections.Generic.List<UI.WarningMessageUIControl>>(UnityEngine.Object.FindObjectOfType<UI.WarningsManager>(), "_messagesList");
+            Assert.Contains(warnings, message => message.Equal(UI.LocalizationStrings.GetUIString("warning_not_enough")));
             Assert.DoesNotContain("Exception", Logged);
         }
 

@@ -59,6 +59,7 @@ namespace UI
 		public void Show(string text, IEnumerable<(Sprite sprite, string text)> tuples, float? overrideLifetime = null)
 		{
 			_sequence.Complete();
+			_sequence = DOTween.Sequence();
 			_canvasGroup.alpha = 0;
 			gameObject.SetActive(false);
 			UIUpdater.AddElementToUpdate(this);
@@ -105,7 +106,10 @@ namespace UI
 		{
 			UIUpdater.RemoveElementFromUpdate(this);
 			// Active stays true until the fade-out finishes, so a singleAtTime check still sees a
-			// message that is fading away.
+			// message that is fading away. The fade-in's sequence has started by now, so the fade-out
+			// gets a sequence of its own.
+			_sequence.Kill();
+			_sequence = DOTween.Sequence();
 			_sequence.Append(_canvasGroup.DOFade(0, _maxMessageLive * 0.5f).OnComplete(() =>
 			{
 				gameObject.SetActive(false);
