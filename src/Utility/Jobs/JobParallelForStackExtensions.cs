@@ -167,11 +167,11 @@ namespace Utility.Jobs
                 int jobIndex)
             {
                 int count = 0;
-                // count is incremented before Execute. The job receives the one-based position:
-                // the element at index 0 comes with 1.
+                // count is incremented before Execute. The job receives the zero-based index:
+                // the element at index 0 comes with 0.
                 while (jobShell.Source.IsCreated && jobShell.Source.TryGet(count++, out TValue value))
                 {
-                    jobShell.Job.Execute(value, count);
+                    jobShell.Job.Execute(value, count - 1);
                 }
             }
         }
