@@ -46,7 +46,7 @@ namespace Utility
         {
             // Foot of the perpendicular dropped from the given point onto this line. Example:
             // angular 1, offset 0, point (2,0) gives (1,1).
-            float x = (angular * (line.y + line.x / angular - offset)) / (1 + math.pow(angular, 2));
+            float x = (angular * (line.y - offset) + line.x) / (1 + math.pow(angular, 2));
             float y = math.mad(x, angular, offset);
             return new float2(x, y);
         }
@@ -54,7 +54,7 @@ namespace Utility
         /// <summary>
         /// Moves point to where this line crosses the box edge on the point's side, in a box
         /// centred on the origin with the given half size. Returns false and leaves point unchanged
-        /// when the X-edge crossing falls outside the box.
+        /// when neither edge crossing falls inside the box.
         /// </summary>
         public bool ClampPoint(ref float2 point, float2 boundHalfSize)
         {
@@ -67,7 +67,7 @@ namespace Utility
             bool2 yBoundResult = pointY >= -boundHalfSize & pointY <= boundHalfSize;
 
             // If lines not intersect bound
-            if (math.all(!xBoundResult))
+            if (math.any(!xBoundResult) && math.any(!yBoundResult))
             {
                 return false;
             }
