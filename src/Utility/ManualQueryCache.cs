@@ -12,10 +12,12 @@ namespace Utility
     public static class ManualQueryCache
     {
         /// <summary>
-        /// Shared across all EntityManagers and matched by components only, so a query cached from
-        /// one world is returned to another.
+        /// Shared across all EntityManagers and matched by components and by the world each query
+        /// was created in.
         /// </summary>
         private static List<EntityQuery> _queriesCache;
+
+        private static List<World> _queriesWorlds;
 
         /// <summary>
         /// Return query if it exist. Create query if it not exist. Create query cache.
@@ -82,6 +84,7 @@ namespace Utility
         {
             DisposeInternal();
             _queriesCache = new List<EntityQuery>();
+            _queriesWorlds = new List<World>();
         }
 
         /// <summary>
@@ -110,7 +113,7 @@ namespace Utility
             for (int i = 0; i < _queriesCache.Count; i++)
             {
                 var cache = _queriesCache[i];
-                if (cache.CompareComponents(componentTypes))
+                if (_queriesWorlds[i] == entityManager.World && cache.CompareComponents(componentTypes))
                 {
                     return cache;
                 }
@@ -118,6 +121,7 @@ namespace Utility
 
             var newQuery = entityManager.CreateEntityQuery(componentTypes);
             _queriesCache.Add(newQuery);
+            _queriesWorlds.Add(entityManager.World);
             return newQuery;
         }
 
@@ -126,7 +130,7 @@ namespace Utility
             for (var i = 0; i < _queriesCache.Count; i++)
             {
                 var cache = _queriesCache[i];
-                if (cache.CompareQuery(desc))
+                if (_queriesWorlds[i] == entityManager.World && cache.CompareQuery(desc))
                 {
                     return cache;
                 }
@@ -134,6 +138,7 @@ namespace Utility
 
             var newQuery = entityManager.CreateEntityQuery(desc);
             _queriesCache.Add(newQuery);
+            _queriesWorlds.Add(entityManager.World);
 
             return newQuery;
         }
