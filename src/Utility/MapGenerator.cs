@@ -151,11 +151,12 @@ public class MapGenerator
             var closeSetGlobal = new HashSet<int>();
             for (int i = 0; i < _data.data.additionalBiomSpawns.Length; i++)
             {
+                var placementsBefore = additionalBiomesWithResources.Count;
                 ProcessAdditionalBioms(additionalBiomesWithResources, i, allowedCellsForAdditionalBioms, closeSetGlobal, _noiseMap, forestNoiseMap, ref rnd, _data.data.additionalBiomSpawns[i]);
                 // If the biome has resources, its cell marker array is passed in so that
                 // DrawCircle marks passage cells with -1. Those cells are then treated as outside
                 // the patch when deposits are placed.
-                ProcessMapConnections(true, _data.data.additionalBiomSpawns[i].resources.Length > 0 ? additionalBiomesWithResources.Last().setBiomeCells : null);
+                ProcessMapConnections(true, additionalBiomesWithResources.Count > placementsBefore ? additionalBiomesWithResources.Last().setBiomeCells : null);
             }
         }
         ProcessMapConnections(true);
@@ -1487,12 +1488,12 @@ public class MapGenerator
             CreatePassage(walkableidBioArea, mainBiomArea, bestTileA, bestTileB, additionalBiomesAllowedCells);
             // The recursion stops when no unreached area remains, because connectionFound stays
             // false. Its depth grows with the number of disconnected areas.
-            ConnectClosestBioms(allBioms, true);
+            ConnectClosestBioms(allBioms, true, additionalBiomesAllowedCells);
         }
 
         if (!forceAccessibilityFromMainBiom)
         {
-            ConnectClosestBioms(allBioms, true);
+            ConnectClosestBioms(allBioms, true, additionalBiomesAllowedCells);
         }
     }
 
@@ -1771,7 +1772,7 @@ public class MapGenerator
                             var mapItem = cellProcessedMap[x, y];
                             if (mapItem == 0)
                             {
-                                if ((tileTypeRange.x <= 0.01f ? map[worldMapIndex] >= tileTypeRange.x : map[worldMapIndex] > tileTypeRange.x) && map[worldMapIndex] <= tileTypeRange.y)
+                                if (map[worldMapIndex] > tileTypeRange.x && map[worldMapIndex] <= tileTypeRange.y)
                                 {
                                     cellProcessedMap[x, y] = 1;
                                     queue.Enqueue(new int2(x, y));
