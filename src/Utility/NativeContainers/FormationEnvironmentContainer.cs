@@ -113,15 +113,16 @@ namespace Utility.NativeContainers
             GroupId.Value = 1;
             FormationFactor.Value = DefaultFormationFactor;
             FormationDensity.Value = DefaultFormationDensity;
-            // AvailableUnitMap is not cleared here, so ids from earlier calls remain.
+            // AvailableUnitMap is cleared here, so ids from earlier calls do not remain.
+            AvailableUnitMap.Clear();
             UnitMap.Clear();
             DefaultUnitMap.Clear();
             
             var formationGroupSettings = GameState.DefaultSettings.сommonConfiguration.globalSettings.data.formationGroupMoveSettings;
             var missionUnitConfiguration = gameSettings.missionDifficultyConfiguration.availableUnits;
-            // A list with no entries counts the same as no configuration; a null list counts as
-            // configured.
-            var useMissionUnitConfiguration = missionUnitConfiguration != null && !(missionUnitConfiguration.unitReferences?.Count <= 0);
+            // A list with no entries counts the same as no configuration; a null list does as
+            // well.
+            var useMissionUnitConfiguration = missionUnitConfiguration != null && missionUnitConfiguration.unitReferences?.Count > 0;
             if (useMissionUnitConfiguration)
             {
                 var availableUnitMapRefArray = missionUnitConfiguration.unitReferences;
