@@ -94,7 +94,9 @@ namespace Utility.NativeContainers.MemoryManagement
             
             // The job copies the raw pointer, so the free still runs if this wrapper is copied or
             // goes out of scope.
-            return new DisposeMemoryDataShellJob(dataWrapper._data, allocator).Schedule(jobHandle);
+            JobHandle destroyHandle = new DisposeMemoryDataShellJob(dataWrapper._data, allocator).Schedule(jobHandle);
+            dataWrapper._data = null;
+            return destroyHandle;
         }
         
         /// <summary>
