@@ -88,8 +88,8 @@ namespace Utility.NativeContainers
         }
 
         /// <summary>
-        /// Freeing is deferred to a job that releases both the buffer and the header. The pointers
-        /// are nulled at once, so this copy must not be used after the call.
+        /// Freeing is deferred to a job that releases both the buffer and the header. The header
+        /// pointer is nulled at once, so this copy must not be used after the call.
         /// </summary>
         public unsafe JobHandle Dispose(JobHandle inputDependency)
         {
@@ -102,7 +102,6 @@ namespace Utility.NativeContainers
                     _additionalData = m_BufferData,
                 },
             }.Schedule(inputDependency);
-            m_BufferData->Buffer = null;
             m_BufferData = null;
 
             return jobHandle;
@@ -206,18 +205,19 @@ namespace Utility.NativeContainers
         }
 
         /// <summary>
-        /// Doubles capacity and copies the old bytes. For example, 8 items of 12 bytes take 96
-        /// bytes; the new block is 192 bytes with the first 96 copied.
+        /// Doubles capacity (a capacity of zero becomes one) and copies the old bytes. For example,
+        /// 8 items of 12 bytes take 96 bytes; the new block is 192 bytes with the first 96 copied.
         /// </summary>
         unsafe void Grow()
         {
             void* originalBuffer = m_BufferData->Buffer;
             int tSize = UnsafeUtility.SizeOf<T>();
             int originalSize = tSize * m_BufferData->HeapCapacity;
-            m_BufferData->HeapCapacity *= 2;
-            m_BufferData->Buffer = UnsafeUtility.MallocTracked((long)originalSize * 2, UnsafeUtility.AlignOf<T>(),
+            m_BufferData->HeapCapacity = math.max(1, m_BufferData->HeapCapacity * 2);
+            long newSize = (long)tSize * m_BufferData->HeapCapacity;
+            m_BufferData->Buffer = UnsafeUtility.MallocTracked(newSize, UnsafeUtility.AlignOf<T>(),
                 m_AllocatorLabel, 0);
-            UnsafeUtility.MemClear(m_BufferData->Buffer, ((long)originalSize * 2));
+            UnsafeUtility.MemClear(m_BufferData->Buffer, newSize);
             UnsafeUtility.MemCpy(m_BufferData->Buffer, originalBuffer, (long)originalSize);
             UnsafeUtility.FreeTracked(originalBuffer, m_AllocatorLabel);
         }
