@@ -43,7 +43,7 @@ namespace Utility.NativeContainers
             uniformSpaces.Add(UnitSpace);
 
             // Builds a coarser space for each level until cells per side fall to the allowed
-            // maximum. Each level divides the map by 4 or 5 times the base cell size.
+            // maximum. Each level multiplies the previous level's cell size by 4 or 5.
             int baseDensity = Constants.GAMEPLAY_UNIFORM_CELL_SIZE;
             int cellSize = spaceSize / baseDensity;
             
@@ -69,6 +69,7 @@ namespace Utility.NativeContainers
                 }
 
                 int density = densityCoefficient * baseDensity;
+                baseDensity = density;
                 
                 var space = UniformSpace.Create(spaceSize, halfSpaceSize, density);
                 uniformSpaces.Add(space);
