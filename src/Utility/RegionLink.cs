@@ -70,7 +70,14 @@ namespace Utility
         [Attributes.ExcludeFromDocs]
         public override int GetHashCode()
         {
-            return _hash;
+            int hash = origin.GetHashCode();
+            unchecked
+            {
+                hash = (hash * 397) ^ length;
+                hash = (hash * 397) ^ (byte)direction;
+            }
+
+            return hash;
         }
 
         #endregion
