@@ -23,7 +23,8 @@ namespace Utility
         {
             // The cached data is reloaded on every lookup, so a change of quality level is picked
             // up. Only the first renderer in the list is searched.
-            _scriptableRendererData = ((UniversalRenderPipelineAsset) QualitySettings.renderPipeline).m_RendererDataList[0];
+            var pipelineAsset = (UniversalRenderPipelineAsset) GraphicsSettings.currentRenderPipeline;
+            _scriptableRendererData = pipelineAsset == null ? null : pipelineAsset.m_RendererDataList[0];
             if (_scriptableRendererData == null)
                 Debug.LogError((object) "Can't get list of render features!");
         }
