@@ -670,8 +670,8 @@ namespace Utility
 					}
 					else
 					{
+						resourceChange += resourceRefill;
 						resourceRefill = 0;
-						resourceChange += spendChangeAbs;
 					}
 				}
 
