@@ -701,7 +701,7 @@ namespace Utility
 
                 // Fills days without statistics up to the current day, so GetDataForResource finds
                 // every key it reads.
-                if (_currentDayIndex - cacheHelper.LatestDayIndex > 1)
+                if (_currentDayIndex - cacheHelper.LatestDayIndex > 0)
                 {
                     var daysDiff = _currentDayIndex - cacheHelper.LatestDayIndex;
                     FillEmptyDays(cacheHelper.LatestDayIndex, daysDiff);
