@@ -299,12 +299,12 @@ namespace Utility
         }
 
         /// <summary>
-        /// Disposes the array without completing _dependency, so callers must finish all jobs using
-        /// it first.
+        /// Completes _dependency before disposing the array, so jobs still using it finish first.
         /// </summary>
         [Attributes.ExcludeFromDocs]
         internal void Dispose()
         {
+            _dependency.Complete();
             _value.Dispose();
         }
 
@@ -363,7 +363,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Frees the array before destroying the entity. Pending jobs are not completed here.
+        /// Completes pending jobs and frees the array before destroying the entity.
         /// </summary>
         public static void Dispose<U>()
             where U : SharedNativeArrayHandler<T>, IComponentData

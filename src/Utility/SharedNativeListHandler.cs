@@ -58,7 +58,8 @@ namespace Utility
 		[ExcludeFromDocs]
 		public void Dispose()
 		{
-			// Only the list is freed. Pending jobs in _dependency are not completed first.
+			// Pending jobs in _dependency are completed before the list is freed.
+			_dependency.Complete();
 			_value.Dispose();
 		}
 
