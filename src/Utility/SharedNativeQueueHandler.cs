@@ -55,6 +55,7 @@ namespace Utility
 		[ExcludeFromDocs]
 		public void Dispose()
 		{
+			_dependency.Complete();
 			_value.Dispose();
 		}
 	}
@@ -125,7 +126,7 @@ namespace Utility
 			var query = ManualQueryCache.GetOrCacheQuery(entityManager, typeof(U));
 			var container = query.GetSingleton<U>();
 			
-			// Frees the queue without waiting on the dependency chain. Jobs still using it must
+			// Completes the dependency chain, then frees the queue. Jobs still using it must
 			// finish first.
 			container.Dispose();
 			entityManager.DestroyEntity(query);
