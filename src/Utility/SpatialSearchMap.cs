@@ -409,7 +409,7 @@ namespace Utility
             it._iterator->AngleSin = math.sin(it._iterator->Angle);
             it._iterator->AngleCos = math.cos(it._iterator->Angle);
             it._iterator->TDelta = new float2(1 / it._iterator->AngleCos, 1 / it._iterator->AngleSin);
-            it._iterator->TMax = new float2(it._iterator->Offset.x / it._iterator->AngleCos, it._iterator->Offset.y / it._iterator->AngleSin);
+            it._iterator->TMax = new float2(it._iterator->Offset.x / it._iterator->AngleCos, it._iterator->Step.y == 0 ? float.PositiveInfinity : it._iterator->Offset.y / it._iterator->AngleSin);
             // A grid walk changes one axis per step, so the number of steps from start cell to end
             // cell is the Manhattan distance between them. The walk stops after that many steps
             // plus the start cell.
@@ -484,12 +484,14 @@ namespace Utility
                 {
                     float2 pos = new float2(x * _resolution - _realMapSizeHalf, y * _resolution - _realMapSizeHalf);
                     int index = this.GetSpatialIndex(pos);
-                    _spatialMap.Add(index, e);
+                    if (index >= 0)
+                        _spatialMap.Add(index, e);
 
                     if (_withLowLevel)
                     {
                         int indexTopLevel = this.GetSpatialIndexTopLevel(pos);
-                        _topLevelMap.TryAdd(indexTopLevel, true);
+                        if (indexTopLevel >= 0)
+                            _topLevelMap.TryAdd(indexTopLevel, true);
                     }
                 }
             }
