@@ -227,10 +227,9 @@ namespace Utility {
         /// components.
         /// </summary>
         public static Entity InitializePlaceReference(EntityManager entityManager, Entity towerEntity, bool isSection) {
-            // The place entity is also given TowerPlaceReference, which the deferred overload does
-            // not add. Code relying on the difference between the two paths would see different
-            // archetypes.
-            Entity placeReferenceEntity = entityManager.CreateEntity(typeof(TowerPlaceReference), typeof(PlaceElementsMetadata));
+            // The place entity is created with PlaceElementsMetadata only, so both paths end with
+            // the same components on the place entity.
+            Entity placeReferenceEntity = entityManager.CreateEntity(typeof(PlaceElementsMetadata));
 
             entityManager.AddComponentData(towerEntity, new TowerPlaceReference() { Value = placeReferenceEntity });
 
