@@ -144,6 +144,35 @@ namespace Tests
             Assert.DoesNotContain("keyboard binding", Logged);
         }
 
+        // 2.3: on the controls page's general tab, the camera's up key given the down key, which the camera's down key
+        // holds, once its confirm is confirmed: the down key's row shows the UI table's unset text.
+        [Fact]
+        public void AKeyTakenFromAnotherHotkeyLeavesItsRowUnset()
+        {
+            var menu = OpenMenu();
+            var options = Field<MenuOptions>(menu, "menuOptionsPanel");
+            var controls = Field<UI.ControlOptions.HotkeyOptionPanel>(options, "_hotkeyOptionPanel");
+            Click(menu, "optionsButton");
+            RunFrames(3);
+            Click(Named(options, "Controls"));
+            Click(Field<MainMenuButton>(controls, "generalMenuButton"));
+
+            var rows = controls.GetComponentsInChildren<UI.ControlOptions.HotkeyOptionItem>(true).Where(Shown).ToList();
+            var up = rows.Single(item => Field<TMP_Text>(item, "nameHotkeyMain").text == "UpArrow");
+            var down = rows.Single(item => Field<TMP_Text>(item, "nameHotkeyMain").text == "DownArrow");
+            Click(Field<Button>(up, "buttonHotkeyMain"));
+            foreach (bool pressed in new[] { true, false })
+            {
+                UnityStubs.PlayerHost.SetKey(KeyCode.DownArrow, pressed);
+                RunFrames(2);
+            }
+            Confirm(options.confirmWindow);
+
+            Assert.Equal("DownArrow", Field<TMP_Text>(up, "nameHotkeyMain").text);
+            Assert.Equal("Not set", Field<TMP_Text>(down, "nameHotkeyMain").text);
+            Assert.DoesNotContain("Exception", Logged);
+        }
+
         // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start; a
         // profile's progress (the tutorial offer skipped) is written in the background and read back when the profile is
         // chosen again. A name with characters a folder can't have can't be created; trailing blanks are dropped.
