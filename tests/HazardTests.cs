@@ -222,6 +222,22 @@ namespace Tests
             Assert.True(!Logged.Contains("Exception"), Logged);
         }
 
+        // The ritual's start (10 s) puts up the HUD's ritual warning: it fades in over half its 5 s and fades away after
+        // them.
+        [Fact]
+        public void TheRitualsWarningFadesInOnTheHudAndGoesAgain()
+        {
+            StartSpecialMission(2);
+            var warning = Field<UI.WarningMessageUIControl>(UnityEngine.Object.FindObjectOfType<UI.WarningsManager>(), "_ritualMessage");
+            var group = Field<UnityEngine.CanvasGroup>(warning, "_canvasGroup");
+            Hud.Click("_thirdSpeed");
+            RunUntil(() => warning.Active, 1200, "the ritual's warning");
+            Assert.Equal(UI.LocalizationStrings.GetUIString("warning_saranga_ritual_start"), Field<TMPro.TMP_Text>(warning, "_text").text);
+            RunUntil(() => group.alpha >= 1f, 600, "the warning faded in");
+            RunUntil(() => !warning.Active, 900, "the warning gone");
+            Assert.Equal(0f, group.alpha);
+        }
+
         private bool Has<T>() => !EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).IsEmpty;
 
         private static CurrentSettingsSingleton Settings => Systems.GameStateSystems.GameState.Settings;
