@@ -27,6 +27,21 @@ namespace Tests
             Assert.Equal(cycle.nightLightIntensity, sun.intensity, 3);
         }
 
+        // 3.23 Day/night: at the next day's start the sun brightens through the change time, from the night's
+        // intensity towards the day's, instead of keeping the night's intensity for the first half of it.
+        [Fact]
+        public void AtTheNextDaysStartTheSunBrightensThroughTheChangeTime()
+        {
+            StartMatch();
+            var cycle = Settings.missionDifficultyConfiguration.dayNightCycleConfig;
+            var sun = EntityManager.GetComponentObject<Light>(EntityManager.CreateEntityQuery(typeof(Light)).GetSingletonEntity());
+
+            Play();
+            RunUntilSecond(cycle.dayCycleLength + cycle.dayNightStateChangeTime * 0.2f);
+
+            Assert.InRange(sun.intensity, cycle.nightLightIntensity + 0.1f, cycle.dayLightIntensity - 0.1f);
+        }
+
         // 3.23 Weather: the mission's weather turns the wind on (its strength in the settings' range, its time running on
         // with the match for the shaders) and the precipitation's render feature.
         [Fact]
