@@ -152,5 +152,24 @@ namespace Tests
             Assert.True(IsSelected(SingletonEntity<TownHall>()), Logged);
             Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
         }
+
+        // 3.2: Ctrl+U with the town hall selected selects all the player's units and drops the town hall, so that only
+        // units stay selected.
+        [Fact]
+        public void CtrlUDropsTheSelectedBuildings()
+        {
+            StartMatch();
+            RunFrames(60);
+            var garrison = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<UnitBase>(), ComponentType.Exclude<Enemy>(),
+                ComponentType.Exclude<UnitOnTower>()).ToEntityArray(Allocator.Temp).ToArray();
+            var townHall = SingletonEntity<TownHall>();
+            Click(Where(townHall));
+            Assert.True(IsSelected(townHall), Logged);
+
+            Press(KeyCode.U, KeyCode.LeftControl);
+            Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
+            Assert.False(IsSelected(townHall));
+            Assert.Equal(garrison.Length, Count(typeof(Selected)));
+        }
     }
 }
