@@ -143,5 +143,39 @@ namespace Tests
             Select(house);
             Assert.Equal(5, GameState.SelectedBuildingsState.totalHousematesMax);
         }
+
+        // The fountain's room is the house's beside it alone: that house and another out of its reach, selected
+        // together (a click, a Shift+click, then a Shift+click on the ground, which keeps them), have room for 5 + 2
+        // and 5, as their panel shows.
+        [Fact]
+        public void AFountainsRoomIsNotCountedForAHouseOutOfItsReachSelectedWithIt()
+        {
+            StartMatch();
+            Hud.Click(Hud.SpeedButton(TimeScaleTaskType.ThirdSpeed));
+            var house = Build(House, new float2(14f, 14f), 0);
+            Build(Fountain, new float2(24f, 14f), 0);
+            Press(KeyCode.N);
+            OrderBuilding(House, new float2(-14f, 14f));
+            Click(new float2(-14f, 14f), 1);
+            var houses = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<HouseBase>(), ComponentType.ReadOnly<ObjectId>(),
+                ComponentType.Exclude<InConstruction>(), ComponentType.Exclude<CurrentBuildingForConstruction>());
+            Entity farHouse = Entity.Null;
+            for (int i = 0; i < 200 && farHouse == Entity.Null; i++)
+            {
+                RunFrames(10);
+                farHouse = houses.ToEntityArray(Allocator.Temp).ToArray()
+                    .FirstOrDefault(e => e != house && EntityManager.GetComponentData<ObjectId>(e).value == House);
+            }
+            Assert.True(farHouse != Entity.Null, $"no second house built\n{Logged}");
+            RunFrames(5);
+
+            // Each house clicked off its middle, where the citizens who loiter round it can stand in the way.
+            var offset = new float2(2.5f, -2.5f);
+            Click(EntityManager.GetComponentData<Translation>(house).Value.xz + offset);
+            Click(EntityManager.GetComponentData<Translation>(farHouse).Value.xz + offset, 0, KeyCode.LeftShift);
+            Click(new float2(26f, 2f), 0, KeyCode.LeftShift);
+            Assert.True(EntityManager.HasComponent<Selected>(house) && EntityManager.HasComponent<Selected>(farHouse), $"not selected\n{Logged}");
+            Assert.Equal(12, GameState.SelectedBuildingsState.totalHousematesMax);
+        }
     }
 }
