@@ -370,7 +370,7 @@ namespace Systems
         private void ProcessPollStart(float elapsedTime, MainSettings currentMainSettings)
         {
             if (!currentMainSettings.twitchVotes || _settings.missionDifficultyConfiguration.optionalTwitchConfig.polls ==
-                TwitchPollType.None)
+                TwitchPollType.None || _handledUserVotes == null)
             {
                 return;
             }
@@ -566,7 +566,7 @@ namespace Systems
         private void ProcessPollProgress(JobThread unitsUtility, WavesTargetUtility wavesTargetUtility, float elapsedTime, MainSettings currentMainSettings)
         {
             if (!currentMainSettings.twitchVotes || _settings.missionDifficultyConfiguration.optionalTwitchConfig.polls ==
-                TwitchPollType.None)
+                TwitchPollType.None || _handledUserVotes == null)
             {
                 return;
             }
@@ -591,7 +591,7 @@ namespace Systems
             
             // Unscaled time is used, so the poll timer keeps running while the game is paused or
             // sped up. The value is clamped at 0.
-            twitchPoll.timeLeft = math.max(0, twitchPoll.timeLeft - Time.unscaledDeltaTime);
+            twitchPoll.timeLeft = math.max(0, twitchPoll.timeLeft - UnityEngine.Time.unscaledDeltaTime);
             if (twitchPoll.state == TwitchPollState.Started)
             {
                 int votesOnes = 0;
