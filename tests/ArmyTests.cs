@@ -38,7 +38,7 @@ namespace Tests
             Assert.True(EntityManager.HasComponent<Selected>(barracks));
         }
 
-        // 3.10: the selected barracks trains the archer bought from its shop (the archer's cell of the command grid):
+        // The selected barracks trains the archer bought from its shop (the archer's cell of the command grid):
         // the archer comes out after its training time and the town pays its price.
         [Fact]
         public void TheBarracksTrainsAUnitBoughtFromItsShop()
@@ -54,7 +54,7 @@ namespace Tests
             Assert.Equal(wood - 5, Singleton<CurrentWood>().CurrentAmount());
         }
 
-        // 3.10: a right click with the barracks selected, on ground the town hall lets the player see, puts the barracks'
+        // A right click with the barracks selected, on ground the town hall lets the player see, puts the barracks'
         // rally flag there (the first free place by the point clicked).
         [Fact]
         public void ARightClickPutsTheSelectedBarracksRallyFlagThere()
@@ -67,7 +67,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 3.10: the barracks' flag key and a click on the ground set its rally point there: the archer it trains next walks
+        // The barracks' flag key and a click on the ground set its rally point there: the archer it trains next walks
         // to the flag.
         [Fact]
         public void ATrainedUnitWalksToItsBarracksFlag()

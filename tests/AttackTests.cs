@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.14 Unit skills: the rage button of the command grid (its key) puts the selected swordsman of the mission's garrison
-    // in a rage, which the button does not restart while it lasts. (3.13: the garrison's blows, CombatTests; the arrows of
+    // Unit skills: the rage button of the command grid (its key) puts the selected swordsman of the mission's garrison
+    // in a rage, which the button does not restart while it lasts. (The garrison's blows, CombatTests; the arrows of
     // archers trained at a barracks, MissionTargetsTests.)
     public class AttackTests : ArmyTest
     {

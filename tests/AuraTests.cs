@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Buildings' auras (issue 51): the tavern, the workshop and the fountain of mission 0's shop, each put beside the
+    // Buildings' auras: the tavern, the workshop and the fountain of mission 0's shop, each put beside the
     // buildings it works on, and then destroyed, at the HUD's third speed.
     public class AuraTests : PlayTest
     {

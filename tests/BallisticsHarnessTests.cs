@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.33 The ballistics harness (a development tool): its systems, created by the start, idle in the start's world; its
+    // The ballistics harness (a development tool): its systems, created by the start, idle in the start's world; its
     // own authoring converted into that world (a target walking between two waypoints, a shooter with its projectile
     // prefab) makes the shooter fire projectiles that fly to the point where the target will be and are destroyed there.
     public class BallisticsHarnessTests : GameTest

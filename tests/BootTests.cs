@@ -15,7 +15,7 @@ namespace Tests
 {
     public class BootTests : MenuTest
     {
-        // 1.1: a second start in the same process (Unity's play mode without domain reload) drops the queries the
+        // A second start in the same process (Unity's play mode without domain reload) drops the queries the
         // last world cached, so the game's cached singleton lookups read the new world.
         [Fact]
         public void ASecondStartLooksUpSingletonsInItsOwnWorld()
@@ -31,7 +31,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 1.2: the boot scene's data hub loads the catalogue's batches and settings and makes the settings
+        // The boot scene's data hub loads the catalogue's batches and settings and makes the settings
         // singletons, with a fresh runtime copy of the main settings, and the options are read.
         [Fact]
         public void TheBootLoadsTheSettingsSingletonsFromTheCatalogue()
@@ -49,7 +49,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 1.3: every batch prefab is converted to a prefab entity carrying its id, and the prefabs map finds it.
+        // Every batch prefab is converted to a prefab entity carrying its id, and the prefabs map finds it.
         [Fact]
         public void TheBootConvertsTheBatchPrefabsIntoThePrefabsMap()
         {
@@ -61,7 +61,7 @@ namespace Tests
             Assert.True(EntityManager.HasComponent<Prefab>(prefab));
         }
 
-        // 1.4: conversion's request for scene 1 is carried out and consumed; the boot scene's objects go, the
+        // Conversion's request for scene 1 is carried out and consumed; the boot scene's objects go, the
         // data hub and options stay.
         [Fact]
         public void TheBootHandsOnToTheMainMenuScene()
@@ -75,7 +75,7 @@ namespace Tests
             Assert.NotNull(Options.Options.Instance);
         }
 
-        // 2.10: the boot's loading screen fills as the data loads and shows what it is doing.
+        // The boot's loading screen fills as the data loads and shows what it is doing.
         [Fact]
         public void TheLoadingScreenFillsAsTheBootDataLoads()
         {

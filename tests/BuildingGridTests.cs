@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The command grid's functions of a selected building (jobs 3.1, 2.12) and the indicators over buildings (3.31).
+    // The command grid's functions of a selected building and the indicators over buildings.
     public class BuildingGridTests : PlayTest
     {
         private void Workers(BuildingWorkerActionType action, int frames)
@@ -20,7 +20,7 @@ namespace Tests
             RunFrames(frames);
         }
 
-        // 3.1 / 2.12 / 3.31: a click selects the mission's town hall; the key of the grid's "workers -" cell lets one of
+        // A click selects the mission's town hall; the key of the grid's "workers -" cell lets one of
         // its two workers go, and again the other: the town hall, left without workers, asks for its Paused indicator,
         // whose view then stands over it; the key of "workers +" fills a place again.
         [Fact]

@@ -11,7 +11,7 @@ namespace Tests
 {
     public class BuildingLifecycleTests : PlayTest
     {
-        // 3.5: a house ordered on free ground gets the town hall's builders, who work at its site until it is built.
+        // A house ordered on free ground gets the town hall's builders, who work at its site until it is built.
         [Fact]
         public void AnOrderedHouseIsBuiltByTheTownHallsBuilders()
         {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.1 / 3.3 The camera on the catalogue's game settings (its allowed area, zoom limits, speeds) and the default
+    // The camera on the catalogue's game settings (its allowed area, zoom limits, speeds) and the default
     // keys of the player's input (the arrows pan, Home turns, Space goes to the next event).
     public class CameraTests : WaveAtTheTownTest
     {
@@ -37,7 +37,7 @@ namespace Tests
             RunFrames(2);
         }
 
-        // 3.1: the held right arrow goes through the player's input (raw key, interaction, action, camera command) and
+        // The held right arrow goes through the player's input (raw key, interaction, action, camera command) and
         // pans the camera to the right, up to the edge of the allowed area.
         [Fact]
         public void HoldingTheRightArrowPansTheCameraToTheEdgeOfTheAllowedArea()
@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal(Limits.cameraAllowedMovementAreaSize / 2f, Rig.x, 2);
         }
 
-        // 3.3: the saved view of a camera slot (saved with Ctrl and the slot's key, F2, loaded with the key) comes back
+        // The saved view of a camera slot (saved with Ctrl and the slot's key, F2, loaded with the key) comes back
         // after the camera moved; an empty slot (F3) leaves the camera where it is.
         [Fact]
         public void ACameraSlotBringsTheSavedViewBack()
@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal(saved.z, Rig.z, 2);
         }
 
-        // 3.3: the minimap's north button (CameraNorth) turns a camera the Home key turned back to north over a few
+        // The minimap's north button (CameraNorth) turns a camera the Home key turned back to north over a few
         // frames.
         [Fact]
         public void TheNorthButtonTurnsTheCameraBackToNorth()
@@ -89,7 +89,7 @@ namespace Tests
             Assert.Equal(0f, Heading, 1);
         }
 
-        // 3.3: a click on the minimap (the mouse over a point of it, and the pointer's enter and click the event system
+        // A click on the minimap (the mouse over a point of it, and the pointer's enter and click the event system
         // hands it) goes through the player's input (MinimapClick, the minimap's command) and puts the camera over that
         // point of the map at once.
         [Fact]
@@ -112,7 +112,7 @@ namespace Tests
             Assert.Equal(-quarter, Rig.z, 2);
         }
 
-        // 3.1 / 3.3: the mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll)
+        // The mouse's wheel turned a notch up through the host (the catalogue's zoom hotkey, an axis scroll)
         // zooms the match's camera in by the game settings' zoom step; further notches stop at the nearest limit.
         [Fact]
         public void TheMouseWheelZoomsTheCameraInUpToTheLimit()
@@ -134,7 +134,7 @@ namespace Tests
             Assert.Equal(Limits.zoomLimit.x, Distance(), 1);
         }
 
-        // 3.3: with the wave attacking the town and the game paused (P), Space (the next event: the under-attack
+        // With the wave attacking the town and the game paused (P), Space (the next event: the under-attack
         // indicator, which lasts the game settings' lifetime) puts the camera over an attacked place of the town.
         [Fact]
         public void SpaceGoesToTheAttackOnTheTown()

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.13 Combat: the player selects the mission's garrison (a double click on one of them) and sends it with a right click
+    // Combat: the player selects the mission's garrison (a double click on one of them) and sends it with a right click
     // at the enemy of the wave that attacks the town; the blows take health (the health system applies them), the
     // enemy brought to zero dies, leaves the unit cache, and the kill is counted.
     public class CombatTests : WaveAtTheTownTest

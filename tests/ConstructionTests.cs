@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.4: buildings taken up with the command grid's keys (their category's, then their own) and placed with the mouse.
+    // Buildings taken up with the command grid's keys (their category's, then their own) and placed with the mouse.
     public class ConstructionTests : PlayTest
     {
         private const int House = 101, Barracks = 104;

@@ -16,7 +16,7 @@ namespace Tests
     // The catalogue's and scene 3's content that the jobs read, played from a match started from the menu.
     public class ContentTests : PlayTest
     {
-        // 2.13: the mission panel lists mission 0's targets, a row each with its text, none done yet.
+        // The mission panel lists mission 0's targets, a row each with its text, none done yet.
         [Fact]
         public void TheMissionPanelListsTheMissionsTargets()
         {
@@ -30,7 +30,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 3.7: the town hall's stock of wood shows as stacks on it, a piece a unit, which grow as the sawmill's woodcutters
+        // The town hall's stock of wood shows as stacks on it, a piece a unit, which grow as the sawmill's woodcutters
         // bring wood.
         [Fact]
         public void AStoragesStacksGrowWithItsWood()
@@ -51,7 +51,7 @@ namespace Tests
             Assert.Equal(Stored(), Stacked());
         }
 
-        // 3.5: a built house, selected with a click, is upgraded with the grid's upgrade key: the builders work at it
+        // A built house, selected with a click, is upgraded with the grid's upgrade key: the builders work at it
         // again, and it becomes the next level (house II, 108) with the price's difference taken.
         [Fact]
         public void ABuildingIsUpgradedToItsNextLevel()
@@ -75,7 +75,7 @@ namespace Tests
             Assert.DoesNotContain(houses, id => id.value == 101);
         }
 
-        // 3.4: the wall taken up with the grid's keys is drawn as a line of sections: a click at its start, one at its end
+        // The wall taken up with the grid's keys is drawn as a line of sections: a click at its start, one at its end
         // and one more there to build it, then a right click to put it away; each cell of the line (4 m) is a wall section
         // in construction, in one row, paid for (2 stone each); a tower built first beside the line's end merges with
         // the end section: both have a merge group, and the merge piece 7108 stands between them.
@@ -105,7 +105,7 @@ namespace Tests
         }
     }
 
-    // 3.7: what the wave's enemies drop when they fall, picked up by the player's units.
+    // What the wave's enemies drop when they fall, picked up by the player's units.
     public class PickableTests : Support.WaveAtTheTownTest
     {
         // An enemy swordsman killed by the garrison sent at it (a double click, a right click on it) drops a purse of 10
@@ -136,7 +136,7 @@ namespace Tests
 
 namespace Tests
 {
-    // 3.27: the tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
+    // The tutorial, started from the main menu's tutorial button, played step by step with keys and clicks.
     public partial class TutorialTests : Support.WaveAtTheTownTest
     {
         private int Step => Singleton<Components.SingletonComponents.Tutorial>().CurrentStepIndex;
@@ -378,13 +378,13 @@ namespace Tests
             var remaining = string.Join(", ", wave.ToEntityArray(Allocator.Temp).ToArray().Select(enemy => Position(enemy).xz));
             Assert.True(Step == 31, $"the wave beaten: enemies left at {remaining}, {fighters.CalculateEntityCount()} units of the player on the ground, food {Singleton<CurrentFood>().CurrentAmount()}");
             Assert.DoesNotContain("Exception", Logged);
-            // 4.5: nor is a string the tutorial looks up on the way missing from its table (the mission panel, the
+            // Nor is a string the tutorial looks up on the way missing from its table (the mission panel, the
             // selected objects' info, alerts and indicators, the grids' buttons, the research window); the game logs
             // each one missing.
             Assert.DoesNotContain("has no key", Output);
         }
 
-        // 3.7: berry bushes grow on the tutorial's map (mission 0's generator places none), two at -66,±2. The berry pickers
+        // Berry bushes grow on the tutorial's map (mission 0's generator places none), two at -66,±2. The berry pickers
         // built beside them, with a storage by the bushes for the berries (the town hall's 500 food is over its room of
         // 200), empty one, which regrows over the game settings' regrow time (60 s): it is not full 5 s after (75 frames
         // at the HUD's third speed), and full again once the time has passed.

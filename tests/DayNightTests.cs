@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.23 Day/night: the session clock against the mission's day/night cycle turns scene 3's sun: bright at the start
+    // Day/night: the session clock against the mission's day/night cycle turns scene 3's sun: bright at the start
     // of the day, dimmed with the night intensity the shaders read once the day part of the cycle is over.
     public class DayNightTests : RunningMatchTest
     {
@@ -27,7 +27,7 @@ namespace Tests
             Assert.Equal(cycle.nightLightIntensity, sun.intensity, 3);
         }
 
-        // 3.23 Day/night: at the next day's start the sun brightens through the change time, from the night's
+        // Day/night: at the next day's start the sun brightens through the change time, from the night's
         // intensity towards the day's, instead of keeping the night's intensity for the first half of it.
         [Fact]
         public void AtTheNextDaysStartTheSunBrightensThroughTheChangeTime()
@@ -42,7 +42,7 @@ namespace Tests
             Assert.InRange(sun.intensity, cycle.nightLightIntensity + 0.1f, cycle.dayLightIntensity - 0.1f);
         }
 
-        // 3.23 Weather: the mission's weather turns the wind on (its strength in the settings' range, its time running on
+        // Weather: the mission's weather turns the wind on (its strength in the settings' range, its time running on
         // with the match for the shaders) and the precipitation's render feature.
         [Fact]
         public void TheMissionsWindBlowsAndItsPrecipitationIsOn()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.24 Disasters: the mission's disaster schedule against the session clock starts a disaster (the current
+    // Disasters: the mission's disaster schedule against the session clock starts a disaster (the current
     // disaster the HUD's disaster circle and the disaster systems read); the deadly cold chills the citizens without
     // skins at the day's start it holds, and its end warms them again.
     public class DisasterTests : RunningMatchTest

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.9 Disease: mission 0's fever starts on one citizen between 60 and 70 s, and a hospital's doctors cure the
+    // Disease: mission 0's fever starts on one citizen between 60 and 70 s, and a hospital's doctors cure the
     // sick in its radius (the HUD's third speed).
     public class DiseaseTests : PlayTest
     {

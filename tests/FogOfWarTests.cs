@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.30 Fog of war: FogOfWarCalculationSystem opens the cells around the player's units in the fog maps the game
+    // Fog of war: FogOfWarCalculationSystem opens the cells around the player's units in the fog maps the game
     // keeps (static: explored, dynamic: seen now), and they follow the units that walk
     // (the garrison, selected with a double click and sent with a right click).
     public class FogOfWarTests : WaveAtTheTownTest

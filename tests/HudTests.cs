@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The HUD of a running match (jobs 1.10, 2.12).
+    // The HUD of a running match.
     public class HudTests : PlayTest
     {
         // A left click on the command grid's cell that shows this action.
@@ -29,7 +29,7 @@ namespace Tests
             Assert.True(false, $"no grid cell for {action} {parameter}");
         }
 
-        // 1.10 / 2.12: clicks on the command grid's cells (the building category, then the house) take the house up, a
+        // Clicks on the command grid's cells (the building category, then the house) take the house up, a
         // click on the ground orders it, and the HUD's resources panel shows the wood it cost (resource singleton ->
         // game state -> the panel, a consumer of the UI update handler).
         [Fact]
@@ -70,7 +70,7 @@ namespace Tests
             BothCategoriesShown();
         }
 
-        // 2.14: the HUD's work priority button opens the statistics, its frame lit while they are open; a second click
+        // The HUD's work priority button opens the statistics, its frame lit while they are open; a second click
         // closes them.
         [Fact]
         public void TheWorkPriorityButtonOpensAndClosesTheStatistics()

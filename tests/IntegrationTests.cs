@@ -17,7 +17,7 @@ namespace Tests
     // 4.x: the outside services a match talks to, each through its stand-in.
     public class IntegrationTests : RunningMatchTest
     {
-        // 4.3: the store is not ready unless a test says so, so the game's check stays in force: the achievements system
+        // The store is not ready unless a test says so, so the game's check stays in force: the achievements system
         // keeps waiting (it stays enabled) and makes no achievements data.
         [Fact]
         public void WithTheStoreNotReadyNoAchievementIsTracked()
@@ -29,7 +29,7 @@ namespace Tests
             Assert.False(Has<AchievementsDataSingleton>());
         }
 
-        // 4.2: Twitch connects only when the player (here a test) connects it; a match without a connection switches
+        // Twitch connects only when the player (here a test) connects it; a match without a connection switches
         // the Twitch system off for the mission at its start: no poll is set up and nothing is spawned.
         [Fact]
         public void WithoutATwitchConnectionTheMatchSwitchesTwitchOff()
@@ -41,7 +41,7 @@ namespace Tests
             Assert.False(Has<TwitchPollSingleton>());
         }
 
-        // 4.2: with a stream connected, the mission's Twitch config sets up its polls, and a raid from another channel
+        // With a stream connected, the mission's Twitch config sets up its polls, and a raid from another channel
         // comes as the wave's enemies do: as many enemies as the raid has viewers, the first named for the raider, whose
         // minimap indicator the UI shows each second while it lives, with no exception.
         [Fact]
@@ -74,7 +74,7 @@ namespace Tests
             }
         }
 
-        // 4.1: the match's music follows the waves: at the start the idle music plays; when the mission's wave comes,
+        // The match's music follows the waves: at the start the idle music plays; when the mission's wave comes,
         // AudioBridge switches to battle music: the battle emitter holds a started FMOD instance, at full volume, of the
         // scene's battle event for the mission's sound biome, and the idle emitter's instance is stopped.
         [Fact]
@@ -99,7 +99,7 @@ namespace Tests
             Assert.False(Emitter("_idleMusicEmitter").EventInstance.isValid());
         }
 
-        // 4.5: the strings come from the catalogue's tables for the selected locale: the mission's title and the UI's
+        // The strings come from the catalogue's tables for the selected locale: the mission's title and the UI's
         // prefix name the autosave a new game makes at the mission's start, written in the profile's folder.
         [Fact]
         public void TheMissionStartAutosaveIsNamedFromTheStringTables()
@@ -115,7 +115,7 @@ namespace Tests
         }
     }
 
-    // 4.3: with the store ready, an achievement is earned by play: the hospital built by the town hall cures the
+    // With the store ready, an achievement is earned by play: the hospital built by the town hall cures the
     // citizen mission 0's fever falls on, and the store has the cured citizen's achievement unlocked.
     public class StoreAchievementTests : PlayTest
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.17 Map spawners: mission 0's lair (the map generator's initial objects, at -16,-72) sends a batch of two
+    // Map spawners: mission 0's lair (the map generator's initial objects, at -16,-72) sends a batch of two
     // enemy swordsmen every 5 s from 30 s, and stops at its limit of three batches (the HUD's third speed).
     public class LairTests : RunningMatchTest
     {

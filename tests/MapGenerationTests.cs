@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.29: the map of a new game, which the world loader asks the generator for with the mission's difficulty.
+    // The map of a new game, which the world loader asks the generator for with the mission's difficulty.
     public class MapGenerationTests : RunningMatchTest
     {
         private static GlobalMapCellFlags[] Generate(DifficultyConfiguration difficulty)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.21 Market and airship: once the market (2612) is built, a deal made on its panel (opened with the HUD's market
+    // Market and airship: once the market (2612) is built, a deal made on its panel (opened with the HUD's market
     // button: 20 wood sold for 10 stone at the settings' rate of 0.5) takes its price from storage, the airship flies
     // out and back, and the stone comes in while it unloads (the HUD's third speed).
     public class MarketTests : PlayTest

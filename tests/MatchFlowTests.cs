@@ -21,10 +21,10 @@ using Xunit;
 
 namespace Tests
 {
-    // Starting, leaving and restarting a match (jobs 1.6-1.8).
+    // Starting, leaving and restarting a match.
     public class MatchFlowTests : MatchTest
     {
-        // 2.11 / 1.8: the in-game menu's return button closes the menu and the clock runs again; a restart, confirmed,
+        // The in-game menu's return button closes the menu and the clock runs again; a restart, confirmed,
         // goes through the unloading scene to the loading scene and runs the same mission again.
         [Fact]
         public void ARestartReloadsTheSameMission()
@@ -54,7 +54,7 @@ namespace Tests
             Assert.True(InGameMenu() != menu);
         }
 
-        // 1.6: an endless map started from the endless screen with survival off runs its match on a copy of the map's
+        // An endless map started from the endless screen with survival off runs its match on a copy of the map's
         // waves with the infinite health growth turned off (the map's own waves keep it); quitting to the missions reopens the
         // endless screen.
         [Fact]
@@ -86,7 +86,7 @@ namespace Tests
             Assert.True(Field<Canvas>(Field<EndlessMissionsPanel>(MainMenu.Instance, "_endlessPanel"), "_canvas").enabled);
         }
 
-        // 2.8 / 2.13 / 3.26: an endless map is lost when its waves destroy the town hall (the player, the mission panel
+        // An endless map is lost when its waves destroy the town hall (the player, the mission panel
         // closed with Escape, at the third speed, lets them): the loss is recorded in the map's local leaderboard, the lose
         // screen shows it, the player's Escape (the default keys' cancel) leaves for the main menu, and the endless screen,
         // opened again, shows the record.
@@ -126,7 +126,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 3.27: the main menu's tutorial starts the tutorial mission; its first step (move the camera every way) advances
+        // The main menu's tutorial starts the tutorial mission; its first step (move the camera every way) advances
         // when the player, the mission panel closed with Escape, pans the camera with each arrow key.
         [Fact]
         public void TheTutorialsFirstStepAdvancesWhenThePlayerPansTheCamera()
@@ -158,7 +158,7 @@ namespace Tests
             RunFrames(2);
         }
 
-        // 1.6 / 1.7: a sandbox started from the sandbox screen runs its match with the starting resources chosen there.
+        // A sandbox started from the sandbox screen runs its match with the starting resources chosen there.
         [Fact]
         public void ASandboxRunsItsMatchWithTheResourcesChosen()
         {
@@ -177,7 +177,7 @@ namespace Tests
             Assert.Equal(40, EntityManager.GetOrCacheQuery(typeof(CurrentWood)).GetSingleton<CurrentWood>().CurrentAmount());
         }
     
-        // 1.6 / 3.28 / 2.5: games saved from the in-game menu under names the player types, after some play, are listed on
+        // Games saved from the in-game menu under names the player types, after some play, are listed on
         // the main menu's saved-games screen under their mission's title; one deleted there loses its files, the other loads
         // back and runs its match again with what it held (the mission, its clock).
         [Fact]
@@ -234,7 +234,7 @@ namespace Tests
             Assert.True(EntityManager.GetOrCacheQuery(typeof(LoadData)).IsEmpty);
         }
 
-        // 2.3: a key rebound on the controls page (the cancel's row, Escape, clicked and I pressed, then Apply) is the key of
+        // A key rebound on the controls page (the cancel's row, Escape, clicked and I pressed, then Apply) is the key of
         // the match started next: Escape no longer closes the mission panel, I does; the controls page's default button,
         // confirmed in the match's menu, drops the rebinding and Escape is the key again.
         [Fact]

@@ -34,7 +34,7 @@ namespace Tests
             }
         }
 
-        // 1.5 / 2.1 / 2.5: the menu starts up with no window over it; with no profile it offers only a new profile; once one
+        // The menu starts up with no window over it; with no profile it offers only a new profile; once one
         // is made with Create, the hub's buttons show, with its name.
         [Fact]
         public void TheMenuOffersTheHubOnceAProfileExists()
@@ -56,7 +56,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.2 / 2.1: options changed on the options screen (the music volume, the autosave interval from its drop-down) are
+        // Options changed on the options screen (the music volume, the autosave interval from its drop-down) are
         // applied, confirmed into CurrentSettings.json, and what was saved comes back when a later change is discarded;
         // Escape leaves the screen for the menu's root.
         [Fact]
@@ -93,9 +93,9 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.3: the alternative keys, chosen with the controls page's drop-down: the general tab's cancel row gives way to
+        // The alternative keys, chosen with the controls page's drop-down: the general tab's cancel row gives way to
         // the main panel tab's menu key, which rebinds (Escape clicked, M pressed, Apply) into the alternative keys' own
-        // file; the advanced tab shows the mouse's controls fixed, with their modifier. 4.5: rebound again to the camera's
+        // file; the advanced tab shows the mouse's controls fixed, with their modifier. Rebound again to the camera's
         // up key, it asks first, and the page's Cancel asks too; no string of theirs is missing from its table.
         [Fact]
         public void TheAlternativeKeysMenuKeyRebindsOnTheMainPanelTab()
@@ -144,7 +144,7 @@ namespace Tests
             Assert.DoesNotContain("keyboard binding", Logged);
         }
 
-        // 2.3: on the controls page's general tab, the camera's up key given the down key, which the camera's down key
+        // On the controls page's general tab, the camera's up key given the down key, which the camera's down key
         // holds, once its confirm is confirmed: the down key's row shows the UI table's unset text.
         [Fact]
         public void AKeyTakenFromAnotherHotkeyLeavesItsRowUnset()
@@ -173,7 +173,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.4: profiles made, chosen and removed from the profile list, on disk and remembered for the next start; a
+        // Profiles made, chosen and removed from the profile list, on disk and remembered for the next start; a
         // profile's progress (the tutorial offer skipped) is written in the background and read back when the profile is
         // chosen again. A name with characters a folder can't have can't be created; trailing blanks are dropped.
         [Fact]
@@ -226,7 +226,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.10 / 2.1: the credits roll over the hidden menu; a click skips them back to the menu, and so does Escape.
+        // The credits roll over the hidden menu; a click skips them back to the menu, and so does Escape.
         [Fact]
         public void CreditsRollAndAClickReturnsToTheMenu()
         {
@@ -250,7 +250,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 4.4: the main menu asks for the player's consent to analytics; agreeing closes the window and is kept in the
+        // The main menu asks for the player's consent to analytics; agreeing closes the window and is kept in the
         // player's preferences (1).
         [Fact]
         public void TheAnalyticsConsentWindowKeepsThePlayersAgreement()
@@ -271,7 +271,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.6: past the tutorial offer, the campaign map's flag of the first mission opens its details; a difficulty's button
+        // Past the tutorial offer, the campaign map's flag of the first mission opens its details; a difficulty's button
         // starts it with the seed typed in.
         [Fact]
         public void TheCampaignMapStartsTheChosenMissionWithItsDifficultyAndSeed()
@@ -299,7 +299,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.7: the special missions screen counts the blocks and missions done (none of the catalogue's two blocks, the
+        // The special missions screen counts the blocks and missions done (none of the catalogue's two blocks, the
         // first of one mission) and starts the one chosen at the difficulty chosen with its button.
         [Fact]
         public void TheSpecialMissionsScreenCountsProgressAndStartsTheChosenMission()
@@ -327,7 +327,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.8: the endless screen filters its maps by size with its drop-down (the catalogue's map of 40 is among the small
+        // The endless screen filters its maps by size with its drop-down (the catalogue's map of 40 is among the small
         // ones, not the large) and starts the chosen map.
         [Fact]
         public void TheEndlessScreenFiltersAndStartsTheChosenMap()
@@ -361,7 +361,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
-        // 2.2: settings read back from CurrentSettings.json apply only when the file is of the current settings
+        // Settings read back from CurrentSettings.json apply only when the file is of the current settings
         // version; another version's file gives way to the defaults, written over it.
         [Theory]
         [InlineData(false)]
@@ -382,7 +382,7 @@ namespace Tests
             Assert.DoesNotContain("\"version\": 99", File.ReadAllText(path));
         }
 
-        // 2.9: the sandbox screen starts the catalogue's preset with the starting gold the player typed held to the
+        // The sandbox screen starts the catalogue's preset with the starting gold the player typed held to the
         // most the sandbox allows (1000) and the unit added from its army window, on a copy of the preset; the choice is
         // kept in the profile for next time.
         [Fact]

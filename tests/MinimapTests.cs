@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.31 Minimap and ground cursors: the minimap's pixels show the ground, the player's town and garrison and the
+    // Minimap and ground cursors: the minimap's pixels show the ground, the player's town and garrison and the
     // wave's enemy in the UI settings' colours; the garrison sent with a right click at the enemy draws the attack
     // cursor there, which plays its animation and goes.
     public class MinimapTests : WaveAtTheTownTest

@@ -12,9 +12,9 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.26 / 2.13 Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
+    // Mission targets and the end screens: mission 0 is won when its wave is destroyed. The player, at the
     // third speed, builds a barracks east of the town hall, where the wave comes from, and trains archers there with the
-    // command grid's keys; they kill the wave with their arrows (3.13);
+    // command grid's keys; they kill the wave with their arrows;
     // the win screen shows, the player's Escape (the default keys' cancel) leaves it, and the main menu is back with
     // the campaign map open on the mission won, where the next mission's flag is revealed.
     public class MissionTargetsTests : PlayTest
@@ -55,7 +55,7 @@ namespace Tests
             var map = UnityEngine.Object.FindObjectOfType<CampaignMap>();
             Assert.True(map.Active);
 
-            // 2.6 / 4.7: the next mission's flag, the campaign's cutscene-only mission, is revealed; clicked with its difficulty,
+            // The next mission's flag, the campaign's cutscene-only mission, is revealed; clicked with its difficulty,
             // it plays its cutscene (three seconds) over the menu; Escape held a second skips it, and the mission is marked
             // complete, the campaign map open again.
             RunFrames(90);

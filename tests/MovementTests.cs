@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.16 Pathfinding, movement: a click selects one swordsman of the mission's garrison, a right click on the ground
+    // Pathfinding, movement: a click selects one swordsman of the mission's garrison, a right click on the ground
     // orders it there, and it walks there over the generated map while the others stay.
     public class MovementTests : ArmyTest
     {

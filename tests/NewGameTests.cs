@@ -24,7 +24,7 @@ namespace Tests
             Assert.Contains(map.FullCellMap.ToArray(), cell => (cell & GlobalMapCellFlags.Walkable) != 0);
         }
 
-        // 4.7: mission 0's start cutscene (a blank timeline) plays over the new match and ends, before its world is shown.
+        // Mission 0's start cutscene (a blank timeline) plays over the new match and ends, before its world is shown.
         [Fact]
         public void TheMissionsStartCutscenePlaysAndEnds()
         {
@@ -38,7 +38,7 @@ namespace Tests
             Assert.False(Systems.GameStateSystems.GameState.UIState.cutsceneIsPlaying);
         }
 
-        // 4.5: and no string the menus, the loading and the HUD look up on the way is missing from its table (the game
+        // And no string the menus, the loading and the HUD look up on the way is missing from its table (the game
         // logs each one missing), nor those of the garrison's skill button once a swordsman is clicked.
         [Fact]
         public void ANewGameSpawnsTheTownHallAndTheStartingCitizens()

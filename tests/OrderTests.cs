@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.2, 3.11 and 3.13: the player's orders given with the mouse's drags and clicks to the mission's garrison and the
+    // The player's orders given with the mouse's drags and clicks to the mission's garrison and the
     // archers of its tower.
     public class OrderTests : WaveAtTheTownTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.8 Population, food and fear on mission 0's lifecycle settings (2 food a citizen every 10 s, a birth every
+    // Population, food and fear on mission 0's lifecycle settings (2 food a citizen every 10 s, a birth every
     // 30 s) and the game settings' fear radius, at the HUD's third speed.
     public class PopulationTests : RunningMatchTest
     {
@@ -31,7 +31,7 @@ namespace Tests
             RunUntil(() => Count<Hungry>() > 0, 60, "hunger");
             Assert.Equal(0, Food);
             Assert.DoesNotContain("Exception", Logged);
-            // 4.5: nor is a string the HUD shows on the way missing from its table (the hunger indicator's hint); the game
+            // Nor is a string the HUD shows on the way missing from its table (the hunger indicator's hint); the game
             // logs each one missing.
             RunFrames(30);
             Assert.DoesNotContain("has no key", Output);

@@ -8,7 +8,7 @@ namespace Tests
 {
     public class ProductionTests : PlayTest
     {
-        // 3.7: once built, the sawmill's woodcutters cut the map's trees near it and bring the wood to storage.
+        // Once built, the sawmill's woodcutters cut the map's trees near it and bring the wood to storage.
         [Fact]
         public void ASawmillsWoodcuttersBringWoodToStorage()
         {
@@ -23,7 +23,7 @@ namespace Tests
             Assert.True(Singleton<CurrentWood>().CurrentAmount() > wood);
         }
 
-        // 3.4: a building's price is taken from the storages when it is ordered (the house's wood price, 10).
+        // A building's price is taken from the storages when it is ordered (the house's wood price, 10).
         [Fact]
         public void AnOrderedBuildingsPriceIsTakenFromStorage()
         {

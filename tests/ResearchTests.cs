@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.20 Research: the school selected with a click, its grid's research cell opens the research window, a click on a
+    // Research: the school selected with a click, its grid's research cell opens the research window, a click on a
     // research's node starts it (the research system takes its price), Escape closes the window, and the research
     // completes after its time of the session (at the HUD's third speed).
     public class ResearchTests : PlayTest

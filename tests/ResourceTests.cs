@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 50: the producers that draw on the map (mines at their deposits, the fisher at a shoal, the farm and its
+    // The producers that draw on the map (mines at their deposits, the fisher at a shoal, the farm and its
     // fields, the forester, the soul stone mine), each built from the shop with the grid's keys and clicks, at the HUD's
     // third speed. Mission 0's map (seed 1) holds a stone deposit at -10,-20, an iron deposit at -22,16, a shoal at 4,42
     // and an infinite stone deposit at -4,22 (four cells along x); a click's cell decides where an even-sized building's

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.32 Sandbox in-match tools: a sandbox match started from the sandbox screen (the hub's button, once a profile is
+    // Sandbox in-match tools: a sandbox match started from the sandbox screen (the hub's button, once a profile is
     // made) with the cheats the player ticks there.
     public class SandboxTests : MatchTest
     {
@@ -53,7 +53,7 @@ namespace Tests
             EntityManager.GetOrCacheQuery(typeof(T)).GetSingleton<T>().CurrentAmount();
 
         // The resources cheat ticked on the sandbox screen gives the side panel its resources tab, whose "+value" buttons
-        // add their amounts (the second rate of each, 50) to the town's storage. 4.5: no string the start looks up (the
+        // add their amounts (the second rate of each, 50) to the town's storage. No string the start looks up (the
         // mission panel, the start's autosave) is missing from its table; the game logs each one missing.
         [Fact]
         public void TheResourcesTabsButtonsAddTheirAmounts()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.28: a save and its load. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own thread
+    // A save and its load. SaveLoadSystem hands the match's SaveContainer to a BinaryFormatter on its own thread
     // and reads it back the same way on load, and the loader rebuilds the match from it.
     public class SaveLoadTests : RunningMatchTest
     {

@@ -34,7 +34,7 @@ namespace Tests
             return (SingletonEntity<TownHall>(), house);
         }
 
-        // 3.2: a click on the town hall selects it; a shift-click on another building adds it and on a selected one
+        // A click on the town hall selects it; a shift-click on another building adds it and on a selected one
         // drops it; a shift-click on the ground keeps the selection, a plain click there clears it.
         [Fact]
         public void ClicksSelectAndDropBuildings()
@@ -60,7 +60,7 @@ namespace Tests
             Assert.Equal(0, Count(typeof(Selected)));
         }
 
-        // 3.2: Ctrl+1 makes a squad of the selection, and 1 selects it again after another selection, without what
+        // Ctrl+1 makes a squad of the selection, and 1 selects it again after another selection, without what
         // was selected since.
         [Fact]
         public void ASquadComesBackWithItsKey()
@@ -78,7 +78,7 @@ namespace Tests
             Assert.False(IsSelected(house));
         }
 
-        // 3.2: the building keys of both presets, keypad 1 for the guardians (towers and gates): with two towers ordered
+        // The building keys of both presets, keypad 1 for the guardians (towers and gates): with two towers ordered
         // (selectable from the order on, built or not), keypad 1 selects the one ordered first, then the other (the
         // mission's tower and gate, set before the match's clock, come after them), and Ctrl+keypad 1 every tower and gate.
         [Fact]
@@ -105,7 +105,7 @@ namespace Tests
             Assert.Equal(Count(typeof(TowerData)) + Count(typeof(GateBase)), Count(typeof(Selected)));
         }
 
-        // 3.2: the selection keys of both presets: Ctrl+U selects all the player's units (the mission's garrison), N
+        // The selection keys of both presets: Ctrl+U selects all the player's units (the mission's garrison), N
         // drops the selection, U selects the units on the screen; a Ctrl+click on a swordsman selects its type on the
         // screen at once, a Ctrl+Shift+click on a selected one drops its type, a Shift+double click adds it.
         [Fact]
@@ -153,7 +153,7 @@ namespace Tests
             Assert.All(garrison, unit => Assert.True(IsSelected(unit), Logged));
         }
 
-        // 3.2: Ctrl+U with the town hall selected selects all the player's units and drops the town hall, so that only
+        // Ctrl+U with the town hall selected selects all the player's units and drops the town hall, so that only
         // units stay selected.
         [Fact]
         public void CtrlUDropsTheSelectedBuildings()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.18 Mission 0's enemy settlement (at 64,-64) with its three citizens, the caravan it sends at 5 s along the
+    // Mission 0's enemy settlement (at 64,-64) with its three citizens, the caravan it sends at 5 s along the
     // route of two waypoints, and the animals (three birds) that fly over the map (the HUD's third speed).
     public class SettlementTests : RunningMatchTest
     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.16 Spatial caches: each unit on the map is entered in the unit cache and the cell layout of its position (what
+    // Spatial caches: each unit on the map is entered in the unit cache and the cell layout of its position (what
     // target search, collisions and the minimap read), marked as an enemy or not, and the cell follows a unit that walks
     // (the dead leave it: CombatTests).
     public class SpatialCacheTests : RunningMatchTest

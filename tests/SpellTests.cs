@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.15 Player spells: spells chosen with the HUD's spell buttons and cast with a click on ground the town hall lets
+    // Player spells: spells chosen with the HUD's spell buttons and cast with a click on ground the town hall lets
     // the player see.
     public class SpellTests : WaveAtTheTownTest
     {

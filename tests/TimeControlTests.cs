@@ -6,7 +6,7 @@ using TimeSpeed = Utility.EnumsStorage.TimeSpeed;
 
 namespace Tests
 {
-    // 3.22 Time control: the HUD's time buttons and the time keys (P toggles the pause, the keypad's plus speeds up) hand
+    // Time control: the HUD's time buttons and the time keys (P toggles the pause, the keypad's plus speeds up) hand
     // their task to the input handler, and the session clock applies it.
     public class TimeControlTests : RunningMatchTest
     {
@@ -35,7 +35,7 @@ namespace Tests
             Assert.Equal(4f, UnityEngine.Time.timeScale);
         }
 
-        // 2.11: Escape with nothing to cancel opens the in-game menu, which stops the session clock; a second Escape
+        // Escape with nothing to cancel opens the in-game menu, which stops the session clock; a second Escape
         // closes it, and the clock goes on at the speed it had.
         [Fact]
         public void TheInGameMenuOpenedWithEscapeStopsTheClockUntilEscapeClosesIt()

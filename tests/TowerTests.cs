@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.12 Towers and gates: the mission's tower stands garrisoned at a new game, its archers come down and go up at the
+    // Towers and gates: the mission's tower stands garrisoned at a new game, its archers come down and go up at the
     // player's orders and move between its places from the HUD's tower panel; the mission's gate closes and opens.
     public class TowerTests : PlayTest
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.19 Traps: the player builds spike traps from the shop (the command grid's keys and a click each) along the
+    // Traps: the player builds spike traps from the shop (the command grid's keys and a click each) along the
     // town hall's east side, where the mission's wave and the lair's enemies come to attack it; an enemy walking over a
     // trap's cell is slowed down (to half its speed).
     public class TrapTests : WaveAtTheTownTest

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.25 Undead faction economy, on the menu's undead special mission: the town hall curses the ground around it, the
+    // Undead faction economy, on the menu's undead special mission: the town hall curses the ground around it, the
     // burial ground raises zombies, the spirit well makes spirit by itself, and a zombie sent to be converted turns into
     // bones.
     public class UndeadTests : PlayTest
@@ -43,7 +43,7 @@ namespace Tests
             Assert.Equal(2, GameState.ResourceState.bonesValue);
             Assert.DoesNotContain("Exception", Logged);
 
-            // 2.7: the conversion wins the mission; Escape leaves the win screen for the special missions screen, which counts
+            // The conversion wins the mission; Escape leaves the win screen for the special missions screen, which counts
             // the undead block passed.
             Assert.True(Singleton<WinLoseSingleton>().isWin, Logged);
             for (int i = 0; i < 120 && !GameState.UIState.winLosePanelOpened; i++)
@@ -103,7 +103,7 @@ namespace Tests
             Assert.True(Unity.Mathematics.math.distance(EntityManager.GetComponentData<Translation>(totem).Value.xz, at) < 4f);
             Assert.True(Cursed() > cursed, $"{Cursed()} cells cursed, {cursed} before");
             Assert.DoesNotContain("Exception", Logged);
-            // 4.5: nor is a string the undead HUD shows on the way missing from its table (the spells' hints, the town hall's,
+            // Nor is a string the undead HUD shows on the way missing from its table (the spells' hints, the town hall's,
             // the spreader's and the totem's names, the curse's hint); the game logs each one missing.
             Assert.DoesNotContain("has no key", Output);
         }

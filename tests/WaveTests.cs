@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // 3.17 Enemy waves: the mission's wave comes when the session clock reaches its time, its enemies on the map.
+    // Enemy waves: the mission's wave comes when the session clock reaches its time, its enemies on the map.
     public class WaveTests : PlayTest
     {
         public WaveTests() => StartMatch();

@@ -9,7 +9,7 @@ namespace Tests
 {
     public class WorkersTests : PlayTest
     {
-        // 3.6: the worker distribution hires free citizens to an ordered sawmill's worker places (its people price, 2)
+        // The worker distribution hires free citizens to an ordered sawmill's worker places (its people price, 2)
         // as woodcutters (a site in construction is staffed too); once it is built they are its workers.
         [Fact]
         public void ABuiltSawmillGetsItsWoodcutters()
