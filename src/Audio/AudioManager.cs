@@ -875,7 +875,7 @@ namespace Audio
             var eventValue = (byte)type;
             // A Hit is played as Damaged when Random.Range(0, 10) returns 7, 8 or 9, which is 3 of
             // the 10 values, so 30% of the time.
-            if ((byte)type == (byte)EnumsStorage.Unit3dVoiceEventType.Hit)
+            if (type == EnumsStorage.Unit3dVoiceEventType.Hit)
                 if (Random.Range(0, 10) > 6)
                     eventValue = (byte)EnumsStorage.Unit3dVoiceEventType.Damaged;
 

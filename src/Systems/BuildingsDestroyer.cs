@@ -953,7 +953,7 @@ namespace Systems
         
         // A multiplier of zero makes the float division produce infinity or NaN, and the clamp
         // then takes over.
-        var amount = (float)resourceSourceData.currentAmount / multiplier;
+        var amount = resourceSourceData.currentAmount / multiplier;
         
         resourceSourceData.currentAmount = (int)math.clamp(math.floor(amount), 0, int.MaxValue);
         _resourceSourceDataRW[sourceReference.sourceReference] = resourceSourceData;

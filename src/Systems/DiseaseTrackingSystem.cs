@@ -271,7 +271,7 @@ namespace Systems
 
                     int peoplePrice = pricesArray[i].Value().peoplePrice;
                     // The heal radius is scaled by how fully the hospital is staffed.
-                    float peopleRatio = (float)workerPlaceBuffer.Length / (float)peoplePrice;
+                    float peopleRatio = workerPlaceBuffer.Length / (float)peoplePrice;
 
                     // Example: healRadius 10, 3 workers and peoplePrice 4 give a ratio of 0.75 and
                     // ceil(7.5) = 8.

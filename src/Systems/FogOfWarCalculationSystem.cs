@@ -284,8 +284,8 @@ namespace Systems
             _fogOfWarComputeShader.SetInt(_halfMapSizePropertyId, settings.missionDifficultyConfiguration.GlobalFieldSizeHalf);
             _fogOfWarComputeShader.SetInt(_mapSizePropertyId, settings.missionDifficultyConfiguration.GlobalFieldSize);
             _fogOfWarComputeShader.Dispatch(_fogOfWarComputeShaderKernel,
-               (int)math.ceil((float)(settings.missionDifficultyConfiguration.GlobalFieldSize / _fogOfWarKernelSize.x)) + 1,
-               (int)math.ceil((float)(settings.missionDifficultyConfiguration.GlobalFieldSize / _fogOfWarKernelSize.y)) + 1, 1);
+               (int)math.ceil(settings.missionDifficultyConfiguration.GlobalFieldSize / _fogOfWarKernelSize.x) + 1,
+               (int)math.ceil(settings.missionDifficultyConfiguration.GlobalFieldSize / _fogOfWarKernelSize.y) + 1, 1);
 
             affectors.Dispose();
             translations.Dispose();

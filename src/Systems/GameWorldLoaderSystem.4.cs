@@ -239,7 +239,7 @@ namespace Systems
 
                 EntityManager.SetComponentData(decoration, new Unity.Transforms.Rotation
                 {
-                    Value = Utility.Constants.Rotations[(int)data.orientation]
+                    Value = Utility.Constants.Rotations[data.orientation]
                 });
 
                 EntityManager.SetComponentData(decoration, new Orientation
@@ -247,7 +247,7 @@ namespace Systems
                     value = (Utility.EnumsStorage.OrientationType)(int)data.orientation
                 });
                 Utility.UtilityMethods.PrecomputeProjectileObstacles(EntityManager, decoration, data.position.ToF3(),
-                    Utility.Constants.Rotations[(int)data.orientation], ref buffer, false);
+                    Utility.Constants.Rotations[data.orientation], ref buffer, false);
             }
         }
 

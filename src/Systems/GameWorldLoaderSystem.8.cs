@@ -346,7 +346,7 @@ namespace Systems
                                 // by one every increaseHealthInterval spawns, with a base of 1.
                                 // Example: 7 spawns, start 3, interval 2 gives (7 - 3) / 2 + 1 =
                                 // 3.
-                                var healthIncreaseDif = (int)math.clamp(
+                                var healthIncreaseDif = math.clamp(
                                                             waveData.waveDynamicData.spawnsCount - waveData.increaseHealthWaveStart, 0,
                                                             int.MaxValue) /
                                                         waveData.increaseHealthInterval + 1;
@@ -360,7 +360,7 @@ namespace Systems
                                 var waveEnd = waveData.increaseCountMode == RepeatType.Finite
                                     ? waveData.increaseCountWaveEnd
                                     : int.MaxValue;
-                                var countIncreaseDif = (int)math.clamp(
+                                var countIncreaseDif = math.clamp(
                                                            waveData.waveDynamicData.spawnsCount - waveData.increaseCountWaveStart,
                                                            0, waveEnd) /
                                                        waveData.increaseCountInterval + 1;

@@ -72,7 +72,7 @@ namespace Systems {
                         var endScale = cursorBaseData.circleEndScale;
                         // The frame count is at least framesCount here, so perc stays within 0 to
                         // 1.
-                        var perc = (float)groundCursorData.framesCount / (float)cursorBaseData.circleFrameCount;
+                        var perc = groundCursorData.framesCount / (float)cursorBaseData.circleFrameCount;
 
                         var circleScale = math.lerp(startScale, endScale, perc);
 
@@ -82,7 +82,7 @@ namespace Systems {
                     if(processArrows) {
                         var startOffset = cursorBaseData.arrowsStartOffset;
                         var endOffset = cursorBaseData.arrowsEndOffset;
-                        var perc = (float)groundCursorData.framesCount / (float)cursorBaseData.arrowsFrameCount;
+                        var perc = groundCursorData.framesCount / (float)cursorBaseData.arrowsFrameCount;
 
                         var arrowsOffset = math.lerp(startOffset, endOffset, perc);
 

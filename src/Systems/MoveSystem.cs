@@ -526,7 +526,7 @@ namespace Systems
                         // flickering out. The loop stops at the first explored neighbour.
                         for (var deltaIndex = 0; deltaIndex < 8; deltaIndex++)
                         {
-                            currentCell = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz + (float2)AdditionalConstants.GetByIndex(deltaIndex) * (float)currentInfo.GlobalMap.CellSize);
+                            currentCell = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz + (float2)AdditionalConstants.GetByIndex(deltaIndex) * currentInfo.GlobalMap.CellSize);
                             if (currentCell >= 0 && currentCell < _fogMapRO.Length)
                             {
                                 cellIsInFog = _fogMapRO[currentCell] == 0;

@@ -111,7 +111,7 @@ namespace Systems
 									    float2 closestPosInRect =
 										    UtilityMethods.ClosestPointOnRect(
 											    closestCellCenter - cellSizeHalf + 0.5f,
-											    closestCellCenter + cellSizeHalf - 0.5f, ((float2)position.Value.xz));
+											    closestCellCenter + cellSizeHalf - 0.5f, position.Value.xz);
 
 									    // The clamped point can still fall outside any region, so
 									    // a second search on the playable real map with cell size

@@ -564,7 +564,7 @@ namespace Systems
             // below, so an unavailable choice still leaves no spell selected.
             CancelCast(DestroyCommandBuffer, changeBuffer, spellCastSingletonEntity);
 
-            if (!GameState.PlayerActionState.IsAvailable(PlayerActionGroups.PlayerActionType.ChangeSpellType, (int) (byte) newSpellType))
+            if (!GameState.PlayerActionState.IsAvailable(PlayerActionGroups.PlayerActionType.ChangeSpellType, (byte) newSpellType))
                 return;
 
             Job.WithCode(() =>

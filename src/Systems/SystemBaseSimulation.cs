@@ -44,8 +44,8 @@ namespace Systems
         protected override void OnCreate()
         {
             // Both buffer systems must already exist in the World when this system is created.
-            _changeEntityCommandBufferSystem = (ChangeCommandBufferSystem)World.GetExistingSystem<ChangeCommandBufferSystem>();
-            _destroyEntityCommandBufferSystem = (DestroyCommandBufferSystem)World.GetExistingSystem<DestroyCommandBufferSystem>();
+            _changeEntityCommandBufferSystem = World.GetExistingSystem<ChangeCommandBufferSystem>();
+            _destroyEntityCommandBufferSystem = World.GetExistingSystem<DestroyCommandBufferSystem>();
             OnCreateSimulation();
         }
 

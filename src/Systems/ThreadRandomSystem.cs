@@ -44,7 +44,7 @@ namespace Systems
 
             // Clamps the seed so that seed + i stays below uint.MaxValue for every thread index
             // and cannot wrap.
-            seed = math.min(seed, uint.MaxValue - (uint)JobsUtility.MaxJobThreadCount - 1);
+            seed = math.min(seed, uint.MaxValue - JobsUtility.MaxJobThreadCount - 1);
             for (var i = 0; i < JobsUtility.MaxJobThreadCount; i++)
             {
                 buffer[i].Random = Random.CreateFromIndex(seed + (uint)i);

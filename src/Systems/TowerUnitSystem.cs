@@ -461,7 +461,7 @@ namespace Systems
                 var towerPlaceSize = (EnumsStorage.UnitTowerSize) _buildingTowerType.Get(buildingIndex);
                 // A zero mark here means no unit claimed the building in this step's collision
                 // pass, which should not happen for an index on the stack.
-                if ((byte) towerPlaceSize == 0)
+                if (towerPlaceSize == 0)
                 {
                     Debug.LogError($"Tower place for building '{buildingIndex}' is 0.");
                     return;

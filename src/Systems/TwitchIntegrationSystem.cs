@@ -871,7 +871,7 @@ namespace Systems
                 // These are the other three sides, tried in random order.
                 for (int i = 1; i <= 4; i++)
                 {
-                    WaveSide side = (WaveSide) ((byte) 1 << i);
+                    WaveSide side = (WaveSide) (1 << i);
                     if (side != spawnSide)
                     {
                         allSides.Add(side);

@@ -262,8 +262,8 @@ namespace Systems {
 			private EnumsStorage.CollisionType GetCollisionType(byte currentAtLook, byte otherAtLook, bool isSameHeavyLayer) {
 				if (UtilityMethods.HasFlagBoth(currentAtLook, otherAtLook, 16) &&
 				    !UtilityMethods.HasFlagBoth(currentAtLook, otherAtLook, 64) &&
-				    (UtilityMethods.HasFlag(currentAtLook, (byte)64) ||
-				     UtilityMethods.HasFlag(otherAtLook, (byte)64))) {
+				    (UtilityMethods.HasFlag(currentAtLook, 64) ||
+				     UtilityMethods.HasFlag(otherAtLook, 64))) {
 					return EnumsStorage.CollisionType.Soft;
 				}
 
@@ -273,8 +273,8 @@ namespace Systems {
 					return EnumsStorage.CollisionType.Soft;
 				}
 
-				if (UtilityMethods.HasFlag(currentAtLook, (byte)128) ||
-				    UtilityMethods.HasFlag(otherAtLook, (byte)128)) {
+				if (UtilityMethods.HasFlag(currentAtLook, 128) ||
+				    UtilityMethods.HasFlag(otherAtLook, 128)) {
 					return EnumsStorage.CollisionType.Hard;
 				}
 
@@ -293,23 +293,23 @@ namespace Systems {
 				}
 
 				if (UtilityMethods.HasAnyFlag(currentAtLook, 16)) {
-					if (!UtilityMethods.HasFlag(otherAtLook, (byte)16) && UtilityMethods.HasAnyFlag(otherAtLook, 32)) {
+					if (!UtilityMethods.HasFlag(otherAtLook, 16) && UtilityMethods.HasAnyFlag(otherAtLook, 32)) {
 						return EnumsStorage.CollisionType.Soft;
 					}
 					return EnumsStorage.CollisionType.EnemyGroup;
 				}
 				if (UtilityMethods.HasAnyFlag(otherAtLook, 16)) {
-					if (!UtilityMethods.HasFlag(currentAtLook, (byte)16) &&
+					if (!UtilityMethods.HasFlag(currentAtLook, 16) &&
 					    UtilityMethods.HasAnyFlag(currentAtLook, 32)) {
 						return EnumsStorage.CollisionType.Soft;
 					}
 					return EnumsStorage.CollisionType.EnemyGroup;
 				}
 
-				if (UtilityMethods.HasFlag(currentAtLook, (byte)40)) {
+				if (UtilityMethods.HasFlag(currentAtLook, 40)) {
 					return EnumsStorage.CollisionType.Soft;
 				}
-				if (UtilityMethods.HasFlag(otherAtLook, (byte)40)) {
+				if (UtilityMethods.HasFlag(otherAtLook, 40)) {
 					return EnumsStorage.CollisionType.Soft;
 				}
 				return EnumsStorage.CollisionType.Hard;

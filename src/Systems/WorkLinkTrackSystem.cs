@@ -94,7 +94,7 @@ namespace Systems
                 // A link counts as pointing at an entity only when Point.x is NaN; in that case it
                 // is dropped once the target has no Translation or is being destroyed. A point
                 // link is never dropped here, since it has no entity to lose.
-                if (double.IsNaN((double)linkData.Point.x) && (!__Unity_Transforms_Translation_FromEntity.HasComponent(linkData.Value) ||
+                if (double.IsNaN(linkData.Point.x) && (!__Unity_Transforms_Translation_FromEntity.HasComponent(linkData.Value) ||
                                                                __Components_RawComponents_BuildingDestroyRequest_FromEntity.HasComponent(linkData.Value) ||
                                                                __Components_RawComponents_DelayedDestroy_FromEntity.HasComponent(linkData.Value)))
                 {
@@ -134,7 +134,7 @@ namespace Systems
                     // places it at the target's current Translation. This branch runs only while
                     // the target still has a Translation, because the first branch has already
                     // removed links to targets without one.
-                    float3 float3 = !double.IsNaN((double)linkData.Point.x) ? linkData.Point.ToF3() : __Unity_Transforms_Translation_FromEntity[linkData.Value].Value;
+                    float3 float3 = !double.IsNaN(linkData.Point.x) ? linkData.Point.ToF3() : __Unity_Transforms_Translation_FromEntity[linkData.Value].Value;
                     Entity e1 = bufferParallel.Instantiate(entityInQueryIndex, linkFlagPrefab);
                     bufferParallel.SetComponent(entityInQueryIndex, e1, new MmAnimationPropertyTime {
                         Value = elapsedTimeUnscaled
@@ -267,7 +267,7 @@ namespace Systems
                 {
                     bufferParallel.AddComponent(entityInQueryIndex, e, new WorkTargetLink {
                         Value = target,
-                        Point = !double.IsNaN((double)position.x) ? (float2)((int2)math.floor(position / cellSize) * cellSize) : position
+                        Point = !double.IsNaN(position.x) ? (float2)((int2)math.floor(position / cellSize) * cellSize) : position
                     });
                 }
 

@@ -83,8 +83,8 @@ namespace UI
             // A cutscene is kept only when its definition exists and the timeline reference has a
             // valid runtime key; otherwise the field stays null and Close runs ReturnToGame
             // directly.
-            _leftButtonCutscene = (data.cutScenesDefinition != null && data.cutScenesDefinition.startScene.timelineAssetReference != null && data.cutScenesDefinition.startScene.timelineAssetReference.RuntimeKeyIsValid()) ? data.cutScenesDefinition.startScene : (CutSceneData?)null;
-            _rightButtonCutscene = (data.cutScenesDefinition != null && data.cutScenesDefinition.endScene.timelineAssetReference != null && data.cutScenesDefinition.endScene.timelineAssetReference.RuntimeKeyIsValid()) ? data.cutScenesDefinition.endScene : (CutSceneData?)null;
+            _leftButtonCutscene = (data.cutScenesDefinition != null && data.cutScenesDefinition.startScene.timelineAssetReference != null && data.cutScenesDefinition.startScene.timelineAssetReference.RuntimeKeyIsValid()) ? data.cutScenesDefinition.startScene : null;
+            _rightButtonCutscene = (data.cutScenesDefinition != null && data.cutScenesDefinition.endScene.timelineAssetReference != null && data.cutScenesDefinition.endScene.timelineAssetReference.RuntimeKeyIsValid()) ? data.cutScenesDefinition.endScene : null;
             
             // Both branch description boxes take the taller preferred height so the two columns
             // line up; this reads preferredHeight after the texts were assigned above, so it must

@@ -488,11 +488,11 @@ namespace UI
                     // One ritual cycle is its duration plus the repeat interval. With duration 60
                     // and repeatInterval 240 the period is 300, so an elapsed time of 650 with
                     // startTime 0 gives ritual index 2; before the first start it is 0.
-                    var period = (float)disaster.duration + disaster.repeatInterval;
+                    var period = disaster.duration + disaster.repeatInterval;
                     waveNumber = (int)(math.max(0f, GameState.CommonState.elapsedTime - disaster.startTime) / period);
                     nextSpawnTime = disaster.GetNextSpawnTime(GameState.CommonState.elapsedTime);
                     ritualStart = disaster.GetLastSpawnTime(GameState.CommonState.elapsedTime);
-                    ritualLength = (float)disaster.duration;
+                    ritualLength = disaster.duration;
                 }
             }
 

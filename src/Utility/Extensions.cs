@@ -484,7 +484,7 @@ namespace Utility
         /// <param name="second">The value to add.</param>
         public static void Add(this ref OrientationType orientation, OrientationType second)
         {
-            var index = (int)((byte)orientation + (byte)second);
+            var index = (byte)orientation + (byte)second;
             index %= 4;
             orientation = (OrientationType)(byte)index;
         }

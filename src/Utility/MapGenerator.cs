@@ -81,8 +81,8 @@ public class MapGenerator
         // uses the half-size grid. For example a 256-wide map is generated as 128 wide, then each
         // cell is copied into a 2x2 block.
         _playMapSize = _playMapSize / 2f;
-        _data.data.common.mapWidth = (int)(_data.data.common.mapWidth / 2);
-        _data.data.common.mapHeight = (int)(_data.data.common.mapHeight / 2);
+        _data.data.common.mapWidth = _data.data.common.mapWidth / 2;
+        _data.data.common.mapHeight = _data.data.common.mapHeight / 2;
         
         _noiseMap = NoiseGenerator.GenerateNoiseMap(_data.data.common.mapWidth, _data.data.common.mapHeight,
             _data.data.seed,
@@ -164,8 +164,8 @@ public class MapGenerator
         // Restores the full-size dimensions before upscaling. UpscaleMap reads the current width
         // and height, so this has to run before those calls. Any code placed between the halving
         // and this line works on the half-size grid.
-        _data.data.common.mapWidth = (int)(_data.data.common.mapWidth * 2);
-        _data.data.common.mapHeight = (int)(_data.data.common.mapHeight * 2);
+        _data.data.common.mapWidth = _data.data.common.mapWidth * 2;
+        _data.data.common.mapHeight = _data.data.common.mapHeight * 2;
         _playMapSize = _playMapSize * 2f;
         
         // The noise maps and the additional-biome cell markers are upscaled together so they keep

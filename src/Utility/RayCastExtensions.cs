@@ -513,7 +513,7 @@ namespace Utility
                     var parent = _parent[entity].Value;
                     if(IsInvalidParent(parent)) continue;
                     
-                    var localToWorld = (float4x4)_localToWorld[entity].Value;
+                    var localToWorld = _localToWorld[entity].Value;
                     var worldPosition = _translations[entity].Value;
                     // The distance is measured from the segment start, which is the clipped start
                     // at layer 0. A hit replaces the current best only when it is strictly closer.

@@ -26,7 +26,7 @@ namespace Utility
             var pipelineAsset = (UniversalRenderPipelineAsset) GraphicsSettings.currentRenderPipeline;
             _scriptableRendererData = pipelineAsset == null ? null : pipelineAsset.m_RendererDataList[0];
             if (_scriptableRendererData == null)
-                Debug.LogError((object) "Can't get list of render features!");
+                Debug.LogError("Can't get list of render features!");
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Utility
                     return true;
                 }
             }
-            Debug.LogError((object) $"Can't get render feature { typeof (T).FullName }!");
+            Debug.LogError($"Can't get render feature { typeof (T).FullName }!");
             return false;
         }
         

@@ -60,7 +60,7 @@ namespace Unity.Burst
             lock (Methods)
             {
                 Methods.Add(function);
-                return (IntPtr)Methods.Count;
+                return Methods.Count;
             }
         }
 

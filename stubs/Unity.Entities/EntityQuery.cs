@@ -444,9 +444,9 @@ namespace Unity.Entities
         {
             var parts = new List<string>();
             foreach (var desc in Descs)
-                parts.Add($"All({string.Join(", ", (object[])Array.ConvertAll(desc.All ?? Array.Empty<ComponentType>(), t => (object)t))}) " +
-                          $"Any({string.Join(", ", (object[])Array.ConvertAll(desc.Any ?? Array.Empty<ComponentType>(), t => (object)t))}) " +
-                          $"None({string.Join(", ", (object[])Array.ConvertAll(desc.None ?? Array.Empty<ComponentType>(), t => (object)t))})");
+                parts.Add($"All({string.Join(", ", Array.ConvertAll(desc.All ?? Array.Empty<ComponentType>(), t => (object)t))}) " +
+                          $"Any({string.Join(", ", Array.ConvertAll(desc.Any ?? Array.Empty<ComponentType>(), t => (object)t))}) " +
+                          $"None({string.Join(", ", Array.ConvertAll(desc.None ?? Array.Empty<ComponentType>(), t => (object)t))})");
             return string.Join(" | ", parts);
         }
 

@@ -64,7 +64,7 @@ namespace Unity.Jobs.LowLevel.Unsafe
             lock (ReflectionData)
             {
                 ReflectionData.Add(execute);
-                return (IntPtr)ReflectionData.Count;
+                return ReflectionData.Count;
             }
         }
 

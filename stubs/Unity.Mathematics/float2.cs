@@ -14,7 +14,7 @@ namespace Unity.Mathematics
         public float2(float v) { this.x = v; this.y = v; }
         public static readonly float2 zero;
         public static implicit operator float2(float v) => new float2(v);
-        public static implicit operator float2(int v) => new float2((float)v);
+        public static implicit operator float2(int v) => new float2(v);
         public static implicit operator float2(int2 v) => new float2(v.x, v.y);
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
         public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);

@@ -16,7 +16,7 @@ namespace Unity.Mathematics
         public float3(float v) { this.x = v; this.y = v; this.z = v; }
         public static readonly float3 zero;
         public static implicit operator float3(float v) => new float3(v);
-        public static implicit operator float3(int v) => new float3((float)v);
+        public static implicit operator float3(int v) => new float3(v);
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);

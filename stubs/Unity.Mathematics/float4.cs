@@ -18,7 +18,7 @@ namespace Unity.Mathematics
         public float4(float v) { this.x = v; this.y = v; this.z = v; this.w = v; }
         public static readonly float4 zero;
         public static implicit operator float4(float v) => new float4(v);
-        public static implicit operator float4(int v) => new float4((float)v);
+        public static implicit operator float4(int v) => new float4(v);
         public static implicit operator float4(int4 v) => new float4(v.x, v.y, v.z, v.w);
         public static implicit operator float4(UnityEngine.Vector4 v) => new float4(v.x, v.y, v.z, v.w);
         public static implicit operator UnityEngine.Vector4(float4 v) => new UnityEngine.Vector4(v.x, v.y, v.z, v.w);

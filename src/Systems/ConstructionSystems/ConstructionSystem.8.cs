@@ -669,7 +669,7 @@ namespace Systems.ConstructionSystems
 
                 _ecb.AddComponent(entity, new SectionSkinning()
                 {
-                    entity = CreateConstruction(prefabObjectId, (float3) _translation[entity].Value,
+                    entity = CreateConstruction(prefabObjectId, _translation[entity].Value,
                         orientationType, orderIndex, false)
                 });
 

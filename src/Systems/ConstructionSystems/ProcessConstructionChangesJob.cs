@@ -2479,7 +2479,7 @@ namespace Systems.ConstructionSystems
                 }
 
                 // Example: 300 current of 400 max gives 0.75. Overheal is clamped to 1.
-                _currentHealthPercent = math.clamp(health.currentHealth / (float) targetHealth.maxHealth, 0, 1);
+                _currentHealthPercent = math.clamp(health.currentHealth / targetHealth.maxHealth, 0, 1);
 
                 // Only upgrades resolve a next-level prefab; for other entities it stays
                 // Entity.Null.

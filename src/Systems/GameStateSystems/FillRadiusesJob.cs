@@ -156,7 +156,7 @@ namespace Systems.GameStateSystems
                         // or NaN before the int cast.
                         int fullPeople = priceBases[entityNumber].Value(false).peoplePrice;
                         int currentPeople = workerPlaces[entityNumber].Length;
-                        float ratio = hasCurrentBuildForConstruction ? 1 : (float)currentPeople / (float)fullPeople;
+                        float ratio = hasCurrentBuildForConstruction ? 1 : currentPeople / (float)fullPeople;
                         r = (int)math.ceil(hospitalBases[entityNumber].value.Value.healRadius * ratio);
                     }
 

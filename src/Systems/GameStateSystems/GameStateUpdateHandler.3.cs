@@ -794,7 +794,7 @@ namespace Systems.GameStateSystems
 				// House has no worker building query, so a House key is never present in
 				// _workerBuildingQueryByWorkerType. Callers must check for the key before reading
 				// it with House.
-				if ((byte)prof != (byte)EnumsStorage.CitizenType.Unemployed)
+				if (prof != EnumsStorage.CitizenType.Unemployed)
 				{
 					// This map is filled in the same pass as the worker map. Apart from House,
 					// both maps hold the same set of keys.

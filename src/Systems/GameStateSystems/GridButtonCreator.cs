@@ -184,7 +184,7 @@ namespace Systems.GameStateSystems
                 Icon = _uiSettings.destroyIcon,
                 OnClickAction = new PlayerActionCallback(PlayerActionType.DestroyBuilding, -1),
                 Index = _uiSettings.destroyBuildingIndex,
-                HoldTime = isMultipleSelection ? 0f : (float?)null,
+                HoldTime = isMultipleSelection ? 0f : null,
                 CooldownValue = isMultipleSelection
                     ? new Unity.Mathematics.float3(GameState.Settings.globalSettings.data.disbandHoldTime - (Time.realtimeSinceStartup - GameState.UIState.dismissButtonHoldStartTime),
                         GameState.Settings.globalSettings.data.disbandHoldTime, 1.0f)
@@ -1069,7 +1069,7 @@ namespace Systems.GameStateSystems
                     // Units whose id is in the unique summon list use their own passive summon
                     // variant.
                     return GameState.Settings.globalSettings.data.uiSettings.uniqueSummonSkillUnitsIds.Contains(
-                        (int)GameState.SelectionCommonState.id)
+                        GameState.SelectionCommonState.id)
                         ? _uiSettings.summonRandomInCircleUnique.GetSkillButton(GridButtonState.Aura, _emptyClick,
                             _emptyClick, cooldown, showFrame)
                         : _uiSettings.summonRandomInCircle.GetSkillButton(GridButtonState.Aura, _emptyClick,

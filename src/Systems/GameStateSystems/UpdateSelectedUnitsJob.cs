@@ -243,9 +243,9 @@ namespace Systems.GameStateSystems
                 float damageValue = 0f;
                 float rateValue = 0;
                 // Units without SkillsData count as having no skills on auto-cast.
-                EnumsStorage.UnitSkillType autoSkillsFlags = (EnumsStorage.UnitSkillType) (skillsDataArray.Length > 0
+                EnumsStorage.UnitSkillType autoSkillsFlags = skillsDataArray.Length > 0
                     ? skillsDataArray[i].autoCastSkillsState
-                    : 0);
+                    : 0;
 
                 // Caravans and units without an agent keep speed 0.
                 if (agentArray.Length > 0)

@@ -206,7 +206,7 @@ namespace Systems.IndicatorsSystems
             // While the session time speed is zero, timers receive zero elapsed time and so do not
             // run down. Otherwise unscaled time is used, so the game speed multiplier does not
             // change how fast alerts expire.
-            var deltaTime = (byte) (GetSingleton<SingletonComponents.CurrentSessionTimeSingleton>().timeSpeed) == 0 ? 0f : UnityEngine.Time.unscaledDeltaTime;
+            var deltaTime = GetSingleton<SingletonComponents.CurrentSessionTimeSingleton>().timeSpeed == 0 ? 0f : UnityEngine.Time.unscaledDeltaTime;
 
             var uiIndicatorsBufferEntity = GetSingletonEntity<UiIndicatorsBufferSingleton>();
             var uiIndicatorsBufferDataWrite = GetBufferFromEntity<UiIndicatorsBufferSingleton>(false);

@@ -557,7 +557,7 @@ namespace Systems.MissionEventsSystems
                         GameState.Settings.missionDifficultyConfiguration.missionEvents.missionTittle)));
                 // Trigger 0 is recorded one frame later, after the action, cutscene task and
                 // autosave have been queued.
-                UIUpdater.CreateDelayedTaskForFrames((Action)delegate { TriggerToBuffer(0); }, 1);
+                UIUpdater.CreateDelayedTaskForFrames(delegate { TriggerToBuffer(0); }, 1);
                 Enabled = false;
             }
         }
@@ -648,7 +648,7 @@ namespace Systems.MissionEventsSystems
                 // Peace grows with the camera's x: 0.2 at x = 0, rising by 2 per map width. For
                 // example, on a 100-unit map x = 40 gives 0.2 + 80 / 100 = 1.0. The value is not
                 // clamped, so larger x goes above 1.
-                var proportionOfPeace = 0.2f + a.x * 2f / (float)GameState.CommonState.playableMapRealSize;
+                var proportionOfPeace = 0.2f + a.x * 2f / GameState.CommonState.playableMapRealSize;
                 var commandBuffer = ChangeCommandBuffer;
                 var obj = ChangeCommandBuffer;
                 // The change is queued as an entity with an audio task through the command buffer

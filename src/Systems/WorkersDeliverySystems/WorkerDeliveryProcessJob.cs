@@ -1362,7 +1362,7 @@ namespace Systems.WorkersDeliverySystems
             TResource resource = resourceData[data.WorkerTarget];
             resource.DecreaseAmount(resourceCount);
             resourceData[data.WorkerTarget] = resource;
-            float fillPercent = math.clamp((float)resource.CurrentAmount() / (float)resource.MaxAmount(), 0f, 1f);
+            float fillPercent = math.clamp(resource.CurrentAmount() / (float)resource.MaxAmount(), 0f, 1f);
             TFill fillable = new TFill();
             fillable.SetFillPercent(fillPercent);
             _commandBuffer.SetComponent(data.WorkerTarget, fillable);
@@ -1519,19 +1519,19 @@ namespace Systems.WorkersDeliverySystems
             {
                 case EnumsStorage.ResourceType.Food:
                     return storageBase.value.Value.foodCapacity
-                           - math.ceil((float)_foodStorageDataRW[storageEntity].stored)
+                           - math.ceil(_foodStorageDataRW[storageEntity].stored)
                            - _foodReserveDataRW[storageEntity].reserved;
                 case EnumsStorage.ResourceType.Corpse:
                     return storageBase.value.Value.corpseCapacity
-                           - math.ceil((float)_corpseStorageDataRW[storageEntity].stored) 
+                           - math.ceil(_corpseStorageDataRW[storageEntity].stored) 
                            - _corpseReserveDataRW[storageEntity].reserved;
                 case EnumsStorage.ResourceType.Wood:
                 case EnumsStorage.ResourceType.Stone:
                 case EnumsStorage.ResourceType.Iron:
                     return storageBase.value.Value.woodStoneIronCapacity
-                           - math.ceil((float)_woodStorageDataRW[storageEntity].stored) - _woodReserveDataRW[storageEntity].reserved
-                           - math.ceil((float)_stoneStorageDataRW[storageEntity].stored) - _stoneReserveDataRW[storageEntity].reserved
-                           - math.ceil((float)_ironStorageDataRW[storageEntity].stored) - _ironReserveDataRW[storageEntity].reserved;
+                           - math.ceil(_woodStorageDataRW[storageEntity].stored) - _woodReserveDataRW[storageEntity].reserved
+                           - math.ceil(_stoneStorageDataRW[storageEntity].stored) - _stoneReserveDataRW[storageEntity].reserved
+                           - math.ceil(_ironStorageDataRW[storageEntity].stored) - _ironReserveDataRW[storageEntity].reserved;
             }
             return 0f;
         }

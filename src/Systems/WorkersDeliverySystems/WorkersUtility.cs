@@ -165,13 +165,13 @@ namespace Systems.WorkersDeliverySystems
         /// </summary>
         private static bool GetIdleType(AnimationType currentWorkerAnimation, bool withResource, bool alternate, out AnimationType animation)
         {
-            animation = (AnimationType)(alternate ? AnimationType.Idle_Alt : (withResource ? AnimationType.Idle_ResourceBig : AnimationType.Idle));
+            animation = alternate ? AnimationType.Idle_Alt : (withResource ? AnimationType.Idle_ResourceBig : AnimationType.Idle);
             return currentWorkerAnimation != animation;
         }
 
         private static bool GetWalkType(AnimationType currentWorkerAnimation, bool withResource, bool alternate, out AnimationType animation)
         {
-            animation = (AnimationType)(alternate ? AnimationType.Walk_Alt : (withResource ? AnimationType.Walk_ResourceBig : AnimationType.Walk));
+            animation = alternate ? AnimationType.Walk_Alt : (withResource ? AnimationType.Walk_ResourceBig : AnimationType.Walk);
             return currentWorkerAnimation != animation;
         }
 
@@ -180,7 +180,7 @@ namespace Systems.WorkersDeliverySystems
         /// </summary>
         private static bool GetActionType(AnimationType currentWorkerAnimation, bool alternate, out AnimationType animation)
         {
-            animation = (AnimationType)(alternate ? AnimationType.Action_Alt : AnimationType.Action_Pickup);
+            animation = alternate ? AnimationType.Action_Alt : AnimationType.Action_Pickup;
             return currentWorkerAnimation != animation;
         }
 

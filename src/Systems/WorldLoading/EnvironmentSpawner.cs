@@ -591,7 +591,7 @@ namespace Systems.WorldLoading
 			_shorelineSDF = globalMap.GenerateShorelineTexture();
 			// This is the map diagonal in cells. For example, MapFullCellSize 100 gives
 			// sqrt(20000), about 141.4.
-			var maxDistanceInMap = math.sqrt((float)(globalMap.MapFullCellSizeSquared * 2));
+			var maxDistanceInMap = math.sqrt(globalMap.MapFullCellSizeSquared * 2);
 			Shader.SetGlobalTexture(ShorelineMapSDF,                _shorelineSDF);
 			Shader.SetGlobalFloat(MapCellSize,                      globalMap.CellSize);
 			Shader.SetGlobalFloat(MapCellSizeHalf,                  globalMap.CellSizeHalf);

@@ -86,12 +86,12 @@ namespace UI.Utility
                         // width.
                         var dir = Vector2
                             .Perpendicular((Vector2) (newPoint - prevPoint.Value)).normalized * graphLineThickness/2f;
-                        VertexByVector(prevPoint.Value+(Vector2)dir);
-                        VertexByVector(newPoint+(Vector2)dir);
+                        VertexByVector(prevPoint.Value+dir);
+                        VertexByVector(newPoint+dir);
                         if (graphLineThickness > 1)
                         {
-                            VertexByVector(newPoint-(Vector2) dir);
-                            VertexByVector(prevPoint.Value-(Vector2) dir);
+                            VertexByVector(newPoint-dir);
+                            VertexByVector(prevPoint.Value-dir);
                         }
                     }
 

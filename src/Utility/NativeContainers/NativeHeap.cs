@@ -218,7 +218,7 @@ namespace Utility.NativeContainers
             m_BufferData->Buffer = UnsafeUtility.MallocTracked(newSize, UnsafeUtility.AlignOf<T>(),
                 m_AllocatorLabel, 0);
             UnsafeUtility.MemClear(m_BufferData->Buffer, newSize);
-            UnsafeUtility.MemCpy(m_BufferData->Buffer, originalBuffer, (long)originalSize);
+            UnsafeUtility.MemCpy(m_BufferData->Buffer, originalBuffer, originalSize);
             UnsafeUtility.FreeTracked(originalBuffer, m_AllocatorLabel);
         }
 

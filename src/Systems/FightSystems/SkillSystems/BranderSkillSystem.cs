@@ -139,7 +139,7 @@ namespace Systems.FightSystems.SkillSystems
                     // The effect prefab is looked up by the skill's effect value cast to int, so
                     // that value must be a key in the prefabs map or the lookup fails.
                     Entity effectEntity = _changeBufferParallel.Instantiate(batchIndex,
-                        _prefabsMap[(int) skillData.effect]);
+                        _prefabsMap[skillData.effect]);
                     _changeBufferParallel.SetComponent(batchIndex, effectEntity,
                         new Translation() {Value = translations[index].Value});
                     

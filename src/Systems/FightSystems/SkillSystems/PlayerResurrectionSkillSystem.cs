@@ -691,7 +691,7 @@ namespace Systems.FightSystems.SkillSystems
 						_unitFightStateAccessor = UnitFightState.Accessor.InitializeAccessor(system),
 						_navigationUtility = system._navigationUtility,
 						_skillsUtility = skillsUtility,
-						_elapsedTime = (float)system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime,
+						_elapsedTime = system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime,
 						_deltaTime = system.Time.DeltaTime,
 						_populationValue = GameState.CommonState.populationValue,
 						_populationMaxValue = GameState.CommonState.populationMaxValue
@@ -1245,7 +1245,7 @@ namespace Systems.FightSystems.SkillSystems
 					system.GetSingleton<PrefabsMapSingleton>().prefabsMap;
 				var currentSettings =
 					system.GetSingleton<CurrentSettingsSingleton>();
-				var elapsedTime = (float)system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
+				var elapsedTime = system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime;
 
 				dependency =
 					new SpellResurrectionCommandJob

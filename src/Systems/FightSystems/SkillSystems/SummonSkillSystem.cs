@@ -301,7 +301,7 @@ namespace Systems.FightSystems.SkillSystems
                         _skillsUtility = skillsUtility,
                         _navigationUtility = navigationUtility,
                         _wavesTargetUtility = WavesTargetUtility.Initialize(system),
-                        _elapsedTime = (float)system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime,
+                        _elapsedTime = system.GetSingleton<CurrentSessionTimeSingleton>().elapsedTime,
                         _deltaTime = system.Time.DeltaTime,
                         _random = system.GetSingleton<ThreadRandomSingleton>().Random
                     }
