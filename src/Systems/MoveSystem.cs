@@ -999,8 +999,7 @@ namespace Systems
                 currentInfo.NavigationAgentCache.cachedForce = isStraightMove ? force : float2.zero;
                 if (isStraightMove)
                 {
-                    var cachedCellIndex = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz);
-                    currentInfo.NavigationAgentCache.cachedCellIndex = cachedCellIndex;
+                    currentInfo.NavigationAgentCache.cachedCellIndex = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz);
                 }
                 
                 // Turning is faster near the target (distance squared under 2) and when slow.

@@ -471,8 +471,7 @@ namespace Systems
                 {
                     // Spins about the Y axis at rotationSpeed degrees per second. Example: 90
                     // deg/s at 0.02 s gives 1.8 degrees this frame.
-                    var newRotation = math.mul(rotation.Value, quaternion.Euler(0f, math.radians(deltaTime * rotationSpeed), 0f));
-                    rotation.Value = newRotation;
+                    rotation.Value = math.mul(rotation.Value, quaternion.Euler(0f, math.radians(deltaTime * rotationSpeed), 0f));
                     translationData.Value = spellTargetPosition;
                 }).Schedule();
             }

@@ -945,8 +945,7 @@ namespace Systems.WorkersDeliverySystems
             }
             Components.Health health = _healthDataRW[data.WorkerTarget];
             Components.Structs.HealthBaseData healthBaseData;
-            Components.HealthBase healthBase = _healthBaseDataRO[data.WorkerTarget];
-            healthBaseData = healthBase.value.Value;
+            healthBaseData = _healthBaseDataRO[data.WorkerTarget].value.Value;
             if (_researchAffectedDataDataRO.HasComponent(data.WorkerTarget))
             {
                 Entity researchHealthAffectBufferEntity =
