@@ -429,7 +429,7 @@ namespace Systems
             /// </summary>
             private void SetCorpseAnimations(Entity target, Entity checkEntity, int chunkIndex, ref Random random, bool alternateDeath = false) {
                 if (alternateDeath && healthBaseDataRO.HasComponent(checkEntity) && healthBaseDataRO[checkEntity].value.Value.deathAnimationLength.y > 0f) {
-                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = 14f});
+                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = (int)EnumsStorage.AnimationType.Death_static});
                     changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyTime {Value = time});
                     changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyLoop {Value = 0});
                     changeBuffer.AddComponent(chunkIndex, target, new DeadInProgress {
@@ -439,7 +439,7 @@ namespace Systems
                     });
                 } else if (healthBaseDataRO.HasComponent(checkEntity) && healthBaseDataRO[checkEntity].value.Value.deathAnimationLength.x > 0f)
                 {
-                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = 13f});
+                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = (int)EnumsStorage.AnimationType.Death});
                     changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyTime {Value = time});
                     changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyLoop {Value = 0});
                     changeBuffer.AddComponent(chunkIndex, target, new DeadInProgress {
@@ -449,7 +449,7 @@ namespace Systems
                     });
                 }
                 else {
-                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = 0});
+                    changeBuffer.SetComponent(chunkIndex, target, new MmAnimationPropertyType {Value = (int)EnumsStorage.AnimationType.Static});
                     changeBuffer.AddComponent(chunkIndex, target, new DeadInProgress {
                         targetRotation = quaternion.Euler(math.radians(new float3(90, random.NextFloat(0, 360f), 0))),
                         withAnimation = false,

@@ -645,7 +645,7 @@ namespace Systems
 						
 						if (healthBase.value.Value.deathAnimationLength.x > 0.0f)
 						{
-							EntityManager.AddComponentData(corpse, new MmAnimationPropertyType {Value = 13f});
+							EntityManager.AddComponentData(corpse, new MmAnimationPropertyType {Value = (int)AnimationType.Death});
 							EntityManager.AddComponentData(corpse, new MmAnimationPropertyTime {Value = data.deadTime});
 							EntityManager.AddComponentData(corpse, new MmAnimationPropertyLoop {Value = 0f});
                     

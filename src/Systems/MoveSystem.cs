@@ -932,18 +932,18 @@ namespace Systems
                 var mmAnimationPropertyType = currentInfo.MmAnimationPropertyType;
                 // Types 5 to 8 are movement variants; carriers may already be in 6, 7 or 8. The
                 // animation is switched only when the current type is not a valid moving one.
-                if (!currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != 5 ||
-                    currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != 5 &&
-                    mmAnimationPropertyType.Value != 6 && mmAnimationPropertyType.Value != 7 &&
-                    mmAnimationPropertyType.Value != 8)
+                if (!currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk ||
+                    currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk &&
+                    mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk_ResourceBig && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk_Alt &&
+                    mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.MoveShoot)
                 {
                     if (currentInfo.HasWorkerCatchResource)
                     {
-                        mmAnimationPropertyType.Value = currentInfo.WorkerCatchResource.type == EnumsStorage.ResourceType.DirtyWood ? 7 : 6;
+                        mmAnimationPropertyType.Value = currentInfo.WorkerCatchResource.type == EnumsStorage.ResourceType.DirtyWood ? (int)EnumsStorage.AnimationType.Walk_Alt : (int)EnumsStorage.AnimationType.Walk_ResourceBig;
                     }
                     else
                     {
-                        mmAnimationPropertyType.Value = 5;
+                        mmAnimationPropertyType.Value = (int)EnumsStorage.AnimationType.Walk;
                     }
 
                     // A random offset of up to 100 seconds desynchronises the walk cycles of
