@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The catalogue's and scene 3's content that the jobs read, played from a match started from the menu.
+    // The catalogue's and scene 3's content, played from a match started from the menu.
     public class ContentTests : PlayTest
     {
         // The mission panel lists mission 0's targets, a row each with its text, none done yet.
