@@ -526,7 +526,7 @@ namespace Systems
                         // flickering out. The loop stops at the first explored neighbour.
                         for (var deltaIndex = 0; deltaIndex < 8; deltaIndex++)
                         {
-                            currentCell = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz + (float2)AdditionalConstants.GetByIndex(deltaIndex) * (float)currentInfo.GlobalMap.CellSize);
+                            currentCell = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz + (float2)AdditionalConstants.GetByIndex(deltaIndex) * currentInfo.GlobalMap.CellSize);
                             if (currentCell >= 0 && currentCell < _fogMapRO.Length)
                             {
                                 cellIsInFog = _fogMapRO[currentCell] == 0;
@@ -932,18 +932,18 @@ namespace Systems
                 var mmAnimationPropertyType = currentInfo.MmAnimationPropertyType;
                 // Types 5 to 8 are movement variants; carriers may already be in 6, 7 or 8. The
                 // animation is switched only when the current type is not a valid moving one.
-                if (!currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != 5 ||
-                    currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != 5 &&
-                    mmAnimationPropertyType.Value != 6 && mmAnimationPropertyType.Value != 7 &&
-                    mmAnimationPropertyType.Value != 8)
+                if (!currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk ||
+                    currentInfo.HasWorkerCatchResource && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk &&
+                    mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk_ResourceBig && mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.Walk_Alt &&
+                    mmAnimationPropertyType.Value != (int)EnumsStorage.AnimationType.MoveShoot)
                 {
                     if (currentInfo.HasWorkerCatchResource)
                     {
-                        mmAnimationPropertyType.Value = currentInfo.WorkerCatchResource.type == EnumsStorage.ResourceType.DirtyWood ? 7 : 6;
+                        mmAnimationPropertyType.Value = currentInfo.WorkerCatchResource.type == EnumsStorage.ResourceType.DirtyWood ? (int)EnumsStorage.AnimationType.Walk_Alt : (int)EnumsStorage.AnimationType.Walk_ResourceBig;
                     }
                     else
                     {
-                        mmAnimationPropertyType.Value = 5;
+                        mmAnimationPropertyType.Value = (int)EnumsStorage.AnimationType.Walk;
                     }
 
                     // A random offset of up to 100 seconds desynchronises the walk cycles of
@@ -999,8 +999,7 @@ namespace Systems
                 currentInfo.NavigationAgentCache.cachedForce = isStraightMove ? force : float2.zero;
                 if (isStraightMove)
                 {
-                    var cachedCellIndex = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz);
-                    currentInfo.NavigationAgentCache.cachedCellIndex = cachedCellIndex;
+                    currentInfo.NavigationAgentCache.cachedCellIndex = currentInfo.GlobalMap.GetPlayableMapRealCellIndex(currentInfo.Translation.Value.xz);
                 }
                 
                 // Turning is faster near the target (distance squared under 2) and when slow.
