@@ -445,7 +445,7 @@ namespace Audio
 
         private static EventInstance _cutsceneEvent;
 
-        public static void PlayСutSceneSound(int videoNumber, int milisecondsTime = 0)
+        public static void PlayCutSceneSound(int videoNumber, int milisecondsTime = 0)
         {
             if (!RuntimeManager.IsInitializedCustom) return;
             const string eventName = "event:/CutScenes/cutscene";
@@ -465,11 +465,11 @@ namespace Audio
             // resume a partly watched video.
             if (milisecondsTime > 0) _cutsceneEvent.setTimelinePosition(milisecondsTime);
             // Releasing right after start lets FMOD free the instance once it finishes. The handle
-            // is still used by StopСutSceneSound to stop it early.
+            // is still used by StopCutSceneSound to stop it early.
             _cutsceneEvent.release();
         }
 
-        public static void StopСutSceneSound()
+        public static void StopCutSceneSound()
         {
             if (!RuntimeManager.IsInitializedCustom) return;
             

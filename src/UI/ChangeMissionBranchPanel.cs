@@ -268,7 +268,7 @@ namespace UI
             Options.Options.Instance.currentMenuOpenState = MainMenuScripts.MenuOpenState.ChangedBranch;
 
             var anotherBranchMission = defaultTree.GetItemById(_data.anotherBranchMissionId);
-            AudioManager.StopСutSceneSound();
+            AudioManager.StopCutSceneSound();
             
             AudioManager.SetVolumeToGameStateSettings();
 
