@@ -56,8 +56,8 @@ namespace Systems
 		private float _spawnSoundTimer = 0f;
 
 		private float _horseSoundTimer = 0f;
-		private const float _horseSoundСooldown = 0.05f;
-		private float _horseSoundСounter = 0f;
+		private const float _horseSoundCooldown = 0.05f;
+		private float _horseSoundCounter = 0f;
 
 		private const float INIT_SOUND_DELAY = 0.2f;
 
@@ -1043,7 +1043,7 @@ namespace Systems
 
 				// The timer advances once per frame, before the query. With a 0.05 cooldown at
 				// 60 fps (about 0.0167 per frame), a movement sound plays roughly every third frame.
-				if( _horseSoundTimer < _horseSoundСooldown)
+				if( _horseSoundTimer < _horseSoundCooldown)
 					return;
 
 				string horseEventPath = "";
