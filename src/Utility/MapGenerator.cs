@@ -1030,7 +1030,7 @@ public class MapGenerator
     /// </summary>
     void RecursiveTraversAdditionalBioms(
         AdditionalBiomesResourcePlacement resourcePlacement, 
-        List<HashSet<int2>> additionalBiomesCells, ref int сellsCount, float setValue,
+        List<HashSet<int2>> additionalBiomesCells, ref int cellsCount, float setValue,
         int2 pos, 
         ref int4 biomeBounds,
         ref HashSet<int> closedList, 
@@ -1039,7 +1039,7 @@ public class MapGenerator
         ref float[] forestNoiseMap, 
         ref System.Random rnd)
     {
-        сellsCount--;
+        cellsCount--;
         var worldCellIndex = mad(pos.y, _data.data.common.mapHeight, pos.x);
         
         noiseMap[worldCellIndex] = setValue;
@@ -1076,10 +1076,10 @@ public class MapGenerator
             } 
         }
 
-        if (сellsCount > 0 && openSet.Count > 0)
+        if (cellsCount > 0 && openSet.Count > 0)
         {
             pos = openSet[rnd.Next(0, openSet.Count)];
-            RecursiveTraversAdditionalBioms(resourcePlacement, additionalBiomesCells, ref сellsCount, setValue, pos, ref biomeBounds, ref closedList,
+            RecursiveTraversAdditionalBioms(resourcePlacement, additionalBiomesCells, ref cellsCount, setValue, pos, ref biomeBounds, ref closedList,
                 ref openSet, ref noiseMap, ref forestNoiseMap, ref rnd);
         }
     }
