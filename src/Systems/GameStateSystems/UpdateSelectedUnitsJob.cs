@@ -61,7 +61,7 @@ namespace Systems.GameStateSystems
         [ReadOnly] private ComponentTypeHandle<ExplosiveArrowsSkillData> _explosiveArrowsSkillDataTypeHandle;
         [ReadOnly] private ComponentTypeHandle<PlayerResurrectionSkillData> _playerResurrectionSkillDataTypeHandle;
         [ReadOnly] private ComponentTypeHandle<SummonSkillData> _summonSkillDataTypeHandle;
-        [ReadOnly] private ComponentTypeHandle<CursedGroundSpreader> _сursedGroundSpreaderHandle;
+        [ReadOnly] private ComponentTypeHandle<CursedGroundSpreader> _cursedGroundSpreaderHandle;
         [ReadOnly] private ComponentTypeHandle<PlayerResurrector> _playerResurrectorHandle;
         [ReadOnly] private BufferTypeHandle<GhostCitizenReference> _ghostCitizenReferenceHandler;
         [ReadOnly] private ComponentDataFromEntity<ResearchUnitAffectData> _researchUnitAffect;
@@ -124,7 +124,7 @@ namespace Systems.GameStateSystems
                 _explosiveArrowsSkillDataTypeHandle = system.GetComponentTypeHandle<ExplosiveArrowsSkillData>(true),
                 _playerResurrectionSkillDataTypeHandle = system.GetComponentTypeHandle<PlayerResurrectionSkillData>(true),
                 _summonSkillDataTypeHandle = system.GetComponentTypeHandle<SummonSkillData>(true),
-                _сursedGroundSpreaderHandle = system.GetComponentTypeHandle<CursedGroundSpreader>(true),
+                _cursedGroundSpreaderHandle = system.GetComponentTypeHandle<CursedGroundSpreader>(true),
                 _playerResurrectorHandle = system.GetComponentTypeHandle<PlayerResurrector>(true),
                 _lastStandSkillDataTypeHandle = system.GetComponentTypeHandle<LastStandSkillData>(true),
                 _projectileDataBaseTypeHandle = system.GetComponentTypeHandle<ProjectileDataBase>(true),
@@ -204,7 +204,7 @@ namespace Systems.GameStateSystems
             var cold = chunk.Has(_coldHandle);
             // Set once and never cleared. One spreader anywhere in the selection marks the whole
             // selection, and any disabled spreader marks the spreader as inactive.
-            if (chunk.Has(_сursedGroundSpreaderHandle))
+            if (chunk.Has(_cursedGroundSpreaderHandle))
             {
                 state.hasCursedGroundSpreader = true;
                 if (chunk.Has(_undeadDisabledTypeHandle))
