@@ -346,16 +346,16 @@ namespace Systems.MissionEventsSystems
 
                 UIUpdater.CreateDelayedTask(() =>
                 {
-                    EndCampaignСhoiceWindow endCampaignСhoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
-                    UIViewManager.AddCustomUIToCanvas(endCampaignСhoiceWindow.gameObject);
-                    endCampaignСhoiceWindow.transform.localScale = Vector3.one;
-                    RectTransform endCampaignСhoiceWindowRectTransform = endCampaignСhoiceWindow.GetComponent<RectTransform>();
-                    endCampaignСhoiceWindowRectTransform.sizeDelta = Vector2.zero;
-                    endCampaignСhoiceWindowRectTransform.anchoredPosition = Vector2.zero;
+                    EndCampaignСhoiceWindow endCampaignChoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
+                    UIViewManager.AddCustomUIToCanvas(endCampaignChoiceWindow.gameObject);
+                    endCampaignChoiceWindow.transform.localScale = Vector3.one;
+                    RectTransform endCampaignChoiceWindowRectTransform = endCampaignChoiceWindow.GetComponent<RectTransform>();
+                    endCampaignChoiceWindowRectTransform.sizeDelta = Vector2.zero;
+                    endCampaignChoiceWindowRectTransform.anchoredPosition = Vector2.zero;
                     // Mission 891890970 uses the "mission10" texts, cutscene and video. Any other
                     // id uses the "mission10a" set. The achievement checks tell -18442317 apart by
                     // its id.
-                    endCampaignСhoiceWindow.ShowTwoButtons(LocalizationStrings.GetMissionsString(_missionId == 891890970 ? EventSettings.mission10ChooseLeftText : EventSettings.mission10aChooseLeftText), LocalizationStrings.GetMissionsString(_missionId == 891890970 ? EventSettings.mission10ChooseRightText : EventSettings.mission10aChooseRightText), () =>
+                    endCampaignChoiceWindow.ShowTwoButtons(LocalizationStrings.GetMissionsString(_missionId == 891890970 ? EventSettings.mission10ChooseLeftText : EventSettings.mission10aChooseLeftText), LocalizationStrings.GetMissionsString(_missionId == 891890970 ? EventSettings.mission10ChooseRightText : EventSettings.mission10aChooseRightText), () =>
                     {
                         if (StoreAPI.IntegrationEnabledAndReady && !StoreAPI.StatsAndAchievements.AchievementUnlocked("DNO_KING_BRANCH_COMPLETE") && _missionId == 891890970)
                         {

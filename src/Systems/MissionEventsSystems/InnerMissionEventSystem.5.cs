@@ -65,17 +65,17 @@ namespace Systems.MissionEventsSystems
         {
             // The window is created from the prefab in EventSettings, so each call adds a new
             // instance to the canvas.
-            var endCampaignCustomСhoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
-            UIViewManager.AddCustomUIToCanvas(endCampaignCustomСhoiceWindow.gameObject);
+            var endCampaignCustomChoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
+            UIViewManager.AddCustomUIToCanvas(endCampaignCustomChoiceWindow.gameObject);
             // Scale and rect are reset after parenting so the window fills the canvas and is not
             // stretched by the parent transform.
-            endCampaignCustomСhoiceWindow.transform.localScale = Vector3.one;
-            var rectTransform = endCampaignCustomСhoiceWindow.GetComponent<RectTransform>();
+            endCampaignCustomChoiceWindow.transform.localScale = Vector3.one;
+            var rectTransform = endCampaignCustomChoiceWindow.GetComponent<RectTransform>();
             rectTransform.sizeDelta = Vector2.zero;
             rectTransform.anchoredPosition = Vector2.zero;
             // Texts, cutscene and video all depend on _missionId: 891890970 gets the mission10
             // assets, and every other id gets the mission10a assets.
-            endCampaignCustomСhoiceWindow.ShowTwoButtons(LocalizationStrings.GetMissionsString(_missionId == 891890970
+            endCampaignCustomChoiceWindow.ShowTwoButtons(LocalizationStrings.GetMissionsString(_missionId == 891890970
                         ? EventSettings.mission10ChooseLeftText
                         : EventSettings.mission10aChooseLeftText),
                     LocalizationStrings.GetMissionsString(_missionId == 891890970
