@@ -215,7 +215,7 @@ namespace ScriptableObjectDefinitions
         [Header("Saranga Snut character missions")]
         public int[] sarangaSnutCharacterMissionsIds;
 
-        public EndCampaignСhoiceWindow endCampaignCustomСhoiceWindow;
+        public EndCampaignChoiceWindow endCampaignCustomСhoiceWindow;
     }
 
     [System.Serializable]

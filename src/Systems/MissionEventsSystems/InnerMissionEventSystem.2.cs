@@ -346,7 +346,7 @@ namespace Systems.MissionEventsSystems
 
                 UIUpdater.CreateDelayedTask(() =>
                 {
-                    EndCampaignСhoiceWindow endCampaignChoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
+                    EndCampaignChoiceWindow endCampaignChoiceWindow = Object.Instantiate(EventSettings.endCampaignCustomСhoiceWindow);
                     UIViewManager.AddCustomUIToCanvas(endCampaignChoiceWindow.gameObject);
                     endCampaignChoiceWindow.transform.localScale = Vector3.one;
                     RectTransform endCampaignChoiceWindowRectTransform = endCampaignChoiceWindow.GetComponent<RectTransform>();

@@ -10,7 +10,7 @@ using UnityEngine.Events;
 /// Скрипт для панели которая появляеться после прохождения финальной миссии вида
 /// "Открыть администратоскую почту? [Посмотреть то что внутри] [Пропустить]"
 /// </summary>
-public class EndCampaignСhoiceWindow : MonoBehaviour
+public class EndCampaignChoiceWindow : MonoBehaviour
 {
 
     [SerializeField]
