@@ -179,7 +179,7 @@ namespace Systems
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void bda(nint jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(nint jobPtr)
             {
                 InternalCompilerInterface.UnsafeAsRef<GameWorldLoaderSystem_LambdaJob_0_Job>(jobPtr).Execute();
             }
@@ -218,7 +218,7 @@ namespace Systems
                                 GameWorldLoaderSystem_LambdaJob_0_Job).GetMethod("RunWithoutJobSystem",
                                 new Type[] { typeof(nint) }).MethodHandle,
                             typeof(GameWorldLoaderSystem_LambdaJob_0_Job)
-                                .GetMethod("bda", new Type[] { typeof(nint) }).MethodHandle,
+                                .GetMethod("RunWithoutJobSystem_BurstManaged", new Type[] { typeof(nint) }).MethodHandle,
                             typeof(RunWithoutJobSystemCallback).TypeHandle);
                 }
 
@@ -232,7 +232,7 @@ namespace Systems
                 /// <summary>Runs the job on the calling thread through its managed entry.</summary>
                 public static void Invoke(nint jobPtr)
                 {
-                    bda(jobPtr);
+                    RunWithoutJobSystem_BurstManaged(jobPtr);
                 }
 
                 /// <summary>
