@@ -78,7 +78,7 @@ namespace Systems
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [MonoPInvokeCallback(typeof(InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate))]
-            public static void bae(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
             {
                 // Fallback entry that runs the job on the calling thread and treats jobPtr as this
                 // job struct.
@@ -113,13 +113,13 @@ namespace Systems
                 public static void Constructor()
                 {
                     // Both method lookups depend on the exact names and signatures of
-                    // RunWithoutJobSystem and bae; renaming either one makes GetMethod return null
+                    // RunWithoutJobSystem and RunWithoutJobSystem_BurstManaged; renaming either one makes GetMethod return null
                     // here.
                     DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(Save_enemy_interest_points_not_on_building_Job).GetMethod("RunWithoutJobSystem", new Type[]
                     {
                     typeof(ArchetypeChunkIterator).MakeByRefType(),
                     typeof(IntPtr)
-                    }).MethodHandle, typeof(Save_enemy_interest_points_not_on_building_Job).GetMethod("bae", new Type[]
+                    }).MethodHandle, typeof(Save_enemy_interest_points_not_on_building_Job).GetMethod("RunWithoutJobSystem_BurstManaged", new Type[]
                     {
                     typeof(ArchetypeChunkIterator).MakeByRefType(),
                     typeof(IntPtr)
@@ -133,7 +133,7 @@ namespace Systems
                 /// <summary>Runs the job on the calling thread through its managed entry.</summary>
                 public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
                 {
-                    bae(ref archetypeChunkIterator, jobPtr);
+                    RunWithoutJobSystem_BurstManaged(ref archetypeChunkIterator, jobPtr);
                 }
 
                 /// <summary>
@@ -196,7 +196,7 @@ namespace Systems
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [MonoPInvokeCallback(typeof(InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void baf(IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(IntPtr jobPtr)
             {
                 // jobPtr must point to a live instance of this struct for the duration of the
                 // call.
@@ -228,12 +228,12 @@ namespace Systems
 
                 public static void Constructor()
                 {
-                    // These lookups depend on the exact names RunWithoutJobSystem and baf and on
+                    // These lookups depend on the exact names RunWithoutJobSystem and RunWithoutJobSystem_BurstManaged and on
                     // the single IntPtr parameter.
                     DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(SaveLoadSystem_LambdaJob_23_Job).GetMethod("RunWithoutJobSystem", new Type[]
                     {
                     typeof(IntPtr)
-                    }).MethodHandle, typeof(SaveLoadSystem_LambdaJob_23_Job).GetMethod("baf", new Type[]
+                    }).MethodHandle, typeof(SaveLoadSystem_LambdaJob_23_Job).GetMethod("RunWithoutJobSystem_BurstManaged", new Type[]
                     {
                     typeof(IntPtr)
                     }).MethodHandle, typeof(RunWithoutJobSystemDelegate).TypeHandle);
@@ -246,7 +246,7 @@ namespace Systems
                 /// <summary>Runs the job on the calling thread through its managed entry.</summary>
                 public static void Invoke(IntPtr jobPtr)
                 {
-                    baf(jobPtr);
+                    RunWithoutJobSystem_BurstManaged(jobPtr);
                 }
 
                 static RunWithoutJobSystemDirectCall()

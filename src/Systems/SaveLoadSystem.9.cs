@@ -111,7 +111,7 @@ namespace Systems
             
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [MonoPInvokeCallback(typeof(InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate))]
-            public static void azt(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
                 => JobEntityBatchExtensions.RunWithoutJobsInternal(ref InternalCompilerInterface.UnsafeAsRef<Save_farm_fields_Job>(jobPtr), ref archetypeChunkIterator);
 
             internal static partial class FarmFieldsFunctionPointer
@@ -136,7 +136,7 @@ namespace Systems
                     // ArchetypeChunkIterator, IntPtr). If either method is renamed or its
                     // parameters change, GetMethod returns null and this static constructor
                     // throws.
-                    DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(Save_farm_fields_Job).GetMethod("RunWithoutJobSystem", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(Save_farm_fields_Job).GetMethod("azt", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(FarmFieldsRunDelegate).TypeHandle);
+                    DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(Save_farm_fields_Job).GetMethod("RunWithoutJobSystem", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(Save_farm_fields_Job).GetMethod("RunWithoutJobSystem_BurstManaged", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(FarmFieldsRunDelegate).TypeHandle);
                 }
                 
                 public static void Initialize()
@@ -147,7 +147,7 @@ namespace Systems
                 /// <summary>Runs the job on the calling thread through its managed entry.</summary>
                 public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
                 {
-                    azt(ref archetypeChunkIterator, jobPtr);
+                    RunWithoutJobSystem_BurstManaged(ref archetypeChunkIterator, jobPtr);
                 }
                 
                 /// <summary>
@@ -229,7 +229,7 @@ namespace Systems
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [MonoPInvokeCallback(typeof(InternalCompilerInterface.JobEntityBatchRunWithoutJobSystemDelegate))]
-            public static void azu(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
                 => JobEntityBatchExtensions.RunWithoutJobsInternal(ref InternalCompilerInterface.UnsafeAsRef<Save_wave_data_Job>(jobPtr), ref archetypeChunkIterator);
 
             [BurstCompile(FloatMode = FloatMode.Default, FloatPrecision = FloatPrecision.Standard, CompileSynchronously = false)]
@@ -254,8 +254,8 @@ namespace Systems
                 public static void Constructor()
                 {
                     // This has the same name and signature dependency as the farm job setup, here
-                    // tied to RunWithoutJobSystem and azu on Save_wave_data_Job.
-                    DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(Save_wave_data_Job).GetMethod("RunWithoutJobSystem", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(Save_wave_data_Job).GetMethod("azu", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(WaveDataRunDelegate).TypeHandle);
+                    // tied to RunWithoutJobSystem and RunWithoutJobSystem_BurstManaged on Save_wave_data_Job.
+                    DeferredCompilation = BurstCompiler.CompileILPPMethod(typeof(Save_wave_data_Job).GetMethod("RunWithoutJobSystem", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(Save_wave_data_Job).GetMethod("RunWithoutJobSystem_BurstManaged", new[] { typeof(ArchetypeChunkIterator).MakeByRefType(), typeof(IntPtr) }).MethodHandle, typeof(WaveDataRunDelegate).TypeHandle);
                 }
 
                 public static void Initialize()
@@ -266,7 +266,7 @@ namespace Systems
                 /// <summary>Runs the job on the calling thread through its managed entry.</summary>
                 public static void Invoke(ref ArchetypeChunkIterator archetypeChunkIterator, IntPtr jobPtr)
                 {
-                    azu(ref archetypeChunkIterator, jobPtr);
+                    RunWithoutJobSystem_BurstManaged(ref archetypeChunkIterator, jobPtr);
                 }
                 
                 static WaveDataFunctionPointer()

@@ -59,7 +59,7 @@ namespace Systems.ConstructionSystems
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void bld(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_3_Job>(jobPtr).Execute();
 
@@ -88,7 +88,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_3_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_3_Job).GetMethod("bld", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_3_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_3_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
@@ -163,7 +163,7 @@ namespace Systems.ConstructionSystems
              => ConstructionSystem_LambdaJob_4_Job.FunctionPtrFieldBurst.Invoke(jobPtr);
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void ble(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_4_Job>(jobPtr).Execute();
             }
@@ -190,7 +190,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_4_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_4_Job).GetMethod("ble", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_4_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_4_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
@@ -255,7 +255,7 @@ namespace Systems.ConstructionSystems
              => ConstructionSystem_LambdaJob_5_Job.FunctionPtrFieldBurst.Invoke(jobPtr);
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void blf(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_5_Job>(jobPtr).Execute();
             }
@@ -282,7 +282,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_5_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_5_Job).GetMethod("blf", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_5_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_5_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
@@ -394,7 +394,7 @@ namespace Systems.ConstructionSystems
              => ConstructionSystem_LambdaJob_6_Job.FunctionPtrFieldBurst.Invoke(jobPtr);
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void blg(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_6_Job>(jobPtr).Execute();
             }
@@ -421,7 +421,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_6_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_6_Job).GetMethod("blg", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_6_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_6_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
@@ -466,7 +466,7 @@ namespace Systems.ConstructionSystems
              => ConstructionSystem_LambdaJob_7_Job.FunctionPtrFieldBurst.Invoke(jobPtr);
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void blh(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_7_Job>(jobPtr).Execute();
             }
@@ -493,7 +493,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_7_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_7_Job).GetMethod("blh", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_7_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_7_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
@@ -601,7 +601,7 @@ namespace Systems.ConstructionSystems
              => ConstructionSystem_LambdaJob_8_Job.FunctionPtrFieldBurst.Invoke(jobPtr);
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             [AOT.MonoPInvokeCallback(typeof(Unity.Entities.InternalCompilerInterface.JobRunWithoutJobSystemDelegate))]
-            public static void bli(System.IntPtr jobPtr)
+            public static void RunWithoutJobSystem_BurstManaged(System.IntPtr jobPtr)
             {
                 Unity.Entities.InternalCompilerInterface.UnsafeAsRef<ConstructionSystem.ConstructionSystem_LambdaJob_8_Job>(jobPtr).Execute();
             }
@@ -628,7 +628,7 @@ namespace Systems.ConstructionSystems
                 }
                 public static void Constructor()
                 {
-                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_8_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_8_Job).GetMethod("bli", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
+                    DeferredCompilation = Unity.Burst.BurstCompiler.CompileILPPMethod(typeof(ConstructionSystem_LambdaJob_8_Job).GetMethod("RunWithoutJobSystem", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(ConstructionSystem_LambdaJob_8_Job).GetMethod("RunWithoutJobSystem_BurstManaged", (System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic), null, new System.Type[]{typeof(System.IntPtr)}, null).MethodHandle, typeof(RunJobDelegate).TypeHandle);
                 }
                 public static void Initialize()
                 {
