@@ -657,7 +657,7 @@ namespace Systems
         /// These methods only touch each job's invoker class, forcing its Burst registration ahead
         /// of first use.
         /// </summary>
-        public static void bcu()
+        public static void InitializeBurstInvokers()
         {
             GameWorldLoaderSystem_LambdaJob_0_Job.BurstInvoker.Initialize();
         }
