@@ -830,11 +830,11 @@ namespace Systems
                             openClosedSet.OpenSet,
                             flagRegionId,
                             regionId,
-                            out var noPath);
+                            out var pathFound);
 
-                        // Each edge whose search reports noPath overwrites spawnPos, so the last
+                        // Each edge whose search reports pathFound overwrites spawnPos, so the last
                         // such edge in order wins.
-                        if (noPath) spawnPos = edges[v].ToF3();
+                        if (pathFound) spawnPos = edges[v].ToF3();
                     }
                 }
             }
