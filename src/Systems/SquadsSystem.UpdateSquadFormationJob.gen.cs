@@ -49,8 +49,8 @@ namespace Systems
 
                 // Waits for earlier readers and writers of the formation container before writing
                 // to its map.
-                var squadFactorRead = context.System.GetWriteDependency<FormationEnvironmentSingleton>(context.System.Dependency);
-                context.System.Dependency = job.Schedule(squadFactorRead);
+                var squadFactorWrite = context.System.GetWriteDependency<FormationEnvironmentSingleton>(context.System.Dependency);
+                context.System.Dependency = job.Schedule(squadFactorWrite);
                 // Registers this job so later users of the container wait for the map write.
                 context.System.AddWriteDependency<FormationEnvironmentSingleton>(context.System.Dependency);
             }
