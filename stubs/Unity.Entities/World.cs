@@ -7,7 +7,7 @@ using Unity.Core;
 
 namespace Unity.Core
 {
-    /// <summary>The world clock. timeScale and unscaledDeltaTime, which systems reach through their Time property, forward to UnityEngine.Time.</summary>
+    /// <summary>The world clock.</summary>
     public readonly struct TimeData
     {
         public readonly double ElapsedTime;
@@ -18,14 +18,6 @@ namespace Unity.Core
             ElapsedTime = elapsedTime;
             DeltaTime = deltaTime;
         }
-
-        public float timeScale
-        {
-            get => UnityEngine.Time.timeScale;
-            set => UnityEngine.Time.timeScale = value;
-        }
-
-        public float unscaledDeltaTime => UnityEngine.Time.unscaledDeltaTime;
     }
 }
 
