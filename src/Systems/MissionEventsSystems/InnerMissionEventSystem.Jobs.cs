@@ -433,14 +433,14 @@ namespace Systems.MissionEventsSystems
             // message with the highest count. _message2 holds the one before it, and _counter2
             // holds the highest count.
             list.Sort((x, y) => x.eventTrigger.objectCount.CompareTo(y.eventTrigger.objectCount));
-            var num = 0;
+            var index = 0;
             foreach (var item in list)
             {
                 var data = item;
                 // The first item seeds _counter, which later items never overwrite. With counts 3
                 // and 5, _counter = 3 and _counter2 = 5, while _message is the count-5 message and
                 // _message2 the count-3 message.
-                if (num == 0)
+                if (index == 0)
                 {
                     _message = data.data;
                     _counter = data.eventTrigger.objectCount;
@@ -452,7 +452,7 @@ namespace Systems.MissionEventsSystems
                     _counter2 = data.eventTrigger.objectCount;
                 }
 
-                num++;
+                index++;
             }
         }
 
@@ -465,7 +465,7 @@ namespace Systems.MissionEventsSystems
                 return;
             }
 
-            var num = _innerMissionEventObjectQuery.CalculateEntityCountWithoutFiltering();
+            var eventObjectCount = _innerMissionEventObjectQuery.CalculateEntityCountWithoutFiltering();
             switch (_missionId)
             {
                 case -2092694633:
@@ -473,7 +473,7 @@ namespace Systems.MissionEventsSystems
                 case -597802395:
                     // For these missions the message fires only on an exact count match, so
                     // skipping past _counter in one frame never shows it.
-                    if (num != _counter)
+                    if (eventObjectCount != _counter)
                     {
                         return;
                     }
@@ -483,13 +483,13 @@ namespace Systems.MissionEventsSystems
                     // For this mission the lower-count message is shown first at _counter and
                     // recorded as 222. The final message then waits for the count to equal
                     // _counter2.
-                    if (!_triggerredValues.Contains(222) && num == _counter)
+                    if (!_triggerredValues.Contains(222) && eventObjectCount == _counter)
                     {
                         UIViewManager.ShowCharacterMessage(_message2);
                         TriggerToBuffer(222);
                     }
 
-                    if (num != _counter2)
+                    if (eventObjectCount != _counter2)
                     {
                         return;
                     }
