@@ -595,8 +595,8 @@ namespace Systems.MissionEventsSystems
 				{
 					return;
 				}
-				bool flag = (__Components_InnerMissionEventObject_FromEntity.HasComponent(e));
-				bool flag2 = (__Components_InnerMissionEventObjectAdditional_FromEntity.HasComponent(e));
+				bool hasEventObject = (__Components_InnerMissionEventObject_FromEntity.HasComponent(e));
+				bool hasEventObjectAdditional = (__Components_InnerMissionEventObjectAdditional_FromEntity.HasComponent(e));
 				Unity.Mathematics.float3 value = (translation.Value);
 				// The range is inclusive and measured on xz only.
 				if ((Unity.Mathematics.math.distance(value.xz, (__this.EventSettings.mission1aaTargetPosition)) <= (__this.EventSettings.mission1aaTargetRange)))
@@ -606,13 +606,13 @@ namespace Systems.MissionEventsSystems
 					count += (1);
 					// The flags stop the same marker being queued twice. Removal below is only
 					// queued when the marker is present.
-					if ((!flag))
+					if ((!hasEventObject))
 					{
 						buffer.AddComponent(e, new Components.InnerMissionEventObject
 						{
 						});
 					}
-					if ((!flag2))
+					if ((!hasEventObjectAdditional))
 					{
 						buffer.AddComponent(e, new Components.InnerMissionEventObjectAdditional
 						{
@@ -623,11 +623,11 @@ namespace Systems.MissionEventsSystems
 				{
 					// Leaving the range drops both markers. This resets any time stored in
 					// InnerMissionEventObject for that unit.
-					if ((flag))
+					if ((hasEventObject))
 					{
 						buffer.RemoveComponent(e,                 typeof(Components.InnerMissionEventObject));
 					}
-					if ((flag2))
+					if ((hasEventObjectAdditional))
 					{
 						buffer.RemoveComponent(e,                 typeof(Components.InnerMissionEventObjectAdditional));
 					}
