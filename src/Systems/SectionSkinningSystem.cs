@@ -450,11 +450,11 @@ namespace Systems
                 var sectionViewData = GetSectionItemType(buildingSpace.WorldToLocal(translation.Value.xz), signTypeMap, sectionBuildingData, wallMergeData, gateBaseData, buildingSpace, buildingBoundLayout, buildingCache);
                 var sectionBuilding = __Components_SectionBuilding_FromEntity[e];
                 var newObjectId = sectionBuilding.Blob.Value.GetObjectId(sectionViewData.shape);
-                var flag = __Components_RawComponents_SectionSkinning_FromEntity.HasComponent(e);
+                var hasSectionSkinning = __Components_RawComponents_SectionSkinning_FromEntity.HasComponent(e);
                 // Skip when the model and rotation already match. A SectionSkinning component
                 // still forces the rebuild so its entity is cleaned up.
-                if (objectId.value == newObjectId && sectionViewData.orientation == orientation.value && !flag) return;
-                if (flag)
+                if (objectId.value == newObjectId && sectionViewData.orientation == orientation.value && !hasSectionSkinning) return;
+                if (hasSectionSkinning)
                 {
                     var sectionSkinning = __Components_RawComponents_SectionSkinning_FromEntity[e];
                     if (sectionSkinning.entity != Entity.Null)
