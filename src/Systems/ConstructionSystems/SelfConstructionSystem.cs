@@ -225,7 +225,7 @@ namespace Systems.ConstructionSystems
                 workCollector.WorkAmountDone += workerPerfomance;
 
                 // A repair ends at full health whatever WorkAmountDone reads. Construction and
-                // upgrade end only when Started or InProgress is set and the work amount is
+                // upgrade end only when both Started and InProgress are set and the work amount is
                 // filled, so an upgrade, which never gains health, always ends on work alone.
                 if ((isRepair & fullHealth) ||
                     workCollector.IsAllBitSet(ConstructionState.Started | ConstructionState.InProgress) &&
