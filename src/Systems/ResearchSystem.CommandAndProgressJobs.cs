@@ -151,6 +151,7 @@ namespace Systems
                 // The tracker is copied out, changed by ref, and written back after the change.
                 // Without the write-back, the spend or refund would be lost.
                 var resourcesTracker = _resourcesTracker.Value;
+                var researchId = _currentResearchId.Value;
 
                 if (_closeResearch)
                 {
@@ -161,9 +162,10 @@ namespace Systems
                     RunResearch(ref resourcesTracker);
                 }
 
-                // Progress is reset after every command, whether the research was cancelled,
-                // started or rejected. Starting a research therefore always begins from zero.
-                _researchProgress.Value = 0;
+                // Progress is reset when the command cancelled or started a research, so a started
+                // research always begins from zero. A rejected command keeps the current progress.
+                if (_currentResearchId.Value != researchId)
+                    _researchProgress.Value = 0;
                 _resourcesTracker.Value = resourcesTracker;
                 _gameStateArchetypesStorage.UpdateGameState(_ecb, GameStateUpdateTaskType.Resources);
                 _gameStateArchetypesStorage.UpdateGameState(_ecb, GameStateUpdateTaskType.Researches);
@@ -172,8 +174,7 @@ namespace Systems
 
             private void CloseResearch(ref ResourcesChangeTracker resourcesTracker)
             {
-                // A cancel with no active research does nothing to resources, but progress is
-                // still reset to zero afterwards.
+                // A cancel with no active research does nothing to resources or progress.
                 if (_currentResearchId.Value < 0)
                 {
                     Debug.LogError("No one active research, but has command.");
