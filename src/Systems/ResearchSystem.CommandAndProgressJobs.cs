@@ -205,6 +205,7 @@ namespace Systems
                 }
 
                 PriceBaseData price;
+                var resourcesBeforeRefund = resourcesTracker;
                 
                 // The price of the research being replaced is returned first, so the Enough check
                 // below sees the refunded resources.
@@ -215,11 +216,12 @@ namespace Systems
                 }
 
                 price = _researchSettingMap[_runResearchId].price;
-                // When resources are short, the refund above has already been added to the tracker
-                // and the current id stays unchanged.
+                // When resources are short, the refund above is taken back and the current id
+                // stays unchanged.
                 if (!resourcesTracker.Enough(price))
                 {
                     Debug.LogError($"Try run research '{_runResearchId}', but resources is not enough.");
+                    resourcesTracker = resourcesBeforeRefund;
                     return;
                 }
 
