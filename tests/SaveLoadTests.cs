@@ -47,6 +47,36 @@ namespace Tests
             Assert.DoesNotContain("Exception", Logged);
         }
 
+        // A quick save and its quick load, the game paused over them, bring the citizens' and the units' animations back
+        // where they were: the time each animation started is what the loader sets again.
+        [Fact]
+        public void TheQuickLoadBringsTheAnimationsBackWhereTheyWere()
+        {
+            StartMatch();
+            Play();
+            RunUntilSecond(10f);
+            Hud.Click(Hud.SpeedButton(TimeScaleTaskType.Pause));
+            RunFrames(2);
+            var path = Profiles.CurrentProfilePath + "QuickSave";
+            var times = AnimationTimes();
+            Press(UnityEngine.KeyCode.F5);
+            RunUntil(() => File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && !Has<SaveRequest>(), 240, "the quick save");
+
+            Press(UnityEngine.KeyCode.F9);
+            RunUntil(() => Has<LoadData>(), 120, "the quick load");
+            RunUntilRunningAgain(240);
+
+            Assert.Equal(times, AnimationTimes());
+        }
+
+        private string AnimationTimes() =>
+            string.Join(" ", EntityManager.CreateEntityQuery(new EntityQueryDesc
+                {
+                    All = new ComponentType[] { typeof(Components.MmAnimationPropertyTime) },
+                    Any = new ComponentType[] { typeof(Components.Citizen), typeof(Components.Unit) }
+                }).ToComponentDataArray<Components.MmAnimationPropertyTime>(Unity.Collections.Allocator.Temp).ToArray()
+                .Select(time => time.Value).OrderBy(time => time));
+
         private string Holdings() =>
             string.Join(" ", EntityManager.CreateEntityQuery(new EntityQueryDesc
                 {

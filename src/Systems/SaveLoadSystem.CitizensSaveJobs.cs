@@ -43,7 +43,7 @@ namespace Systems
                 {
                     saveData.animationLoop = __Components_MmAnimationPropertyLoop_FromEntity[e].Value > 0;
                     saveData.animationState = __Components_MmAnimationPropertyType_FromEntity[e].Value;
-                    saveData.animationTime = __Components_MmAnimationPropertyLoop_FromEntity[e].Value;
+                    saveData.animationTime = __Components_MmAnimationPropertyTime_FromEntity[e].Value;
                 }
                 else
                 {

@@ -345,6 +345,9 @@ namespace Systems
             public ComponentDataFromEntity<Components.MmAnimationPropertyLoop> __Components_MmAnimationPropertyLoop_FromEntity;
             
             [ReadOnly]
+            public ComponentDataFromEntity<Components.MmAnimationPropertyTime> __Components_MmAnimationPropertyTime_FromEntity;
+            
+            [ReadOnly]
             public ComponentDataFromEntity<Components.RawComponents.Exploded> __Components_RawComponents_Exploded_FromEntity;
             
             [ReadOnly]

@@ -23,7 +23,7 @@ namespace Systems
                 {
                     u.animationLoop = __Components_MmAnimationPropertyLoop_FromEntity[e].Value > 0;
                     u.animationState = __Components_MmAnimationPropertyType_FromEntity[e].Value;
-                    u.animationTime = __Components_MmAnimationPropertyLoop_FromEntity[e].Value;
+                    u.animationTime = __Components_MmAnimationPropertyTime_FromEntity[e].Value;
                 }
                 else
                 {
@@ -453,6 +453,7 @@ namespace Systems
             [ReadOnly] public ComponentDataFromEntity<Health> __Components_Health_FromEntity;
             [ReadOnly] public ComponentDataFromEntity<MmAnimationPropertyType> __Components_MmAnimationPropertyType_FromEntity;
             [ReadOnly] public ComponentDataFromEntity<MmAnimationPropertyLoop> __Components_MmAnimationPropertyLoop_FromEntity;
+            [ReadOnly] public ComponentDataFromEntity<MmAnimationPropertyTime> __Components_MmAnimationPropertyTime_FromEntity;
             [ReadOnly] public ComponentDataFromEntity<RawComponents.Exploded> __Components_RawComponents_Exploded_FromEntity;
             [ReadOnly] public ComponentDataFromEntity<RawComponents.ExplodedInFly> __Components_RawComponents_ExplodedInFly_FromEntity;
             [ReadOnly] public ComponentDataFromEntity<RawComponents.ObjectId> __Components_RawComponents_ObjectId_FromEntity;
