@@ -69,6 +69,31 @@ namespace Tests
             Assert.Equal(times, AnimationTimes());
         }
 
+        // A game saved from the in-game menu under the name "." (the create button takes it) can't be written, as that
+        // path is the profile's own folder: the save fails, and the HUD does not say that the game was saved.
+        [Fact]
+        public void ASaveThatIsNotWrittenIsNotShownAsSaved()
+        {
+            StartMatch();
+            Play();
+            var menu = UI.MainMenuScripts.MainMenu.Instance;
+            for (int i = 0; i < 3 && !menu.Active; i++)
+                Press(UnityEngine.KeyCode.Escape);
+            Assert.True(menu.Active);
+            MenuTest.Click(Field<MainMenuButton>(menu, "saveButton"));
+            RunFrames(30);
+            var saves = Field<SavedGames>(menu, "savedGamesPanel");
+            MenuTest.Click(Field<UnityEngine.UI.Button>(Field<SavedGameItem>(saves, "_newSaveItem"), "_loadButton"));
+            Field<TMPro.TMP_InputField>(saves, "_saveEnterNameField").text = ".";
+            MenuTest.Click(Field<UnityEngine.UI.Button>(saves, "_saveEnterNameButton"));
+            RunUntil(() => !Has<SaveRequest>(), 240, "the save");
+            RunFrames(30);
+
+            Assert.Contains("Game not saved", Logged);
+            var warnings = Field<System.Collections.Generic.List<WarningMessageUIControl>>(UnityEngine.Object.FindObjectOfType<WarningsManager>(), "_messagesList");
+            Assert.DoesNotContain(warnings, message => message.Equal(LocalizationStrings.GetUIString("warning_game_saved")));
+        }
+
         private string AnimationTimes() =>
             string.Join(" ", EntityManager.CreateEntityQuery(new EntityQueryDesc
                 {

@@ -156,9 +156,9 @@ namespace Systems
                 _saveStarted = false;
                 _saveFinished = false;
 
-                // The "game saved" warning is only raised for manual saves; the save-ended bridge
-                // command below is raised for every finished save, successful or not.
-                if (!GetSingleton<SaveRequest>().IsAutoSave)
+                // The "game saved" warning is only raised for manual saves that were written; the
+                // save-ended bridge command below is raised for every finished save, successful or not.
+                if (!GetSingleton<SaveRequest>().IsAutoSave && _saveSuccessfull)
                 {
                     EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(UIBridgeCommandPredefinedWarning)), new UIBridgeCommandPredefinedWarning()
                     {
