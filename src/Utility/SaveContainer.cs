@@ -158,9 +158,9 @@ namespace Utility
 
             if (!isSpecialMission)
             {
-                // Regular version 1 missions stored an id that is resolved through the campaign
-                // tree to get the mission's own id.
-                return сommonConfiguration.campaignMissionsTree.GetConfigById(missionIndex).missionId;
+                // Regular version 1 missions stored their index in the campaign tree, which gives
+                // the mission's own id.
+                return сommonConfiguration.campaignMissionsTree.MissionConfigs[missionIndex].missionId;
             }
 
             return Get1VerSpecialMissionIdByIndex(missionIndex);
