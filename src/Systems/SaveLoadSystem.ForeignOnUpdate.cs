@@ -119,6 +119,33 @@ namespace Systems
             using NativeList<A22_TentacleSaveData> a22_TentacleSaveData_List = new NativeList<A22_TentacleSaveData>(Allocator.Persistent);
             JobHandle job_A22_Tentacle_handle = Save_A22_Tentacles(mapping, a22_TentacleSaveData_List, inputDeps);
 
+            // Every job is completed here, before the lists they fill are read and rewritten below
+            // and before the mapping and the other containers they use are disposed.
+            job_decorations_handle.Complete();
+            job_simple_animals_handle.Complete();
+            job_enemy_citizens_handle.Complete();
+            job_caravans_handle.Complete();
+            job_boid_animals_handle.Complete();
+            job_trees_handle.Complete();
+            job_berry_bushes_handle.Complete();
+            job_buildings_handle.Complete();
+            job_wall_merge_handle.Complete();
+            job_farm_fields_handle.Complete();
+            job_wave_data_handle.Complete();
+            job_units_handle.Complete();
+            job_citizens_handle.Complete();
+            job_corpses_handle.Complete();
+            job_resource_sources_handle.Complete();
+            job_army_training_handle.Complete();
+            job_navigation_handle.Complete();
+            job_pickable_resources_handle.Complete();
+            job_pickable_drop_requests_handle.Complete();
+            job_enemy_spawners_not_on_building_handle.Complete();
+            job_enemy_interest_points_not_on_building_handle.Complete();
+            job_modifierObjectives_handle.Complete();
+            job_finaleObjective_handle.Complete();
+            job_A22_Tentacle_handle.Complete();
+
             // Create native arrays
             using NativeArray<Entity> prefabEntities_dec = decorationsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
             using NativeArray<Entity> prefabEntities_sa = simpleAnimalsSaveData.Select(d => d.animalTarget.prefabEntity).ToArray(Allocator.TempJob);
@@ -1693,33 +1720,6 @@ namespace Systems
                 
                 a22_TentacleSaveData_List[i] = FindBindingByDataTypeAndCulture<A22_TentacleSaveData>(tmp, clt);
             }
-
-            // Every job is completed here before the mapping and the other containers they use are
-            // disposed below.
-            job_decorations_handle.Complete();
-            job_simple_animals_handle.Complete();
-            job_enemy_citizens_handle.Complete();
-            job_caravans_handle.Complete();
-            job_boid_animals_handle.Complete();
-            job_trees_handle.Complete();
-            job_berry_bushes_handle.Complete();
-            job_buildings_handle.Complete();
-            job_wall_merge_handle.Complete();
-            job_farm_fields_handle.Complete();
-            job_wave_data_handle.Complete();
-            job_units_handle.Complete();
-            job_citizens_handle.Complete();
-            job_corpses_handle.Complete();
-            job_resource_sources_handle.Complete();
-            job_army_training_handle.Complete();
-            job_navigation_handle.Complete();
-            job_pickable_resources_handle.Complete();
-            job_pickable_drop_requests_handle.Complete();
-            job_enemy_spawners_not_on_building_handle.Complete();
-            job_enemy_interest_points_not_on_building_handle.Complete();
-            job_modifierObjectives_handle.Complete();
-            job_finaleObjective_handle.Complete();
-            job_A22_Tentacle_handle.Complete();
 
             // The mapping was allocated with TempJob, so it has to be released within a few
             // frames, and that release only happens after all jobs are complete.
