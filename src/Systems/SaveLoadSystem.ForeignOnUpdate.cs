@@ -147,28 +147,28 @@ namespace Systems
             job_A22_Tentacle_handle.Complete();
 
             // Create native arrays
-            using NativeArray<Entity> prefabEntities_dec = decorationsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_sa = simpleAnimalsSaveData.Select(d => d.animalTarget.prefabEntity).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_ec = enemyCitizensSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_car = caravansSaveDataSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_ba = boidAnimalsSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_tree = treesSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_berry = berryBushesSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_build = buildingsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_farm = farmFieldSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_units = unitsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_cit = citizensSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_corp = corpsesSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_resource_sources = resourceSourceSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_army_training = armyTrainingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_navigation = navigationSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_pickable_resources = pickableResourcesSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_pickable_drop_requests = pickableDropRequestsSaveData.Select(d => d.objectID).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_enemy_spawners_not_on_building = enemySpawnersNotOnBuildingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_enemy_interest_points_not_on_building = enemyInterestPointsNotOnBuildingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_modifierObjectives = modifierObjectives_Culture_Default_SaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_finaleObjective = finaleObjective_Culture_Default_SaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
-            using NativeArray<Entity> prefabEntities_A22_Tentacle = a22_TentacleSaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_dec = decorationsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_sa = simpleAnimalsSaveData.Select(d => d.animalTarget.prefabEntity).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_ec = enemyCitizensSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_car = caravansSaveDataSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_ba = boidAnimalsSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_tree = treesSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_berry = berryBushesSaveData.Select(d => d.prefab).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_build = buildingsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_farm = farmFieldSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_units = unitsSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_cit = citizensSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_corp = corpsesSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_resource_sources = resourceSourceSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_army_training = armyTrainingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_navigation = navigationSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_pickable_resources = pickableResourcesSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_pickable_drop_requests = pickableDropRequestsSaveData.Select(d => d.objectID).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_enemy_spawners_not_on_building = enemySpawnersNotOnBuildingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_enemy_interest_points_not_on_building = enemyInterestPointsNotOnBuildingSaveData.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_modifierObjectives = modifierObjectives_Culture_Default_SaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_finaleObjective = finaleObjective_Culture_Default_SaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
+            NativeArray<Entity> prefabEntities_A22_Tentacle = a22_TentacleSaveData_List.Select(d => d.objectId).ToArray(Allocator.TempJob);
             
             #region Map prefabs!
             
@@ -176,70 +176,70 @@ namespace Systems
 
             using NativeArray<BuildingReference> cultureBuildings = GameDataManager.Buildings();
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_dec =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_dec =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_dec);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_sa =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_sa =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_sa);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_ec =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_ec =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_ec);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_car =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_car =
                 GetCultureFromBuilding(cultureBuildings, prefabEntities_car);
 
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_ba =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_ba =
                 GetCultureFromBuilding(cultureBuildings, prefabEntities_ba);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_tree =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_tree =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_tree);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_berry =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_berry =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_berry);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_build =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_build =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_build);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_farm =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_farm =
                 GetCultureFromBuilding(cultureBuildings, prefabEntities_farm);
 
-            using NativeArray<CultureCareer.ECultureCareer> buildingsCulture_units =
+            NativeArray<CultureCareer.ECultureCareer> buildingsCulture_units =
                 GetCultureFromDifferentBuildings(cultureBuildings,prefabEntities_units);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_cit =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_cit =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_cit);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_cor =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_cor =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_corp);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_resource_sources =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_resource_sources =
                 GetCultureFromBuilding(cultureBuildings, prefabEntities_resource_sources);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_army_training =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_army_training =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_army_training);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_navig =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_navig =
                 GetCultureFromBuilding(cultureBuildings, prefabEntities_navigation);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_pickable_res =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_pickable_res =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_pickable_resources);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_drop_reques =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_drop_reques =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_pickable_drop_requests);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_enemy_spawners_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_enemy_spawners_not_on_building =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_enemy_spawners_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_enemy_interest_points_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_enemy_interest_points_not_on_building =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_enemy_interest_points_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_modifier_objs =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_modifier_objs =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_modifierObjectives);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_finale_objs =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_finale_objs =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_finaleObjective);
             
-            using NativeArray<CultureCareer.ECultureCareer> buildingCulture_A22_Tentacles =
+            NativeArray<CultureCareer.ECultureCareer> buildingCulture_A22_Tentacles =
                 GetCultureFromDifferentBuildings(cultureBuildings, prefabEntities_A22_Tentacle);
             
             #endregion
@@ -248,70 +248,70 @@ namespace Systems
 
             using NativeArray<EnemySpawnerReference> enemySpawners = GameDataManager.EnemySpawners();
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_decorations =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_decorations =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_dec);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_simpleAnimals =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_simpleAnimals =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_sa);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_citizens =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_citizens =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_ec);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_caravans =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_caravans =
                 GetCultureFromDifferentEnemySpawners(enemySpawners,prefabEntities_car);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_ba =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_ba =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_ba);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_trees =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_trees =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_tree);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_berry_b =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_berry_b =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_berry);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_building =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_building =
                 GetCultureFromDifferentEnemySpawners(enemySpawners,prefabEntities_build);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_farm_fields =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_farm_fields =
                 GetCultureFromDifferentEnemySpawners(enemySpawners,prefabEntities_farm);
             
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_units =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_units =
                 GetCultureFromDifferentEnemySpawners(enemySpawners,prefabEntities_units);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_citizens =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_citizens =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_cit);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_corpes =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_corpes =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_corp);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_resource_sources =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_resource_sources =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_resource_sources);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_army_training =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_army_training =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_army_training);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_navig =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_navig =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_navigation);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_pickable_res =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_pickable_res =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_pickable_resources);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_drop_reques =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_drop_reques =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_pickable_drop_requests);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_spawners_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_spawners_not_on_building =
                 GetCultureFromDifferentEnemySpawners(enemySpawners,prefabEntities_enemy_spawners_not_on_building);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_interest_points_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_enemy_interest_points_not_on_building =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_enemy_interest_points_not_on_building);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_modifier_objs =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_modifier_objs =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_modifierObjectives);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_finale_objs =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_finale_objs =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_finaleObjective);
 
-            using NativeArray<CultureCareer.ECultureCareer> spawnerCulture_A22_Tentacle =
+            NativeArray<CultureCareer.ECultureCareer> spawnerCulture_A22_Tentacle =
                 GetCultureFromDifferentEnemySpawners(enemySpawners, prefabEntities_A22_Tentacle);
 
             #endregion
@@ -320,140 +320,140 @@ namespace Systems
 
             using NativeArray<HeroReference> heroes = GameDataManager.Heroes();
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_decorations =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_decorations =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_dec);
 
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_simpleAnimals =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_simpleAnimals =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_sa);
 
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_citizens =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_citizens =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_ec);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_caravans =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_caravans =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_car);
 
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_ba =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_ba =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_ba);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_trees =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_trees =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_tree);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_berry_b =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_berry_b =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_berry);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_building =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_building =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_build);
 
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_farm_fields =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_farm_fields =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_farm);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_units =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_units =
                 GetCultureFromDifferentHeroes(heroes,prefabEntities_units);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_citizens =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_citizens =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_cit);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_corpes =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_corpes =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_corp);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_resource_sources =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_resource_sources =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_resource_sources);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_army_training =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_army_training =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_army_training);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_navig =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_navig =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_navigation);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_pickable_res =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_pickable_res =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_pickable_resources);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_drop_reques =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_drop_reques =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_pickable_drop_requests);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_spawners_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_spawners_not_on_building =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_enemy_spawners_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_interest_points_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_enemy_interest_points_not_on_building =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_enemy_interest_points_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_modifier_objs =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_modifier_objs =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_modifierObjectives);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_finale_objs =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_finale_objs =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_finaleObjective);
             
-            using NativeArray<CultureCareer.ECultureCareer> heroesCulture_A22_Tentacles =
+            NativeArray<CultureCareer.ECultureCareer> heroesCulture_A22_Tentacles =
                 GetCultureFromDifferentHeroes(heroes, prefabEntities_A22_Tentacle);
             
             #endregion
 
             #region miscellaneous to Culture
 
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_decorations =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_decorations =
                 GetCultureFromMiscPrefabs(prefabEntities_dec);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_simpleAnimals =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_simpleAnimals =
                 GetCultureFromMiscPrefabs(prefabEntities_sa);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_citizens =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_citizens =
                 GetCultureFromMiscPrefabs(prefabEntities_ec);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_caravans =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_caravans =
                 GetCultureFromMiscPrefabs(prefabEntities_car);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_ba =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_ba =
                 GetCultureFromMiscPrefabs(prefabEntities_ba);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_trees =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_trees =
                 GetCultureFromMiscPrefabs(prefabEntities_tree);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_berry_b =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_berry_b =
                 GetCultureFromMiscPrefabs(prefabEntities_berry);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_building =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_building =
                 GetCultureFromMiscPrefabs(prefabEntities_build);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_farm_fields =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_farm_fields =
                 GetCultureFromMiscPrefabs(prefabEntities_farm);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_units =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_units =
                 GetCultureFromMiscPrefabs(prefabEntities_units);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_citizens =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_citizens =
                 GetCultureFromMiscPrefabs(prefabEntities_cit);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_corpes =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_corpes =
                 GetCultureFromMiscPrefabs(prefabEntities_corp);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_resource_sources =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_resource_sources =
                 GetCultureFromMiscPrefabs(prefabEntities_resource_sources);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_army_training =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_army_training =
                 GetCultureFromMiscPrefabs(prefabEntities_army_training);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_navig =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_navig =
                 GetCultureFromMiscPrefabs(prefabEntities_navigation);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_pickable_res =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_pickable_res =
                 GetCultureFromMiscPrefabs(prefabEntities_pickable_resources);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_drop_reques =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_drop_reques =
                 GetCultureFromMiscPrefabs(prefabEntities_pickable_drop_requests);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_spawners_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_spawners_not_on_building =
                 GetCultureFromMiscPrefabs(prefabEntities_enemy_spawners_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_interest_points_not_on_building =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_enemy_interest_points_not_on_building =
                 GetCultureFromMiscPrefabs(prefabEntities_enemy_interest_points_not_on_building);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_modifier_objs =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_modifier_objs =
                 GetCultureFromMiscPrefabs(prefabEntities_modifierObjectives);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_finale_objs =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_finale_objs =
                 GetCultureFromMiscPrefabs(prefabEntities_finaleObjective);
             
-            using NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_A22_Tentacles =
+            NativeArray<CultureCareer.ECultureCareer> miscPrefabCulture_A22_Tentacles =
                 GetCultureFromMiscPrefabs(prefabEntities_A22_Tentacle);
 
             #endregion
