@@ -156,9 +156,9 @@ namespace Systems
                 _saveStarted = false;
                 _saveFinished = false;
 
-                // The "game saved" warning is only raised for manual saves; the save-ended bridge
-                // command below is raised for every finished save, successful or not.
-                if (!GetSingleton<SaveRequest>().IsAutoSave)
+                // The "game saved" warning is only raised for manual saves that were written; the
+                // save-ended bridge command below is raised for every finished save, successful or not.
+                if (!GetSingleton<SaveRequest>().IsAutoSave && _saveSuccessfull)
                 {
                     EntityManager.SetComponentData(EntityManager.CreateEntity(typeof(UIBridgeCommandPredefinedWarning)), new UIBridgeCommandPredefinedWarning()
                     {
@@ -447,6 +447,7 @@ namespace Systems
                 integrationReady = twitchAPIIntegrationReady,
                 __Components_MmAnimationPropertyType_FromEntity = GetComponentDataFromEntity<Components.MmAnimationPropertyType>(true),
                 __Components_MmAnimationPropertyLoop_FromEntity = GetComponentDataFromEntity<Components.MmAnimationPropertyLoop>(true),
+                __Components_MmAnimationPropertyTime_FromEntity = GetComponentDataFromEntity<Components.MmAnimationPropertyTime>(true),
                 __Components_RawComponents_Exploded_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Exploded>(true),
                 __Components_RawComponents_ExplodedInFly_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ExplodedInFly>(true),
                 __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ObjectId>(true),
@@ -529,6 +530,7 @@ namespace Systems
                 __Components_Health_FromEntity = GetComponentDataFromEntity<Health>(true),
                 __Components_MmAnimationPropertyType_FromEntity = GetComponentDataFromEntity<MmAnimationPropertyType>(true),
                 __Components_MmAnimationPropertyLoop_FromEntity = GetComponentDataFromEntity<MmAnimationPropertyLoop>(true),
+                __Components_MmAnimationPropertyTime_FromEntity = GetComponentDataFromEntity<MmAnimationPropertyTime>(true),
                 __Components_RawComponents_Exploded_FromEntity = GetComponentDataFromEntity<Components.RawComponents.Exploded>(true),
                 __Components_RawComponents_ExplodedInFly_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ExplodedInFly>(true),
                 __Components_RawComponents_ObjectId_FromEntity = GetComponentDataFromEntity<Components.RawComponents.ObjectId>(true),
