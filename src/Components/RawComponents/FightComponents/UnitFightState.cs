@@ -11,18 +11,20 @@ namespace Components.RawComponents.FightComponents
 {
     /// <summary>
     /// Bit-mask fight state updated in two phases. _newStateMask collects the pending change, and
-    /// None means no switch is in progress. The resolver later moves it into the current mask.
+    /// _switchInProgress marks it as written. The resolver later moves it into the current mask.
     /// </summary>
     [Serializable]
     public struct UnitFightState : IComponentData
     {
         [SerializeField] private UnitFightStates _currentStateMask;
         [SerializeField] private UnitFightStates _newStateMask;
+        private bool _switchInProgress;
 
         public UnitFightState(UnitFightStates currentStateMask)
         {
             _currentStateMask = currentStateMask;
             _newStateMask = UnitFightStates.None;
+            _switchInProgress = false;
         }
         
         /// <summary>
@@ -68,7 +70,7 @@ namespace Components.RawComponents.FightComponents
                 };
 
             public bool StateSwitchInProgress(Entity e) =>
-                _unitFightStateData[e]._newStateMask != UnitFightStates.None;
+                _unitFightStateData[e]._switchInProgress;
 
             /// <summary>
             /// Seeds the pending mask from the current one so edits are relative to it. Returns a
@@ -82,13 +84,14 @@ namespace Components.RawComponents.FightComponents
             }
 
             /// <summary>
-            /// Skips the write when nothing changed, so no switch is marked as in progress. If the
-            /// edits leave the mask empty, it equals None and reads as "no switch".
+            /// Skips the write when nothing changed, so no switch is marked as in progress. A
+            /// written switch is in progress even when the edits leave the mask empty.
             /// </summary>
             public void EndStateSwitch(Entity e, ref UnitFightState state, bool ignoreSameMaskCheck = false)
             {
                 if (ignoreSameMaskCheck || state._currentStateMask != state._newStateMask)
                 {
+                    state._switchInProgress = true;
                     _unitFightStateData[e] = state;
                 }
             }
@@ -103,7 +106,7 @@ namespace Components.RawComponents.FightComponents
                 };
             
             public bool StateSwitchInProgress(UnitFightState state) =>
-                state._newStateMask != UnitFightStates.None;
+                state._switchInProgress;
 
             /// <summary>
             /// Commits the pending mask and clears it back to None; the caller must store the
@@ -113,6 +116,7 @@ namespace Components.RawComponents.FightComponents
             {
                 state._currentStateMask = state._newStateMask;
                 state._newStateMask = UnitFightStates.None;
+                state._switchInProgress = false;
                 return state;
             }
         }
