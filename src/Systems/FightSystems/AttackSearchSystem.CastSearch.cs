@@ -112,10 +112,6 @@ namespace Systems.FightSystems
                     if (targetPercent > closestPercent)
                         continue;
 
-                    // The best ratio is recorded before the range checks, so a more wounded ally
-                    // that is out of range still raises the bar for later candidates.
-                    closestPercent = targetPercent;
-
                     //if closestTargetPercent is better, then update closestTargetEntity (1/MaxPercent)
                     var distanceToTargetSquared = math.distancesq(state.Position.xz, targetPosition);
 
@@ -149,6 +145,9 @@ namespace Systems.FightSystems
                     if (distanceToTargetSquared < math.pow(castRangeMin + targetSizeRadius, 2f))
                         continue;
 
+                    // The best ratio is recorded only for an ally in cast range, so an ally out of
+                    // range does not raise the bar for later candidates.
+                    closestPercent = targetPercent;
                     foundTarget = targetEntity;
                     foundTargetPosition = targetPosition;
                     foundTargetDistanceSq = distanceToTargetSquared;
