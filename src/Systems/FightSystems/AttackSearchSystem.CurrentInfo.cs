@@ -313,10 +313,10 @@ namespace Systems.FightSystems
                     _objectId = objectId.value;
 
                     // Without a fight target the current target power stays 0. With one, it is set
-                    // from this unit's own powerLevel, not from the target's.
+                    // from the target's powerLevel; a target without a unit base (a building) keeps 0.
                     _currentTargetPower = 0;
-                    if (_hasFightTarget)
-                        _currentTargetPower = _unitData.powerLevel;
+                    if (_hasFightTarget && jobData._unitBaseDataRO.HasComponent(fightTargetData.Target))
+                        _currentTargetPower = jobData._unitBaseDataRO[fightTargetData.Target].value.Value.powerLevel;
 
                     // Speed buffs stack multiplicatively on attackRate before the cooldown logic
                     // below reads it. Rage at 1.5 and berserk at 2 turn an attackRate of 1 into 3.
