@@ -55,7 +55,8 @@ namespace Components
         private void OnValidate()
         {
             bool hasBuilding = GetComponent<BuildingProxy>() != null;
-            bool hasValidator = GetComponent<EnvironmentPrefabValidator>() != null;
+            // The validator's own == counts an editor fake-null as present; Unity's does not.
+            bool hasValidator = (Object)GetComponent<EnvironmentPrefabValidator>() != null;
 
             if (!hasBuilding && !hasValidator)
             {
