@@ -87,8 +87,8 @@ public class MapToMissionWay : MonoBehaviour
     {
         if(_hasAnimation)
         {
-            var anim = _mapTransitionAnimation.GetComponentInChildren<Animator>();
             _mapTransitionAnimation.SetActive(true);
+            var anim = _mapTransitionAnimation.GetComponentInChildren<Animator>();
             anim.SetInteger("MissionParameter", _animatorParameter);
             // The normalized time is 0..1 in Update, but here it is _wayTime. The last frame is
             // reached only if _wayTime is at least 1 or the animator clamps the value.
