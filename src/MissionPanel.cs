@@ -172,8 +172,8 @@ public class MissionPanel : MonoBehaviour, ILocalizationUpdateHandler, IGameStat
     private void UpdateBranchTexts()
     {
         // Branch texts override the title and description only while the branch view is active.
-        // OnLocalizationUpdate then rewrites both with the mission texts, so the branch title does
-        // not survive a refresh.
+        // OnLocalizationUpdate calls this after writing the mission texts, so the branch title
+        // stays through a refresh.
         if (!_missionBranch.activeSelf) return;
         
         _tittle.text = LocalizationStrings.GetMissionsString(_anotherBranchMissionPanelData.tittle);
@@ -358,11 +358,11 @@ public class MissionPanel : MonoBehaviour, ILocalizationUpdateHandler, IGameStat
 
     public void OnLocalizationUpdate()
     {
-        UpdateBranchTexts();
-        
         _tittle.text = LocalizationStrings.GetMissionsString(_missionSettings.missionTittle);
         _description.text = LocalizationStrings.GetMissionsString(_missionSettings.missionDescription);
         showMissionInfoText.text = LocalizationStrings.GetUIString(ShowMissionInfo ? "menu_yes" : "menu_no");
+
+        UpdateBranchTexts();
 
         // Both branch description boxes get the taller of the two preferred heights, so the two
         // options line up.
