@@ -56,7 +56,7 @@ namespace ScriptableObjectDefinitions
             if (Equals(other))
             {
                 // Each type is merged with its equal counterpart in other. If there is none, the
-                // default container does not compare equal and the type is kept unchanged.
+                // default container has no ID list and the type is kept unchanged.
                 newCategory.types = types.Select(t => t.UnionIfEquals(
                         other.types.FirstOrDefault(type => type.Equals(t))
                         )
@@ -99,10 +99,10 @@ namespace ScriptableObjectDefinitions
         {
             var newContainer = this;
 
-            if (Equals(other))
+            if (Equals(other) && other.buildingUniqueIds != null)
             {
-                // Union already removes duplicates, so Distinct adds nothing. Both lists must be
-                // non-null.
+                // Union already removes duplicates, so Distinct adds nothing. This list must be
+                // non-null; other's is null only for a default container that matched by value.
                 newContainer.buildingUniqueIds = buildingUniqueIds.Union(other.buildingUniqueIds).Distinct().ToList();
             }
 
