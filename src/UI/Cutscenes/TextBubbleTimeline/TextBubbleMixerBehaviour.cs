@@ -73,7 +73,6 @@ namespace UI.Cutscenes.TextBubbleTimeline {
                 var duration = (float)inputPlayable.GetDuration();
                 // Time left until the clip ends, for example duration 4 and current time 3 give 1.
                 var inputDuration = duration - inputTime;;
-                totalWeight += inputWeight;
                 
                 var behaviour = inputPlayable.GetBehaviour();
 
@@ -140,6 +139,7 @@ namespace UI.Cutscenes.TextBubbleTimeline {
                         transformData.tweenTransformDataEnd.SizeDelta = new Vector2(bubble.mainLayoutGroup.preferredWidth, bubble.mainLayoutGroup.preferredHeight);
                     }
                     
+                    totalWeight += inputWeight;
                     var result = transformData.GetTweenResult(inputTime, finalRotation, inputWeight);
                     anchoredPosition += result.anchoredPosition;
                     sizeDelta += result.sizeDelta;
@@ -223,8 +223,8 @@ namespace UI.Cutscenes.TextBubbleTimeline {
             }
 
             if (shouldChangeTransform) {
-                // Leftover weight (1 - total) blends in the captured rest pose. With a single clip
-                // at weight 0.25, the rest position contributes 75%.
+                // Weight left over by the transform clips (1 - total) blends in the captured rest
+                // pose. With a single clip at weight 0.25, the rest position contributes 75%.
                 bubble.rectTransform.anchoredPosition = anchoredPosition + m_InitialAnchoredPosition * (1f - totalWeight);
                 bubble.rectTransform.sizeDelta = sizeDelta + m_InitialSiseDelta * (1f - totalWeight);
                 bubble.rectTransform.rotation = QuaternionUtils.Blend(finalRotation, m_InitialRotation, 1f - totalWeight);
