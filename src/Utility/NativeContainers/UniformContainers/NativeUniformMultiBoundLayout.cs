@@ -710,7 +710,7 @@ namespace Utility.NativeContainers.UniformContainers
         /// Pass internalSizeResolve as false only if every changed cell has already been resolved
         /// through ResolveSizeHandle.
         /// </summary>
-        public JobHandle PlaybackChanges(JobHandle jobHandle, bool internalSizeResolve = false)
+        public JobHandle PlaybackChanges(JobHandle jobHandle, bool internalSizeResolve = true)
         {
             if (internalSizeResolve)
             {
