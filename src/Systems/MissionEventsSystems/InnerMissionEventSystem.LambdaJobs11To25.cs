@@ -230,7 +230,7 @@ namespace Systems.MissionEventsSystems
 				{
 					caravanInRange = (true);
 				}
-				if (((!__this._triggerredValues.Contains(0))))
+				if ((caravanInRange && (!__this._triggerredValues.Contains(0))))
 				{
 					__this.TriggerFinalWaveWithWavesOverride();
 				}
