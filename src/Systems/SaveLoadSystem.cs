@@ -198,8 +198,19 @@ namespace Systems
                 // The mapping must be complete before collection, because every Save* pass
                 // converts entity references to ids by indexing this map and throws on an entity
                 // that was never mapped.
-                BuildMapping(mapping, ref refId);
-                CollectSaveData(mapping, ref saveContainer, ref defaultSettings, ref currentSettings);
+                try
+                {
+                    BuildMapping(mapping, ref refId);
+                    CollectSaveData(mapping, ref saveContainer, ref defaultSettings, ref currentSettings);
+                }
+                catch (Exception e)
+                {
+                    // A collection that throws ends as a failed write does: the next update
+                    // releases the request, so later saves and quick commands are not blocked.
+                    mapping.Dispose();
+                    SaveFinishedHandler(e);
+                    return;
+                }
 
                 // The map is released before the background write, so the container must hold only
                 // ids and copied values, not native data tied to this map.
