@@ -1,8 +1,11 @@
 using System.IO;
 using System.Linq;
+using Components;
 using Components.RawComponents;
+using Components.SingletonComponents;
 using Systems;
 using Unity.Entities;
+using Unity.Mathematics;
 using UI;
 using UI.MainMenuScripts;
 using Utility.EnumsStorage;
@@ -110,5 +113,105 @@ namespace Tests
                 }).ToComponentDataArray<ObjectId>(Unity.Collections.Allocator.Temp).ToArray()
                 .GroupBy(id => id.value).OrderBy(g => g.Key).Select(g => $"{g.Key}:{g.Count()}")) +
             $" food {Singleton<CurrentFood>().valueContainer.value} wood {Singleton<CurrentWood>().valueContainer.value} stone {Singleton<CurrentStone>().valueContainer.value}";
+    }
+
+    // A save in the endless map, whose waves come again and again: a wave killed does not end the match.
+    public class EndlessSaveTests : Support.WaveAtTheTownTest
+    {
+        // The player starts the endless map from the menu (the mission panel closed, the third speed) and, once the first wave
+        // stands at the town, kills it with meteors (the HUD's spell button, a click on the ground by the wave, a right click
+        // to drop the spell) before the wave comes again (where it stops out of sight or outlives the meteors, the in-game
+        // menu's restart, confirmed, begins the match again). The quick save hotkey, pressed while the wave's bodies still
+        // lie and the match runs, does not save the game; the request ends, and the hotkey, pressed again once the bodies
+        // are gone (the game paused), writes the save.
+        [Fact]
+        public void AQuickSaveThatFailsWhileAKilledWavesBodiesLieLeavesLaterSavesWorking()
+        {
+            StartFromMenu(menu =>
+            {
+                MenuTest.Click(Field<MainMenuButton>(menu, "endlessGameButton"));
+                MenuTest.Click(Field<UnityEngine.UI.Button>(menu, "tutorialPanelSkipButton"));
+                RunFrames(2);
+                MenuTest.Click(MenuTest.Named(Field<EndlessMissionsPanel>(menu, "_endlessPanel"), "Start"));
+            });
+            var living = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<WaveHolderReference>(), ComponentType.Exclude<Dead>());
+            Entity[] wave = null;
+            for (int match = 0; wave == null; match++)
+            {
+                Assert.True(match < 4, "no wave killed in four matches\n" + Logged);
+                if (match > 0)
+                {
+                    var inGame = UI.MainMenuScripts.MainMenu.Instance;
+                    for (int i = 0; i < 3 && !inGame.Active; i++)
+                        Press(UnityEngine.KeyCode.Escape);
+                    MenuTest.Click(Field<MainMenuButton>(inGame, "restartButton"));
+                    MenuTest.Click(Field<UnityEngine.UI.Button>(Field<UI.HelpersStorage.ConfirmWindow>(inGame, "confirmWindow"), "_confirmButton"));
+                    RunUntil(() => Count(typeof(GameRunningSingleton)) == 0, 600, "the match to unload");
+                    // The map is generated on a thread: the wait is in time.
+                    var loading = global::System.Diagnostics.Stopwatch.StartNew();
+                    while (loading.Elapsed.TotalSeconds < 120 && (Count(typeof(GameRunningSingleton)) == 0 || UnityEngine.Object.FindObjectOfType<AutoHider>() != null))
+                    {
+                        Program.NewGameStep(true);
+                        RunFrames();
+                    }
+                    UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+                }
+                RunFrames(10);
+                Assert.Equal(200, Systems.GameStateSystems.GameState.Settings.missionConfiguration.missionId);
+                if (Systems.GameStateSystems.GameState.UIState.missionPanelOpened)
+                    Press(UnityEngine.KeyCode.Escape);
+                Hud.Click("_thirdSpeed");
+                RunFrames(2);
+                // The first wave (the map's wave comes at 20 s and every 60 s after), come to the town hall; where it stops out
+                // of sight, the match is begun again.
+                Entity[] enemies = null;
+                RunUntil(() => Singleton<CurrentSessionTimeSingleton>().elapsedTime > 75f || (enemies = living.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()).Length > 0
+                    && enemies.All(e => math.length(Position(e).xz) < 16f), 3000, "the first wave");
+                if (Singleton<CurrentSessionTimeSingleton>().elapsedTime > 75f)
+                    continue;
+                RunFrames(15);
+                Entity[] Alive() => enemies.Where(e => EntityManager.Exists(e) && !EntityManager.HasComponent<Dead>(e)).ToArray();
+                for (int meteor = 0; meteor < 3 && Alive().Length > 0; meteor++)
+                {
+                    var centre = Alive().Select(e => Position(e).xz).Aggregate((a, b) => a + b) / Alive().Length;
+                    // Beside the wave, towards the town hall: a click on an enemy is not a cast.
+                    var ground = centre - math.normalizesafe(centre) * 2f;
+                    if (!PanTo(ground))
+                        break;
+                    Hud.Click("_meteoriteSpellButton");
+                    RunFrames(3);
+                    Click(ground);
+                    RunFrames(30);
+                    Click(ground, 1);
+                }
+                // The wave is over when its holder goes; the wave's next coming, a new enemy alive, ends the wait.
+                RunUntil(() => Count(typeof(WaveHolder)) == 0 || living.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray().Any(e => !enemies.Contains(e))
+                    || Singleton<CurrentSessionTimeSingleton>().elapsedTime > 85f, 3000, "the wave's end or its next coming");
+                // Its bodies (an enemy that the meteor blows apart leaves none).
+                var bodies = enemies.Where(e => EntityManager.Exists(e) && EntityManager.HasComponent<Dead>(e)).ToArray();
+                if (Count(typeof(WaveHolder)) == 0 && bodies.Length > 0)
+                    wave = bodies;
+            }
+            Assert.Equal(0, Count(typeof(WinLoseSingleton)));
+            var path = Profiles.CurrentProfilePath + "QuickSave";
+
+            Press(UnityEngine.KeyCode.F5);
+            RunUntil(() => Count(typeof(SaveRequest)) == 0, 60, "the failed save to end");
+            Assert.Contains("Game not saved", Logged);
+            Assert.False(File.Exists(path));
+            Assert.True(wave.All(e => EntityManager.Exists(e) && EntityManager.HasComponent<WaveHolderReference>(e)), "the bodies were gone before the save");
+
+            // The game runs at the first speed after the quick save: the bodies lie a while yet.
+            RunUntil(() => !wave.Any(e => EntityManager.Exists(e)), 3000, "the bodies to go");
+            Hud.Click(Hud.SpeedButton(TimeScaleTaskType.Pause));
+            RunFrames(2);
+            Press(UnityEngine.KeyCode.F5);
+            var clock = global::System.Diagnostics.Stopwatch.StartNew();
+            while (!(File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && Count(typeof(SaveRequest)) == 0) && clock.Elapsed.TotalSeconds < 60)
+                RunFrames();
+            Assert.True(File.Exists(path + SaveLoadSystem.ProfileHeaderFileExtension) && Count(typeof(SaveRequest)) == 0, "the second quick save\n" + Logged);
+            Assert.True(new FileInfo(path).Length > 0);
+            Assert.Equal(0, Count(typeof(WinLoseSingleton)));
+        }
     }
 }
