@@ -147,14 +147,7 @@ namespace Tests
                     MenuTest.Click(Field<MainMenuButton>(inGame, "restartButton"));
                     MenuTest.Click(Field<UnityEngine.UI.Button>(Field<UI.HelpersStorage.ConfirmWindow>(inGame, "confirmWindow"), "_confirmButton"));
                     RunUntil(() => Count(typeof(GameRunningSingleton)) == 0, 600, "the match to unload");
-                    // The map is generated on a thread: the wait is in time.
-                    var loading = global::System.Diagnostics.Stopwatch.StartNew();
-                    while (loading.Elapsed.TotalSeconds < 120 && (Count(typeof(GameRunningSingleton)) == 0 || UnityEngine.Object.FindObjectOfType<AutoHider>() != null))
-                    {
-                        Program.NewGameStep(true);
-                        RunFrames();
-                    }
-                    UnityStubs.PlayerHost.SetKey(UnityEngine.KeyCode.Return, false);
+                    WaitForMatch();
                 }
                 RunFrames(10);
                 Assert.Equal(200, Systems.GameStateSystems.GameState.Settings.missionConfiguration.missionId);

@@ -79,7 +79,12 @@ namespace Tests
             Field<TMPro.TMP_InputField>(profiles, "_profileNameInputField").text = "Alice";
             MenuTest.Click(Field<UnityEngine.UI.Button>(profiles, "_createProfileButton"));
             choose(menu);
-            // The map is generated on a thread: the wait is in time, as the other starts' waits are.
+            WaitForMatch();
+        }
+
+        // The map is generated on a thread: the wait is in time, as the other starts' waits are.
+        protected void WaitForMatch()
+        {
             var running = EntityManager.CreateEntityQuery(typeof(Components.SingletonComponents.GameRunningSingleton));
             var clock = global::System.Diagnostics.Stopwatch.StartNew();
             while ((running.IsEmpty || UnityEngine.Object.FindObjectOfType<Components.RawComponents.AutoHider>() != null) && clock.Elapsed.TotalSeconds < 120)
